@@ -1,0 +1,7 @@
+namespace TORTELIO.Pages.Service.Auth;
+
+public enum ModuleKind
+{
+    Pages = 0,
+    Forms = 1
+}

@@ -1,0 +1,10 @@
+namespace Bralanor.Search.Core.Common.Entities;
+
+/// <summary>
+/// One row of raw bytes and its id, both public and mutable.
+/// </summary>
+public sealed class FileRowBinary
+{
+    public byte[] bytes;
+    public long id;
+}

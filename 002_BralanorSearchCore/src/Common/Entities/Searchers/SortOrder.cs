@@ -1,0 +1,11 @@
+namespace Bralanor.Search.Core.Common.Entities.Searchers
+{
+    public enum SortOrder
+    {
+        /// <summary>
+        /// Asc is the zero value and the default.
+        /// </summary>
+        Asc,
+        Desc
+    }
+}

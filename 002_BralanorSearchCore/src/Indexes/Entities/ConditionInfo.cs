@@ -1,0 +1,33 @@
+using Bralanor.Search.Core.Searcher.Entities;
+
+namespace Bralanor.Search.Core.Indexes.Entities;
+
+/// <summary>
+/// Информация об каждом условии запроса
+/// </summary>
+public sealed class ConditionInfo
+{
+    /// <summary>
+    /// Дистанция
+    /// </summary>
+    public int? distance;
+
+    /// <summary>
+    /// в обе стороны или одну
+    /// </summary>
+    public bool? bothway;
+
+    /// <summary>
+    /// Условие для кажого слова
+    /// </summary>
+    public Occur? _condition;
+
+    /// <summary>
+    /// Является ли дистанцией
+    /// </summary>
+    public bool IsDistance
+    {
+        // Only null means "no distance"; a distance of 0 still makes this a distance condition.
+        get { return distance.HasValue; }
+    }
+}

@@ -1,0 +1,1 @@
+namespace Bralanor.Search.Core.Queries.Containers { enum ItemType { Word, Condition, Group, Char } }

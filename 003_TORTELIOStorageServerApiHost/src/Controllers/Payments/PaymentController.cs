@@ -1,0 +1,132 @@
+using System.Threading.Tasks;
+using Bralanor.Msa.RabbitMq.Core.Interfaces;
+using Microsoft.AspNetCore.Mvc;
+using TORTELIO.Payments.Contracts;
+using TORTELIO.Payments.Contracts.Messages;
+using TORTELIO.Storage.Server.Api.Host.Common;
+using TORTELIO.Storage.Server.Common.Exceptions;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Services.Customers;
+using Microsoft.Extensions.Logging;
+
+namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
+{
+    [ApiController]
+    [Route ("api/[controller]")]
+    public class PaymentController : BaseController
+    {
+        private readonly ILogger<PaymentController> _logger;
+        private readonly IPaymentService _paymentService;
+        private readonly ISingleRmqBus _singleRmqBus;
+        private readonly ICustomersService _customersService;
+
+        public PaymentController(ILogger<PaymentController> logger, IPaymentService paymentService,
+            ISingleRmqBus singleRmqBus, ICustomersService customersService)
+        {
+            _logger = logger;
+            _paymentService = paymentService;
+            _singleRmqBus = singleRmqBus;
+            _customersService = customersService;
+        }
+
+        [HttpPost ("create")]
+        public async Task<IActionResult> Create(PaymentRequest payment)
+        {
+            SetCustomerId(payment);
+            var result = await _paymentService.CreatePayment(payment);
+            return Ok(result);
+        }
+
+        private void SetCustomerId(PaymentRequest payment)
+        {
+            if (CurrentUser != null)
+                payment.UserId = CurrentUser.CustomerId;
+        }
+
+        [HttpPost ("createCashless")]
+        public IActionResult CreateCashless(CashlessPaymentRequest payment)
+        {
+            SetCustomerId(payment);
+            var result = _paymentService.CreatePayment(payment);
+            return Ok(result);
+        }
+
+        [HttpPost ("calc")]
+        public IActionResult Calc(PaymentRequest payment)
+        {
+            SetCustomerId(payment);
+            var result = _paymentService.CalcPayment(payment);
+            return Ok(result);
+        }
+
+        [HttpPost ("hand")]
+        public IActionResult Hand(PaymentRequest payment)
+        {
+            SetCustomerId(payment);
+            var result = _paymentService.HandPayment(payment);
+            return Ok(result);
+        }
+
+        [HttpPost ("request")]
+        public IActionResult SupportRequest(SupportRequest payment)
+        {
+            if (payment is null) return BadRequest("request can not be empty");
+
+            _singleRmqBus.Publish(new OfflineRequestMessage { Request = payment });
+            return Ok(payment);
+        }
+
+        [HttpGet ("")]
+        public IActionResult Get(string externalId = null, long? id = null)
+        {
+            if (!string.IsNullOrEmpty(externalId))
+            {
+                var result = _paymentService.GetPaymentById(externalId);
+                return Ok(result);
+            }
+            if (id.HasValue)
+            {
+                var result = _paymentService.GetPaymentById(id.Value);
+                return Ok(result);
+            }
+
+            return NotFound();
+        }
+
+
+        [HttpGet ("UpdateState")]
+        public IActionResult UpdateState(string orderId)
+        {
+            var payment = _paymentService.GetPaymentByOrderId(orderId);
+            if (payment == null)
+                return NotFound("Not found order by id " + orderId + ";");
+
+            _logger.LogInformation($"{orderId};{payment.Status}");
+
+            _paymentService.RefreshPayment(payment);
+
+            return Ok();
+        }
+
+        [HttpGet ("History")]
+        public IActionResult GetHistory(int userId, PaymentStatus? status = null)
+        {
+            var result = _paymentService.GetPaymentHistory(userId, status);
+            return Ok(result);
+        }
+
+        [HttpPost("setPaymentDetails")]
+        public IActionResult SetPaymentDetails(TORTELIO.Payments.Contracts.Entities.PaymentDetails payment)
+        {
+            var status = _paymentService.SetPaymentDetails(payment);
+            return Ok(status);
+        }
+
+        [HttpGet("getPaymentDetails")]
+        public IActionResult GetPaymentDetails(int userId)
+        {
+            var status = _paymentService.GetPaymentDetails(userId);
+            return Ok(status);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using TORTELIO.Storage.Server.Contracts.Models.Email;
+
+namespace TORTELIO.Storage.Server.Api.Host.Models.V2.Profile
+{
+    /// <summary>
+    /// Has no members, so the request body carries nothing.
+    /// </summary>
+    public class SendEmailBulkRequest
+    {
+
+    }
+}

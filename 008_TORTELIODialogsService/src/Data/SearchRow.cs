@@ -1,0 +1,16 @@
+using Dapper;
+using Npgsql;
+using Storage.Dal.Postgre.Impl;
+using Storage.Server.Dal;
+
+namespace TORTELIO.Dialogs.Service.Data
+{
+	/// <summary>
+	/// Chat details carried on a search result.
+	/// </summary>
+	public sealed class SearchRow
+	{
+		public string? ChatTitle { get; set; }
+		public short ChatType { get; set; }
+	}
+}

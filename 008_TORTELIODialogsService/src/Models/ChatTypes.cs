@@ -1,0 +1,7 @@
+namespace TORTELIO.Dialogs.Service.Models;
+
+// Типы чатов как хранятся в колонке Type (smallint).
+public static class ChatTypes
+{
+    public static bool IsShared(short type) => type is 2 or 4;
+}

@@ -1,0 +1,6 @@
+namespace TORTELIO.Dialogs.Service.Models;
+
+public sealed class DeleteMessagesRequest
+{
+    public List<long> MessageIds { get; set; } = new();
+}

@@ -1,0 +1,15 @@
+using Autofac;
+using Storage.HostBase;
+
+namespace TORTELIO.Sso.Api.Host;
+
+public static class ContainerExtensions
+{
+    public static EsiaType EsiaType;
+
+    public static void RegisterService(this ContainerBuilder builder)
+    {
+        builder.RegisterServiceApi(EsiaType);
+        builder.RegisterType<Services.Saml2ConfigurationFactory>().As<Services.ISaml2ConfigurationFactory>().SingleInstance();
+    }
+}

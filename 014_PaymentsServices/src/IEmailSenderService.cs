@@ -1,0 +1,13 @@
+using Storage.Server.Contracts.Models;
+using Storage.Server.Contracts.Payments.Entities;
+
+namespace Payments.Services
+{
+    /// <summary>
+    /// Sends the notification that follows a completed payment.
+    /// </summary>
+    public interface IEmailSenderService
+    {
+        void SendNotificationPayment(User user, PaymentOrder paymentOrder);
+    }
+}

@@ -1,0 +1,10 @@
+namespace TORTELIO.Storage.Server.ChatServer
+{
+	/// <summary>
+	/// Only the listening port is exposed here.
+	/// </summary>
+	public interface IChatServerSettings
+	{
+		int Port { get; }
+	}
+}

@@ -1,0 +1,41 @@
+namespace TORTELIO.Storage.Server.Contracts
+{
+    /// <summary>
+    /// Negative values restrict and positive values grant. Read is 0, so it cannot be tested as a
+    /// bit.
+    /// </summary>
+    public enum AccessType
+    {
+        LockCopy = -0x004000,
+
+        LockPrint = -0x002000,
+
+        /// <summary>
+        /// Deny and Lock share the magnitude 0x1000 with opposite signs.
+        /// </summary>
+        Deny = -0x001000,
+
+        OnlyUpload = -0x000400,
+
+        FreeBusy = -0x000040,
+
+        Read = 0x000000,
+
+        Comment = 0x000001,
+
+        Review = 0x000002,
+
+        /// <summary>
+        /// Grant bits combine: Write | Delete gives 0x0C.
+        /// </summary>
+        Write = 0x000004,
+
+        Delete = 0x000008,
+
+        FullInternal = 0x000100,
+
+        Full = 0x000200,
+
+        Lock = 0x001000
+    }
+}

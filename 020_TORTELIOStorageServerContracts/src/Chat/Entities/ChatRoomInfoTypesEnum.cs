@@ -1,0 +1,29 @@
+namespace TORTELIO.Storage.Server.Contracts.Chat.Entities
+{
+    /// <summary>
+    /// Room types parsed by ChatRoomInfoTypes.Get. Call and broadcast kinds are 7 to 12.
+    /// </summary>
+    public enum ChatRoomInfoTypesEnum
+    {
+        Private = 0,
+
+        Group = 1,
+
+        Public = 2,
+
+        Channel = 3,
+
+        PrivChannel = 4,
+
+        Person = 5,
+
+        PersonSec = 6,
+
+        Call = 7,
+        GroupCall = 8,
+        BroadCast = 9,
+        VideoCall = 10,
+        VideoGroupCall = 11,
+        VideoBroadCast = 12
+    }
+}

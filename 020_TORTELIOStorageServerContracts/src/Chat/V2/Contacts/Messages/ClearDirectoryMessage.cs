@@ -1,0 +1,19 @@
+using TORTELIO.Storage.Server.Contracts.Chat.Repositories;
+using TORTELIO.Storage.Server.Contracts.Models;
+
+namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts.Messages
+{
+    /// <summary>
+    /// Queued clearing of the listed directories, tracked through Task.
+    /// </summary>
+    public sealed class ClearDirectoryMessage
+    {
+        public User User { get; set; }
+
+
+        public long[] DirectoryIds { get; set; }
+
+
+        public UserTask Task { get; set; }
+    }
+}

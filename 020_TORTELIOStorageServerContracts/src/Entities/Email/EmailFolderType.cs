@@ -1,0 +1,22 @@
+using System;
+
+namespace TORTELIO.Storage.Server.Contracts.Entities.Email
+{
+    /// <summary>
+    /// Bit values skip 64, so no folder type uses that bit.
+    /// </summary>
+    [Flags]
+    public enum EmailFolderType
+    {
+        Inbox = 1,
+        Outbox = 2,
+        Sent = 4,
+        Draft = 8,
+        Junk = 16,
+        Spam = 32,
+        Trash = 128,
+        Important = 256,
+        Archive = 512,
+        Default = 1024
+    }
+}

@@ -1,0 +1,14 @@
+namespace TORTELIO.Storage.Server.Contracts.Models
+{
+    public class Application
+    {
+        public int Id { get; set; }
+
+        /// <summary>
+        /// Внешний ключ приложения
+        /// </summary>
+        public string Key { get; set; }
+
+        public string Name { get; set; }
+    }
+}

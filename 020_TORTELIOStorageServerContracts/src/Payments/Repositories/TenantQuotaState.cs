@@ -1,0 +1,17 @@
+namespace TORTELIO.Storage.Server.Contracts.Payments.Repositories
+{
+    /// <summary>
+    /// Флаг отображения маркетинговых карточек тарифов
+    /// </summary>
+    public enum TenantQuotaState
+    {
+        /// <summary>
+        /// Не показывать
+        /// </summary>
+        None,
+        /// <summary>
+        /// Показывать карточку с тарифом
+        /// </summary>
+        Visible
+    }
+}

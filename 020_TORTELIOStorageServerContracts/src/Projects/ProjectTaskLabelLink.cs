@@ -1,0 +1,13 @@
+namespace TORTELIO.Storage.Server.Contracts.Projects
+{
+    public sealed class ProjectTaskLabelLink
+    {
+        public long Id { get; set; }
+
+        public long EntityId { get; set; }
+
+        public EntityTypes EntityType { get; set; }
+
+        public long LabelId { get; set; }
+    }
+}

@@ -1,0 +1,27 @@
+namespace TORTELIO.Payments.Contracts.Entities
+{
+    /// <summary>
+    /// Values have gaps (1 and 3 are unused) and are stored as numbers, so they must not be
+    /// renumbered.
+    /// </summary>
+    public enum PaymentTariffType
+    {
+        Free = -1,
+
+        CloudOffice = 0,
+
+        FixedPriceCloudAndDesktop = 2,
+
+        CloudAndDesktop = 4
+    }
+
+    /// <summary>
+    /// Whether a tariff history entry is the active one.
+    /// </summary>
+    public enum TariffHistoryState
+    {
+        None = 0,
+
+        Active = 1
+    }
+}

@@ -1,0 +1,12 @@
+namespace TORTELIO.Payments.Contracts.Models
+{
+    /// <summary>
+    /// Billing period length.
+    /// </summary>
+    public enum PeriodType
+    {
+        Month,
+
+        Year
+    }
+}

@@ -1,0 +1,16 @@
+using TORTELIO.Storage.Server.Contracts.Chat.V2.Locations;
+
+namespace TORTELIO.Storage.Server.Dal.Chats
+{
+    /// <summary>
+    /// Link row between a chat contact and a location.
+    /// </summary>
+    public sealed class ChatContactLocation
+    {
+        public long Id { get; set; }
+
+        public long LocationId { get; set; }
+
+        public long ContactId { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+namespace TORTELIO.Storage.Server.Dal.Files
+{
+    public enum LinkLifeTimeType
+    {
+        SingleCall = 0,
+        FiveMinutes = 1,
+        OneHour = 2,
+        Day = 3,
+        Week = 4,
+        Month = 5,
+        Year = 6,
+        /// <summary>
+        /// The values skip 7 through 9, so they are not a continuous range.
+        /// </summary>
+        Unlimited = 10,
+        Internal = 11,
+        SingleUnlimited = 12,
+        TimeLimit = 13,
+        HideUnlimited = 14
+    }
+}

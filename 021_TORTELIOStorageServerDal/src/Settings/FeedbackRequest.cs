@@ -1,0 +1,12 @@
+using TORTELIO.Storage.Server.Contracts.Common;
+using TORTELIO.Storage.Server.Contracts.Models;
+
+namespace TORTELIO.Storage.Server.Dal.Settings
+{
+    /// <summary>
+    /// Has no members; instances carry no data.
+    /// </summary>
+    public sealed class FeedbackRequest
+    {
+    }
+}

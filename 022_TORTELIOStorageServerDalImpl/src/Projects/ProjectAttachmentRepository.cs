@@ -1,0 +1,7 @@
+namespace TORTELIO.Storage.Server.Dal.Impl.Projects {
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public sealed class ProjectAttachmentRepository {
+    }
+}

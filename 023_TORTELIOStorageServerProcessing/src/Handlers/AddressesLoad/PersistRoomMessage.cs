@@ -1,0 +1,12 @@
+using TORTELIO.Storage.Server.Dal.Addresses.Entities;
+
+namespace TORTELIO.Storage.Server.Processing.Handlers.AddressesLoad
+{
+    /// <summary>
+    /// Carries room records in the shared Elements list.
+    /// </summary>
+    public class PersistRoomMessage: PersistAddressMessage
+    {
+        
+    }
+}

@@ -1,0 +1,10 @@
+namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
+{
+    public sealed class GasuUserInfoRoles
+    {
+        public string shortName { get; set; }
+        public string oid { get; set; }
+        public string fullName { get; set; }
+        public string email { get; set; }
+    }
+}

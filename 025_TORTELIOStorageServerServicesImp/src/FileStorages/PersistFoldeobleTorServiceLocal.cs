@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using FileStorage.Contracts.Rest.Impl;
+using FileStorage.Core;
+using TORTELIO.Storage.Server.Contracts;
+using TORTELIO.Storage.Server.Services.FileStorages;
+
+namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
+{
+    /// <summary>
+    /// Keeps files only in local storage. Ids are SHA-1 hashes of the decimal id text, so the same
+    /// id always maps to the same key without any remote lookup.
+    /// </summary>
+    public sealed class PersistFoldeobleTorServiceLocal : IPersistFoldeobleTorService
+    {
+        private readonly ILocalLogger _localLogger;
+        private readonly IFolderLocalStorageFactory _factory;
+
+        public PersistFoldeobleTorServiceLocal(ILocalLogger localLogger, IFolderLocalStorageFactory factory)
+        {
+            _localLogger = localLogger;
+            _factory = factory;
+        }
+
+        public string GetIdByExternal(long value)
+        {
+            return GetIdByExternal(value.ToString());
+        }
+
+        public string GetIdByExternal(string value)
+        {
+            return FileStorage.Contracts.Rest.Impl.FileStorage.StringHelper.GetSha1Hash(value);
+        }
+
+        public string Move(long directoryId, long toDirectoryId, long fileId, string storageName = null)
+        {
+            var service = _factory.Get(storageName);
+            var o = GetFoldeobleTorInfo(directoryId, fileId, storageName);
+            var n = GetFoldeobleTorInfo(toDirectoryId, fileId, storageName);
+
+            service.Move(o, n);
+            return String.Empty;
+        }
+
+        public string Save(long directoryId, long fileId, Stream stream, string storageName = null)
+        {
+            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
+            var service = _factory.Get(storageName);
+            service.Save(stream, foldeobleTorInfo);
+            // Returns the hashed file id, not the numeric one.
+            return foldeobleTorInfo.FileId;
+        }
+
+        /// <summary>
+        /// Same as in the HTTP service: a MemoryStream result is copied into itself, and both
+        /// streams are rewound after the copy.
+        /// </summary>
+        public byte[] Get(long directoryId, long fileId, string storageName = null)
+        {
+            var stream = GetStream(directoryId, fileId, storageName);
+            var result = stream as MemoryStream;
+
+            if (result == null)
+            {
+                result = new MemoryStream();
+            }
+
+            stream.CopyTo(result);
+
+            result.Position = 0;
+            stream.Seek(0, SeekOrigin.Begin);
+
+            return result.ToArray();
+        }
+
+        public string GetId(long internalId)
+        {
+            return GetIdByExternal(internalId.ToString());
+        }
+
+        public Stream GetStream(long directoryId, long fileId, string storageName = null)
+        {
+            return _factory.Get(storageName).GetStream(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+        }
+
+        public bool IsExists(long directoryId, long fileId, string storageName = null)
+        {
+            return _factory.Get(storageName).Exists(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+        }
+
+        /// <summary>
+        /// The result comes from the storage's Delete. Nothing extra is done when the file is
+        /// missing.
+        /// </summary>
+        public bool Delete(long directoryId, long fileId, string storageName = null)
+        {
+
+            return _factory.Get(storageName).Delete(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+        }
+
+        private FoldeobleTorInfo GetFoldeobleTorInfo(long directoryId, long fileId, string storageName)
+        {
+            return new FoldeobleTorInfo
+            {
+                FileId = GetIdByExternal(fileId.ToString()),
+                FolderId = GetIdByExternal(directoryId.ToString()),
+                StorageName = storageName
+            };
+        }
+
+        public void Dispose()
+        {
+
+        }
+    }
+}

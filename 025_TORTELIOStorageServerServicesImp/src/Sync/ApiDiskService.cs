@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Authentication;
+using TORTELIO.Storage.Server.Common;
+
+namespace TORTELIO.Storage.Server.Services.Impl.Sync
+{
+	public sealed class ApiDiskService : IApiDiskService
+	{
+		public string Login(string userName, string password, string apiUrl)
+		{
+			var handler = GetHttpClientHandler();
+			var url = StringHelper.UrlCombine(apiUrl, "api/v2/auth/login");
+			using HttpClient client = new HttpClient(handler);
+			var request = new HttpRequestMessage
+			{
+				RequestUri = new Uri(url),
+				Method = HttpMethod.Get,
+			};
+			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+
+			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+			return responseInfo;
+		}
+		public string GetDirectoryTree(long? id, string token, string apiUrl)
+		{
+			var handler = GetHttpClientHandler();
+			var url = StringHelper.UrlCombine(apiUrl, $"api/v1/DocumentDirectory?Id={id}");
+			using HttpClient client = new HttpClient(handler);
+			var request = new HttpRequestMessage
+			{
+				RequestUri = new Uri(url),
+				Method = HttpMethod.Get,
+			};
+			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+			request.Headers.Add("Authorization", token);
+
+			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+			return responseInfo;
+		}
+		public Stream GetFileStream(long? id, string token, string apiUrl)
+		{
+			var handler = GetHttpClientHandler();
+			var url = StringHelper.UrlCombine(apiUrl, $"api/v1/Documents?Id={id}");
+			using HttpClient client = new HttpClient(handler);
+			var request = new HttpRequestMessage
+			{
+				RequestUri = new Uri(url),
+				Method = HttpMethod.Get,
+			};
+			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+			request.Headers.Add("Authorization", token);
+
+			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStreamAsync().Result;
+			return responseInfo;
+		}
+
+		private static HttpClientHandler GetHttpClientHandler()
+		{
+			return new HttpClientHandler()
+			{
+				SslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12,
+				ClientCertificateOptions = ClientCertificateOption.Manual
+			};
+		}
+
+		public string GetFileInfo(long? id, string token, string apiUrl)
+		{
+			var handler = GetHttpClientHandler();
+			var url = StringHelper.UrlCombine(apiUrl, $"api/v1/DocumentDirectory?Id={id}");
+			using HttpClient client = new HttpClient(handler);
+			var request = new HttpRequestMessage
+			{
+				RequestUri = new Uri(url),
+				Method = HttpMethod.Get,
+			};
+			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+			request.Headers.Add("Authorization", token);
+
+			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+			return responseInfo;
+		}
+	}
+}
