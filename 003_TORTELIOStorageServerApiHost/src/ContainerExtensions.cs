@@ -1,20 +1,20 @@
 using Autofac;
 using Autofac.Core;
 using Microsoft.AspNetCore.Http;
-using Storage.HostBase;
-using Storage.Server.ChatServer;
-using Storage.Server.ChatServer.Services;
-using Storage.Server.ChatServer.Web;
-using Storage.Server.Controllers;
-using Storage.Server.Controllers.Models.Settings;
-using Storage.Server.Controllers.Services;
-using Storage.Server.Controllers.Services.Impl;
-using Storage.Server.Controllers.Services.UserImport;
-using Storage.Server.Services;
-using Storage.Server.Services.Impl;
-using Storage.Server.Services.Impl.Settings;
-using Storage.Server.Services.Settings;
-using Storage.Server.Services.Users;
+using TORTELIO.Storage.HostBase;
+using TORTELIO.Storage.Server.ChatServer;
+using TORTELIO.Storage.Server.ChatServer.Services;
+using TORTELIO.Storage.Server.ChatServer.Web;
+using TORTELIO.Storage.Server.Api.Host;
+using TORTELIO.Storage.Server.Api.Host.Models.Settings;
+using TORTELIO.Storage.Server.Api.Host.Services;
+using TORTELIO.Storage.Server.Api.Host.Services.Impl;
+using TORTELIO.Storage.Server.Api.Host.Services.UserImport;
+using TORTELIO.Storage.Server.Services;
+using TORTELIO.Storage.Server.Services.Impl;
+using TORTELIO.Storage.Server.Services.Impl.Settings;
+using TORTELIO.Storage.Server.Services.Settings;
+using TORTELIO.Storage.Server.Services.Users;
 
 namespace TORTELIO.Storage.Server.Api.Host
 {

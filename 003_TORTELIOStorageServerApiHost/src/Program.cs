@@ -7,9 +7,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
-using Storage.HostBase;
-using Storage.Server.Common.Extensions;
-using Storage.Server.Controllers;
+using TORTELIO.Storage.HostBase;
+using TORTELIO.Storage.Server.Common.Extensions;
+using TORTELIO.Storage.Server.Api.Host;
 
 namespace TORTELIO.Storage.Server.Api.Host
 {

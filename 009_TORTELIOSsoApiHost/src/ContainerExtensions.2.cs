@@ -1,6 +1,6 @@
 using Autofac;
 using TORTELIO.Sso.Api.Host.Services;
-using Storage.HostBase;
+using TORTELIO.Storage.HostBase;
 
 namespace TORTELIO.Sso.Api.Host;
 

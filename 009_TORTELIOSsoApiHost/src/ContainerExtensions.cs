@@ -1,5 +1,5 @@
 using Autofac;
-using Storage.HostBase;
+using TORTELIO.Storage.HostBase;
 
 namespace TORTELIO.Sso.Api.Host;
 

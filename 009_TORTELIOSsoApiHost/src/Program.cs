@@ -10,8 +10,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
-using Storage.HostBase;
-using Storage.Server.Common.Extensions;
+using TORTELIO.Storage.HostBase;
+using TORTELIO.Storage.Server.Common.Extensions;
 using static TORTELIO.Sso.Api.Host.ContainerExtensions;
 using JsonConfigurationExtensions = Microsoft.Extensions.Configuration.JsonConfigurationExtensions;
 

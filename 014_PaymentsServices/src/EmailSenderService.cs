@@ -1,10 +1,10 @@
 using System;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Payments.Entities;
-using Storage.Server.Contracts.Payments.Messages;
-using Storage.Server.Contracts.Payments.Repositories;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Contracts.Payments.Messages;
+using TORTELIO.Storage.Server.Contracts.Payments.Repositories;
 
 namespace Payments.Services
 {

@@ -2,10 +2,10 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Storage.Server.Common;
-using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Payments;
-using Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Common;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.Payments;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
 
 namespace Payments.Services
 {

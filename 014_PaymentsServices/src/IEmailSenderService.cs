@@ -1,5 +1,5 @@
-using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
 
 namespace Payments.Services
 {

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Storage.Server.Common;
-using Storage.Server.Common.Consts;
-using Storage.Server.Dal;
-using Storage.Server.Dal.Messages;
+using TORTELIO.Storage.Server.Common;
+using TORTELIO.Storage.Server.Common.Consts;
+using TORTELIO.Storage.Server.Dal;
+using TORTELIO.Storage.Server.Dal.Messages;
 using Payments.Services.Entities;
 
 namespace Payments.Services

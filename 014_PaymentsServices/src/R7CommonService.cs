@@ -3,10 +3,10 @@ using System.IO;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
-using Storage.Server.Contracts.Payments;
-using Storage.Server.Contracts.Payments.Entities;
-using Storage.Server.Contracts.Payments.Repositories;
-using Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Contracts.Payments;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Contracts.Payments.Repositories;
+using TORTELIO.Storage.Server.Dal.Auth;
 
 namespace Payments.Services
 {

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Extensions.Configuration;
-using Storage.Server.Contracts.Payments;
-using Storage.Server.Contracts.Payments.Entities;
+using TORTELIO.Storage.Server.Contracts.Payments;
+using TORTELIO.Storage.Server.Contracts.Payments.Entities;
 
 namespace Payments.Services
 {

@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 using Dapper;
 using Npgsql;
 using TORTELIO.Dialogs.Service.Data;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Dal;
+using TORTELIO.Storage.Dal.Postgre.Impl;
+using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Dialogs.Service.Data
 {

@@ -2,8 +2,8 @@ using System.Data;
 using System.Globalization;
 using Dapper;
 using TORTELIO.Dialogs.Service.Models;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Dal;
+using TORTELIO.Storage.Dal.Postgre.Impl;
+using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Dialogs.Service.Data;
 

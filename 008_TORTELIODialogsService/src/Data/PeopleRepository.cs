@@ -1,6 +1,6 @@
 using Dapper;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Dal;
+using TORTELIO.Storage.Dal.Postgre.Impl;
+using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Dialogs.Service.Data;
 

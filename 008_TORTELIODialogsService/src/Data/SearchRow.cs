@@ -1,7 +1,7 @@
 using Dapper;
 using Npgsql;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Dal;
+using TORTELIO.Storage.Dal.Postgre.Impl;
+using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Dialogs.Service.Data
 {

@@ -10,8 +10,8 @@ using Npgsql;
 using TORTELIO.Dialogs.Service.Data;
 using TORTELIO.Dialogs.Service.Models;
 using TORTELIO.Dialogs.Service.Services;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Dal;
+using TORTELIO.Storage.Dal.Postgre.Impl;
+using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Dialogs.Service.Events
 {

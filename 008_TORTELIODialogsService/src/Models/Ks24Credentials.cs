@@ -1,4 +1,4 @@
-using Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.Models;
 
 namespace TORTELIO.Dialogs.Service.Models;
 

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
-using Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.Models;
 
 namespace TORTELIO.Sso.Api.Host.Common
 {

@@ -2,7 +2,7 @@ using System.Security.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Storage.Server.Common.Exceptions;
+using TORTELIO.Storage.Server.Common.Exceptions;
 
 namespace TORTELIO.Sso.Api.Host.Common
 {

@@ -3,8 +3,8 @@ using System.Globalization;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Common;
-using Storage.Server.Common.Extensions;
+using TORTELIO.Storage.Server.Common;
+using TORTELIO.Storage.Server.Common.Extensions;
 
 namespace TORTELIO.Sso.Api.Host.Common;
 

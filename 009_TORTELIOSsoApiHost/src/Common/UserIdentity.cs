@@ -1,6 +1,6 @@
 using System.Security.Principal;
-using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Auth;
 
 namespace TORTELIO.Sso.Api.Host.Common
 {

@@ -1,6 +1,6 @@
 using System;
 using Microsoft.AspNetCore.Http;
-using Storage.Server.Services;
+using TORTELIO.Storage.Server.Services;
 
 namespace TORTELIO.Sso.Api.Host.Filters
 {

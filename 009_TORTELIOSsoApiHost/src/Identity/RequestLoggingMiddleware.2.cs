@@ -4,7 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Common.Extensions;
+using TORTELIO.Storage.Server.Common.Extensions;
 
 namespace TORTELIO.Sso.Api.Host.Identity
 {

@@ -10,8 +10,8 @@ using ITfoxtec.Identity.Saml2.Schemas;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Auth.Entities;
+using TORTELIO.Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Dal.Auth.Entities;
 
 namespace TORTELIO.Sso.Api.Host.Services;
 

@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Auth.Entities;
+using TORTELIO.Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Dal.Auth.Entities;
 
 namespace TORTELIO.Sso.Api.Host.Services;
 

@@ -14,7 +14,7 @@ using ITfoxtec.Identity.Saml2.Util;
 using ITfoxtec.Identity.Saml2.X509Certificate2Extensions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Services.Auth;
+using TORTELIO.Storage.Server.Services.Auth;
 
 namespace TORTELIO.Sso.Api.Host.Services
 {

@@ -12,7 +12,7 @@ using ITfoxtec.Identity.Saml2.Schemas.Metadata;
 using ITfoxtec.Identity.Saml2.Util;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Storage.Server.Services.Auth;
+using TORTELIO.Storage.Server.Services.Auth;
 using AuthnContextComparisonTypes = ITfoxtec.Identity.Saml2.Schemas.AuthnContextComparisonTypes;
 
 namespace TORTELIO.Sso.Api.Host.Services;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Storage.Server.Common;
+using TORTELIO.Storage.Server.Common;
 
 namespace Payments.Services.Entities
 {

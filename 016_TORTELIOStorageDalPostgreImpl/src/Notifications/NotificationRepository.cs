@@ -4,7 +4,7 @@ using System.Linq;
 using Dapper;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Notifications;
-using TORTELIO.Storage.Server.DAL;
+using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Notifications;
 using TORTELIO.Storage.Server.Dal.Notifications.Entities;

@@ -5,7 +5,7 @@ using Dapper;
 using TORTELIO.Payments.Contracts.Entities;
 using TORTELIO.Payments.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Payments.Repositories;
-using TORTELIO.Storage.Server.DAL;
+using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Payments

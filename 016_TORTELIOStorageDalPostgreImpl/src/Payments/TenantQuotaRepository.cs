@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dapper;
 using TORTELIO.Storage.Server.Contracts.Payments.Repositories;
-using TORTELIO.Storage.Server.DAL;
+using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Payments

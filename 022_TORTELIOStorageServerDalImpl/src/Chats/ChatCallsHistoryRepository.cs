@@ -12,7 +12,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 	public class ChatCallsHistoryRepository : RepositoryBase, TORTELIO.Storage.Server.Contracts.V2.Calls.IChatCallsHistoryRepository
 	{
 
-		public ChatCallsHistoryRepository() : base(Common.Repositories.ConstsRepositories.R7StorageServerConnection)
+		public ChatCallsHistoryRepository() : base(ConstsRepositories.R7StorageServerConnection)
 		{
 		}
 

@@ -12,7 +12,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 	/// </summary>
 	public class ChatCallsRepository : RepositoryBase, IChatCallsRepository
 	{
-		public ChatCallsRepository() : base(Common.Repositories.ConstsRepositories.R7StorageServerConnection)
+		public ChatCallsRepository() : base(ConstsRepositories.R7StorageServerConnection)
 		{
 		}
 

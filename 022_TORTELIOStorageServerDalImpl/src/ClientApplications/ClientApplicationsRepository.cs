@@ -13,7 +13,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.ClientApplications
     /// </summary>
     public class ClientApplicationsRepository : RepositoryBase, IClientApplicationsRepository
     {
-        public ClientApplicationsRepository (): base(Common.Repositories.ConstsRepositories.R7StorageServerConnection)
+        public ClientApplicationsRepository (): base(ConstsRepositories.R7StorageServerConnection)
         {
         }
 

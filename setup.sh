@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Installs (once) and starts the servers that the tests and the programs need, on loopback:
+# PostgreSQL 15 (databases "storage" and "pages", user "backend") and RabbitMQ (user "guest").
+# Safe to run again: what is installed, created or running is left as it is.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+need=()
+[ -x /usr/lib/postgresql/15/bin/postgres ] || need+=(postgresql)
+command -v rabbitmq-server >/dev/null || need+=(rabbitmq-server)
+if [ ${#need[@]} -gt 0 ]; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get install -y -q "${need[@]}" >/dev/null || { apt-get update -q >/dev/null && apt-get install -y -q "${need[@]}" >/dev/null; }
+fi
+
+# PostgreSQL on 127.0.0.1:5432
+pg_lsclusters -h | grep -q '^15 *main' || pg_createcluster 15 main >/dev/null
+pg_conftool 15 main set listen_addresses localhost
+pg_lsclusters -h | grep -q '^15 *main.*online' || pg_ctlcluster 15 main start
+for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+psql_su() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtA $*"; }
+[ "$(psql_su "-c \"select 1 from pg_roles where rolname='backend'\"")" = 1 ] ||
+  psql_su "-c \"create role backend login superuser password 'backend'\""
+for db in storage pages; do
+  [ "$(psql_su "-c \"select 1 from pg_database where datname='$db'\"")" = 1 ] ||
+    psql_su "-c \"create database $db owner backend\""
+done
+
+# Schemas shipped with the main code (each file creates only what is missing)
+schema() { PGPASSWORD=backend psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U backend -d "$1" -f "$2" >/dev/null; }
+for f in $(ls 016_TORTELIOStorageDalPostgreImpl/Schema/*.sql 008_TORTELIODialogsService/Schema/*.sql 2>/dev/null); do
+  schema storage "$f"
+done
+
+# RabbitMQ on 127.0.0.1:5672
+if ! rabbitmqctl -q status >/dev/null 2>&1; then
+  mkdir -p /etc/rabbitmq
+  grep -qs '^listeners.tcp' /etc/rabbitmq/rabbitmq.conf || echo 'listeners.tcp.default = 127.0.0.1:5672' >> /etc/rabbitmq/rabbitmq.conf
+  rabbitmq-server -detached >/dev/null 2>&1
+  rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
+fi
+echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
