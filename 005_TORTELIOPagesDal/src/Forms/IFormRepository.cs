@@ -16,7 +16,7 @@ namespace TORTELIO.Pages.Dal.Forms
         /// <summary>
         /// The total counts all matches, not only those on the page; a null search means no filter.
         /// </summary>
-        Task<(IReadOnlyList<FormEntity> Forms, long TotalCount)> GetActiveByUserPageAsync (
+        Task<(IReadOnlyList<FormEntity> Items, long Total)> GetActiveByUserPageAsync (
             long userId,
             string? search,
             FormSortMode sort,
@@ -30,7 +30,7 @@ namespace TORTELIO.Pages.Dal.Forms
         /// <summary>
         /// Lists soft-deleted forms of a workspace.
         /// </summary>
-        Task<(IReadOnlyList<FormEntity> Forms, long TotalCount)> GetTrashPageAsync (
+        Task<(IReadOnlyList<FormEntity> Items, long Total)> GetTrashPageAsync (
             Guid workspaceId,
             string? search,
             int page,

@@ -54,14 +54,14 @@ public interface IPageLifecycleRepository
     Task RefreshHasChildrenAsync (Guid pageId, CancellationToken cancellationToken = default);
 
     /// <summary>Recorded page roles of the pages.</summary>
-    Task<IReadOnlyList<(long UserId, Guid PageId, string Role)>> GetPageRolesAsync (IReadOnlyCollection<Guid> pageIds, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<(long userId, Guid pageId, string role)>> GetPageRolesAsync (IReadOnlyCollection<Guid> pageIds, CancellationToken cancellationToken = default);
     /// <summary>
     /// The workspace's role cards, read to work out which roles carry over into an archive.
     /// </summary>
-    Task<IReadOnlyList<(long UserId, string Role)>> GetWorkspaceRolesAsync (Guid workspaceId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<(long userId, string role)>> GetWorkspaceRolesAsync (Guid workspaceId, CancellationToken cancellationToken = default);
 
     /// <summary>Marks the tree archived and records the carried-over role cards in the same transaction.</summary>
-    Task ArchiveAsync (Guid rootId, IReadOnlyCollection<Guid> ids, Guid scopeId, DateTime archivedAt, long? archivedBy, IReadOnlyCollection<(Guid PageId, long UserId, string Role)> access, CancellationToken cancellationToken = default);
+    Task ArchiveAsync (Guid rootId, IReadOnlyCollection<Guid> ids, Guid scopeId, DateTime archivedAt, long? archivedBy, IReadOnlyCollection<(Guid pageId, long userId, string accessLevel)> access, CancellationToken cancellationToken = default);
     /// <summary>
     /// scopeId must match the one given to ArchiveAsync for the same root.
     /// </summary>

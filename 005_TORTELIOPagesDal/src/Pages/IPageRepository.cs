@@ -58,12 +58,12 @@ public interface IPageRepository
     Task<int?> GetLastOrderAsync (Guid workspaceId, Guid? parentId, CancellationToken cancellationToken = default);
 
     /// <summary>Trashed pages outside share-archived lineages — the <c>/{Url}/trash</c> page.</summary>
-    Task<(IReadOnlyList<PageEntity> Pages, long Total)> GetTrashPageAsync (Guid workspaceId, string? query, int page, int size, CancellationToken cancellationToken = default);
+    Task<(IReadOnlyList<PageEntity> Items, long TotalCount)> GetTrashPageAsync (Guid workspaceId, string? query, int page, int size, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Trashed pages of the workspace, share-archived included.
     /// </summary>
-    Task<(IReadOnlyList<PageEntity> Pages, long Total)> GetWorkspaceTrashPageAsync (Guid workspaceId, string? query, int page, int size, CancellationToken cancellationToken = default);
+    Task<(IReadOnlyList<PageEntity> Items, long TotalCount)> GetWorkspaceTrashPageAsync (Guid workspaceId, string? query, int page, int size, CancellationToken cancellationToken = default);
 
     /// <summary>Workspace, owner and public state in one pass.</summary>
     Task<PageAccessFacts?> GetAccessFactsAsync (Guid pageId, long userId, CancellationToken cancellationToken = default);

@@ -17,7 +17,7 @@ public interface IPageSearchRepository
     /// Rows to skip, so a continuation returns different ones than the previous call.
     /// </param>
     /// <returns>Rows and the match total.</returns>
-    Task<(IReadOnlyList<PageSearchRow> Rows, long Total)> SearchAsync (
+    Task<(IReadOnlyList<PageSearchRow> Rows, long TotalCount)> SearchAsync (
         string term,
         Guid workspaceId,
         long userId,

@@ -24,7 +24,7 @@ public interface IPageVersionRepository
     /// Non-deleted snapshots with their writer's login (null when that user is gone),
     /// newest first, and the total across all pages of the list.
     /// </summary>
-    Task<(IReadOnlyList<(PageVersionEntity Version, string? Login)> Items, long Total)> ListActiveAsync (Guid pageId, int offset, int limit, CancellationToken cancellationToken = default);
+    Task<(IReadOnlyList<(PageVersionEntity Version, string? AuthorName)> Versions, long Total)> ListActiveAsync (Guid pageId, int offset, int limit, CancellationToken cancellationToken = default);
     /// <summary>
     /// Null when the version is deleted or belongs to a different page.
     /// </summary>

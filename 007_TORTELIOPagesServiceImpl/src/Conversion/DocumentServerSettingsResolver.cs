@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TORTELIO.Pages.Dal.Imports;
+using TORTELIO.Pages.Service.Conversion;
 using TORTELIO.Pages.Service.Options;
 
 namespace TORTELIO.Pages.Service.Impl.Conversion

@@ -33,7 +33,7 @@ public sealed class FormAccessService : IFormAccessService
         // Anonymous callers on a public form get View without a user lookup; when the fallback is
         // off they fall through and end with null.
         if (includePublicFallback && isPublic && userId is null)
-            return FormAccess.View;
+            return FormAccess.VIEW;
 
         var user = userId is null ? null : await _users.GetByIdAsync(userId.Value, cancellationToken).ConfigureAwait(false);
         if (user == null && !isPublic)
@@ -41,14 +41,14 @@ public sealed class FormAccessService : IFormAccessService
 
         // The form's creator is Owner before any workspace or per-form role is checked.
         if (userId is not null && form.UserId == userId.Value)
-            return FormAccess.Owner;
+            return FormAccess.FULL;
 
         string? workspaceRole = null;
         if (user is not null && form.WorkspaceId is not null)
         {
             workspaceRole = await _workspaceRoles.GetRoleAsync(user.Id, form.WorkspaceId.Value, cancellationToken).ConfigureAwait(false);
             if (workspaceRole == "ROLE_OWNER")
-                return FormAccess.Owner;
+                return FormAccess.FULL;
         }
 
         // A per-form role overrides workspace participation; a role string that does not match a
@@ -60,27 +60,27 @@ public sealed class FormAccessService : IFormAccessService
         }
 
         if (workspaceRole == "ROLE_PARTICIPANT")
-            return FormAccess.Participant;
+            return FormAccess.EDIT;
 
         // Public View is the last resort, so reading answers, which passes includePublicFallback
         // false, needs an explicit grant.
-        return includePublicFallback && isPublic ? FormAccess.View : null;
+        return includePublicFallback && isPublic ? FormAccess.VIEW : null;
     }
 
     public async Task<FormAccess?> GetEffectiveAccessAsync(Guid formId, long? userId, CancellationToken cancellationToken = default)
         => await GetEffectiveAccessAsync(await _forms.GetByIdAsync(formId, cancellationToken).ConfigureAwait(false), userId, true, cancellationToken).ConfigureAwait(false);
 
     public Task<bool> CanViewAsync(Guid formId, long? userId, CancellationToken cancellationToken = default)
-        => HasAsync(formId, userId, FormAccess.View, true, cancellationToken);
+        => HasAsync(formId, userId, FormAccess.VIEW, true, cancellationToken);
 
     public Task<bool> CanReadAnswersAsync(Guid formId, long? userId, CancellationToken cancellationToken = default)
-        => HasAsync(formId, userId, FormAccess.View, false, cancellationToken);
+        => HasAsync(formId, userId, FormAccess.VIEW, false, cancellationToken);
 
     public Task<bool> CanEditAsync(Guid formId, long? userId, CancellationToken cancellationToken = default)
-        => HasAsync(formId, userId, FormAccess.Participant, true, cancellationToken);
+        => HasAsync(formId, userId, FormAccess.EDIT, true, cancellationToken);
 
     public Task<bool> CanManageAsync(Guid formId, long? userId, CancellationToken cancellationToken = default)
-        => HasAsync(formId, userId, FormAccess.Owner, true, cancellationToken);
+        => HasAsync(formId, userId, FormAccess.FULL, true, cancellationToken);
 
     /// <summary>
     /// Levels are cumulative: Owner allows everything, Participant allows View and Participant,
@@ -88,9 +88,9 @@ public sealed class FormAccessService : IFormAccessService
     /// </summary>
     public static bool Allows(FormAccess? have, FormAccess need) => have switch
     {
-        FormAccess.Owner => true,
-        FormAccess.Participant => need is FormAccess.View or FormAccess.Participant,
-        FormAccess.View => need == FormAccess.View,
+        FormAccess.FULL => true,
+        FormAccess.EDIT => need is FormAccess.VIEW or FormAccess.EDIT,
+        FormAccess.VIEW => need == FormAccess.VIEW,
         _ => false
     };
 

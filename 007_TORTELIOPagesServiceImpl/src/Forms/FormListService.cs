@@ -112,7 +112,7 @@ public sealed class FormListService : IFormListService
       // Shortcuts are checked again on every listing, so a shortcut to a deleted form, or to one
       // the user has lost read access to, is silently skipped rather than failing the request.
       var role = await _access.GetEffectiveAccessAsync(form, userId, true, cancellationToken).ConfigureAwait(false);
-      if (!FormAccessService.Allows(role, FormAccess.Reader)) continue;
+      if (!FormAccessService.Allows(role, FormAccess.VIEW)) continue;
 
       seen.Add(form.Id);
       merged.Add(ToOverview(form, Shared, role.ToString(), shortcut.CreatedAt));
@@ -192,10 +192,10 @@ public sealed class FormListService : IFormListService
     await _forms.UpdateOrdersAsync(ordering, cancellationToken).ConfigureAwait(false);
     // Saving a manual order also switches the stored private sort to Manual, so the next listing
     // shows the new order.
-    await _preferences.SavePrivateSortAsync(userId, FormSortMode.Manual, DateTime.Now, cancellationToken)
+    await _preferences.SavePrivateSortAsync(userId, FormSortMode.ORDER_ASC, DateTime.Now, cancellationToken)
       .ConfigureAwait(false);
     await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-    return FormSortMode.Manual;
+    return FormSortMode.ORDER_ASC;
   }
 
   private async Task<FormSortMode> ResolvePrivateSortAsync(long userId, string? sort, string? legacySortBy,
@@ -223,7 +223,7 @@ public sealed class FormListService : IFormListService
     // case-sensitive.
     return prefs is not null && Enum.TryParse<FormSortMode>(prefs.PrivateFormsSortMode, false, out var saved)
       ? saved
-      : FormSortMode.Manual;
+      : FormSortMode.ORDER_ASC;
   }
 
   private async Task<OverviewFormsSortMode> ResolveOverviewSortAsync(long userId, string? sort, string? legacySortBy,
@@ -248,7 +248,7 @@ public sealed class FormListService : IFormListService
     // Same precedence as the private sort, but the fallback is PopularDesc.
     return prefs is not null && Enum.TryParse<OverviewFormsSortMode>(prefs.OverviewFormsSortMode, false, out var saved)
       ? saved
-      : OverviewFormsSortMode.PopularDesc;
+      : OverviewFormsSortMode.RESPONSES_COUNT_DESC;
   }
 
   private static OverviewFormDto ToOverview(FormEntity form, string source, string? role, DateTime? sharedAt) =>
@@ -284,19 +284,19 @@ public sealed class FormListService : IFormListService
 
       return _mode switch
       {
-        OverviewFormsSortMode.NameAsc => Chain(
+        OverviewFormsSortMode.NAME_ASC => Chain(
           Name(x, y, descending: false), Date(x.CreatedAt, y.CreatedAt, false), Id(x, y, false)),
-        OverviewFormsSortMode.NameDesc => Chain(
+        OverviewFormsSortMode.NAME_DESC => Chain(
           Name(x, y, descending: true), Date(x.CreatedAt, y.CreatedAt, true), Id(x, y, true)),
-        OverviewFormsSortMode.CreatedAsc => Chain(
+        OverviewFormsSortMode.CREATED_AT_ASC => Chain(
           Date(x.CreatedAt, y.CreatedAt, false), Id(x, y, false)),
-        OverviewFormsSortMode.CreatedDesc => Chain(
+        OverviewFormsSortMode.CREATED_AT_DESC => Chain(
           Date(x.CreatedAt, y.CreatedAt, true), Id(x, y, true)),
-        OverviewFormsSortMode.EditedAsc => Chain(
+        OverviewFormsSortMode.UPDATED_AT_ASC => Chain(
           Date(x.UpdatedAt, y.UpdatedAt, false), Date(x.CreatedAt, y.CreatedAt, false), Id(x, y, false)),
-        OverviewFormsSortMode.EditedDesc => Chain(
+        OverviewFormsSortMode.UPDATED_AT_DESC => Chain(
           Date(x.UpdatedAt, y.UpdatedAt, true), Date(x.CreatedAt, y.CreatedAt, true), Id(x, y, true)),
-        OverviewFormsSortMode.PopularAsc => Chain(
+        OverviewFormsSortMode.RESPONSES_COUNT_ASC => Chain(
           x.SubmitCount.CompareTo(y.SubmitCount), Date(x.CreatedAt, y.CreatedAt, true), Id(x, y, false)),
         _ => Chain(
           y.SubmitCount.CompareTo(x.SubmitCount), Date(x.CreatedAt, y.CreatedAt, true), Id(x, y, true))

@@ -94,7 +94,7 @@ public sealed class FormResultsService : IFormResultsService
         // Deletion needs Admin access, while every read path asks for Read; the third argument is
         // true here and false on reads.
         var access = await _access.GetEffectiveAccessAsync(form, actorId, true, cancellationToken).ConfigureAwait(false);
-        if (!FormAccessService.Allows(access, FormAccess.Admin))
+        if (!FormAccessService.Allows(access, FormAccess.FULL))
             throw new ApiOperationException(403, "Access denied", "ERR403");
 
         var submission = await _data.GetAsync(submissionId, formId, cancellationToken).ConfigureAwait(false);
@@ -149,8 +149,8 @@ public sealed class FormResultsService : IFormResultsService
             BlockType = type,
             TotalSubmissions = rows.Count,
             AnsweredCount = CountAnswered(rows, stepId),
-            Cards = type == AnswerBlockType.Text ? TextCards(rows, stepId) : [],
-            Buckets = type == AnswerBlockType.Chart ? Buckets(rows, stepId) : []
+            Cards = type == AnswerBlockType.TEXT_CARDS ? TextCards(rows, stepId) : [],
+            Buckets = type == AnswerBlockType.CHART ? Buckets(rows, stepId) : []
         };
     }
 
@@ -167,7 +167,7 @@ public sealed class FormResultsService : IFormResultsService
             throw new ApiOperationException(404, NotFound, "ERR404");
 
         var access = await _access.GetEffectiveAccessAsync(form, actorId, false, cancellationToken).ConfigureAwait(false);
-        if (!FormAccessService.Allows(access, FormAccess.Read))
+        if (!FormAccessService.Allows(access, FormAccess.VIEW))
             throw new ApiOperationException(403, "Access denied", "ERR403");
 
         return form;
@@ -414,9 +414,9 @@ public sealed class FormResultsService : IFormResultsService
         var t = type?.Trim();
         // Null, known text types and unknown types all map to Text; only the four chart types map
         // to Chart.
-        if (t is null || TextCardTypes.Contains(t)) return AnswerBlockType.Text;
-        if (ChartTypes.Contains(t)) return AnswerBlockType.Chart;
-        return AnswerBlockType.Text;
+        if (t is null || TextCardTypes.Contains(t)) return AnswerBlockType.TEXT_CARDS;
+        if (ChartTypes.Contains(t)) return AnswerBlockType.CHART;
+        return AnswerBlockType.TEXT_CARDS;
     }
 
     private static int CountAnswered(IReadOnlyList<FormSubmissionRowDto> rows, string stepId)

@@ -100,8 +100,8 @@ public sealed class FormService : IFormService
                 throw new ApiOperationException(404, NotFound, "ERR404");
             return FormMapper.ToDto(form);
         }
-        var access = await _access.GetEffectiveAccessAsync(form, actorId, respectPublicFlag: true, cancellationToken).ConfigureAwait(false);
-        if (!FormAccessService.Allows(access, FormAccess.View))
+        var access = await _access.GetEffectiveAccessAsync(form, actorId, includePublicFallback: true, cancellationToken).ConfigureAwait(false);
+        if (!FormAccessService.Allows(access, FormAccess.VIEW))
             throw new ApiOperationException(403, "You don't have permission to view this form", "ERR403");
         return FormMapper.ToDto(form);
     }
@@ -119,7 +119,7 @@ public sealed class FormService : IFormService
         // Here access is checked before the deleted state, while GetEditableAsync and
         // GetPublicLinkAsync check the deleted state first. A caller without edit rights therefore
         // gets 403 rather than 404 for a trashed form.
-        if (!await CanAsync(form, actorId, FormAccess.Edit, cancellationToken).ConfigureAwait(false))
+        if (!await CanAsync(form, actorId, FormAccess.EDIT, cancellationToken).ConfigureAwait(false))
             throw new ApiOperationException(403, "Youn don't have permission to edit this form", "ERR403");
         if (FormMapper.IsDeleted(form))
             throw new ApiOperationException(404, NotFound, "ERR404");
@@ -179,11 +179,11 @@ public sealed class FormService : IFormService
         if (permanently)
         {
             await _forms.DeleteAsync(form.Id, cancellationToken).ConfigureAwait(false);
-            return FormDeleteOutcome.Deleted;
+            return FormDeleteOutcome.PermanentlyDeleted;
         }
         // A permanent delete runs before this check, so it purges forms whether or not they are
         // already in the trash. Only the soft path reports AlreadyDeleted.
-        if (FormMapper.IsDeleted(form)) return FormDeleteOutcome.AlreadyDeleted;
+        if (FormMapper.IsDeleted(form)) return FormDeleteOutcome.AlreadyInTrash;
         await MoveToTrashAsync(form, cancellationToken).ConfigureAwait(false);
         return FormDeleteOutcome.MovedToTrash;
     }
@@ -227,7 +227,7 @@ public sealed class FormService : IFormService
         ArgumentNullException.ThrowIfNull(resolveLanguage);
         var form = await _forms.GetByIdAsync(formId, cancellationToken).ConfigureAwait(false)
             ?? throw new ApiOperationException(404, NotFound, "ERR404");
-        if (!await CanAsync(form, actorId, FormAccess.Manage, cancellationToken).ConfigureAwait(false))
+        if (!await CanAsync(form, actorId, FormAccess.FULL, cancellationToken).ConfigureAwait(false))
             throw new ApiOperationException(403, "You don't have permission to edit this form", "ERR403");
         if (FormMapper.IsDeleted(form))
             throw new InvalidOperationException("Cannot change visibility for deleted form");
@@ -261,7 +261,7 @@ public sealed class FormService : IFormService
             ?? throw new ApiOperationException(404, NotFound, "ERR404");
         if (FormMapper.IsDeleted(form))
             throw new ApiOperationException(404, NotFound, "ERR404");
-        if (!await CanAsync(form, actorId, FormAccess.Manage, cancellationToken).ConfigureAwait(false))
+        if (!await CanAsync(form, actorId, FormAccess.FULL, cancellationToken).ConfigureAwait(false))
             throw new ApiOperationException(403, "You don't have permission to manage this form", "ERR403");
         if (form.IsPublic != true)
             throw new ApiOperationException(409, "Form is not public", "ERR_FORM_NOT_PUBLIC");
@@ -298,14 +298,14 @@ public sealed class FormService : IFormService
             ?? throw new ApiOperationException(404, NotFound, "ERR101");
         if (FormMapper.IsDeleted(form))
             throw new ApiOperationException(404, NotFound, "ERR404");
-        if (!await CanAsync(form, actorId, FormAccess.Edit, cancellationToken).ConfigureAwait(false))
+        if (!await CanAsync(form, actorId, FormAccess.EDIT, cancellationToken).ConfigureAwait(false))
             throw new ApiOperationException(403, "You don't have permission to edit this form", "ERR403");
         return form;
     }
 
     private async Task<bool> CanAsync(FormEntity form, long actorId, FormAccess need, CancellationToken cancellationToken)
     {
-        var access = await _access.GetEffectiveAccessAsync(form, actorId, respectPublicFlag: true, cancellationToken).ConfigureAwait(false);
+        var access = await _access.GetEffectiveAccessAsync(form, actorId, includePublicFallback: true, cancellationToken).ConfigureAwait(false);
         return FormAccessService.Allows(access, need);
     }
 

@@ -372,7 +372,7 @@ public sealed class FormSharingService : IFormSharingService
             }
 
             var role = await _deps.Access
-                .GetEffectiveAccessAsync(form, actorId, isAuthenticated: true, cancellationToken)
+                .GetEffectiveAccessAsync(form, actorId, includePublicFallback: true, cancellationToken)
                 .ConfigureAwait(false);
 
             // A shortcut left behind after access was lost is skipped here, not deleted.
@@ -448,7 +448,7 @@ public sealed class FormSharingService : IFormSharingService
                 .ConfigureAwait(false);
 
         var canDeleteFormAccess = await _deps.Access
-            .GetEffectiveAccessAsync(form, actorId, isAuthenticated: true, cancellationToken)
+            .GetEffectiveAccessAsync(form, actorId, includePublicFallback: true, cancellationToken)
             .ConfigureAwait(false);
         var isFullOnForm = canDeleteFormAccess == FormAccess.FULL;
         var isFormOwner = form.UserId == actorId;
@@ -590,7 +590,7 @@ public sealed class FormSharingService : IFormSharingService
         CancellationToken cancellationToken)
     {
         var access = await _deps.Access
-            .GetEffectiveAccessAsync(form, actorId, isAuthenticated: true, cancellationToken)
+            .GetEffectiveAccessAsync(form, actorId, includePublicFallback: true, cancellationToken)
             .ConfigureAwait(false);
 
         return FormAccessService.Allows(access, need);

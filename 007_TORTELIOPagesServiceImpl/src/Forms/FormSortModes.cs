@@ -39,7 +39,7 @@ internal static class FormSortModes
 
         return field switch
         {
-            "order" => asc ? FormSortMode.SORT_ORDER_ASC : FormSortMode.SORT_ORDER_DESC,
+            "order" => asc ? FormSortMode.ORDER_ASC : FormSortMode.ORDER_DESC,
             "name" => asc ? FormSortMode.NAME_ASC : FormSortMode.NAME_DESC,
             "createdat" => asc ? FormSortMode.CREATED_AT_ASC : FormSortMode.CREATED_AT_DESC,
             "updatedat" => asc ? FormSortMode.UPDATED_AT_ASC : FormSortMode.UPDATED_AT_DESC,

@@ -63,7 +63,7 @@ public sealed class PageAccessService : IPageAccessService
 
         return Allows(facts.ArchiveScopeId is not null
             ? Archived(facts)
-            : Live(facts), PageAccess.ReadOnly);
+            : Live(facts), PageAccess.VIEW);
     }
 
     /// <summary>
@@ -73,11 +73,11 @@ public sealed class PageAccessService : IPageAccessService
     internal static PageAccess TreeRole(PageAccessFacts facts)
     {
         var access = Live(facts);
-        return Allows(access, PageAccess.Admin)
-            ? PageAccess.Admin
-            : Allows(access, PageAccess.Editor)
-                ? PageAccess.Editor
-                : PageAccess.ReadOnly;
+        return Allows(access, PageAccess.FULL)
+            ? PageAccess.FULL
+            : Allows(access, PageAccess.EDIT)
+                ? PageAccess.EDIT
+                : PageAccess.VIEW;
     }
 
     public async Task<bool> CanEditAsync(
@@ -87,7 +87,7 @@ public sealed class PageAccessService : IPageAccessService
     {
         var access = await GetEffectiveAccessAsync(pageId, userId, cancellationToken)
             .ConfigureAwait(false);
-        return Allows(access, PageAccess.Editor);
+        return Allows(access, PageAccess.EDIT);
     }
 
     public async Task<bool> CanManageAsync(
@@ -97,7 +97,7 @@ public sealed class PageAccessService : IPageAccessService
     {
         var access = await GetEffectiveAccessAsync(pageId, userId, cancellationToken)
             .ConfigureAwait(false);
-        return Allows(access, PageAccess.Admin);
+        return Allows(access, PageAccess.FULL);
     }
 
     public async Task<bool> CanManageArchivedAsync(
@@ -107,7 +107,7 @@ public sealed class PageAccessService : IPageAccessService
     {
         var access = await GetArchivedAccessAsync(pageId, userId, cancellationToken)
             .ConfigureAwait(false);
-        return Allows(access, PageAccess.Admin);
+        return Allows(access, PageAccess.FULL);
     }
 
     /// <summary>
@@ -120,11 +120,11 @@ public sealed class PageAccessService : IPageAccessService
     {
         var access = await GetEffectiveAccessAsync(pageId, userId, cancellationToken)
             .ConfigureAwait(false);
-        return Allows(access, PageAccess.Admin)
-            ? PageAccess.Admin
-            : Allows(access, PageAccess.Editor)
-                ? PageAccess.Editor
-                : PageAccess.ReadOnly;
+        return Allows(access, PageAccess.FULL)
+            ? PageAccess.FULL
+            : Allows(access, PageAccess.EDIT)
+                ? PageAccess.EDIT
+                : PageAccess.VIEW;
     }
 
     public Task<bool> IsArchivedEffectiveAsync(
@@ -151,9 +151,9 @@ public sealed class PageAccessService : IPageAccessService
     {
         return have switch
         {
-            PageAccess.Admin => true,
-            PageAccess.Editor => need is PageAccess.ReadOnly or PageAccess.Editor,
-            PageAccess.ReadOnly => need is PageAccess.ReadOnly,
+            PageAccess.FULL => true,
+            PageAccess.EDIT => need is PageAccess.VIEW or PageAccess.EDIT,
+            PageAccess.VIEW => need is PageAccess.VIEW,
             _ => false,
         };
     }
@@ -169,7 +169,7 @@ public sealed class PageAccessService : IPageAccessService
         // cannot limit an owner.
         if (facts.UserExists && facts.WorkspaceRole == "ROLE_OWNER")
         {
-            return PageAccess.Admin;
+            return PageAccess.FULL;
         }
 
         // An explicit page role wins over participant membership, so a participant given ReadOnly
@@ -183,7 +183,7 @@ public sealed class PageAccessService : IPageAccessService
         // Role strings are matched exactly and are case-sensitive. Any other workspace role with
         // no page role gives no access.
         return facts.UserExists && facts.WorkspaceRole == "ROLE_PARTICIPANT"
-            ? PageAccess.Editor
+            ? PageAccess.EDIT
             : null;
     }
 

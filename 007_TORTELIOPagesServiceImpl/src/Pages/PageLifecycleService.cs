@@ -129,7 +129,7 @@ public sealed class PageLifecycleService : IPageLifecycleService
         {
             PageId = pageId,
             UserId = userId,
-            Action = PageVersionAction.Archive,
+            Action = PageVersionAction.ARCHIVE,
             Comment = "Archive page"
         }, cancellationToken).ConfigureAwait(false);
         await tx.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -158,7 +158,7 @@ public sealed class PageLifecycleService : IPageLifecycleService
         {
             PageId = pageId,
             UserId = userId,
-            Action = PageVersionAction.RestoreFromArchive,
+            Action = PageVersionAction.UNARCHIVE,
             Comment = "Restore page from archive"
         }, cancellationToken).ConfigureAwait(false);
         await tx.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -206,7 +206,7 @@ public sealed class PageLifecycleService : IPageLifecycleService
         {
             PageId = copy.Id,
             UserId = userId,
-            Action = PageVersionAction.Duplicate,
+            Action = PageVersionAction.COPY,
             Comment = "Duplicated page"
         }, cancellationToken).ConfigureAwait(false);
         await tx.CommitAsync(cancellationToken).ConfigureAwait(false);

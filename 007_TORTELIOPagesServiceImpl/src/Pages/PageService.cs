@@ -32,7 +32,7 @@ public sealed class PageService : IPageService
 		{
 			PageAccess? parentRole = await _deps.Access.GetEffectiveAccessAsync(parent.Id, userId, cancellationToken).ConfigureAwait(false);
 			// A null role or VIEW access both fail this check.
-			if (parentRole is not (PageAccess.Edit or PageAccess.Full))
+			if (parentRole is not (PageAccess.EDIT or PageAccess.FULL))
 				throw new ApiOperationException(403, "EDIT (or FULL) access to parent is required to create children", "ERR403");
 		}
 		else
@@ -104,7 +104,7 @@ public sealed class PageService : IPageService
 		{
 			PageAccess? roleEnum = await _deps.Access.GetArchivedAccessAsync(pageId, userId, cancellationToken).ConfigureAwait(false);
 			// Anything other than FULL or EDIT, including null, is reported as VIEW.
-			role = roleEnum == PageAccess.Full ? "FULL" : roleEnum == PageAccess.Edit ? "EDIT" : "VIEW";
+			role = roleEnum == PageAccess.FULL ? "FULL" : roleEnum == PageAccess.EDIT ? "EDIT" : "VIEW";
 		}
 		else if (owner is not null && owner.Id == userId)
 		{

@@ -107,7 +107,7 @@ public sealed class PageTreeService : IPageTreeService
             if (archived)
                 continue;
             // Every public child is shown with the Reader role.
-            result.Add(ToShared(page, page.ParentPageId, archived, PageAccess.Reader.ToString(), null));
+            result.Add(ToShared(page, page.ParentPageId, archived, PageAccess.VIEW.ToString(), null));
         }
         return result;
     }

@@ -75,7 +75,7 @@ namespace TORTELIO.Pages.Service.Impl.Pages
             {
                 PageId = pageId,
                 UserId = userId,
-                Action = PageVersionAction.Restore,
+                Action = PageVersionAction.RESTORE,
                 SourceVersionId = version.Id,
                 Comment = "Restore version " + version.VersionNo.ToString(CultureInfo.InvariantCulture)
             }, page =>
@@ -134,7 +134,7 @@ namespace TORTELIO.Pages.Service.Impl.Pages
             {
                 PageId = copy.Id,
                 UserId = userId,
-                Action = PageVersionAction.Copy,
+                Action = PageVersionAction.COPY,
                 SourceVersionId = version.Id,
                 Comment = "Copied from version"
             }, cancellationToken).ConfigureAwait(false);

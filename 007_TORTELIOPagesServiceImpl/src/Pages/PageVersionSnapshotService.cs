@@ -90,7 +90,7 @@ namespace TORTELIO.Pages.Service.Impl.Pages
             // Only Update actions are collapsed. Restore and Copy always create a version even
             // when the state is unchanged. The comparison is against the latest active version, so
             // a deleted latest version does not suppress a new one.
-            if (request.Action == PageVersionAction.Update && latest?.Checksum != null && latest.Checksum == version.Checksum)
+            if (request.Action == PageVersionAction.SAVE && latest?.Checksum != null && latest.Checksum == version.Checksum)
                 return latest;
 
             var dbMax = await _versionRepository.GetMaxVersionNoAsync(page.Id, cancellationToken).ConfigureAwait(false);
@@ -137,7 +137,7 @@ namespace TORTELIO.Pages.Service.Impl.Pages
         }
 
         /// <summary>
-        /// Serializes the restorable page state as pretty-printed JSON.
+        /// Serializes the restorable page state as compact JSON with sorted keys.
         /// The checksum is a local integrity value, not a cross-system contract.
         /// </summary>
         private static string BuildSnapshot(PageVersionEntity version)
@@ -162,7 +162,7 @@ namespace TORTELIO.Pages.Service.Impl.Pages
                 ["isCrypted"] = version.IsCrypted,
                 ["contentBytes"] = version.ContentBytes
             };
-            return JacksonCompatibleWriter.Write(json, pretty: true);
+            return JacksonCompatibleWriter.Write(json, sortKeys: true);
         }
 
         private static string? TrimTo(string? value)

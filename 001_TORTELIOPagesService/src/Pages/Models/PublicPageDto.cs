@@ -10,12 +10,12 @@ namespace TORTELIO.Pages.Service.Pages.Models;
 public sealed class PublicPageDto
 {
     public PageDetailsDto Document { get; init; }
-    public PublicPageTreeDto Tree { get; init; }
+    public PublicPageTreeDto Tree { get; set; }
     /// <summary>
     /// This is a non-nullable Guid, so when there is no parent it serializes as the empty Guid.
     /// </summary>
-    public Guid RootParentId { get; init; }
-    public string Lang { get; init; }
+    public Guid RootParentId { get; set; }
+    public string Lang { get; set; }
 }
 
 /// <summary>
