@@ -135,7 +135,7 @@ namespace TORTELIO.Pages.Api.Host.Controllers
         public Task<IActionResult> Favorites (CancellationToken cancellationToken)
             => Guarded (ProcessingError, "ERR74", async () =>
             {
-                var result = await _favorites.ListAsync (CurrentUser.Id, cancellationToken: cancellationToken).ConfigureAwait (false);
+                var result = await _favorites.ListAsync (CurrentUser.Id, null, cancellationToken).ConfigureAwait (false);
                 return Ok (result);
             });
 
