@@ -21,6 +21,8 @@ public static class PortalApp
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls("http://127.0.0.1:5311");
+        // The portal writes its fields in PascalCase ("FirstName", "Culture", "Customer").
+        builder.Services.ConfigureHttpJsonOptions(json => json.SerializerOptions.PropertyNamingPolicy = null);
         var app = builder.Build();
         var sessions = new ConcurrentDictionary<string, User>(StringComparer.Ordinal);
 

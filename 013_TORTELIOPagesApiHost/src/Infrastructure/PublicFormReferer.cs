@@ -3,11 +3,11 @@ using System;
 namespace TORTELIO.Pages.Api.Host.Infrastructure
 {
 	/// <summary>
-	/// Токен публичной формы из Referer страницы заполнения, например ".../public/form/{token}?x=1".
+	/// Токен публичной формы из Referer страницы заполнения — ссылки вида ".../f/{token}?x=1", которую выдаёт FormService.GetPublicLinkAsync.
 	/// </summary>
 	public static class PublicFormReferer
 	{
-		const string Segment = "/form/";
+		const string Segment = "/f/";
 
 		/// <summary>Null when the referer is not a public form page.</summary>
 		public static string ExtractToken (string referer)
