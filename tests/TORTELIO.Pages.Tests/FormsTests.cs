@@ -82,6 +82,22 @@ public sealed class FormsTests(PagesHost host)
     }
 
     [Fact]
+    public async Task Timed_public_form_takes_answers_only_within_its_session()
+    {
+        var owner = await host.SignInAsync("timedform");
+        var created = await owner.PostAsJsonAsync("v1/forms", new { name = "Quiz", workspaceId = await owner.WorkspaceAsync(), uiConfig = Steps, editorConfig = Steps, timeLimitEnabled = true, timeLimitSeconds = 60 });
+        var token = await PublishAsync(owner, (await created.JsonAsync())["id"]!.ToString());
+        var visitor = host.Anonymous();
+        visitor.DefaultRequestHeaders.Add("Cookie", "_DeviceUid=" + Guid.NewGuid());
+
+        var noSession = await visitor.PostAsJsonAsync($"v1/public/form/{token}/submit", new { data = new { q1 = "a" } });
+        Assert.Equal("ERR_TIME_LIMIT", (await noSession.JsonAsync())["code"]!.ToString());
+        var sessionId = (await (await visitor.PostAsync($"v1/public/form/{token}/start", null)).JsonAsync())["sessionId"]!.ToString();
+        Assert.True((await visitor.PostAsJsonAsync($"v1/public/form/{token}/submit", new { sessionId, data = new { q1 = "a" } })).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await visitor.PostAsJsonAsync($"v1/public/form/{token}/submit", new { sessionId, data = new { q1 = "b" } })).StatusCode);
+    }
+
+    [Fact]
     public async Task Import_zip_of_pages_builds_a_tree_with_its_images()
     {
         var user = await host.SignInAsync("importer");
