@@ -80,13 +80,13 @@ namespace Bralanor.Search.Core
             var indexFormatSettings = settings as IIndexFormatSettings;
             // Settings that do not implement IIndexFormatSettings give segment format, no position
             // fields, no snapshot and no backups.
-            _indexFormat              = indexFormatSettings != null ? indexFormatSettings.IndexFormat : IndexFormat.Segments;
+            _indexFormat              = indexFormatSettings != null ? indexFormatSettings.IndexFormat : IndexFormat.Segment;
             _segmentPositionFields = indexFormatSettings?.SegmentPositionFields?.ToList() ?? new List<string>();
             _segmentBuildSnapshot = indexFormatSettings != null && indexFormatSettings.BuildTermSnapshot;
             _openLegacyBackups = indexFormatSettings != null && indexFormatSettings.OpenLegacyBackups;
             _dictionaryName = new Dictionary<string, ISearchServiceEngine>();
 
-            if (_indexFormat == IndexFormat.Segments)
+            if (_indexFormat == IndexFormat.Segment)
             {
                 // This must run before the folder scan below, because the scan skips every name it
                 // marks as converting.
@@ -254,7 +254,7 @@ namespace Bralanor.Search.Core
                     CreateSegmentSettings());
             }
 
-            if (_indexFormat == IndexFormat.Segments && !LegacyIndexConverter.IsLegacyIndex(directoryPath))
+            if (_indexFormat == IndexFormat.Segment && !LegacyIndexConverter.IsLegacyIndex(directoryPath))
             {
                 return new SegmentShardDocumentIndex(
                     new ShardSettings(folder, name, GetSegmentShardSize()),

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Bralanor.Search.Core.Common.DataBaseHelpers;
 using Bralanor.Search.Core.Common.Entities;
 using Bralanor.Search.Core.Common.Extensions;
 using Bralanor.Search.Core.Common.Interfaces;

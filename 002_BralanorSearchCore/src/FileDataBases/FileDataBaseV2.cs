@@ -15,7 +15,7 @@ namespace Bralanor.Search.Core.FileDataBases
     /// Row data lives in the .idb file and row headers in the .brow file; headers are also kept in
     /// memory keyed by row id.
     /// </summary>
-    internal sealed class FileDataBaseV2 : IFileDataBaseV2
+    internal sealed class FileDataBaseV2 : IEnumerable<FileRowInfo>, IDisposable
     {
         private readonly string _fileName;
         private readonly string _fileNameRowInfo;

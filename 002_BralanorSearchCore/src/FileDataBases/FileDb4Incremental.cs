@@ -57,7 +57,7 @@ namespace Bralanor.Search.Core.FileDataBases
         private long _maxId;
         private bool _needReindex;
 
-        public FileDb4Incremental(string directory, string name, ILocalLogger localLogger)
+        public FileDb4Incremental(string directory, string name, ILocalLogger localLogger = null)
         {
             _localLogger = localLogger;
             if (!Directory.Exists(directory))

@@ -12,7 +12,6 @@ using Bralanor.Search.Core.Common.Entities;
 using Bralanor.Search.Core.Common.Entities.Terms;
 using Bralanor.Search.Core.Common.Extensions;
 using Bralanor.Search.Core.Common.Interfaces;
-using Bralanor.Search.Core.Common.Repositories.Entities;
 using Bralanor.Search.Core.Common.Repositories.Interfaces;
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.FileDataBases;
@@ -1365,6 +1364,31 @@ namespace Bralanor.Search.Core.Indexes
         public void Flush()
         {
             SyncToDiskIndex();
+        }
+
+        public void CopyTo(IDocumentIndex documentIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Stream(System.IO.Stream stream, string type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void AddFilter(List<DocumentFilter> items)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Export(System.IO.Stream stream)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Import(System.IO.Stream stream)
+        {
+            throw new NotImplementedException();
         }
     }
 }

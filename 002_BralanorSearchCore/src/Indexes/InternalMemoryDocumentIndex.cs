@@ -5,7 +5,6 @@ using Bralanor.Search.Core.Common.Interfaces;
 using Bralanor.Search.Core.Common.Repositories.Interfaces;
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.Indexes.Entities;
-using Bralanor.Search.Core.Indexes.Exceptions;
 using Bralanor.Search.Core.Repositories.Entities;
 using Bralanor.Search.Core.Repositories.Entities.Filters;
 using Bralanor.Search.Core.Searcher;
@@ -507,5 +506,30 @@ internal sealed partial class InternalMemoryDocumentIndex: DocumentIndexBase, ID
 	public void Flush()
 	{
 		//do nothing
+	}
+
+	public void CopyTo(IDocumentIndex documentIndex)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void Stream(System.IO.Stream stream, string type)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void AddFilter(List<DocumentFilter> items)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void Export(System.IO.Stream stream)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void Import(System.IO.Stream stream)
+	{
+		throw new NotImplementedException();
 	}
 }

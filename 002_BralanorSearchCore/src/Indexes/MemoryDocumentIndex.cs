@@ -551,5 +551,20 @@ namespace Bralanor.Search.Core.Indexes
         {
             
         }
+
+        public void CopyTo(IDocumentIndex documentIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Stream(System.IO.Stream stream, string type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void AddFilter(List<DocumentFilter> items)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -3,7 +3,6 @@ using Bralanor.Search.Core.Indexes;
 using Bralanor.Search.Core.Indexes.Entities;
 using Bralanor.Search.Core.Indexes.Requests;
 using Bralanor.Search.Core.Repositories.Entities;
-using Bralanor.Search.Core.Repositories.Entities.Configue;
 using Bralanor.Search.Core.Repositories.Entities.Filters;
 using Bralanor.Search.Core.Searcher;
 using Bralanor.Search.Core.Searcher.Entities;

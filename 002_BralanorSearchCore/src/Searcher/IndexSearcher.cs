@@ -23,7 +23,7 @@ internal sealed class IndexSearcher
     private readonly ILocalLogger _localLogger;
     private readonly IndexSearcherProvider _indexSearcherProvider;
 
-    public IndexSearcher(IDocumentIndex documentIndex, IMorphology morphology, ILocalLogger localLogger)
+    public IndexSearcher(IDocumentIndex documentIndex, IMorphology morphology, ILocalLogger localLogger = null)
     {
         _documentIndex = documentIndex;
         _localLogger = localLogger;
@@ -38,7 +38,7 @@ internal sealed class IndexSearcher
     public TopFieldDocs Search(SearchQueryRequest request)
     {
         // Enter stays outside the try so that Release runs only after Enter has succeeded.
-        SearchLockAsyncHelper.Enter();
+        SearchLockAsyncHelper.Register().GetAwaiter().GetResult();
         try
         {
             return SearchLocal(request);

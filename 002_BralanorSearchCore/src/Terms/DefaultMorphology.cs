@@ -4,7 +4,6 @@ using Bralanor.Search.Core.Common.Entities;
 using Bralanor.Search.Core.Common.Entities.Correctors;
 using Bralanor.Search.Core.Common.Extensions;
 using Bralanor.Search.Core.Common.Interfaces;
-using Bralanor.Search.Core.Common.Text.Extensions;
 using Bralanor.Search.Core.Impl;
 using Bralanor.Search.Core.Terms.Selectors;
 using System.Text;
@@ -51,10 +50,10 @@ namespace Bralanor.Search.Core.Terms
             // The corrector uses the same dictionary that the background load fills.
             _corrector = new CorrectorService(wordDictionary);
         }
-        public DefaultMorphology(IWordDictionary wordDictionary, IWordSelector wordSelector, IDefaultSettings defaultSettings = null) : this(wordDictionary, wordSelector, new DefaultStemming(), defaultSettings)
+        public DefaultMorphology(IWordDictionary wordDictionary, IWordSelector wordSelector, IDefaultSettings defaultSettings = null) : this(wordDictionary, wordSelector, new DefaultSteamer(), defaultSettings)
         {            
         }
-        public DefaultMorphology(IWordSelector selector, IDefaultSettings defaultSettings = null) : this(new WordDictionary(), selector, new DefaultStemming(), defaultSettings)
+        public DefaultMorphology(IWordSelector selector, IDefaultSettings defaultSettings = null) : this(new WordDictionary(), selector, new DefaultSteamer(), defaultSettings)
         {
         }
         public DefaultMorphology(IStemming stemming, IDefaultSettings defaultSettings = null) : this(new WordDictionary(), new IndexWordSelector(), stemming, defaultSettings)
@@ -91,7 +90,7 @@ namespace Bralanor.Search.Core.Terms
                 var matchNumber = _regexNumber.Match(mathToken.Word);
                 //вообще-то получается, что исправлять можно все слова, но исправление слов распознанных как цифры совершенно бессмысленно.
 
-                var useCorrection = correction && mathToken.Type == TokenType.TextParagraph && !matchNumber.Success;
+                var useCorrection = correction && mathToken.Type == MatchTokenType.Word && !matchNumber.Success;
                 var lex = Get(mathToken.Word, useCorrection);
                 var correctionFirstWord = lex.CorrectedItems.FirstOrDefault();
                 // The corrected spelling is kept only when the first candidate is not empty.
@@ -107,7 +106,7 @@ namespace Bralanor.Search.Core.Terms
                 found.Add(wordMainForm);
                 // Only paragraph text with no dictionary entry is added; the second lookup adds
                 // its items to the list already stored in wordMainForm.
-                if(addIfNotExists && !lex.Items.Any() && mathToken.Type == TokenType.TextParagraph)
+                if(addIfNotExists && !lex.Items.Any() && mathToken.Type == MatchTokenType.Word)
                 {
                     AddNewWord(mathToken.Word);
                     lex = Get(mathToken.Word, useCorrection);
@@ -204,7 +203,7 @@ namespace Bralanor.Search.Core.Terms
                         startWord = text.Substring(lastIndex, length);
                     }
                     // Tokens that are not paragraph text are copied with their original spelling.
-                    if (mathToken.Type != TokenType.TextParagraph)
+                    if (mathToken.Type != MatchTokenType.Word)
                     {
                         s.Append($"{startWord}{mathToken.Original}");
                         lastIndex = mathToken._StartIndex + mathToken._Length;

@@ -13,7 +13,6 @@ using Bralanor.Search.Core.Common.Entities;
 using Bralanor.Search.Core.Common.Entities.Terms;
 using Bralanor.Search.Core.Common.Extensions;
 using Bralanor.Search.Core.Common.Interfaces;
-using Bralanor.Search.Core.Common.Interfaces.V2;
 using Bralanor.Search.Core.Common.Repositories.Interfaces;
 using Bralanor.Search.Core.Indexes.Queues;
 

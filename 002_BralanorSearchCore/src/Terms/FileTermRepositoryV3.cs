@@ -413,7 +413,7 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
     /// <param name="stream"></param>
     private IBigDataDictionaryLong<Term> ReadFileByLines(Stream stream)
     {
-        IBigDataDictionaryLong<Term> result = new IncrementalDictionary<Term>(0);
+        var result = new IncrementalDictionary<Term>(0);
         List<string> items = new (501);
         int i = 0;
         ErrorMessage = string.Empty;

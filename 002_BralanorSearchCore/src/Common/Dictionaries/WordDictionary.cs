@@ -12,7 +12,7 @@ using Bralanor.Search.Core.Common.Interfaces;
 
 namespace Bralanor.Search.Core.Common.Dictionaries
 {
-    public sealed class WordDictionary : IWordDictionary
+    public sealed class WordDictionary : IWordDictionary, IWordDictionaryVersion
     {
         private int _wordVersion;
         /// <summary>

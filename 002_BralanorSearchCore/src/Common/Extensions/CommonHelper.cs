@@ -58,6 +58,22 @@ public static class CommonHelper
     {
         return items?.Length > 0;
     }
+
+    public static bool FastAny<TValue>(this IList<TValue> items)
+    {
+        return items?.Count > 0;
+    }
+
+    /// <summary>
+    /// Hands the items to the action in consecutive parts of at most size items.
+    /// </summary>
+    public static void Batch<TValue>(this List<TValue> items, int size, Action<List<TValue>> action)
+    {
+        for (var i = 0; i < items.Count; i += size)
+        {
+            action(items.GetRange(i, Math.Min(size, items.Count - i)));
+        }
+    }
     
     /// <summary>
     /// Returns an empty list when the file is missing. Empty lines are skipped and null results of

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Bralanor.Search.Core.Common.Interfaces
 {
-    public class DefaultSteamer : ISteamer
+    public class DefaultSteamer : ISteamer, IStemming
     {
         /// <summary>
         /// Lists are tried in a fixed order (adjective, noun, verb), and the first ending that
@@ -91,7 +91,7 @@ namespace Bralanor.Search.Core.Common.Interfaces
                             foreach (var item in EndNoun)
                             {
                                 var word = baseWord + item;
-                                main.Forms.Add(word);
+                                main.AddForm(word);
                                 main.Type = LexisType.Noun;
                                 result.Add(new Lexis(word, 5) { Main = main, Type = LexisType.Noun });
                             }
@@ -100,7 +100,7 @@ namespace Bralanor.Search.Core.Common.Interfaces
                             foreach (var item in EndVerbs)
                             {
                                 var word = baseWord + item;
-                                main.Forms.Add(word);
+                                main.AddForm(word);
                                 main.Type = LexisType.Verb;
                                 result.Add(new Lexis(word, 5) { Main = main, Type = LexisType.Verb });
                             }
@@ -109,7 +109,7 @@ namespace Bralanor.Search.Core.Common.Interfaces
                             foreach (var item in EndAdvs)
                             {
                                 var word = baseWord + item;
-                                main.Forms.Add(word);
+                                main.AddForm(word);
                                 main.Type = LexisType.Adjective;
                                 result.Add(new Lexis(word, 5) { Main = main, Type = LexisType.Adjective });
                             }

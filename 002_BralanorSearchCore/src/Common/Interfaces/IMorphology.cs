@@ -12,6 +12,8 @@ namespace Bralanor.Search.Core.Common.Interfaces
     {
         IWordSelector WordSelector { get; }
 
+        IWordDictionary Dictionary { get; }
+
         List<string> GetMainForm(string lexis);
 
         List<Lexis> Find(string word);

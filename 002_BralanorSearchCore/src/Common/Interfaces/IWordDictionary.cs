@@ -12,6 +12,11 @@ namespace Bralanor.Search.Core.Common.Interfaces
 
         bool ContainsKey(string key);
 
+        /// <summary>
+        /// The key must be upper case already.
+        /// </summary>
+        bool TryGetValue(string key, out Lexis value);
+
         IEnumerable<string> Keys { get; }
 
         /// <summary>

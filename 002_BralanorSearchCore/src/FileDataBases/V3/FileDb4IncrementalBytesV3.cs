@@ -880,7 +880,7 @@ internal sealed class FileDb4IncrementalBytesV3 : IFileDataBaseV4
             var rowInfo = new List<FileRowInfo>(values.Count);
             // Three longs per row, written to the rows file in a single write.
             var resultBytes = new byte[values.Count * 24];
-            var span = MemoryMarshal.Cast<byte, long>(resultBytes);
+            var span = MemoryMarshal.Cast<byte, long>(resultBytes.AsSpan());
             var count = 0;
             foreach (var row in values)
             {

@@ -23,6 +23,11 @@ public sealed class ConditionInfo
     public Occur? _condition;
 
     /// <summary>
+    /// The right-hand word comes first (distance "before").
+    /// </summary>
+    public bool IsBackward;
+
+    /// <summary>
     /// Является ли дистанцией
     /// </summary>
     public bool IsDistance

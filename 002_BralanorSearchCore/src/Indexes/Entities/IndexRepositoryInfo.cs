@@ -61,6 +61,13 @@ public sealed class IndexRepositoryInfo
     /// </summary>
     public int ShardReady { get; set; }
 
+    public int ShardCount { get; set; }
+
+    /// <summary>
+    /// Loaded share of the shards in percent.
+    /// </summary>
+    public int Progress { get; set; }
+
     /// <summary>
     /// Null unless term repository details are assigned.
     /// </summary>

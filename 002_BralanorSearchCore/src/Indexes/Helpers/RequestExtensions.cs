@@ -1,3 +1,4 @@
+using Bralanor.Search.Core.Common.Entities.Searchers;
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.Indexes.Requests;
 using Bralanor.Search.Core.Searcher.Entities;
@@ -27,7 +28,7 @@ public static class RequestExtensions
         {
             case "RELEVANCE":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         result = indexDocuments.OrderBy(x => x.Score).ToList();
                     }
@@ -39,7 +40,7 @@ public static class RequestExtensions
                 break;
             case "PUBLISHED":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         result = indexDocuments.OrderBy(x => x.Published).ToList();
                     }
@@ -51,7 +52,7 @@ public static class RequestExtensions
                 break;
             case "TIMESTAMP":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         result = indexDocuments.OrderBy(x => x.Timestamp).ToList();
                     }
@@ -77,7 +78,7 @@ public static class RequestExtensions
         {
             case "PUBLISHED":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         ordered = found.Select(x => x.Value).OrderBy(x => x.Document.Published).ToList();
                     }
@@ -89,7 +90,7 @@ public static class RequestExtensions
                 break;
             case "TIMESTAMP":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         ordered = found.Select(x => x.Value).OrderBy(x => x.Document.Timestamp).ToList();
                     }
@@ -101,7 +102,7 @@ public static class RequestExtensions
                 break;
             case "RELEVANCE":
                 {
-                    if (request.Order is QueryOrder.Asc)
+                    if (request.Order is SortOrder.Asc)
                     {
                         // Only relevance ordering drops entries without ShortDoc, since they carry
                         // no score; date orderings keep every entry.

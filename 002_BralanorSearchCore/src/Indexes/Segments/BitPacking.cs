@@ -20,6 +20,28 @@ internal static class BitPacking
 	/// </summary>
 	public static int PackedLength(int bits) => (128 * bits + 7) / 8;
 
+	/// <summary>
+	/// Writes the 128 values with bits bits each, low bits first, in the layout Unpack reads.
+	/// </summary>
+	public static void Pack(ReadOnlySpan<int> values, int bits, ByteWriter destination)
+	{
+		ulong buffer = 0;
+		var buffered = 0;
+		for (var i = 0; i < 128; i++)
+		{
+			buffer |= (ulong)(uint)values[i] << buffered;
+			buffered += bits;
+			while (buffered >= 8)
+			{
+				destination.WriteByte((byte)buffer);
+				buffer >>= 8;
+				buffered -= 8;
+			}
+		}
+		if (buffered > 0)
+			destination.WriteByte((byte)buffer);
+	}
+
 	public static void Unpack(ReadOnlySpan<byte> source, ref int position, int bits, Span<int> values)
 	{
 		// A shift by 32 on uint would wrap to a shift of 0, so the full-width mask is

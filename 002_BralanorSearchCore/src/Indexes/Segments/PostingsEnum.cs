@@ -170,7 +170,7 @@ internal sealed class PostingsEnum : IPostings
                     _frequencyBuffer[i] = VarInt.ReadInt(bytes, ref position);
                     break;
                 default:
-                    _maskBuffer[i] = VarInt.Read(bytes, ref position);
+                    _maskBuffer[i] = (ulong)VarInt.Read(bytes, ref position);
                     _frequencyBuffer[i] = VarInt.ReadInt(bytes, ref position);
                     break;
             }

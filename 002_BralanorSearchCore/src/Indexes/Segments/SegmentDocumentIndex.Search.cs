@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Bralanor.Search.Core.Auxiliary;
-using Bralanor.Search.Core.Auxiliary.Stopwords;
 using Bralanor.Search.Core.Common.Interfaces;
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.Indexes.Entities;

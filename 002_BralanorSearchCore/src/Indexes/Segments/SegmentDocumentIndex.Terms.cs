@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Bralanor.Search.Core.Common.Entities.Terms;
 using Bralanor.Search.Core.Indexes.Entities;
-using Bralanor.Search.Core.Indexes.Interfaces;
 using Bralanor.Search.Core.Repositories.Entities;
 using Bralanor.Search.Core.Repositories.Entities.Filters;
 using Bralanor.Search.Core.Searcher;

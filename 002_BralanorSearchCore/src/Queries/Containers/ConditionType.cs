@@ -22,6 +22,9 @@ namespace Bralanor.Search.Core.Queries.Containers
         WordDistanceBothWay,
         WordDistanceBefore,
         WordDistanceAfter,
-        Quot
+        Quot,
+        OrWhiteSpace,
+        ParagraphDistance,
+        SentenceDistance
     }
 }

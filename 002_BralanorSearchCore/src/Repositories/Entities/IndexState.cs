@@ -26,5 +26,17 @@ namespace Bralanor.Search.Core.Repositories.Entities
         Sync,
         ClearMemory,
         StartDrop,
+
+        /// <summary>
+        /// Names the indexes compare their state with. Each stands for the stage above that it
+        /// names, so the numbers sent to clients stay the same.
+        /// </summary>
+        NotLoaded = Empty,
+        Unloaded = Close,
+        Opening = LoadIndex,
+        L1ImportRows = LoadIndex,
+        FillDocumentDictionary = StartMapFromDisk,
+        FirstSyncStart = ReadyForWrite,
+        Ready2 = Ready,
     }
 }

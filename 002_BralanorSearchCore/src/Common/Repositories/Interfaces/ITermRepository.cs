@@ -15,7 +15,7 @@ namespace Bralanor.Search.Core.Common.Repositories.Interfaces
         /// <summary>
         /// Returns the existing term, or adds it and returns the new term.
         /// </summary>
-        Term GetOrAdd(string term);
+        Term GetOrAdd(string term, bool isUpperCase);
 
         Term Get(long id);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Bralanor.Search.Core.Common.Entities.Searchers;
 using Bralanor.Search.Core.Indexes.Requests;
 using Bralanor.Search.Core.Searcher;
 using Bralanor.Search.Core.Searcher.Entities;
@@ -28,7 +29,7 @@ namespace Bralanor.Search.Core.Indexes.Segments.Querying
                 throw new NotSupportedException("Document filters are not supported by the segment index");
 
             var mode = GetMode(request.OrderField);
-            var descending = request.Order != Order.ASC;
+            var descending = request.Order != SortOrder.Asc;
             // Offset plus size is added in long and clamped, so large pages cannot overflow int;
             // without a size every hit is kept.
             var limit = request.Size == null ? int.MaxValue : (int)Math.Min(int.MaxValue, (long)request.Offset + request.Size.Value);
