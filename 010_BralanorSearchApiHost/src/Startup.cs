@@ -75,7 +75,7 @@ public class Startup
             .As<ICache<string>>()
             .SingleInstance();
 
-        builder.RegisterType<DefaultStemming>()
+        builder.RegisterType<DefaultSteamer>()
             .As<IStemming>()
             .SingleInstance();
 

@@ -6,6 +6,7 @@ namespace Bralanor.Search.Core.Documents
         /// Unknown is the zero value and the default.
         /// </summary>
         Unknown,
-        Deleted
+        Deleted,
+        Default
     }
 }

@@ -56,7 +56,7 @@ public sealed class ShardReplicationService : IShardReplicationService
 		{
 			// A failed copy rejects writes until it is repaired. leaderUnavailable sends the
 			// client to another node.
-			return ShardWriteResult.Fail($"Shard {request.IndexName}/{request.Shard} is being repaired", leaderUnavailable: true);
+			return ShardWriteResult.Fail($"Shard {request.IndexName}/{request.Shard} is being repaired", notPrimary: true);
 		}
 
 		// The shard lock serializes numbering, apply and replication, so sequence numbers are
@@ -243,7 +243,7 @@ public sealed class ShardReplicationService : IShardReplicationService
 		if (responses.Any(x => x?.StalePrimary == true))
 		{
 			// Кластер переназначил примари — эта запись устарела.
-			return ShardWriteResult.Fail($"Shard {local.IndexName}/{local.Shard} has a newer primary", leaderUnavailable: true);
+			return ShardWriteResult.Fail($"Shard {local.IndexName}/{local.Shard} has a newer primary", notPrimary: true);
 		}
 
 		// Подтверждаем, когда каждая insync-реплика либо применила запись, либо выведена из insync.
@@ -262,7 +262,7 @@ public sealed class ShardReplicationService : IShardReplicationService
 			string failure = await MarkFailedAsync(local, replicas[index], routing.PrimaryTerm, cancellationToken).ConfigureAwait(false);
 			if (failure != null)
 			{
-				return ShardWriteResult.Fail(failure, leaderUnavailable: true);
+				return ShardWriteResult.Fail(failure, notPrimary: true);
 			}
 		}
 
@@ -319,6 +319,6 @@ public sealed class ShardReplicationService : IShardReplicationService
 
 	private static ShardWriteResult NotPrimary(ShardWriteRequest request)
 	{
-		return ShardWriteResult.Fail($"This node is not the primary of {request.IndexName}/{request.Shard}", leaderUnavailable: true);
+		return ShardWriteResult.Fail($"This node is not the primary of {request.IndexName}/{request.Shard}", notPrimary: true);
 	}
 }
