@@ -245,12 +245,22 @@ public sealed class ClusterTests(ClusterFixture cluster) : IClassFixture<Cluster
 
     private static int Voters(JsonElement state) => state.GetProperty("voters").GetArrayLength();
 
+    /// <summary>
+    /// Followers apply the cluster state a little after the leader, so a node may not know yet
+    /// what the leader already answered (404 meanwhile).
+    /// </summary>
     private static async Task WaitFor(Func<Task<bool>> condition)
     {
         for (var i = 0; i < 120; i++)
         {
-            if (await condition())
-                return;
+            try
+            {
+                if (await condition())
+                    return;
+            }
+            catch (HttpRequestException)
+            {
+            }
             await Task.Delay(250);
         }
         Assert.Fail("The cluster did not reach the expected state");
