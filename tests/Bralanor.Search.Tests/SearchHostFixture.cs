@@ -14,6 +14,7 @@ namespace Bralanor.Search.Tests;
 public sealed class SearchHostFixture : IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory = new();
+    private readonly System.Collections.Concurrent.ConcurrentBag<string> _created = [];
 
     public SearchHostFixture()
     {
@@ -33,6 +34,7 @@ public sealed class SearchHostFixture : IDisposable
     /// </summary>
     public async Task CreateReadyIndex(string index)
     {
+        _created.Add(index);
         (await Client.GetAsync($"api/v1/search/create?index={index}")).EnsureSuccessStatusCode();
         for (var i = 0; i < 100; i++)
         {
@@ -67,8 +69,13 @@ public sealed class SearchHostFixture : IDisposable
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
 
+    /// <summary>
+    /// Drops the indexes the tests created, so the output folder does not collect them.
+    /// </summary>
     public void Dispose()
     {
+        foreach (var index in _created.Distinct())
+            Client.DeleteAsync($"api/v1/search/drop?name={index}").GetAwaiter().GetResult();
         Client.Dispose();
         _factory.Dispose();
     }

@@ -119,7 +119,7 @@ namespace Bralanor.Search.Core.FileDataBases
         /// </summary>
         public static void ExportDocument(List<IndexDocument> documents, Stream data, Stream rows)
         {
-            var infos = WriteFileRows(data, rows, documents.Where(x => x != null).Select(x => new FileRow
+            WriteFileRows(data, rows, documents.Where(x => x != null).Select(x => new FileRow
             {
                 id = x.Id,
                 bytes = Encoding.UTF8.GetBytes(x.SerializeShortBytes())
