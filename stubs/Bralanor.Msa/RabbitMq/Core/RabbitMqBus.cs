@@ -19,7 +19,7 @@ namespace Bralanor.Msa.RabbitMq.Core
     {
         static readonly TimeSpan SendBackDelay = TimeSpan.FromMilliseconds(200);
         readonly ConnectionFactory _factory = new ConnectionFactory { ConsumerDispatchConcurrency = 4 };
-        readonly Lazy<IConnection> _connection;
+        IConnection _connection;
         readonly object _sync = new object();
         readonly HashSet<string> _declared = new HashSet<string>();
         IChannel _channel;
@@ -29,11 +29,11 @@ namespace Bralanor.Msa.RabbitMq.Core
             var uri = SettingsBase.Configuration["rabbitMq"];
             if (!string.IsNullOrEmpty(uri))
                 _factory.Uri = new Uri(uri);
-            _connection = new Lazy<IConnection>(() => _factory.CreateConnectionAsync().Sync());
         }
 
         public void Publish<T>(T message) => Send((message?.GetType() ?? typeof(T)).Name, message);
 
+        /// <summary>Every caller passes sendAudit false; no audit copy is kept.</summary>
         public void Send<T>(string endpoint, T message, bool sendAudit) => Send(endpoint, message);
 
         public bool SendBackIfLock(string key, ISimpleMessageHandlerSettigns settings, object message)
@@ -64,7 +64,7 @@ namespace Bralanor.Msa.RabbitMq.Core
         /// <summary>A new channel on the bus's connection, with the queue declared.</summary>
         internal IChannel CreateChannel(string queue)
         {
-            var channel = _connection.Value.CreateChannelAsync().Sync();
+            var channel = Connection.CreateChannelAsync().Sync();
             channel.QueueDeclareAsync(queue, true, false, false).Sync();
             return channel;
         }
@@ -74,7 +74,7 @@ namespace Bralanor.Msa.RabbitMq.Core
             lock (_sync)
             {
                 if (_channel == null || _channel.IsClosed)
-                    _channel = _connection.Value.CreateChannelAsync().Sync();
+                    _channel = Connection.CreateChannelAsync().Sync();
                 if (_declared.Add(queue))
                     _channel.QueueDeclareAsync(queue, true, false, false).Sync();
                 _channel.BasicPublishAsync("", queue, false, new BasicProperties { Persistent = true, ContentType = "application/json" },
@@ -82,10 +82,23 @@ namespace Bralanor.Msa.RabbitMq.Core
             }
         }
 
+        IConnection Connection
+        {
+            get
+            {
+                lock (_sync)
+                    return _connection ??= _factory.CreateConnectionAsync().Sync();
+            }
+        }
+
         public void Dispose()
         {
-            if (_connection.IsValueCreated)
-                _connection.Value.Dispose();
+            lock (_sync)
+            {
+                _connection?.Dispose();
+                _connection = null;
+                _channel = null;
+            }
         }
     }
 }
