@@ -123,7 +123,7 @@ namespace TORTELIO.Dialogs.Service.Data
 
 		private Task<NpgsqlConnection> OpenAsync (CancellationToken cancellationToken)
 		{
-			return _connectionProvider.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken);
+			return _connectionProvider.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken);
 		}
 	}
 }

@@ -1054,6 +1054,6 @@ public sealed class DialogsRepository: IDialogsRepository
     /// </summary>
     private Task<Npgsql.NpgsqlConnection> OpenAsync (CancellationToken cancellationToken)
     {
-        return _connectionProvider.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken);
+        return _connectionProvider.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken);
     }
 }

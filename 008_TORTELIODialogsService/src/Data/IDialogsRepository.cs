@@ -44,10 +44,7 @@ public interface IDialogsRepository
 
 	Task<AttachmentRow> FindDocumentAttachmentAsync (long documentId, long userId, CancellationToken cancellationToken);
 
-	/// <summary>
-	/// Tuple elements are unnamed, so callers rely on their order.
-	/// </summary>
-	Task<IReadOnlyList<(long, long, string, string)>> GetChatDocumentsAsync (long chatId, CancellationToken cancellationToken);
+	Task<IReadOnlyList<(long DocumentId, long OwnerId, string ReadUid, string EditUid)>> GetChatDocumentsAsync (long chatId, CancellationToken cancellationToken);
 
 	Task UpdateDocumentLinksAsync (long documentId, string readUid, string editUid, CancellationToken cancellationToken);
 
@@ -71,7 +68,7 @@ public interface IDialogsRepository
 	/// </summary>
 	Task<bool> SetLastDeliveredAsync (long chatId, long userId, long messageId, CancellationToken cancellationToken);
 
-	Task<IReadOnlyList<(long, long)>> GetMentionsAsync (IReadOnlyCollection<long> messageIds, CancellationToken cancellationToken);
+	Task<IReadOnlyList<(long MessageId, long UserId)>> GetMentionsAsync (IReadOnlyCollection<long> messageIds, CancellationToken cancellationToken);
 
 	Task SetDraftAsync (long chatId, long userId, string text, CancellationToken cancellationToken);
 
@@ -109,7 +106,7 @@ public interface IDialogsRepository
 
 	Task<IReadOnlyList<long>> GetPinnedAmongAsync (IReadOnlyCollection<long> messageIds, CancellationToken cancellationToken);
 
-	Task<IReadOnlyList<(MessageRow, SearchRow)>> SearchAsync (long userId, string query, long? chatId, int limit, CancellationToken cancellationToken);
+	Task<IReadOnlyList<(MessageRow Message, SearchRow Chat)>> SearchAsync (long userId, string query, long? chatId, int limit, CancellationToken cancellationToken);
 
 	Task<IReadOnlyList<UnreadRow>> GetUnreadAsync (long userId, CancellationToken cancellationToken);
 

@@ -192,5 +192,5 @@ public sealed class PeopleRepository : IPeopleRepository
 		await connection.ExecuteAsync (new CommandDefinition (sql, parameters, cancellationToken: cancellationToken)).ConfigureAwait (false);
 	}
 
-	Task<Npgsql.NpgsqlConnection> OpenAsync (CancellationToken cancellationToken) => _connectionProvider.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken);
+	Task<Npgsql.NpgsqlConnection> OpenAsync (CancellationToken cancellationToken) => _connectionProvider.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken);
 }

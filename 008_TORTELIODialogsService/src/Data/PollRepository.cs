@@ -155,7 +155,7 @@ namespace TORTELIO.Dialogs.Service.Data
 
 		Task<NpgsqlConnection> OpenAsync (CancellationToken cancellationToken)
 		{
-			return _connectionProvider.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken);
+			return _connectionProvider.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken);
 		}
 	}
 }

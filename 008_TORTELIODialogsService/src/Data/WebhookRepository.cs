@@ -109,5 +109,5 @@ public sealed class WebhookRepository : IWebhookRepository
 	/// Each call gets its own connection, which the calling method disposes through await using.
 	/// </summary>
 	Task<NpgsqlConnection> OpenAsync (CancellationToken cancellationToken) =>
-		_connectionProvider.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken);
+		_connectionProvider.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken);
 }

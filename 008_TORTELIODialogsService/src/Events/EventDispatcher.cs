@@ -138,7 +138,7 @@ namespace TORTELIO.Dialogs.Service.Events
 			while (!stoppingToken.IsCancellationRequested) {
 				try {
 					await using var connection = await _connectionProvider
-						.GetConnectionAsync (ConstsRepositories.StorageServerConnection, stoppingToken)
+						.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, stoppingToken)
 						.ConfigureAwait (false);
 					// Notifications arrive on the connection's thread; TryWrite on a DropOldest
 					// queue never blocks, and under 10000 backlog the oldest events are lost.

@@ -39,7 +39,7 @@ namespace TORTELIO.Dialogs.Service.Events
 			try {
 				var payload = JsonSerializer.Serialize (dialogEvent, DialogsJson.Options);
 				await using var connection = await _connectionProvider
-					.GetConnectionAsync (ConstsRepositories.StorageServerConnection, cancellationToken)
+					.GetConnectionAsync (ConstsRepositories.R7StorageServerConnection, cancellationToken)
 					.ConfigureAwait (false);
 				// The channel is passed as a parameter to pg_notify, not spliced into SQL.
 				await connection.ExecuteAsync (new CommandDefinition ("SELECT pg_notify(@Channel, @Payload)",

@@ -1,3 +1,5 @@
+using TORTELIO.Dialogs.Service.Configuration;
+
 namespace TORTELIO.Dialogs.Service.Options;
 
 public sealed class DialogsOptions
@@ -17,6 +19,8 @@ public sealed class DialogsOptions
     public string WebhookUrl { get; set; }
 
     public LiveKitOptions LiveKit { get; set; } = new();
+
+    public Ks24Options Ks24 { get; set; } = new();
 }
 
 // LiveKit-конфигурация звонков.

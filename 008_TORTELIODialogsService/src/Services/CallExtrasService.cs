@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Options;
 using TORTELIO.Dialogs.Service.Data;
+using TORTELIO.Dialogs.Service.Events;
 using TORTELIO.Dialogs.Service.Models;
 using TORTELIO.Dialogs.Service.Options;
 using System;

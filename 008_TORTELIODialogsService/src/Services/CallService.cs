@@ -65,7 +65,7 @@ public sealed class CallService: ICallService
 				?? throw DialogsException.NotFound("Чат не найден");
 
 			// Карточка вызова с состоянием заводится только в диалоге
-			var ring = chat.Type == ChatType.Dialog ? request : null;
+			var ring = chat.Type == (short) ChatType.Direct ? request : null;
 			var message = await _messages
 				.SendCallMessageAsync(user, chatId, ring, cancellationToken)
 				.ConfigureAwait(false);
@@ -171,7 +171,7 @@ public sealed class CallService: ICallService
 		{
 			await TransitionAsync(user, new CallTransition
 			{
-				MessageId = callId, From = ActiveOnly, To = (short) CallStatus.Finished, EndedAt = now
+				MessageId = callId, From = ActiveOnly, To = (short) CallStatus.Ended, EndedAt = now
 			}, cancellationToken).ConfigureAwait(false);
 		}
 

@@ -675,7 +675,7 @@ namespace TORTELIO.Dialogs.Service.Services
 
             var member = await _repository.GetMemberAsync (row.ChatId, user.Id, cancellationToken).ConfigureAwait (false);
             var chat = await _repository.GetChatAsync (row.ChatId, cancellationToken).ConfigureAwait (false);
-            if (chat is null || !ChatTypes.IsShared (chat.Type) || member is null || member.Role < (short)MemberRole.Moderator) {
+            if (chat is null || !ChatTypes.IsShared (chat.Type) || member is null || member.Role < (short)MemberRole.Admin) {
                 throw DialogsException.Forbidden ("Удалить можно только своё сообщение");
             }
         }
@@ -713,7 +713,7 @@ namespace TORTELIO.Dialogs.Service.Services
             return await DeliverAsync (new NewMessage {
                 ChatId = chatId,
                 AuthorId = user.Id,
-                Kind = (short)MessageKind.TopicCreated,
+                Kind = (short)MessageKind.Topic,
                 Text = normalized,
             }, cancellationToken).ConfigureAwait (false);
         }
@@ -728,11 +728,11 @@ namespace TORTELIO.Dialogs.Service.Services
             var chat = await _repository.GetChatAsync (chatId, cancellationToken).ConfigureAwait (false)
                 ?? throw DialogsException.NotFound ("Чат не найден");
 
-            if (chat.Type == (short)ChatType.Channel && !inThread && member.Role < (short)MemberRole.Moderator) {
+            if (chat.Type == (short)ChatType.Channel && !inThread && member.Role < (short)MemberRole.Admin) {
                 throw DialogsException.Forbidden ("В канале пишут только администраторы");
             }
 
-            if (chat.Type != (short)ChatType.Private) {
+            if (chat.Type != (short)ChatType.Direct) {
                 return;
             }
 

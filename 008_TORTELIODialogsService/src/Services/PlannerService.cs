@@ -312,7 +312,7 @@ public sealed class PlannerService : IPlannerService
 			{
 				ChatId = row.ChatId,
 				AuthorId = row.AuthorId,
-				Kind = MessageKind.Message,
+				Kind = MessageKinds.Message,
 				Text = row.Text,
 				ReplyToId = row.ReplyToId,
 				ThreadRootId = row.ThreadRootId,

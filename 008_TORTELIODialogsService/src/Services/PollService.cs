@@ -63,7 +63,7 @@ public sealed class PollService: IPollService
         var member = await _repository.GetMemberAsync (chatId, user.Id, cancellationToken).ConfigureAwait (false);
         // In a channel only members with role 1 or higher may post a top-level poll. A reply
         // inside a thread skips this check, and a missing member record counts as role 0.
-        if (chat?.Type == (short) ChatKind.Channel && !request.ThreadRootId.HasValue && (member?.Role ?? 0) < 1)
+        if (chat?.Type == (short) ChatType.Channel && !request.ThreadRootId.HasValue && (member?.Role ?? 0) < 1)
             throw DialogsException.Forbidden ("В канале пишут только администраторы");
 
         var question = request.Question?.Trim ();

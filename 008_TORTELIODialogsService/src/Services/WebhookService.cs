@@ -39,7 +39,7 @@ public sealed class WebhookService: IWebhookService
     {
         var member = await RequireMemberAsync(user, chatId, cancellationToken).ConfigureAwait(false);
         var rows = await _webhooks.GetByChatAsync(chatId, cancellationToken).ConfigureAwait(false);
-        var canSeeUrl = member.Role >= MemberRole.Admin;
+        var canSeeUrl = member.Role >= (short)MemberRole.Admin;
         return rows.Select(r => ToDto(r, canSeeUrl || r.CreatedBy == user.Id)).ToList();
     }
 
@@ -47,7 +47,7 @@ public sealed class WebhookService: IWebhookService
     {
         var member = await RequireMemberAsync(user, chatId, cancellationToken).ConfigureAwait(false);
         var chat = await _repository.GetChatAsync(chatId, cancellationToken).ConfigureAwait(false) ?? throw DialogsException.NotFound("Чат не найден");
-        if (ChatTypes.IsShared(chat.Type) && member.Role < MemberRole.Admin)
+        if (ChatTypes.IsShared(chat.Type) && member.Role < (short)MemberRole.Admin)
         {
             throw DialogsException.Forbidden("Ботов добавляют администраторы");
         }
@@ -82,7 +82,7 @@ public sealed class WebhookService: IWebhookService
     {
         var row = await _webhooks.GetAsync(id, cancellationToken).ConfigureAwait(false) ?? throw DialogsException.NotFound("Бот не найден");
         var member = await RequireMemberAsync(user, row.ChatId, cancellationToken).ConfigureAwait(false);
-        if (row.CreatedBy != user.Id && member.Role < MemberRole.Admin)
+        if (row.CreatedBy != user.Id && member.Role < (short)MemberRole.Admin)
         {
             throw DialogsException.Forbidden("Удалить бота может создатель или администратор");
         }
