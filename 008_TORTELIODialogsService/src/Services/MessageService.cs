@@ -486,7 +486,7 @@ namespace TORTELIO.Dialogs.Service.Services
                     MessageId = row.Id,
                     ChatId = chatId,
                     CallerId = user.Id,
-                    Status = (short)CallStatus.Missed,
+                    Status = (short)CallStatus.Ringing,
                     IsVideo = call.IsVideo,
                 }, cancellationToken).ConfigureAwait (false);
             }
