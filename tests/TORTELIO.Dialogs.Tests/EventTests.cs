@@ -25,12 +25,18 @@ public sealed class EventTests(DialogsHost host)
             WebSocket.CreateFromStream(client.GetStream(), false, null, TimeSpan.FromMinutes(1)));
     }
 
-    static async Task<JsonElement> ReceiveAsync(WebSocket socket)
+    // The next envelope of the given type (earlier events of the new chat may still arrive).
+    static async Task<JsonElement> ReceiveAsync(WebSocket socket, string type)
     {
         var buffer = new byte[64 * 1024];
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var result = await socket.ReceiveAsync(buffer, timeout.Token);
-        return JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count)).RootElement;
+        while (true)
+        {
+            var result = await socket.ReceiveAsync(buffer, timeout.Token);
+            var envelope = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count)).RootElement;
+            if (envelope.GetProperty("type").GetString() == type)
+                return envelope;
+        }
     }
 
     [Fact]
@@ -48,12 +54,11 @@ public sealed class EventTests(DialogsHost host)
         try
         {
             await chats.TypingAsync(a, chat.Id, default);
-            var typing = await ReceiveAsync(client);
-            Assert.Equal(("typing", a.Id), (typing.GetProperty("type").GetString(), typing.GetProperty("userId").GetInt64()));
+            var typing = await ReceiveAsync(client, "typing");
+            Assert.Equal((chat.Id, a.Id), (typing.GetProperty("chatId").GetInt64(), typing.GetProperty("userId").GetInt64()));
 
             var sent = await messages.SendAsync(a, DialogsHost.Credentials(a), chat.Id, new SendMessageRequest { Text = "live!" }, default);
-            var created = await ReceiveAsync(client);
-            Assert.Equal("message.created", created.GetProperty("type").GetString());
+            var created = await ReceiveAsync(client, "message.created");
             Assert.Equal((sent.Id, "live!"), (created.GetProperty("messageId").GetInt64(), created.GetProperty("message").GetProperty("text").GetString()));
         }
         finally
