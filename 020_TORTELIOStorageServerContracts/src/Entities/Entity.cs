@@ -1,7 +1,6 @@
 using System;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Own;
 
 namespace TORTELIO.Storage.Server.Contracts.Entities
 {

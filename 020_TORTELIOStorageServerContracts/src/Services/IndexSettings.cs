@@ -1,4 +1,3 @@
-using ServerRole = TORTELIO.Storage.Server.Contracts.Models.ServerRole;
 using QueryPaging = TORTELIO.Storage.Server.Contracts.Chat.V2.QueryPaging;
 
 namespace TORTELIO.Storage.Server.Contracts.Services

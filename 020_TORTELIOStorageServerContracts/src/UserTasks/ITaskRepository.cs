@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using TORTELIO.Storage.Server.Contracts.Chat.Repositories;
 
 namespace TORTELIO.Storage.Server.Contracts.UserTasks
 {

@@ -1,3 +1,4 @@
+using TORTELIO.Storage.Server.Contracts.Chat.Repositories;
 namespace TORTELIO.Storage.Server.Contracts.UserTasks
 {
     public sealed class UserTask

@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Chat.Exceptions;
 using System;
 using System.Runtime.Serialization;
 

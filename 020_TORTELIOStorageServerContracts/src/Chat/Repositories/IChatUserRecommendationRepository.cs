@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Messages;
 using TORTELIO.Storage.Server.Common.Extensions;
 
 namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories

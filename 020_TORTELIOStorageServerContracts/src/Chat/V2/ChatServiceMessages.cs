@@ -3,7 +3,7 @@ using TORTELIO.Storage.Server.Contracts.Chat.Entities;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
-using TextMessage = TORTELIO.Storage.Server.Contracts.Chat.Entities.TextMessage;
+using TextMessage = TORTELIO.Storage.Server.Contracts.Chat.TextMessage;
 
 namespace TORTELIO.Storage.Server.Contracts.Chat.V2
 {

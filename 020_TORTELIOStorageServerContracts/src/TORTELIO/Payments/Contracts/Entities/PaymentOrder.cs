@@ -12,6 +12,8 @@ namespace TORTELIO.Payments.Contracts.Entities
 
         FixedPriceCloudAndDesktop = 2,
 
+        Standalone = 3,
+
         CloudAndDesktop = 4
     }
 

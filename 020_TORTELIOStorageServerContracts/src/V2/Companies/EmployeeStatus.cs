@@ -1,0 +1,9 @@
+namespace TORTELIO.Storage.Server.Contracts.V2.Companies
+{
+    /// <summary>
+    /// Статус эксперта.
+    /// </summary>
+    public enum EmployeeStatus
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TORTELIO.Storage.Server.Contracts.V2.Companies
+{
+    /// <summary>
+    /// Тип эксперта.
+    /// </summary>
+    public enum EmployeeType
+    {
+    }
+}
