@@ -1,6 +1,7 @@
 using System;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Chat.Entities;
+using AccessType = TORTELIO.Storage.Server.Contracts.AccessType;
 namespace TORTELIO.Storage.Server.Dal.Calendars
 {
     public class Calendar

@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Locations;
 
 namespace TORTELIO.Storage.Server.Dal.Chats
 {

@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Mail;
 
 namespace TORTELIO.Storage.Server.Dal.Emails
 {

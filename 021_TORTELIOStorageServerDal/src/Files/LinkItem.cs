@@ -2,6 +2,7 @@ using System;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Chat.Entities;
+using AccessType = TORTELIO.Storage.Server.Contracts.AccessType;
 
 namespace TORTELIO.Storage.Server.Dal.Files
 {

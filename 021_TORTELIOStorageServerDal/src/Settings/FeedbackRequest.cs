@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Common;
 using TORTELIO.Storage.Server.Contracts.Models;
 
 namespace TORTELIO.Storage.Server.Dal.Settings

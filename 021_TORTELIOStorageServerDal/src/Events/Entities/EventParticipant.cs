@@ -1,5 +1,6 @@
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Chat.Entities;
+using AccessType = TORTELIO.Storage.Server.Contracts.AccessType;
 
 namespace TORTELIO.Storage.Server.Dal.Events.Entities
 {

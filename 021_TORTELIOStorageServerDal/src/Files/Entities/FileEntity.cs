@@ -1,6 +1,5 @@
 using System;
 using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.Editing;
 using TORTELIO.Storage.Server.Contracts.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Files.Entities

@@ -1,5 +1,4 @@
 using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.File;
 using TORTELIO.Storage.Server.Dal.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Files.Entities

@@ -1,6 +1,5 @@
 using System;
 using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.File;
 using TORTELIO.Storage.Server.Dal.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Files.Entities
