@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Dal.Auth
+{
+    public interface IUserSessionRepository
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Dal.Core
+{
+    public interface IEntityLifetimeRepository
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using TORTELIO.Storage.Server.Contracts.Events;
+using TORTELIO.Storage.Server.Contracts.Helpers;
+
+namespace TORTELIO.Storage.Server.Dal.Events
+{
+    public interface IEventExceptionRepository
+    {
+        EventException Save(EventException data);
+
+        List<EventException> GetByRecurringIds(List<long> ids);
+
+        List<EventException> GetByDetailIds(List<long> ids);
+
+        void Delete(long recurringId);
+    }
+}

@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Dal.Files
+{
+    public interface IStorageConfigurationRepository
+    {
+    }
+}

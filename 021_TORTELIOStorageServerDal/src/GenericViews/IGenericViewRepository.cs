@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Dal.GenericViews
+{
+    public interface IGenericViewRepository
+    {
+    }
+}

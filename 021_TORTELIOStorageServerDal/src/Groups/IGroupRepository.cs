@@ -1,0 +1,16 @@
+using TORTELIO.Storage.Server.Contracts.Entities;
+using TORTELIO.Storage.Server.Contracts.Helpers;
+using TORTELIO.Storage.Server.Dal.Users;
+using System.Collections.Generic;
+
+namespace TORTELIO.Storage.Server.Dal.Groups
+{
+    public interface IGroupRepository
+    {
+        GroupEntity Save(GroupEntity item);
+
+        List<GroupEntity> Get(int customerId);
+
+        List<GroupEntity> Get(List<long> ids);
+    }
+}

@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Dal.Notifications
+{
+    public interface IUserTelegramRepository
+    {
+    }
+}

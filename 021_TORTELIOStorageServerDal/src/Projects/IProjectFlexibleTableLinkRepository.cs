@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Dal.Projects
+{
+    public interface IProjectFlexibleTableLinkRepository
+    {
+    }
+}

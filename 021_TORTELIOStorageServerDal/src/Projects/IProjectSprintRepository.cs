@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using TORTELIO.Storage.Server.Contracts;
+using TORTELIO.Storage.Server.Contracts.Projects;
+using TORTELIO.Storage.Server.Contracts.Helpers;
+
+namespace TORTELIO.Storage.Server.Dal.Projects
+{
+    public interface IProjectSprintRepository
+    {
+        ProjectSprint Save(ProjectSprint item);
+
+        List<ProjectSprint> Get(GetProjectTaskRequest request);
+
+        ProjectSprint Get(long id);
+
+        void Delete(long id);
+
+        void DeleteByProjectId(long id);
+    }
+}

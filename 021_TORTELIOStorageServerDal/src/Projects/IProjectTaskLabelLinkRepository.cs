@@ -1,0 +1,7 @@
+
+namespace TORTELIO.Storage.Server.Dal.Projects
+{
+    public interface IProjectTaskLabelLinkRepository
+    {
+    }
+}
