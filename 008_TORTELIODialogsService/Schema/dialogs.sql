@@ -1,6 +1,7 @@
 -- Tables of the dialogs service (008) in the storage database. Times are UTC in "timestamp"
 -- columns. DialogMessages is partitioned by month of "CreatedAt"; the monthly partitions are
 -- created by the service (DialogsRepository.EnsureMessagePartitionAsync). Safe to run again.
+SET client_min_messages = warning;
 
 CREATE TABLE IF NOT EXISTS public."DialogChats" (
     "Id" bigserial PRIMARY KEY,
