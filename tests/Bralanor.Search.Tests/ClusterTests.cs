@@ -159,9 +159,13 @@ public sealed class ClusterTests(ClusterFixture cluster) : IClassFixture<Cluster
     [Fact]
     public async Task Nodes_form_a_cluster_that_indexes_searches_moves_shards_and_changes_voters()
     {
-        var leader = (await cluster.Get(Node(0), "api/v1/cluster/state")).GetProperty("leaderName").GetString();
+        string leader = null;
+        await WaitFor(async () =>
+        {
+            leader = (await cluster.Get(Node(0), "api/v1/cluster/state")).GetProperty("leaderName").GetString();
+            return leader != null && leader == (await cluster.Get(Node(2), "api/v1/cluster/state")).GetProperty("leaderName").GetString();
+        });
         Assert.NotNull(leader);
-        Assert.Equal(leader, (await cluster.Get(Node(2), "api/v1/cluster/state")).GetProperty("leaderName").GetString());
         Assert.Equal(2, (await cluster.Get(Node(1), "api/v1/cluster/nodes")).GetArrayLength());
         var metrics = await cluster.Get(Node(1), "api/v1/cluster/metrics");
         Assert.Equal(3, metrics.EnumerateArray().Count(x => x.GetProperty("reachable").GetBoolean()));
