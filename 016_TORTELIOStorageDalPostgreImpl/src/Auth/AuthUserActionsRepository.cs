@@ -44,22 +44,22 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 			// Unknown values sort by date.
 			switch(request.SortField)
 			{
-				case AuthUserActionsSortField.Type:
+				case AuthUserActionsSortField.ActionType:
 					sortField = @"aa.""AuthActionType""";
 					break;
-				case AuthUserActionsSortField.ClientIp:
+				case AuthUserActionsSortField.Ip:
 					sortField = @"aa.""Ip""";
 					break;
-				case AuthUserActionsSortField.Platform:
+				case AuthUserActionsSortField.Os:
 					sortField = @"aa.""Os""";
 					break;
 				case AuthUserActionsSortField.Browser:
 					sortField = @"aa.""Browser""";
 					break;
-				case AuthUserActionsSortField.DeviceType:
+				case AuthUserActionsSortField.Device:
 					sortField = @"aa.""DeviceType""";
 					break;
-				case AuthUserActionsSortField.Login:
+				case AuthUserActionsSortField.Name:
 					// Sorts by user name, falling back to the stored login when the name is null.
 					sortField = @"coalesce(u.""Name"",aa.""Login"")";
 					break;
@@ -84,7 +84,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
             string query = string.Format(sql,
                 SqlHelper.GetWhere(conditions, " AND "),
                 sortField, 
-                request.SortDirection == SortMode.Descending ? "DESC" : "ASC", 
+                request.SortDirection == SortMode.Desc ? "DESC" : "ASC", 
                 request.Count, 
                 request.Offset);
 

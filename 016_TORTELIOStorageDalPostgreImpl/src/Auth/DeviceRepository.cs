@@ -72,6 +72,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
             return cnn.Query<Device>(sql, parameters).ToList();
         }
 
+        public bool Delete(long id)
+        {
+            using var cnn = GetConnection();
+            return cnn.Execute("DELETE FROM public.\"Devices\" WHERE \"Id\" = :id", new { id }) > 0;
+        }
+
         /// <summary>
         /// Id 0 inserts, a positive Id updates that row; the insert is skipped when the user
         /// already has a row with the same DeviceUid, and the trailing SELECT then returns that
@@ -147,12 +153,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 
         public void ClearPushId(IEnumerable<string> deviceIds)
         {
-            // Duplicate tokens are removed before the list is sent as the ListOfStrings
-            // table-valued parameter.
-            var ids = deviceIds.Select(x => new { id = x }).Distinct().ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
+            // Duplicate tokens are removed before the list is sent as one array parameter.
+            var ids = deviceIds.Distinct().ToArray();
             var query = "UPDATE public.\"Devices\" SET \"DevicePushToken\" = null " +
                         " WHERE " +
-                        " \"DevicePushToken\" IN (SELECT id FROM :ids)";
+                        " \"DevicePushToken\" IN (SELECT id FROM unnest(:ids) AS t(id))";
             using var cnn = GetConnection();
             cnn.Execute(query, new {ids});
         }
@@ -179,7 +184,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
         public void Block(IEnumerable<long> deviceIds)
         {
             var query =
-                $"UPDATE public.\"Devices\" SET \"Status\"={(int)DeviceStatus.Blocked} WHERE \"Id\" in({string.Join(",", deviceIds)})";
+                $"UPDATE public.\"Devices\" SET \"Status\"={(int)DeviceStatus.LockedByUser} WHERE \"Id\" in({string.Join(",", deviceIds)})";
             using var cnn = GetConnection();
             cnn.Execute(query);
         }

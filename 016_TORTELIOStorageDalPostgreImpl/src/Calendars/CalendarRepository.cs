@@ -8,7 +8,10 @@ using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Calendars;
-using Calendar = TORTELIO.Storage.Server.Contracts.Entities.Calendar.Calendar;
+using Calendar = TORTELIO.Storage.Server.Dal.Calendars.Calendar;
+using CalendarSettings = TORTELIO.Storage.Server.Dal.Calendars.CalendarSettings;
+using CalendarStatus = TORTELIO.Storage.Server.Dal.Calendars.CalendarStatus;
+using CalendarType = TORTELIO.Storage.Server.Dal.Calendars.CalendarType;
 using ConstsRepositories = TORTELIO.Storage.Server.Dal.ConstsRepositories;
 
 #nullable enable
@@ -190,7 +193,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
                 db.Execute(sql, new
                 {
                     userId = user.Id,
-                    status = (int) CalendarStatus.Enabled
+                    status = (int) CalendarStatus.Active
                 });
             }
         }
@@ -354,7 +357,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
             // For the main personal calendar, the insert is guarded so an owner gets at most one
             // row of that type. When one already exists, nothing is inserted, no Id is returned,
             // and ExecuteScalar<int> yields 0, which becomes calendar.Id.
-            if (calendar.Type == CalendarType.MainPersonalCalendar)
+            if (calendar.Type == CalendarType.Main)
             {
                 sqlConditionExists = @"WHERE NOT EXISTS(SELECT c.""Id"" FROM public.""Calendars"" as c WHERE c.""OwnerId""=:OwnerId AND c.""Type""=:Type ) ";
             }
@@ -456,7 +459,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
                 return db.QueryFirstOrDefault<Calendar>(sqlQuery, new
                 {
                     userId = user.Id,
-                    type = CalendarType.MainPersonalCalendar
+                    type = CalendarType.Main
                 });
             }
         }

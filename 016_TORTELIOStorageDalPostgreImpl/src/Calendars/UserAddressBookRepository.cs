@@ -200,7 +200,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
             {
                 switch (request.SortOrderField)
                 {
-                    case Server.Dal.Auth.UserSortField.Town:
+                    case Server.Dal.Auth.UserSortField.City:
                         {
                             sortByField = "c.\"City\"";
 
@@ -224,7 +224,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
 
                             break;
                         }
-                    case Server.Dal.Auth.UserSortField.LastName:
+                    case Server.Dal.Auth.UserSortField.Surname:
                         {
                             sortByField = "c.\"Surname\"";
 
@@ -305,7 +305,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
 
             where.Add($@"entity.""OwnerId""={user.Id}");
 
-            var accessRightsWhere = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.Contacts);
+            var accessRightsWhere = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.Contact);
             if (!string.IsNullOrEmpty(accessRightsWhere))
             {
                 where.Add(accessRightsWhere);
@@ -334,7 +334,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
         public UserAddressBook Save(UserAddressBook item)
         {
             var where = string.Empty;
-            if (item.Type == UserAddressBookType.Sharing || item.Type == UserAddressBookType.Favorites || item.Type == UserAddressBookType.Global || item.Type == UserAddressBookType.Trash)
+            if (item.Type == UserAddressBookType.Sharing || item.Type == UserAddressBookType.Favorite || item.Type == UserAddressBookType.Global || item.Type == UserAddressBookType.Trash)
             {
                 where = @"WHERE NOT EXISTS(SELECT c.""OwnerId"" FROM public.""UserAddressBooks"" as c WHERE c.""OwnerId""=:OwnerId AND c.""Type""=:Type ) ";
             }
@@ -378,7 +378,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
             var script = $@"UPDATE public.""UserAddressBookLinks"" SET ""ContactId"" = :newId WHERE ""ContactId"" = :id";
             using (var connection = GetConnection())
             {
-                connection.Query(script, new { newId = newId, id = id }, true);
+                connection.Query(script, new { newId = newId, id = id }, buffered: true);
             }
 
 

@@ -120,16 +120,17 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 RegisterDate = DateTime.UtcNow,
             };
             
-            var symKeysTable = items.ToDataTable().AsTableValuedParameter("public.\"EntitySessionKeyStorage\"");
 
             using (var con = GetConnection())
             {
                 con.Execute(
                     @"INSERT INTO public.""SessionKeyStorage""(""Jid"",""PublicKeyUUID"",""SymKeyUUID"",""SymKeyValue"",""DateTime"")" +
-                    @"SELECT :Jid, :PublicKeyUuid, :SymKeyUUID, :SymKeyValue, :DateTime FROM :EntitySessionKeyStorage ",
+                    @"SELECT t.""Jid"", t.""PublicKeyUuid"", :KeyUuid, t.""SymKeyValue"", :RegisterDate FROM unnest(:Jids, :PublicKeyUuids, :SymKeyValues) AS t(""Jid"", ""PublicKeyUuid"", ""SymKeyValue"") ",
                     new
                     {
-                        EntitySessionKeyStorage = symKeysTable,
+                        Jids = items.Select(x => x.Jid).ToArray(),
+                        PublicKeyUuids = items.Select(x => x.PublicKeyUuid).ToArray(),
+                        SymKeyValues = items.Select(x => x.SymKeyValue).ToArray(),
                         KeyUuid = entity.KeyUuid,
                         RegisterDate = entity.RegisterDate
                     }
@@ -148,10 +149,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
 	        var jidsDataTable = jids
 		        .Where(x => !string.IsNullOrEmpty(x))
-		        .Select( x => new {Id = x.NormalizeJid()})
+		        .Select( x => x.NormalizeJid())
 		        .Distinct()
-		        .ToDataTable()
-		        .AsTableValuedParameter("public.\"ListOfStrings\"");
+		        .ToArray();
 
 	        using var con = GetConnection();
 
@@ -160,7 +160,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             var result = con.Query<GetPublicKeysQueryResult>(
                 "SELECT ps.\"Jid\", ps.\"PublicKey\", ps.\"PublicKeyUuid\", ps.\"DeviceId\"" +
                 "FROM public.\"PublicKeyStorage\" AS ps  " + 
-                "INNER JOIN :jidsTable j on j.\"id\" = ps.\"Jid\" and ps.\"DateTime\"=" +
+                "INNER JOIN unnest(:jidsTable) AS j(id) on j.id = ps.\"Jid\" and ps.\"DateTime\"=" +
                 "(SELECT MAX(s.\"DateTime\") FROM public.\"PublicKeyStorage\" AS s  " + 
                 "where s.\"Jid\"= ps.\"Jid\" AND s.\"DeviceId\" = ps.\"DeviceId\" )   " +
                 "WHERE EXISTS(SELECT d.\"Id\" FROM public.\"Devices\"  AS d " +

@@ -42,11 +42,6 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 			if (request == null)
 				return;
 			
-			var idsTable = request.Select (x => new {
-				GroupUid = x.GroupUid,
-				ContactId = x.ContactId,
-				OwnerUserId = x.OwnerUserId
-			}).ToDataTable ().AsTableValuedParameter ("public.\"ChatInviteType\"");
 			
 			using (var con = GetConnection ()) {
 				// DISTINCT removes duplicates within the batch and NOT EXISTS skips pairs already
@@ -56,10 +51,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 					"INSERT INTO public.\"ChatInvite\" " +
 					" (\"GroupUid\", \"ContactId\", \"OwnerUserId\" ) " +
 					" SELECT DISTINCT t.\"GroupUid\", t.\"ContactId\", t.\"OwnerUserId\" " +
-					" FROM :IdsTable AS t " +
+					" FROM unnest(:GroupUids, :ContactIds, :OwnerUserIds) AS t(\"GroupUid\", \"ContactId\", \"OwnerUserId\") " +
 					" WHERE NOT EXISTS (SELECT \"GroupUid\" FROM public.\"ChatInvite\" AS i " +
 					"  WHERE i.\"GroupUid\" = t.\"GroupUid\" AND i.\"ContactId\" = t.\"ContactId\" ) ", new {
-						IdsTable = idsTable,
+						GroupUids = request.Select (x => x.GroupUid).ToArray (),
+						ContactIds = request.Select (x => x.ContactId).ToArray (),
+						OwnerUserIds = request.Select (x => x.OwnerUserId).ToArray (),
 					});
 			}
 		}

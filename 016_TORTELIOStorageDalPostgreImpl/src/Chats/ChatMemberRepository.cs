@@ -73,7 +73,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             {
                 foreach (var item in items)
                 {
-                    db.Execute(@"DECLARE :Inserted  TABLE (""GroupUid"" NVARCHAR(255),""Jid"" VARCHAR(255)) INSERT INTO public.""ChatMembers"" (""GroupUid"",""Jid"",""UntilDate"",""CanSendMessages"",""CanSendNotification"",""UserId"",""Roles"",""State"",""IsAdmin"") OUTPUT ""INSERTED"".""GroupUid"", ""INSERTED"".""Jid"" INTO @Inserted  SELECT :GroupUid, :Jid, :UntilDate, :CanSendMessages, :CanSendNotification, :UserId, :Roles, :State, :IsAdmin WHERE NOT EXISTS(SELECT ""Id"" FROM public.""ChatMembers"" c  where c.""GroupUid""=:GroupUid  AND c.""Jid""=:Jid)  IF NOT EXISTS(SELECT * FROM :inserted) UPDATE  public.""ChatMembers""  SET  ""UntilDate"" = :UntilDate, ""CanSendMessages""= :CanSendMessages,""CanSendNotification""=:CanSendNotification, ""Roles""=:Roles,""State""=:State,""IsAdmin""=:IsAdmin WHERE ""GroupUid""=:GroupUid  AND ""Jid""=:Jid",
+                    db.Execute(@"UPDATE  public.""ChatMembers""  SET  ""UntilDate"" = :UntilDate, ""CanSendMessages""= :CanSendMessages,""CanSendNotification""=:CanSendNotification, ""Roles""=:Roles,""State""=:State,""IsAdmin""=:IsAdmin WHERE ""GroupUid""=:GroupUid  AND ""Jid""=:Jid; INSERT INTO public.""ChatMembers"" (""GroupUid"",""Jid"",""UntilDate"",""CanSendMessages"",""CanSendNotification"",""UserId"",""Roles"",""State"",""IsAdmin"") SELECT :GroupUid, :Jid, :UntilDate, :CanSendMessages, :CanSendNotification, :UserId, :Roles, :State, :IsAdmin WHERE NOT EXISTS(SELECT ""Id"" FROM public.""ChatMembers"" c  where c.""GroupUid""=:GroupUid  AND c.""Jid""=:Jid)",
                    new
                    {
                        item.GroupUid,
@@ -96,11 +96,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Null and empty jids are dropped and duplicates removed. An empty result matches no
             // rows, so nothing is updated.
-            var parameter = jids.Where(x => !string.IsNullOrEmpty(x)).Select(x => new { Id = x }).Distinct().ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
+            var parameter = jids.Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
             using (var db = GetConnection())
             {
                 db.Execute(
-                    @"UPDATE public.""ChatMembers""  SET ""UntilDate"" = :UntilDate WHERE ""GroupUid"" = :GroupUid AND ""Jid"" IN (SELECT ""Id"" FROM :TableIds)",
+                    @"UPDATE public.""ChatMembers""  SET ""UntilDate"" = :UntilDate WHERE ""GroupUid"" = :GroupUid AND ""Jid"" = ANY (:TableIds)",
                     new { GroupUid = groupUid, TableIds = parameter, UntilDate = untilDate }, commandTimeout: 300, commandType: CommandType.Text);
             }
         }
@@ -116,12 +116,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             // Same filtering as above for the group ids. The column list is substituted at {0} of
             // the query by the paging helper, and the order by name keeps pages stable between
             // calls.
-            var parameter = groupUid.Where(x => !string.IsNullOrEmpty(x)).Select(x => new { Id = x }).Distinct().ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
+            var parameter = groupUid.Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
             using (var db = GetConnection())
             {
                 return SqlHelper.ExecPaging<ChatMember>(paging,
                          @" cm.""Id"",cm.""GroupUid"",cm.""Jid"",cm.""Joined"" ,cm.""UntilDate"" ,cm.""IsEnabled"",cm.""IsAdmin"",cm.""CanSendMessages"",cm.""CanSendNotification"",cm.""UserId"",cm.""Roles"",cm.""State"",cu.""Name"" as Name,cu.""Login"" as Login,cu.""ContactId"" as ContactId,cu.""Type""",
-                     @"SELECT {0} FROM public.""ChatMembers"" AS cm  INNER JOIN public.""Users"" AS cu   ON cu.""Id""=cm.""UserId"" WHERE cm.""GroupUid"" IN (SELECT ""Id"" FROM @TableIds) ORDER BY cu.""Name"" ",
+                     @"SELECT {0} FROM public.""ChatMembers"" AS cm  INNER JOIN public.""Users"" AS cu   ON cu.""Id""=cm.""UserId"" WHERE cm.""GroupUid"" = ANY (@TableIds) ORDER BY cu.""Name"" ",
                     db, new { TableIds = parameter });
             }
         }
@@ -152,12 +152,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
         public IEnumerable<ChatMember> Get(string groupUid, List<string> jids)
         {
-            var query = SelectQuery + @" WHERE cm.""GroupUid""=:groupUid and cm.""Jid"" in (SELECT ""Id"" FROM :TableIds) ";
+            var query = SelectQuery + @" WHERE cm.""GroupUid""=:groupUid and cm.""Jid"" = ANY (:TableIds) ";
 
             // Jids are normalized here so they match the stored form. Unlike the other list
             // overloads, empty values are not filtered out and duplicates are not removed.
-            var parameter = jids.Select(x => new { Id = x.NormalizeJid() }).ToDataTable().
-             AsTableValuedParameter("public.\"ListOfStrings\"");
+            var parameter = jids.Select(x => x.NormalizeJid()).ToArray();
             using (var connection = GetConnection())
             {
                 // Buffered so that all rows are read before the connection is disposed.
@@ -186,12 +185,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             // No Distinct here; a repeated jid only repeats a value inside IN and changes nothing.
             var parameter = membersJid
                 .Where(x => !string.IsNullOrEmpty(x))
-                .Select(x => new { Id = x })
-                .ToDataTable()
-                .AsTableValuedParameter("public.\"ListOfStrings\"");
+                .ToArray();
             using (var db = GetConnection())
             {
-                db.Execute(@"DELETE FROM public.""ChatMembers""  WHERE ""GroupUid""=:groupUid and ""Jid"" IN (SELECT Id FROM :keysTable) ", new { groupUid, keysTable = parameter }, commandTimeout: 300, commandType: CommandType.Text);
+                db.Execute(@"DELETE FROM public.""ChatMembers""  WHERE ""GroupUid""=:groupUid and ""Jid"" = ANY (:keysTable) ", new { groupUid, keysTable = parameter }, commandTimeout: 300, commandType: CommandType.Text);
             }
         }
         public void Delete(string groupUid)
@@ -246,10 +243,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             foreach (var group in items.GroupBy(x => new { x.GroupUid, x.IsAdmin }).Select(x => new { attr = x.Key, jids = x.Select(c => c.MembersJid) }))
             {
 
-                var parameter = group.jids.Where(x => !string.IsNullOrEmpty(x)).Select(x => new { Id = x }).ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
+                var parameter = group.jids.Where(x => !string.IsNullOrEmpty(x)).ToArray();
                 using (var db = GetConnection())
                 {
-                    db.Execute(@"UPDATE cm SET ""isAdmin""=:isAdmin FROM public.""ChatMembers"" AS cm   WHERE  ""GroupUid"" = :groupUid AND cm.""Jid"" IN (SELECT ""Id"" FROM :keysTable )", new { keysTable = parameter, group.attr.GroupUid, group.attr.IsAdmin }, commandTimeout: 300, commandType: CommandType.Text);
+                    db.Execute(@"UPDATE public.""ChatMembers"" AS cm SET ""IsAdmin""=:isAdmin WHERE  ""GroupUid"" = :groupUid AND cm.""Jid"" = ANY (:keysTable)", new { keysTable = parameter, group.attr.GroupUid, group.attr.IsAdmin }, commandTimeout: 300, commandType: CommandType.Text);
                 }
             }
         }
@@ -258,7 +255,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             using (var db = GetConnection())
             {
-                db.Execute(@"UPDATE cm SET ""State""=:State FROM public.""ChatMembers"" AS cm  WHERE  ""GroupUid"" = :GroupUid AND cm.""Jid"" =:Jid ", new { member.GroupUid, member.Jid, State = (int)state }, commandTimeout: 300, commandType: CommandType.Text);
+                db.Execute(@"UPDATE public.""ChatMembers"" AS cm SET ""State""=:State WHERE  ""GroupUid"" = :GroupUid AND cm.""Jid"" =:Jid ", new { member.GroupUid, member.Jid, State = (int)state }, commandTimeout: 300, commandType: CommandType.Text);
             }
         }
 
@@ -268,7 +265,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             {
                 // A null value in the request keeps the stored value of that field, so callers can
                 // change one permission alone.
-                db.Execute(@"UPDATE cm SET ""CanSendMessages""= ISNULL(:CanSendMessages,""CanSendMessages""),   ""CanSendNotification""= ISNULL(:CanSendNotification, ""CanSendNotification"") FROM public.""ChatMembers"" AS cm   WHERE ""GroupUid"" = :GroupUid AND cm.""Jid"" = :Jid", new { request.CanSendMessages, request.CanSendNotification, Jid = request.UserJid, request.GroupUid }, commandTimeout: 300, commandType: CommandType.Text);
+                db.Execute(@"UPDATE public.""ChatMembers"" AS cm SET ""CanSendMessages""= COALESCE(:CanSendMessages,""CanSendMessages""),   ""CanSendNotification""= COALESCE(:CanSendNotification, ""CanSendNotification"") WHERE ""GroupUid"" = :GroupUid AND cm.""Jid"" = :Jid", new { request.CanSendMessages, request.CanSendNotification, Jid = request.UserJid, request.GroupUid }, commandTimeout: 300, commandType: CommandType.Text);
             }
         }
     }

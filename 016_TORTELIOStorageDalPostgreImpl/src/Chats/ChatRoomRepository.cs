@@ -39,10 +39,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         private readonly object _obj = new object();
         private readonly List<string> _callTypes = new List<string>()
         {
-            ChatRoomInfoTypesEnum.call.ToString(),
-            ChatRoomInfoTypesEnum.groupcall.ToString(),
-            ChatRoomInfoTypesEnum.videocall.ToString(),
-            ChatRoomInfoTypesEnum.videogroupcall.ToString()
+            ChatRoomInfoTypesEnum.Call.ToString(),
+            ChatRoomInfoTypesEnum.GroupCall.ToString(),
+            ChatRoomInfoTypesEnum.VideoCall.ToString(),
+            ChatRoomInfoTypesEnum.VideoGroupCall.ToString()
         };
 
 
@@ -210,9 +210,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Empty uids and duplicates are dropped before building the table parameter. If the
             // list ends up empty, no rooms match.
-            SqlMapper.ICustomQueryParameter groupUids = groupUid.Where(x => !string.IsNullOrEmpty(x)).Distinct().Select(x => new { Id = x }).ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
+            var groupUids = groupUid.Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
             var sql = "SELECT " + SelectQuery +
-                " WHERE cm.\"GroupUid\" IN (SELECT \"Id\" FROM :TableIds) ";
+                " WHERE cm.\"GroupUid\" = ANY (:TableIds) ";
             using (var con = GetConnection())
             {
                 return con.Query<ChatRoomInfo>(sql,
@@ -275,12 +275,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Despite the variable name, these are owner Jids. Blank and duplicate values are
             // removed first.
-            SqlMapper.ICustomQueryParameter groupUids = jid
+            var groupUids = jid
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Distinct()
-                .Select(x => new { Id = x })
-                .ToDataTable()
-                .AsTableValuedParameter("public.\"ListOfStrings\"");
+                .ToArray();
             // The joins start from Contacts but give the same columns and rows as SelectQuery,
             // restricted to the owners listed and a single room type.
             var sql = $"cm.\"Id\" ,cm.\"GroupUid\" ,cm.\"Type\" ,cm.\"Title\" ,cm.\"Description\" ,cm.\"Photo\" ,cm.\"InviteLink\"" +
@@ -291,7 +289,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                       $" INNER JOIN  public.\"Chats\" AS cm  " +
                       $" ON cu.\"Id\"=cm.\"OwnerId\" " +
 
-                      $" WHERE cu.\"Jid\" ANY (:TableIds) " +
+                      $" WHERE cu.\"Jid\" = ANY (:TableIds) " +
                       $" AND cm.\"Type\" = :Type";
 
             using (var con = GetConnection())

@@ -20,27 +20,24 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
         public void Save (List<ChatUserRecommendation> items)
         {
-            // The insert runs first and records the new ids in :tableOut, so the update after it
-            // skips rows that were just inserted and only touches pairs that already existed.
-            const string query = @" Declare :tableOut table(Id bigint); INSERT INTO public.""ChatUserRecommendations""
+            // The update and the insert see the rows as they were before the statement, so the
+            // update only touches pairs that already existed and skips rows just inserted.
+            const string query = @" WITH t AS (SELECT * FROM unnest(:OwnerIds, :Names, :ContactIds, :Enables, :UserIds, :Types) AS x(""OwnerId"",""Name"",""ContactId"",""Enable"",""UserId"",""Type"")),
+  upd AS (UPDATE public.""ChatUserRecommendations"" AS cur SET ""Name""=t.""Name"",""Enable""=t.""Enable"",""UserId""=t.""UserId"",""Type""=t.""Type""
+  FROM t WHERE t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId"" AND cur.""Enable"" <> false)
+  INSERT INTO public.""ChatUserRecommendations""
   (""OwnerId"",""Name"",""ContactId"",""Enable"",""UserId"",""Type"")
-  OUTPUT inserted.""Id"" INTO :tableOut
   SELECT t.""OwnerId"",t.""Name"",t.""ContactId"",t.""Enable"",t.""UserId"",t.""Type""
-   FROM :table t
+   FROM t
   WHERE NOT EXISTS
    (SELECT ""Id"" FROM public.""ChatUserRecommendations"" cur
-    WHERE t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId"")
-
-  UPDATE public.""ChatUserRecommendations"" SET ""Name""=t.""Name"",""Enable""=t.""Enable"",""UserId""=t.""UserId"",""Type""=t.""Type""
-  FROM public.""ChatUserRecommendations"" cur
-    JOIN :table t ON t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId""
-  WHERE cur.Id NOT IN(SELECT Id FROM :tableOut) AND cur.""Enable"" <> 0";
+    WHERE t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId"")";
 
             using (var conn = GetConnection()) {
                 var param = new DynamicParameters ();
-                // Rows whose UserId equals OwnerId are dropped before the table parameter is
+                // Rows whose UserId equals OwnerId are dropped before the array parameters are
                 // built, so an owner is never saved as a recommendation to themselves.
-                param.Add (":table", items
+                var rows = items
                     .Distinct ()
                     .Where (x => x.UserId != x.OwnerId)
                     .Select (x => new ChatUserRecommendationData {
@@ -53,10 +50,13 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                         Type = x.RecommendationType
                     })
                     .Distinct ()
-                    .ToList ().ToDataTable ().AsTableValuedParameter ("public.\"ChatUserRecommendationType\""));
-                // The row shape of ChatUserRecommendationData has to match the columns of the
-                // ChatUserRecommendationType table type, because the whole list goes to the query
-                // as one table parameter.
+                    .ToList ();
+                param.Add ("OwnerIds", rows.Select (x => x.OwnerId).ToArray ());
+                param.Add ("Names", rows.Select (x => x.Name).ToArray ());
+                param.Add ("ContactIds", rows.Select (x => x.ContactId).ToArray ());
+                param.Add ("Enables", rows.Select (x => x.Enable).ToArray ());
+                param.Add ("UserIds", rows.Select (x => x.UserId).ToArray ());
+                param.Add ("Types", rows.Select (x => x.Type).ToArray ());
                 conn.Execute (query, param, commandType: CommandType.Text);
             }
         }
@@ -69,10 +69,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 return null;
             }
 
-            var connectionIds = contactIds
-                .Select (x => new {
-                    Id = x
-                }).ToDataTable ().AsTableValuedParameter ("public.\"BigintIdsTable\"");
+            var connectionIds = contactIds.ToArray ();
 
             var storageQuery = @"SELECT cur.""Id"",cur.""OwnerId"",cur.""ContactId"",cur.""Name"",cur.""Enable"",
                 cur.""Type"" as RecommendationType
@@ -82,7 +79,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     JOIN public.""Contacts"" c
                     ON c.""Id""=cur.""ContactId""
                     where cur.""OwnerId""=:OwnerId and cur.""Enable""=true
-                    and cur.""ContactId"" IN (SELECT ""Id"" FROM :IdsTable)";
+                    and cur.""ContactId"" = ANY (:IdsTable)";
 
             using var conn = GetConnection ();
 
@@ -102,13 +99,13 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 @"cur.""Id"",cur.""OwnerId"",cur.""ContactId"",cur.""Name"",cur.""Enable"",
                 cur.""Type"" as RecommendationType
                 ,cur.""UserId"",
-                cur.""Timestamp"", c.""Jid"", c.""Type"", IsNull(u.""Type"", 0) UserType, 
+                cur.""Timestamp"", c.""Jid"", c.""Type"", COALESCE(u.""Type"", 0) UserType, 
                 c.""Email"", c.""PhoneNumber"", c.""BirthDate"" ",
                 @"SELECT {0} FROM public.""ChatUserRecommendations"" cur
                 JOIN public.""Contacts"" c
                 ON c.""Id""=cur.""ContactId""
                 LEFT JOIN public.""Users"" u ON u.""ContactId"" = c.""Id""
-                where cur.""OwnerId""=:ownerId and cur.""Enable""=1 
+                where cur.""OwnerId""=:ownerId and cur.""Enable""=true 
                  order by 
                  case when ascii(cur.""Name"") between ascii('А') 
                   and ascii('я') then ascii(cur.""Name"") 
@@ -127,8 +124,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         /// </summary>
         public List<ChatUserRecommendation> GetByContacts (List<long> contactIds)
         {
-            var connectionIds = contactIds
-            .Select (x => new { Id = x }).ToDataTable ().AsTableValuedParameter ("public.\"BigintIdsTable\"");
+            var connectionIds = contactIds.ToArray ();
 
             var storageQuery = @"SELECT cur.""Id"",cur.""OwnerId"",cur.""ContactId"",cur.""Name"",cur.""Enable"",
                 cur.""Type"" as RecommendationType,
@@ -137,8 +133,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     FROM public.""ChatUserRecommendations"" cur
                     JOIN public.""Contacts"" c
                     ON c.""Id""=cur.""ContactId""
-                    where cur.""ContactId"" IN (SELECT ""Id"" FROM :IdsTable)
-                    AND cur.""Enable""=1 order by 
+                    where cur.""ContactId"" = ANY (:IdsTable)
+                    AND cur.""Enable""=true order by 
                  case when ascii(cur.""Name"") between ascii('А') 
                   and ascii('я') then ascii(cur.""Name"") 
                   else ascii(cur.""Name"")+1000 end";
@@ -153,7 +149,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Only enabled rows are renamed, so rows that were switched off keep the name they
             // had.
-            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Name"" = :Name where ""UserId"" = :UserId AND ""Enable"" = 1 ";
+            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Name"" = :Name where ""UserId"" = :UserId AND ""Enable"" = true ";
 
             using var conn = GetConnection();
             conn.Execute(query, new
@@ -173,12 +169,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         /// </summary>
         public void SwitchOff(long ownerId, IEnumerable<long> contactIds)
         {
-            var connectionIds = contactIds
-                .Select (x => new { Id = x })
-                .ToDataTable ().AsTableValuedParameter ("public.\"BigintIdsTable\"");
+            var connectionIds = contactIds.ToArray ();
 
-            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Enable""=0 
-  WHERE ""OwnerId""=:OwnerId AND ""ContactId"" in( SELECT ""Id"" FROM :IdsTable )";
+            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Enable""=false 
+  WHERE ""OwnerId""=:OwnerId AND ""ContactId"" = ANY (:IdsTable)";
 
             using var conn = GetConnection();
             conn.Query(query, new { IdsTable = connectionIds, OwnerId = ownerId }, 
@@ -190,12 +184,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         /// </summary>
         public void SwitchOff (IEnumerable<long> contactIds)
         {
-            var connectionIds = contactIds
-                .Select(x => new { Id = x })
-                .ToDataTable().AsTableValuedParameter("public.\"BigintIdsTable\"");
+            var connectionIds = contactIds.ToArray();
 
-            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Enable"" = 0 
- WHERE ""ContactId""  IN ( SELECT ""Id"" FROM :IdsTable ) ";
+            const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Enable"" = false 
+ WHERE ""ContactId"" = ANY (:IdsTable) ";
 
             using var conn = GetConnection();
             conn.Query (query, new { IdsTable = connectionIds },
@@ -207,14 +199,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         /// </summary>
         public void SwitchOffByUser(long ownerId, IEnumerable<long> userIds)
         {
-            var connectionIds = userIds
-                .Select(x => new { Id = x })
-                .ToDataTable().AsTableValuedParameter("public.\"BigintIdsTable\"");
+            var connectionIds = userIds.ToArray();
 
-            // The Enable column is compared with both 1 and true in this file, so it has to accept
-            // either literal.
             const string query = @"UPDATE public.""ChatUserRecommendations"" SET ""Enable""=false 
-  WHERE ""OwnerId""=:OwnerId AND ""UserId"" in( SELECT ""Id"" FROM :IdsTable )";
+  WHERE ""OwnerId""=:OwnerId AND ""UserId"" = ANY (:IdsTable)";
 
             using var conn = GetConnection();
             conn.Query(query, new { IdsTable = connectionIds, OwnerId = ownerId },

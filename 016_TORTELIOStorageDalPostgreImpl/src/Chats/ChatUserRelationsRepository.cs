@@ -24,9 +24,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
         /// <summary>
         /// Upserts a batch of relations keyed by the pair (OwnerId, ContactId): rows whose pair is
-        /// new are inserted, rows whose pair already exists are updated. Ids returned by the insert
-        /// are excluded from the update, so a freshly inserted row is never updated again in the
-        /// same call.
+        /// new are inserted, rows whose pair already exists are updated. The update sees the rows
+        /// as they were before the statement, so a freshly inserted row is never updated again in
+        /// the same call.
         /// </summary>
         public void Save(List<ChatUserRelation> items)
         {
@@ -34,27 +34,23 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             // null, so a null Json in an item keeps the existing Json. Every other column, HoldTo
             // included, is overwritten, even with null.
             var sql = $"" +
-                $@" Declare @tableOut table(Id bigint);" +
+                $@" WITH t AS (SELECT * FROM unnest(@OwnerIds, @Names, @ContactIds, @Enables, @States, @UserIds, @Jsons, @HoldTos) AS x(""OwnerId"",""Name"",""ContactId"",""Enable"",""State"",""UserId"",""Json"",""HoldTo""))," +
+                $" upd AS (UPDATE public.\"ChatUserRelations\" AS cur" +
+                $@" SET""Name""=t.""Name"" ,""Enable""=t.""Enable"" ,""State""=t.""State"" ,""UserId""=t.""UserId"" ,""Json"" = COALESCE(t.""Json"", cur.""Json"") ,""HoldTo""=t.""HoldTo""" +
+                $@" FROM t WHERE t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId"")" +
                 $@" INSERT INTO public.""ChatUserRelations"" (""OwnerId"",""Name"",""ContactId"",""Enable"" ,""State"" ,""UserId"",""Json"", ""HoldTo"")" +
-                $" RETURNING \"Id\"" +
-                $@" INTO @tableOut" +
                 $@" SELECT t.""OwnerId"",t.""Name"",t.""ContactId"",t.""Enable"" ,t.""State"",t.""UserId"" ,t.""Json"",t.""HoldTo""" +
-                $@" FROM @table t where not exists (SELECT ""Id"" FROMpublic.""ChatUserRelations"" cur " +
-                $@"   where t.""OwnerId"" = cur.""OwnerId"" AND t.""ContactId""= cur.""ContactId"") " +
-                $@"" +
-                $" UPDATE public.\"ChatUserRelations\"" +
-                $@" SET""Name""=t.""Name"" ,""Enable""=t.""Enable"" ,""State""=t.""State"" ,""UserId""=t.""UserId"" ,""Json"" = ISNULL(t.""Json"", cur.""Json"") ,""HoldTo""=t.""HoldTo""" +
-                $@" FROM public.""ChatUserRelations""" +
-                $@" cur JOIN @table t ON t.""OwnerId"" =cur.""OwnerId"" AND t.""ContactId""=cur.""ContactId"" where cur.Id not IN(SELECT Id FROM @tableOut)";
+                $@" FROM t where not exists (SELECT ""Id"" FROM public.""ChatUserRelations"" cur " +
+                $@"   where t.""OwnerId"" = cur.""OwnerId"" AND t.""ContactId""= cur.""ContactId"") ";
 
             using IDbConnection connection = GetConnection();
 
             var parameters = new DynamicParameters();
 
             // Distinct uses ChatUserRelationData equality, which compares only OwnerId and
-            // ContactId, so when two items share a pair only one reaches the table-valued
-            // parameter. The incoming Id is copied, but matching is done on the pair, not on Id.
-            parameters.Add("@table", items.Select(x => new ChatUserRelationData()
+            // ContactId, so when two items share a pair only one reaches the array parameters. The
+            // incoming Id is copied, but matching is done on the pair, not on Id.
+            var rows = items.Select(x => new ChatUserRelationData()
             {
                 Id = x.Id,
                 Name = x.Name,
@@ -66,7 +62,15 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 State = (int)x.State,
                 HoldTo = x.HoldTo
 
-            }).Distinct().ToList().ToDataTable("public.\"ChatUserRelationType\"").AsTableValuedParameter());
+            }).Distinct().ToList();
+            parameters.Add("OwnerIds", rows.Select(x => x.OwnerId).ToArray());
+            parameters.Add("Names", rows.Select(x => x.Name).ToArray());
+            parameters.Add("ContactIds", rows.Select(x => x.ContactId).ToArray());
+            parameters.Add("Enables", rows.Select(x => x.Enable).ToArray());
+            parameters.Add("States", rows.Select(x => x.State).ToArray());
+            parameters.Add("UserIds", rows.Select(x => x.UserId).ToArray());
+            parameters.Add("Jsons", rows.Select(x => x.Json).ToArray());
+            parameters.Add("HoldTos", rows.Select(x => x.HoldTo).ToArray());
             connection.Execute(sql, parameters, commandType: CommandType.Text);
         }
 

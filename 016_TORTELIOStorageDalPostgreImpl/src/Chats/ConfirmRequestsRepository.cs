@@ -112,7 +112,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             {
                 return connection.Query<NotApproved>(sql, new
                 {
-                    ResetPasword = ConfirmRequestKeyEnum.ResetPassword.ToString(),
+                    ResetPasword = ConfirmRequestKeyEnum.ResetPasword.ToString(),
                     UndoChangeEmail = ConfirmRequestKeyEnum.UndoChangeEmail.ToString(),
                 }, commandType: CommandType.Text);
             }

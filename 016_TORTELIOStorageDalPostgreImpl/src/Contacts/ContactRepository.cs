@@ -100,15 +100,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
         }
 
         /// <summary>
-        /// Duplicate phones are removed before they are sent as a table-valued parameter. Phones
+        /// Duplicate phones are removed before they are sent as an array parameter. Phones
         /// are compared as given, with no normalization here.
         /// </summary>
         public List<Contact> GetUsersByPhones(List<string> phones)
         {
-            var table = phones.Select(x => new {Id = x})
-                .Distinct()
-                .ToDataTable()
-                .AsTableValuedParameter(@"public.""ListOfStrings""");
+            var table = phones.Distinct().ToArray();
             using IDbConnection dbConnection = GetConnection();
             var p = new DynamicParameters();
             p.Add("ids", table);
@@ -117,7 +114,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
             return dbConnection
                 .Query<Contact>(
                     SelectQuery+
-                    @" where c.""PhoneNumber"" IN (SELECT ""Id"" FROM ids) AND c.""State"" <> @deleted",
+                    @" where c.""PhoneNumber"" = ANY (@ids) AND c.""State"" <> @deleted",
                     p,
                     commandType: CommandType.Text)
                 .ToList();
@@ -241,7 +238,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
             if (request.CustomerIds.FastAny())
             {
                 var customerParam = string.Join(",", request.CustomerIds);
-                var  ass                 = $"(SELECT DISTINCT uar.\"UserId\" FROM public.\"UserAccessRights\" AS  uar  WHERE uar.\"EntityId\" IN ({customerParam}) AND uar.\"EntityType\"={(int)ObjectType.Catalog} AND  uar.\"Type\">{(int)AccessType.Read})";
+                var  ass                 = $"(SELECT DISTINCT uar.\"UserId\" FROM public.\"UserAccessRights\" AS  uar  WHERE uar.\"EntityId\" IN ({customerParam}) AND uar.\"EntityType\"={(int)EntityTypes.Customer} AND  uar.\"Type\">{(int)AccessType.Read})";
                 var cusRule              = $"{us}.\"Id\" IN {ass}";
                 var ownerCustomersJoines = $@"(u.""CustomerId"" IN ({customerParam}) OR {cusRule})";
                 // Ids are ORed with the customer rule only when IsConcut is set and Query is

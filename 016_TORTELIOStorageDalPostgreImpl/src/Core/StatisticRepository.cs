@@ -7,6 +7,7 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Core;
 using TORTELIO.Storage.Server.Dal.Core.Entites;
+using UserStatus = TORTELIO.Storage.Server.Contracts.Models.UserStatus;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
 {
@@ -156,7 +157,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
                     sortFieldQ = "Files";
                     break;
 
-                case UserActivitySort.Auths:
+                case UserActivitySort.Auth:
                     sortFieldQ = "Auths";
                     break;
 
@@ -251,7 +252,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
             var sortFieldQ = "m.\"UsedMemory\"";
             switch ( sortField )
             {
-                case UserMetricsSort.UserName:
+                case UserMetricsSort.User:
                     sortFieldQ = "u.\"Name\"";
                     break;
 

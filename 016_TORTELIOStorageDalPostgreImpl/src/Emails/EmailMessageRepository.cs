@@ -13,6 +13,7 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Emails;
 using TORTELIO.Storage.Server.Dal.Entities;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
 {

@@ -76,7 +76,7 @@ UPDATE public.""EventEmailInvite"" SET ""State"" = :state WHERE ""Uid"" = :uid A
 
 			using (var cnn = GetConnection ()) {
 				cnn.Execute (query, new {
-					state = (int)EventEmailInviteState.Outdated, uid, ownerId, beforeSequence
+					state = (int)InviteItemStatus.Outdated, uid, ownerId, beforeSequence
 				});
 			}
 		}

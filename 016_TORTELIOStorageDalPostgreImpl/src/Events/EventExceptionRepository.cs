@@ -6,6 +6,7 @@ using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Events;
+using EventException = TORTELIO.Storage.Server.Dal.Events.EventException;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 {

@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 {
@@ -150,7 +151,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
                 string query =
                     $"SELECT entity.\"AuthorId\",entity.\"Color\",entity.\"Size\",entity.\"SourceParentId\", entity.\"Id\" ,entity.\"Name\" ,entity.\"Description\" ,entity.\"ParentId\" ,entity.\"Order\" ,entity.\"Type\" ,entity.\"CustomerId\" ,entity.\"SendNotification\" ,entity.\"IconId\" ,entity.\"OwnerId\",entity.\"PatternId\",entity.\"Timestamp\",entity.\"IsDeleted\", entity.\"Hash\", entity.\"HasRights\"  FROM public.\"DocumentDirectories\" AS entity   {where}";
-                return db.Query<DocumentDirectory>(query, null, true).ToList();
+                return db.Query<DocumentDirectory>(query, null, buffered: true).ToList();
             }
         }
 
@@ -180,7 +181,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             {
                 var param = new DynamicParameters();
                 const string query = "SELECT \"Id\" ,\"Name\" ,\"Description\" ,\"ParentId\" ,\"Order\" ,\"Type\"  ,\"IconId\"  FROM public.\"DirectoryPatterns\" AS entity  ORDER By \"Order\" asc";
-                return db.Query<DocumentDirectory>(query, param, true).ToList();
+                return db.Query<DocumentDirectory>(query, param, buffered: true).ToList();
             }
         }
 
@@ -199,7 +200,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 param.Add(":type", (int)EntityTypes.Directory);
                 param.Add(":userId", user.Id);
 
-                return db.Query<long>(subQuery, param, true).ToList();
+                return db.Query<long>(subQuery, param, buffered: true).ToList();
             }
         }
 
@@ -268,7 +269,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 param.Add("@userId", user.Id);
                 param.Add("@type", (int)EntityTypes.Directory);
                 const string query = "SELECT \"Id\" FROM public.\"DocumentDirectories\" entity   WHERE entity.\"OwnerId\"=:userId AND (entity.\"HasRights\"=true OR entity.\"HasShare\"=True)";
-                return db.Query<long>(query, param, true).ToList();
+                return db.Query<long>(query, param, buffered: true).ToList();
             }
         }
 
@@ -431,7 +432,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
                 var query2 = string.Format(query, where, conditions);
 
-                return db.Query<DocumentDirectory>(query2, param, true).ToList();
+                return db.Query<DocumentDirectory>(query2, param, buffered: true).ToList();
             }
         }
 
@@ -453,7 +454,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
                 string query =
                     $"SELECT entity.\"AuthorId\",entity.\"Color\",entity.\"Size\",entity.\"SourceParentId\", entity.\"Id\" ,entity.\"Name\" ,entity.\"Description\" ,entity.\"ParentId\" ,entity.\"Order\" ,entity.\"Type\" ,entity.\"CustomerId\" ,entity.\"SendNotification\" ,entity.\"IconId\" ,entity.\"OwnerId\",entity.\"PatternId\",entity.\"Timestamp\",entity.\"IsDeleted\", entity.\"Hash\", entity.\"HasRights\"  FROM public.\"DocumentDirectories\" AS entity  {where} ORDER By \"Order\" asc";
-                return db.Query<DocumentDirectory>(query, param, true).ToList();
+                return db.Query<DocumentDirectory>(query, param, buffered: true).ToList();
             }
         }
 
@@ -472,7 +473,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 string query =
                     $"SELECT entity.\"AuthorId\",entity.\"Color\",entity.\"Size\",entity.\"SourceParentId\", entity.\"Id\" ,entity.\"Name\" ,entity.\"Description\" ,entity.\"ParentId\" ,entity.\"Order\" ,entity.\"Type\" ,entity.\"CustomerId\" ,entity.\"SendNotification\" ,entity.\"IconId\" ,entity.\"OwnerId\",entity.\"PatternId\",entity.\"Timestamp\",entity.\"IsDeleted\", entity.\"Hash\", entity.\"HasRights\"  FROM public.\"DocumentDirectories\" AS entity  {where}";
 
-                return db.Query<DocumentDirectory>(query, param, true).ToList();
+                return db.Query<DocumentDirectory>(query, param, buffered: true).ToList();
             }
         }
 
@@ -494,7 +495,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
                 string query =
                     $"SELECT entity.\"AuthorId\",entity.\"Color\",entity.\"Size\",entity.\"SourceParentId\", entity.\"Id\" ,entity.\"Name\" ,entity.\"Description\" ,entity.\"ParentId\" ,entity.\"Order\" ,entity.\"Type\" ,entity.\"CustomerId\" ,entity.\"SendNotification\" ,entity.\"IconId\" ,entity.\"OwnerId\",entity.\"PatternId\",entity.\"Timestamp\",entity.\"IsDeleted\", entity.\"Hash\", entity.\"HasRights\"  FROM public.\"DocumentDirectories\" AS entity  {where}";
-                return db.Query<DocumentDirectory>(query, param, true).ToList();
+                return db.Query<DocumentDirectory>(query, param, buffered: true).ToList();
             }
         }
 
@@ -512,7 +513,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 param.Add(":hash", hash);
                 const string query =
                     "SELECT \"Id\" FROM public.\"DocumentDirectories\" AS entity   WHERE entity.\"Hash\"=:hash LIMIT 1";
-                return db.Query<long?>(query, param, true).FirstOrDefault() != null;
+                return db.Query<long?>(query, param, buffered: true).FirstOrDefault() != null;
             }
         }
 
@@ -535,7 +536,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 var param = new DynamicParameters();
                 param.Add(":hash", hash);
                 param.Add(":ownerId", ownerId);
-                return db.Query<DocumentDirectory>(query, param, true).FirstOrDefault();
+                return db.Query<DocumentDirectory>(query, param, buffered: true).FirstOrDefault();
             }
         }
 
@@ -655,7 +656,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 string conditions = SqlHelper.GetWhere(wheres, " AND ");
                 string query2 = string.Format(query, where, conditions);
 
-                return db.Query<DocumentDirectory>(query2, param, true).ToList();
+                return db.Query<DocumentDirectory>(query2, param, buffered: true).ToList();
             }
         }
 

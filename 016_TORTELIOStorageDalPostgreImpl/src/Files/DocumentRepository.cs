@@ -11,6 +11,7 @@ using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 {
@@ -163,7 +164,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             using (var db = GetConnection())
             {
                 return db.Query<DocumentInfo>(sql,
-                    new { userId = (long)userId, type = (int)DocumentType.File },
+                    new { userId = (long)userId, type = (int)EntityTypes.File },
                     commandType: CommandType.Text).ToList();
             }
 
@@ -290,7 +291,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
 
             var whereParams = new DynamicParameters();
-            whereParams.Add(":type", (int)DocumentType.File);
+            whereParams.Add(":type", (int)EntityTypes.File);
             // userId may be null when the request has no user; the favourite and read joins then
             // match nothing.
             whereParams.Add(":userId", request?.User?.Id);
@@ -308,7 +309,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 {
                     case DirectoryType.Draft:
                         {
-                            whereParams.Add("DocumentType", (int)DocumentType.File);
+                            whereParams.Add("DocumentType", (int)EntityTypes.File);
                             whereOr.Add("entity.\"Id\" IN (SELECT uf.\"EntityId\" FROM public.\"UserFavorites\" AS uf " +
                             @" WHERE uf.""UserId""=:userId AND uf.""Type""=:DocumentType)");
                             break;
@@ -326,7 +327,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                         }
                     case DirectoryType.Recent:
                         {
-                            whereParams.Add("DocumentType", (int)DocumentType.File);
+                            whereParams.Add("DocumentType", (int)EntityTypes.File);
                             whereOr.Add("entity.\"Id\" IN (SELECT DISTINCT uf.\"EntityId\" FROM public.\"UserReads\" AS uf " +
                            @" WHERE uf.""UserId""=:userId AND uf.""Type""=:DocumentType)");
 

@@ -1,8 +1,6 @@
 using Dapper;
 using TORTELIO.Storage.Server.Dal;
-using TORTELIO.Storage.Server.Dal.Agents;
 using TORTELIO.Storage.Server.Dal.Groups;
-using TORTELIO.Storage.Server.Dal.Queues;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.Users;

@@ -4,7 +4,6 @@ using System.Linq;
 using Dapper;
 using Npgsql;
 using TORTELIO.Storage.Server.Dal;
-using TORTELIO.Storage.Server.Dal.Demo;
 using TORTELIO.Storage.Server.Dal.Licenses;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Licenses

@@ -3,6 +3,7 @@ using System.Data;
 using Dapper;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
+using UserTaskType = TORTELIO.Storage.Server.Contracts.Chat.Repositories.UserTaskType;
 using TORTELIO.Storage.Server.Dal;
 
 using System.Linq;

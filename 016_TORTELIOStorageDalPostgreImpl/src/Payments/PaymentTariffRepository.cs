@@ -56,7 +56,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Payments
             t.MaxCallUsers = 12;
             switch (periodType)
             {
-                case PeriodType.Monthly:
+                case PeriodType.Month:
                     // Monthly adds the discount rather than subtracting it: Price 100 with
                     // Discount 20 gives TotalPrice 120.
                     t.TotalPrice = t.Price + t.Price * t.Discount / 100f;
@@ -64,7 +64,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Payments
                 // Annual subtracts the discount, cuts the total to an integer, then turns Price
                 // into a monthly share: Price 1200 with Discount 10 gives TotalPrice 1080 and
                 // Price 90. Other period types keep their TotalPrice as it is.
-                case PeriodType.Annual:
+                case PeriodType.Year:
                     var totalPrice = (int)(t.Price - t.Price * t.Discount / 100f);
                     t.TotalPrice = totalPrice;
                     // Integer division drops the remainder: a total of 1000 gives 83.

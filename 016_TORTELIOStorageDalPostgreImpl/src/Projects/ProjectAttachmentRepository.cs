@@ -9,6 +9,8 @@ using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Dal.Projects;
+using ProjectAttachment = TORTELIO.Storage.Server.Contracts.Projects.ProjectAttachment;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
 {

@@ -6,6 +6,7 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Projects;
+using ProjectTaskActivity = TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskActivity;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
 {

@@ -6,6 +6,8 @@ using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Projects;
+using ProjectTaskAttribute = TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskAttribute;
+using ProjectTaskAttributeValue = TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskAttributeValue;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
 {

@@ -6,8 +6,9 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Entities;
-using TORTELIO.Storage.Server.Dal.Helpers;
 using TORTELIO.Storage.Server.Dal.Projects;
+using ProjectTask = TORTELIO.Storage.Server.Contracts.Projects.ProjectTask;
+using ProjectTaskLink = TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskLink;
 
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects

@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Dal.Reactions;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Reactions
 {

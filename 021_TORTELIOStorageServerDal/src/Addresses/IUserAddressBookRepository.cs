@@ -43,5 +43,8 @@ namespace TORTELIO.Storage.Server.Dal.Addresses
         Favorite = 1 << 2,
         Organization = 1 << 3,
         Other = 1 << 4,
+        Global = 1 << 5,
+        Sharing = 1 << 6,
+        Trash = 1 << 7,
     }
 }
