@@ -53,7 +53,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             using (var con = GetConnection())
             {
                 var item = con.QueryFirstOrDefault<SessionKeyItem>(
-                    @"SELECT ""Jid"", ""PublicKeyUUID"", ""SymKeyUUID"", ""SymKeyValue"", ""DateTime""  FROM public.""SessionKeyStorage""  WHERE  ""Jid"" = Jid AND ""PublicKeyUUID"" = :PublicKeyUUID AND ""DateTime"" > :ExpirationDate ORDER BY ""DateTime"" DESC LIMIT 1",
+                    @"SELECT ""Jid"", ""PublicKeyUUID"", ""SymKeyUUID"", ""SymKeyValue"", ""DateTime""  FROM public.""SessionKeyStorage""  WHERE  ""Jid"" = :Jid AND ""PublicKeyUUID"" = :PublicKeyUUID AND ""DateTime"" > :ExpirationDate ORDER BY ""DateTime"" DESC LIMIT 1",
                     new
                     {
                         Jid = jid,

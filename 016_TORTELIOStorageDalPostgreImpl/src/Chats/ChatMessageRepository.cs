@@ -28,7 +28,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
                 // The message row and its text are written in one database round trip. The new id
                 // is assigned to the given object, and that same instance is returned.
-                message.Id = db.ExecuteScalar<long>(@"DO $$ DECLARE id bigint;  BEGIN INSERT INTO public.""ChatMessages"" (""FromId"",  ""RoomId"",   ""Status"",   ""Date"",  ""IsEncrypt"",  ""Type"",""ExternalId"")  VALUES(:FromId,    :RoomId,     :Status,   :Date,   :IsEncrypt,   :Type,:ExternalId)  RETURNING ""Id"" INTO id;  INSERT INTO public.""ChatMessageContents"" (""ChatMessageId"", ""Text"") VALUES(:id, :text); select id; END $$;",
+                message.Id = db.ExecuteScalar<long>(@"WITH ins AS (INSERT INTO public.""ChatMessages"" (""FromId"",  ""RoomId"",   ""Status"",   ""Date"",  ""IsEncrypt"",  ""Type"",""ExternalId"")  VALUES(:FromId,    :RoomId,     :Status,   :Date,   :IsEncrypt,   :Type,:ExternalId)  RETURNING ""Id""), txt AS (INSERT INTO public.""ChatMessageContents"" (""ChatMessageId"", ""Text"") SELECT ""Id"", :Text FROM ins) SELECT ""Id"" FROM ins;",
                     new
                     {
 
@@ -53,7 +53,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             if (request.Ids.FastAny())
             {
                 // The ids are written into the SQL text itself rather than passed as parameters.
-                conditions.Add("cm.Id IN(" + string.Join(",", request.Ids) + ")");
+                conditions.Add("cm.\"Id\" IN(" + string.Join(",", request.Ids) + ")");
             }
             if (request.StartDate != null)
             {

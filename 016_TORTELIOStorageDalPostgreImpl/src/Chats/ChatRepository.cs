@@ -277,7 +277,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             ArgumentValidation.ThrowIfNullOrEmpty(login, nameof(login));
             using IDbConnection connection = GetConnection();
             {
-                string s = "SELECT CAST(  CASE WHEN EXISTS(SELECT * FROM public.\"ChatDevices\" AS d   INNER JOIN public.\"Users\" u  on u.\"Id\" = d.\"UserId\" where u.Login = :login and d.Enabled = true) THEN 1  ELSE 0  END  AS BIT)";
+                string s = "SELECT CAST(  CASE WHEN EXISTS(SELECT * FROM public.\"ChatDevices\" AS d   INNER JOIN public.\"Users\" u  on u.\"Id\" = d.\"UserId\" where u.\"Login\" = :login and d.\"Enabled\" = true) THEN 1  ELSE 0  END  AS BIT)";
                 return connection.Query<bool>(s, new { login }, commandType: CommandType.Text).SingleOrDefault();
             }
         }
@@ -286,7 +286,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             ArgumentValidation.ThrowIfNull(location, nameof(location));
             string s = "INSERT INTO public.\"ChatGeolocation\" (\"ContactId\", \"Latitide\", \"Longitude\", \"Address\", \"Timestamp\", \"LocationNotAllowed\") " +
                 $"VALUES ({location.ContactId}, {location.Latitide.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture)}, " +
-                location.Longitude.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture) + ", " + $"@Address, GETUTCDATE(), {(location.LocationNotAllowed ? 1 : 0)})";
+                location.Longitude.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture) + ", " + $"@Address, timezone('utc', now()), {(location.LocationNotAllowed ? "true" : "false")})";
 
             using IDbConnection connection = GetConnection();
             {
@@ -297,9 +297,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             ArgumentValidation.ThrowIfNull(contactsIds, nameof(contactsIds));
             string p = " SELECT \"Id\", \"ContactId\", \"Latitide\", \"Longitude\", \"Address\", \"LocationNotAllowed\"";
-            p += " FROM public.\"ChatGeolocation\" c(nolock)";
+            p += " FROM public.\"ChatGeolocation\" c";
             p = p + " where \"ContactId\" in (" + string.Join(",", contactsIds) + ") ";
-            p += " and Id = (select max(c2.id) FROM public.\"ChatGeolocation\" c2(nolock) where c2.\"ContactId\" =c.ContactId)";
+            p += " and \"Id\" = (select max(c2.\"Id\") FROM public.\"ChatGeolocation\" c2 where c2.\"ContactId\" =c.\"ContactId\")";
             using IDbConnection connection = GetConnection();
             {
                 var result = connection.Query<ChatUserGeolocation>(p, new { }, commandType: CommandType.Text).ToList();

@@ -109,10 +109,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             }
             using (var con = GetConnection())
             {
-                // The case-sensitive collation keeps links that differ only in letter case as
+                // The comparison is case-sensitive, so links that differ only in letter case stay
                 // different rooms.
                 var sql = "SELECT " + SelectQuery +
-                          " WHERE cm.\"InviteLink\" COLLATE Cyrillic_General_CS_AS = :InviteLink LIMIT(1) ";
+                          " WHERE cm.\"InviteLink\" = :InviteLink LIMIT(1) ";
                 return con.QueryFirstOrDefault<ChatRoomInfo>(sql, new { InviteLink = inviteLink });
             }
         }
@@ -309,9 +309,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // A null GroupType leaves types null and adds no type filter, so every room the user
             // belongs to is paged.
-            var types = request.GroupType?.Select(x => new { Id = x })?.ToArray();
+            var types = request.GroupType?.ToArray();
             var andType = request.GroupType.FastAny() ?
-                $" AND cm.\"Type\" ANY (:TableIds) " :
+                $" AND cm.\"Type\" = ANY (:TableIds) " :
                 string.Empty;
             using (var con = GetConnection())
             {
@@ -354,7 +354,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Blank Jids are removed. Duplicates are kept, which only repeats values in the ANY
             // list.
-            var jids = request.Jids.Where(x => !string.IsNullOrEmpty(x)).Select(x => new { Id = x }).ToArray();
+            var jids = request.Jids.Where(x => !string.IsNullOrEmpty(x)).ToArray();
             using (var con = GetConnection())
             {
                 // This returns call-type rooms, the same four types as _callTypes, that the
@@ -375,7 +375,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     $"INNER JOIN public.\"Chats\" b ON" +
                         $"a.\"GroupUid\" = b.\"GroupUid\"" +
                         $"WHERE a.\"Jid\" = @userJid" +
-                        $" AND a.\"GroupUid\" IN (SELECT c.\"GroupUid\" FROM public.\"ChatMembers\"  c WHERE c.\"Jid\" ANY (:tableIds))" +
+                        $" AND a.\"GroupUid\" IN (SELECT c.\"GroupUid\" FROM public.\"ChatMembers\"  c WHERE c.\"Jid\" = ANY (:tableIds))" +
                         " AND b.\"Type\" IN ('call', 'groupcall', 'videocall', 'videogroupcall') " +
                         " ORDER BY a.\"Joined\" DESC",
                     con, new
@@ -418,10 +418,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             // Duplicates are removed so each room is matched once. The timestamp comes from the
             // database clock in UTC, not from the application server.
-            var groupUidTable = groupUids.Distinct().Select(x => new { Id = x }).ToArray();
+            var groupUidTable = groupUids.Distinct().ToArray();
 
 
-            var sql = "UPDATE public.\"Chats\" SET \"LastActivityDate\" =timezone('utc', now()) WHERE \"GroupUid\" ANY (:table)";
+            var sql = "UPDATE public.\"Chats\" SET \"LastActivityDate\" =timezone('utc', now()) WHERE \"GroupUid\" = ANY (:table)";
             using (var con = GetConnection())
             {
                 con.Execute(sql, new { table = groupUidTable }, commandTimeout: 300, commandType: CommandType.Text);

@@ -75,9 +75,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.ClientApplications
                     ResetActual(connection, clientApplication.Device);
                 }
 
-                // The new id comes from the trailing SELECT in the same batch; Id is then written
-                // back onto the passed object.
-                var sql = "INSERT INTO public.\"ClientApplications\" (\"Device\", \"BundleIdentifier\", \"BundleVersion\", \"Description\", \"IpaFileId\", \"Status\", \"ReleaseDate\", \"UploadedAt\") VALUES (@device, @bundleIdentifier, @bundleVersion, @description, @ipaFileId, @status, @releaseDate, @uploadedAt); SELECT @@identity;";
+                // The new id comes from RETURNING; Id is then written back onto the passed object.
+                var sql = "INSERT INTO public.\"ClientApplications\" (\"Device\", \"BundleIdentifier\", \"BundleVersion\", \"Description\", \"IpaFileId\", \"Status\", \"ReleaseDate\", \"UploadedAt\") VALUES (@device, @bundleIdentifier, @bundleVersion, @description, @ipaFileId, @status, @releaseDate, @uploadedAt) RETURNING \"Id\";";
                 var clientApplicationId = connection.ExecuteScalar<int>(sql, new {
                     device = clientApplication.Device,
                     bundleIdentifier = clientApplication.BundleIdentifier,

@@ -419,23 +419,21 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
             using (IDbConnection dbConnection = GetConnection())
             {
                 dbConnection.Execute(
-                    @"UPDATE public.""Users"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from ;" + "DELETE rec " +
+                    @"UPDATE public.""Users"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from ;" + "DELETE " +
                     " FROM public.\"ChatUserRecommendations\" rec " + " " +
-                    $"WHERE \"ContactId\"= from AND EXISTS(SELECT \"Id\" FROM public.\"ChatUserRecommendations\" r " +
-                    $@" WHERE r.""ContactId"" = @id AND rec.""OwnerId"" = r.""OwnerId"")" +
+                    $"WHERE \"ContactId\"= @from AND EXISTS(SELECT \"Id\" FROM public.\"ChatUserRecommendations\" r " +
+                    $@" WHERE r.""ContactId"" = @id AND rec.""OwnerId"" = r.""OwnerId"");" +
                     @"  UPDATE public.""ChatUserRecommendations"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from; " +
                     @"  UPDATE public.""ChatContactPhones"" SET ""ChatContactId"" = @id WHERE ""ChatContactId"" = @from; " +
                     @"  UPDATE public.""ChatGeolocation"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from; " +
                     @" UPDATE public.""ChatUserRelations"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from; UPDATE public.""ChatContactEmails"" SET ""ChatContactId"" = @id WHERE ""ChatContactId"" = @from; " +
                     @" UPDATE public.""ChatContactLocations"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from; " +
-                    @" DECLARE @phone TABLE (""Phone"" NVARCHAR(25), ""Jid"" VARCHAR(255)); " +
-                    @" DELETE public.""Contacts""    OUTPUT " +
-                    " deleted.\"PhoneNumber\", deleted.\"Jid\" INTO @phone " +
-                    @" WHERE ""Id"" = @from   " +
-                    @" UPDATE public.""Contacts"" SET ""PhoneNumber"" = (SELECT TOP 1 ""Phone"" FROM @phone), " +
-                    @"""Jid"" = (SELECT TOP 1 ""Jid"" FROM @phone) " +
+                    @" WITH phone AS (DELETE FROM public.""Contacts"" " +
+                    @" WHERE ""Id"" = @from RETURNING ""PhoneNumber"", ""Jid"") " +
+                    @" UPDATE public.""Contacts"" SET ""PhoneNumber"" = (SELECT ""PhoneNumber"" FROM phone LIMIT 1), " +
+                    @"""Jid"" = (SELECT ""Jid"" FROM phone LIMIT 1) " +
                     @" WHERE ""Id"" = @id ",
-                    new {id, deleteId});
+                    new {id, from = deleteId});
             }
         }
         /// <summary>

@@ -33,7 +33,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
 
             using var connection = GetConnection();
 
-            var query = string.Format("SELECT TOP (30) \"Id\" ,\"LocalName\" ,\"Name\" ,\"Json\" ,\"Hash\" FROM public.\"Cities\" {0}", SqlHelper.GetWhere(Wheres, " AND "));
+            var query = string.Format("SELECT \"Id\" ,\"LocalName\" ,\"Name\" ,\"Json\" ,\"Hash\" FROM public.\"Cities\" {0} LIMIT 30", SqlHelper.GetWhere(Wheres, " AND "));
             // The like value gets a trailing percent sign, so the Name is matched by prefix and
             // case-insensitively; when like is empty no WHERE is added, and the parameter is sent
             // but unused.
@@ -47,7 +47,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
                 // Inserts the row only when no city with the same hash exists, then reads the Id
                 // of the row with that hash, so saving a name twice returns the first row's Id and
                 // leaves the stored Name and Json unchanged.
-                city.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""Cities""(""LocalName"",""Name"",""Json"",""Hash"")  (SELECT :LocalName, :Name,:Json,:Hash where not exists(select ""Id"" FROM ""Cities"" o  where o.Hash=:Hash)) SELECT ID FROM ""Cities"" o  where o.Hash=:Hash",
+                city.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""Cities""(""LocalName"",""Name"",""Json"",""Hash"")  (SELECT :LocalName, :Name,:Json,:Hash where not exists(select ""Id"" FROM ""Cities"" o  where o.""Hash""=:Hash)); SELECT ""Id"" FROM ""Cities"" o  where o.""Hash""=:Hash",
                     new { Name = city.Name, LocalName = city.LocalName, Hash = city.LocalName.ToLower().ComputeMd5String(), Json = city.Json },
                     commandTimeout: 300, commandType: CommandType.Text);
             }
@@ -61,7 +61,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
             {
                 // Same insert-if-absent pattern as for cities, keyed on the hash of the lowered
                 // LocalName.
-                country.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""Countries""(""LocalName"",""Name"",""Json"",""Hash"")  (SELECT :LocalName, :Name,:Json,:Hash where not exists(select ""Id"" FROM ""Countries"" o  where o.Hash=:Hash)) SELECT ID FROM ""Countries"" o  where o.Hash=:Hash ",
+                country.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""Countries""(""LocalName"",""Name"",""Json"",""Hash"")  (SELECT :LocalName, :Name,:Json,:Hash where not exists(select ""Id"" FROM ""Countries"" o  where o.""Hash""=:Hash)); SELECT ""Id"" FROM ""Countries"" o  where o.""Hash""=:Hash ",
                     new { Name = country.Name, LocalName = country.LocalName, Hash = country.LocalName.ToLower().ComputeMd5String(), Json = country.Json },
                     commandTimeout: 300, commandType: CommandType.Text);
             }
@@ -81,7 +81,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
 
                 // Returns the Id of the existing row when a place with this hash is already
                 // stored, and the new row's Id otherwise.
-                geo.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""GeoNames""(""Name"",""Hash"",""CountryId"",""CityId"",""Latitude"",""Longitude"",""Json"")  (SELECT @Name,@Hash,@CountryId,@CityId,@Latitude,@Longitude,@Json where not exists(select ""Id"" FROM ""GeoNames"" o  where o.Hash=@Hash)) SELECT ID FROM ""GeoNames"" o  where o.Hash=@Hash ",
+                geo.Id = connection.ExecuteScalar<long>(@"INSERT INTO ""GeoNames""(""Name"",""Hash"",""CountryId"",""CityId"",""Latitude"",""Longitude"",""Json"")  (SELECT @Name,@Hash,@CountryId,@CityId,@Latitude,@Longitude,@Json where not exists(select ""Id"" FROM ""GeoNames"" o  where o.""Hash""=@Hash)); SELECT ""Id"" FROM ""GeoNames"" o  where o.""Hash""=@Hash ",
                     new
                     {
                         Name = geo.Name,
@@ -109,7 +109,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
             {
                 // Inner joins to both Countries and Cities mean a place saved without a city is
                 // not found here.
-                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co (nolock) ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c (nolock) ON c.""Id""=g.""CityId"" where g.Hash=:hash",
+                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c ON c.""Id""=g.""CityId"" where g.""Hash""=:hash",
                     new { hash = name.ToLowerInvariant().ComputeMd5String() }, commandTimeout: 300, commandType: CommandType.Text).ToList();
                 foreach (var d in data)
                     geo.Add(new GeoName
@@ -152,7 +152,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
             using (var connection = GetConnection())
             {
                 // Inner joins leave out places whose city or country row is missing.
-                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co (nolock) ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c (nolock) ON c.""Id""=g.""CityId""",
+                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c ON c.""Id""=g.""CityId""",
                     commandTimeout: 300, commandType: CommandType.Text).ToList();
                 foreach (var d in data)
                     geo.Add(new GeoName

@@ -112,9 +112,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Notifications
             // Takes up to count scheduled notifications, marks them Arrived on the notification
             // and on its user links, then returns the rows it claimed with one row per linked
             // user.
-            var sql = @"Declare :ids table(id bigint); " +
-                $"INSERT INTO :ids SELECT TOP({count})n.\"Id\" " +
-                " FROM public.\"Notifications\" n   INNER JOIN public.\"NotificationUsers\" AS nu  ON nu.\"NotificationId\"=n.\"Id\" WHERE n.\"State\" = :State Order by n.id asc;  UPDATE \"Notifications\" SET \"State\" =:NextState WHERE \"Id\" IN(SELECT Id from :ids); UPDATE \"NotificationUsers\" SET \"State\" =:NextState WHERE \"NotificationId\" IN(SELECT Id from :ids);SELECT  n.\"Id\" ,n.\"Title\" ,n.\"Text\" ,n.\"Message\" ,n.\"Type\" ,n.\"StartDate\" ,n.\"EndDate\"  ,n.\"CustomerId\" ,nu.\"State\" ,nu.\"UserId\" ,n.\"Timestamp\"   FROM public.\"Notifications\" n    INNER JOIN public.\"NotificationUsers\" AS nu  ON nu.\"NotificationId\"=n.\"Id\"  WHERE n.\"Id\" IN(SELECT Id from :ids)";
+            var sql = @"WITH ids AS (" +
+                "SELECT n.\"Id\" " +
+                $" FROM public.\"Notifications\" n   INNER JOIN public.\"NotificationUsers\" AS nu  ON nu.\"NotificationId\"=n.\"Id\" WHERE n.\"State\" = :State Order by n.\"Id\" asc LIMIT {count}), un AS (UPDATE \"Notifications\" SET \"State\" =:NextState WHERE \"Id\" IN(SELECT \"Id\" from ids)), uu AS (UPDATE \"NotificationUsers\" SET \"State\" =:NextState WHERE \"NotificationId\" IN(SELECT \"Id\" from ids)) SELECT  n.\"Id\" ,n.\"Title\" ,n.\"Text\" ,n.\"Message\" ,n.\"Type\" ,n.\"StartDate\" ,n.\"EndDate\"  ,n.\"CustomerId\" ,:NextState AS \"State\" ,nu.\"UserId\" ,n.\"Timestamp\"   FROM public.\"Notifications\" n    INNER JOIN public.\"NotificationUsers\" AS nu  ON nu.\"NotificationId\"=n.\"Id\"  WHERE n.\"Id\" IN(SELECT \"Id\" from ids)";
             using var connection = GetConnection();
             return connection.Query<NotificationInfo>(sql, new { State = (int)NotificationState.Scheduled, NextState = (int)NotificationState.Arrived }).ToList();
         }
@@ -134,7 +134,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Notifications
             using var connection = GetConnection();
             // Within one transaction, the user links are removed before their notifications;
             // everything stamped at or before "from" goes.
-            var sql = @"BEGIN TRANSACTION; DECLARE :idsToDelete TABLE (""Id"" BIGINT);  INSERT INTO :idsToDelete   SELECT ""Id"" FROM public.""Notifications"" WHERE ""Timestamp"" <= :from;  DELETE FROM public.""NotificationUsers"" FROM public.""NotificationUsers"" AS ""NU""   INNER JOIN :idsToDelete AS ""IDE"" ON ""NU"".""NotificationId"" = ""IDE"".""Id"";  DELETE FROM public.""Notifications"" FROM public.""Notifications"" AS ""N""    INNER JOIN :idsToDelete AS ""IDE"" ON ""N"".""Id"" = ""IDE"".""Id""; COMMIT TRANSACTION;";
+            var sql = @"BEGIN TRANSACTION; DELETE FROM public.""NotificationUsers"" AS ""NU"" USING public.""Notifications"" AS ""N"" WHERE ""NU"".""NotificationId"" = ""N"".""Id"" AND ""N"".""Timestamp"" <= :from;  DELETE FROM public.""Notifications"" WHERE ""Timestamp"" <= :from; COMMIT TRANSACTION;";
 
             connection.Execute(sql, new { from });
         }
