@@ -36,6 +36,57 @@ namespace TORTELIO.Storage.Server.Contracts
 
         Full = 0x000200,
 
-        Lock = 0x001000
+        Lock = 0x001000,
+
+        /// <summary>
+        /// Lowest of all: asking for None asks for no right.
+        /// </summary>
+        None = -0x008000,
+
+        Copy = -0x000800,
+
+        FormFillingOnly = -0x000200,
+
+        Append = 0x000010,
+
+        Rule = 0x000020,
+
+        Search = 0x000080,
+
+        Admin = 0x000400,
+
+        AdminChangeUser = 0x000800,
+
+        NoCopy = LockCopy,
+
+        NotPrintable = LockPrint,
+
+        Reader = Read,
+
+        ReadOnly = Read,
+
+        View = Read,
+
+        Reviewer = Review,
+
+        Editor = Write,
+
+        Edit = Write,
+
+        ReadWrite = Write,
+
+        Update = Write,
+
+        Value4 = Write,
+
+        DeleteRecords = Delete,
+
+        Owner = Full,
+
+        FullAccess = Full,
+
+        Fullness = Full,
+
+        Administration = Admin
     }
 }

@@ -1,5 +1,5 @@
 using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Contracts.Helpers.Extensions;
+using static TORTELIO.Storage.Server.Contracts.Helpers.Extensions;
 using TORTELIO.Storage.Server.Dal.Addresses;
 using TORTELIO.Storage.Server.Dal.Addresses.Entities;
 using System.Linq;

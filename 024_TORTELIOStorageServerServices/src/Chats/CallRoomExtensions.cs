@@ -31,9 +31,9 @@ namespace TORTELIO.Storage.Server.Services.Chats
         {
             switch (callType) {
                 case CallType.VideoCall: return CallChatTypes.VideoCall;
-                case CallType.AudioCall: return CallChatTypes.AudioCall;
-                case CallType.VideoConference: return CallChatTypes.VideoConference;
-                case CallType.AudioConference: return CallChatTypes.AudioConference;
+                case CallType.AudioCall: return CallChatTypes.Call;
+                case CallType.VideoConference: return CallChatTypes.VideoGroupCall;
+                case CallType.AudioConference: return CallChatTypes.GroupCall;
                 default: return CallChatTypes.VideoCall;
             }
         }
@@ -46,9 +46,9 @@ namespace TORTELIO.Storage.Server.Services.Chats
         {
             switch (src) {
                 case CallChatTypes.VideoCall: return CallType.VideoCall;
-                case CallChatTypes.AudioConference: return CallType.AudioConference;
-                case CallChatTypes.AudioCall: return CallType.AudioCall;
-                case CallChatTypes.VideoConference: return CallType.VideoConference;
+                case CallChatTypes.GroupCall: return CallType.AudioConference;
+                case CallChatTypes.Call: return CallType.AudioCall;
+                case CallChatTypes.VideoGroupCall: return CallType.VideoConference;
                 default: return default (CallType);
             }
         }

@@ -1,10 +1,6 @@
 using TORTELIO.Storage.Server.Contracts.Chat;
 using TORTELIO.Storage.Server.Contracts.Chat.Entities;
-using TORTELIO.Storage.Server.Contracts.Chat.Emoji;
-using TORTELIO.Storage.Server.Contracts.Chat.RequestObjects;
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Chats;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Sticker;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Services.Chats.Entities;

@@ -5,7 +5,7 @@ namespace TORTELIO.Storage.Server.Services.Emails
     /// </summary>
     public class GetMessageEntity
     {
-        public Common.MessageSettingsTypeEnum Type { get; set; }
+        public Server.Common.MessageSettingsTypeEnum Type { get; set; }
 
         public string Email { get; set; }
 

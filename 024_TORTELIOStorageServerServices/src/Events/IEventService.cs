@@ -7,6 +7,7 @@ using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Events;
 using TORTELIO.Storage.Server.Services.Events.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
+using EventException = TORTELIO.Storage.Server.Dal.Events.EventException;
 
 namespace TORTELIO.Storage.Server.Services.Events
 {

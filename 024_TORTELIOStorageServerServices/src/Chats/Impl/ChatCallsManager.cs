@@ -87,7 +87,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 							GroupUid = groupUid,
 							CallUid = callUid,
 							SubjectId = contextUser.Id,
-							ActionType = ActionType.IndividualLeave,
+							ActionType = ActionType.Leaved,
 							ObjectId = contextUser.Id,
 							Time = DateTime.UtcNow
 						});
@@ -128,7 +128,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 					GroupUid = groupUid,
 					CallUid = callUid,
 					SubjectId = contextUser.Id,
-					ActionType = ActionType.Remove,
+					ActionType = ActionType.Removed,
 					ObjectId = usersDictionary[u.UserJid],
 					Time = DateTime.UtcNow
 				});
@@ -163,7 +163,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 				GroupUid = groupUid,
 				CallUid = callUid,
 				SubjectId = contextUser.Id,
-				ActionType = ActionType.IndividualLeave,
+				ActionType = ActionType.Leaved,
 				ObjectId = contextUser.Id,
 				Time = DateTime.UtcNow
 			});
@@ -291,7 +291,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 						GroupUid = groupUid,
 						CallUid = callUid,
 						SubjectId = 72L,
-						ActionType = ActionType.Remove,
+						ActionType = ActionType.Removed,
 						ObjectId = user.Id,
 						Time = DateTime.UtcNow
 					});
@@ -312,7 +312,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 					GroupUid = groupUid,
 					CallUid = callUid,
 					SubjectId = contextUser.Id,
-					ActionType = ActionType.Remove,
+					ActionType = ActionType.Removed,
 					ObjectId = user.Id,
 					Time = DateTime.UtcNow
 				});
@@ -338,7 +338,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 					GroupUid = room.RoomUid,
 					CallUid = room.CallUid,
 					SubjectId = user.Id,
-					ActionType = ActionType.IndividualJoin,
+					ActionType = ActionType.Entered,
 					ObjectId = user.Id,
 					Time = DateTime.UtcNow
 				});
@@ -355,7 +355,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 				GroupUid = room.RoomUid,
 				CallUid = room.CallUid,
 				SubjectId = user.Id,
-				ActionType = ActionType.IndividualJoin,
+				ActionType = ActionType.Entered,
 				ObjectId = user.Id,
 				Time = DateTime.UtcNow
 			});
@@ -387,7 +387,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 						GroupUid = room.RoomUid,
 						CallUid = room.CallUid,
 						SubjectId = user.Id,
-						ActionType = ActionType.Create,
+						ActionType = ActionType.Created,
 						ObjectId = user.Id,
 						Time = DateTime.UtcNow
 					});
@@ -398,7 +398,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 						GroupUid = room.RoomUid,
 						CallUid = room.CallUid,
 						SubjectId = room.InitiatorId,
-						ActionType = ActionType.Invite,
+						ActionType = ActionType.Invited,
 						ObjectId = user.Id,
 						Time = DateTime.UtcNow
 					});

@@ -7,6 +7,7 @@ namespace TORTELIO.Storage.Server.Services.Events.Entities
         /// </summary>
         Default,
         All,
-        Following
+        Following,
+        Single
     }
 }

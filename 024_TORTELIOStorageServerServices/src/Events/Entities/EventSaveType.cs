@@ -7,6 +7,8 @@ namespace TORTELIO.Storage.Server.Services.Events.Entities
         /// </summary>
         All,
         DoNotSaveParticipants,
-        Copy
+        Copy,
+        Create,
+        ThisEvent
     }
 }
