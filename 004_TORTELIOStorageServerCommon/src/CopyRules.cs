@@ -10,6 +10,10 @@ namespace TORTELIO.Storage.Server.Common
 
         Skip,
 
-        Copy
+        Copy,
+
+        None = 3,
+        DoNothing = Skip,
+        UseOriginal = Overwrite
     }
 }

@@ -21,6 +21,10 @@ namespace TORTELIO.Storage.Server.Common
         ShareFile = 12,
         ShareFolder = 13,
         ResetPasswordByUserEmail = 14,
-        DocumentAction = 15
+        DocumentAction = 15,
+
+        NewDeviceLogin = 16,
+        InviteInRangle = 17,
+        ModifyDocument = DocumentAction
     }
 }

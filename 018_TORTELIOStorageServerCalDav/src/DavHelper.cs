@@ -9,6 +9,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using CalDav.Server.Contracts;
 
 namespace TORTELIO.Storage.Server.CalDav
 {
@@ -1071,6 +1072,14 @@ namespace TORTELIO.Storage.Server.CalDav
         public static List<string> GetTzidByOffset(int offset)
         {
             return TimeZones.Where(pair => pair.Value == offset).Select(pair => pair.Key).ToList();
+        }
+
+        /// <summary>
+        /// Adds a zone name with its offset in minutes; a name already listed keeps its offset.
+        /// </summary>
+        public static void AddTimeZone(string tzid, int offset)
+        {
+            TimeZones.TryAdd(tzid, offset);
         }
     }
 }

@@ -73,6 +73,24 @@ namespace TORTELIO.Storage.Server.Contracts
 
         Sprint,
 
-        Auth
+        Auth,
+
+        CalDavCalendar,
+        CalDavEvent,
+        DocumentVersion,
+        FileStorage_Contact,
+        FileStorage_Mailbox,
+        FolderTree_Document,
+        Ldap,
+        LinkAuthorization,
+        ProjectTree,
+        ToDo,
+        Folder = Directory,
+        Events = Event,
+        Emails = EmailMessage,
+        Attachment = EmailAttachment,
+        Offline = OfflineDocument,
+        Visit = Visitor,
+        ContactPerson = Contact
     }
 }

@@ -38,4 +38,11 @@ namespace TORTELIO.Storage.Server.Services
 
         int Count();
     }
+
+    /// <summary>
+    /// A cache keyed by string.
+    /// </summary>
+    public interface ICache<TValue> : ICache<string, TValue>
+    {
+    }
 }

@@ -91,6 +91,41 @@ namespace TORTELIO.Storage.Server.Common.Consts {
         /// <summary>
         /// S3 returns this when a request to a preconfigured URL exceeds the assigned monthly bandwidth limit.
         /// </summary>
-        BandwidthLimitExceeded = 509
+        BandwidthLimitExceeded = 509,
+
+        DoesNotHaveContent = 204,
+
+        MethodFailure = 420,
+
+        PreconditionRequied = 428,
+
+        /// <summary>
+        /// Names the callers use for the statuses above.
+        /// </summary>
+        Ok = OK,
+        Okay = OK,
+        Status400BadRequest = BadRequest,
+        BadRequests = BadRequest,
+        InvalidRequest = BadRequest,
+        InvalidData = BadRequest,
+        IncorrectComplexQuery = BadRequest,
+        UnAuthorized = Unauthorized,
+        CurrentUserNotAuthorized = Unauthorized,
+        LdapUserHasNotBeenAuthenticated = Unauthorized,
+        AccessDenied = Forbidden,
+        PermissionDenied = Forbidden,
+        NotAllow = Forbidden,
+        NotAccess = Forbidden,
+        ERROR_NO_FILE_RIGTHS = Forbidden,
+        NotFoundError = NotFound,
+        NotFountDocument = NotFound,
+        UsersNotFoundForThisLdapConfiguration = NotFound,
+        Unacceptable = NotAcceptable,
+        InvalidState = Conflict,
+        RequestedRangeNotSatisfiable = RangeNotSatisfiable,
+        TooManyRequests = ToMayRequests,
+        Error = UnknownError,
+        InternalServerError = UnknownError,
+        Status500InternalServerError = UnknownError
     }
 }

@@ -7,6 +7,9 @@ namespace TORTELIO.Storage.Server.Contracts.CommonServices
     {
         Add = 0,
         Modify = 1,
-        Delete = 2
+        Delete = 2,
+
+        Create = Add,
+        Update = Modify
     }
 }

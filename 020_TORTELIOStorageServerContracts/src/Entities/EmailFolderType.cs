@@ -35,6 +35,12 @@ namespace TORTELIO.Storage.Server.Contracts.Entities
         Archive = 512,
 
 
-        Default = 1024
+        Default = 1024,
+
+        Favorite = 2048,
+        Custom = 4096,
+        All = 8192,
+        Drafts = Draft,
+        Sending = Outbox
     }
 }

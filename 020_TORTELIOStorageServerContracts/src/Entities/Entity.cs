@@ -78,7 +78,14 @@ namespace TORTELIO.Storage.Server.Contracts.Entities
         /// <summary>
         /// Неограниченно, но не показывается в списке "Ссылки доступа"
         /// </summary>
-        HideUnlimited = 14, 
+        HideUnlimited = 14,
+
+        None = 15,
+        External = 16,
+        NoLimit = Unlimited,
+        Permanent = Unlimited,
+        OneDay = Day,
+        Temporary = TimeLimit
     }
 
     public enum LinkType

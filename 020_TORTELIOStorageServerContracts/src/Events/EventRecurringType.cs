@@ -29,7 +29,14 @@ namespace TORTELIO.Storage.Server.Contracts.Events
         /// В RCAL.SchedulingObjectRecurring данный вариант определяется записями Interval = EventIntervalType.Year (2), 
         /// ByMonthArray содержит только одну цифру (номер месяца (значения с 1 по 12)) и ByMonthDayArray содержит только одну цифру (значения с 1 по 31) 
         /// </summary>
-        EachYear = 4
+        EachYear = 4,
+
+        None = OneTime,
+        NonRecurring = OneTime,
+        Daily = EachDay,
+        Weekly = EachWeek,
+        Monthly = EachMonth,
+        Yearly = EachYear
     }
 
 }

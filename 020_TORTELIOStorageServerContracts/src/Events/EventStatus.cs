@@ -25,6 +25,9 @@ namespace TORTELIO.Storage.Server.Contracts.Events
         /// <summary>
         /// Изменен
         /// </summary>
-        Edited = 4
+        Edited = 4,
+
+        Changed = Edited,
+        Skipped = Canceled
     }
 }

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace TORTELIO.Storage.Server.Contracts.Helpers
@@ -150,6 +153,24 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
         public static bool EqualsEx(this string strA, string strB, System.StringComparison comparison)
         {
             return string.Equals(strA.TrimSafely(), strB.TrimSafely(), comparison);
+        }
+
+        /// <summary>
+        /// Whether the text is a phone number, as ParsePhone finds one, rather than a login or an
+        /// e-mail.
+        /// </summary>
+        public static bool IsPhone(this string value)
+        {
+            return !string.IsNullOrWhiteSpace(value) && !string.IsNullOrEmpty(value.ParsePhone());
+        }
+
+        /// <summary>
+        /// Base64 SHA-512 of the ASCII bytes of the password, the hash of older accounts.
+        /// </summary>
+        public static string GetPasswordHash(this string password)
+        {
+            using (var sha = SHA512.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(password ?? string.Empty)));
         }
     }
 }

@@ -7,6 +7,8 @@ namespace TORTELIO.Storage.Server.Contracts.Models
     {
         Disabled = 0,
         Active = 1,
-        Refreshed = 2
+        Refreshed = 2,
+
+        Expired = 3
     }
 }

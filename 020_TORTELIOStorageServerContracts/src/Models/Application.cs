@@ -10,5 +10,10 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         public string Key { get; set; }
 
         public string Name { get; set; }
+
+        /// <summary>
+        /// Key of the application that signs in through the API.
+        /// </summary>
+        public const string Api = "Api";
     }
 }

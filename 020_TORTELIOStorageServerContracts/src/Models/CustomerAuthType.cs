@@ -20,6 +20,9 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         /// <summary>
         /// Auth 2.0
         /// </summary>
-        OAuth2 = 8
+        OAuth2 = 8,
+
+        Database = Default,
+        LDAP = Ldap
     }
 }

@@ -11,6 +11,9 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         LockedByUser = -1,
         Disabled = 0,
         Active = 1,
-        Inactive = 2
+        Inactive = 2,
+
+        New = Active,
+        BlockedApp = LockedByUser
     }
 }

@@ -14,6 +14,8 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         /// <summary>
         /// Uses 1001, apart from the regular 0 to 4 range.
         /// </summary>
-        iOSDev = 1001
+        iOSDev = 1001,
+
+        IOS = IPhone
     }
 }

@@ -38,7 +38,20 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         /// <summary>
         /// Скрытый (например, подрядчики). Роль пользователя вида "Дополнительные пользователи" не действуют на него и управлять им через удобный интерфейс портала невозможно
         /// </summary>
-        Hidden = 7
+        Hidden = 7,
+
+        SuperAdmin = SuperUser,
+        SuperAdmins = SuperUser,
+        Admins = Admin,
+        CustomerAdmin = Admin,
+        Simple = User,
+        Custom = User,
+        Role = User,
+        Group = User,
+        Agent = Guest,
+        IntraNetUsers = All,
+        System = All,
+        Customer = All
     }
 
 }

@@ -26,6 +26,17 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         /// <summary>
         /// Добавлен во внешние пользователи, но ещё не подтвердил
         /// </summary>
-        Invited = 2
+        Invited = 2,
+
+        OnVacation = 3,
+        BLOCKED_TOO_MANY_PASS_ATTEMPTS = -3,
+        DeleteSelf = -4,
+        BlockedApp = -5,
+        ACTIVE = Active,
+        Activated = Active,
+        Confirmed = Active,
+        Blocked = Ban,
+        Pending = Invited,
+        UnRegistered = Deleted
     }
 }

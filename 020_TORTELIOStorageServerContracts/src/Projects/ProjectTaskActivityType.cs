@@ -45,6 +45,11 @@ namespace TORTELIO.Storage.Server.Contracts.Projects
         /// <summary>
         /// Удаление связи
         /// </summary>
-        RemoveLink = 10
+        RemoveLink = 10,
+
+        Status = ChangeStatus,
+        Issue = AddTask,
+        Assign = AssignTask,
+        Change = ChangeTask
     }
 }

@@ -28,6 +28,21 @@ namespace TORTELIO.Storage.Server.Contracts.UserTasks
         /// <summary>
         /// Задача выполнена!
         /// </summary>
-        Done  
+        Done,
+
+        Pending = Register,
+        Run = Start,
+        Active = Start,
+        InProcess = Start,
+        InProgress = Start,
+        IsRunning = Start,
+        Started = Start,
+        Complete = Done,
+        Completed = Done,
+        IsCompleted = Done,
+        Success = Done,
+        ActionCompleted = Done,
+        Fail = Error,
+        Failed = Error
     }
 }

@@ -8,6 +8,10 @@ namespace TORTELIO.Storage.Server.Dal.Auth
         None = 0,
         Auth = 1,
         NotAuth = 2,
-        Logout = 3
+        Logout = 3,
+
+        AuthUser = Auth,
+        LogIn = Auth,
+        Login = Auth
     }
 }

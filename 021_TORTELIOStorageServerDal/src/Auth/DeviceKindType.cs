@@ -8,5 +8,8 @@ namespace TORTELIO.Storage.Server.Dal.Auth
         None = 0,
         Desktop = 1,
         Mobile = 2,
+
+        PC = Desktop,
+        Phone = Mobile
     }
 }

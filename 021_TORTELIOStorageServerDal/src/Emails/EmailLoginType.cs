@@ -9,6 +9,10 @@ namespace TORTELIO.Storage.Server.Dal.Emails
         Login,
         ANONYMOUS,
         NTLM,
-        XOAUTH2
+        XOAUTH2,
+
+        Anonymous = ANONYMOUS,
+        Ntlm = NTLM,
+        OAuth2 = XOAUTH2
     }
 }

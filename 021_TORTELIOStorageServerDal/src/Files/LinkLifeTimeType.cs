@@ -16,6 +16,13 @@ namespace TORTELIO.Storage.Server.Dal.Files
         Internal = 11,
         SingleUnlimited = 12,
         TimeLimit = 13,
-        HideUnlimited = 14
+        HideUnlimited = 14,
+
+        None = 15,
+        External = 16,
+        NoLimit = Unlimited,
+        Permanent = Unlimited,
+        OneDay = Day,
+        Temporary = TimeLimit
     }
 }

@@ -50,6 +50,28 @@ namespace TORTELIO.Storage.Server.Services.Common
 
         UsersFilter,
 
-        ActionTypesFilter
+        ActionTypesFilter,
+        DateRange,
+        ListItems,
+        Role = RoleFilter,
+        Status = UserStatusFilter,
+        UserStatus = UserStatusFilter,
+        Customer = CustomerFilter,
+        Position = PositionFilter,
+        Supervisor = SupervisorFilter,
+        RoleType = RoleTypeFilter,
+        UserType = UserTypeFilter,
+        LocalUserType = UserTypeFilter,
+        Gender = GenderFilter,
+        Email = EmailStatusFilter,
+        EmailActivation = EmailStatusFilter,
+        Address = AddressFilter,
+        Birthdate = BirthDateFilter,
+        DateOfCreate = DateOfCreateFilter,
+        LastVisitDate = LastVisitDateFilter,
+        Quota = QuotaFilter,
+        UsingQuotaSize = UsingQuotaSizeFilter,
+        ListUsers = UsersFilter,
+        AuthActionType = ActionTypesFilter
     }
 }

@@ -1,7 +1,6 @@
 using System.Linq;
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.AccessRights;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Entities;
 using User = TORTELIO.Storage.Server.Contracts.Models.User;

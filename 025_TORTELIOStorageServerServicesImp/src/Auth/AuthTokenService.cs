@@ -5,8 +5,7 @@ using TORTELIO.Storage.Server.Common.Validation;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Chat.Repositories;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
-using TORTELIO.Storage.Server.Contracts.Consts;
-using TORTELIO.Storage.Server.Contracts.Dal.Auth;
+using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Services;
 using TORTELIO.Storage.Server.Contracts.Services.Entities;
@@ -161,7 +160,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 				ArgumentValidation.ThrowIfNullOrEmpty (credentials.Password, "credentials.Password");
 
 			if (credentials.Login.IsPhone ())
-				credentials.Login = credentials.Login.PhoneNormalize ();
+				credentials.Login = credentials.Login.NormalizePhone();
 
 			var user = _userRepository.Get (credentials.Login);
 			if (user == null)
@@ -511,7 +510,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 			}
 
 			if (user == null && credentials.Login.IsPhone())
-				credentials.Login = credentials.Login.PhoneNormalize();
+				credentials.Login = credentials.Login.NormalizePhone();
 			return user;
 		}
 

@@ -16,7 +16,6 @@ using TORTELIO.Storage.Server.Contracts.Services;
 using TORTELIO.Storage.Server.Contracts.V2.Users;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Contacts;
-using TORTELIO.Storage.Server.Services.Impl.Common;
 using TORTELIO.Storage.Server.Services.SearchServices;
 using TORTELIO.Storage.Server.Services.SearchServices.Enitites;
 using Service.Registry.Common;

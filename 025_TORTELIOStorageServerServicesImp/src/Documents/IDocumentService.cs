@@ -10,6 +10,7 @@ using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.AccessRights;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
+using LinkItem = TORTELIO.Storage.Server.Contracts.Entities.LinkItem;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Documents
 {

@@ -24,7 +24,6 @@ using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Entities.Files;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal;
@@ -159,7 +158,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                     if (searchQuery == null)
                         return false;
 
-                    var uids = imapFolder.Search(SearchOptions.All,  searchQuery).UniqueIds.Select(x=>x.Id).ToList();
+                    var uids = imapFolder.Search(SearchOptions.All,  searchQuery).UniqueIds.Select(x=>(long)x.Id).ToList();
                     var messages = _emailMessageRepository.GetByExternalId(folderId, uids);
 
 

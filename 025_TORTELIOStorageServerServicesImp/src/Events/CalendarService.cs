@@ -6,6 +6,7 @@ using CalDav.Server.Contracts;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
+using TORTELIO.Storage.Server.CalDav;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
 using TORTELIO.Storage.Server.Contracts.Events;
@@ -21,6 +22,9 @@ using TORTELIO.Storage.Server.Services.Impl.AccessRights;
 using TORTELIO.Storage.Server.Services.Impl.UserActions;
 using TORTELIO.Storage.Server.Services.UserActions;
 using TORTELIO.Storage.Server.Services.Users;
+using CalendarModel = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarModel;
+using CalendarType = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarType;
+using CalendarViewPeriod = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarViewPeriod;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Events
 {

@@ -16,16 +16,19 @@ using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
-using TORTELIO.Storage.Server.Dal.Common;
 using TORTELIO.Storage.Server.Dal.Contacts;
 using TORTELIO.Storage.Server.Dal.Events;
 using TORTELIO.Storage.Server.Services.Emails;
 using TORTELIO.Storage.Server.Services.Events;
 using TORTELIO.Storage.Server.Services.Events.Entities;
 using TimeZone = CalDav.Server.Contracts.Components.TimeZone;
+using EventException = TORTELIO.Storage.Server.Dal.Events.EventException;
+using EventStatus = TORTELIO.Storage.Server.Dal.Events.Entities.EventStatus;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Events
 {
+    using CalDav = global::CalDav;
+
     public sealed class DavCalendarService : IDavCalendarService
     {
         private readonly ICalendarService _calendarService;

@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Events;
 using TORTELIO.Storage.Server.Services.Events.Entities;
+using EventException = TORTELIO.Storage.Server.Dal.Events.EventException;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Events
 {

@@ -9,7 +9,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     {
         None = 0,
         Start = 1,
-        End = 2
+        End = 2,
+        New = None
     }
 
     public interface IFolderLocalStorageFactory : IFoldeobleTorFactory

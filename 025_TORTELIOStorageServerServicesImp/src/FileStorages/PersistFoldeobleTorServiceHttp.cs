@@ -12,6 +12,7 @@ using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
 using TORTELIO.Storage.Server.Services.FileStorages;
 using TORTELIO.Storage.Server.Services.Impl.Helpers;
+using UserTaskType = TORTELIO.Storage.Server.Contracts.Chat.Repositories.UserTaskType;
 
 namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 {

@@ -16,7 +16,6 @@ using TORTELIO.Storage.Server.Services.LDap;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 using Novell.Directory.Ldap;
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Chats;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Common.Validation;

@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Services.Chats;
 using TORTELIO.Storage.Server.Services.Chats.Entities;
 using System;
 using System.Collections.Generic;
+using UrlImageType = TORTELIO.Storage.Server.Contracts.Chat.V2.Users.AvatarType;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Managers
 {
@@ -61,7 +62,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             }
 
             // Loads all members before mapping so that FileRoom can see them for this user.
-            chatRoomInfo.Members = _chatMemberRepository.Get(chatRoomInfo.GroupUid, null).Data;
+            chatRoomInfo.Members = _chatMemberRepository.Get(chatRoomInfo.GroupUid).Data;
 
             RoomMap(chatRoomInfo, userId);
 

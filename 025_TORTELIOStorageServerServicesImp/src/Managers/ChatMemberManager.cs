@@ -18,6 +18,8 @@ using TORTELIO.Storage.Server.Services.Messages;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Managers
 {
+    using Common = TORTELIO.Storage.Server.Common;
+
     public class ChatMemberManager: IChatMemberManager
     {
         private readonly IChatRoomRepository _chatRoomRepository;

@@ -25,9 +25,11 @@ using TORTELIO.Storage.Server.Services.Emails;
 using TORTELIO.Storage.Server.Services.Settings;
 using TORTELIO.Storage.Server.Services.Users;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
+using TORTELIO.Storage.Server.Services.Files;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Device = TORTELIO.Storage.Server.Contracts.Models.Device;
+using SendEmailMessage = TORTELIO.Storage.Server.Contracts.Messages.SendEmailMessage;
 using User = TORTELIO.Storage.Server.Contracts.Models.User;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Managers
@@ -899,7 +901,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             var status = _confirmRequestsRepository.GetAndDelete(ConfirmRequestKeyEnum.ResetPasswordCode.ToString(), code);
             if (status == null || status.Expired.HasValue && status.Expired.Value < DateTime.UtcNow)
             {
-                return ChangePasswordStatus.BadCodeOrCodeExpired;
+                return ChangePasswordStatus.ExpiredLink;
             }
 
             var user = _userRepository.Get(status.UserId);
@@ -911,7 +913,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             var hashedPassword = _passwordService.GetHash(request.UserPassword, user.Contact.ExternalId);
             _userRepository.UpdatePassword(status.UserId, hashedPassword);
 
-            return ChangePasswordStatus.Success;
+            return ChangePasswordStatus.Changed;
         }
 
         public ResetPasswordData CheckCodeSetPassword(string code) {

@@ -1,5 +1,4 @@
-using TORTELIO.Storage.Server.Api.Host.Models.Common;
-using TORTELIO.Storage.Server.Services.Impl.Common;
+using TORTELIO.Storage.Server.Services.Common;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Profiles
 {

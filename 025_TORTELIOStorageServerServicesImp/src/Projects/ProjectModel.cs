@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Projects;
-using TORTELIO.Storage.Server.Dal.Organizations;
+using SprintModel = TORTELIO.Storage.Server.Contracts.Projects.ProjectSprint;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Projects
 {

@@ -12,7 +12,6 @@ using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Services;
-using TORTELIO.Storage.Server.Services.Impl.Common;
 using TORTELIO.Storage.Server.Services.Impl.Helpers;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Searcher

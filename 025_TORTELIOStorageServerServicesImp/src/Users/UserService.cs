@@ -28,6 +28,7 @@ using TORTELIO.Storage.Server.Services.ExportUsers;
 using TORTELIO.Storage.Server.Services.UserQuotas;
 using TORTELIO.Storage.Server.Services.UserQuotas.Entities;
 using TORTELIO.Storage.Server.Services.Users;
+using IndexingContactMessage = TORTELIO.Storage.Server.Contracts.Messages.IndexingContactMessage;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Users
 {
@@ -146,7 +147,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
             return result;
         }
 
-        public List<ShortUser> GetUsersByCustomers(Entities.GetUserRequest request)
+        public List<ShortUser> GetUsersByCustomers(Services.Entities.GetUserRequest request)
         {
             return _userRepository.GetUsersByCustomers(request.CustomerIds);
         }

@@ -15,6 +15,15 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Entities
 
         ApprovedByAdmin = 2,
 
-        ApprovedByUser = 3
+        ApprovedByUser = 3,
+
+        Undefined = 4,
+        Invite = Invited,
+        Waiting = RequestToAdd,
+        Join = ApprovedByUser,
+        Approve = ApprovedByAdmin,
+        ApproveWithMessageHistory = ApprovedByUser,
+        Reject = RejectedByUser,
+        Kicked = RejectedByAdmin
     }
 }

@@ -11,6 +11,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Entities
 
         Edited = 1,
 
-        Vieved = 2
+        Vieved = 2,
+
+        Sent = Default
     }
 }

@@ -24,6 +24,13 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Entities
         BroadCast = 9,
         VideoCall = 10,
         VideoGroupCall = 11,
-        VideoBroadCast = 12
+        VideoBroadCast = 12,
+
+        CallWith = 13,
+        ConfNoVideo = 14,
+        ExternalCall = 15,
+        PostChannel = 16,
+        TransferCall = 17,
+        TransferExternalCall = 18
     }
 }

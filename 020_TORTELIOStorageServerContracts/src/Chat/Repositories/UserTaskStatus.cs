@@ -14,5 +14,20 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
         Start = 2,
 
         Done = 3,
+
+        Pending = Register,
+        Run = Start,
+        Active = Start,
+        InProcess = Start,
+        InProgress = Start,
+        IsRunning = Start,
+        Started = Start,
+        Complete = Done,
+        Completed = Done,
+        IsCompleted = Done,
+        Success = Done,
+        ActionCompleted = Done,
+        Fail = Error,
+        Failed = Error
     }
 }

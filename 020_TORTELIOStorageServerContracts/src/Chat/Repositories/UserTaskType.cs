@@ -20,5 +20,7 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
         UploadFileToFoldeobleTor = 6,
 
         UploadFileToStorage = 7,
+
+        Copying = UploadFileToFoldeobleTor
     }
 }

@@ -16,5 +16,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2
         /// Отключения присоединения всех участников по ссылке 
         /// </summary>
         AllowInviteAllMembers = 2,
+
+        MemberCanEnter = 4,
+        OnlyOperator = 8
     }
 }

@@ -7,6 +7,8 @@ namespace TORTELIO.Storage.Server.Contracts.Entities.Calendar
     {
         Main = 0,
         User = 1,
-        ForeignMain = 2
+        ForeignMain = 2,
+
+        Default = Main
     }
 }

@@ -17,6 +17,12 @@ namespace TORTELIO.Storage.Server.Contracts.Entities.Email
         Trash = 128,
         Important = 256,
         Archive = 512,
-        Default = 1024
+        Default = 1024,
+
+        Favorite = 2048,
+        Custom = 4096,
+        All = 8192,
+        Drafts = Draft,
+        Sending = Outbox
     }
 }

@@ -17,6 +17,8 @@ namespace TORTELIO.Storage.Server.Dal.Addresses.Entities
 
         Steads,
 
-        Carplace
+        Carplace,
+
+        AddressObj = Address
     }
 }

@@ -8,6 +8,13 @@ namespace TORTELIO.Storage.Server.Dal.Events.Entities
         EachDay = 1,
         EachWeek = 2,
         EachMonth = 3,
-        EachYear = 4
+        EachYear = 4,
+
+        None = OneTime,
+        NonRecurring = OneTime,
+        Daily = EachDay,
+        Weekly = EachWeek,
+        Monthly = EachMonth,
+        Yearly = EachYear
     }
 }

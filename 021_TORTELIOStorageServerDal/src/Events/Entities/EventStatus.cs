@@ -14,6 +14,9 @@ namespace TORTELIO.Storage.Server.Dal.Events.Entities
         Occurred = 1,
         Canceled = 2,
         Moved = 3,
-        Edited = 4
+        Edited = 4,
+
+        Changed = Edited,
+        Skipped = Canceled
     }
 }

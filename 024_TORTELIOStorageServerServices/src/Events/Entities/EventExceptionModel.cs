@@ -1,5 +1,5 @@
 using System;
-using TORTELIO.Storage.Server.Contracts.Events;
+using TORTELIO.Storage.Server.Dal.Events.Entities;
 
 namespace TORTELIO.Storage.Server.Services.Events.Entities
 {

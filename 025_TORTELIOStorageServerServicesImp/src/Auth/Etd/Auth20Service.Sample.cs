@@ -5,7 +5,6 @@ using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Services;
 using TORTELIO.Storage.Server.Contracts.Services.Entities;
-using TORTELIO.Storage.Server.Services.Auth.Common;
 using TORTELIO.Storage.Server.Services.Auth.Etd;
 using Microsoft.Extensions.Logging;
 

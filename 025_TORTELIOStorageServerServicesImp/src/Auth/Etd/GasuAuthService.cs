@@ -452,6 +452,16 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
         {
             return Auth(deviceUid, accessToken, string.Empty, string.Empty, ip);
         }
+
+        /// <summary>
+        /// The user data the sign-in portal gives for an access token, as Auth reads it.
+        /// </summary>
+        public OAuthUserInfo GetUserInfo(string oauthToken)
+        {
+            var url = EsiaAuthUrl + "/oauth/esiaRedirectOuterUserInfo?access_token=" + System.Web.HttpUtility.UrlEncode(oauthToken);
+            var body = RequestHelper.PerformRequest(url, "application/x-www-form-urlencoded", "GET", null, null, 10000);
+            return Map(JsonConvert.DeserializeObject<GasuUserInfo>(body));
+        }
     
         public string GetLogoutUrl()
         {

@@ -30,5 +30,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts
         /// Расширенный лог PushAPI
         /// </summary>
         ExtendedPushLog = 0b0000_1000_0000_0000,
+
+        Forbidden = 3,
+        ReadOnlyAccess = 4
     }
 }

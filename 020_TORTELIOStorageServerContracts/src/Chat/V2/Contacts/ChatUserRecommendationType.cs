@@ -15,5 +15,9 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts
         Department = 4,
         Company = 5,
         System = 6,
+
+        OtherCompany = 7,
+        Relation = 8,
+        Contacts = ContactList
     }
 }

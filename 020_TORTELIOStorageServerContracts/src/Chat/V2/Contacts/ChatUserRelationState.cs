@@ -20,5 +20,34 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts
         Blocked = -2,
         Deleted = -3,
         NoRelationDisableInvite = -4,
+
+        /// <summary>
+        /// States of relation requests, imports and subscriptions.
+        /// </summary>
+        New = 7,
+        Confirmed = 8,
+        Pos = 9,
+        PendingPos = 10,
+        PosPending = 11,
+        IaT = 12,
+        Found = 13,
+        On = 14,
+        Archive = 15,
+        OffApproved = 16,
+        RequestRecived = 17,
+        ApprovedBySlave = 18,
+        InviteConfirm = 19,
+        Subscribed = 20,
+        ApprovedByUser = 21,
+        Undefined = -5,
+        DeclinedBySlave = -6,
+        UnknownNotAdded = -7,
+        Disabled = -8,
+        DontWantToBeDisturbed = -9,
+        DontWantToSubscribe = -10,
+        Expired = -11,
+        Invite = Invited,
+        Declined = Rejected,
+        RequestSend = WaitInviteApprove
     }
 }

@@ -7,6 +7,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts
     {
         None = 0,
         Male = 1,
-        Female = 2
+        Female = 2,
+
+        Undefined = None
     }
 }

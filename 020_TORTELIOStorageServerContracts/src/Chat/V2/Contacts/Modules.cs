@@ -50,5 +50,10 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts
         /// Проекты
         /// </summary>
         Projects = 10,
+
+        CalendarMeetings = 11,
+        InfoPanel = 12,
+        FileStorage = Disk,
+        Graphics = Draw
     }
 }

@@ -7,6 +7,14 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Users
     {
         Contact = 0,
         User = 1,
-        Room = 2
+        Room = 2,
+
+        /// <summary>
+        /// Names the callers use for the avatar of a user, or of contacts.
+        /// </summary>
+        Original = User,
+        Medium = User,
+        Full = User,
+        Contacts = Contact
     }
 }

@@ -18,5 +18,25 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Users
         LDAP = 20,
         SSO = 21,
         MPP = 22,
+
+        /// <summary>
+        /// Bots, groups, rooms, document-only and guest users have their own numbers; the other
+        /// names stand for the kinds above.
+        /// </summary>
+        BotUser = 5,
+        Group = 6,
+        Room = 7,
+        DocumentUser = 8,
+        BackStorageGuestUser = 9,
+        Default = User,
+        AuthorizedUser = User,
+        RealUser = User,
+        Person = User,
+        Civilian = User,
+        Local = User,
+        NotRegistered = Contact,
+        ProtectedUser = Protected,
+        Test = TestUser,
+        Ldap = LDAP
     }
 }

@@ -30,5 +30,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts.Messages
         /// Приглашение
         /// </summary>
         Invite = 5,
+
+        UpdateUserProfileFromContact = 6,
+        ResetPasswordCode = ResetPaswordByUser
     }
 }

@@ -13,5 +13,13 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts.Messages
         UserAddedGroupName = 5,
         UserChangedGroupName = 6,
         UserJoinedToGroupByInviteLink = 7,
+
+        AdminAssigned = 8,
+        AdminRemoved = 9,
+        ChangedGroupDescription = 10,
+        GroupDeleted = 11,
+        Update = 12,
+        AvatarGroupChanged = UserChangedGroupAvatar,
+        ChangedGroupName = UserChangedGroupName
     }
 }

@@ -11,12 +11,11 @@ using TORTELIO.Storage.Server.Dal.Avatars;
 using TORTELIO.Storage.Server.Dal.Contacts;
 using TORTELIO.Storage.Server.Services.Chats;
 using TORTELIO.Storage.Server.Services.FileStorages;
-using TORTELIO.Storage.Server.Services.Impl.Common.Entities;
 using TORTELIO.Storage.Server.Services.Users;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.Processing;
-using TORTELIO.Storage.Server.Contracts.Helpers.Extensions;
+using static TORTELIO.Storage.Server.Contracts.Helpers.Extensions;
 
 namespace TORTELIO.Storage.Server.Processing.Services
 {

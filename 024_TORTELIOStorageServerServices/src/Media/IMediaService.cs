@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Services.Media
+{
+    public interface IMediaService
+    {
+    }
+}

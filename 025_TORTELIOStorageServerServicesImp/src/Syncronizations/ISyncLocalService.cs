@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Services.Impl.Syncronizations
+{
+    public interface ISyncLocalService
+    {
+    }
+}
