@@ -14,6 +14,7 @@ using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Projects;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using SprintModel = TORTELIO.Storage.Server.Contracts.Projects.ProjectSprint;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {

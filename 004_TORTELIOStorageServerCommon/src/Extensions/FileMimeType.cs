@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.StaticFiles;
@@ -24,15 +25,38 @@ namespace TORTELIO.Storage.Server.Common.Extensions
         }
 
         /// <summary>
-        /// The extension with its dot, e.g. ".pdf" for application/pdf; an empty string when the
-        /// MIME type is unknown.
+        /// The usual extension of MIME types that have several.
+        /// </summary>
+        private static readonly Dictionary<string, string> Preferred = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "application/msword", ".doc" },
+            { "application/vnd.ms-excel", ".xls" },
+            { "application/vnd.ms-powerpoint", ".ppt" },
+            { "image/jpeg", ".jpg" },
+            { "text/plain", ".txt" },
+            { "text/html", ".html" }
+        };
+
+        /// <summary>
+        /// The extension with its dot, e.g. ".pdf" for application/pdf; null when the MIME type is
+        /// unknown.
+        /// </summary>
+        public static string GetExtension(this string mimeType)
+        {
+            if (string.IsNullOrWhiteSpace(mimeType))
+                return null;
+            var mime = mimeType.Split(';')[0].Trim();
+            return Preferred.TryGetValue(mime, out var extension)
+                ? extension
+                : Provider.Mappings.FirstOrDefault(x => string.Equals(x.Value, mime, StringComparison.OrdinalIgnoreCase)).Key;
+        }
+
+        /// <summary>
+        /// As GetExtension, with an empty string for an unknown MIME type.
         /// </summary>
         public static string GetExtensionSafe(this string mimeType)
         {
-            if (string.IsNullOrWhiteSpace(mimeType))
-                return string.Empty;
-            var mime = mimeType.Split(';')[0].Trim();
-            return Provider.Mappings.FirstOrDefault(x => string.Equals(x.Value, mime, StringComparison.OrdinalIgnoreCase)).Key ?? string.Empty;
+            return mimeType.GetExtension() ?? string.Empty;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace TORTELIO.Storage.Server.Services.Events
         /// </summary>
         void DeleteCalendar(long id, User user, ApiContext context);
 
-        void Clear(Calendar calendar, User user, ApiContext context);
+        void Clear(Calendar calendar, User user, ApiContext context = null);
 
         List<CalendarModel> GetCalendars(User user);
 

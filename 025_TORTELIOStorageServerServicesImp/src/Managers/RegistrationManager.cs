@@ -25,7 +25,6 @@ using TORTELIO.Storage.Server.Services.Emails;
 using TORTELIO.Storage.Server.Services.Settings;
 using TORTELIO.Storage.Server.Services.Users;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
-using TORTELIO.Storage.Server.Services.Files;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Device = TORTELIO.Storage.Server.Contracts.Models.Device;

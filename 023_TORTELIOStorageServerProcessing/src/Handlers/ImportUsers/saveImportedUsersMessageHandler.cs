@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Dal.UserQuotas;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Messages;
+using ApiErrorCode = TORTELIO.Storage.Server.Common.Consts.ApiStatusCode;
 
 namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 {

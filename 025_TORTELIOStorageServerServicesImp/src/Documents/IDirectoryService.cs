@@ -8,7 +8,7 @@ using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 
-namespace TORTELIO.Storage.Server.Services.Files
+namespace TORTELIO.Storage.Server.Services.Impl.Documents
 {
     /// <summary>
     /// Directories of the document storage: trees, rights, copies, moves and restores.
