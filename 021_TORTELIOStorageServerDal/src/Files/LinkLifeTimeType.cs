@@ -16,6 +16,10 @@ namespace TORTELIO.Storage.Server.Dal.Files
         Internal = 11,
         SingleUnlimited = 12,
         TimeLimit = 13,
-        HideUnlimited = 14
+        HideUnlimited = 14,
+        PassOrDate = 15,
+        Pass = 16,
+        Date = 17,
+        Private = 18
     }
 }
