@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 {
-    public class AccessTokenRepository : RepositoryBase, IAccessTokenRepository
+    public class AccessTokenRepository : RepositoryBase, IAccessTokenRepository, IUserSessionRepository, IConnectionRepository
     {
         public AccessTokenRepository(IConnectionProvider connectionProvider) : base(connectionProvider, ConstsRepositories.R7StorageServerConnection)
         {

@@ -46,5 +46,9 @@ namespace TORTELIO.Storage.Server.Dal.Addresses
         Global = 1 << 5,
         Sharing = 1 << 6,
         Trash = 1 << 7,
+        Default = 1 << 8,
+        External = 1 << 9,
+        Video = 1 << 10,
+        Fs = 1 << 11,
     }
 }

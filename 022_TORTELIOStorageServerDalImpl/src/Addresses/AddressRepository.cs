@@ -26,7 +26,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Addresses
 			string sql = string.Empty;
 			switch (type)
 			{
-				case AddressObjType.Street:
+				case AddressObjType.Address:
 					// The name column is left unaliased, so it maps to no AddressElement property
 					// by name; Name stays unset.
 					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName,a.TypeId,a.Level,a.IsActual,a.IsActive 
@@ -104,7 +104,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Addresses
 			string sql = string.Empty;
 			switch (type)
 			{
-				case AddressObjType.Street:
+				case AddressObjType.Address:
 					sql =
 	@"	SELECT a.ObjectId, a.ObjectGuid, (at.ShortName + ' ' + a.Name) as Name ,a.TypeId,a.Level,a.IsActual,a.IsActive, r.ParentId
 		FROM [dbo].[Address] a

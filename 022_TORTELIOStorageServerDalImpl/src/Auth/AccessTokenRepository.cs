@@ -31,6 +31,20 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
             return Get("SELECT TOP (1) [Id], [UserId], [ApplicationId], [DeviceId], [Status], [Token], [RefreshToken], [ExpiredAt], [Ip], [SystemName] FROM [dbo].[AccessTokens] WHERE [Token]=@Token", new { Token = token });
         }
 
+        public AccessToken GetByRefreshToken(string token)
+        {
+            return Get("SELECT TOP (1) [Id], [UserId], [ApplicationId], [DeviceId], [Status], [Token], [RefreshToken], [ExpiredAt] FROM [dbo].[AccessTokens] WHERE [RefreshToken]=@Token", new { Token = token });
+        }
+
+        /// <summary>
+        /// Deletes only the user's active tokens.
+        /// </summary>
+        public void Delete(long userId)
+        {
+            using (var connection = GetConnection())
+                connection.Execute("DELETE FROM [dbo].[AccessTokens] WHERE [UserId] = @userId AND [Status] = @status", new { userId, status = (int)AccessTokenStatus.Active });
+        }
+
         /// <summary>
         /// Shared single-row read: returns null when no row matches.
         /// </summary>

@@ -68,13 +68,13 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 				case AuthUserActionsSortField.Browser:
 					sortField = "aa.[Browser]";
 					break;
-				case AuthUserActionsSortField.DateLogon:
+				case AuthUserActionsSortField.None:
 					sortField = "aa.[Date]";
 					break;
-				case AuthUserActionsSortField.DeviceType:
+				case AuthUserActionsSortField.Device:
 					sortField = "aa.[DeviceType]";
 					break;
-				case AuthUserActionsSortField.UserName:
+				case AuthUserActionsSortField.Name:
 					// Sorting by user name falls back to the login when the user's name is null.
 					sortField = "ISNULL(u.[Name],aa.[Login])";
 					break;

@@ -31,6 +31,12 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 		/// <summary>
 		/// Returns null when no client has this ClientId.
 		/// </summary>
+		public AuthClient GetByApplicationKey(string key)
+		{
+			using (var conn = GetConnection())
+				return conn.Query<AuthClient>(_select + " WHERE a.[ApplicationKey] = @key", new { key }, commandType: CommandType.Text).FirstOrDefault();
+		}
+
 		public AuthClient GetByClientId(string clientId)
 		{
 			var queryText = _select + " WHERE a.[ClientId] = @clientId";

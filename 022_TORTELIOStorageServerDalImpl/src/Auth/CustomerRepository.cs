@@ -155,7 +155,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
         {
             // A soft delete: the row stays and its status becomes Removed, so queries filtered on
             // Active no longer return it.
-            var sql = string.Format("Update [dbo].[Customers] SET Status = {0} WHERE Id = @id", (int)CustomerStatus.Removed);
+            var sql = string.Format("Update [dbo].[Customers] SET Status = {0} WHERE Id = @id", (int)Contracts.Models.Auth.ObjectStatus.Deleted);
             using (IDbConnection connection = GetConnection())
             {
                 connection.Query(sql, new { id });
@@ -237,7 +237,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
             }
             // Counts only users whose status is active or blocked; other statuses are left out of
             // the total.
-            var sql = $"SELECT Count(*) as Count, CustomerId as Entity FROM [dbo].[Users] with(nolock) WHERE CustomerId IN ({customerIds.ToInJoin(x => x.ToString())}) AND Status IN ({(int)EntityStatus.Active},{(int)UserStatus.Blocked}) GROUP BY CustomerId";
+            var sql = $"SELECT Count(*) as Count, CustomerId as Entity FROM [dbo].[Users] with(nolock) WHERE CustomerId IN ({customerIds.ToInJoin(x => x.ToString())}) AND Status IN ({(int)UserStatus.Active},{(int)UserStatus.Ban}) GROUP BY CustomerId";
             using (var connection = GetConnection())
                 return  connection.Query<CounterContainer<int>>(sql);
         }
@@ -271,6 +271,15 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
             var sql = "UPDATE [dbo].[Customers] SET [IsParentSettings] = @set WHERE [Id] = @customerId";
             using (var connection = GetConnection())
                 connection.Query(sql, new { set, customerId });
+        }
+
+        /// <summary>
+        /// A null ownerId clears the owner.
+        /// </summary>
+        public void ChangeOwner(int customerId, long? ownerId)
+        {
+            using (var connection = GetConnection())
+                connection.Execute("UPDATE [dbo].[Customers] SET [OwnerId] = @ownerId WHERE [Id] = @customerId", new { customerId, ownerId });
         }
 
         public void ChangeParent(int? newParent, IEnumerable<int> ids)

@@ -36,6 +36,12 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 
         public DeviceRepository() : base(ConstsRepositories.R7StorageServerConnection) { }
 
+        public bool Delete(long id)
+        {
+            using (var con = GetConnection())
+                return con.Execute("DELETE FROM [dbo].[Devices] WHERE [Id] = @id", new { id }) > 0;
+        }
+
         public Device Get(long id)
         {
             string selectQuery = SelectQuery + " WHERE Id = @Id";
@@ -158,7 +164,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
             // The status value is formatted into the SQL text as a number, not passed as a
             // parameter; the row count selected at the end is not read by the caller.
             string sql = string.Format(@"UPDATE dbo.[Devices] WITH(ROWLOCK) SET [Status]={0} WHERE [Id] in @ids
-                 SELECT @@ROWCOUNT as cnt", (int)Status.Blocked);
+                 SELECT @@ROWCOUNT as cnt", (int)DeviceStatus.LockedByUser);
             using (IDbConnection con = GetConnection())
                 con.Query(sql, new { ids = deviceIds }, commandType: CommandType.Text);
         }
@@ -184,7 +190,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
             string sql = string.Format(@"UPDATE dbo.[Devices] WITH(ROWLOCK) 
 							SET [Status]={0}
 							WHERE [Id] in @ids 
-							SELECT @@ROWCOUNT as cnt ", (int)Status.Active);
+							SELECT @@ROWCOUNT as cnt ", (int)DeviceStatus.Active);
             using (IDbConnection con = GetConnection())
                 con.Query(sql, new { ids = deviceIds }, commandType: CommandType.Text);
         }

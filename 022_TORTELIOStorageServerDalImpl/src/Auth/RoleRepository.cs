@@ -7,7 +7,6 @@ using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
-using TORTELIO.Storage.Server.Dal.Extensions;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 {
@@ -74,7 +73,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			using (var c = GetConnection()) {
 				var roles = c.Query<Role> (sel, new { userId= user.Id }).ToList ();
 
-				roles.AddRange (GetByType(RoleType.Basic, user.CustomerId));
+				roles.AddRange (GetByType(RoleType.All, user.CustomerId));
 
 				return roles;
 			}
@@ -96,7 +95,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			using (var c = GetConnection()) {
 				var roles = c.Query<Role> (sel).ToList ();
 
-				roles.AddRange (GetByType(RoleType.Basic, customerId));
+				roles.AddRange (GetByType(RoleType.All, customerId));
 
 				return roles;
 			}
@@ -245,10 +244,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			case RoleSortField.Name:
 				sortColumn = "r.Name";
 				break;
-			case RoleSortField.DateCreate:
+			case RoleSortField.DateOfCreate:
 				sortColumn = "r.Timestamp";
 				break;
-			case RoleSortField.DateLastModify:
+			case RoleSortField.ChangeDate:
 				sortColumn = "r.ChangeDate";
 				break;
 			case RoleSortField.UserCount:

@@ -7,7 +7,6 @@ using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
-using TORTELIO.Storage.Server.Dal.Extensions;
 using System.Data;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Auth
@@ -292,7 +291,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			{
 				switch (request.SortOrderField.Value)
 				{
-					case UserSortField.FirstName:
+					case UserSortField.Name:
 						colSort = "c2.[FirstName]";
 						break;
 					case UserSortField.Surname:
@@ -530,7 +529,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 
 			// Only Confirmed and Disabled users are counted. Other statuses, Deleted included, are
 			// left out.
-			var sql = $@" SELECT Count(*) FROM [dbo].[Users] u with(nolock) WHERE u.[Status] IN ({(int)UserStatus.Confirmed},{(int)UserStatus.Disabled}) AND u.[Gender] = {(int)gender} {where}";
+			var sql = $@" SELECT Count(*) FROM [dbo].[Users] u with(nolock) WHERE u.[Status] IN ({(int)UserStatus.Active},{(int)UserStatus.Disabled}) AND u.[Gender] = {(int)gender} {where}";
 			using (var db = GetConnection())
 			{
 				// COUNT always returns one row, so First does not throw.

@@ -7,14 +7,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using TORTELIO.Storage.Server.Contracts.Entities;
-using TORTELIO.Storage.Server.Contracts.Entities.Calendar.Meetings;
-using TORTELIO.Storage.Server.Contracts.Entities.Filters;
-using TORTELIO.Storage.Server.Contracts.Entities.Tasks;
 using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Contracts.Helpers.QueryBuilders;
-using TORTELIO.Storage.Server.Dal.Sql;
-using TORTELIO.Storage.Dal.Repository;
 using TORTELIO.Storage.Server.Dal.Calendars;
+using Calendar = TORTELIO.Storage.Server.Dal.Calendars.Calendar;
+using CalendarSettings = TORTELIO.Storage.Server.Dal.Calendars.CalendarSettings;
+using CalendarStatus = TORTELIO.Storage.Server.Dal.Calendars.CalendarStatus;
+using CalendarType = TORTELIO.Storage.Server.Dal.Calendars.CalendarType;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 {
@@ -119,7 +117,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 			{
 				// The id is a long formatted into the text, so only digits and a sign can reach
 				// the SQL.
-				return cn.Query<Calendar>(selectQuery, null, null, true).FirstOrDefault();
+				return cn.Query<Calendar>(selectQuery, buffered: true).FirstOrDefault();
 			}
 		}
 
@@ -148,7 +146,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 
 			using (IDbConnection cn = GetConnection())
 			{
-				return cn.Query<Calendar>(selectQuery, null, null, true).ToList();
+				return cn.Query<Calendar>(selectQuery, buffered: true).ToList();
 			}
 		}
 
@@ -168,7 +166,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 			using (IDbConnection cn = GetConnection())
 			{
 				result =
-					cn.Query<Calendar>(selectQuery, null, null, true).ToList();
+					cn.Query<Calendar>(selectQuery, buffered: true).ToList();
 				foreach (var calendar in result)
 				{
 					// For shared calendars the user's own settings row overrides display fields;
@@ -206,7 +204,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 			string sql = "SELECT [Id] ,[CalendarId]  ,[UserId]  ,[Name] ,[Color]  ,[BackColor] ,[ImageId] ,[TimezoneId] ,[IsEnabled] ,[Timestamp] ,[Status], [ViewPeriod], [TimeZoneId]  FROM [dbo].[CalendarSettings] as entity" + key;
 			using (IDbConnection cn = GetConnection())
 			{
-				return cn.Query<CalendarSettings>(sql, null, null, true).FirstOrDefault();
+				return cn.Query<CalendarSettings>(sql, buffered: true).FirstOrDefault();
 			}
 		}
 
@@ -223,7 +221,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 
 			using (IDbConnection cn = GetConnection())
 			{
-				return cn.Query<Calendar>(selectQuery, null, null, true).ToList();
+				return cn.Query<Calendar>(selectQuery, buffered: true).ToList();
 			}
 		}
 

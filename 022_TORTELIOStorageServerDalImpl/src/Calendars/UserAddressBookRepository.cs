@@ -215,7 +215,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
                     case UserSortField.Email:
                         sortField = "c.[Email]";
                         break;
-                    case UserSortField.LastName:
+                    case UserSortField.Surname:
                         sortField = "c.[Surname]";
                         break;
                     case UserSortField.Login:
@@ -300,7 +300,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
             // Returns the user's own books plus those the user holds access rights to; the two
             // conditions are joined with OR.
             q.Add(string.Format("entity.[OwnerId]={0}", user.Id));
-            var whereaRights = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.ContactList);
+            var whereaRights = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.Contact);
             if (!string.IsNullOrEmpty(whereaRights))
             {
                 q.Add(whereaRights);

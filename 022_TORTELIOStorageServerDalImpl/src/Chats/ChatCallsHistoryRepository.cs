@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using TORTELIO.Storage.Server.Common.Repositories;
 using TORTELIO.Storage.Server.Contracts.V2.Calls;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Chats

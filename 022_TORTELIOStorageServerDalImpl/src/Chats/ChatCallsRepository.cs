@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Dapper;
-using TORTELIO.Storage.Server.Common.Repositories;
 using TORTELIO.Storage.Server.Contracts.V2.Calls;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Chats

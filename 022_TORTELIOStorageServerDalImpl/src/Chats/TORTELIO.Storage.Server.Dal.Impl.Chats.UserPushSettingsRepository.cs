@@ -2,7 +2,6 @@ using System.Linq;
 using Dapper;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Models;
-using TORTELIO.Storage.Dal.Repository;
 using TORTELIO.Storage.Server.Dal.Notifications;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Chats

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using Dapper;
-using TORTELIO.Storage.Server.Common.Repositories;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.ClientApplications;
 

@@ -103,7 +103,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Core
 				case UserActivitySort.Files:
 					sortParam = "Files";
 					break;
-				case UserActivitySort.Auths:
+				case UserActivitySort.Auth:
 					sortParam = "Auths";
 					break;
 				case UserActivitySort.Documents:
@@ -191,7 +191,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Core
             // Any sort value not listed keeps ordering by used memory.
             var sortParam = "m.[UsedMemory]";
 			switch (sortField) {
-				case UserMetricsSort.Name: sortParam = "u.[Name]"; break;
+				case UserMetricsSort.User: sortParam = "u.[Name]"; break;
 				case UserMetricsSort.FilesCount: sortParam = "m.[FilesCount]"; break;
 				case UserMetricsSort.DocumentsCount: sortParam = "m.[DocumentsCount]"; break;
 			}

@@ -13,6 +13,7 @@ using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.Emails;
 using TORTELIO.Storage.Server.Dal.Entities;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Emails
 {
@@ -75,6 +76,21 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
                     }
                 );
             }
+        }
+
+        /// <summary>
+        /// Deletes the messages with their attachments and the attachments' files.
+        /// </summary>
+        public void Delete(IList<long> ids)
+        {
+            if (!ids.Any())
+                return;
+            var inclause = string.Join(",", ids);
+            var sql = "DELETE FROM [dbo].[Files] WHERE [Id] IN (SELECT [FileId] FROM [dbo].[EmailAttachments] WHERE [MessageId] IN (" + inclause + "));" +
+                "DELETE FROM [dbo].[EmailAttachments] WHERE [MessageId] IN (" + inclause + ");" +
+                "DELETE FROM [dbo].[EmailMessages] WHERE [Id] IN (" + inclause + ");";
+            using (var db = GetConnection())
+                db.Execute(sql);
         }
 
         public void MarkAsRead(long ownerId, long[] ids, bool wasRead)

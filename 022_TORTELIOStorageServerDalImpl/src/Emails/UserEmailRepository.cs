@@ -4,7 +4,6 @@ using System.Linq;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Dal.Emails;
 using Dapper;
-using TORTELIO.Storage.Server.Dal.Cache;
 
 // ReSharper disable PossibleMultipleEnumeration
 #pragma warning disable 1591
@@ -144,6 +143,15 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
             }
             item.Id = db.ExecuteScalar<long>(insert, parameters);
             return item;
+        }
+
+        /// <summary>
+        /// Id and UserId of the mailboxes whose user is active (Status 1).
+        /// </summary>
+        public List<UserEmail> GetShortActiveEmails()
+        {
+            using IDbConnection db = GetConnection();
+            return db.Query<UserEmail>("SELECT em.[Id], em.[UserId] FROM [dbo].[UserEmails] em INNER JOIN [dbo].[Users] u ON u.[Id] = em.[UserId] AND u.[Status] = 1").ToList();
         }
 
         public void Delete(long id)

@@ -98,7 +98,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 			var where = SqlHelper.GetWhere (condition, " AND ");
 			var fsql = string.Format (sql, where);
 			using (var connection = GetConnection ()) {
-				var selectEvents =  connection.Query<EventInternal> (fsql, p, commandType: CommandType.Text);
+				var selectEvents =  connection.Query<Dal.Events.EventInternal> (fsql, p, commandType: CommandType.Text);
 				return selectEvents.Select (Map).ToList ();
 			}
 			
@@ -226,7 +226,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 	
 				var where = SqlHelper.GetWhere (condition, " AND ");
 				var fsql = string.Format (sql, where);
-				var selectEvents =  connection.Query<EventInternal>(fsql, p, commandType: CommandType.Text);
+				var selectEvents =  connection.Query<Dal.Events.EventInternal>(fsql, p, commandType: CommandType.Text);
 				return selectEvents.Select(MapDetails).ToList();
 			}
 		}
@@ -235,7 +235,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 		/// The contract Id is the detail Id. SingleId takes EventId, and of the queries here only
 		/// GetOneTime selects that column.
 		/// </summary>
-		static Contracts.Events.Event Map (EventInternal x)
+		static Contracts.Events.Event Map (Dal.Events.EventInternal x)
 		{
 			var detail = MapDetails (x);
 
@@ -250,7 +250,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 			};
 		}
 
-		static EventDetail MapDetails (EventInternal x)
+		static EventDetail MapDetails (Dal.Events.EventInternal x)
 		{
 			EventCategory category = null;
 			if (x.CategoryId.HasValue) {
@@ -724,7 +724,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 				condition.Add("(ed.Id=@id)");
 				var where = SqlHelper.GetWhere (condition, " AND ");
 				var fsql = string.Format (sql, where);
-				var events = connection.Query<EventInternal> (fsql, p, commandType: CommandType.Text);
+				var events = connection.Query<Dal.Events.EventInternal> (fsql, p, commandType: CommandType.Text);
 				return events.Select(Map).FirstOrDefault ();
 			}
 		}
@@ -773,7 +773,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 				condition.Add("(ed.Id=@id)");
 				var where = SqlHelper.GetWhere (condition, " AND ");
 				var fsql = string.Format (sql, where);
-				var events = connection.Query<EventInternal> (fsql, p, commandType: CommandType.Text);
+				var events = connection.Query<Dal.Events.EventInternal> (fsql, p, commandType: CommandType.Text);
 				return events.Select(Map).FirstOrDefault ();
 			}
 		}

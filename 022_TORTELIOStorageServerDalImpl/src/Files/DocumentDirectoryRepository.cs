@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Dal.Files;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Files
 {
@@ -229,7 +230,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
             {
                 var parms = new DynamicParameters();
                 var sql = SqlHelper.GetSharedEntityIds(user,parms);
-                parms.Add("@type",(int)EntityTypes.DocumentDirectory);
+                parms.Add("@type",(int)EntityTypes.Directory);
                 parms.Add("@userId",user.Id);
                 return conn.Query<long>(sql, parms, commandType: CommandType.Text).ToList();
             }
@@ -248,6 +249,19 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
             using (var conn = GetConnection())
             {
                conn.Execute(sql, new {hasShare}, commandType: System.Data.CommandType.Text);
+            }
+        }
+
+        /// <summary>
+        /// Ids of directories that share their parent with another directory of the same name (or
+        /// of that name with " Old"); both members of each pair are returned.
+        /// </summary>
+        public List<long> GetDoubles()
+        {
+            using (var db = GetConnection())
+            {
+                return db.Query<long>("SELECT d.[Id] FROM [dbo].[DocumentDirectories] d INNER JOIN [dbo].[DocumentDirectories] dd ON dd.[ParentId] = d.[ParentId] " +
+                    "AND (d.[Name] = dd.[Name] OR d.[Name] = dd.[Name] + ' Old' OR dd.[Name] = d.[Name] + ' Old') AND dd.[Id] <> d.[Id] GROUP BY d.[Id]").ToList();
             }
         }
 
@@ -283,7 +297,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
             {
                 var parms = new DynamicParameters();
                 parms.Add("@userId", user.Id);
-                parms.Add("@type", (int)EntityTypes.DocumentDirectory);
+                parms.Add("@type", (int)EntityTypes.Directory);
 
                 // Counts a directory as shared by the user when it carries explicit rights or a
                 // share flag.
@@ -374,7 +388,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                     // & @Type = @Type" requires every bit of the requested type to be set.
                     if (request.Type.Value != DirectoryType.NotDefinet)
                     {
-                        parms.Add("@EntityTypes", (int)EntityTypes.DocumentDirectory);
+                        parms.Add("@EntityTypes", (int)EntityTypes.Directory);
                         parms.Add("@Type", (int)request.Type.Value);
                         if (request.Type.Value == DirectoryType.Favorites)
                         {
@@ -407,7 +421,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                     parms.Add("@OwnerCustomerId", -request.User.CustomerId);
                 }
 
-                var conditionAccessRightsSql = SqlHelper.GetConditionAccessRights(request, EntityTypes.DocumentDirectory);
+                var conditionAccessRightsSql = SqlHelper.GetConditionAccessRights(request, EntityTypes.Directory);
                 if (!string.IsNullOrEmpty(conditionAccessRightsSql))
                 {
 
@@ -685,7 +699,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                     parms.Add("@Type", (int)request.Type.Value);
                 }
 
-                var conditionExists = SqlHelper.GetConditionAccessRightsExists(request, EntityTypes.DocumentDirectory);
+                var conditionExists = SqlHelper.GetConditionAccessRightsExists(request, EntityTypes.Directory);
                 // When the user is known, their own directories are returned regardless of the
                 // access-rights condition.
                 if (!string.IsNullOrEmpty(conditionExists))

@@ -11,6 +11,7 @@ using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Files
 {
@@ -202,7 +203,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 			var sortOrder = "DESC";
 			if (request.SortOrder != null)
 			{
-				if (request.SortOrder == (int)SortDirection.Ascending)
+				if (request.SortOrder == (int)SortDirection.Asc)
 				{
 					sortOrder = "ASC";
 				}

@@ -9,6 +9,9 @@ using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
+using LinkItem = TORTELIO.Storage.Server.Dal.Files.LinkItem;
+using LinkLifeTimeType = TORTELIO.Storage.Server.Dal.Files.LinkLifeTimeType;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Files
 {
@@ -131,7 +134,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 			}
 
 			//Delete Forever
-			if (item.LifeTime == LinkLifeTimeType.Forever)
+			if (item.LifeTime == LinkLifeTimeType.SingleCall)
 				return item;
 
 			return GetLink (item.Id);
@@ -165,7 +168,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 
 			switch (item.LifeTime) {
 			// Forever links are removed the first time they are checked.
-			case LinkLifeTimeType.Forever:
+			case LinkLifeTimeType.SingleCall:
 				needRemove = true;
 				break;
 			case LinkLifeTimeType.Week:
@@ -183,18 +186,18 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 					needRemove = true;
 				}
 				break;
-			case LinkLifeTimeType.Mount:
+			case LinkLifeTimeType.Month:
 				if (item.Timestamp.AddMonths (1) < DateTime.UtcNow) {
 					needRemove = true;
 				}
 				break;
-			case LinkLifeTimeType.Hour:
+			case LinkLifeTimeType.OneHour:
 				if (item.Timestamp.AddHours (1) < DateTime.UtcNow) {
 					needRemove = true;
 				}
 				break;
 			// Minutes means a lifetime of five minutes.
-			case LinkLifeTimeType.Minutes:
+			case LinkLifeTimeType.FiveMinutes:
 				if (item.Timestamp.AddMinutes (5) < DateTime.UtcNow) {
 					needRemove = true;
 				}

@@ -25,5 +25,23 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Groups
         {
 
 		}
+
+		public GroupTypeEntity Save(GroupTypeEntity item)
+		{
+			using (var db = GetConnection())
+			{
+				if (item.Id == 0)
+					item.Id = db.ExecuteScalar<int>("INSERT INTO [dbo].[GroupTypes]([Name]) VALUES(@Name); SELECT CAST(SCOPE_IDENTITY() AS int);", new { item.Name });
+				else
+					db.Execute("UPDATE [dbo].[GroupTypes] SET [Name] = @Name WHERE [Id] = @Id", new { item.Name, item.Id });
+			}
+			return item;
+		}
+
+		public System.Collections.Generic.List<GroupTypeEntity> Get(int customerId)
+		{
+			using (var db = GetConnection())
+				return System.Linq.Enumerable.ToList(db.Query<GroupTypeEntity>("SELECT [Id], [Name] FROM [dbo].[GroupTypes] WHERE [CustomerId] = @customerId", new { customerId }));
+		}
 	}
 }

@@ -188,7 +188,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Notifications
 							WHERE n.[Id] IN(SELECT Id from @ids)";
 			using (var connection = GetConnection())
 			{
-				return connection.Query<NotificationInfo>(query, new { State = (int)NotificationState.Pending, NextState = (int)NotificationState.Send }).ToList();
+				return connection.Query<NotificationInfo>(query, new { State = (int)NotificationState.Scheduled, NextState = (int)NotificationState.Arrived }).ToList();
 			}
 		}
 

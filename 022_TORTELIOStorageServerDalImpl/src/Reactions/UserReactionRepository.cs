@@ -9,8 +9,8 @@ using Dapper;
 using System.Data;
 using System.Linq;
 using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Contracts.Reactions;
 using System;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Dal.Impl.Reactions
 {

@@ -7,6 +7,8 @@ namespace TORTELIO.Payments.Contracts.Models
     {
         Month,
 
-        Year
+        Year,
+
+        Day
     }
 }
