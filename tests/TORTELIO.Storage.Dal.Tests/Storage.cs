@@ -35,4 +35,9 @@ internal static class Storage
     /// A name no other test run uses.
     /// </summary>
     public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N");
+
+    /// <summary>
+    /// An id no other test run uses, for rows that only refer to a user or customer.
+    /// </summary>
+    public static long NewId() => Random.Shared.NextInt64(1_000_000_000, long.MaxValue / 2);
 }

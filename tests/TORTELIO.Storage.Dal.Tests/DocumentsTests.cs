@@ -1,0 +1,50 @@
+using TORTELIO.Storage.Dal.Postgre.Impl.Auth;
+using TORTELIO.Storage.Dal.Postgre.Impl.Files;
+using TORTELIO.Storage.Server.Contracts;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Entities;
+using TORTELIO.Storage.Server.Dal.Files.Entities;
+
+namespace TORTELIO.Storage.Dal.Tests;
+
+public class DocumentsTests
+{
+    [Fact]
+    public void DirectoriesAndDocumentsAreStoredOncePerNameAndSharedThroughAccessRights()
+    {
+        var owner = new User { Id = Storage.NewId(), CustomerId = 1 };
+        var other = new User { Id = Storage.NewId(), CustomerId = 1 };
+        var directories = new DocumentDirectoryRepository(Storage.Connections);
+        var root = new DocumentDirectory { Name = Storage.Unique("reports"), OwnerId = owner.Id, CustomerId = 1, Type = DirectoryType.Common };
+        var child = new DocumentDirectory { Name = "2024", OwnerId = owner.Id, CustomerId = 1, Type = DirectoryType.Common };
+        directories.Save(new List<DocumentDirectory> { root });
+        child.ParentId = root.Id;
+        directories.Save(new List<DocumentDirectory> { child });
+
+        // The same name under the same parent is not stored twice, so a copy gets a new name.
+        var twin = new DocumentDirectory { Name = "2024", ParentId = root.Id, OwnerId = owner.Id, CustomerId = 1 };
+        directories.Save(new List<DocumentDirectory> { twin });
+        Assert.Equal(0, twin.Id);
+        Assert.Equal("2024(0)", directories.GetCopyName(root.Id, "2024"));
+        Assert.Equal(child.Id, directories.GetExists(root.Id, "2024", owner.Id).Id);
+
+        var documents = new DocumentRepository(Storage.Connections, null);
+        var plan = new DocumentInfo { Name = "plan.docx", DirectoryId = child.Id, OwnerId = owner.Id, FileId = Storage.NewId() };
+        var again = new DocumentInfo { Name = "plan.docx", DirectoryId = child.Id, OwnerId = owner.Id, FileId = Storage.NewId() };
+        documents.Save(new List<DocumentInfo> { plan, again });
+        Assert.Equal(plan.Id, again.Id);
+        Assert.Equal(plan.Id, documents.GetIdByName(child.Id, "plan.docx"));
+
+        // Another user sees the directory's documents only once the directory is shared with them.
+        Assert.Equal(new[] { plan.Id }, documents.Get(new GetDocument { DirectoryId = child.Id, User = owner }).Select(x => x.Id));
+        Assert.Empty(documents.Get(new GetDocument { DirectoryId = child.Id, User = other }));
+        new UserAccessRightsRepository(Storage.Connections).Save(new List<UserAccessRight>
+        {
+            new UserAccessRight { PrincipalId = other.Id, EntityId = child.Id, EntityType = (int)EntityTypes.Directory, Type = AccessType.Read, OwnerId = owner.Id }
+        });
+        Assert.Equal(new[] { plan.Id }, documents.Get(new GetDocument { DirectoryId = child.Id, User = other }).Select(x => x.Id));
+
+        // A sort field that is not a DocumentSortField name fails the request.
+        Assert.Throws<ArgumentException>(() => documents.Get(new GetDocument { DirectoryId = child.Id, User = owner, SortField = "Colour" }));
+    }
+}
