@@ -1,6 +1,5 @@
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
 
 namespace TORTELIO.Storage.Server.Dal.Emails
 {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
 
 namespace TORTELIO.Storage.Server.Dal.Emails

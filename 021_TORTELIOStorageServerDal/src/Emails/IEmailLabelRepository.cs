@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
 using System.Collections.Generic;
 using System.Transactions;

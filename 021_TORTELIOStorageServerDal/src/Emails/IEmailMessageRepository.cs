@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Emails

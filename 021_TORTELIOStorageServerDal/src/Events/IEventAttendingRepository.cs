@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Events;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.Events
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Events;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.Events
 {

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Common.Consts;
-using TORTELIO.Storage.Server.Common.Exceptions;
-using TORTELIO.Storage.Dal.Postgre;
 
 namespace TORTELIO.Storage.Server.Dal.Events
 {

@@ -1,8 +1,6 @@
 using TORTELIO.Storage.Server.Dal.Entities;
-using TORTELIO.Storage.Server.Common;
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.Favorites
 {

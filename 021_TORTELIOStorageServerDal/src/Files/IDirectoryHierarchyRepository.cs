@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.Files
 {

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 

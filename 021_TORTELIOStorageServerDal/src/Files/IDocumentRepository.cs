@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 

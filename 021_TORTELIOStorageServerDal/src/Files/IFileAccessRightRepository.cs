@@ -1,5 +1,3 @@
-using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Dal.Files.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Files
 {

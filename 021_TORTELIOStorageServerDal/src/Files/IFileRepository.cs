@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Files

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 
 namespace TORTELIO.Storage.Server.Dal.Files

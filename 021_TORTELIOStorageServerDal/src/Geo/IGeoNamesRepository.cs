@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Contracts.Entities.Geo;
 
 namespace TORTELIO.Storage.Server.Dal.Geo

@@ -1,6 +1,4 @@
 using TORTELIO.Storage.Server.Contracts.Entities;
-using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Dal.Users;
 using System.Collections.Generic;
 
 namespace TORTELIO.Storage.Server.Dal.Groups

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Models;
-using TORTELIO.Storage.Server.Contracts.Notifications;
 using TORTELIO.Storage.Server.Dal.Notifications.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.Notifications

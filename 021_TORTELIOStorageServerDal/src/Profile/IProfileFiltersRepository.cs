@@ -1,5 +1,4 @@
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Profile.Entities;
 using TORTELIO.Storage.Server.Dal.Users;

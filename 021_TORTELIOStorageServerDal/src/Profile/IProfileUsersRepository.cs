@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Contracts.Models;
-using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Profile.Entities;
 using User = TORTELIO.Storage.Server.Contracts.Models.User;
 

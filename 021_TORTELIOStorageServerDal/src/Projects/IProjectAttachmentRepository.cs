@@ -1,8 +1,5 @@
-using TORTELIO.Storage.Dal.Postgre;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Projects;
-using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts;
 
 namespace TORTELIO.Storage.Server.Dal.Projects

@@ -1,6 +1,4 @@
-using TORTELIO.Storage.Dal.Postgre;
 using System.Collections.Generic;
-using TORTELIO.Storage.Dal;
 using TORTELIO.Storage.Server.Contracts.Projects;
 
 namespace TORTELIO.Storage.Server.Dal.Projects

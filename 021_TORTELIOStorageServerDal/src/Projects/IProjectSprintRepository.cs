@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Projects;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.Projects
 {

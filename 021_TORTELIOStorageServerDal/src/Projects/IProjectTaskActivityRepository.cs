@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Projects;
 
 namespace TORTELIO.Storage.Server.Dal.Projects

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Dal.Entities;
 

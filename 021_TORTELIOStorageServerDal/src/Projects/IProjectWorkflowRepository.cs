@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Projects;
 
 namespace TORTELIO.Storage.Server.Dal.Projects
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Dal.Entities;
-using TORTELIO.Storage.Server.Common;
 
 namespace TORTELIO.Storage.Server.Dal.Reactions
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Common.Extensions;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.UserActions.Entities;
 
 namespace TORTELIO.Storage.Server.Dal.UserActions

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.UserQuotas.Entities;
-using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Dal.UserQuotas
 {
