@@ -41,6 +41,11 @@ namespace TORTELIO.Storage.Server.Common.Consts {
         Conflict = 409,
 
         /// <summary>
+        /// The request conflicts with the current state of the entity (e.g. a plan can't be decreased).
+        /// </summary>
+        StateError = 409,
+
+        /// <summary>
         /// S3 returns this when accessing an archived object via a GET or HEAD request.
         /// </summary>
         Gone = 410,

@@ -12,6 +12,10 @@ namespace TORTELIO.Storage.Server.Contracts.Payments.Repositories
         /// <summary>
         /// Показывать карточку с тарифом
         /// </summary>
-        Visible
+        Visible,
+        /// <summary>
+        /// Оплаченная квота
+        /// </summary>
+        Active
     }
 }

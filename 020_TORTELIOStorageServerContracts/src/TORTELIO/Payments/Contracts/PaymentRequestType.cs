@@ -8,5 +8,7 @@ namespace TORTELIO.Payments.Contracts
         Embedded,
         Redirect,
         External,
+        Mobile,
+        Wap,
     }
 }

@@ -14,7 +14,13 @@ namespace TORTELIO.Payments.Contracts.Entities
 
         Standalone = 3,
 
-        CloudAndDesktop = 4
+        CloudAndDesktop = 4,
+
+        CloudBusiness = 5,
+
+        CloudCorporative = 6,
+
+        Free3000Files = 7
     }
 
     /// <summary>
