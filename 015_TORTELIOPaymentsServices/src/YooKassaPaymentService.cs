@@ -21,6 +21,7 @@ using Yandex.Checkout.V3;
 using Client = Yandex.Checkout.V3.Client;
 using PaymentOrder = TORTELIO.Storage.Server.Contracts.Payments.Entities.PaymentOrder;
 using PaymentStatus = TORTELIO.Storage.Server.Contracts.Payments.Entities.PaymentStatus;
+using IPaymentTariffRepository = TORTELIO.Storage.Server.Contracts.Payments.Repositories.IPaymentTariffRepository;
 
 namespace TORTELIO.Payments.Services
 {
