@@ -343,7 +343,7 @@ CREATE TABLE IF NOT EXISTS public."CustomerQuota" (
     "TariffId" bigint,
     "TenantId" bigint,
     "TotalPrice" double precision,
-    "Visible" boolean DEFAULT false
+    "Visible" integer DEFAULT 0
 );
 CREATE TABLE IF NOT EXISTS public."CustomerSettings" (
     "CustomerId" bigint,
