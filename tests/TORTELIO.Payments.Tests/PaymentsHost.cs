@@ -46,7 +46,7 @@ public sealed class PaymentsHost : IDisposable
         AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         Configuration = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json").AddEnvironmentVariables().Build();
-        _licenseServer = LicenseServerApp.Create(new[] { "--urls", Configuration["R7Common:ApiUrl"] });
+        _licenseServer = LicenseServerApp.Create(new[] { "--urls", Configuration["R7Common:ApiUrl"], "--Logging:LogLevel:Default", "Warning" });
         _licenseServer.StartAsync().GetAwaiter().GetResult();
 
         var builder = new ContainerBuilder();
