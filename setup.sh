@@ -27,7 +27,7 @@ for db in storage pages; do
 done
 
 # Schemas shipped with the main code (each file creates only what is missing)
-schema() { PGPASSWORD=backend psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U backend -d "$1" -f "$2" >/dev/null; }
+schema() { PGOPTIONS=--client-min-messages=warning PGPASSWORD=backend psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U backend -d "$1" -f "$2" >/dev/null; }
 for f in $(ls 016_TORTELIOStorageDalPostgreImpl/Schema/*.sql 008_TORTELIODialogsService/Schema/*.sql 2>/dev/null); do
   schema storage "$f"
 done
