@@ -204,7 +204,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             {
                 var result = con.Query<string>(
                     @"SELECT "
-                    + @"  ""PublicKeyUUID"" FROM public.""PublicKeyStorage"" "
+                    + @"  ""PublicKeyUuid"" FROM public.""PublicKeyStorage"" "
                     + @" WHERE ""Jid"" = :jid "
                     + @" AND ""PublicKey"" LIKE :PublicKey ORDER BY ""DateTime"" DESC LIMIT(1)", item).SingleOrDefault();
 
@@ -216,7 +216,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         {
             using (var con = GetConnection())
             {
-                con.Execute(@"INSERT INTO public.""PublicKeyStorage"" (""Jid"", ""DeviceId"", ""PublicKey"", ""PublicKeyUUID"", ""DateTime"")"
+                con.Execute(@"INSERT INTO public.""PublicKeyStorage"" (""Jid"", ""DeviceId"", ""PublicKey"", ""PublicKeyUuid"", ""DateTime"")"
                     + @"VALUES (:Jid, :DeviceId, :PublicKey, :PublicKeyUuid, :DateTime)", item);
 
             }
