@@ -168,7 +168,8 @@ CREATE TABLE IF NOT EXISTS public."ChatContactPhones" (
     "ChatContactId" bigint
 );
 CREATE TABLE IF NOT EXISTS public."ChatDevices" (
-    "UserId" bigint
+    "UserId" bigint,
+    "Enabled" boolean DEFAULT false
 );
 CREATE TABLE IF NOT EXISTS public."ChatGeolocation" (
     "Address" text,
