@@ -82,7 +82,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 + @"SELECT "
                 + @" t.""Jid"",t.""DeviceId"",t.""PublicKey"", t.""PublicKeyUuid"",t.""DateTime"" "
                 + @"FROM "
-                + @"(SELECT ""DeviceId"", MAX(""DateTime"") as MaxTime FROM public.""PublicKeyStorage"" where ""Jid"" = :Jid GROUP BY""DeviceId"") AS r "
+                + @"(SELECT ""DeviceId"", MAX(""DateTime"") as ""MaxTime"" FROM public.""PublicKeyStorage"" where ""Jid"" = :Jid GROUP BY""DeviceId"") AS r "
                 + @"INNER JOIN public.""PublicKeyStorage"" AS t ON t.""DeviceId"" = r.""DeviceId"" AND t.""DateTime"" = r.""MaxTime""";
 
             using var con = GetConnection();
@@ -236,7 +236,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             return con.Query<PublicKeyItem>(
                 @"select t.""Jid"",t.""DeviceId"",t.""PublicKey"", t.""PublicKeyUuid"",t.""DateTime""" +
                 @"     FROM public.""PublicKeyStorage"" AS t" +
-                @"  where ""Jid"" = :jid and ""PublicKeyUUID"" = :publicKeyUuid",
+                @"  where ""Jid"" = :jid and ""PublicKeyUuid"" = :publicKeyUuid",
                 new
                 {
                     jid = jid.NormalizeJid(),

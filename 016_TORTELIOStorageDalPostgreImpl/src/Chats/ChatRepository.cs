@@ -254,7 +254,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         public void InsertLastActiveDate(long userId)
         {
             ArgumentValidation.ThrowIfZeroOrNegative(userId, "UserId");
-            string s = $"Insert into public.\"AppDateLog\" (\"UserId\",\"LastActiveDate\") values ({userId}, '{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss:fff")}')";
+            string s = $"Insert into public.\"AppDateLog\" (\"UserId\",\"LastActiveDate\") values ({userId}, '{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff")}')";
 
             using IDbConnection connection = GetConnection();
             {
@@ -265,7 +265,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
         public void DeleteLastActiveDate(int days)
         {
             ArgumentValidation.ThrowIfZeroOrNegative(days, nameof(days));
-            string queryString = "delete from public.\"AppDateLog\" where \"LastActiveDate\" < '" + DateTime.UtcNow.AddDays(-days).ToString("yyyy-MM-dd HH:mm:ss:fff") + "'";
+            string queryString = "delete from public.\"AppDateLog\" where \"LastActiveDate\" < '" + DateTime.UtcNow.AddDays(-days).ToString("yyyy-MM-dd HH:mm:ss.fff") + "'";
             using IDbConnection connection = GetConnection();
             {
                 _ = connection.Execute(queryString, new { days }, commandType: CommandType.Text);

@@ -281,7 +281,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 .ToArray();
             // The joins start from Contacts but give the same columns and rows as SelectQuery,
             // restricted to the owners listed and a single room type.
-            var sql = $"cm.\"Id\" ,cm.\"GroupUid\" ,cm.\"Type\" ,cm.\"Title\" ,cm.\"Description\" ,cm.\"Photo\" ,cm.\"InviteLink\"" +
+            var sql = $"SELECT cm.\"Id\" ,cm.\"GroupUid\" ,cm.\"Type\" ,cm.\"Title\" ,cm.\"Description\" ,cm.\"Photo\" ,cm.\"InviteLink\"" +
                       $",cm.\"PinnedMessage\" ,cm.\"OwnerId\" ,cm.\"Created\" ,cm.\"Password\" ,cm.\"LastActivityDate\" ,c.\"Jid\" as OwnerJid" +
                       $",cm.\"Json\" ,cm.\"ChatSetting\"  FROM public.\"Contacts\" AS c" +
                       $"   INNER JOIN public.\"Users\" AS cu  " +
@@ -372,8 +372,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     $", b.\"LastActivityDate\"" +
                     $", b.\"ChatSetting\"",
                     "	SELECT {0} FROM public.\"ChatMembers\" a " +
-                    $"INNER JOIN public.\"Chats\" b ON" +
-                        $"a.\"GroupUid\" = b.\"GroupUid\"" +
+                    $"INNER JOIN public.\"Chats\" b ON " +
+                        $"a.\"GroupUid\" = b.\"GroupUid\" " +
                         $"WHERE a.\"Jid\" = @userJid" +
                         $" AND a.\"GroupUid\" IN (SELECT c.\"GroupUid\" FROM public.\"ChatMembers\"  c WHERE c.\"Jid\" = ANY (:tableIds))" +
                         " AND b.\"Type\" IN ('call', 'groupcall', 'videocall', 'videogroupcall') " +

@@ -186,7 +186,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 				filterByAuthor = "ed.\"CalendarId\" NOT IN (" + ids + ") AND ";
 			}
 
-			calendarCondition.Add("(" + filterByAuthor + " ed.\"HasParticipant\"=True AND\t\t\t\t\t EXISTS ( SELECT \"Id\" FROM public.\"EventParticipants\" AS ep " + String.Format(" WHERE ep.\"EventId\"=ed.\"Id\" AND  (ep.\"EntityId\"=:contactId AND ep.\"EntityType\"={0}) ))", (int)EntityTypes.Contact) + ")");
+			calendarCondition.Add("(" + filterByAuthor + " ed.\"HasParticipant\"=True AND\t\t\t\t\t EXISTS ( SELECT \"Id\" FROM public.\"EventParticipants\" AS ep " + String.Format(" WHERE ep.\"EventId\"=ed.\"Id\" AND  (ep.\"EntityId\"=:contactId AND ep.\"EntityType\"={0}) ))", (int)EntityTypes.Contact));
 			
 			condition.Add("(" + string.Join(" OR ", calendarCondition) + ")");
 		}

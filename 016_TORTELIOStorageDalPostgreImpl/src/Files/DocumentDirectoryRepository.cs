@@ -388,7 +388,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
                 // The id/parent and favourites alternatives are OR-ed together as one condition,
                 // then AND-ed with the other filters.
-                wheres.Add(string.Join(" OR ", addWheres) ?? "");
+                if (addWheres.Count > 0) wheres.Add("(" + string.Join(" OR ", addWheres) + ")");
                 
                 param.Add(":publicType", (int)DirectoryType.Public);
                 if (request.User != null)

@@ -582,7 +582,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             if (request.OwnerId.HasValue)
             {
                 p.Add(":ownerId", request.OwnerId);
-                where.Add(@"f.""OwnerId"" = :ownerId");
+                where.Add(@"entity.""OwnerId"" = :ownerId");
             }
             else
             {
