@@ -80,8 +80,8 @@ namespace TORTELIO.Storage.Server.Contracts.Entities
         /// </summary>
         HideUnlimited = 14,
 
-        None = 15,
-        External = 16,
+        None = 19,
+        External = 20,
         NoLimit = Unlimited,
         Permanent = Unlimited,
         OneDay = Day,
