@@ -5,5 +5,9 @@ namespace TORTELIO.Storage.Server.Dal.Export.CommunityServer
     /// </summary>
     public class TenantCookieSettings
     {
+        /// <summary>
+        /// Minutes a login cookie lives; 0 means no limit.
+        /// </summary>
+        public int LifeTime { get; set; }
     }
 }

@@ -20,7 +20,6 @@ using TORTELIO.Storage.Server.Services.Files;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
-using TORTELIO.Storage.Server.Services.Impl.Mappings;
 using TORTELIO.Storage.Server.Services.Users;
 
 namespace TORTELIO.Storage.Server.Processing.Commands
@@ -237,7 +236,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                                 // makes reruns idempotent for folders.
                                 var documentDirectory =
                                     _documentDirectoryRepository.GetExists(parentDirectory.Id,
-                                        folderExportData.title);
+                                        folderExportData.title, null);
                                 if (documentDirectory == null)
                                 {
                                     documentDirectory = _directoryService.AddDirectory(

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using Bralanor.Msa.Common.Settings;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using TORTELIO.Storage.Server.Processing.Handlers.AddressesLoad;
+using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Processing.Commands
 {

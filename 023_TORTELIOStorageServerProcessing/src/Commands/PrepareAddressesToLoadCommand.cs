@@ -11,6 +11,7 @@ using Bralanor.Msa.Common.Services.MessageHandling.Entities.Ver001;
 using Bralanor.Msa.Common.Settings;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Dal.Addresses.Entities;
+using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Processing.Commands
 {

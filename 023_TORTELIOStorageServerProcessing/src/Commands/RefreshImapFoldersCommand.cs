@@ -5,7 +5,6 @@ using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Enums;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Emails;

@@ -28,7 +28,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
 
         public void Execute ( )
         {
-            var list = _statisticRepository . GetUser ( );
+            var list = _statisticRepository . GetUser ( null , null , null );
 
             var stringBuilder = new StringBuilder ( 600000 );
 

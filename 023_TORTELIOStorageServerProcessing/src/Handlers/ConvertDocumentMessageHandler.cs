@@ -101,11 +101,11 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             var doc = _documentRepository.GetShort(new System.Collections.Generic.List<long> { message.DocumentId }).FirstOrDefault();
 
             //ссылка на скачивание для Document Editor
-            var linkItem = new Contracts.Entities.LinkItem {
+            var linkItem = new LinkItem {
                 AccessType = Contracts.AccessType.Read,
                 EntityId = doc.Id,
                 EntityType = Contracts.EntityTypes.Document,
-                LifeTime = Contracts.Entities.LinkLifeTimeType.Temporary,
+                LifeTime = LinkLifeTimeType.Temporary,
                 UserId = message.Task.UserId,
                 Version = doc.FileId,
                 Uid = Guid.NewGuid().ToString(),

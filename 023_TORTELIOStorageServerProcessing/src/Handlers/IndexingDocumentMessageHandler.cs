@@ -141,12 +141,12 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                                 if (CanIndexing(extension))
                                 {
                                     // create link      
-                                    var link = _linkItemRepository.Save(new LinkItem
+                                    var link = _linkItemRepository.Save(new Dal.Files.LinkItem
                                     {
                                         AccessType = AccessType.Read,
                                         EntityId = document.Id,
                                         EntityType = EntityTypes.Document,
-                                        LifeTime = LinkLifeTimeType.OneTimeByLifeTime,
+                                        LifeTime = Dal.Files.LinkLifeTimeType.Temporary,
                                         UserId = message.UserId,
                                         Version = document.FileId,
                                         Uid = Guid.NewGuid().ToString(),

@@ -101,7 +101,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                 // DoNothing branch that skips the move.
                 directory.OwnerId = message.User.Id;
                 var isExists = _documentDirectoryRepository.GetExists(message.ToDirectoryId,
-                    directory.Name);
+                    directory.Name, null);
                 _logger.Info(
                     $"Start move {directory.Id} ToDirectoryId:{message.ToDirectoryId}; {message.Rule}; Name:{directory.Name} ;isExists:{isExists != null}");
                 // A same-named directory already exists in the target, so the rule decides between

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Contracts.Export;
 using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Dal.Files;
+using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Processing.Handlers.Exports
 {

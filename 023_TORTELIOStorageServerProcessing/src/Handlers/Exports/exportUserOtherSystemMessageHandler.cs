@@ -17,6 +17,8 @@ using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Users;
 using TORTELIO.Storage.Server.Services.Customers;
+using TORTELIO.Storage.Server.Contracts.Helpers;
+using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 
 namespace TORTELIO.Storage.Server.Processing.Handlers.Exports
 {

@@ -11,6 +11,7 @@ using TORTELIO.Storage.Server.Dal.Import;
 using TORTELIO.Storage.Server.Services.Emails;
 using TORTELIO.Storage.Server.Services.ExportUsers;
 using TORTELIO.Storage.Server.Services.Users;
+using TORTELIO.Storage.Server.Contracts.Helpers;
 
 namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using Bralanor.Msa.Common.Services.MessageHandling;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Dal.Common;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
@@ -95,7 +94,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
                         {
                             // A subfolder of the same name already in the destination is copied
                             // in, leaving the original under the source.
-                            if (_documentDirectoryRepository.GetExists(dest.Id, item.Name) != null)
+                            if (_documentDirectoryRepository.GetExists(dest.Id, item.Name, null) != null)
                             {
                                 _directoryService.CopyDirWithoutCheckRights(new List<long> { item.Id }, dest.Id, dest.OwnerId.Value);
                                 _logger.LogWarning($"Fix export Already exists in directory dest:{dest.Id};source:{source.Id};Name {item.Name}");

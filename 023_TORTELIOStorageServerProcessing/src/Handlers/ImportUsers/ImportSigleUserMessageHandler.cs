@@ -213,7 +213,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
                return;
             }
 
-            _emailService.Save (emailModel, userDb, saveInServer: true);
+            _emailService.Save (emailModel, userDb, true);
 
             _logger.LogInformation ($"Success linked email password user: {userDb.Contact.ExternalId}; {userDb.Email}");
          }

@@ -16,6 +16,7 @@ using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Services;
+using UserTaskType = TORTELIO.Storage.Server.Contracts.Chat.Repositories.UserTaskType;
 
 namespace TORTELIO.Storage.Server.Processing.Handlers.Notifications
 {

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Files;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Contracts.Models;

@@ -34,5 +34,7 @@ namespace TORTELIO.Storage.Server.Dal.Export.CommunityServer.Entities
         public DateTime? BirthDate { get; set; }
 
         public DateTime? CreatedOn { get; set; }
+
+        public int Tenant { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Push;
 using TORTELIO.Storage.Server.Contracts.Helpers;
+using Extensions = TORTELIO.Storage.Server.Contracts.Helpers.Extensions;
 
 namespace TORTELIO.Storage.Server.Processing.Services.PushServices.Helpers
 {
