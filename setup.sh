@@ -39,4 +39,40 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
+# cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
+# (password secret), group staff in ou=groups.
+command -v slapd >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -q slapd ldap-utils >/dev/null || { apt-get update -q >/dev/null && apt-get install -y -q slapd ldap-utils >/dev/null; }; }
+ldapdir=/var/lib/backend-ldap
+if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b '' -s base >/dev/null 2>&1; then
+  mkdir -p $ldapdir/db
+  cat > $ldapdir/slapd.conf <<EOF
+include /etc/ldap/schema/core.schema
+include /etc/ldap/schema/cosine.schema
+include /etc/ldap/schema/nis.schema
+include /etc/ldap/schema/inetorgperson.schema
+modulepath /usr/lib/ldap
+moduleload back_mdb
+moduleload sssvlv
+pidfile $ldapdir/slapd.pid
+database mdb
+suffix "dc=backend,dc=local"
+rootdn "cn=admin,dc=backend,dc=local"
+rootpw backend
+directory $ldapdir/db
+overlay sssvlv
+EOF
+  slapd -f $ldapdir/slapd.conf -h ldap://127.0.0.1:3389/
+  for i in $(seq 30); do ldapsearch -x -H ldap://127.0.0.1:3389 -b '' -s base >/dev/null 2>&1 && break; sleep 1; done
+fi
+if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b dc=backend,dc=local -s base >/dev/null 2>&1; then
+  person() { printf 'dn: uid=%s,ou=people,dc=backend,dc=local\nobjectClass: inetOrgPerson\nuid: %s\ncn: %s %s\ngivenName: %s\nsn: %s\nmail: %s@backend.local\nuserPassword: secret\n\n' "$1" "$1" "$2" "$3" "$2" "$3" "$1"; }
+  { printf 'dn: dc=backend,dc=local\nobjectClass: dcObject\nobjectClass: organization\ndc: backend\no: backend\n\n'
+    printf 'dn: ou=people,dc=backend,dc=local\nobjectClass: organizationalUnit\nou: people\n\n'
+    printf 'dn: ou=groups,dc=backend,dc=local\nobjectClass: organizationalUnit\nou: groups\n\n'
+    person anna Anna Ivanova; person boris Boris Petrov; person vera Vera Smirnova
+    printf 'dn: cn=staff,ou=groups,dc=backend,dc=local\nobjectClass: groupOfNames\ncn: staff\nmember: uid=anna,ou=people,dc=backend,dc=local\nmember: uid=boris,ou=people,dc=backend,dc=local\n'
+  } | ldapadd -x -H ldap://127.0.0.1:3389 -D cn=admin,dc=backend,dc=local -w backend >/dev/null
+fi
+
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
