@@ -20,6 +20,7 @@ using TORTELIO.Storage.Server.Services.Files;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
+using TORTELIO.Storage.Server.Services.Impl.Mappings;
 using TORTELIO.Storage.Server.Services.Users;
 
 namespace TORTELIO.Storage.Server.Processing.Commands

@@ -362,7 +362,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 			var calendars = _communityServerRepository.GetCalendars(exportUserInfo.ExternalId);
 			var calendarsEntities = _calendarRepository.GetByUserIds(new List<long> { user.Id });
 			// Ordering by source Id makes the type choice below deterministic. If the user had no
-			// calendars yet, the first new one becomes Support and later ones become Calendar.
+			// calendars yet, the first new one becomes Main and later ones become User.
 			foreach (var calendar in calendars.OrderBy(x => x.Id).ToList())
 			{
 				// Matching is by name. Adding new calendars to calendarsEntities means a later
@@ -382,10 +382,10 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 						CustomerId = user.CustomerId,
 						Name = calendar.Name,
 						ShortName = calendar.Name,
-						Type = calendarsEntities.FastAny() ? CalendarType.Calendar : CalendarType.Support,
+						Type = calendarsEntities.FastAny() ? CalendarType.User : CalendarType.Main,
 						Status = CalendarStatus.Active,
 						OwnerId = user.Id,
-						ViewPeriod = CalendarViewPeriod.Planning,
+						ViewPeriod = CalendarViewPeriod.Day,
 					};
 					_calendarRepository.Save(found);
 					calendarsEntities.Add(found);
@@ -394,7 +394,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 				{
 					// An existing calendar is cleared and recoloured, then its events are imported
 					// again.
-					_calendarService.Clear(found, user);
+					_calendarService.Clear(_calendarService.GetByIds(new[] { found.Id }).First(), user);
 					found.BackColor = GetHexColor(calendar.BackColor);
 					found.Color = GetHexColor(calendar.TextColor);
 					_calendarRepository.Save(found);
