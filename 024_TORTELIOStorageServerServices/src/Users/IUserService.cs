@@ -48,6 +48,8 @@ namespace TORTELIO.Storage.Server.Services.Users
 
         Tuple<Contact, User> SaveUsersByAdmin(User user);
 
+        void SetApprovedByContactList(User user);
+
         void ResetCache(long userId);
 
         List<User> GetByIds(List<long> ids, bool noCache = false);
