@@ -25,25 +25,19 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
 		/// </summary>
 		long? GetIdByName (long directoryId, string fileName, User user);
 
-		List<DocumentInfo> GetUserReads (long userId, IEnumerable<long> ids);
         string GetConvertedUri(ConvertFile body);
 
 		/// <summary>
-		/// Three DeleteDirectory overloads exist: by entity with a full-delete flag, by id array
-		/// returning a long, and by single id returning bool.
+		/// Two DeleteDirectory overloads exist: by entity with a full-delete flag, and by id array
+		/// returning a long.
 		/// </summary>
 		bool DeleteDirectory (DocumentDirectory directory, User user, bool isFullDelete);
 		bool IsExistsInDirectory(long directoryId, string name, User user);
 
 		AccessType? GetMaxRightsDocuments (User user, long id, EntityTypes entityTypes);
-		DocumentInfo SaveDocument (FileEntity fileInfo, long directoryId, User user, Device device, long[] roleIds, long [] userIds);
-		void Upload(UploadDocumentRequest request);
+		DocumentInfo SaveDocument (FileEntity fileInfo, long directoryId, User user, Device device = null, long[] roleIds = null, long [] userIds = null);
+		DocumentInfo Upload(UploadDocumentRequest request);
 
-		/// <summary>
-		/// Two HasRightDocument overloads exist: this one checks against a uid string, the next
-		/// against a LinkItem context.
-		/// </summary>
-		bool HasRightDocument (string uid, DocumentInfo doc, AccessType type);
 		bool HasRightDocument (LinkItem contextLink, DocumentInfo doc, AccessType type);
 
 		long Convert (DocumentInfo doc, string type, User user);
@@ -69,8 +63,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
 
 		string GetCopyName (string fileName, long directoryId);
 
-		List<long> DeleteDocumentFull (DocumentInfo document);
-
 		long MoveDirectory (List<long> ids, long toDirectoryId, User user, CopyRules rule);
 		bool CheckDirectoryConflict (List<long> ids, long toDirectoryId, User user);
 
@@ -85,7 +77,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
 		List<DocumentDataModel> SearchDocuments (DocumentRequest request);
 
 		long DeleteDirectory (long [] directoryId, User user);
-		bool DeleteDirectory (long directoryId, User user);
 
 		long RestoreDirectory (long [] ids, User user, long? toDirectoryId, CopyRules rules);
 		/// <summary>
@@ -95,7 +86,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
 		bool MoveDocument (long [] ids, User user, long? toDirectoryId);
 		bool RestoreDocument (long [] ids, User user, long? toDirectoryId);
 
-		void AddRoles (List<long> ids, List<long> roleIds, AccessType type, User user);
 		/// <summary>
 		/// Takes the same request type as ShareEntity, so a change to ShareEntityRequest affects
 		/// both.
