@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Contracts.Chat;
-using TORTELIO.Storage.Server.Contracts.Chat.Push;
-using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 
 namespace TORTELIO.Storage.Server.Services.Chats
 {
@@ -10,19 +7,6 @@ namespace TORTELIO.Storage.Server.Services.Chats
     /// </summary>
     public interface IChatPushManager
     {
-        void PushMessageToGroup(PushMessage request);
-
         void PushGroupAdded(string roomJid, List<string> userJids);
-
-        void ChatPushMessage(PushMessage request);
-
-        List<PushDevice> GetPushDeviceList(long userId);
-
-        void PushMessage(string message);
-
-        /// <summary>
-        /// Resolves member info by user type relative to the given user.
-        /// </summary>
-        IList<ChatMemberInfo> GetChatMembersInfo(List<UserType> membersUsersTypes, long userId);
     }
 }

@@ -25,6 +25,7 @@ using TORTELIO.Storage.Server.Services.Users;
 using CalendarModel = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarModel;
 using CalendarType = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarType;
 using CalendarViewPeriod = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarViewPeriod;
+using CalendarStatus = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarStatus;
 
 namespace TORTELIO.Storage.Server.Services.Impl.Events
 {
@@ -122,7 +123,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 throw new ApiException(ApiStatusCode.NotFoundError, $"Calendar not found {calendarId}");
             }
 
-            return HasRightsCalendar(calendar, user, accessType);
+            return HasRightsCalendar(Map(calendar), user, accessType);
         }
 
         public bool HasRightsCalendar(Contracts.Entities.Calendar.Calendar calendar, User user, AccessType accessType)
@@ -184,7 +185,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 }
                 else
                 {
-                    _calendarRepository.UpdateStatus(new List<long> { id }, user, CalendarStatus.Hidden);
+                    _calendarRepository.UpdateStatus(new List<long> { id }, user, Dal.Calendars.CalendarStatus.InActive);
                 }
             }
         }
@@ -249,12 +250,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             var currentUser = _userService.Get(currentUserId);
             if (currentUser == null) throw new ApiException(ApiStatusCode.NotFoundError, $"User id not found: {currentUserId}");
 
-            Save(calendar, currentUser);
+            Save(Map(calendar), currentUser);
         }
 
         public Contracts.Entities.Calendar.Calendar Get(string uid)
         {
-            return _calendarRepository.Get(uid);
+            return Map(_calendarRepository.Get(uid));
         }
 
         public Dictionary<long, Contracts.Entities.Calendar.Calendar> GetAvailableCalendars(User user)
@@ -262,11 +263,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             var calendars = _calendarRepository.Get(user);
             var result = new Dictionary<long, Contracts.Entities.Calendar.Calendar>(calendars.Count);
 
-            foreach (var c in calendars)
+            foreach (var c in calendars.Select(Map))
             {
                 if (c.Type == CalendarType.Main && c.OwnerId != user.Id)
                 {
-                    c.Type = CalendarType.Shared;
+                    c.Type = CalendarType.ForeignMain;
                 }
 
                 result[c.Id] = c;
@@ -290,7 +291,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             calendar.OwnerId = user.Id;
 
-            if (calendar.Type == CalendarType.Shared || calendar.Type == CalendarType.Main)
+            if (calendar.Type == CalendarType.ForeignMain || calendar.Type == CalendarType.Main)
             {
                 if (calendar.OwnerId != user.Id)
                 {
@@ -305,7 +306,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 calendar.ShortName = Contracts.Helpers.StringHelper.GenerateKey(calendar.ShortName);
             }
 
-            calendar = _calendarRepository.Save(calendar);
+            calendar = Map(_calendarRepository.Save(Map(calendar)));
 
             if (calendar.Uid.IsNullOrEmpty())
             {
@@ -399,12 +400,35 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
         public Contracts.Entities.Calendar.Calendar GetMain(User user)
         {
-            return _calendarRepository.GetMain(user);
+            return Map(_calendarRepository.GetMain(user));
         }
         
         public List<Contracts.Entities.Calendar.Calendar> GetByIds(IEnumerable<long> ids)
         {
-            return _calendarRepository.Get(ids.ToList());
+            return _calendarRepository.Get(ids.ToList()).Select(Map).ToList();
+        }
+
+        static Contracts.Entities.Calendar.Calendar Map(Dal.Calendars.Calendar calendar)
+        {
+            return calendar == null ? null : new Contracts.Entities.Calendar.Calendar
+            {
+                Id = calendar.Id, Name = calendar.Name, ShortName = calendar.ShortName, ImageId = calendar.ImageId,
+                Color = calendar.Color, BackColor = calendar.BackColor, CustomerId = calendar.CustomerId,
+                OwnerId = calendar.OwnerId, Type = (CalendarType)calendar.Type, Status = (CalendarStatus)calendar.Status,
+                Uid = calendar.Uid, TimezoneId = calendar.TimezoneId, ViewPeriod = (CalendarViewPeriod)calendar.ViewPeriod
+            };
+        }
+
+        static Dal.Calendars.Calendar Map(Contracts.Entities.Calendar.Calendar calendar)
+        {
+            return new Dal.Calendars.Calendar
+            {
+                Id = calendar.Id, Name = calendar.Name, ShortName = calendar.ShortName, ImageId = calendar.ImageId,
+                Color = calendar.Color, BackColor = calendar.BackColor, CustomerId = calendar.CustomerId,
+                OwnerId = calendar.OwnerId, Type = (Dal.Calendars.CalendarType)calendar.Type,
+                Status = (Dal.Calendars.CalendarStatus)calendar.Status, Uid = calendar.Uid,
+                TimezoneId = calendar.TimezoneId, ViewPeriod = (Dal.Calendars.CalendarViewPeriod)calendar.ViewPeriod
+            };
         }
     }
 }

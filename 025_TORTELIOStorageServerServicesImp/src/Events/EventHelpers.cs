@@ -79,7 +79,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                         eventDetail.Participants.Add(new EventParticipant
                         {
                             EntityId = participant.ContactId.Value,
-                            EntityType = EntityTypes.FileStorage_Contact,
+                            EntityType = EntityTypes.Contact,
                             AccessType = participant.AccessType
                         });
                     }
@@ -90,7 +90,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                             eventDetail.Participants.Add(new EventParticipant
                             {
                                 EntityId = participant.RoleId.Value,
-                                EntityType = EntityTypes.FileStorage_Mailbox,
+                                EntityType = EntityTypes.Role,
                                 AccessType = participant.AccessType
                             });
                         }
