@@ -11,6 +11,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Services
 		InternalServerError = 500,
 		Handshaking = 200,
 		BadRequest = 400,
-		NotFound = 404
+		NotFound = 404,
+		Success = Ok
 	}
 }

@@ -10,6 +10,12 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 	public interface IWsMessageProcessingService
 	{
 		ProcessingResponse Process (CommonChatMessage message, WebSocketContainer from, string authCookie);
-		ProcessingResponse Process (byte [] bytes, WebSocketContainer from, string authCookie);
+		ProcessingResponse Process (byte [] bytes, WebSocketContainer from, string authCookie = null);
+
+		/// <summary>
+		/// The envelope in a received buffer (UTF-8 JSON, zero bytes after it ignored); an empty one
+		/// when the buffer holds none.
+		/// </summary>
+		CommonChatMessage GetMessage (byte [] bytes);
 	}
 }

@@ -27,6 +27,16 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
             User = obj;
         }
 
+        /// <summary>
+        /// A connection known only by its device (no signed-in user).
+        /// </summary>
+        public WebSocketContainer(WebSocket socket, User obj, string deviceUid) : this(socket, obj)
+        {
+            DeviceUid = deviceUid;
+        }
+
+        public string DeviceUid { get; }
+
         public event StopHandler StopEvent;
 
         public User User { get; set; }

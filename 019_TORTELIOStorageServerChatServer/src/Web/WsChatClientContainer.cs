@@ -111,7 +111,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                     // break it would spin on a dead socket.
                     if (socket.State != WebSocketState.Open)
                     {
-                        _localLogger.Error($"Connection was closed {socket.State}; UserId:{Obj.Id}");
+                        _localLogger.Error($"Connection was closed {socket.State}; UserId:{Obj?.Id}");
                         RemoveClient(client);
                         break;
                     }
@@ -121,7 +121,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                     // returned bytes and only ends on the next pass when the state check fails.
                     if (closeStatus != null)
                     {
-                        _localLogger.Error($"Connection status {closeStatus};UserId:{Obj.Id}");
+                        _localLogger.Error($"Connection status {closeStatus};UserId:{Obj?.Id}");
                         RemoveClient(client);
                     }
 
@@ -130,7 +130,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                 }
                 catch (SocketException ex)
                 {
-                    _localLogger.Error($"UserId: {Obj.Id};{ex.Message}", ex);
+                    _localLogger.Error($"UserId: {Obj?.Id};{ex.Message}", ex);
                     // Only a connection reset ends the loop; other socket errors are logged and
                     // the read is retried.
                     if (ex.ErrorCode == (int) SocketError.ConnectionReset)
@@ -146,7 +146,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                     // word "closed" appears in its message or stack trace.
                     if (message.Contains("closed"))
                     {
-                        _localLogger.Error($"Close connection Obj:{Obj.Id},{exception.Message}");
+                        _localLogger.Error($"Close connection Obj:{Obj?.Id},{exception.Message}");
                         RemoveClient(client);
                         break;
                     }
@@ -443,7 +443,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 
         public override  string ToString()
         {
-            return $"{Obj.Id},count: {Clients.Count}";
+            return $"{Obj?.Id},count: {Clients.Count}";
         }
 
         public void Dispose()

@@ -46,7 +46,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         public WebSocketContainer Register(WebSocket client, WebSocketContainer webSocketClient, IWsMessageProcessingService messageProcessingService)
         {
             var userEntity = webSocketClient.User;
-            var key = userEntity.Id.ToString();
+            var key = userEntity?.Id.ToString() ?? webSocketClient.DeviceUid;
             WsChatClientContainer clientContainer = null;
             // GetOrAdd makes two racing callers share one container; the container the loser built
             // is discarded without being started.

@@ -41,10 +41,22 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
             _encoding = Encoding.UTF8;
         }
 
-        public ProcessingResponse Process(byte[] bytes, WebSocketContainer from, string authCookie)
+        public ProcessingResponse Process(byte[] bytes, WebSocketContainer from, string authCookie = null)
         {
-            var message = JsonConvert.DeserializeObject<CommonChatMessage>(_encoding.GetString(bytes));
-            return Process(message, from, authCookie);
+            return Process(GetMessage(bytes), from, authCookie);
+        }
+
+        public CommonChatMessage GetMessage(byte[] bytes)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<CommonChatMessage>(_encoding.GetString(bytes).TrimEnd('\0')) ?? new CommonChatMessage();
+            }
+            catch (JsonException exception)
+            {
+                _localLogger.LogError(exception, exception.Message);
+                return new CommonChatMessage();
+            }
         }
 
         public ProcessingResponse Process(CommonChatMessage message, WebSocketContainer from, string authCookie)

@@ -20,10 +20,12 @@ public enum ChatMessageType
         DocumentClosed = 13,
         DocumentChanged = 14,
         DocumentNotification = 15,
+        Connection = 16,
         Unauthorized = 401,
         BadRequest = 400,
         NotAccept = 406,
         Ok = 200,
+        Success = Ok,
         InternalServerError = 500
 }
 }
