@@ -14,6 +14,14 @@ namespace TORTELIO.Storage.Server.Common.Extensions
         public static string Phraze { get; set; }
 
         /// <summary>
+        /// Lower-cased with the invariant culture; null stays null.
+        /// </summary>
+        public static string ToLowerInvariantLocal(this string text)
+        {
+            return text?.ToLowerInvariant();
+        }
+
+        /// <summary>
         /// Lower-case hex MD5 of the UTF-8 text (StringHelper.GetMd5); null stays null.
         /// </summary>
         public static string ComputeMd5String(this string text)
