@@ -192,7 +192,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
         /// </summary>
         public void ResetPassword(User user, string server)
         {
-            var code = AddRequest(user, ConfirmRequestKeyEnum.ResetPasword, null);
+            var code = AddRequest(user, ConfirmRequestKeyEnum.ResetPasword, user.Login);
             Notify(user, "Сброс пароля", $"Чтобы получить новый пароль, откройте ссылку: {Link(server, "api/v2/Confirm/Password", code)}");
         }
 
