@@ -1,6 +1,5 @@
 using CalDav.Server.Contracts.Components;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
-using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Services.Events.Entities;
 
@@ -12,10 +11,5 @@ namespace TORTELIO.Storage.Server.Services.Events
         /// Turns a CalDAV event into a save request for the given calendar.
         /// </summary>
         SaveEventRequest MapEvent(EventDav dav, Calendar calendar, User user);
-
-        /// <summary>
-        /// isInternal defaults to false, so external handling applies unless a caller sets it.
-        /// </summary>
-        EventDetail CalDavEventToEventDetail(EventDav dav, User user, bool isInternal = false);
     }
 }

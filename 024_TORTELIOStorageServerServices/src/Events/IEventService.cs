@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MimeKit;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
 using TORTELIO.Storage.Server.Contracts.Events;
@@ -13,17 +12,7 @@ namespace TORTELIO.Storage.Server.Services.Events
 {
     public interface IEventService
     {
-        /// <summary>
-        /// Two overloads build the same MIME part, one from an event model and one from an event
-        /// entity.
-        /// </summary>
-        MimePart GetMultiPartEventDav(User user, EventDataModel @event);
-
-        MimePart GetMultiPartEventDav(User user, Event @event);
-
         List<IsBusyResponseItem> CheckIsBusy(IsBusyRequest request);
-
-        void UpdateUid(long id, string uid);
 
         /// <summary>
         /// This lookup, like GetEventsWithoutRights, takes no user argument, unlike the other
@@ -66,8 +55,6 @@ namespace TORTELIO.Storage.Server.Services.Events
         void RemoveMaterial(AddEventMaterialModelRequest request);
 
         List<DocumentDataModel> GetMaterials(GetEventRequest request);
-
-        void RemoveParticipants(User user, long entityId, List<long> ids, EntityTypes entityTypes);
 
         EventAttending SaveAttending(EventAttending eventAttending, User user);
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts;
-using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Notifications;
 using TORTELIO.Storage.Server.Dal.Notifications;
@@ -14,15 +13,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Notifications
         void UpdateEventStatus(long id, EventNotificationStatus status);
         void SendEventNotifications ();
 
-        void DeleteNotification (Event item);
         List<NotificationDataModel> Get (User user);
         /// <summary>
         /// This overload narrows the result by NotificationType.
         /// </summary>
         List<NotificationDataModel> Get (User user, NotificationType type);
-        bool SendSystemNotification (NotificationInfo notificationInfo, List<long> userIds);
-        void Save (List<NotificationInfo> items, List<long> userIds);
-        List<long> GetUserWhoHasAccessRights (List<long> entityIds, EntityTypes types);
         /// <summary>
         /// Takes a single upper id bound rather than a list of ids.
         /// </summary>
