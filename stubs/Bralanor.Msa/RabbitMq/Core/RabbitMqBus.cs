@@ -31,7 +31,8 @@ namespace Bralanor.Msa.RabbitMq.Core
                 _factory.Uri = new Uri(uri);
         }
 
-        public void Publish<T>(T message) => Send((message?.GetType() ?? typeof(T)).Name, message);
+        /// <summary>To the queue of T: a derived message published as its base type (Publish&lt;DeleteUserMessage&gt;) goes to the base type's handlers.</summary>
+        public void Publish<T>(T message) => Send(typeof(T).Name, message);
 
         /// <summary>Every caller passes sendAudit false; no audit copy is kept.</summary>
         public void Send<T>(string endpoint, T message, bool sendAudit) => Send(endpoint, message);
