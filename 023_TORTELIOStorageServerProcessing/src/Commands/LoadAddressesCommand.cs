@@ -39,9 +39,9 @@ namespace TORTELIO.Storage.Server.Processing.Commands
 
         public void Execute()
         {
-            // The import runs only when the repository reports IsExists as true; otherwise it logs
-            // and stops before the archive is opened.
-            if (!_uploadAddressRepository.IsExists())
+            // Addresses already loaded (IsExists) are not loaded again: it logs and stops before
+            // the archive is opened.
+            if (_uploadAddressRepository.IsExists())
             {
                 _logger.LogInformation("Not need load addresses");
                 return;
