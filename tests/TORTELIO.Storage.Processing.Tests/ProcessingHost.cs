@@ -1,0 +1,111 @@
+using System.Net;
+using System.Net.Sockets;
+using Bralanor.Msa.RabbitMq.Core.Interfaces;
+using Dapper;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Npgsql;
+using SmtpSink;
+
+namespace TORTELIO.Storage.Processing.Tests;
+
+/// <summary>
+/// The processing host as its README command starts it (Program.CreateHostBuilder of 026), on the
+/// local storage database and RabbitMQ, with the SMTP sink and a search host (built from its own
+/// Program.CreateHostBuilder, behind its licence check) on free loopback ports. Settings that
+/// differ from the host's appsettings.json come from the environment, as an operator would give
+/// them.
+/// </summary>
+public sealed class ProcessingHost : IDisposable
+{
+    public const string Db = "Host=127.0.0.1;Database=storage;Username=backend;Password=backend";
+
+    readonly WebApplicationFactory<Bralanor.Search.Api.Host.Program> _search = new();
+    readonly IHost _host;
+
+    public ProcessingHost()
+    {
+        _search.UseKestrel(0);
+        _search.StartServer();
+        SearchAddress = _search.CreateClient().BaseAddress!.ToString().TrimEnd('/');
+
+        var smtpPort = FreePort();
+        Smtp = new SmtpSinkServer(smtpPort, Path.Combine(AppContext.BaseDirectory, "mail-sink", Guid.NewGuid().ToString("N")));
+        _ = Smtp.Start();
+
+        Files = Path.Combine(AppContext.BaseDirectory, "file-store");
+        Environment.SetEnvironmentVariable("handlers__SendEmailMessageHandler__port", smtpPort.ToString());
+        Environment.SetEnvironmentVariable("fileStorage__rootDirectory", Files);
+        Environment.SetEnvironmentVariable("serviceRegistry__SearchService", SearchAddress);
+        Environment.SetEnvironmentVariable("documentSearchServiceSettings__host", SearchAddress);
+        Environment.SetEnvironmentVariable("commands__LoadAddressesCommand__file", Path.Combine(AppContext.BaseDirectory, "addresses.zip"));
+
+        _host = Server.Processing.Host.Program.CreateHostBuilder([]).Build();
+        _host.Start();
+    }
+
+    public SmtpSinkServer Smtp { get; }
+
+    public string SearchAddress { get; }
+
+    public string Files { get; }
+
+    public T Get<T>() where T : notnull => _host.Services.GetRequiredService<T>();
+
+    public void Publish<T>(T message) => Get<IBusManager>().Publish(message);
+
+    public static NpgsqlConnection Open()
+    {
+        var connection = new NpgsqlConnection(Db);
+        connection.Open();
+        return connection;
+    }
+
+    /// <summary>A customer with an active user (and the user's contact); names are unique.</summary>
+    public static (int CustomerId, long UserId, string Login) NewUser()
+    {
+        var login = Unique("user");
+        using var db = Open();
+        var customerId = db.ExecuteScalar<int>(@"INSERT INTO public.""Customers"" (""Title"",""Alias"",""Status"") VALUES (:login,:login,0) RETURNING ""Id""", new { login });
+        var contactId = db.ExecuteScalar<long>(@"INSERT INTO public.""Contacts"" (""FirstName"",""Surname"",""FullName"",""Email"") VALUES ('Anna','Ivanova','Anna Ivanova',:email) RETURNING ""Id""", new { email = login + "@example.com" });
+        var userId = db.ExecuteScalar<long>(@"INSERT INTO public.""Users"" (""CustomerId"",""ContactId"",""Login"",""Name"",""Status"",""Type"") VALUES (:customerId,:contactId,:login,:login,0,0) RETURNING ""Id""", new { customerId, contactId, login });
+        return (customerId, userId, login);
+    }
+
+    public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
+
+    /// <summary>Waits up to 30 s for the handlers to do their work.</summary>
+    public static T Wait<T>(Func<T> probe, Func<T, bool> done)
+    {
+        var value = probe();
+        for (var i = 0; i < 300 && !done(value); i++)
+        {
+            Thread.Sleep(100);
+            value = probe();
+        }
+        return value;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        _host.StopAsync().GetAwaiter().GetResult();
+        _host.Dispose();
+        Smtp.Dispose();
+        _search.Dispose();
+    }
+}
+
+[CollectionDefinition(nameof(ProcessingHost))]
+public sealed class ProcessingHostCollection : ICollectionFixture<ProcessingHost>
+{
+}
