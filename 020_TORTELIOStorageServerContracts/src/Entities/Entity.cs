@@ -82,9 +82,15 @@ namespace TORTELIO.Storage.Server.Contracts.Entities
 
         None = 19,
         External = 20,
+        Public = 21,
+        Auto = 22,
+        AutoAccess = 23,
+        Guid = 24,
+        OnlyForMe = 25,
         NoLimit = Unlimited,
         Permanent = Unlimited,
         OneDay = Day,
+        Hour24 = Day,
         Temporary = TimeLimit
     }
 

@@ -24,6 +24,7 @@ namespace TORTELIO.Storage.Server.Dal.Files
 
         None = 19,
         External = 20,
+        Public = 21,
         NoLimit = Unlimited,
         Permanent = Unlimited,
         OneDay = Day,

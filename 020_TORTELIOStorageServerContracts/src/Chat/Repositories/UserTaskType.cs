@@ -21,6 +21,12 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
 
         UploadFileToStorage = 7,
 
+        ExportDataFromCs = 8,
+
+        PersistAvatar = 9,
+
+        ELMA = 10,
+
         Copying = UploadFileToFoldeobleTor
     }
 }

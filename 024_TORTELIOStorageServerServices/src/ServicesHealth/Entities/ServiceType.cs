@@ -5,5 +5,6 @@ namespace TORTELIO.Storage.Server.Services.ServicesHealth.Entities
     /// </summary>
     public enum ServiceType
     {
+        Search
     }
 }
