@@ -8,5 +8,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     public interface IFileLocalStorageFactory
     {
         IFileStorage<string> Create(string name);
+
+        IFileStorage<string> Get(string name);
     }
 }

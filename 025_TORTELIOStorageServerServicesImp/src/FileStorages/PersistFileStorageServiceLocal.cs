@@ -11,11 +11,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     /// </summary>
     public sealed class PersistFileStorageServiceLocal : IPersistFileStorageService
     {
-        private readonly FileLocalStorageFactory _factory;
+        private readonly IFileLocalStorageFactory _factory;
 
         private readonly ILogger _logger;
 
-        public PersistFileStorageServiceLocal(ILoggerFactory loggerFactory, FileLocalStorageFactory factory)
+        public PersistFileStorageServiceLocal(ILoggerFactory loggerFactory, IFileLocalStorageFactory factory)
         {
             _factory = factory;
             _logger = loggerFactory.CreateLogger<PersistFileStorageServiceLocal>();
