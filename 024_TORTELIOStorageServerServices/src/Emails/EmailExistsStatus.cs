@@ -23,6 +23,10 @@ namespace TORTELIO.Storage.Server.Services.Emails
         /// <summary>
         /// Email invalid.
         /// </summary>
-        Invalid
+        Invalid,
+
+        ExistsButDbNotFound = Exists,
+
+        WrongData = Invalid
     }
 }

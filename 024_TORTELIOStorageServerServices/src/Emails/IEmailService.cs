@@ -17,8 +17,6 @@ namespace TORTELIO.Storage.Server.Services.Emails
 
         bool RevokeEmailMessage(long id, User user);
 
-        List<EmailServer> GetServer(int customerId);
-
         void Link(string password, User user);
 
         /// <summary>
@@ -27,11 +25,6 @@ namespace TORTELIO.Storage.Server.Services.Emails
         void SendSmtp(EmailMessage message, User user, System.Action<BodyBuilder> action = null);
 
         void SendSmtp(List<EmailMessage> messages, User user, System.Action<BodyBuilder> action = null);
-
-        /// <summary>
-        /// The timeout is nullable; null leaves the choice to the implementation.
-        /// </summary>
-        void CheckConnectSmtp(UserEmail email, int? timeout = null);
 
         List<Counters> GetCounters(GetEmailMessageRequest request);
 
@@ -98,13 +91,12 @@ namespace TORTELIO.Storage.Server.Services.Emails
         List<UserEmail> GetUserEmails(User user, bool useCache = false);
 
         /// <summary>
-        /// isLink tells apart linking an existing mailbox from saving a new one.
+        /// saveInServer creates the mailbox on the mail server; without it an existing mailbox is
+        /// linked after its credentials are checked.
         /// </summary>
-        UserEmail Save(UserEmail email, User user, bool isLink);
+        UserEmail Save(UserEmail email, User user, bool saveInServer = true);
 
         UserEmail SaveExists(UserEmail email, User user);
-
-        List<EmailMessage> GetChildrenMessages(long id, User user);
 
         UserEmail GetEmail(long id);
 
@@ -116,16 +108,8 @@ namespace TORTELIO.Storage.Server.Services.Emails
 
         EmailExistsStatus CheckEmailByServer(string email, int customerId);
 
-        void UpdateThreads(EmailMessage mailMessage, List<string> messageIds);
-
-        void CheckConditions(long folderId, EmailSettingsFilter filter, User user, List<EmailMessage> messages);
-
-        void Send(MimeMessage message, User user);
-
         EmailServer FindServerByDomain(string email, int customerId);
 
         void Save(EmailMessage message, User user, EmailFolderType folderType, ISessionContext session);
-
-        void Send(EmailMessage message, User user);
     }
 }
