@@ -3,7 +3,6 @@ using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Addresses;
-using TORTELIO.Storage.Server.Services.Entities;
 
 namespace TORTELIO.Storage.Server.Services.Emails
 {
@@ -13,8 +12,6 @@ namespace TORTELIO.Storage.Server.Services.Emails
         /// Finds a link by its id.
         /// </summary>
         UserAddressBookLink GetLinkById(long id);
-
-        List<Contact> Search(GetUserRequest request);
 
         Contact SearchContact(ContactDetails request);
 

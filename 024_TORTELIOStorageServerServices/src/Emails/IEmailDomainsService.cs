@@ -23,7 +23,5 @@ namespace TORTELIO.Storage.Server.Services.Emails
         void DeleteEmailDomain(long id);
 
         string LinkRecordInfo(long serverId);
-
-        EmailServer GetEmailServer(string domain);
     }
 }

@@ -10,8 +10,6 @@ namespace TORTELIO.Storage.Server.Services.Emails
         /// <summary>
         /// The bool tells whether the confirmation was sent.
         /// </summary>
-        bool SendEmailConfirmation(User user);
-
         bool ReSendEmailConfirmation(long userId);
 
         /// <summary>
