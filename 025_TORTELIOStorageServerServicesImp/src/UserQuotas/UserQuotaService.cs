@@ -18,12 +18,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.UserQuotas
     public class UserQuotaService : IUserQuotaService
     {
         private readonly IUserQuotasRepository _userQuotasRepository;
-        private readonly IUserRepository _userRepository;
+        private readonly IRoleService _roleService;
 
-        public UserQuotaService(IUserQuotasRepository userQuotasRepository, IUserRepository userRepository)
+        public UserQuotaService(IUserQuotasRepository userQuotasRepository, IRoleService roleService)
         {
             _userQuotasRepository = userQuotasRepository;
-            _userRepository = userRepository;
+            _roleService = roleService;
         }
 
         public UserQuota Get(long id)
@@ -95,7 +95,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.UserQuotas
         public void SetQuotaByRole(Role role, UserQuota quota, bool isQuotaDown)
         {
             var customerId = role.CustomerId ?? quota.CustomerId ?? 0;
-            foreach (var userId in _userRepository.GetUsersByRoles(new List<long> { role.Id }, customerId))
+            foreach (var userId in _roleService.GetUserIds(role.Id))
             {
                 var current = GetUserMetrics(userId, customerId).Quota;
                 if (isQuotaDown || current == null || current.Size < quota.Size)
