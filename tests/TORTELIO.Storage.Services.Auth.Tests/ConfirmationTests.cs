@@ -2,6 +2,7 @@ using System.Security.Authentication;
 using Dapper;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
+using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Services;
 using TORTELIO.Storage.Server.Contracts.V2.Auth;
@@ -49,6 +50,23 @@ public sealed class ConfirmationTests
 
         Assert.Contains("восстановлен", _users.UndoChangeEmail(Code(user.Id, "UndoChangeEmail")));
         Assert.Equal(oldEmail, _users.Get(user.Id).Contact.Email);
+    }
+
+    [Fact]
+    public void Profile_changes_names_and_password_only_with_the_old_password()
+    {
+        var customer = _host.NewCustomer();
+        var (user, password) = _host.NewUser(customer.Id);
+        var profile = new UpdateProfileRequest { FirstName = "Maria", Surname = "Petrova", PhoneNumber = "+7 900 123-45-67", OldPassword = "wrong", NewPassword = "Changed#1" };
+
+        Assert.False(_users.UpdateProfile(new UpdateProfileData { User = user, NewProfile = profile, IsCheckPassword = true }));
+        Assert.Equal("Anna", _users.Get(user.Id).Contact.FirstName);
+
+        profile.OldPassword = password;
+        Assert.True(_users.UpdateProfile(new UpdateProfileData { User = user, NewProfile = profile, IsCheckPassword = true }));
+        var changed = _users.Get(user.Id);
+        Assert.Equal(("Maria", "Petrova Maria", "79001234567"), (changed.Contact.FirstName, changed.Name, changed.Contact.PhoneNumber));
+        Assert.Equal(user.Id, _host.Get<IAuthTokenService>().MultiLogin(new LoginRequest { Login = user.Login, Password = "Changed#1", DeviceId = Guid.NewGuid().ToString(), Ip = "127.0.0.1" }).UserId);
     }
 
     [Fact]
