@@ -530,7 +530,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
 
         /// <summary>
         /// By ids (those the user may read when NeedCheckRights), else the documents of the
-        /// directory; a processing action reads any directory.
+        /// directory (none without one); a processing action reads any directory.
         /// </summary>
         public List<DocumentDataModel> GetDocuments(DocumentRequest request)
         {
@@ -544,9 +544,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
                     documents = documents.Where(x => allowed.Contains(x.Id)).ToList();
                 }
             }
+            else if (request.DirectoryId == null)
+            {
+                documents = new List<DocumentInfo>(0);
+            }
             else
             {
-                if (!request.IsProcessingAction && request.DirectoryId != null)
+                if (!request.IsProcessingAction)
                 {
                     CheckDirectory(request.DirectoryId.Value, request.User, AccessType.Read);
                 }

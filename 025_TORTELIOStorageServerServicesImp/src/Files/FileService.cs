@@ -107,12 +107,17 @@ namespace TORTELIO.Storage.Server.Services.Impl.Files
         }
 
         /// <summary>
-        /// A file with an id keeps it and gets the new content; the size is the stream's.
+        /// A file with an id keeps it and gets the new content; the size is the stream's when it
+        /// can tell it.
         /// </summary>
         public FileEntity Save(FileEntity file, Stream stream)
         {
-            stream.Position = 0;
-            file.Size = stream.Length;
+            if (stream.CanSeek)
+            {
+                stream.Position = 0;
+                file.Size = stream.Length;
+            }
+
             _fileRepository.Save(new List<FileEntity> { file });
             file.ExternalId = _storage.Save(file.DirectoryId ?? 0, file.Id, stream);
             _fileRepository.Update(file);
