@@ -39,4 +39,33 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# Dovecot IMAP on 127.0.0.1:143 (mail): a mailbox is an account of this host, signed in with its
+# name or with an address whose local part is the name; mailbox "mailtest", password "mailtest-secret"
+if ! command -v dovecot >/dev/null; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get install -y -q dovecot-imapd >/dev/null || { apt-get update -q >/dev/null && apt-get install -y -q dovecot-imapd >/dev/null; }
+fi
+[ -s /etc/dovecot/private/dovecot.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 3650 \
+  -keyout /etc/dovecot/private/dovecot.key -out /etc/dovecot/private/dovecot.pem >/dev/null 2>&1
+cat > /etc/dovecot/conf.d/99-backend.conf <<'EOF'
+listen = 127.0.0.1
+auth_mechanisms = plain login
+auth_username_format = %Ln
+mail_location = maildir:~/Maildir
+namespace inbox {
+  mailbox Drafts {
+    auto = subscribe
+  }
+  mailbox Sent {
+    auto = subscribe
+  }
+  mailbox Trash {
+    auto = subscribe
+  }
+}
+EOF
+id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
+echo 'mailtest:mailtest-secret' | chpasswd
+if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
+for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
