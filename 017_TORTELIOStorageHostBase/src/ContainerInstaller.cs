@@ -56,7 +56,6 @@ using TORTELIO.Storage.Server.Services.Impl.FileStorages;
 using TORTELIO.Storage.Server.Services.Impl.Files;
 using TORTELIO.Storage.Server.Services.Impl.LDap;
 using TORTELIO.Storage.Server.Services.Impl.Managers;
-using TORTELIO.Storage.Server.Services.Impl.Messages;
 using TORTELIO.Storage.Server.Services.Impl.Notifications;
 using TORTELIO.Storage.Server.Services.Impl.Profiles;
 using TORTELIO.Storage.Server.Services.Impl.Projects;
@@ -76,6 +75,8 @@ using TORTELIO.Storage.Server.Services.UserActions;
 using TORTELIO.Storage.Server.Services.UserQuotas;
 using TORTELIO.Storage.Server.Services.Users;
 using Service.Registry.Common;
+using TORTELIO.Payments.Services;
+using TORTELIO.Storage.Server.Common.Utilities;
 
 namespace TORTELIO.Storage.HostBase
 {

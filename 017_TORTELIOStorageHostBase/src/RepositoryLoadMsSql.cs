@@ -35,6 +35,8 @@ using TORTELIO.Storage.Server.Contracts.V2.Calls;
 using TORTELIO.Storage.Server.Contracts.Payments.Repositories;
 using TORTELIO.Storage.Server.Services.Impl.Settings;
 using TORTELIO.Storage.Server.Services.Settings;
+using ITaskRepository = TORTELIO.Storage.Server.Contracts.UserTasks.ITaskRepository;
+using IPaymentTariffRepository = TORTELIO.Storage.Server.Contracts.Payments.Repositories.IPaymentTariffRepository;
 
 namespace TORTELIO.Storage.HostBase
 {
@@ -55,7 +57,7 @@ namespace TORTELIO.Storage.HostBase
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ConfirmRequestsRepository>().As<IConfirmRequestsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.CodesRepository>().As<ICodesRepository>().SingleInstance();
 
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ChatLocationRepository>().As<IChatLocationRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Chats.ChatLocationRepository>().As<IChatLocationRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ChatUserRelationsRepository>().As<IChatUserRelationsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ChatUserRecommendationRepository>().As<IChatUserRecommendationRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ChatRepository>().As<IChatRepository>().SingleInstance();
@@ -86,7 +88,7 @@ namespace TORTELIO.Storage.HostBase
             // IMessageSettingsRepository is also registered in RegisterRepositoryMs after this
             // call. Because that later registration comes afterwards, it is the default one
             // resolved.
-            containerBuilder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Messages.MessageSettingsRepository>().As<IMessageSettingsRepository>().SingleInstance();
+            containerBuilder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Messages.MessageSettingsRepository>().As<IMessageSettingsRepository>().SingleInstance();
             containerBuilder.RegisterType<R7CommonServiceSettings>().As<IR7CommonServiceSettings>().SingleInstance();
             containerBuilder.RegisterType<R7CommonService>().As<IR7CommonService>().SingleInstance();
             containerBuilder.RegisterType<EmailSenderService>().As<IEmailSenderService>().SingleInstance();
@@ -111,10 +113,10 @@ namespace TORTELIO.Storage.HostBase
         public static void SettingsLoadMs(this ContainerBuilder builder)
         {
             builder.InitEmailsMs();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Settings.FeedbackRepository>().As<IFeedbackRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Settings.DeviceSettingsRepository>().As<IDeviceSettingsRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Settings.CustomerSettingsRepository>().As<ICustomerSettingsRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Settings.UserSettingsRepository>().As<IUserSettingsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.FeedbackRepository>().As<IFeedbackRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.DeviceSettingsRepository>().As<IDeviceSettingsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.CustomerSettingsRepository>().As<ICustomerSettingsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.UserSettingsRepository>().As<IUserSettingsRepository>().SingleInstance();
             builder.RegisterType<UserSettingsService>().As<IUserSettingsService>().SingleInstance();
         }
 
@@ -125,15 +127,15 @@ namespace TORTELIO.Storage.HostBase
         /// </summary>
         public static void InitEmailsMs(this ContainerBuilder builder)
         {
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailAttachmentRepository>().As<IEmailAttachmentRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Emails.EmailAttachmentRepository>().As<IEmailAttachmentRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailServerRepository>().As<IEmailServerRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailMessageRepository>().As<IEmailMessageRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.UserEmailRepository>().As<IUserEmailRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailFolderRepository>().As<IEmailFolderRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Emails.EmailFolderRepository>().As<IEmailFolderRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.UserEmailSettingsRepository>().As<IUserEmailSettingsRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailAddressBookRepository>().As<IEmailAddressBookRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailLabelRepository>().As<IEmailLabelRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Emails.EmailDomainsRepository>().As<IEmailDomainsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Emails.EmailAddressBookRepository>().As<IEmailAddressBookRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Emails.EmailLabelRepository>().As<IEmailLabelRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Emails.EmailDomainsRepository>().As<IEmailDomainsRepository>().SingleInstance();
         }
 
         /// <summary>
@@ -150,9 +152,9 @@ namespace TORTELIO.Storage.HostBase
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Reactions.UserReactionRepository>().As<IUserReactionRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Favorites.UserFavoriteRepository>().As<IUserFavoriteRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Reads.UserReadRepository>().As<IUserReadRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Messages.TaskRepository>().As<ITaskRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Messages.ShortLinkRepository>().As<IShortLinkRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Licenses.LicenseRepository>().As<ILicenseRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Messages.TaskRepository>().As<ITaskRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Messages.ShortLinkRepository>().As<IShortLinkRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Licenses.LicenseRepository>().As<ILicenseRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Avatars.AvatarsRepository>().As<IAvatarsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Contacts.ContactRepository>().As<IContactRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Notifications.NotificationRepository>().As<INotificationRepository>().SingleInstance();
@@ -164,15 +166,15 @@ namespace TORTELIO.Storage.HostBase
             // recurrence, exception) has a separate repository, and all are singletons.
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Calendars.UserAddressBookRepository>().As<IUserAddressBookRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Calendars.CalendarRepository>().As<ICalendarRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Events.EventAttendingRepository>().As<IEventAttendingRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Events.EventCategoryRepository>().As<IEventCategoryRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Events.EventRecurringRepository>().As<IEventRecurringRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Events.EventExceptionRepository>().As<IEventExceptionRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Events.EventAttendingRepository>().As<IEventAttendingRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Events.EventCategoryRepository>().As<IEventCategoryRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Events.EventRecurringRepository>().As<IEventRecurringRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Events.EventExceptionRepository>().As<IEventExceptionRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Events.EventRepository>().As<IEventRepository>().SingleInstance();
 
             // This repeats the MessageSettingsRepository binding from RegisterPaymentsMs. Because
             // it comes last, it is the registration Autofac resolves by default.
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Messages.MessageSettingsRepository>().As<IMessageSettingsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Messages.MessageSettingsRepository>().As<IMessageSettingsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Files.DirectoryHierarchyRepository>().As<IDirectoryHierarchyRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Files.DocumentDirectoryRepository>().As<IDocumentDirectoryRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Files.LinkItemRepository>().As<ILinkItemRepository>().SingleInstance();
@@ -201,23 +203,23 @@ namespace TORTELIO.Storage.HostBase
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.UserNotes.UserNotesRepository>().As<IUserNotesRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Addresses.UploadAddressRepository>().As<IUploadAddressRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Addresses.AddressRepository>().As<IAddressRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Profile.ProfileFiltersRepository>().As<IProfileFiltersRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Profile.ProfileFiltersRepository>().As<IProfileFiltersRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Profile.ProfileUsersRepository>().As<IProfileUsersRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Auth.AuthUserActionsRepository>().As<IAuthUserActionsRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Users.UserPositionsRepository>().As<IUserPositionsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Users.UserPositionsRepository>().As<IUserPositionsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.UserQuotas.UserQuotasRepository>().As<IUserQuotasRepository>().SingleInstance();
 
             // Project repositories cover attachments, labels, sprints, task activity, attributes,
             // label links, tasks and workflows. Each is registered once under its own interface.
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectAttachmentRepository>().As<IProjectAttachmentRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectLabelRepository>().As<IProjectLabelRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectRepository>().As<IProjectRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectSprintRepository>().As<IProjectSprintRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectTaskActivityRepository>().As<IProjectTaskActivityRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectTaskAttributeRepository>().As<IProjectTaskAttributeRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectTaskLabelLinkRepository>().As<IProjectTaskLabelLinkRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectTaskRepository>().As<IProjectTaskRepository>().SingleInstance();
-            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Projects.ProjectWorkflowRepository>().As<IProjectWorkflowRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectRepository>().As<IProjectRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectSprintRepository>().As<IProjectSprintRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectTaskActivityRepository>().As<IProjectTaskActivityRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectTaskAttributeRepository>().As<IProjectTaskAttributeRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectTaskLabelLinkRepository>().As<IProjectTaskLabelLinkRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectTaskRepository>().As<IProjectTaskRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Projects.ProjectWorkflowRepository>().As<IProjectWorkflowRepository>().SingleInstance();
             // The product notification repository sits in the Notifications namespace, separate
             // from INotificationRepository registered earlier.
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Notifications.ProductNotificationRepository>().As<IProductNotificationRepository>().SingleInstance();
