@@ -120,6 +120,7 @@ namespace TORTELIO.Storage.Server.Common.Consts {
         AccessDenied = Forbidden,
         PermissionDenied = Forbidden,
         NotAllow = Forbidden,
+        INVALID_ACTION = Forbidden,
         NotAccess = Forbidden,
         ERROR_NO_FILE_RIGTHS = Forbidden,
         NotFoundError = NotFound,

@@ -45,6 +45,24 @@ namespace TORTELIO.Storage.Server.Common.Consts
         {
             public const int CustomerHaveUsers = 58001;
             public const int CustomerQuotaSizeExceed = 58002;
+
+            // The general and settings codes under the names the customer API uses.
+            public const int CustomerIsNotExists = GeneralErrors.CustomerIsNotExists;
+            public const int EmptyCustomer = GeneralErrors.EmptyCustomer;
+            public const int EmptyCustomerName = GeneralErrors.EmptyCustomerName;
+            public const int ParentNotSet = GeneralErrors.ParentNotSet;
+            public const int EmptySettings = GeneralErrors.EmptyParameter;
+            public const int NotConfiguredPasswordSecurity = SettingsErrors.NotConfiguredPasswordSecurity;
+            public const int IncorrectPasswordSecurityMinLength = SettingsErrors.IncorrectPasswordSecurityMinLength;
+        }
+
+        /// <summary>
+        /// The general codes under the names the customer API uses.
+        /// </summary>
+        public static class CommonErrors
+        {
+            public const int NoRights = GeneralErrors.NoRights;
+            public const int EmptyParameter = GeneralErrors.EmptyParameter;
         }
 
         public static class DocumentErrors

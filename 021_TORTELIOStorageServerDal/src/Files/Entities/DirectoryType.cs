@@ -45,5 +45,8 @@ namespace TORTELIO.Storage.Server.Dal.Files.Entities
         UserOutBox = 37,
         UserReportScheme = 38,
         NotDefinet = 39,
+        Corporate = 40,
+        Library = 41,
+        Temporary = 42,
     }
 }

@@ -20,7 +20,11 @@ namespace TORTELIO.Payments.Contracts.Entities
 
         CloudCorporative = 6,
 
-        Free3000Files = 7
+        Free3000Files = 7,
+
+        Trial = 8,
+
+        MonthlyTrial = 9
     }
 
     /// <summary>
