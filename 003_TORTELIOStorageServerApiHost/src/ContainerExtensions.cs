@@ -1,5 +1,6 @@
 using Autofac;
 using Autofac.Core;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using TORTELIO.Storage.HostBase;
 using TORTELIO.Storage.Server.ChatServer;
@@ -15,6 +16,7 @@ using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Impl.Settings;
 using TORTELIO.Storage.Server.Services.Settings;
 using TORTELIO.Storage.Server.Services.Users;
+using TORTELIO.Storage.Server.Services.ServicesHealth;
 
 namespace TORTELIO.Storage.Server.Api.Host
 {
@@ -24,6 +26,13 @@ namespace TORTELIO.Storage.Server.Api.Host
     /// </summary>
     public static class ContainerExtensions
     {
+        /// <summary>
+        /// The sign-in method the host was started with (setting "esiaType"), by name.
+        /// </summary>
+        public static string EsiaType => HostBaseConstants.EsiaType.ToString();
+
+        public static bool IsKerberos => HostBaseConstants.EsiaType == HostBase.EsiaType.kerberos;
+
         public static void RegisterService(this ContainerBuilder builder)
         {
             builder.RegisterType<KerberosService>().As<IKerberosService>().SingleInstance();
@@ -39,6 +48,7 @@ namespace TORTELIO.Storage.Server.Api.Host
             // This is registered for this key and value pair only. A cache with other type
             // arguments needs its own line.
             builder.RegisterType<Cache<string, DeviceSettingsResponse>>().As<ICache<string, DeviceSettingsResponse>>().SingleInstance();
+            builder.RegisterType<Cache<string, AuthenticationTicket>>().As<ICache<string, AuthenticationTicket>>().SingleInstance();
             builder.RegisterType<EntityParticipantsSearchService>().As<IEntityParticipantsSearchService>().SingleInstance();
             builder.RegisterType<XssProtectionService>().As<IXssProtectionService>().SingleInstance();
             // HostBaseConstants.EsiaType is read at registration time, so it must already be set.
@@ -82,6 +92,7 @@ namespace TORTELIO.Storage.Server.Api.Host
             builder.RegisterType<SsoSettingsService>().As<ISsoSettingsService>().SingleInstance();
             builder.RegisterType<EmailExportService>().As<IEmailExportService>().SingleInstance();
             builder.RegisterType<UserAuthActivityService>().As<IUserAuthActivityService>().SingleInstance();
+            builder.RegisterType<CheckHealthService>().As<ICheckHealthService>().SingleInstance();
         }
     }
 }

@@ -44,13 +44,14 @@ using TORTELIO.Storage.Server.Api.Host.Services.Impl;
 using TORTELIO.Storage.Server.ChatServer.Web;
 using TORTELIO.Storage.Server.ChatServer.Services;
 using TORTELIO.Storage.Server.ChatServer.Services.Entities;
+using WsCommonMessage = TORTELIO.Storage.Server.ChatServer.Services.Entities.CommonChatMessage;
+using WsMessageType = TORTELIO.Storage.Server.ChatServer.Services.Entities.ChatMessageType;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Locks;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Processing;
 using TORTELIO.Storage.Server.Services;
-using TORTELIO.Storage.Server.Services.AccessRights;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Impl.AccessRights;
@@ -97,6 +98,11 @@ namespace TORTELIO.Storage.Server.Api.Host
 			services.AddSwaggerGen(options =>
 			{
 				options.UseInlineDefinitionsForEnums();
+				// Several actions share a method and path (the route decides at request time); the
+				// document shows the first of them.
+				options.ResolveConflictingActions(apis => apis.First());
+				// Models of the same name live in several namespaces.
+				options.CustomSchemaIds(type => type.ToString());
 
 				options.SwaggerDoc("v1", new OpenApiInfo { Title = "r7_storage_api", Version = "v1" });
 				var securityScheme = new OpenApiSecurityScheme()
@@ -351,10 +357,10 @@ namespace TORTELIO.Storage.Server.Api.Host
 						};
 					}
 					var response = wsMessageProcessingService.Process(commonMessage, null, cookie);
-					container = wsClientRegistry.CreateContainer(response.Token, webSocket, wsMessageProcessingService);
+					container = wsClientRegistry.Get(response.Token, webSocket, wsMessageProcessingService);
 					if (container != null)
 					{
-						container = wsClientRegistry.CreateAndRegister(webSocket, container, wsMessageProcessingService);
+						container = wsClientRegistry.Register(webSocket, container, wsMessageProcessingService);
 						container.MessageType = receiveResult.MessageType;
 					}
 					else // user auth is wrong.
@@ -366,7 +372,7 @@ namespace TORTELIO.Storage.Server.Api.Host
 				{
 					wsMessageProcessingService.Process(new WsCommonMessage { Auth = new AuthChatMessage(), Type = WsMessageType.Connection }, null, cookie);
 					container = new WebSocketContainer(webSocket, null, deviceUid);
-					container = wsClientRegistry.CreateAndRegister(webSocket, container, wsMessageProcessingService);
+					container = wsClientRegistry.Register(webSocket, container, wsMessageProcessingService);
 					container.MessageType = receiveResult.MessageType;
 					// Xamarin mobile scenario
 					Apply(webSocket, container, new ProcessingResponse { Status = ResponseStatus.Success, Token = deviceUid }, receiveResult);
@@ -386,7 +392,7 @@ namespace TORTELIO.Storage.Server.Api.Host
 						webSocket.CloseAsync(WebSocketCloseStatus.Empty, "", CancellationToken.None);
 						return;
 					}
-					container = wsClientRegistry.Register(webSocket, processingResponse.Token, wsMessageProcessingService);
+					container = wsClientRegistry.Add(webSocket, processingResponse.Token, wsMessageProcessingService);
 					if (container != null)
 					{
 						container.MessageType = receiveResult.MessageType;

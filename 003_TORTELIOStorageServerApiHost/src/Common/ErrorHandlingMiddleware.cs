@@ -52,7 +52,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Common
 			{
 				// ApiException supplies both the HTTP status and the app error code, which may be
 				// null.
-				code = apiEx.Code;
+				code = (HttpStatusCode)apiEx.Code;
 				errorCode = apiEx.ErrorCodes;
 			}
 

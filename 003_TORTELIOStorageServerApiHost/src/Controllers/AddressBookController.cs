@@ -12,9 +12,7 @@ using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Helpers;
-using TORTELIO.Storage.Server.Contracts.Models.Accounting;
 using TORTELIO.Storage.Server.Dal.Addresses;
-using TORTELIO.Storage.Server.Services.Accounting;
 using TORTELIO.Storage.Server.Services.Emails;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers

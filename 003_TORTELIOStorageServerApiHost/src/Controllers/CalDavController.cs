@@ -18,14 +18,10 @@ using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
-using TORTELIO.Storage.Server.Contracts.Entities.Message;
 using TORTELIO.Storage.Server.Contracts.Models;
-using TORTELIO.Storage.Server.Contracts.Models.Files;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Services.Events;
 using TORTELIO.Storage.Server.Services.Events.Entities;
-using TORTELIO.Storage.Server.Services.Events.Entities.Caldav;
-using TORTELIO.Storage.Server.Services.Events.Entities.Xml;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {
@@ -103,6 +99,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
         [Route ("principals")]
         [Route ("principals/{id}")]
+        [ApiExplorerSettings(IgnoreApi = true)]
         [AcceptVerbs ("PROPFIND")]
         public IActionResult UserPrincipals ()
         {
@@ -117,6 +114,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         }
 
         [Route(".well-known")]
+        [ApiExplorerSettings(IgnoreApi = true)]
         [AcceptVerbs("PROPFIND")]
         public IActionResult WellKnown()
         {
@@ -128,6 +126,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         /// either way.
         /// </summary>
         [Route("calendar/dav/{username}/user/")]
+        [ApiExplorerSettings(IgnoreApi = true)]
         [AcceptVerbs("PROPFIND")]
         public IActionResult UserInfo([FromQuery] string username)
             => GetWellKnown();
@@ -162,6 +161,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         }
 
         [Route("calendars"), Route("calendars/{user}")]
+        [ApiExplorerSettings(IgnoreApi = true)]
         [AcceptVerbs("PROPFIND")]
         public IActionResult PropFindCalendars()
         {
@@ -183,6 +183,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
 
         [Route("")]
+        [ApiExplorerSettings(IgnoreApi = true)]
         [AcceptVerbs("PROPFIND")]
         public IActionResult PropFind2()
         {
@@ -321,6 +322,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
         }
 
+        [NonAction]
         public ActionResult NotImplemented()
         {
             return new CalDavResult { Status = HttpStatusCode.NotImplemented };

@@ -16,6 +16,8 @@ using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities.Calendar;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Dal.Calendars;
+using CalendarModel = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarModel;
+using CalendarViewPeriod = TORTELIO.Storage.Server.Contracts.Entities.Calendar.CalendarViewPeriod;
 using TORTELIO.Storage.Server.Services.Events;
 using TORTELIO.Storage.Server.Services.Events.Entities;
 using TORTELIO.Storage.Server.Services.Impl.AccessRights;
@@ -105,7 +107,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
         [Route("Events")]
         [HttpPost]
-        public IEnumerable<Services.Events.Entities.EventDataModel> Events ([FromBody] CalendarRequestData request)
+        public IEnumerable<Server.Services.Events.Entities.EventDataModel> Events ([FromBody] CalendarRequestData request)
         {
             var calendarIds = new List<long>();
             // With no ids given, events come from every calendar available to the user.

@@ -26,6 +26,7 @@ using TORTELIO.Storage.Server.Services.Impl.Contacts;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.UserActions;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {

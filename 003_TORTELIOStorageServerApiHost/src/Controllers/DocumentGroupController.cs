@@ -4,21 +4,17 @@ using Bralanor.Msa.Autofac;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Api.Host.Models.Documents;
-using TORTELIO.Storage.Server.Api.Host.Models.Responses;
 using TORTELIO.Storage.Server.Common;
-using TORTELIO.Storage.Server.Common.Configurations;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Common.Helpers;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
-using TORTELIO.Storage.Server.Services.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Helpers;
-using TORTELIO.Storage.Server.Services.Interfaces;
 using Service.Registry;
-using DocumentType = TORTELIO.Storage.Server.Contracts.DocumentType;
+using DocumentType = TORTELIO.Storage.Server.Contracts.Entities.DocumentType;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Api.Host.Common;
-using TORTELIO.Storage.Server.Common.Events.Interfaces;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Events;
 using TORTELIO.Storage.Server.Dal.Events;
@@ -66,7 +65,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             }
             
             // Returns the attendance of every participant, not only the caller's.
-            var attendings = _attendingRepository.GetByEvents(new List<long> { eventId });
+            var attendings = _attendingRepository.GetByEvents(new List<long> { eventId }, null);
 
             return Ok(attendings);
         }

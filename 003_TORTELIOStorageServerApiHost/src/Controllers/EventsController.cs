@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Api.Host.Common;
 using TORTELIO.Storage.Server.Api.Host.Extensions;
 using TORTELIO.Storage.Server.Api.Host.Models.Events;
-using TORTELIO.Storage.Server.Api.Host.Models.Responses;
 using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Common.Helpers;
 using TORTELIO.Storage.Server.Contracts.Events;

@@ -6,9 +6,9 @@ using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Api.Host.Common;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
-using TORTELIO.Storage.Server.Contracts.Enums;
 using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
+using UserTaskType = TORTELIO.Storage.Server.Contracts.Chat.Repositories.UserTaskType;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {

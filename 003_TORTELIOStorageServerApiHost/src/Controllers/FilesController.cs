@@ -11,6 +11,8 @@ using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Dal.Files;
+using LinkItem = TORTELIO.Storage.Server.Contracts.Entities.LinkItem;
+using LinkLifeTimeType = TORTELIO.Storage.Server.Contracts.Entities.LinkLifeTimeType;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Documents;
 using TORTELIO.Storage.Server.Services.Files;
@@ -96,7 +98,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         /// This throws again on a null file, because the method can be called without a prior
         /// check.
         /// </summary>
-        private IActionResult MapEdit ([CanBeNull] FileEntity fileEntity, LinkItem linkItem, Contracts.Models.User currentUser, [NotNull] LinkDataModel mapped)
+        private IActionResult MapEdit ([CanBeNull] FileDataModel fileEntity, LinkItem linkItem, Contracts.Models.User currentUser, [NotNull] LinkDataModel mapped)
         {
             if (fileEntity == null)
                 throw new ApiException (ApiStatusCode.ERROR_NO_FILE_RIGTHS, "User does not have access right to entity ");

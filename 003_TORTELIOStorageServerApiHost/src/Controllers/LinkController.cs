@@ -15,12 +15,14 @@ using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
-using TORTELIO.Storage.Server.Contracts.Extensions;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Contracts.V2.Auth;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Files;
+using LinkItem = TORTELIO.Storage.Server.Contracts.Entities.LinkItem;
+using LinkLifeTimeType = TORTELIO.Storage.Server.Contracts.Entities.LinkLifeTimeType;
+using TORTELIO.Storage.Server.Services.Impl.Mappings;
 using TORTELIO.Storage.Server.Services;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Documents;
@@ -32,6 +34,7 @@ using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Projects;
 using TORTELIO.Storage.Server.Services.Emails;
 using TORTELIO.Storage.Server.Services.Files;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {
@@ -532,7 +535,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             link.ExpirationDate = request.ExpirationDate;
             link.LifeTime = request.LifeTime;
             link.Password = request.Password;
-            _linkItemRepository.Save(link);
+            _linkItemRepository.Save(link.Map());
             return Ok(link);
         }
 
@@ -577,8 +580,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 throw new ApiException(ApiStatusCode.PermissionDenied, "Only full access rights can access to External link");
             }
 
-            var links = _linkItemRepository.GetLinks(ids, request.EntityType.Value, null, new List<LinkLifeTimeType>
-            { LinkLifeTimeType.Public});
+            var links = _linkItemRepository.GetLinks(ids, request.EntityType.Value, null, new List<Dal.Files.LinkLifeTimeType>
+            { Dal.Files.LinkLifeTimeType.Public});
             if (request.LifeTime != null)
             {
                 links = links.Where(x => x.LifeTime == request.LifeTime.Value).ToList();
@@ -592,7 +595,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
     {
         public EntityTypes? EntityType { get; set; }
 
-        public LinkLifeTimeType ?LifeTime { get; set; }
+        public Dal.Files.LinkLifeTimeType ?LifeTime { get; set; }
 
         public List<long> Ids { get; set; }
     }

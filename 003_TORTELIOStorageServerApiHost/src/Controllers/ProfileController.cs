@@ -27,6 +27,7 @@ using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 using TORTELIO.Storage.Server.Api.Host.Models.V2.Profile;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.V2.Users;
+using CatalogValue = TORTELIO.Storage.Server.Services.Impl.Profiles.CatalogValue;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {
@@ -85,7 +86,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [DisableRequestSizeLimit]
         [Route("UploadAvatar")]
         [Authorize]
-        public IActionResult UploadAvatar([FromForm] IFormFile file)
+        public IActionResult UploadAvatar(IFormFile file)
         {
             // Only administrators may upload an avatar here; anyone else gets 406 before the file
             // is read.

@@ -26,7 +26,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("")]
 		public IActionResult GetTimezones()
 		{
-			IList<string> timezones = _calendarService.GetTimeZones();
+			var timezones = _calendarService.GetTimeZones();
 			return Ok(timezones);
 		}
 	}

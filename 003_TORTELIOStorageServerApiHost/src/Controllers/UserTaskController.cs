@@ -5,6 +5,7 @@ using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
+using UserTaskType = TORTELIO.Storage.Server.Contracts.Chat.Repositories.UserTaskType;
 using TORTELIO.Storage.Server.Services.Files;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

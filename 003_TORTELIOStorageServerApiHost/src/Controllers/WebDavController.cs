@@ -102,6 +102,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			return _webDavService.Delete(path, CurrentUser);
 		}
 
+		[ApiExplorerSettings(IgnoreApi = true)]
 		[AcceptVerbs("PROPFIND")]
 		[Route("{*path}")]
 		[Route("")]
@@ -155,6 +156,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		/// <summary>
 		/// Returns null when the user is signed in; callers go on only in that case.
 		/// </summary>
+		[NonAction]
 		public WebDavResult GetActionResult(User user)
 		{
 			if (user == null)

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Api.Host.Controllers;
+using TORTELIO.Storage.Server.Api.Host.Common;
 using TORTELIO.Storage.Server.Api.Host.Extensions;
 using TORTELIO.Storage.Server.Api.Host.Models.Documents;
 using TORTELIO.Storage.Server.Common;
@@ -20,6 +21,8 @@ using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Entities;
 using TORTELIO.Storage.Server.Dal.Favorites;
 using TORTELIO.Storage.Server.Dal.Files;
+using LinkItem = TORTELIO.Storage.Server.Contracts.Entities.LinkItem;
+using LinkLifeTimeType = TORTELIO.Storage.Server.Contracts.Entities.LinkLifeTimeType;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Dal.Reads;
 using TORTELIO.Storage.Server.Dal.UserActions.Entities;
@@ -378,7 +381,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
                 }
 
                 var dir = _directoryService.GetDirectory(documentInfo.DirectoryId);
-                if ((Contracts.Entities.DirectoryType)dir.Type == Contracts.Entities.DirectoryType.Trash)
+                if ((DirectoryType)dir.Type == DirectoryType.Trash)
                 {
                     throw new ApiException(ApiStatusCode.NotAllow, $"Can not copy to directory {dir.Id} with type {dir.Type}");
                 }
@@ -418,12 +421,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         private static void CheckDirectory(DocumentDirectoryDataModel directory)
         {
-            switch ((Contracts.Entities.DirectoryType)directory.Type)
+            switch ((DirectoryType)directory.Type)
             {
-                case Contracts.Entities.DirectoryType.Corporate:
-                case Contracts.Entities.DirectoryType.Library:
-                case Contracts.Entities.DirectoryType.Trash:
-                case Contracts.Entities.DirectoryType.Temporary:
+                case DirectoryType.Corporate:
+                case DirectoryType.Library:
+                case DirectoryType.Trash:
+                case DirectoryType.Temporary:
                     throw new ApiException(ApiStatusCode.NotAllow, $"Can not copy to directory {directory.Id} with type {directory.Type}");
             }
         }
@@ -780,12 +783,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             var directory = _directoryService.GetDirectory(directoryId);
             if (directory != null)
             {
-                switch ((Contracts.Entities.DirectoryType) directory.Type)
+                switch ((DirectoryType) directory.Type)
                 {
-                    case Contracts.Entities.DirectoryType.Corporate:
-                    case Contracts.Entities.DirectoryType.Library:
-                    case Contracts.Entities.DirectoryType.Trash:
-                    case Contracts.Entities.DirectoryType.Temporary:
+                    case DirectoryType.Corporate:
+                    case DirectoryType.Library:
+                    case DirectoryType.Trash:
+                    case DirectoryType.Temporary:
                         throw new ApiException(ApiStatusCode.BadRequest, $"Can not create file into directory type {directory.Type}");
                 }
             }

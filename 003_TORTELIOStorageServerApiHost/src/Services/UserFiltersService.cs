@@ -221,7 +221,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
             var value = new CounterContainer
             {
-                Count = _roleService.GetCount(customerIds, query)
+                Count = _roleService.GetCount(customerIds, query, null)
             };
             _counterCache.SetValue(cacheKey, value);
 

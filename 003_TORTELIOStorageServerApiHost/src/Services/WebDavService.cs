@@ -20,7 +20,9 @@ using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
+using FileResult = TORTELIO.Storage.Server.Services.Impl.Files.Entities.FileResult;
 using TORTELIO.Storage.Server.Services.Impl;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 
 namespace TORTELIO.Storage.Server.Api.Host.Services
 {
@@ -324,7 +326,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
             var fileModel = new FileDataModel
             {
-                AccessModifier = (FileAccessModifier) Dal.Extensions.FileAccessModifier.PrivateAccess,
+                AccessModifier = FileAccessModifier.Private,
                 MimeType = mime,
                 Name = fileName,
                 Size = stream.Length,

@@ -151,7 +151,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
                 members.Add(request.Jid);
             }
 
-            _chatMemberManager.Invite(new Services.Chats.Entities.ChatMemberInvite {
+            _chatMemberManager.Invite(new Server.Services.Chats.Entities.ChatMemberInvite {
                 UserId = roomData.OwnerId,
                 MemberUsers = _chatMemberManager.GetUsersWithCheck(request.Members),
                 GroupUid = request.GroupUid,
@@ -367,7 +367,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
                 throw new InvalidOperationException("request not set");
             }
 
-            _chatMemberManager.Invite(new Services.Chats.Entities.ChatMemberInvite {
+            _chatMemberManager.Invite(new Server.Services.Chats.Entities.ChatMemberInvite {
                 GroupUid = request.GroupUid,
                 MemberUsers = _chatMemberManager.GetUsersWithCheck(request.MembersJid),
                 UserId = CurrentUser.Id,
@@ -386,7 +386,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
                 throw new InvalidOperationException("request not set");
             }
 
-            _chatMemberManager.Delete(new Services.Chats.Entities.DeleteChatMembers {
+            _chatMemberManager.Delete(new Server.Services.Chats.Entities.DeleteChatMembers {
                 GroupUid = request.GroupUid,
                 MembersJid = request.MembersJid,
                 CurrentUser = CurrentUser
@@ -401,7 +401,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
                 throw new InvalidOperationException("request not set");
             }
 
-            _chatMemberManager.Delete(new Services.Chats.Entities.DeleteChatMembers {
+            _chatMemberManager.Delete(new Server.Services.Chats.Entities.DeleteChatMembers {
                 GroupUid = request.GroupUid,
                 MembersJid = new List<string> { CurrentUser.Jid },
                 CurrentUser = CurrentUser
@@ -458,7 +458,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             }
 
             roomData.InviteLink = _chatRoomRepository.GenerateLink(room);
-            roomData.Members = _chatMemberRepository.Get(room, null).Data;
+            roomData.Members = _chatMemberRepository.Get(room).Data;
 
             return Ok(roomData);
         }

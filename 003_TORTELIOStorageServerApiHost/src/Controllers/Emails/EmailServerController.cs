@@ -10,6 +10,7 @@ using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
+using EmailMessage = TORTELIO.Storage.Server.Contracts.Entities.Email.EmailMessage;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Emails;

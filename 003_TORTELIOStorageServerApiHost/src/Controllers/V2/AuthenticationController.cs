@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Novell.Directory.Ldap;
 using TORTELIO.Storage.Server.Api.Host.Controllers.Helpers;
+using TORTELIO.Storage.Server.Api.Host.Common;
 using TORTELIO.Storage.Server.Api.Host.Extensions;
 using TORTELIO.Storage.Server.Api.Host.Models.Auth;
 using TORTELIO.Storage.Server.Api.Host.Models.V2.Authentication;

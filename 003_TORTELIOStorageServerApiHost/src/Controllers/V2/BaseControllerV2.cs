@@ -21,6 +21,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 		/// <summary>
 		/// No payload, so the wrapper carries null.
 		/// </summary>
+		[NonAction]
 		public OkObjectResult Ok()
 		{
 			return new OkObjectResult(new ApiResponse(null, ApiStatusCode.Okay));

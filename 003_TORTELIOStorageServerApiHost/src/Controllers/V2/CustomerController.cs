@@ -263,7 +263,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 User userEntity = null;
                 if (emailEntity != null)
                 {
-                    userEntity = _userService.GetByIds(new List<long> { emailEntity.UserId }, withSettings: false).FirstOrDefault();
+                    userEntity = _userService.GetByIds(new List<long> { emailEntity.UserId }, noCache: false).FirstOrDefault();
                 }
                 model.Settings.Smtp = new TORTELIO.Storage.Server.Contracts.ServerSettings.EmailSettingsModel();
                 // Smtp is set to an empty object when the email or its owning user no longer
@@ -521,7 +521,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                             // Each entry must parse as a single IP address or as an IpRange. The
                             // first bad entry returns 400 before anything is saved, so a partly
                             // valid list is never stored.
-                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, ref range))
+                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, out range))
                             {
                                 return BadRequest("Incorrect Ip address");
                             }
@@ -532,7 +532,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                         foreach (var item in userIp.IpAddresses ?? new List<string>(0))
                         {
                             var range = default(IpRange);
-                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, ref range))
+                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, out range))
                             {
                                 return BadRequest("Incorrect Ip address");
                             }
@@ -540,7 +540,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                             ipAddresses.Add(item);
                         }
 
-                        s.UserIp = new Services.Settings.Entities.IpSettingsModel { Enabled = userIp.Enabled, IpAddresses = ipAddresses };
+                        s.UserIp = new Server.Services.Settings.Entities.IpSettingsModel { Enabled = userIp.Enabled, IpAddresses = ipAddresses };
 
                         break;
                     }
@@ -561,7 +561,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                         {
                             var range = default(IpRange);
                             // A bad entry in either admin list returns 400 before Save is called.
-                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, ref range))
+                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, out range))
                             {
                                 return BadRequest("Incorrect Ip address");
                             }
@@ -572,7 +572,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                         foreach (var item in adminIp.IpAddresses ?? new List<string>(0))
                         {
                             var range = default(IpRange);
-                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, ref range))
+                            if (!IPAddress.TryParse(item, out _) && !IpRange.TryParse(item, out range))
                             {
                                 return BadRequest("Incorrect Ip address");
                             }
@@ -580,7 +580,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                             ipAddresses.Add(item);
                         }
 
-                        s.AdminIp = new Services.Settings.Entities.IpSettingsModel { Enabled = adminIp.Enabled, IpAddresses = ipAddresses };
+                        s.AdminIp = new Server.Services.Settings.Entities.IpSettingsModel { Enabled = adminIp.Enabled, IpAddresses = ipAddresses };
 
                         break;
                     }
@@ -588,7 +588,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 case CustomerSettingType.PassEnterCountType:
                     {
                         var passEnterCount = settings.Settings.PassEnterCount;
-                        s.PassEnterCount = new Services.Settings.Entities.PassEnterCountModel
+                        s.PassEnterCount = new Server.Services.Settings.Entities.PassEnterCountModel
                         {
                             Enabled = passEnterCount.Enabled,
                             Count = passEnterCount.Count
@@ -612,7 +612,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                     {
                         var sldap = settings.Settings.Ldap;
 
-                        s.Ldap = new Services.Settings.Entities.LdapSettingsModel
+                        s.Ldap = new Server.Services.Settings.Entities.LdapSettingsModel
                         {
                             Enabled = sldap.Enabled,
                             Login = sldap.Login,
@@ -690,7 +690,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                         var smtp = settings.Settings.Smtp;
 
                         //id email integration
-                        s.Smtp = new Services.Settings.Entities.EmailSettingsModel { EmailId = smtp?.Email?.Id ?? 0 };
+                        s.Smtp = new Server.Services.Settings.Entities.EmailSettingsModel { EmailId = smtp?.Email?.Id ?? 0 };
                         break;
                     }
                 case CustomerSettingType.PasswordSecurity:
@@ -718,7 +718,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                         );
                     }
 
-                    s.PasswordSecurity = new Services.Settings.Entities.PasswordSecurity
+                    s.PasswordSecurity = new Server.Services.Settings.Entities.PasswordSecurity
                     {
                         MinLength = passwordSecurity.MinLength,
                         UseCapitalLetters = passwordSecurity.UseCapitalLetters,

@@ -5,21 +5,15 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Services;
 using TORTELIO.Storage.Server.Contracts.Models;
-using TORTELIO.Storage.Server.Api.Host.Common.Responces;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Common.Consts;
 using Microsoft.AspNetCore.Http;
 using TORTELIO.Storage.Server.Services.Users;
 using TORTELIO.Storage.Server.Services.Impl.Users;
-using TORTELIO.Storage.Server.Dal.Impl.Users;
 using TORTELIO.Storage.Server.Services.Auth;
-using TORTELIO.Storage.Server.Contracts.Environment;
 using Microsoft.AspNetCore.Http.Extensions;
 using TORTELIO.Storage.Server.Dal.Users;
 using Newtonsoft.Json.Linq;
-using TORTELIO.Storage.Server.Services.Users.Models;
-using TORTELIO.Storage.Server.Contracts.Entities.Enums;
-using TORTELIO.Storage.Server.Services.Authentication;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 {

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Services.Impl.Confirms;
-using TORTELIO.Storage.Server.Services.Impl.Headers;
 using System;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2

@@ -11,7 +11,6 @@ using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Customers;
 using TORTELIO.Storage.Server.Services.Users;
-using TORTELIO.Storage.Server.Services.Users.Models;
 using System.Linq;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2

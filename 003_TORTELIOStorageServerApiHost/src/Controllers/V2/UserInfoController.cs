@@ -31,6 +31,7 @@ using TORTELIO.Storage.Server.Services.UserQuotas;
 using TORTELIO.Storage.Server.Services.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using CatalogValue = TORTELIO.Storage.Server.Services.Impl.Profiles.CatalogValue;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 {
@@ -96,7 +97,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             var user = _userRepository.Get(userId);
             // Deleted users are reported the same way as missing ones, so the profile view never
             // exposes a deleted account.
-            if (user is null || user.Status == Status.Deleted)
+            if (user is null || user.Status == UserStatus.Deleted)
             {
                 return BadRequest("User not found");
             }

@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Dal.WidgetConfiguration.Entities;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.Widgets
 {

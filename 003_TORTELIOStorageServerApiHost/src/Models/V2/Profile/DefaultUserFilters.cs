@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Services.Common;
-using TORTELIO.Storage.Server.Services.Common.Filters;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.V2.Profile
 {

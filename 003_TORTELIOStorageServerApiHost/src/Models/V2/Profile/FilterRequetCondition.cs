@@ -1,5 +1,4 @@
 using TORTELIO.Storage.Server.Services.Common;
-using TORTELIO.Storage.Server.Services.Common.Filters;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.V2.Profile
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TORTELIO.Storage.Server.Services.Common.DeleteUsers;
 using TORTELIO.Storage.Server.Services.Impl.Profiles;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.V2.Profile

@@ -1,4 +1,3 @@
-using TORTELIO.Storage.Server.Contracts.Models.Email;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.V2.Profile
 {

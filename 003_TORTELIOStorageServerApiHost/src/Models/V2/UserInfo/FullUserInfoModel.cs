@@ -5,6 +5,7 @@ using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Emails;
 using TORTELIO.Storage.Server.Services.Impl.Profiles;
+using CatalogValue = TORTELIO.Storage.Server.Services.Impl.Profiles.CatalogValue;
 
 namespace TORTELIO.Storage.Server.Api.Host.Models.V2.UserInfo
 {

@@ -1,0 +1,6 @@
+namespace TORTELIO.Storage.Server.Api.Host.Services
+{
+    public interface ICacheService
+    {
+    }
+}
