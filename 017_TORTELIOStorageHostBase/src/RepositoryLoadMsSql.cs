@@ -74,6 +74,7 @@ namespace TORTELIO.Storage.HostBase
             // IClientsRepository is registered in this chat group rather than in
             // RegisterRepositoryMs, so it exists only when ChatServiceRepository has been called.
             builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Auth.ClientsRepository>().As<IClientsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Server.Dal.Impl.Chats.ClientApplicationTypesRepository>().As<IClientApplicationTypesRepository>().SingleInstance();
         }
 
         /// <summary>
@@ -117,6 +118,7 @@ namespace TORTELIO.Storage.HostBase
             builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.DeviceSettingsRepository>().As<IDeviceSettingsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.CustomerSettingsRepository>().As<ICustomerSettingsRepository>().SingleInstance();
             builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.UserSettingsRepository>().As<IUserSettingsRepository>().SingleInstance();
+            builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Settings.NewsFeedRepository>().As<INewsFeedRepository>().SingleInstance();
             builder.RegisterType<UserSettingsService>().As<IUserSettingsService>().SingleInstance();
         }
 

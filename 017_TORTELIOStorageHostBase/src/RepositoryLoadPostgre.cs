@@ -100,6 +100,7 @@ namespace TORTELIO.Storage.HostBase
 			builder.RegisterType<ChatEncryptionRepository>().As<Server.Contracts.Chat.Repositories.IChatEncryptionRepository>().SingleInstance ();
 			
 			builder.RegisterType<ClientsRepository> ().As<IClientsRepository> ().SingleInstance ();
+			builder.RegisterType<ClientApplicationTypesRepository> ().As<IClientApplicationTypesRepository> ().SingleInstance ();
 		}
 
 		/// <summary>
@@ -116,6 +117,7 @@ namespace TORTELIO.Storage.HostBase
 			builder.RegisterType<DeviceSettingsRepository> ().As<IDeviceSettingsRepository> ().SingleInstance ();
 			builder.RegisterType<CustomerSettingsRepository> ().As<ICustomerSettingsRepository> ().SingleInstance ();
 			builder.RegisterType<UserSettingsRepository> ().As<IUserSettingsRepository> ().SingleInstance ();
+			builder.RegisterType<NewsFeedRepository> ().As<INewsFeedRepository> ().SingleInstance ();
 
 			// A service, not a repository, registered beside the stores. Its constructor
 			// dependencies must be registered somewhere in the same container by the time it is
