@@ -20,18 +20,28 @@ public sealed class ApiHost : WebApplicationFactory<Program>
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
     /// <summary>
-    /// A client that keeps no cookies: the host sets its cookies for the configured domain, not for
-    /// the test server's.
+    /// A client that keeps no cookies (the host sets its cookies for the configured domain, not for
+    /// the test server's) and gives its address as a proxy would (the test server has none).
     /// </summary>
-    public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+    public HttpClient Client()
+    {
+        var client = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        client.DefaultRequestHeaders.Add("X-Real-IP", "127.0.0.1");
+        return client;
+    }
 
     public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
 
-    /// <summary>A user an administrator adds to a new customer, with a confirmed e-mail and a password.</summary>
-    public (User User, string Password) NewUser()
+    /// <summary>
+    /// A user an administrator adds to a new customer, with a confirmed e-mail and a password; the
+    /// customer with its default settings, or (as the default customer of a self-registration) none.
+    /// </summary>
+    public (User User, string Password) NewUser(bool customerSettings = true)
     {
         var title = Unique("customer");
-        var customer = Get<ICustomersService>().Add(new Customer { Title = title, Company = title });
+        var customer = customerSettings
+            ? Get<ICustomersService>().Add(new Customer { Title = title, Company = title })
+            : Get<ICustomerRepository>().Add(new Customer { Title = title, Company = title });
         var login = Unique("user");
         var password = "Secret#" + Guid.NewGuid().ToString("N")[..6];
         var added = Get<IRegistrationService>().AddUserByAdmin(new AddAdminUserRequest

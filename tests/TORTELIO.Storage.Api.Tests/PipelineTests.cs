@@ -49,11 +49,13 @@ public sealed class PipelineTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(unknownToken)).StatusCode);
     }
 
-    [Fact]
-    public async Task Authentication_handler_lets_in_by_basic_header_by_token_and_by_the_auth_cookie()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Authentication_handler_lets_in_by_basic_header_by_token_and_by_the_auth_cookie(bool customerSettings)
     {
         var client = _host.Client();
-        var (user, password) = _host.NewUser();
+        var (user, password) = _host.NewUser(customerSettings);
 
         var basic = new HttpRequestMessage(HttpMethod.Get, "/api/v1/ServicesHealth");
         basic.Headers.Authorization = ApiHost.Basic(user.Login, password);

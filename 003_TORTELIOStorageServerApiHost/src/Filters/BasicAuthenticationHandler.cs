@@ -259,7 +259,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Filters
                     {
                         Login = login,
                         Password = value,
-                        DeviceId = deviceUid
+                        DeviceId = deviceUid,
+                        Ip = Request.GetIp()
                     });
                 }
                 _cacheBasicAuth[token] = authToken;
