@@ -1,8 +1,10 @@
 using Autofac;
 using TORTELIO.Storage.Server.Services.Auth.Etd;
 using TORTELIO.Storage.Server.Services.Emails;
+using TORTELIO.Storage.Server.Services.Events;
 using TORTELIO.Storage.Server.Services.Impl.Auth.Etd;
 using TORTELIO.Storage.Server.Services.Impl.Emails;
+using TORTELIO.Storage.Server.Services.Impl.Events;
 using TORTELIO.Storage.Server.Services.Impl.Users;
 using TORTELIO.Storage.Server.Services.Users;
 
@@ -27,6 +29,8 @@ namespace TORTELIO.Storage.HostBase
             builder.RegisterType<UserPositionsService>().As<IUserPositionsService>().SingleInstance();
 
             builder.RegisterType<EmailDratfsService>().As<IEmailDraftsService>().SingleInstance();
+
+            builder.RegisterType<EventParticipantActionService>().As<IEventParticipantActionService>().SingleInstance();
         }
     }
 }
