@@ -11,5 +11,6 @@ public static class ContainerExtensions
     {
         builder.RegisterServiceApi(EsiaType);
         builder.RegisterType<Services.Saml2ConfigurationFactory>().As<Services.ISaml2ConfigurationFactory>().SingleInstance();
+        builder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Auth.AuthConfigurationRepository>().As<TORTELIO.Storage.Server.Dal.Auth.IAuthConfigurationRepository>().SingleInstance();
     }
 }

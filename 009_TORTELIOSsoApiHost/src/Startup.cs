@@ -29,7 +29,7 @@ using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Auth.Entities;
 using TORTELIO.Storage.Server.Services;
-using TORTELIO.Storage.Server.Services.AccessRights;
+using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Impl.AccessRights;
 using TORTELIO.Storage.Server.Services.Impl.Auth;
@@ -200,7 +200,7 @@ public class Startup
                 return;
             }
 
-            var container = clientRegistry.Register(webSocket, response.Token, service);
+            var container = clientRegistry.Add(webSocket, response.Token, service);
             if (container == null)
             {
                 webSocket.SendAsync(new ArraySegment<byte>(response.Bytes, 0, response.Bytes.Length),

@@ -47,7 +47,7 @@ namespace TORTELIO.Sso.Api.Host.Common
             }
             else if (ex is ApiException ae)
             {
-                code = ae.Code;
+                code = (System.Net.HttpStatusCode)ae.Code;
             }
 
             // The body carries the exception message and the same numeric status as the response

@@ -6,7 +6,7 @@ namespace TORTELIO.Sso.Api.Host.Common
 {
     /// <summary>
     /// Identity built from an access token; IsAuthenticated only holds when the token exists and
-    /// its status is Valid.
+    /// its status is Active.
     /// </summary>
     public class UserIdentity : IIdentity
     {
@@ -34,7 +34,7 @@ namespace TORTELIO.Sso.Api.Host.Common
 
         public string AuthenticationType => _authenticationType;
 
-        public bool IsAuthenticated => _accessToken != null && _accessToken.Status == AccessTokenStatus.Valid;
+        public bool IsAuthenticated => _accessToken != null && _accessToken.Status == AccessTokenStatus.Active;
 
         /// <summary>
         /// Throws NullReferenceException when the token is null.
@@ -55,7 +55,7 @@ namespace TORTELIO.Sso.Api.Host.Common
                 // Loaded once from the repository on first read; a null result is fetched again on
                 // the next read, and without a DeviceId no lookup is made.
                 if (_device == null && _accessToken?.DeviceId != null)
-                    _device = _deviceRepository.GetById((long)_accessToken.DeviceId);
+                    _device = _deviceRepository.Get((long)_accessToken.DeviceId);
 
                 return _device;
             }

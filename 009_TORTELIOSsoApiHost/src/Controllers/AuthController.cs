@@ -21,6 +21,7 @@ using TORTELIO.Storage.Server.Common.Extensions;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Users;
 using TORTELIO.Storage.Server.Services;
+using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Auth.Etd;
 using TORTELIO.Storage.Server.Services.Users;
@@ -29,6 +30,7 @@ using ITfoxtec.Identity.Saml2;
 using ITfoxtec.Identity.Saml2.Http;
 using ITfoxtec.Identity.Saml2.MvcCore;
 using ITfoxtec.Identity.Saml2.Schemas;
+using StringHelper = TORTELIO.Storage.Server.Common.StringHelper;
 using TORTELIO.Sso.Api.Host;
 using TORTELIO.Sso.Api.Host.Filters;
 using TORTELIO.Sso.Api.Host.Identity;
@@ -197,7 +199,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             return GetLoginResult(httpRequest);
         }
 
-        IActionResult GetLoginResult(HttpRequest request)
+        IActionResult GetLoginResult(ITfoxtec.Identity.Saml2.Http.HttpRequest request)
         {
 	        var binding = new Saml2PostBinding();
 	        var saml2Container = _configurationFactory.Create();
@@ -516,17 +518,17 @@ namespace TORTELIO.Sso.Api.Host.Controllers
         User CreateSsoUser(User user)
         {
             var defaultCustomerId = int.Parse(_messageSettingsService.GetDefault("Default.Customer", "1"));
-            var customer = _customerRepository.GetById(defaultCustomerId)
-                ?? _customerRepository.GetAll().MinBy(x => x.Id);
+            var customer = _customerRepository.Get(defaultCustomerId)
+                ?? _customerRepository.All().MinBy(x => x.Id);
             if (string.IsNullOrWhiteSpace(user.Culture))
-                user.Culture = string.IsNullOrWhiteSpace(customer.Culture) ? CultureConst.En : customer.Culture;
+                user.Culture = CultureConst.En;
             user.CustomerId = customer.Id;
 
             if (string.IsNullOrWhiteSpace(user.Name))
                 user.Name = user.Contact.Email;
 
             user.PasswordHash = StringHelper.GetMd5(Guid.NewGuid().ToString());
-            user.Type = Storage.Server.Contracts.Chat.V2.Users.UserType.Emploee;
+            user.Type = Storage.Server.Contracts.Chat.V2.Users.UserType.User;
             user.Status = UserStatus.Active;
 
             if (_logger.IsEnabled(LogLevel.Information))
@@ -663,7 +665,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             var type = "Api";
             if (_logger.IsEnabled(LogLevel.Information))
                 _logger.LogInformation("User found {UserId}", user.Id);
-            var deviceType = DiffEntitiesExtensions.GetAppType(type);
+            var deviceType = type.GetAppType();
             var hash = _passwordService.GetHash(Guid.NewGuid().ToString(), "");
 
             var device = new Storage.Server.Contracts.Models.Device

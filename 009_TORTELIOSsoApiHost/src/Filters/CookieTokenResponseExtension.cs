@@ -1,6 +1,7 @@
 using System;
 using Microsoft.AspNetCore.Http;
 using TORTELIO.Storage.Server.Services;
+using TORTELIO.Storage.Server.Services.Impl;
 
 namespace TORTELIO.Sso.Api.Host.Filters
 {

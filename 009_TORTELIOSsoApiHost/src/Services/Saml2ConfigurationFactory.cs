@@ -27,7 +27,7 @@ public sealed class Saml2ConfigurationContainer
 
     public AuthnContextComparisonTypes? ComparisonTypes { get; set; }
 
-    public string NameIDPolicyFormat { get; set; } = NameIdentifierFormats.EmailAddress.OriginalString;
+    public string NameIDPolicyFormat { get; set; } = NameIdentifierFormats.Email.OriginalString;
 
     public string AuthnContextClassRef { get; set; } = AuthnContextClassTypes.PasswordProtectedTransport.OriginalString;
 
