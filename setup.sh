@@ -39,4 +39,11 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# Throwaway test certificate of the SSO host (009 signs its SAML requests with it; the IdP stand-in trusts it)
+if [ ! -s /var/lib/backend/sso-sp-test.pfx ]; then
+  mkdir -p /var/lib/backend && t=$(mktemp -d)
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=sso-sp-test -keyout "$t/k.pem" -out "$t/c.pem" 2>/dev/null
+  openssl pkcs12 -export -inkey "$t/k.pem" -in "$t/c.pem" -passout pass:test -out /var/lib/backend/sso-sp-test.pfx
+  rm -rf "$t"
+fi
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
