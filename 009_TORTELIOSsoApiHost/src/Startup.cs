@@ -123,7 +123,7 @@ public class Startup
 
     public void ConfigureContainer(ContainerBuilder builder)
     {
-        builder.InstallServicesCommon(ContainerExtensions.EsiaType);
+        CommonContainerInstaller.InstallServicesCommon(builder, ContainerExtensions.EsiaType);
         builder.RegisterService();
         builder.RegisterType<LoggerFactory>().As<ILoggerFactory>().SingleInstance();
         builder.RegisterType<AuthService>().As<IAuthService>().SingleInstance();
