@@ -35,6 +35,8 @@ using TORTELIO.Storage.Server.Services.Impl.AccessRights;
 using TORTELIO.Storage.Server.Services.Impl.Auth;
 using TORTELIO.Sso.Api.Host.Services;
 using ITfoxtec.Identity.Saml2.MvcCore.Configuration;
+using WsCommonMessage = TORTELIO.Storage.Server.ChatServer.Services.Entities.CommonChatMessage;
+using WsMessageType = TORTELIO.Storage.Server.ChatServer.Services.Entities.ChatMessageType;
 
 namespace TORTELIO.Sso.Api.Host;
 
@@ -214,7 +216,7 @@ public class Startup
             var message = new WsCommonMessage
             {
                 RequestId = response.Id,
-                Type = WsMessageType.SuccessAuth
+                Type = WsMessageType.Success
             };
             var serializeObject = JsonConvert.SerializeObject(message);
             response.Bytes = System.Text.Encoding.UTF8.GetBytes(serializeObject);
