@@ -295,7 +295,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 
         public User GetByContactLogin(string login)
         {
-            throw new NotSupportedException();
+            return Get(SelectConts + @" WHERE c.""Login""=:login AND u.""Status"" <> :deleted", new { login, deleted = (int)UserStatus.Deleted }).FirstOrDefault();
         }
 
         public IEnumerable<User> GetExternalIds(IEnumerable<string> ids)
