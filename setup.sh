@@ -39,4 +39,8 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# A virtual host of its own for tests that read the bus, so that programs running beside them
+# (a processing host) do not take their messages
+rabbitmqctl -q list_vhosts | grep -qx tests ||
+  { rabbitmqctl -q add_vhost tests && rabbitmqctl -q set_permissions -p tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"

@@ -43,7 +43,8 @@ namespace TORTELIO.Storage.Services.Files.Tests;
 
 /// <summary>
 /// The document services registered as 017's ContainerInstaller registers them (the local file
-/// store, the PostgreSQL repositories and the bus), on the local storage database and RabbitMQ.
+/// store, the PostgreSQL repositories and the bus), on the local storage database and RabbitMQ
+/// (its "tests" virtual host, which no program beside the tests reads).
 /// </summary>
 public sealed class FilesHost : IDisposable
 {
@@ -52,6 +53,7 @@ public sealed class FilesHost : IDisposable
     public FilesHost()
     {
         AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+        Environment.SetEnvironmentVariable("rabbitMq", Environment.GetEnvironmentVariable("rabbitMq") ?? "amqp://guest:guest@127.0.0.1:5672/tests");
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string>
             {
