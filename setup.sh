@@ -111,4 +111,8 @@ id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
 echo 'mailtest:mailtest-secret' | chpasswd
 if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
 for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
+# A virtual host of its own for tests that read the bus, so that programs running beside them
+# (a processing host) do not take their messages
+rabbitmqctl -q list_vhosts | grep -qx tests ||
+  { rabbitmqctl -q add_vhost tests && rabbitmqctl -q set_permissions -p tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
