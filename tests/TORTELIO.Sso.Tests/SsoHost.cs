@@ -50,11 +50,7 @@ public sealed class SsoHost : IAsyncLifetime
         IdpUrl = _idp.Urls.First();
 
         // A stored configuration wins over the settings: the host imports these at start.
-        await using (var connection = new NpgsqlConnection(Storage))
-        {
-            await connection.OpenAsync();
-            await new NpgsqlCommand(@"UPDATE public.""AuthConfigurations"" SET ""IsActive"" = false", connection).ExecuteNonQueryAsync();
-        }
+        await DeactivateStoredConfigurationsAsync();
 
         Environment.SetEnvironmentVariable("Sso__Host", SsoUrl);
         var settings = new Dictionary<string, string>
@@ -74,6 +70,15 @@ public sealed class SsoHost : IAsyncLifetime
     {
         Factory?.Dispose();
         await _idp.DisposeAsync();
+        // The next host that starts imports its own settings again.
+        await DeactivateStoredConfigurationsAsync();
+    }
+
+    static async Task DeactivateStoredConfigurationsAsync()
+    {
+        await using var connection = new NpgsqlConnection(Storage);
+        await connection.OpenAsync();
+        await new NpgsqlCommand(@"UPDATE public.""AuthConfigurations"" SET ""IsActive"" = false", connection).ExecuteNonQueryAsync();
     }
 
     /// <summary>A browser: keeps its cookies, follows no redirects.</summary>
