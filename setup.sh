@@ -39,6 +39,13 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# Throwaway test certificate of the SSO host (009 signs its SAML requests with it; the IdP stand-in trusts it)
+if [ ! -s /var/lib/backend/sso-sp-test.pfx ]; then
+  mkdir -p /var/lib/backend && t=$(mktemp -d)
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=sso-sp-test -keyout "$t/k.pem" -out "$t/c.pem" 2>/dev/null
+  openssl pkcs12 -export -inkey "$t/k.pem" -in "$t/c.pem" -passout pass:test -out /var/lib/backend/sso-sp-test.pfx
+  rm -rf "$t"
+fi
 # OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
 # cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
 # (password secret), group staff in ou=groups.
@@ -104,4 +111,8 @@ id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
 echo 'mailtest:mailtest-secret' | chpasswd
 if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
 for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
+# A virtual host of its own for tests that read the bus, so that programs running beside them
+# (a processing host) do not take their messages
+rabbitmqctl -q list_vhosts | grep -qx tests ||
+  { rabbitmqctl -q add_vhost tests && rabbitmqctl -q set_permissions -p tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
