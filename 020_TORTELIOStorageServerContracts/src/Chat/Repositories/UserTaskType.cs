@@ -27,6 +27,8 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
 
         ELMA = 10,
 
+        DocumentServer = 11,
+
         Copying = UploadFileToFoldeobleTor
     }
 }
