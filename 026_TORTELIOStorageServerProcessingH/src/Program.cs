@@ -43,9 +43,7 @@ namespace TORTELIO.Storage.Server.Processing.Host
                     RepositoryLoad.IsS3 = context.Configuration["s3:bucket"] != null;
                     RepositoryLoad.IsLocalFs = !RepositoryLoad.IsS3 && context.Configuration["storageType"] == "local";
                     CommonContainerInstaller.InstallServicesCommon(builder, (HostBase.EsiaType)config.EsiaType);
-                    if (RepositoryLoad.IsMs)
-                        RepositoryLoadMsSql.RegisterRepositoryMs(builder);
-                    else
+                    if (!RepositoryLoad.IsMs)
                         RepositoryLoadPostgre.RegisterRepositoryPs(builder);
 
                     var processing = typeof(SendEmailMessageHandler).Assembly;
