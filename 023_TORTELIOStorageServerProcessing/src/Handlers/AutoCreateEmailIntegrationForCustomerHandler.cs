@@ -85,12 +85,12 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                         // because CheckEmailExists needs the server to query.
                         switch (emailExists) {
                             //нужно назначить новый пароль
-                            case EmailExistsStatus.Exists:
+                            case EmailExistsStatus.ExistsButDbNotFound:
                                 _emailServerIntegrationService.ChangePassword (user.Email, password, userEmail);
                                 _logger.LogWarning ("Already exists " + user.Email);
                                 _emailService.SaveExists (userEmail, user);
                                 continue;
-                            case EmailExistsStatus.Invalid:
+                            case EmailExistsStatus.WrongData:
                                 _logger.LogWarning ("Invalid data " + user.Email);
                                 //невалидные данные
                                 continue;
