@@ -75,4 +75,15 @@ if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b dc=backend,dc=local -s base >/dev
   } | ldapadd -x -H ldap://127.0.0.1:3389 -D cn=admin,dc=backend,dc=local -w backend >/dev/null
 fi
 
+# The certificate of the SMTP sink (stubs/SmtpSink) on 127.0.0.1, trusted by this machine: the
+# mail handlers send over STARTTLS.
+smtpdir=/var/lib/backend-smtp
+if [ ! -f $smtpdir/smtp.pfx ]; then
+  mkdir -p $smtpdir
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext 'subjectAltName=IP:127.0.0.1,DNS:localhost' \
+    -keyout $smtpdir/smtp.key -out $smtpdir/smtp.crt 2>/dev/null
+  openssl pkcs12 -export -in $smtpdir/smtp.crt -inkey $smtpdir/smtp.key -out $smtpdir/smtp.pfx -passout pass:
+  cp $smtpdir/smtp.crt /usr/local/share/ca-certificates/backend-smtp.crt && update-ca-certificates >/dev/null 2>&1
+fi
+
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"

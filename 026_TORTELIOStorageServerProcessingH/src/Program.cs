@@ -44,10 +44,13 @@ namespace TORTELIO.Storage.Server.Processing.Host
                     RepositoryLoad.IsLocalFs = !RepositoryLoad.IsS3 && context.Configuration["storageType"] == "local";
                     CommonContainerInstaller.InstallServicesCommon(builder, (HostBase.EsiaType)config.EsiaType);
                     if (!RepositoryLoad.IsMs)
+                    {
+                        RepositoryLoadPostgre.ChatServiceRepositoryPs(builder);
                         RepositoryLoadPostgre.RegisterRepositoryPs(builder);
+                    }
 
                     var processing = typeof(SendEmailMessageHandler).Assembly;
-                    builder.RegisterAssemblyTypes(processing).AsClosedTypesOf(typeof(IMessageHandler<>));
+                    builder.RegisterAssemblyTypes(processing).AsClosedTypesOf(typeof(IMessageHandler<>)).SingleInstance();
                     builder.RegisterAssemblyTypes(processing).AssignableTo<ICommand>().As<ICommand>();
                 });
         }

@@ -1,14 +1,17 @@
 // Stands in for the outgoing mail server (SMTP) that the mail handlers send through: accepts every
 // message on a loopback port and keeps it as <folder>/<time>-<id>.eml, handing SMTP itself on to
-// the SmtpServer package. Nothing is relayed.
+// the SmtpServer package. It offers STARTTLS with the certificate setup.sh makes and trusts
+// (/var/lib/backend-smtp/smtp.pfx) and takes any sign-in. Nothing is relayed.
 using System;
 using System.Buffers;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using SmtpServer;
+using SmtpServer.Authentication;
 using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
@@ -19,14 +22,18 @@ namespace SmtpSink
         readonly CancellationTokenSource _stop = new CancellationTokenSource();
         readonly SmtpServer.SmtpServer _server;
 
+        public const string Certificate = "/var/lib/backend-smtp/smtp.pfx";
+
         public SmtpSinkServer(int port, string folder)
         {
             Folder = Path.GetFullPath(folder);
             Directory.CreateDirectory(Folder);
             var options = new SmtpServerOptionsBuilder().ServerName("localhost")
-                .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port))).Build();
+                .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port))
+                    .Certificate(X509CertificateLoader.LoadPkcs12FromFile(Certificate, string.Empty))).Build();
             var services = new SmtpServer.ComponentModel.ServiceProvider();
             services.Add(new FolderStore(Folder));
+            services.Add(new DelegatingUserAuthenticator((user, password) => true));
             _server = new SmtpServer.SmtpServer(options, services);
         }
 

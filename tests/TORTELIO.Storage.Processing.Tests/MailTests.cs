@@ -13,12 +13,12 @@ public sealed class MailTests(ProcessingHost host)
         var subject = ProcessingHost.Unique("Welcome ");
         host.Publish(new SendEmailMessage { ToEmail = "anna@example.com", ToName = "Anna", Subject = subject, TextBody = "Hello Anna", HtmlBody = "<p>Hello Anna</p>" });
 
+        var audit = Audit(subject);
+        Assert.Null(audit.Exception);
         var mail = ProcessingHost.Wait(() => host.Smtp.Messages().FirstOrDefault(m => m.Contains(subject)), m => m != null);
         Assert.NotNull(mail);
         Assert.Contains("To: \"Anna\" <anna@example.com>", mail);
         Assert.Contains("From: \"TORTELIO Office\" <noreply@backend.local>", mail);
-        var audit = Audit(subject);
-        Assert.Null(audit.Exception);
         Assert.Equal("anna@example.com", audit.SentMessage.To);
     }
 
