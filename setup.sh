@@ -39,6 +39,10 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# A virtual host of its own for the processing host's tests: its handlers take no message of the
+# other test runs.
+rabbitmqctl -q list_vhosts | grep -qx processing-tests ||
+  { rabbitmqctl -q add_vhost processing-tests && rabbitmqctl -q set_permissions -p processing-tests guest '.*' '.*' '.*'; }
 # OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
 # cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
 # (password secret), group staff in ou=groups.

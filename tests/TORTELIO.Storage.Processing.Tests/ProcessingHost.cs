@@ -7,6 +7,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Npgsql;
 using SmtpSink;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Files.Entities;
+using TORTELIO.Storage.Server.Services.Impl.Documents;
+using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
 
 namespace TORTELIO.Storage.Processing.Tests;
 
@@ -35,6 +39,7 @@ public sealed class ProcessingHost : IDisposable
         _ = Smtp.Start();
 
         Files = Path.Combine(AppContext.BaseDirectory, "file-store");
+        Environment.SetEnvironmentVariable("rabbitMq", "amqp://guest:guest@127.0.0.1:5672/processing-tests");
         Environment.SetEnvironmentVariable("handlers__SendEmailMessageHandler__port", smtpPort.ToString());
         Environment.SetEnvironmentVariable("fileStorage__rootDirectory", Files);
         Environment.SetEnvironmentVariable("serviceRegistry__SearchService", SearchAddress);
@@ -72,6 +77,28 @@ public sealed class ProcessingHost : IDisposable
         var userId = db.ExecuteScalar<long>(@"INSERT INTO public.""Users"" (""CustomerId"",""ContactId"",""Login"",""Name"",""Status"",""Type"") VALUES (:customerId,:contactId,:login,:login,0,0) RETURNING ""Id""", new { customerId, contactId, login });
         return (customerId, userId, login);
     }
+
+    /// <summary>A user of NewUser with the root directories of the patterns.</summary>
+    public User NewDocumentUser()
+    {
+        var (customerId, userId, login) = NewUser();
+        var user = new User { Id = userId, CustomerId = customerId, Login = login, Roles = new List<Role>() };
+        Get<IDirectoryService>().CopyPattern(user);
+        return user;
+    }
+
+    /// <summary>Uploads a file into the directory as the API host's upload does.</summary>
+    public DocumentInfo Upload(User user, long directoryId, string name, string mimeType, byte[] content) =>
+        Get<IDocumentService>().Upload(new UploadDocumentRequest
+        {
+            User = user,
+            DirectoryId = directoryId,
+            File = new FileResult
+            {
+                File = new FileDataModel { Name = name, MimeType = mimeType, OwnerId = user.Id, AccessModifier = FileAccessModifier.OnlyForMe },
+                Stream = new MemoryStream(content)
+            }
+        });
 
     public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
 

@@ -81,10 +81,10 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.DeleteUser
                 {
                     throw new Exception($"Not found user {message.UserId}");
                 }
-                var deleteMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocument, User = deleteUser }).FirstOrDefault();
+                var deleteMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = deleteUser }).FirstOrDefault();
                 // First() throws if the transfer user has no MyDocument directory, unlike
                 // FirstOrDefault for the deleted user; the catch turns that into a task error.
-                var saveMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocument, User = toUser }).First();
+                var saveMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = toUser }).First();
                 _logger.LogInformation($"Found my doc {deleteMyDoc?.Id}; to: {saveMyDoc?.Id}");
                 // A deleted user with no MyDocument directory has nothing to move, so deletion
                 // proceeds.
