@@ -1,4 +1,9 @@
+using System.Text;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Contracts.UserTasks;
+using TORTELIO.Storage.Server.Dal.Files.Entities;
+using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Services.Messages;
 
@@ -36,6 +41,44 @@ public sealed class UsersTests(ProcessingHost host)
         Thread.Sleep(1000);
         Assert.Null(Activity(db, customerId));
     }
+
+    [Fact]
+    public void DeletedUsersDocumentsGoToTheHeirAndTheUserIsDeleted()
+    {
+        var admin = host.NewDocumentUser();
+        var leaving = host.NewDocumentUser();
+        var heir = host.NewDocumentUser();
+        host.Upload(leaving, Root(leaving).Id, "handover.txt", "text/plain", Encoding.UTF8.GetBytes("keys are in the safe"));
+        var task = host.Get<ITaskRepository>().Save(new UserTask { UserId = leaving.Id });
+
+        host.Publish(new DeleteMoveDirectoryMessage { Task = task, DeleteUserId = leaving.Id, TransferUserId = heir.Id, UserId = admin.Id });
+
+        Assert.Equal(UserTaskStatus.Completed, Done(task.Id));
+        using var db = ProcessingHost.Open();
+        Assert.Equal((int)UserStatus.Deleted, db.ExecuteScalar<int>(@"SELECT ""Status"" FROM public.""Users"" WHERE ""Id""=:id", new { id = leaving.Id }));
+        var moved = db.QuerySingle<(long OwnerId, long? ParentId)>(@"SELECT d.""OwnerId"", dir.""ParentId"" FROM public.""Documents"" d
+            JOIN public.""DocumentDirectories"" dir ON dir.""Id""=d.""DirectoryId"" WHERE d.""Name""='handover.txt' AND dir.""OwnerId""=:heir", new { heir = heir.Id });
+        Assert.Equal((heir.Id, (long?)Root(heir).Id), moved);
+    }
+
+    [Fact]
+    public void DeletingWithAnUnknownHeirFailsTheTaskAndKeepsTheUser()
+    {
+        var admin = host.NewDocumentUser();
+        var leaving = host.NewDocumentUser();
+        var task = host.Get<ITaskRepository>().Save(new UserTask { UserId = leaving.Id });
+
+        host.Publish(new DeleteMoveDirectoryMessage { Task = task, DeleteUserId = leaving.Id, TransferUserId = leaving.Id + 1_000_000_000, UserId = admin.Id });
+
+        Assert.Equal(UserTaskStatus.Error, Done(task.Id));
+        using var db = ProcessingHost.Open();
+        Assert.Equal((int)UserStatus.Active, db.ExecuteScalar<int>(@"SELECT ""Status"" FROM public.""Users"" WHERE ""Id""=:id", new { id = leaving.Id }));
+    }
+
+    DocumentDirectory Root(User user) => host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments);
+
+    UserTaskStatus Done(long taskId) => ProcessingHost.Wait(() => host.Get<ITaskRepository>().Get(taskId).Status,
+        x => x is UserTaskStatus.Completed or UserTaskStatus.Error);
 
     static (int Auths, int Visitors)? Activity(Npgsql.NpgsqlConnection db, int customerId) => db.QueryFirstOrDefault<(int, int)?>(
         @"SELECT ""Auths"",""Visitors"" FROM public.""UserActivityStatistics"" WHERE ""CustomerId""=:customerId AND ""Date""=:date",

@@ -81,12 +81,12 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.DeleteUser
                 {
                     throw new Exception($"Not found user {message.UserId}");
                 }
-                var deleteMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = deleteUser }).FirstOrDefault();
-                // First() throws if the transfer user has no MyDocument directory, unlike
+                var deleteMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = deleteUser }).FirstOrDefault(x => x.Type == DirectoryType.MyDocuments);
+                // First() throws if the transfer user has no MyDocuments root, unlike
                 // FirstOrDefault for the deleted user; the catch turns that into a task error.
-                var saveMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = toUser }).First();
+                var saveMyDoc = _documentDirectoryRepository.Get(new GetDocumentDirectory() { Type = DirectoryType.MyDocuments, User = toUser }).First(x => x.Type == DirectoryType.MyDocuments);
                 _logger.LogInformation($"Found my doc {deleteMyDoc?.Id}; to: {saveMyDoc?.Id}");
-                // A deleted user with no MyDocument directory has nothing to move, so deletion
+                // A deleted user with no MyDocuments root has nothing to move, so deletion
                 // proceeds.
                 if (deleteMyDoc != null)
                 {
