@@ -43,6 +43,13 @@ fi
 # other test runs.
 rabbitmqctl -q list_vhosts | grep -qx processing-tests ||
   { rabbitmqctl -q add_vhost processing-tests && rabbitmqctl -q set_permissions -p processing-tests guest '.*' '.*' '.*'; }
+# Throwaway test certificate of the SSO host (009 signs its SAML requests with it; the IdP stand-in trusts it)
+if [ ! -s /var/lib/backend/sso-sp-test.pfx ]; then
+  mkdir -p /var/lib/backend && t=$(mktemp -d)
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=sso-sp-test -keyout "$t/k.pem" -out "$t/c.pem" 2>/dev/null
+  openssl pkcs12 -export -inkey "$t/k.pem" -in "$t/c.pem" -passout pass:test -out /var/lib/backend/sso-sp-test.pfx
+  rm -rf "$t"
+fi
 # OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
 # cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
 # (password secret), group staff in ou=groups.
@@ -90,4 +97,37 @@ if [ ! -f $smtpdir/smtp.pfx ]; then
   cp $smtpdir/smtp.crt /usr/local/share/ca-certificates/backend-smtp.crt && update-ca-certificates >/dev/null 2>&1
 fi
 
+# Dovecot IMAP on 127.0.0.1:143 (mail): a mailbox is an account of this host, signed in with its
+# name or with an address whose local part is the name; mailbox "mailtest", password "mailtest-secret"
+if ! command -v dovecot >/dev/null; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get install -y -q dovecot-imapd >/dev/null || { apt-get update -q >/dev/null && apt-get install -y -q dovecot-imapd >/dev/null; }
+fi
+[ -s /etc/dovecot/private/dovecot.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 3650 \
+  -keyout /etc/dovecot/private/dovecot.key -out /etc/dovecot/private/dovecot.pem >/dev/null 2>&1
+cat > /etc/dovecot/conf.d/99-backend.conf <<'EOF'
+listen = 127.0.0.1
+auth_mechanisms = plain login
+auth_username_format = %Ln
+mail_location = maildir:~/Maildir
+namespace inbox {
+  mailbox Drafts {
+    auto = subscribe
+  }
+  mailbox Sent {
+    auto = subscribe
+  }
+  mailbox Trash {
+    auto = subscribe
+  }
+}
+EOF
+id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
+echo 'mailtest:mailtest-secret' | chpasswd
+if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
+for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
+# A virtual host of its own for tests that read the bus, so that programs running beside them
+# (a processing host) do not take their messages
+rabbitmqctl -q list_vhosts | grep -qx tests ||
+  { rabbitmqctl -q add_vhost tests && rabbitmqctl -q set_permissions -p tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"

@@ -29,12 +29,14 @@ using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Auth.Entities;
 using TORTELIO.Storage.Server.Services;
-using TORTELIO.Storage.Server.Services.AccessRights;
+using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Impl.AccessRights;
 using TORTELIO.Storage.Server.Services.Impl.Auth;
 using TORTELIO.Sso.Api.Host.Services;
 using ITfoxtec.Identity.Saml2.MvcCore.Configuration;
+using WsCommonMessage = TORTELIO.Storage.Server.ChatServer.Services.Entities.CommonChatMessage;
+using WsMessageType = TORTELIO.Storage.Server.ChatServer.Services.Entities.ChatMessageType;
 
 namespace TORTELIO.Sso.Api.Host;
 
@@ -123,7 +125,7 @@ public class Startup
 
     public void ConfigureContainer(ContainerBuilder builder)
     {
-        builder.InstallServicesCommon(ContainerExtensions.EsiaType);
+        CommonContainerInstaller.InstallServicesCommon(builder, ContainerExtensions.EsiaType);
         builder.RegisterService();
         builder.RegisterType<LoggerFactory>().As<ILoggerFactory>().SingleInstance();
         builder.RegisterType<AuthService>().As<IAuthService>().SingleInstance();
@@ -200,7 +202,7 @@ public class Startup
                 return;
             }
 
-            var container = clientRegistry.Register(webSocket, response.Token, service);
+            var container = clientRegistry.Add(webSocket, response.Token, service);
             if (container == null)
             {
                 webSocket.SendAsync(new ArraySegment<byte>(response.Bytes, 0, response.Bytes.Length),
@@ -214,7 +216,7 @@ public class Startup
             var message = new WsCommonMessage
             {
                 RequestId = response.Id,
-                Type = WsMessageType.SuccessAuth
+                Type = WsMessageType.Success
             };
             var serializeObject = JsonConvert.SerializeObject(message);
             response.Bytes = System.Text.Encoding.UTF8.GetBytes(serializeObject);
