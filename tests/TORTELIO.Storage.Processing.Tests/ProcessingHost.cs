@@ -8,6 +8,10 @@ using Microsoft.Extensions.Hosting;
 using Npgsql;
 using SmtpSink;
 using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Emails;
+using TORTELIO.Storage.Server.Services.Emails;
+using TORTELIO.Storage.Server.Services.Settings;
+using TORTELIO.Storage.Server.Services.Settings.Entities;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
@@ -34,7 +38,7 @@ public sealed class ProcessingHost : IDisposable
         _search.StartServer();
         SearchAddress = _search.CreateClient().BaseAddress!.ToString().TrimEnd('/');
 
-        var smtpPort = FreePort();
+        var smtpPort = SmtpPort = FreePort();
         Smtp = new SmtpSinkServer(smtpPort, Path.Combine(AppContext.BaseDirectory, "mail-sink", Guid.NewGuid().ToString("N")));
         _ = Smtp.Start();
 
@@ -51,6 +55,8 @@ public sealed class ProcessingHost : IDisposable
     }
 
     public SmtpSinkServer Smtp { get; }
+
+    public int SmtpPort { get; }
 
     public string SearchAddress { get; }
 
@@ -99,6 +105,27 @@ public sealed class ProcessingHost : IDisposable
                 Stream = new MemoryStream(content)
             }
         });
+
+    public const string Mailbox = "mailtest@mail.test", MailboxPassword = "mailtest-secret";
+
+    /// <summary>
+    /// The customer's mail server (dovecot of setup.sh on 127.0.0.1:143, the SMTP sink for
+    /// sending) and the test mailbox linked to the user; it becomes the customer's sending address.
+    /// </summary>
+    public UserEmail LinkMailbox(User user)
+    {
+        Get<IEmailServerRepository>().Save(new EmailServer
+        {
+            Name = "dovecot", CustomerId = user.CustomerId, Domains = "mail.test",
+            ImapServer = "127.0.0.1", ImapPort = 143, ImapConnectionType = 0,
+            SmtpServer = "127.0.0.1", SmtpPort = SmtpPort
+        });
+        var mailbox = Get<IEmailService>().SaveExists(new UserEmail { Email = Mailbox, Password = MailboxPassword }, user);
+        var settings = Get<ICustomerSettingsService>().Get(user.CustomerId) ?? new CustomerSettingDataModel();
+        settings.Smtp = new EmailSettingsModel { EmailId = mailbox.Id };
+        Get<ICustomerSettingsService>().Save(user.CustomerId, settings);
+        return mailbox;
+    }
 
     public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
 
