@@ -79,7 +79,7 @@ public sealed class ProcessingHost : IDisposable
         var login = Unique("user");
         using var db = Open();
         var customerId = db.ExecuteScalar<int>(@"INSERT INTO public.""Customers"" (""Title"",""Alias"",""Status"") VALUES (:login,:login,0) RETURNING ""Id""", new { login });
-        var contactId = db.ExecuteScalar<long>(@"INSERT INTO public.""Contacts"" (""FirstName"",""Surname"",""FullName"",""Email"") VALUES ('Anna','Ivanova','Anna Ivanova',:email) RETURNING ""Id""", new { email = login + "@example.com" });
+        var contactId = db.ExecuteScalar<long>(@"INSERT INTO public.""Contacts"" (""FirstName"",""Surname"",""FullName"",""Email"",""State"") VALUES ('Anna','Ivanova','Anna Ivanova',:email,0) RETURNING ""Id""", new { email = login + "@example.com" });
         var userId = db.ExecuteScalar<long>(@"INSERT INTO public.""Users"" (""CustomerId"",""ContactId"",""Login"",""Name"",""Status"",""Type"") VALUES (:customerId,:contactId,:login,:login,1,0) RETURNING ""Id""", new { customerId, contactId, login });
         return (customerId, userId, login);
     }
