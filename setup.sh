@@ -39,6 +39,10 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# A virtual host of its own for the processing host's tests: its handlers take no message of the
+# other test runs.
+rabbitmqctl -q list_vhosts | grep -qx processing-tests ||
+  { rabbitmqctl -q add_vhost processing-tests && rabbitmqctl -q set_permissions -p processing-tests guest '.*' '.*' '.*'; }
 # Throwaway test certificate of the SSO host (009 signs its SAML requests with it; the IdP stand-in trusts it)
 if [ ! -s /var/lib/backend/sso-sp-test.pfx ]; then
   mkdir -p /var/lib/backend && t=$(mktemp -d)
@@ -80,6 +84,17 @@ if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b dc=backend,dc=local -s base >/dev
     person anna Anna Ivanova; person boris Boris Petrov; person vera Vera Smirnova
     printf 'dn: cn=staff,ou=groups,dc=backend,dc=local\nobjectClass: groupOfNames\ncn: staff\nmember: uid=anna,ou=people,dc=backend,dc=local\nmember: uid=boris,ou=people,dc=backend,dc=local\n'
   } | ldapadd -x -H ldap://127.0.0.1:3389 -D cn=admin,dc=backend,dc=local -w backend >/dev/null
+fi
+
+# The certificate of the SMTP sink (stubs/SmtpSink) on 127.0.0.1, trusted by this machine: the
+# mail handlers send over STARTTLS.
+smtpdir=/var/lib/backend-smtp
+if [ ! -f $smtpdir/smtp.pfx ]; then
+  mkdir -p $smtpdir
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext 'subjectAltName=IP:127.0.0.1,DNS:localhost' \
+    -keyout $smtpdir/smtp.key -out $smtpdir/smtp.crt 2>/dev/null
+  openssl pkcs12 -export -in $smtpdir/smtp.crt -inkey $smtpdir/smtp.key -out $smtpdir/smtp.pfx -passout pass:
+  cp $smtpdir/smtp.crt /usr/local/share/ca-certificates/backend-smtp.crt && update-ca-certificates >/dev/null 2>&1
 fi
 
 # Dovecot IMAP on 127.0.0.1:143 (mail): a mailbox is an account of this host, signed in with its

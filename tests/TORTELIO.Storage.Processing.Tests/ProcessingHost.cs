@@ -7,6 +7,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Npgsql;
 using SmtpSink;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Emails;
+using TORTELIO.Storage.Server.Services.Emails;
+using TORTELIO.Storage.Server.Services.Settings;
+using TORTELIO.Storage.Server.Services.Settings.Entities;
+using TORTELIO.Storage.Server.Dal.Files.Entities;
+using TORTELIO.Storage.Server.Services.Impl.Documents;
+using TORTELIO.Storage.Server.Services.Impl.Files.Entities;
 
 namespace TORTELIO.Storage.Processing.Tests;
 
@@ -30,11 +38,12 @@ public sealed class ProcessingHost : IDisposable
         _search.StartServer();
         SearchAddress = _search.CreateClient().BaseAddress!.ToString().TrimEnd('/');
 
-        var smtpPort = FreePort();
+        var smtpPort = SmtpPort = FreePort();
         Smtp = new SmtpSinkServer(smtpPort, Path.Combine(AppContext.BaseDirectory, "mail-sink", Guid.NewGuid().ToString("N")));
         _ = Smtp.Start();
 
         Files = Path.Combine(AppContext.BaseDirectory, "file-store");
+        Environment.SetEnvironmentVariable("rabbitMq", "amqp://guest:guest@127.0.0.1:5672/processing-tests");
         Environment.SetEnvironmentVariable("handlers__SendEmailMessageHandler__port", smtpPort.ToString());
         Environment.SetEnvironmentVariable("fileStorage__rootDirectory", Files);
         Environment.SetEnvironmentVariable("serviceRegistry__SearchService", SearchAddress);
@@ -46,6 +55,8 @@ public sealed class ProcessingHost : IDisposable
     }
 
     public SmtpSinkServer Smtp { get; }
+
+    public int SmtpPort { get; }
 
     public string SearchAddress { get; }
 
@@ -68,9 +79,52 @@ public sealed class ProcessingHost : IDisposable
         var login = Unique("user");
         using var db = Open();
         var customerId = db.ExecuteScalar<int>(@"INSERT INTO public.""Customers"" (""Title"",""Alias"",""Status"") VALUES (:login,:login,0) RETURNING ""Id""", new { login });
-        var contactId = db.ExecuteScalar<long>(@"INSERT INTO public.""Contacts"" (""FirstName"",""Surname"",""FullName"",""Email"") VALUES ('Anna','Ivanova','Anna Ivanova',:email) RETURNING ""Id""", new { email = login + "@example.com" });
-        var userId = db.ExecuteScalar<long>(@"INSERT INTO public.""Users"" (""CustomerId"",""ContactId"",""Login"",""Name"",""Status"",""Type"") VALUES (:customerId,:contactId,:login,:login,0,0) RETURNING ""Id""", new { customerId, contactId, login });
+        var contactId = db.ExecuteScalar<long>(@"INSERT INTO public.""Contacts"" (""FirstName"",""Surname"",""FullName"",""Email"",""State"") VALUES ('Anna','Ivanova','Anna Ivanova',:email,0) RETURNING ""Id""", new { email = login + "@example.com" });
+        var userId = db.ExecuteScalar<long>(@"INSERT INTO public.""Users"" (""CustomerId"",""ContactId"",""Login"",""Name"",""Status"",""Type"") VALUES (:customerId,:contactId,:login,:login,1,0) RETURNING ""Id""", new { customerId, contactId, login });
         return (customerId, userId, login);
+    }
+
+    /// <summary>A user of NewUser with the root directories of the patterns.</summary>
+    public User NewDocumentUser()
+    {
+        var (customerId, userId, login) = NewUser();
+        var user = new User { Id = userId, CustomerId = customerId, Login = login, Roles = new List<Role>() };
+        Get<IDirectoryService>().CopyPattern(user);
+        return user;
+    }
+
+    /// <summary>Uploads a file into the directory as the API host's upload does.</summary>
+    public DocumentInfo Upload(User user, long directoryId, string name, string mimeType, byte[] content) =>
+        Get<IDocumentService>().Upload(new UploadDocumentRequest
+        {
+            User = user,
+            DirectoryId = directoryId,
+            File = new FileResult
+            {
+                File = new FileDataModel { Name = name, MimeType = mimeType, OwnerId = user.Id, AccessModifier = FileAccessModifier.OnlyForMe },
+                Stream = new MemoryStream(content)
+            }
+        });
+
+    public const string Mailbox = "mailtest@mail.test", MailboxPassword = "mailtest-secret";
+
+    /// <summary>
+    /// The customer's mail server (dovecot of setup.sh on 127.0.0.1:143, the SMTP sink for
+    /// sending) and the test mailbox linked to the user; it becomes the customer's sending address.
+    /// </summary>
+    public UserEmail LinkMailbox(User user)
+    {
+        Get<IEmailServerRepository>().Save(new EmailServer
+        {
+            Name = "dovecot", CustomerId = user.CustomerId, Domains = "mail.test",
+            ImapServer = "127.0.0.1", ImapPort = 143, ImapConnectionType = 0,
+            SmtpServer = "127.0.0.1", SmtpPort = SmtpPort
+        });
+        var mailbox = Get<IEmailService>().SaveExists(new UserEmail { Email = Mailbox, Password = MailboxPassword }, user);
+        var settings = Get<ICustomerSettingsService>().Get(user.CustomerId) ?? new CustomerSettingDataModel();
+        settings.Smtp = new EmailSettingsModel { EmailId = mailbox.Id };
+        Get<ICustomerSettingsService>().Save(user.CustomerId, settings);
+        return mailbox;
     }
 
     public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
