@@ -68,4 +68,6 @@ id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
 echo 'mailtest:mailtest-secret' | chpasswd
 if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
 for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
+# A RabbitMQ virtual host of their own for the mail services tests: no other program takes their messages
+rabbitmqctl -q list_vhosts | grep -qx mail-tests || { rabbitmqctl -q add_vhost mail-tests && rabbitmqctl -q set_permissions -p mail-tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
