@@ -39,6 +39,10 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmq-server -detached >/dev/null 2>&1
   rabbitmqctl -q wait --timeout 60 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid >/dev/null 2>&1 || rabbitmqctl -q await_startup >/dev/null
 fi
+# A virtual host of its own for tests that read the bus, so that programs running beside them
+# (a processing host) do not take their messages
+rabbitmqctl -q list_vhosts | grep -qx tests ||
+  { rabbitmqctl -q add_vhost tests && rabbitmqctl -q set_permissions -p tests guest '.*' '.*' '.*'; }
 # Dovecot IMAP on 127.0.0.1:143 (mail): a mailbox is an account of this host, signed in with its
 # name or with an address whose local part is the name; mailbox "mailtest", password "mailtest-secret"
 if ! command -v dovecot >/dev/null; then
@@ -68,6 +72,4 @@ id -u mailtest >/dev/null 2>&1 || useradd -m mailtest
 echo 'mailtest:mailtest-secret' | chpasswd
 if doveadm service status >/dev/null 2>&1; then doveadm reload; else dovecot; fi
 for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
-# A RabbitMQ virtual host of their own for the mail services tests: no other program takes their messages
-rabbitmqctl -q list_vhosts | grep -qx mail-tests || { rabbitmqctl -q add_vhost mail-tests && rabbitmqctl -q set_permissions -p mail-tests guest '.*' '.*' '.*'; }
 echo "setup: PostgreSQL and RabbitMQ are running on 127.0.0.1"
