@@ -72,6 +72,8 @@ public sealed class MailHost : IDisposable
     public const string Mailbox = "mailtest@mail.test";
     public const string MailboxPassword = "mailtest-secret";
 
+    readonly List<string> _imapFolders = new List<string>();
+
     public MailHost()
     {
         AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
@@ -221,6 +223,7 @@ public sealed class MailHost : IDisposable
         client.Connect("127.0.0.1", 143, SecureSocketOptions.None);
         client.Authenticate(Mailbox, MailboxPassword);
         var folder = client.GetFolder(client.PersonalNamespaces[0]).Create(name, true);
+        _imapFolders.Add(name);
         foreach (var message in messages)
         {
             folder.Append(message);
@@ -245,6 +248,15 @@ public sealed class MailHost : IDisposable
     public void Dispose()
     {
         Container.Dispose();
+        using var client = new ImapClient();
+        client.Connect("127.0.0.1", 143, SecureSocketOptions.None);
+        client.Authenticate(Mailbox, MailboxPassword);
+        foreach (var name in _imapFolders)
+        {
+            client.GetFolder(name).Delete();
+        }
+
+        client.Disconnect(true);
     }
 
     sealed class TestLogger : ILocalLogger

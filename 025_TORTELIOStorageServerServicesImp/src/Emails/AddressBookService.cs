@@ -48,6 +48,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
             item.AddressBookId = item.AddressBookId > 0 ? GetBook(item.AddressBookId, currentUser).Id : GetMain(currentUser).Id;
             item.Email ??= item.Contact?.Email;
+            item.Name ??= item.Contact?.FullName;
             if (item.ContactId == 0)
             {
                 item.ContactId = EnsureContact(new Contact
