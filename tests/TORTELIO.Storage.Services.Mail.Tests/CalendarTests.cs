@@ -63,7 +63,7 @@ public sealed class CalendarTests
         var owner = _host.NewUser();
         var reader = _host.NewUser(owner.CustomerId);
         var main = Assert.Single(_calendars.GetCalendars(owner));
-        Assert.Equal(CalendarType.Main, main.Type);
+        Assert.Equal((CalendarType.Main, _calendars.GetMain(owner).Id), (main.Type, main.Id));
         var team = _calendars.Save(new Calendar { Name = "Team", Color = "#ff0000", Type = CalendarType.User, Status = CalendarStatus.Active }, owner);
         Assert.Equal(2, _calendars.GetCalendars(owner).Count);
 

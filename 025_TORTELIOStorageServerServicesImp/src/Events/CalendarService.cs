@@ -306,7 +306,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 calendar.ShortName = Contracts.Helpers.StringHelper.GenerateKey(calendar.ShortName);
             }
 
-            calendar = Map(_calendarRepository.Save(Map(calendar)));
+            var saved = _calendarRepository.Save(Map(calendar));
+            calendar.Id = saved.Id;
+            calendar.Uid = saved.Uid;
 
             if (calendar.Uid.IsNullOrEmpty())
             {
