@@ -102,7 +102,13 @@ public sealed class CalendarTests
         Assert.Equal(new[] { Monday, Monday.AddDays(2), Monday.AddDays(7), Monday.AddDays(9) }, events.Where(x => x.Name == "Standup").Select(x => x.StartDate.Value));
 
         _events.Save(new EventExceptionModel { EventId = standup.Id, StartDate = Monday.AddDays(2), EndDate = Monday.AddDays(2).AddMinutes(15), Status = EventStatus.Skipped }, user);
-        Assert.Equal(3, Week(user, calendar.Id, 3).Count(x => x.Name == "Standup"));
+        var moved = Monday.AddDays(7);
+        _events.Save(new EventExceptionModel
+        {
+            EventId = standup.Id, Event = standup, StartDate = moved, EndDate = moved.AddMinutes(15), ToDate = moved.AddHours(2),
+            SaveType = EventSaveType.ThisEvent, Status = EventStatus.Changed
+        }, user);
+        Assert.Equal(new[] { Monday, moved.AddHours(2), Monday.AddDays(9) }, Week(user, calendar.Id, 3).Where(x => x.Name == "Standup").Select(x => x.StartDate.Value));
 
         var busy = Assert.Single(_events.CheckIsBusy(new IsBusyRequest { ContactIds = new List<long> { user.ContactId.Value }, StartDate = Monday.AddHours(2), EndDate = Monday.AddHours(4) }));
         Assert.True(busy.IsBusy);

@@ -148,12 +148,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             var detail = interval.ExceptionDetails;
             if (!interval.AddException)
             {
+                detail.Id = original.Details.Id;
                 Save(new SaveEventRequest { Event = new Event { Date = interval.StartDate, Details = detail }, User = user, SaveType = data.SaveType });
                 return null;
             }
 
             detail.Id = 0;
-            detail.Uid = null;
             if (detail.Recurring != null)
                 detail.Recurring.Id = 0;
             if (interval.IntervalCount == 1)
@@ -163,6 +163,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             }
 
             var created = Save(new SaveEventRequest { Event = new Event { Date = interval.StartDate, Details = detail }, User = user, SaveType = data.SaveType });
+            original.Details.CurrentUserId = user.Id;
             _eventRepository.Save(original.Details);
             return _eventExceptionRepository.Save(new EventException
             {
@@ -293,6 +294,14 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
         public void Delete(long eventId, User user, ApiContext context)
         {
             var item = CheckRights(eventId, user, AccessType.Edit);
+            if (item.Details.Recurring != null)
+            {
+                foreach (var exception in _eventExceptionRepository.GetByRecurringIds(new List<long> { item.Details.Recurring.Id }).Where(x => x.DetailId != null))
+                {
+                    _eventRepository.Delete(exception.DetailId.Value);
+                }
+            }
+
             _eventRepository.Delete(eventId);
             _userActionService.Save(new List<UserActionData>
             {
