@@ -237,7 +237,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                                 // makes reruns idempotent for folders.
                                 var documentDirectory =
                                     _documentDirectoryRepository.GetExists(parentDirectory.Id,
-                                        folderExportData.title);
+                                        folderExportData.title, null);
                                 if (documentDirectory == null)
                                 {
                                     documentDirectory = _directoryService.AddDirectory(
