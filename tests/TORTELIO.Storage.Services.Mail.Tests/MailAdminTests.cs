@@ -43,7 +43,7 @@ public sealed class MailAdminTests
         var main = Assert.Single(books.GetUserAddressBooks(user));
         Assert.Equal(UserAddressBookType.Main, main.Type);
         var found = Assert.Single(books.GetLinks(new AddressBookRequestData { User = user, Like = email }));
-        Assert.Equal((link.Id, main.Id), (found.Id, found.AddressBookId));
+        Assert.Equal((link.Id, main.Id, "Vera Smirnova"), (found.Id, found.AddressBookId, found.Name));
         Assert.Equal(link.ContactId, books.SearchContact(new ContactDetails { Email = email }).Id);
 
         var work = books.Save(new UserAddressBook { Name = "Work" }, user);

@@ -143,8 +143,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             var contact = string.IsNullOrWhiteSpace(query.Email) ? null : _contactRepository.GetByEmail(query.Email.ToLowerInvariant());
             if (contact == null)
             {
-                query.ExternalId ??= Guid.NewGuid().ToString();
-                query.FullName ??= query.Email;
+                if (string.IsNullOrEmpty(query.FirstName) && string.IsNullOrEmpty(query.Surname) && string.IsNullOrEmpty(query.MiddleName))
+                    query.FirstName = query.FullName ?? query.Email;
                 contact = _contactRepository.Save(new List<Contact> { query }).First();
             }
 
