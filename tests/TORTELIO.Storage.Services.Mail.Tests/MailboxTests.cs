@@ -133,7 +133,45 @@ public sealed class MailboxTests
 
         drafts.Send(message, user);
         var outbox = _folders.GetEmailFolders(EmailFolderType.Outbox, user).Single();
-        Assert.Equal(message.Subject, Assert.Single(_emails.GetMessages(new GetEmailMessageRequest { User = user, FolderId = outbox.Id, Size = 10 }).Items).Subject);
+        var sending = Assert.Single(_emails.GetMessages(new GetEmailMessageRequest { User = user, FolderId = outbox.Id, Size = 10 }).Items);
+        Assert.Equal(message.Subject, sending.Subject);
+        Assert.Equal(attachment.Id, Assert.Single(_emails.GetMessage(sending.Id, user).Attachments).Id);
         Assert.Empty(_emails.GetMessages(new GetEmailMessageRequest { User = user, FolderId = draftFolder.Id, Size = 10 }).Items);
+    }
+
+    [Fact]
+    public void Draft_takes_no_attachment_of_another_user_and_drops_the_ones_left_out()
+    {
+        var anna = _host.NewMailUser();
+        var boris = _host.NewMailUser();
+        var drafts = _host.Get<IEmailDraftsService>();
+        var annas = new EmailMessage
+        {
+            Subject = MailHost.Unique("Anna's "),
+            Attachments = new List<EmailMessageAttachment>
+            {
+                new EmailMessageAttachment { FileName = "a.txt", MimeType = "text/plain", Base64 = Convert.ToBase64String("anna's"u8.ToArray()) }
+            }
+        };
+        drafts.SaveDraft(annas, anna, true);
+        var annasAttachment = Assert.Single(_emails.GetMessage(annas.Id, anna).Attachments);
+
+        var boriss = new EmailMessage
+        {
+            Subject = MailHost.Unique("Boris's "),
+            Attachments = new List<EmailMessageAttachment>
+            {
+                new EmailMessageAttachment { Id = annasAttachment.Id, FileName = "a.txt" },
+                new EmailMessageAttachment { FileId = annasAttachment.FileId, FileName = "b.txt" }
+            }
+        };
+        drafts.SaveDraft(boriss, boris, true);
+        Assert.Empty(_emails.GetMessage(boriss.Id, boris).Attachments);
+        Assert.Equal(annasAttachment.Id, Assert.Single(_emails.GetMessage(annas.Id, anna).Attachments).Id);
+        Assert.Throws<ApiException>(() => _emails.Save(new EmailMessage { Id = annas.Id, Subject = "taken" }, boris, EmailFolderType.Drafts, null));
+
+        annas.Attachments = new List<EmailMessageAttachment>();
+        drafts.SaveDraft(annas, anna, true);
+        Assert.Empty(_emails.GetMessage(annas.Id, anna).Attachments);
     }
 }

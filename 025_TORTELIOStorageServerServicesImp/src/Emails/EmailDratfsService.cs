@@ -67,7 +67,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
         public EmailMessage SaveDraft (EmailMessage message, User user, bool endEdit)
         {
-            var attachments = message.Attachments.Where(x => x.Id == 0).ToList();
+            // A draft saved without an attachment list keeps the attachments it has.
+            var attachments = (message.Attachments ?? new List<EmailMessageAttachment>()).Where(x => x.Id == 0).ToList();
             // A new message (Id 0) or one with unsaved attachments is written at once, even
             // mid-edit. The cache is keyed by message Id.
             if (message.Id == 0 || attachments.Count > 0)
@@ -110,7 +111,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 _emailService.Save(message, user, EmailFolderType.Sending, context);
                 // Attachments are cleared only after the message is saved, so the message
                 // published to the queue carries none.
-                message.Attachments.Clear();
+                message.Attachments?.Clear();
                 _singleRmqBus.Publish(new SendEmailImapMessage
                 {
                     User = user,

@@ -1,12 +1,12 @@
 using System;
-using System.Runtime.Serialization;
 
 namespace TORTELIO.Storage.Server.Contracts.Entities.Calendar
 {
 	/// <summary>
-	/// Экземпляр календаря
+	/// Экземпляр календаря. Without DataContract: the API host's Newtonsoft resolver would write
+	/// only [DataMember] properties of a [DataContract] class, and this one has none.
 	/// </summary>
-	[Serializable, DataContract]
+	[Serializable]
 	public sealed class CalendarModel
     {
         /// <summary>
