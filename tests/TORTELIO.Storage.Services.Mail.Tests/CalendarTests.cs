@@ -113,6 +113,10 @@ public sealed class CalendarTests
         var busy = Assert.Single(_events.CheckIsBusy(new IsBusyRequest { ContactIds = new List<long> { user.ContactId.Value }, StartDate = Monday.AddHours(2), EndDate = Monday.AddHours(4) }));
         Assert.True(busy.IsBusy);
         Assert.Equal("Review", _events.Get(new GetEventRequest { User = user, EventId = Assert.Single(busy.Items).Id }).Single().Name);
+        // Busy is an overlap: inside the standup that began before the asked time, free once it ended.
+        var contact = new List<long> { user.ContactId.Value };
+        Assert.True(Assert.Single(_events.CheckIsBusy(new IsBusyRequest { ContactIds = contact, StartDate = Monday.AddDays(9).AddMinutes(5), EndDate = Monday.AddDays(9).AddMinutes(10) })).IsBusy);
+        Assert.False(Assert.Single(_events.CheckIsBusy(new IsBusyRequest { ContactIds = contact, StartDate = Monday.AddDays(9).AddMinutes(15), EndDate = Monday.AddDays(9).AddMinutes(30) })).IsBusy);
 
         var noDay = Event(calendar.Id, "Broken", Monday, Monday.AddHours(1), EventRecurringType.Weekly);
         Assert.Equal(ApiStatusCode.BadRequest, Assert.Throws<ApiException>(() => Save(user, noDay)).Code);

@@ -81,7 +81,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                     IsCheckParticipation = true,
                     User = user ?? new User { ContactId = contactId }
                 });
-                var items = events.Where(x => x.Details.IsFree != 1)
+                // Busy is an overlap: an event that ends as the asked time begins leaves it free.
+                var items = events.Where(x => x.Details.IsFree != 1
+                                              && x.Date < request.EndDate
+                                              && x.Date.AddSeconds(x.Details.DurationInSeconds) > request.StartDate)
                     .Select(x => new Dal.Events.FreeBusyShortEvent { Id = x.Details.Id, StartDate = x.Date, EndDate = x.Date.AddSeconds(x.Details.DurationInSeconds) })
                     .Distinct(new FreeBusyShortEventComaprator())
                     .ToList();
@@ -382,11 +385,17 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             var recurring = _eventRepository.GetRecurring(request).Where(x => x.Recurring?.StartDate != null).ToList();
             var exceptions = _eventExceptionRepository.GetByRecurringIds(recurring.Select(x => x.Recurring.Id).ToList());
-            var interval = new EventDataRequest { StartDate = start, EndDate = request.EndDate ?? start.AddYears(1) };
             foreach (var detail in recurring)
             {
                 detail.Exceptions = exceptions.Where(x => x.FromRecurringId == detail.Recurring.Id).Select(Map).ToList();
-                result.AddRange(interval.GetEvents(detail));
+                // An occurrence that began before the range and still runs into it is in the
+                // range too, as a one-time event is.
+                var interval = new EventDataRequest
+                {
+                    StartDate = start == DateTime.MinValue ? start : start.AddSeconds(-detail.DurationInSeconds),
+                    EndDate = request.EndDate ?? start.AddYears(1)
+                };
+                result.AddRange(interval.GetEvents(detail).Where(x => x.Date <= end && x.Date.AddSeconds(x.Details.DurationInSeconds) >= start));
             }
 
             var timeZones = GetTimeZones();
