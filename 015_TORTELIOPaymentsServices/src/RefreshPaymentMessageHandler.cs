@@ -14,6 +14,7 @@ namespace TORTELIO.Payments.Services
 	{
 		private readonly IPaymentService _paymentService;
 		private readonly IPaymentOrderRepository _paymentOrderRepository;
+		private static readonly object Sync = new object();
 
 		public RefreshPaymentMessageHandler(IPaymentService paymentService, IPaymentOrderRepository paymentOrderRepository)
 		{
@@ -23,7 +24,17 @@ namespace TORTELIO.Payments.Services
 
 		public void Handle(RefreshPaymentMessage message)
 		{
-			// The stored order is read again, so a refresh queued twice applies a paid order once.
+			// The bus hands messages to several threads, each with a handler of its own: one refresh
+			// at a time, each reading the stored order again, so a refresh queued twice applies a
+			// paid order once.
+			lock (Sync)
+			{
+				Refresh(message);
+			}
+		}
+
+		private void Refresh(RefreshPaymentMessage message)
+		{
 			var payment = _paymentOrderRepository.GetId(message.PaymentOrder.Id);
 			if (payment == null || string.IsNullOrEmpty(payment.ExternalId))
 			{
