@@ -10,7 +10,7 @@ namespace TORTELIO.Dialogs.Service.Solnolix;
 
 /// <summary>
 /// Chat folders, uploads and document links on the storage server. Chat folders are made under
-/// Dialogs:Ks24:FolderId and opened to their owner.
+/// Dialogs:Ks24:FolderId as shared folders opened to their owner.
 /// </summary>
 public sealed class Ks24Documents : IKs24Documents
 {
@@ -31,7 +31,7 @@ public sealed class Ks24Documents : IKs24Documents
 	public async Task<long> CreateChatFolderAsync (long ownerId, string chatTitle, CancellationToken cancellationToken)
 	{
 		var body = await _api.SendAsync (HttpMethod.Post, "api/v1/documentdirectory/AddSubDirectory",
-			new { ParentId = _api.FolderId, Name = chatTitle, UserIds = new [] { ownerId } }, cancellationToken).ConfigureAwait (false);
+			new { ParentId = _api.FolderId, Name = chatTitle, UserIds = new [] { ownerId }, Type = "Shared" }, cancellationToken).ConfigureAwait (false);
 		return Ks24Api.Long (body, "Id") is > 0 and var id ? id : throw new DialogsKs24Exception ("Хранилище не вернуло папку чата");
 	}
 
