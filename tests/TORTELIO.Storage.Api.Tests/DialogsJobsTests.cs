@@ -114,10 +114,13 @@ public sealed class DialogsJobsTests(DialogsApiHost host)
     static async Task Refused(int status, Func<Task> action) =>
         Assert.Equal(status, (await Assert.ThrowsAnyAsync<DialogsException>(action)).StatusCode);
 
+    string _passwordA;
+
     async Task<(User A, User B, ChatDto Chat)> GroupAsync(string title)
     {
         var users = host.NewUsers(2);
         var (a, b) = (users[0].User, users[1].User);
+        _passwordA = users[0].Password;
         var chat = await _chats.CreateChatAsync(DialogsApiHost.Dialogs(a), DialogsApiHost.Credentials(a),
             new CreateChatRequest { Type = ChatType.Group, Title = title, MemberIds = [b.Id] }, default);
         return (a, b, chat);
@@ -179,6 +182,13 @@ public sealed class DialogsJobsTests(DialogsApiHost host)
             new SendMessageRequest { Text = "see the plan", FileIds = [uploaded.FileId], Files = [new AttachmentMeta { FileId = uploaded.FileId, DocumentId = uploaded.DocumentId }] }, default);
         Assert.Equal("plan.txt", Assert.Single(message.Attachments).Name);
         Assert.False(string.IsNullOrEmpty(await _chats.GetEditLinkAsync(DialogsApiHost.Dialogs(b), uploaded.DocumentId.Value, default)));
+        // A file the user uploads to the storage for registered users is attached by its id.
+        var http = host.Client();
+        http.DefaultRequestHeaders.Authorization = ApiHost.Basic(a.Login, _passwordA);
+        var form = new MultipartFormDataContent { { new StringContent("ForRegistered"), "FileAccessModifier" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("a photo")), "File", "photo.jpg" } };
+        var fileId = JObject.Parse(await (await http.PostAsync("api/v1/files/Upload", form)).Content.ReadAsStringAsync()).Value<long>("Id");
+        var withFile = await _messages.SendAsync(DialogsApiHost.Dialogs(a), DialogsApiHost.Credentials(a), chat.Id, new SendMessageRequest { FileIds = [fileId] }, default);
+        Assert.Equal((fileId, "photo.jpg", 7L), (withFile.Attachments[0].FileId, withFile.Attachments[0].Name, withFile.Attachments[0].Size));
         await Assert.ThrowsAsync<DialogsKs24Exception>(() => documents.GetDocumentAsync(DialogsApiHost.Credentials(a), long.MaxValue / 2, default));
         Assert.Empty(await host.Get<IKs24Calendar>().GetBusyUntilAsync(DialogsApiHost.Credentials(a), [a.Id, b.Id], default));
     }

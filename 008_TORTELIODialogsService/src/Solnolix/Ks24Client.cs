@@ -39,7 +39,7 @@ public sealed class Ks24Client : IKs24Client
 	{
 		if (credentials?.IsEmpty != false)
 			return null;
-		var body = await _api.SendAsync (HttpMethod.Get, "api/v1/documents?id=" + fileId.ToString (CultureInfo.InvariantCulture), (object) null, cancellationToken).ConfigureAwait (false);
+		var body = await _api.SendAsync (HttpMethod.Get, "api/v1/files?id=" + fileId.ToString (CultureInfo.InvariantCulture), (object) null, cancellationToken).ConfigureAwait (false);
 		return body.ValueKind == JsonValueKind.Object ? ToAttachment (body, fileId) : null;
 	}
 
