@@ -259,8 +259,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("")]
 		public IActionResult Delete(long id)
 		{
-			var result = Delete(new MassDocumentRequest { Ids = new[] { id } });
-			return Ok(result);
+			return Delete(new MassDocumentRequest { Ids = new[] { id } });
 		}
 
 		[HttpPost]
@@ -651,7 +650,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 						EditorType = editorType
 					};
 					var response = _linkService.GetEditResponse(request);
-					if (!string.IsNullOrEmpty(link.Password) && link.Password != password)
+					if (!string.IsNullOrEmpty(link.Password) && link.Password != password.GetSha1Hash())
 						return StatusCode(406, new { HasPassword = true });
 
 					_actionService.Save(new List<UserActionData>

@@ -461,7 +461,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
                 if (!string.IsNullOrEmpty(link.Password))
                 {
-                    if (link.Password != password)
+                    if (link.Password != StringHelper.GetSha1Hash(password))
                         return StatusCode(406, new {error = true});
                 }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.WebUtilities;
@@ -11,11 +13,15 @@ namespace TORTELIO.Storage.Server.Api.Host.Extensions
     /// <summary>
     /// Reads a raw multipart body: the first file section becomes the stream (in memory, rewound),
     /// a "description" field its description. Null when the body is not multipart or holds no file.
+    /// A form the action's binding has read already is taken from Request.Form, the body being spent.
     /// </summary>
     public static class MultipartRequestHelper
     {
         public static FileResult Multipart(this HttpRequest request, ModelStateDictionary modelState)
         {
+            if (request.HasFormContentType && request.HttpContext.Features.Get<IFormFeature>()?.Form != null)
+                return FromForm(request.Form, modelState);
+
             if (!MediaTypeHeaderValue.TryParse(request.ContentType, out var contentType)
                 || string.IsNullOrEmpty(HeaderUtilities.RemoveQuotes(contentType.Boundary).Value))
             {
@@ -58,6 +64,25 @@ namespace TORTELIO.Storage.Server.Api.Host.Extensions
             else
                 result.File.Description = description;
             return result;
+        }
+
+        private static FileResult FromForm(IFormCollection form, ModelStateDictionary modelState)
+        {
+            var file = form.Files.FirstOrDefault();
+            if (file == null)
+            {
+                modelState.AddModelError("File", "File can not be null");
+                return null;
+            }
+
+            var stream = new MemoryStream();
+            file.CopyTo(stream);
+            stream.Position = 0;
+            return new FileResult
+            {
+                Stream = stream,
+                File = new FileDataModel { Name = file.FileName, MimeType = file.ContentType ?? "application/octet-stream", Size = stream.Length, Description = form["description"].FirstOrDefault() }
+            };
         }
     }
 }

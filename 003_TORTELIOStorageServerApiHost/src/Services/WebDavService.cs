@@ -116,7 +116,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
                 // A missing file still produces a response element, because FileToWebDavFile emits
                 // a 404 entry for null.
                 var fileInfo = GetFileInfo(directoryRequest);
-                multiStatus.Add(FileToWebDavFile(fileInfo, host, pathElements));
+                multiStatus.Add(FileToWebDavFile(fileInfo, host, pathElements?[..^1]));
             }
 
             var document = new XDocument(new XDeclaration("1.0", "utf-8", null), multiStatus);

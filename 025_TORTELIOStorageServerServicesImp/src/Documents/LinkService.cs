@@ -213,6 +213,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Documents
             }
 
             var saved = _linkRepository.Save(link.Map()).Map();
+            link.Id = saved.Id;
+            link.Uid = saved.Uid;
             saved.Version = link.Version;
             var dataModel = GetMapLink(saved);
             _actionService.LogUserActions(link.UserId, UserActionType.AddLink,
