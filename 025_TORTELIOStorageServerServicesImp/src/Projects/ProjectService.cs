@@ -328,6 +328,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Projects
             else
             {
                 task.Key = old.Key;
+                task.Order = old.Order;
                 task.AuthorId = old.AuthorId;
                 task.Timestamp = old.Timestamp;
                 task.HasAttachments = old.HasAttachments;
@@ -582,6 +583,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Projects
             activity.TaskId = task.Id;
             activity.ProjectId = task.ProjectId;
             activity.AuthorId = user.Id;
+            activity.Json ??= activity.ChangeItems == null ? null : Newtonsoft.Json.JsonConvert.SerializeObject(activity.ChangeItems);
             _activityRepository.Save(activity);
             _mqService.Publish(new ProjectTaskChangedMessage
             {
