@@ -104,6 +104,11 @@ public sealed class ProjectJobsTests
         Assert.Equal(2, (int)(await Call(member, HttpMethod.Post, "ProjectTask/Count", new { projectIds = new[] { projectId } })).Single()["TotalCount"]);
         var board = (await Call(member, HttpMethod.Post, "ProjectTask/Items", new { projectIds = new[] { projectId } })).OrderBy(x => (long)x["Order"]);
         Assert.Equal(new[] { key + "-2", key + "-1" }, board.Select(x => (string)x["Key"]));
+
+        var comment = (long)task["Activities"].Single(x => (int)x["Type"] == (int)ProjectTaskActivityType.Comment)["Id"];
+        Assert.Equal(HttpStatusCode.Forbidden, await Status(owner, HttpMethod.Delete, "ProjectTask/Activity", new { ids = new[] { comment } }));
+        await Call(owner, HttpMethod.Delete, $"Project/DeleteStatus?id={doing}&newId={todo}", new { });
+        Assert.Equal(todo, (long)(await Call(owner, HttpMethod.Get, "ProjectTask?id=" + engine["Id"]))["Status"]);
     }
 
     [Fact]
