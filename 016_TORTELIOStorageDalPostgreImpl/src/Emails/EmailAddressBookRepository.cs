@@ -61,7 +61,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
             if (!string.IsNullOrEmpty(@like))
             {
                 w.Add(@"""Address"" ILIKE :like");
-                p.Add(":like", like);
+                p.Add(":like", "%" + like + "%");
             }
 
             var sql = @"SELECT ""Id"",""Address"",""Hash"",""OwnerId"" FROM public.""EmailAddressBook""  " + SqlHelper.GetWhere(w," AND ");
