@@ -58,7 +58,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Settings
         {
             using var connection = GetConnection ();
             var sql =
-                "SELECT \"Id\" ,\"Title\",\"UserId\",\"Message\",\"ContactName\" ,\"Contact\",\"Ip\",\"Rating\",\"Version\",\"FileIds\",\"Type\",\"From\"  FROM public.\"Feedbacks\" ";
+                "SELECT \"Id\" ,\"Title\",\"UserId\",\"Message\",\"ContactName\" ,\"Contact\",\"Ip\",\"Rating\",\"Version\",string_to_array(NULLIF(\"FileIds\", ''), ',')::bigint[] AS \"FileIds\",\"Type\",\"From\"  FROM public.\"Feedbacks\" ";
 
             return connection.Query<Feedback> (sql).ToList ();
         }

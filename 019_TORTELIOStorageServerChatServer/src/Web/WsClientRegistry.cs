@@ -9,7 +9,7 @@ using System.Net.WebSockets;
 namespace TORTELIO.Storage.Server.ChatServer.Web
 {
     /// <summary>
-    /// Keeps one WsChatClientContainer per user id, so all sockets of a user share one container.
+    /// Keeps one WsChatClientContainer per user jid, so all sockets of a user share one container.
     /// </summary>
     public sealed class WsClientRegistry : IWsClientRegistry,IDisposable
     {
@@ -46,7 +46,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         public WebSocketContainer Register(WebSocket client, WebSocketContainer webSocketClient, IWsMessageProcessingService messageProcessingService)
         {
             var userEntity = webSocketClient.User;
-            var key = userEntity?.Id.ToString() ?? webSocketClient.DeviceUid;
+            var key = userEntity?.Jid ?? webSocketClient.DeviceUid;
             WsChatClientContainer clientContainer = null;
             // GetOrAdd makes two racing callers share one container; the container the loser built
             // is discarded without being started.
@@ -80,7 +80,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         }
 
         /// <summary>
-        /// Broadcasts to all connections of the user whose id string is the key; unknown keys are
+        /// Broadcasts to all connections of the user whose jid is the key; unknown keys are
         /// ignored and errors only printed.
         /// </summary>
         public void Send(string key, byte[] bytes)

@@ -48,10 +48,29 @@ namespace TORTELIO.Storage.Server.Services.Address
             return model;
         }
 
+        /// <summary>
+        /// Words with digits name a house, the other words the places above it (region, city,
+        /// street); an address is found when its full path holds every word.
+        /// </summary>
         public IEnumerable<AddressElementShort> Search(string search)
         {
-            // Always returns an empty list whatever the search text.
-            return new List<AddressElementShort>();
+            var words = (search ?? string.Empty).Split(new[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
+            var numbers = words.Where(x => _digitalReg.Replace(x, string.Empty).Length > 0).ToList();
+            var names = words.Except(numbers).ToList();
+            var places = names.FastAny()
+                ? _addressRepository.Search(names, null, AddressObjType.Address)
+                    .Where(x => names.Any(n => x.Name.Contains(n, System.StringComparison.OrdinalIgnoreCase))).ToList()
+                : new List<AddressElement>();
+            if (!places.FastAny())
+                return new List<AddressElementShort>();
+
+            var found = numbers.FastAny()
+                ? _addressRepository.Search(numbers, places.Select(x => x.ObjectId).ToList(), AddressObjType.House)
+                    .Where(x => numbers.Any(n => x.Name.Split(' ').Contains(n))).ToList()
+                : places;
+            return found.Select(x => GetFullPath(x.ObjectId))
+                .Where(x => x != null && words.All(w => x.Name.Contains(w, System.StringComparison.OrdinalIgnoreCase)))
+                .Take(20).ToList();
         }
     }
 }
