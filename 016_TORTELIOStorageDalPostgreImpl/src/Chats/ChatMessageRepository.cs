@@ -101,7 +101,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
             // The inner joins return only messages that have content, a sender user and that
             // user's contact.
-            var query = @"SELECT cm.""FromId"",
+            var query = @"SELECT cm.""Id"", cm.""ExternalId"", cm.""FromId"",
 					  cm.""RoomId"",
 					   cm.""Status"",
 					  cm.""Date"",
