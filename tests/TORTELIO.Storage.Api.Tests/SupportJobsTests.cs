@@ -281,6 +281,7 @@ public sealed class SupportJobsTests
         var received = await b.Next(7);
         Assert.Equal("Hello Boris", (string)received["Message"]["Text"]);
         Assert.Equal(anna.User.Jid, (string)received["Message"]["FromJid"]);
+        Assert.True((DateTime)received["Message"]["Date"] > DateTime.UtcNow.AddMinutes(-5));
 
         await b.Send(new { RequestId = "h1", Type = 11, History = new { ChatId = room, Offset = 0, Size = 10 } });
         var history = (await b.Next(11))["History"]["Messages"].Single();

@@ -293,6 +293,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 
                     chatMessage = _chatMessageRepository.Save(chatMessage);
             		contentChatMessage.Id = chatMessage.Id;
+                    contentChatMessage.Date = chatMessage.Date;
                     result.Bytes = _encoding.GetBytes(JsonConvert.SerializeObject(message));
 
                     if (chatRoomMembers.MembersJid != null)
