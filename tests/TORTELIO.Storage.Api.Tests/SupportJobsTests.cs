@@ -170,18 +170,28 @@ public sealed class SupportJobsTests
                 new { id, street });
         }
 
-        var admin = await NewAdmin();
-        var (status, body) = await Call(HttpMethod.Post, "/api/v2/Address/search", admin, new { Search = street + " 5" });
-        Assert.Equal(HttpStatusCode.OK, status);
-        var found = Assert.Single(body["Response"]["Result"]["Result"]);
-        Assert.Equal(id + 1, (long)found["Id"]);
-        Assert.Equal($"st {street} h 5", (string)found["Name"]);
-        Assert.Equal("101000", (string)found["PostIndex"]);
+        try
+        {
+            var admin = await NewAdmin();
+            var (status, body) = await Call(HttpMethod.Post, "/api/v2/Address/search", admin, new { Search = street + " 5" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var found = Assert.Single(body["Response"]["Result"]["Result"]);
+            Assert.Equal(id + 1, (long)found["Id"]);
+            Assert.Equal($"st {street} h 5", (string)found["Name"]);
+            Assert.Equal("101000", (string)found["PostIndex"]);
 
-        Assert.Equal(HttpStatusCode.NotAcceptable, (await Call(HttpMethod.Post, "/api/v2/Address/search", _host.NewUser(), new { Search = street })).Status);
-        var empty = As(HttpMethod.Post, "/api/v2/Address/search", admin);
-        empty.Content = new StringContent("", Encoding.UTF8, "application/json");
-        Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client().SendAsync(empty)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotAcceptable, (await Call(HttpMethod.Post, "/api/v2/Address/search", _host.NewUser(), new { Search = street })).Status);
+            var empty = As(HttpMethod.Post, "/api/v2/Address/search", admin);
+            empty.Content = new StringContent("", Encoding.UTF8, "application/json");
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client().SendAsync(empty)).StatusCode);
+        }
+        finally
+        {
+            // The register load of the processing host runs only while no address is stored.
+            using var db = _host.Get<IConnectionProvider>().GetConnection(ConstsRepositories.R7StorageServerConnection);
+            db.Execute(@"DELETE FROM public.""Relations"" WHERE ""ObjectId"" IN (:id, :id + 1, :id + 2); DELETE FROM public.""Houses"" WHERE ""ObjectId"" IN (:id + 1, :id + 2);
+                DELETE FROM public.""Address"" WHERE ""ObjectId"" = :id", new { id });
+        }
     }
 
     sealed class Socket : IAsyncDisposable
