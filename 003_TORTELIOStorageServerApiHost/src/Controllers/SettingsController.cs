@@ -71,7 +71,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             if (user != null)
             {
                 var userSetting = _userSettingsService.Get(user, identity.Device);
-                var adminUrl = _messageSettingsService.Get(MessageKeys.AdminUrl, MessageKeys.AdminUrlDefault);
+                var adminUrl = _messageSettingsService.GetDefault(MessageKeys.AdminUrl, MessageKeys.AdminUrlDefault);
                 deviceSettingsResponse.ProfileUrl = new Service<string>(new Uri(new Uri(adminUrl), $"/profile").AbsoluteUri);
                 deviceSettingsResponse.Tabs = userSetting.Tabs?.Select(x => x.Map()).ToList();
                 deviceSettingsResponse.Support = userSetting.Support;

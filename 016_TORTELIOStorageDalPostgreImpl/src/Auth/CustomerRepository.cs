@@ -16,7 +16,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
     {
         private const string Select = @"SELECT c.""Id"", c.""AuthType"",c.""Status"", c.""Title"", c.""Company"", c.""Description"", c.""CreatedAt"",c.""ParentId"",  c.""IsParentSettings"",  c.""OwnerId"",  c.""Alias"",  c.""Domain"", c.""IsRoot"", c.""RealmId""  FROM public.""Customers"" c ";
 
-        private const string SelectParent = @"SELECT c.""Id"",c.""AuthType"", c.""Status"", c.""Title"", c.""Company"", c.""Description"", c.""CreatedAt"", c.""ParentId"", cp.""Title"" as ParentName, c.""IsParentSettings"", c.""IsRoot"", c.""RealmId"" FROM public.""Customers"" c " +
+        private const string SelectParent = @"SELECT c.""Id"",c.""AuthType"", c.""Status"", c.""Title"", c.""Company"", c.""Description"", c.""CreatedAt"", c.""ParentId"", cp.""Title"" as ParentName, c.""IsParentSettings"", c.""OwnerId"", c.""Alias"", c.""Domain"", c.""IsRoot"", c.""RealmId"" FROM public.""Customers"" c " +
         @" LEFT JOIN public.""Customers"" cp " +
         @" ON cp.""Id"" = c.""ParentId"" ";
 

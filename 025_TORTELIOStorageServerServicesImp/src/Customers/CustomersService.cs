@@ -153,8 +153,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Customers
             return toUser != null && toUser.Id != user.Id && !toUser.IsSuperAdmin() && IsAdmin(user.Roles, toUser.CustomerId);
         }
 
+        /// <summary>
+        /// The owner the model carries is stored too (the repository's update leaves it).
+        /// </summary>
         public bool Update(Customer customer)
         {
+            ChangeOwner(customer.Id, customer.OwnerId);
             return _customerRepository.Update(customer);
         }
 
