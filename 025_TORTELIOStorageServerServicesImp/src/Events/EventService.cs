@@ -81,7 +81,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                     IsCheckParticipation = true,
                     User = user ?? new User { ContactId = contactId }
                 });
-                var items = events.Where(x => x.Details.IsFree != 1)
+                // Busy is an overlap: an event that ends as the asked time begins leaves it free.
+                var items = events.Where(x => x.Details.IsFree != 1
+                                              && x.Date < request.EndDate
+                                              && x.Date.AddSeconds(x.Details.DurationInSeconds) > request.StartDate)
                     .Select(x => new Dal.Events.FreeBusyShortEvent { Id = x.Details.Id, StartDate = x.Date, EndDate = x.Date.AddSeconds(x.Details.DurationInSeconds) })
                     .Distinct(new FreeBusyShortEventComaprator())
                     .ToList();
@@ -148,12 +151,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             var detail = interval.ExceptionDetails;
             if (!interval.AddException)
             {
+                detail.Id = original.Details.Id;
                 Save(new SaveEventRequest { Event = new Event { Date = interval.StartDate, Details = detail }, User = user, SaveType = data.SaveType });
                 return null;
             }
 
             detail.Id = 0;
-            detail.Uid = null;
             if (detail.Recurring != null)
                 detail.Recurring.Id = 0;
             if (interval.IntervalCount == 1)
@@ -163,6 +166,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             }
 
             var created = Save(new SaveEventRequest { Event = new Event { Date = interval.StartDate, Details = detail }, User = user, SaveType = data.SaveType });
+            original.Details.CurrentUserId = user.Id;
             _eventRepository.Save(original.Details);
             return _eventExceptionRepository.Save(new EventException
             {
@@ -293,6 +297,14 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
         public void Delete(long eventId, User user, ApiContext context)
         {
             var item = CheckRights(eventId, user, AccessType.Edit);
+            if (item.Details.Recurring != null)
+            {
+                foreach (var exception in _eventExceptionRepository.GetByRecurringIds(new List<long> { item.Details.Recurring.Id }).Where(x => x.DetailId != null))
+                {
+                    _eventRepository.Delete(exception.DetailId.Value);
+                }
+            }
+
             _eventRepository.Delete(eventId);
             _userActionService.Save(new List<UserActionData>
             {
@@ -373,11 +385,17 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             var recurring = _eventRepository.GetRecurring(request).Where(x => x.Recurring?.StartDate != null).ToList();
             var exceptions = _eventExceptionRepository.GetByRecurringIds(recurring.Select(x => x.Recurring.Id).ToList());
-            var interval = new EventDataRequest { StartDate = start, EndDate = request.EndDate ?? start.AddYears(1) };
             foreach (var detail in recurring)
             {
                 detail.Exceptions = exceptions.Where(x => x.FromRecurringId == detail.Recurring.Id).Select(Map).ToList();
-                result.AddRange(interval.GetEvents(detail));
+                // An occurrence that began before the range and still runs into it is in the
+                // range too, as a one-time event is.
+                var interval = new EventDataRequest
+                {
+                    StartDate = start == DateTime.MinValue ? start : start.AddSeconds(-detail.DurationInSeconds),
+                    EndDate = request.EndDate ?? start.AddYears(1)
+                };
+                result.AddRange(interval.GetEvents(detail).Where(x => x.Date <= end && x.Date.AddSeconds(x.Details.DurationInSeconds) >= start));
             }
 
             var timeZones = GetTimeZones();
