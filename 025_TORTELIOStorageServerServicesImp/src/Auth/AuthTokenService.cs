@@ -168,7 +168,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 
 			var clientHash = credentials.PasswordHash;
 			var passwordHash = _passwordService.GetHash (credentials.Password, user.Contact.ExternalId);
-			var passwordHashNew = string.Empty;
+			string passwordHashNew = null;
 			if (!string.IsNullOrEmpty (credentials.PasswordHash)) {
 				passwordHashNew = _passwordService.GetHashNew (credentials.PasswordHash, user.Contact.ExternalId);
 			} else {
@@ -527,7 +527,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 			}
 
 			var passwordHash = _passwordService.GetHash(credentials.Password, user.Contact.ExternalId);
-			var passwordHashNew = string.Empty;
+			string passwordHashNew = null;
 			if (!string.IsNullOrEmpty(credentials.PasswordHash))
 			{
 				passwordHashNew = _passwordService.GetHashNew(credentials.PasswordHash, user.Contact.ExternalId);
