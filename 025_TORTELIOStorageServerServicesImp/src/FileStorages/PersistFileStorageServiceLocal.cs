@@ -47,8 +47,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         }
 
         /// <summary>
-        /// The given id is hashed again here, so SaveByInternalId stores under a hash of a hash and
-        /// returns that value.
+        /// The given id is hashed here, so SaveByInternalId stores under a hash of a hash; the id
+        /// returned is the one Get, GetStream and Delete take, as the remote store returns it.
         /// </summary>
         public string Save(string externalId, Stream stream, string storageName)
         {
@@ -56,7 +56,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             var id = GetIdByExternal(externalId);
             _factory.Get(storageName ?? FileStorageConsts.Default).Save(stream, id);
 
-            return id;
+            return externalId;
         }
 
         public byte[] Get(string externalId, string storageName)
