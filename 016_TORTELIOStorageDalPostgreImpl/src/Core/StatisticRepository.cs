@@ -52,7 +52,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
                 // There is one row per user, and Item2 is that user's token count. For example,
                 // user 1 with 3 tokens and user 2 with 1 gives UniqueUsersCount 2 and UsersCount
                 // 4. With no rows, both counts keep their defaults.
-                var uniqueUsers = c.Query<Tuple<int, long>> ( query, parameters ).ToList ();
+                var uniqueUsers = c.Query<Tuple<long, long>> ( query, parameters ).ToList ();
                 if ( uniqueUsers.Any () )
                 {
                     res.UniqueUsersCount = uniqueUsers.Count;
@@ -86,7 +86,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
 
                 // "Today" starts at midnight UTC and ignores the caller's range. It has no upper
                 // bound, so it counts up to now.
-                var uniquetodayUsers = c.Query<Tuple<int, long>> ( query, new { startDate = DateTime.UtcNow.Date } ).ToList ();
+                var uniquetodayUsers = c.Query<Tuple<long, long>> ( query, new { startDate = DateTime.UtcNow.Date } ).ToList ();
                 if ( uniquetodayUsers.Any () )
                 {
                     res.TodayUniqueUsersCount = uniquetodayUsers.Count;
