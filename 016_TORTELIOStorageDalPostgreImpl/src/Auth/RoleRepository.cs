@@ -133,25 +133,47 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 
         public IEnumerable<Role> List(RoleListOptionsExtended options)
         {
-            var where = new List<string> { "(1=1)" };
-            if (options.Ids.FastAny())
-                where.Add(@"r.""Id"" = ANY (:ids)");
-            if (!string.IsNullOrWhiteSpace(options.Query))
-            {
-                options.Query = $"%{options.Query}%";
-                where.Add(@"r.""Name"" ILIKE :query");
-            }
+            var where = ListConditions(options);
             // A Count of 0 or less returns every matching row.
             var paging = options.Count > 0 ? $" LIMIT {options.Count} OFFSET {options.Offset}" : string.Empty;
             using var c = GetConnection();
             return c.Query<Role>($@"SELECT r.""Id"",r.""Name"",r.""Type"",r.""CustomerId"",r.""ParentId"",r.""ExternalId"",r.""OwnerId"" FROM public.""Roles"" r WHERE {string.Join(" AND ", where)} ORDER BY r.""Name"" ASC{paging}",
-                new { ids = options.Ids?.ToArray(), query = options.Query }).ToList();
+                ListParameters(options)).ToList();
         }
 
+        /// <summary>
+        /// The roles List gives for the same options, counted (ids, name, customers, types, skipped ids).
+        /// </summary>
         public int ListCount(RoleListOptionsExtended options)
         {
-            return 0;
+            using var c = GetConnection();
+            return c.ExecuteScalar<int>($@"SELECT COUNT(*) FROM public.""Roles"" r WHERE {string.Join(" AND ", ListConditions(options))}", ListParameters(options));
         }
+
+        private static List<string> ListConditions(RoleListOptionsExtended options)
+        {
+            var where = new List<string> { "(1=1)" };
+            if (options.Ids.FastAny())
+                where.Add(@"r.""Id"" = ANY (:ids)");
+            if (!string.IsNullOrWhiteSpace(options.Query))
+                where.Add(@"r.""Name"" ILIKE :query");
+            if (options.CustomerIds.FastAny())
+                where.Add(@"r.""CustomerId"" = ANY (:customerIds)");
+            if (options.Types.FastAny())
+                where.Add(@"r.""Type"" = ANY (:types)");
+            if (options.SkipIds.FastAny())
+                where.Add(@"NOT (r.""Id"" = ANY (:skipIds))");
+            return where;
+        }
+
+        private static object ListParameters(RoleListOptionsExtended options) => new
+        {
+            ids = options.Ids?.ToArray(),
+            query = $"%{options.Query}%",
+            customerIds = options.CustomerIds?.ToArray(),
+            types = options.Types?.Select(x => (int)x).ToArray(),
+            skipIds = options.SkipIds?.ToArray()
+        };
 
         public IEnumerable<RoleInfo> GetRoleInfo(RoleListOptionsExtended request)
         {
