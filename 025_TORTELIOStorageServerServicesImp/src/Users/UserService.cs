@@ -108,13 +108,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
             var items = _userRepository.Get(request);
             var users = new List<object>();
 
-            // The first query selects the matching users. They are then reloaded by id, so the
-            // full entities are mapped.
+            // The first query selects the matching users in the asked order. They are then reloaded
+            // by id, so the full entities are mapped, and put back in that order.
             var userArray = items as User[] ?? items.ToArray();
             if (userArray.FastAny())
             {
                 var userIds = userArray.Select(x => x.Id).ToList();
-                items = _userRepository.GetByIds(userIds);
+                items = _userRepository.GetByIds(userIds).OrderBy(x => userIds.IndexOf(x.Id));
                 if (currentUser.IsAdmin())
                 {
                     foreach (var user in items)
