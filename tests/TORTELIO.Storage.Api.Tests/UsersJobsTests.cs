@@ -50,13 +50,14 @@ public sealed class UsersJobsTests
         var request = new HttpRequestMessage(method, url) { Content = body == null ? null : new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json") };
         request.Headers.Authorization = caller?.Auth;
         with?.Invoke(request);
-        return _host.Client().Send(request);
+        return _host.Client().SendAsync(request).GetAwaiter().GetResult();
     }
 
     static JToken Json(HttpResponseMessage answer)
     {
-        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-        return JToken.Parse(answer.Content.ReadAsStringAsync().Result);
+        var text = answer.Content.ReadAsStringAsync().Result;
+        Assert.True(answer.StatusCode == HttpStatusCode.OK, text);
+        return JToken.Parse(text);
     }
 
     /// <summary>The Result of an ApiResponse (BaseControllerV2), which must carry no error.</summary>
@@ -130,12 +131,10 @@ public sealed class UsersJobsTests
         Assert.Equal(HttpStatusCode.OK, Send(plain, HttpMethod.Post, "/api/v1/Profile/Update", new { FirstName = "Vera", Surname = "Plainova" }).StatusCode);
         Assert.Equal("Plainova", (string)Result(Send(plain, HttpMethod.Get, "/api/v1/Profile/GetSome"))["Surname"]);
 
-        Result(Send(admin, HttpMethod.Post, "/api/v2/UserInfo/Update", new
-        {
-            UserId = ivan, LinkedEmails = new object[0],
-            GeneralInformation = new { FirstName = "Ivan", Surname = "Edited", Positions = new[] { new { Position = "Engineer", ParentUserId = admin.Id } } },
-            AdditionalInformation = new { Country = "RU" }
-        }));
+        var edit = Result(Send(admin, HttpMethod.Get, $"/api/v2/UserInfo/Common?userId={ivan}"));
+        edit["GeneralInformation"]["Surname"] = "Edited";
+        edit["GeneralInformation"]["Positions"] = JArray.FromObject(new[] { new { Position = "Engineer", ParentUserId = admin.Id } });
+        Result(Send(admin, HttpMethod.Post, "/api/v2/UserInfo/Update", edit));
         var info = Result(Send(admin, HttpMethod.Get, $"/api/v2/UserInfo/Common?userId={ivan}"));
         Assert.Equal("Edited", (string)info["GeneralInformation"]["Surname"]);
         Assert.Equal("Engineer", (string)info["GeneralInformation"]["Positions"][0]["Position"]);
@@ -239,13 +238,14 @@ public sealed class UsersJobsTests
     {
         var (admin, plain) = People();
         object Ip(string type, string address) => new { CustomerId = admin.CustomerId, Type = type, Settings = new { UserIp = new { Enabled = true, IpAddresses = new[] { address } } } };
-        Assert.Equal("Incorrect Ip address", (string)Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ip("UserIpType", "999.1.1.1"))));
+        Assert.Equal(400, Code(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ip("UserIpType", "999.1.1.1"))));
         Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ip("UserIpType", "127.0.0.1")));
         Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", new { CustomerId = admin.CustomerId, Type = "PasswordSecurity", Settings = new { PasswordSecurity = new { MinLength = 10, UseDigital = true } } }));
         Assert.Equal(400, Code(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", new { CustomerId = admin.CustomerId, Type = "PasswordSecurity", Settings = new { PasswordSecurity = new { MinLength = 7 } } })));
         Assert.Equal(406, Code(Send(plain, HttpMethod.Post, "/api/v2/Customer/settings", new { CustomerId = admin.CustomerId, Type = "SessionDurationType", Settings = new { SessionDuration = 5 } })));
         var settings = Result(Send(admin, HttpMethod.Get, $"/api/v2/Customer?id={admin.CustomerId}&extended=true"))["Settings"];
         Assert.Equal(10, (int)settings["PasswordSecurity"]["MinLength"]);
+        Thread.Sleep(2500); // the address check reads the customer's settings through a two-second cache
         Assert.Equal(HttpStatusCode.Unauthorized, Send(plain, HttpMethod.Get, "/api/v1/User", with: x => x.Headers.Add("X-Real-IP", "10.9.9.9")).StatusCode);
 
         var deviceCookie = "_DeviceUid=" + Guid.NewGuid();
