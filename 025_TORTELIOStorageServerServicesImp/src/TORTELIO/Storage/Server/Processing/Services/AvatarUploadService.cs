@@ -100,8 +100,8 @@ namespace TORTELIO.Storage.Server.Processing.Services
 			var pic96 = UploadCompressedImage(avatarEntity, 96, stream);
 		
 
-			// The source is saved after the renditions, from wherever the stream stands now, not
-			// rewound here.
+			// The source is saved after the renditions, from the start of the upload stream.
+			stream.Position = 0;
 			var picSrc = _persistFileStorageService.Save(originalId, stream, FileStorageConsts.Avatar);
 
 			var json = JsonConvert.SerializeObject(new ImageJsonType()
