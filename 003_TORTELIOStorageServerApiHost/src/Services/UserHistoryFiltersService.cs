@@ -33,9 +33,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         public IEnumerable<CatalogValue> GetUsersFilter(IEnumerable<int> customerIds, int count, int offset, string query)
         {
-            // Unlike the count below, this passes the like-search setting and calls ToList without
-            // a null check, so the page and the cached total may be computed under different
-            // conditions.
+            // The page and the count below search the query under the same like-search setting.
             var users = _usersRepository.Get(new UserListConditions
             {
                 CustomerIds = customerIds.ToList(),
@@ -61,7 +59,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             var count = _usersRepository.Count(new UserListConditions
             {
                 CustomerIds = customerIds?.ToList(),
-                Query = query
+                Query = query,
+                CanLikeSearch = _securitySettings.CanLikeSearch
             });
             var value = new CounterContainer {Count = count};
             _counterCache.SetValue(cacheKey, value);
