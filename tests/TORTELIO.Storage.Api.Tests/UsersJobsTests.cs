@@ -188,8 +188,8 @@ public sealed class UsersJobsTests
             FilterConditions = new object[] { new { Type = "ListUsers", NumValues = new[] { plain.Id } }, new { Type = "AuthActionType", NumValues = new[] { (int)AuthActionType.Logout } } }
         }));
         Assert.Equal(plain.Id, (long)((JArray)logouts["Actions"]).Single()["UserId"]);
-        var users = Result(Send(admin, HttpMethod.Post, "/api/v2/usershistory/filter", new { Type = "ListUsers", Count = 10 }));
-        Assert.Contains(users["FilterItems"], x => (long)x["Id"] == plain.Id);
+        var users = Result(Send(admin, HttpMethod.Post, "/api/v2/usershistory/filter", new { Type = "ListUsers", Count = 10, Query = "Plai" }));
+        Assert.Equal((plain.Id, 1), ((long)users["FilterItems"].Single()["Id"], (int)users["TotalCount"]));
         Assert.Equal(406, Code(Send(plain, HttpMethod.Post, "/api/v2/usershistory/authactions", new { Count = 10 })));
     }
 
