@@ -88,6 +88,7 @@ namespace TORTELIO.Storage.Server.Api.Host
             // DocumentPartialUploadService, not an interface.
             builder.RegisterType<DocumentPartialUploadService>().As<DocumentPartialUploadService>().SingleInstance();
             builder.RegisterType<WebDavService>().As<IWebDavService>().SingleInstance();
+            builder.RegisterType<CalDavLocalService>().As<ICalDavLocalService>().SingleInstance();
             builder.RegisterType<WebDavRepository>().As<IWebDavRepository>().SingleInstance();
             builder.RegisterType<SsoSettingsService>().As<ISsoSettingsService>().SingleInstance();
             builder.RegisterType<EmailExportService>().As<IEmailExportService>().SingleInstance();

@@ -256,9 +256,11 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         }
 
         /// <summary>
-        /// This method dispatches on the HTTP method in one place. No route is attached to it.
+        /// This method dispatches on the HTTP method in one place; a GET of an event comes here.
         /// </summary>
-        private ActionResult Index(string id, string uid)
+        [HttpGet, Route("{id}/{uid}"), Route("events/{id}/{uid}")]
+        [ApiExplorerSettings(IgnoreApi = true)]
+        public ActionResult Index(string id, string uid)
         {
             var user = CurrentUser;
             var result = _calDavLocalService.GetActionResult(user);

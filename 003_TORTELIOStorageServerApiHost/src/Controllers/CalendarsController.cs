@@ -123,8 +123,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 // sent to the event service.
                 foreach (long calendarId in request.Ids.ToList())
                 {
-                    if (_accessRightsService.HasRights(calendarId, CurrentIdentity.User, EntityTypes.Calendar,
-                        AccessType.View))
+                    if (_calendarService.HasRightsCalendar(calendarId, CurrentIdentity.User, AccessType.View))
                     {
                         calendarIds.Add(calendarId);
                     }
