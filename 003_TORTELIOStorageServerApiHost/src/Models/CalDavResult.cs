@@ -121,7 +121,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Models
             }
 
             // Strips the BOM whether it came from the XML reader, a string or decoded bytes.
-            if (result.StartsWith(_byteOrderMarkUtf8))
+            if (result.StartsWith(_byteOrderMarkUtf8, StringComparison.Ordinal))
             {
                 var lenghtOfByteOrderMark = _byteOrderMarkUtf8.Length;
                 result = result.Remove(0, lenghtOfByteOrderMark);

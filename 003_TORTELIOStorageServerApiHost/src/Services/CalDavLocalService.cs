@@ -150,12 +150,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
                 saved = _davCalendarService.Save(id, dav, user, request.GetApiContext());
             }
 
-            if (saved == null) return new CalDavResult { Status = HttpStatusCode.BadRequest };
-            return new CalDavResult
-            {
-                Status = HttpStatusCode.Created,
-                Headers = new Dictionary<string, string> { { "ETag", ETag(saved.Item2) } }
-            };
+            return new CalDavResult { Status = saved == null ? HttpStatusCode.BadRequest : HttpStatusCode.Created };
         }
 
         /// <summary>
@@ -164,12 +159,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
         public ActionResult PutDataEvent(string uid, HttpRequest request, User user)
         {
             using var stream = new MemoryStream(Encoding.UTF8.GetBytes(ReadBody(request)));
-            var saved = _eventService.Save(_davCalendarService.GetRequestFromIcs(stream, user));
-            return new CalDavResult
-            {
-                Status = HttpStatusCode.Created,
-                Headers = new Dictionary<string, string> { { "ETag", ETag(saved.LastModificationDate) } }
-            };
+            _eventService.Save(_davCalendarService.GetRequestFromIcs(stream, user));
+            return new CalDavResult { Status = HttpStatusCode.Created };
         }
 
         public ActionResult MakeCalendar(string id, HttpRequest request, User user)
@@ -246,9 +237,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         static string Href(string calendarId, string uid) => BasePath + calendarId + "/" + uid + ".ics";
 
-        static string ETag(DateTime date) => "\"" + date.Ticks + "\"";
+        /// <summary>
+        /// The tag of a resource follows its iCalendar text (less the time it was written).
+        /// </summary>
+        static string ETag(IEnumerable<EventDav> resource) => Tag(string.Join("\n", Ics(resource).Split('\n').Where(x => !x.StartsWith("DTSTAMP"))));
 
-        static string ETag(IEnumerable<EventDav> resource) => ETag(resource.Max(x => x.LastModified ?? x.Created ?? DateTime.MinValue));
+        static string Tag(string text) => "\"" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(text))) + "\"";
 
         static string Ics(IEnumerable<EventDav> resource)
         {
@@ -275,7 +269,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         static XElement CalendarResponse(CalendarDavInfo calendar, List<IGrouping<string, EventDav>> objects)
         {
-            var tag = objects.Count == 0 ? ETag(calendar.LastModified) : ETag(objects.SelectMany(x => x));
+            var tag = Tag(calendar.LastModified.Ticks + "," + string.Join(",", objects.Select(ETag)));
             return Response(BasePath + calendar.ID + "/",
                 DavHelper.xDav.Element("resourcetype", DavHelper.xDav.Element("collection"), DavHelper.xCalDav.Element("calendar")),
                 DavHelper.xDav.Element("displayname", calendar.Name),

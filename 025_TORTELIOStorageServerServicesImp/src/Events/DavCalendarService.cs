@@ -592,7 +592,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             foreach (var eventData in eventDatas)
             {
-                if (eventExceptions.Any(x => x.DetailId == eventData.Id))
+                // A repeating event comes once, with its exceptions, from the recurring list below.
+                if (eventExceptions.Any(x => x.DetailId == eventData.Id) || eventData.Details.Type != EventRecurringType.NonRecurring)
                     continue;
                 calendarObjects.Add(MapEvent(eventData.Details, eventData.Date));
 
