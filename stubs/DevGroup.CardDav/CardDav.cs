@@ -105,9 +105,17 @@ namespace DevGroup.CardDav
         }
 
         /// <summary>
-        /// The storage user the host's authentication put on the request (its identity's User).
+        /// The storage user the host's authentication put on the request (the User of the
+        /// principal's CurrentIdentity).
         /// </summary>
-        private User CurrentUser => HttpContext.User.Identity?.GetType().GetProperty("User")?.GetValue(HttpContext.User.Identity) as User;
+        private User CurrentUser
+        {
+            get
+            {
+                var identity = HttpContext.User.GetType().GetProperty("CurrentIdentity")?.GetValue(HttpContext.User);
+                return identity?.GetType().GetProperty("User")?.GetValue(identity) as User;
+            }
+        }
 
         [AcceptVerbs("PROPFIND"), Route(""), Route("principals")]
         public IActionResult PropFindHome()

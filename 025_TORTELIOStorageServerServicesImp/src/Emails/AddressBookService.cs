@@ -59,6 +59,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                     Surname = item.Contact?.Surname ?? item.Surname,
                     MiddleName = item.Contact?.MiddleName ?? item.MiddleName
                 }, currentUser, item.AddressBookId);
+                // The contact's link is made with it: the given data goes onto that link.
+                item.Id = _addressBookRepository.GetLinkByContactIds(new List<long> { item.ContactId }, new List<long> { item.AddressBookId }).FirstOrDefault()?.Id ?? 0;
             }
 
             item.OwnerId = currentUser.Id;
