@@ -592,8 +592,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             foreach (var eventData in eventDatas)
             {
-                // A repeating event comes once, with its exceptions, from the recurring list below.
-                if (eventExceptions.Any(x => x.DetailId == eventData.Id) || eventData.Details.Type != EventRecurringType.NonRecurring)
+                // A repeating event comes once, with its exceptions, from the recurring list below;
+                // the store gives every one-time event, so those outside the period are left out here.
+                if (eventExceptions.Any(x => x.DetailId == eventData.Id) || eventData.Details.Type != EventRecurringType.NonRecurring
+                    || eventData.Date > (eventDataRequest.EndDate ?? DateTime.MaxValue)
+                    || eventData.Date.AddSeconds(eventData.Details.DurationInSeconds) < (eventDataRequest.StartDate ?? DateTime.MinValue))
                     continue;
                 calendarObjects.Add(MapEvent(eventData.Details, eventData.Date));
 
