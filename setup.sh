@@ -50,6 +50,14 @@ if [ ! -s /var/lib/backend/sso-sp-test.pfx ]; then
   openssl pkcs12 -export -inkey "$t/k.pem" -in "$t/c.pem" -passout pass:test -out /var/lib/backend/sso-sp-test.pfx
   rm -rf "$t"
 fi
+# Throwaway test certificate of the storage API host's OAuth 2.0 server (OAuth20:SigningCertificateFile):
+# it signs the access and refresh tokens
+if [ ! -s /var/lib/backend/oauth20-test.pfx ]; then
+  mkdir -p /var/lib/backend && t=$(mktemp -d)
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=oauth20-test -keyout "$t/k.pem" -out "$t/c.pem" 2>/dev/null
+  openssl pkcs12 -export -inkey "$t/k.pem" -in "$t/c.pem" -passout pass: -out /var/lib/backend/oauth20-test.pfx
+  rm -rf "$t"
+fi
 # OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
 # cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
 # (password secret), group staff in ou=groups.

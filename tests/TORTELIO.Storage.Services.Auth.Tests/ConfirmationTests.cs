@@ -107,13 +107,13 @@ public sealed class ConfirmationTests
 
         var link = confirms.CreateInvitation(admin, new InvitationData { Name = "Team", Date = DateTime.UtcNow.AddDays(1) });
         var code = link.Split("code=")[1];
-        Assert.True(confirms.ValidateInvitation(code));
+        Assert.Equal(customer.Id, confirms.ValidateInvitation(code).CustomerId);
         Assert.Equal("Team", Assert.Single(confirms.GetInvitations(admin, customer.Id)).Name);
         Assert.Throws<ApiException>(() => confirms.CreateInvitation(plain, "Mine", null));
         Assert.Throws<ApiException>(() => confirms.GetInvitations(admin, _host.NewCustomer().Id));
 
         confirms.UpdateInvitation(new InvitationData { Code = code, Name = "Team", Date = DateTime.UtcNow.AddDays(-1) }, admin);
-        Assert.False(confirms.ValidateInvitation(code));
+        Assert.Null(confirms.ValidateInvitation(code));
         Assert.Throws<ApiException>(() => confirms.DeleteInvitation(code, _host.Admin(_host.NewCustomer().Id)));
         confirms.DeleteInvitation(code, admin);
         Assert.Empty(confirms.GetInvitations(admin, customer.Id));

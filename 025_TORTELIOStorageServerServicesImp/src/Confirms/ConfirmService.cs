@@ -70,11 +70,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Confirms
         }
 
         /// <summary>
-        /// True for an invitation that exists and has not ended.
+        /// The data of an invitation that exists and has not ended, with the customer the new user
+        /// registers in; else null.
         /// </summary>
-        public bool ValidateInvitation(string code)
+        public InvitationData ValidateInvitation(string code)
         {
-            return !string.IsNullOrWhiteSpace(code) && _confirmRequestsRepository.Get(Key, code) != null;
+            var invitation = string.IsNullOrWhiteSpace(code) ? null : _confirmRequestsRepository.Get(Key, code);
+            return invitation == null ? null : new InvitationData { Code = invitation.HashKey, Name = invitation.Value, Date = invitation.Expired, CustomerId = invitation.CustomerId };
         }
 
         public void DeleteInvitation(string code, User user)

@@ -18,7 +18,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Confirms
 
         string CreateInvitation(User user, InvitationData data);
 
-        bool ValidateInvitation(string code);
+        /// <summary>
+        /// The invitation that the code names, while it has not ended; else null.
+        /// </summary>
+        InvitationData ValidateInvitation(string code);
 
         void DeleteInvitation(string code, User user);
 

@@ -3,7 +3,7 @@ using System;
 namespace TORTELIO.Storage.Server.Services.Impl.Confirms
 {
     /// <summary>
-    /// An invitation: its code, its name and the date it stops working.
+    /// An invitation: its code, its name, the date it stops working and the customer it leads to.
     /// </summary>
     public class InvitationData
     {
@@ -12,5 +12,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Confirms
         public string Name { get; set; }
 
         public DateTime? Date { get; set; }
+
+        public int? CustomerId { get; set; }
     }
 }

@@ -272,7 +272,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
 
         /// <summary>
         /// The address of the request becomes the user's confirmed address, unless another user
-        /// took it meanwhile.
+        /// took it meanwhile. A user who registered himself (Invited, not yet confirmed) becomes
+        /// active.
         /// </summary>
         private bool SetEmail(ConfirmRequestEntity request)
         {
@@ -287,6 +288,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             user.Contact.Email = request.Value;
             user.Contact.IsConfirmed = true;
             _userService.Save(new List<Contact> { user.Contact });
+            if (user.Status == UserStatus.Invited)
+                _userService.ChangeStatus(user.Id, UserStatus.Active);
             _userService.ResetCache(user.Id);
             return true;
         }
