@@ -36,7 +36,7 @@ namespace TORTELIO.Storage.Server.Contracts.Models
         Activated = Active,
         Confirmed = Active,
         Blocked = Ban,
-        Pending = Invited,
+        Pending = Active,
         UnRegistered = Deleted
     }
 }

@@ -272,8 +272,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
 
         /// <summary>
         /// The address of the request becomes the user's confirmed address, unless another user
-        /// took it meanwhile. A user who registered himself (Invited, not yet confirmed) becomes
-        /// active.
+        /// took it meanwhile.
         /// </summary>
         private bool SetEmail(ConfirmRequestEntity request)
         {
@@ -288,8 +287,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             user.Contact.Email = request.Value;
             user.Contact.IsConfirmed = true;
             _userService.Save(new List<Contact> { user.Contact });
-            if (user.Status == UserStatus.Invited)
-                _userService.ChangeStatus(user.Id, UserStatus.Active);
             _userService.ResetCache(user.Id);
             return true;
         }
