@@ -161,7 +161,7 @@ public sealed class AuthJobsTests
     [Fact]
     public async Task OAuth_client_gets_a_code_for_the_signed_in_user_and_exchanges_and_refreshes_its_tokens()
     {
-        var (user, password) = _host.NewUser();
+        var (user, password) = _host.NewUser(customerSettings: false);
         var client = _host.Get<IClientsRepository>().AddClient(new AuthClient { Name = "Mail client", ClientId = ApiHost.Unique("client"), ClientSecret = "secret", RedirectUrl = "http://127.0.0.1:9/cb", ApplicationKey = "mail" });
         var token = (string)(await SignIn(user.Login, password))["Tokens"]["AuthToken"];
 
@@ -187,6 +187,10 @@ public sealed class AuthJobsTests
         Assert.Equal(HttpStatusCode.BadRequest, accessAsRefresh.Status);
         var refreshed = await Token(("grant_type", "refresh_token"), ("refresh_token", (string)tokens["refresh_token"]));
         Assert.Equal(HttpStatusCode.OK, await Probe("Bearer " + refreshed.Body["access_token"]));
+
+        var byPassword = await Token(("grant_type", "password"), ("client_id", client.ClientId), ("client_secret", "secret"), ("user_name", user.Login), ("password", password));
+        Assert.Equal(HttpStatusCode.OK, await Probe("Bearer " + byPassword.Body["access_token"]));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Token(("grant_type", "password"), ("client_id", client.ClientId), ("client_secret", "secret"), ("user_name", user.Login), ("password", "wrong"))).Status);
     }
 
     [Fact]

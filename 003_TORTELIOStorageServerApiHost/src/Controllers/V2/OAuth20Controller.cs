@@ -90,6 +90,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                     Password = password,
                     DeviceId = Guid.NewGuid().ToString(),
                     ApiContext = Request.GetApiContext(),
+                    Ip = Request.GetIp(),
                     UserActionType = 263
                 }, application);
 
