@@ -610,6 +610,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
 
             chatUserData.ContactId = contact.Id;
             chatUserData.Jid = contact.Jid;
+            chatUserData.Contact ??= contact;
 
             if (Save(chatUserData))
             {
