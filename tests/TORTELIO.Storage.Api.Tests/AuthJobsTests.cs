@@ -64,7 +64,7 @@ public sealed class AuthJobsTests
     }
 
     [Fact]
-    public async Task Code_sent_by_mail_registers_the_user_who_is_signed_in_and_confirms_the_address_by_its_link()
+    public async Task Code_sent_by_mail_or_shown_as_qr_registers_the_user_who_is_signed_in_and_the_mailed_link_confirms_the_address()
     {
         var email = ApiHost.Unique("reg") + "@example.com";
         var device = Guid.NewGuid().ToString();
@@ -86,6 +86,13 @@ public sealed class AuthJobsTests
         Assert.True(_host.Get<IUserRepository>().Get(userId).Contact.IsConfirmed);
         Assert.Contains("недействительна", (string)(await Send(HttpMethod.Get, "/api/v2/Confirm/Email?code=" + link)).Body);
         Assert.Equal("Petrova Olga", (string)(await SignIn(email, "Secret#1"))["User"]["Name"]);
+
+        var qrLogin = ApiHost.Unique("qr") + "@example.com";
+        var qr = new HttpRequestMessage(HttpMethod.Post, "/api/v2/auth/GenerateQr") { Content = new StringContent(JsonConvert.SerializeObject(new { Login = qrLogin, FullName = "Ivan Qr", Email = qrLogin, DeviceId = device }), Encoding.UTF8, "application/json") };
+        qr.Headers.TryAddWithoutValidation("Authorization", (string)result["Tokens"]["AuthToken"]);
+        Assert.Equal("image/png", (await _client.SendAsync(qr)).Content.Headers.ContentType?.MediaType);
+        var qrSignedIn = await Post("/api/v2/auth/CheckCode", new { Email = qrLogin, DeviceId = device, Code = _host.Get<ICodesRepository>().Get(device, qrLogin), UserPassword = "Secret#2" });
+        Assert.Equal(HttpStatusCode.OK, await Probe((string)qrSignedIn.Body["Response"]["Result"]["Tokens"]["AuthToken"]));
     }
 
     [Fact]
