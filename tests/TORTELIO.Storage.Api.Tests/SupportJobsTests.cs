@@ -62,6 +62,7 @@ public sealed class SupportJobsTests
     async Task<(User, string)> NewAdmin()
     {
         var email = ApiHost.Unique("owner") + "@example.com";
+        _host.Get<IMessageSettingsService>().Add(MessageKeys.CanRegisterCustomer, "true", null);
         var (status, _) = await Call(HttpMethod.Post, "/api/v2/Customer/Register", default, new
         {
             Title = ApiHost.Unique("customer"),
