@@ -1,8 +1,11 @@
 // Stands in for the maker's bus framework (Bralanor.Msa): creates a handler in its own lifetime
-// scope, with its settings, and hands it one message.
+// scope, with its settings, and hands it one message; a handler registered as a single instance is
+// made once and kept.
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Autofac;
+using Autofac.Core;
 using Bralanor.Msa.Common.Extensions;
 using Bralanor.Msa.Common.Services.MessageHandling.Entities;
 
@@ -17,6 +20,8 @@ namespace Bralanor.Msa.Common.Services.MessageHandling
     {
         readonly ILifetimeScope _scope;
 
+        readonly ConcurrentDictionary<HandlerInfo, object> _shared = new ConcurrentDictionary<HandlerInfo, object>();
+
         public MessageHandlerFactory(ILifetimeScope scope)
         {
             _scope = scope;
@@ -25,7 +30,9 @@ namespace Bralanor.Msa.Common.Services.MessageHandling
         public void Handle(HandlerInfo handler, object message)
         {
             using var scope = _scope.BeginLifetimeScope();
-            var instance = scope.ResolveWithSettings(handler.Service, handler.Registration, handler.Settings);
+            var instance = handler.Registration.Sharing == InstanceSharing.Shared
+                ? _shared.GetOrAdd(handler, h => _scope.ResolveWithSettings(h.Service, h.Registration, h.Settings))
+                : scope.ResolveWithSettings(handler.Service, handler.Registration, handler.Settings);
             try
             {
                 typeof(IMessageHandler<>).MakeGenericType(handler.MessageType).GetMethod("Handle").Invoke(instance, new[] { message });
