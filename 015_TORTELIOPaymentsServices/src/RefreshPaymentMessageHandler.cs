@@ -14,7 +14,7 @@ namespace TORTELIO.Payments.Services
 	{
 		private readonly IPaymentService _paymentService;
 		private readonly IPaymentOrderRepository _paymentOrderRepository;
-		private static readonly object Sync = new object();
+		private readonly object _sync = new object();
 
 		public RefreshPaymentMessageHandler(IPaymentService paymentService, IPaymentOrderRepository paymentOrderRepository)
 		{
@@ -24,10 +24,9 @@ namespace TORTELIO.Payments.Services
 
 		public void Handle(RefreshPaymentMessage message)
 		{
-			// The bus hands messages to several threads, each with a handler of its own: one refresh
-			// at a time, each reading the stored order again, so a refresh queued twice applies a
-			// paid order once.
-			lock (Sync)
+			// The bus hands messages to this one handler on several threads: one refresh at a time,
+			// each reading the stored order again, so a refresh queued twice applies a paid order once.
+			lock (_sync)
 			{
 				Refresh(message);
 			}
