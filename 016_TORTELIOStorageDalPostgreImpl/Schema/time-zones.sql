@@ -1,6 +1,5 @@
 -- The time zones the calendars offer (TimezoneController, CalendarService.GetTimeZones): name and
 -- UTC offset as [+-]hh:mm, which CalendarService reads into minutes.
-ALTER TABLE public."TimeZones" ALTER COLUMN "UtcOffset" TYPE text USING "UtcOffset"::text;
 INSERT INTO public."TimeZones" ("Name", "UtcOffset")
 SELECT v.name, v.utc_offset FROM (VALUES
     ('Pacific/Honolulu', '-10:00'), ('America/Anchorage', '-09:00'), ('America/Los_Angeles', '-08:00'),
