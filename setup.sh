@@ -61,7 +61,7 @@ if [ ! -s /var/lib/backend/oauth20-test.pfx ]; then
 fi
 # OpenLDAP (slapd) on 127.0.0.1:3389 for the LDAP import: base dc=backend,dc=local (admin
 # cn=admin,dc=backend,dc=local, password backend), users anna, boris and vera in ou=people
-# (password secret), group staff in ou=groups.
+# (password secret, uidNumber 10001 to 10003), group staff in ou=groups.
 command -v slapd >/dev/null || { export DEBIAN_FRONTEND=noninteractive; apt-get install -y -q slapd ldap-utils >/dev/null || { apt-get update -q >/dev/null && apt-get install -y -q slapd ldap-utils >/dev/null; }; }
 ldapdir=/var/lib/backend-ldap
 if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b '' -s base >/dev/null 2>&1; then
@@ -94,6 +94,15 @@ if ! ldapsearch -x -H ldap://127.0.0.1:3389 -b dc=backend,dc=local -s base >/dev
     printf 'dn: cn=staff,ou=groups,dc=backend,dc=local\nobjectClass: groupOfNames\ncn: staff\nmember: uid=anna,ou=people,dc=backend,dc=local\nmember: uid=boris,ou=people,dc=backend,dc=local\n'
   } | ldapadd -x -H ldap://127.0.0.1:3389 -D cn=admin,dc=backend,dc=local -w backend >/dev/null
 fi
+# The import identifies a directory user by uidNumber: each person is also a posixAccount (added
+# where an earlier run left it out)
+n=10000
+for u in anna boris vera; do
+  n=$((n + 1))
+  [ -n "$(ldapsearch -x -LLL -H ldap://127.0.0.1:3389 -b uid=$u,ou=people,dc=backend,dc=local '(objectClass=posixAccount)' dn)" ] ||
+    printf 'dn: uid=%s,ou=people,dc=backend,dc=local\nchangetype: modify\nadd: objectClass\nobjectClass: posixAccount\n-\nadd: uidNumber\nuidNumber: %s\n-\nadd: gidNumber\ngidNumber: 10000\n-\nadd: homeDirectory\nhomeDirectory: /home/%s\n' $u $n $u |
+    ldapmodify -x -H ldap://127.0.0.1:3389 -D cn=admin,dc=backend,dc=local -w backend >/dev/null
+done
 
 # The certificate of the SMTP sink (stubs/SmtpSink) on 127.0.0.1, trusted by this machine: the
 # mail handlers send over STARTTLS.

@@ -2,6 +2,7 @@ using System.DirectoryServices.Protocols;
 using System.Net;
 using Dapper;
 using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Services.LDap;
 using TORTELIO.Storage.Server.Services.Settings.Entities;
 using TORTELIO.Storage.Server.Services.Messages;
 
@@ -45,6 +46,25 @@ public sealed class LdapTests(ProcessingHost host)
         using var db = ProcessingHost.Open();
         Assert.Equal(1, db.ExecuteScalar<int>(@"SELECT count(*) FROM public.""Users"" WHERE ""CustomerId""=:customerId", new { customerId }));
         Assert.Null(db.QueryFirstOrDefault<DateTime?>(@"SELECT ""LastDate"" FROM public.""LdapSyncSchedule"" WHERE ""CustomerId""=:customerId", new { customerId }));
+    }
+
+    /// <summary>
+    /// setup.sh's people with the settings as the API host's settings route stores them (no UId
+    /// mapping): its sync checks the mapping, then publishes. A database imports them once.
+    /// </summary>
+    [Fact]
+    public void SetupPeopleImportWithTheSettingsOfTheRoute()
+    {
+        var settings = Settings("ou=people,dc=backend,dc=local", "backend");
+        settings.Mapping = new LdapFieldsMappingModel { Login = "uid", FirstName = "givenName", SecondName = "sn", Email = "mail", PrincipalName = "mail" };
+        host.Get<ILdapProviderAuthService>().CheckMapping(settings);
+
+        host.Publish(new GetUserByLdapMessage { Customer = new Customer { Id = ProcessingHost.NewUser().CustomerId }, Settings = settings });
+
+        using var db = ProcessingHost.Open();
+        var ids = ProcessingHost.Wait(() => db.Query<string>(@"SELECT c.""ExternalId"" FROM public.""Users"" u JOIN public.""Contacts"" c ON c.""Id""=u.""ContactId""
+            WHERE c.""Email"" IN ('anna@backend.local','boris@backend.local','vera@backend.local') ORDER BY 1").ToList(), x => x.Count == 3);
+        Assert.Equal(new[] { "10001", "10002", "10003" }, ids);
     }
 
     static LdapSettingsModel Settings(string dn, string password) => new()
