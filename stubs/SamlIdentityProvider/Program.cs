@@ -49,6 +49,7 @@ public static class SamlIdentityProviderApp
             {
                 Issuer = settings["Idp:Issuer"] ?? "urn:saml-idp-stand-in",
                 SigningCertificate = certificate,
+                SignAuthnRequest = true,
                 CertificateValidationMode = X509CertificateValidationMode.None,
                 RevocationMode = X509RevocationMode.NoCheck
             };

@@ -39,6 +39,18 @@ public sealed class SsoTests : IClassFixture<SsoHost>
     }
 
     [Fact]
+    public async Task The_IdP_refuses_an_AuthnRequest_with_a_changed_or_missing_signature()
+    {
+        var browser = _host.NewBrowser();
+        var idp = await browser.LoginAsync();
+        var signature = Regex.Match(idp, "&Signature=([^&]*)").Groups[1].Value;
+
+        var changed = idp.Replace(signature, (signature[0] == 'A' ? "B" : "A") + signature[1..]);
+        Assert.NotEqual(HttpStatusCode.OK, (await browser.Client.GetAsync(changed)).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await browser.Client.GetAsync(idp.Replace("&Signature=" + signature, ""))).StatusCode);
+    }
+
+    [Fact]
     public async Task A_new_user_is_created_with_a_device_and_an_auth_token()
     {
         var email = NewEmail();
