@@ -372,7 +372,7 @@ namespace Bralanor.Search.Core
                 Ids = item.FoundDocs.Select(x => x.Key).ToList(),
                 Shard = item.Shard,
                 TimeStampFrom = request.StartTimestamp,
-                TimeStampTo = request.StartTimestamp
+                TimeStampTo = request.EndTimestamp
             };
             return docsRequest;
         }

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Bralanor.Search.Core.Rest;
+using Bralanor.Search.Core.Rest.Entities;
 
 namespace Bralanor.Search.Tests;
 
@@ -77,6 +79,22 @@ public sealed class SearchTests(SearchHostFixture host)
         Assert.Equal(100, both.GetProperty("TotalHits").GetInt64());
         Assert.Equal(["m150"], await host.Search(index, "item150"));
         await host.Client.DeleteAsync($"api/v1/search/drop?name={index}");
+    }
+
+    [Fact]
+    public async Task A_date_window_in_the_full_search_finds_the_documents_stamped_inside_it()
+    {
+        var index = SearchHostFixture.NewName("window");
+        await host.CreateReadyIndex(index);
+        var items = new[] { ("in1", 2021), ("in2", 2029), ("out", 2031) }.Select(x => new
+            { Id = x.Item1, Timestamp = new DateTime(x.Item2, 1, 1, 0, 0, 0, DateTimeKind.Utc), Fields = new[] { new { Name = "Text", Value = "dated report" } } });
+        (await host.Client.PostAsJsonAsync("api/v1/search/indexing", new { IndexName = index, Items = items })).EnsureSuccessStatusCode();
+        var request = new SearchDocumentRequest { IndexName = index, Query = "report", Field = "*", StartTimestamp = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc), EndTimestamp = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc) };
+
+        var post = await host.Client.PostAsJsonAsync("api/v1/search", request);
+        var hits = JsonDocument.Parse(await post.Content.ReadAsStringAsync()).RootElement.GetProperty("hits");
+        Assert.Equal(["in1", "in2"], hits.EnumerateArray().Select(x => x.GetProperty("ID").GetString()).OrderBy(x => x));
+        Assert.Equal(["in1", "in2"], new SearchService(host.Address).Search(request).Hits.Select(x => x.Id).OrderBy(x => x));
     }
 
     [Fact]
