@@ -265,4 +265,15 @@ public sealed class DialogsJobsTests(DialogsApiHost host)
         Assert.Equal(("CI", "build passed"), (posted.BotName, posted.Text));
         await Refused(404, () => webhooks.PostAsync("nope", new WebhookMessageRequest { Text = "x" }, default));
     }
+
+    [Fact]
+    public async Task A_bot_posts_into_the_chat_at_its_webhook_address()
+    {
+        var (a, _, chat) = await GroupAsync("Hooks");
+        var hook = await host.Get<IWebhookService>().CreateAsync(DialogsApiHost.Dialogs(a), chat.Id, new WebhookRequest { Name = "CI" }, default);
+        var body = new StringContent(new JObject { ["Text"] = "deployed" }.ToString(), Encoding.UTF8, "application/json");
+        Assert.Equal(200, (int)(await host.Client().PostAsync(hook.Url, body)).StatusCode);
+        Assert.Contains(await _messages.GetMessagesAsync(DialogsApiHost.Dialogs(a), chat.Id, new MessagesQuery(), default), m => (m.BotName, m.Text) == ("CI", "deployed"));
+        Assert.Equal(404, (int)(await host.Client().PostAsync("api/v1/dialogs/hooks/nope", body)).StatusCode);
+    }
 }

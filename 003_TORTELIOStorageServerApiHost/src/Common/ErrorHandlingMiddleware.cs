@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using TORTELIO.Dialogs.Service.Models;
 using TORTELIO.Storage.Server.Common.Exceptions;
 
 namespace TORTELIO.Storage.Server.Api.Host.Common
@@ -55,6 +56,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Common
 				code = (HttpStatusCode)apiEx.Code;
 				errorCode = apiEx.ErrorCodes;
 			}
+			else if (ex is DialogsException dialogsEx)
+				code = (HttpStatusCode)dialogsEx.StatusCode;
 
 			var result = JsonConvert.SerializeObject(new {
 				Error = "Error",
