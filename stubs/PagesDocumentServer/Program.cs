@@ -4,7 +4,8 @@
 // or the body's "token") against DocumentServer:Secret when one is set, fetches the source from
 // the request's url, and for outputtype "pdf" returns the address of a minimal valid PDF it builds
 // itself from the source's text (one page per 60 lines, Helvetica, characters outside Latin-1
-// shown as '?'). Other output types answer error -9 (cannot detect format).
+// shown as '?'), for "txt" the address of that text in UTF-8. Other output types answer error -9
+// (cannot detect format).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -38,7 +39,8 @@ public static class DocumentServerApp
                 if (!ValidJwt(jwt, secret))
                     return Results.Json(new { error = -8 });
             }
-            if (!string.Equals((string)body["outputtype"], "pdf", StringComparison.OrdinalIgnoreCase))
+            var txt = string.Equals((string)body["outputtype"], "txt", StringComparison.OrdinalIgnoreCase);
+            if (!txt && !string.Equals((string)body["outputtype"], "pdf", StringComparison.OrdinalIgnoreCase))
                 return Results.Json(new { error = -9 });
 
             string source;
@@ -54,13 +56,14 @@ public static class DocumentServerApp
                 return Results.Json(new { error = -4 });
             }
 
-            var key = Guid.NewGuid().ToString("N");
-            results[key] = Pdf(TextOf(source, (string)body["filetype"]));
-            return Results.Json(new { endConvert = true, percent = 100, fileUrl = $"{request.Scheme}://{request.Host}/results/{key}.pdf" });
+            var key = Guid.NewGuid().ToString("N") + (txt ? ".txt" : ".pdf");
+            var text = TextOf(source, (string)body["filetype"]);
+            results[key] = txt ? Encoding.UTF8.GetBytes(string.Join("\n", text)) : Pdf(text);
+            return Results.Json(new { endConvert = true, percent = 100, fileUrl = $"{request.Scheme}://{request.Host}/results/{key}" });
         });
 
-        app.MapGet("/results/{key}.pdf", (string key) =>
-            results.TryRemove(key, out var pdf) ? Results.File(pdf, "application/pdf") : Results.NotFound());
+        app.MapGet("/results/{key}", (string key) =>
+            results.TryRemove(key, out var file) ? Results.File(file, key.EndsWith(".txt") ? "text/plain" : "application/pdf") : Results.NotFound());
 
         return app;
     }
@@ -85,14 +88,13 @@ public static class DocumentServerApp
             source = Regex.Replace(source, "<(br|/p|/h[1-6]|/li|/div|/tr)[^>]*>", "\n", RegexOptions.IgnoreCase);
             source = WebUtility.HtmlDecode(Regex.Replace(source, "<[^>]+>", string.Empty));
         }
-        return source.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)
-            .SelectMany(l => l.Chunk(90).Select(c => new string(c))).ToList();
+        return source.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
     }
 
     /// <summary>A PDF 1.4 file with one Helvetica text page per 60 lines and a correct xref table.</summary>
     static byte[] Pdf(List<string> lines)
     {
-        var pages = lines.Chunk(60).Select(c => c.ToList()).DefaultIfEmpty(new List<string>()).ToList();
+        var pages = lines.SelectMany(l => l.Chunk(90).Select(c => new string(c))).Chunk(60).Select(c => c.ToList()).DefaultIfEmpty(new List<string>()).ToList();
         var objects = new List<string>
         {
             "<< /Type /Catalog /Pages 2 0 R >>",

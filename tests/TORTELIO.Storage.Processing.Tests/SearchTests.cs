@@ -1,7 +1,10 @@
+using System.Text;
 using System.Text.Json;
+using Dapper;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Microsoft.AspNetCore.Mvc.Testing;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 
@@ -37,6 +40,35 @@ public sealed class SearchTests(ProcessingHost host)
 
         Assert.Equal(new[] { second.Id.ToString() }, ProcessingHost.Wait(() => Search(word), x => x.Length > 0));
         Assert.Empty(Search(name));
+    }
+
+    [Fact]
+    public async Task UploadedTextIsFoundByAWordOfItsContent()
+    {
+        // The document server stand-in reads the text through the API host's link route.
+        using var api = new WebApplicationFactory<Server.Api.Host.Program>();
+        api.UseKestrel(0);
+        api.StartServer();
+        await using var docs = PagesDocumentServer.DocumentServerApp.Create(["--urls", "http://127.0.0.1:0", "--DocumentServer:Secret="]);
+        await docs.StartAsync();
+        using var db = ProcessingHost.Open();
+        var before = db.Query<(string Key, string Value, string Lang)>(@"SELECT ""Key"",""Value"",""Lang"" FROM public.""MessageSettings"" WHERE ""Key"" IN ('siteUrl','documentServerUrl')").ToList();
+        db.Execute(@"DELETE FROM public.""MessageSettings"" WHERE ""Key"" IN ('siteUrl','documentServerUrl'); INSERT INTO public.""MessageSettings"" (""Key"",""Value"") VALUES ('siteUrl',:site),('documentServerUrl',:docs)",
+            new { site = api.CreateClient().BaseAddress!.ToString().TrimEnd('/'), docs = docs.Urls.First() });
+        try
+        {
+            var user = host.NewDocumentUser();
+            var word = ProcessingHost.Unique("agenda");
+            var document = host.Upload(user, MyDocuments(user), "notes.txt", "text/plain", Encoding.UTF8.GetBytes("Meeting at nine\nabout the " + word));
+
+            Assert.Equal(new[] { document.Id.ToString() }, ProcessingHost.Wait(() => Search(word), x => x.Length > 0));
+        }
+        finally
+        {
+            db.Execute(@"DELETE FROM public.""MessageSettings"" WHERE ""Key"" IN ('siteUrl','documentServerUrl')");
+            foreach (var row in before)
+                db.Execute(@"INSERT INTO public.""MessageSettings"" (""Key"",""Value"",""Lang"") VALUES (:Key,:Value,:Lang)", new { row.Key, row.Value, row.Lang });
+        }
     }
 
     long MyDocuments(Server.Contracts.Models.User user) => host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments).Id;
