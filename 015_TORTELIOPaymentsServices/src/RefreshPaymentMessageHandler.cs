@@ -14,7 +14,7 @@ namespace TORTELIO.Payments.Services
 	{
 		private readonly IPaymentService _paymentService;
 		private readonly IPaymentOrderRepository _paymentOrderRepository;
-		private readonly object _sync = new object();
+		private static readonly object Sync = new object();
 
 		public RefreshPaymentMessageHandler(IPaymentService paymentService, IPaymentOrderRepository paymentOrderRepository)
 		{
@@ -24,9 +24,10 @@ namespace TORTELIO.Payments.Services
 
 		public void Handle(RefreshPaymentMessage message)
 		{
-			// The bus hands messages to this one handler on several threads: one refresh at a time,
-			// each reading the stored order again, so a refresh queued twice applies a paid order once.
-			lock (_sync)
+			// The bus hands messages to several threads, each with a handler of its own: one refresh
+			// at a time, each reading the stored order again, so a refresh queued twice applies a
+			// paid order once.
+			lock (Sync)
 			{
 				Refresh(message);
 			}

@@ -50,7 +50,7 @@ namespace TORTELIO.Storage.Server.Processing.Host
                     }
 
                     var processing = typeof(SendEmailMessageHandler).Assembly;
-                    builder.RegisterAssemblyTypes(processing).AsClosedTypesOf(typeof(IMessageHandler<>)).SingleInstance();
+                    builder.RegisterAssemblyTypes(processing).AsClosedTypesOf(typeof(IMessageHandler<>));
                     builder.RegisterAssemblyTypes(processing).AssignableTo<ICommand>().As<ICommand>();
                 });
         }

@@ -32,6 +32,16 @@ public sealed class MailTests(ProcessingHost host)
         Assert.DoesNotContain(host.Smtp.Messages(), m => m.Contains(subject));
     }
 
+    [Fact]
+    public void SendEmailMessagesPublishedTogetherAllGoOut()
+    {
+        var subjects = Enumerable.Range(0, 4).Select(_ => ProcessingHost.Unique("Together ")).ToList();
+        subjects.ForEach(subject => host.Publish(new SendEmailMessage { ToEmail = "anna@example.com", Subject = subject, TextBody = "Hello" }));
+
+        var mails = ProcessingHost.Wait(host.Smtp.Messages, m => subjects.All(s => m.Any(x => x.Contains(s))));
+        Assert.All(subjects, subject => Assert.Contains(mails, m => m.Contains(subject)));
+    }
+
     AuditSentEmail Audit(string subject) => ProcessingHost.Wait(
         () => host.Get<IBusManager>().GetMessageExchange<AuditSentEmail>("Audit.SendedEmails").FirstOrDefault(a => a.OriginalMessage?.Subject == subject),
         a => a != null);

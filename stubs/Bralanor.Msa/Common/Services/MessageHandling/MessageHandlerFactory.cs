@@ -1,11 +1,10 @@
-// Stands in for the maker's bus framework (Bralanor.Msa): creates a handler in its own lifetime
-// scope, with its settings, and hands it one message; a handler registered as a single instance is
-// made once and kept.
+// Stands in for the maker's bus framework (Bralanor.Msa): hands each message to a handler, made
+// with its settings, that is handling no other; a handler is kept for later messages, so there is
+// one for each message handed on at once (a single-instance registration takes them in turn).
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Autofac;
-using Autofac.Core;
 using Bralanor.Msa.Common.Extensions;
 using Bralanor.Msa.Common.Services.MessageHandling.Entities;
 
@@ -20,7 +19,7 @@ namespace Bralanor.Msa.Common.Services.MessageHandling
     {
         readonly ILifetimeScope _scope;
 
-        readonly ConcurrentDictionary<HandlerInfo, object> _shared = new ConcurrentDictionary<HandlerInfo, object>();
+        readonly ConcurrentDictionary<HandlerInfo, ConcurrentBag<object>> _idle = new ConcurrentDictionary<HandlerInfo, ConcurrentBag<object>>();
 
         public MessageHandlerFactory(ILifetimeScope scope)
         {
@@ -29,17 +28,21 @@ namespace Bralanor.Msa.Common.Services.MessageHandling
 
         public void Handle(HandlerInfo handler, object message)
         {
-            using var scope = _scope.BeginLifetimeScope();
-            var instance = handler.Registration.Sharing == InstanceSharing.Shared
-                ? _shared.GetOrAdd(handler, h => _scope.ResolveWithSettings(h.Service, h.Registration, h.Settings))
-                : scope.ResolveWithSettings(handler.Service, handler.Registration, handler.Settings);
+            var idle = _idle.GetOrAdd(handler, _ => new ConcurrentBag<object>());
+            if (!idle.TryTake(out var instance))
+                instance = _scope.ResolveWithSettings(handler.Service, handler.Registration, handler.Settings);
             try
             {
-                typeof(IMessageHandler<>).MakeGenericType(handler.MessageType).GetMethod("Handle").Invoke(instance, new[] { message });
+                lock (instance)
+                    typeof(IMessageHandler<>).MakeGenericType(handler.MessageType).GetMethod("Handle").Invoke(instance, new[] { message });
             }
             catch (TargetInvocationException ex)
             {
                 ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            }
+            finally
+            {
+                idle.Add(instance);
             }
         }
     }
