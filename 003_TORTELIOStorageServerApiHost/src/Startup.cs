@@ -240,6 +240,7 @@ namespace TORTELIO.Storage.Server.Api.Host
 			CommonContainerInstaller.InstallServicesCommon(builder, HostBaseConstants.EsiaType);
 			builder.RegisterService();
 			InstallPermissionRolesCrud(builder);
+			builder.RegisterType<TORTELIO.Payments.Services.RefreshPaymentMessageHandler>().As<Bralanor.Msa.Common.Services.MessageHandling.IMessageHandler<TORTELIO.Payments.Contracts.Messages.RefreshPaymentMessage>>();
 
 			builder.RegisterType<LoggerFactory>().As<ILoggerFactory>().SingleInstance();
 		}

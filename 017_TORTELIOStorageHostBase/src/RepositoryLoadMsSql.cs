@@ -96,7 +96,6 @@ namespace TORTELIO.Storage.HostBase
             // IPaymentService is bound only to the YooKassa implementation, which depends on the
             // YooKassaConfiguration registered below.
             containerBuilder.RegisterType<YooKassaPaymentService>().As<IPaymentService>().SingleInstance();
-            containerBuilder.RegisterType<RefreshPaymentMessageHandler>().As<Bralanor.Msa.Common.Services.MessageHandling.IMessageHandler<TORTELIO.Payments.Contracts.Messages.RefreshPaymentMessage>>().SingleInstance();
             containerBuilder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Payments.TenantRepository>().As<ITenantRepository>().SingleInstance();
             containerBuilder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Payments.TenantQuotaRepository>().As<ITenantQuotaRepository>().SingleInstance();
             containerBuilder.RegisterType<TORTELIO.Storage.Dal.Postgre.Impl.Payments.PaymentTariffRepository>().As<IPaymentTariffRepository>().SingleInstance();

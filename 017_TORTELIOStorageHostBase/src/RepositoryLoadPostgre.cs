@@ -161,7 +161,6 @@ namespace TORTELIO.Storage.HostBase
 			// IPaymentService resolves to the YooKassa implementation. Any other IPaymentService
 			// registered later in the container would replace it as the default.
 			containerBuilder.RegisterType<Payments.Services.YooKassaPaymentService> ().As<Payments.Contracts.IPaymentService> ().SingleInstance ();
-			containerBuilder.RegisterType<Payments.Services.RefreshPaymentMessageHandler> ().As<Bralanor.Msa.Common.Services.MessageHandling.IMessageHandler<Payments.Contracts.Messages.RefreshPaymentMessage>> ().SingleInstance ();
 			containerBuilder.RegisterType<TenantRepository> ().As<ITenantRepository> ().SingleInstance ();
 			containerBuilder.RegisterType<TenantQuotaRepository> ().As<ITenantQuotaRepository> ().SingleInstance ();
 			containerBuilder.RegisterType<PaymentTariffRepository> ().As<IPaymentTariffRepository> ().SingleInstance ();
