@@ -1,16 +1,19 @@
+using System;
 using System.Net.Mail;
 
 namespace TORTELIO.Storage.Server.Processing.Services.Emails
 {
     /// <summary>
-    /// Thin wrapper over one SmtpClient; sends are synchronous and share that client.
+    /// Thin wrapper over SmtpClient; sends are synchronous, each on a new client and connection: a
+    /// server closes a connection left idle, and a kept client would find that out only by failing
+    /// its next send.
     /// </summary>
     public class MailSender
     {
         /// <summary>
-        /// Settings are copied once, so later changes to the configuration do not reach the client.
+        /// Settings are read at each send, so later changes to the configuration reach the next one.
         /// </summary>
-        public MailSender(EmailConfiguration configuration) : this(new SmtpClient
+        public MailSender(EmailConfiguration configuration) : this(() => new SmtpClient
         {
             Port = configuration.Port,
             Host = configuration.Host,
@@ -21,16 +24,17 @@ namespace TORTELIO.Storage.Server.Processing.Services.Emails
         })
         { }
 
-        public MailSender(SmtpClient smtpClient)
+        public MailSender(Func<SmtpClient> newSmtpClient)
         {
-            _smtpClient = smtpClient;
+            _newSmtpClient = newSmtpClient;
         }
 
         public void Send(MailMessage message)
         {
-            _smtpClient.Send(message);
+            using var smtpClient = _newSmtpClient();
+            smtpClient.Send(message);
         }
 
-        private readonly SmtpClient _smtpClient;
+        private readonly Func<SmtpClient> _newSmtpClient;
     }
 }
