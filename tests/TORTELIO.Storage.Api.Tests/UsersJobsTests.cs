@@ -267,10 +267,10 @@ public sealed class UsersJobsTests
                 new DirectoryAttribute("mail", uid + "@backend.local"), new DirectoryAttribute("uidNumber", Random.Shared.Next(30000, 90000).ToString()),
                 new DirectoryAttribute("gidNumber", "20000"), new DirectoryAttribute("homeDirectory", "/home/" + uid)));
         }
-        object Ldap(string password) => new
+        object Ldap(string password, bool enabled = true) => new
         {
             CustomerId = admin.CustomerId, Type = "LdapType",
-            Settings = new { Ldap = new { Enabled = true, Server = "127.0.0.1", Port = 3389, DN = unit, Login = "cn=admin,dc=backend,dc=local", Password = password,
+            Settings = new { Ldap = new { Enabled = enabled, Server = "127.0.0.1", Port = 3389, DN = unit, Login = "cn=admin,dc=backend,dc=local", Password = password,
                 UserFilter = "(objectClass=inetOrgPerson)", Mapping = new { Login = "uid", FirstName = "givenName", SecondName = "sn", Email = "mail", PrincipalName = "mail" } } }
         };
         Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ldap("wrong")));
@@ -278,6 +278,7 @@ public sealed class UsersJobsTests
         Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ldap("backend")));
         Result(Send(admin, HttpMethod.Get, $"/api/v2/Customer/startldapSync?customerId={admin.CustomerId}"));
         Assert.Equal(406, Code(Send(plain, HttpMethod.Get, $"/api/v2/Customer/startldapSync?customerId={admin.CustomerId}")));
+        Result(Send(admin, HttpMethod.Post, "/api/v2/Customer/settings", Ldap("backend", enabled: false)));
     }
 
     [Fact]
