@@ -18,9 +18,9 @@ public sealed class DocumentServerOptions
     public int TimeoutSeconds { get; set; } = 300;
 
     /// <summary>
-    /// Aceitar certificados TLS inválidos do document server. Default true.
+    /// Aceitar certificados TLS inválidos do document server. Default false.
     /// </summary>
-    public bool AllowInvalidCertificates { get; set; } = true;
+    public bool AllowInvalidCertificates { get; set; } = false;
 
     /// <summary>
     /// Base pública da aplicação usada para construir as URLs de arquivos
