@@ -76,6 +76,8 @@ public sealed class SplitList<TValue> : IList<TValue>
     {
         _list.Clear();
         _next?.Clear();
+        _next = null;
+        _last = null;
     }
 
     /// <summary>Содержит</summary>
@@ -97,9 +99,26 @@ public sealed class SplitList<TValue> : IList<TValue>
     /// <summary>Удаление</summary>
     public bool Remove(TValue item)
     {
-        if (_list.Remove(item)) return true;
+        if (_list.Remove(item))
+        {
+            PullFromNext();
+
+            return true;
+        }
 
         return _next != null && _next.Remove(item);
+    }
+
+    /// <summary>Перенос первого элемента следующего списка в текущий</summary>
+    private void PullFromNext()
+    {
+        if (_next == null || _next._list.Count == 0) return;
+
+        var first = _next._list[0];
+
+        _list.Add(first);
+
+        _next.Remove(first);
     }
 
     /// <summary>Размер</summary>
@@ -132,7 +151,14 @@ public sealed class SplitList<TValue> : IList<TValue>
             return;
         }
 
-        _list.Insert(index, item);
+        if (_next == null)
+        {
+            Add(item);
+
+            return;
+        }
+
+        _next.Insert(index - _size, item);
     }
 
     /// <summary>Удаление по индексу</summary>
@@ -141,6 +167,8 @@ public sealed class SplitList<TValue> : IList<TValue>
         if (index < _size)
         {
             _list.RemoveAt(index);
+
+            PullFromNext();
 
             return;
         }
