@@ -138,9 +138,9 @@ public sealed class SplitList<TValue> : IList<TValue>
 
         if (index >= 0)
         {
-            // Offset by _size so the result is a position across the chain. With size 4, a match
-            // at 2 in the next part gives 6.
-            return index + _size;
+            // Offset by this part's count so the result is a position across the chain. With 4 items
+            // here, a match at 2 in the next part gives 6.
+            return index + _list.Count;
         }
 
         return -1;
@@ -148,47 +148,47 @@ public sealed class SplitList<TValue> : IList<TValue>
 
     public void Insert(int index, TValue item)
     {
-        if (index < _size)
+        if (index < _list.Count || _next == null)
         {
             _list.Insert(index, item);
             return;
         }
 
-        _list.Insert(index, item);
+        _next.Insert(index - _list.Count, item);
     }
 
     public void RemoveAt(int index)
     {
-        if (index < _size)
+        if (index < _list.Count)
         {
             _list.RemoveAt(index);
             return;
         }
 
-        _next.RemoveAt(index - _size);
+        _next.RemoveAt(index - _list.Count);
     }
 
     public TValue this[int index]
     {
         get
         {
-            // With size 4, index 6 reads slot 2 of the next part.
-            if (index < _size)
+            // With 4 items here, index 6 reads slot 2 of the next part.
+            if (index < _list.Count)
             {
                 return _list[index];
             }
 
-            return _next[index - _size];
+            return _next[index - _list.Count];
         }
         set
         {
-            if (index < _size)
+            if (index < _list.Count)
             {
                 _list[index] = value;
                 return;
             }
 
-            _next[index - _size] = value;
+            _next[index - _list.Count] = value;
         }
     }
 }
