@@ -193,9 +193,9 @@ namespace Bralanor.Search.Core.Common.Dictionaries
 
                 return default(TValue);
             }
-            // Setting goes through Add, so assigning to a key that exists throws instead of
-            // replacing its value.
-            set { Add(key, value); }
+            // Setting stores into the key's section and replaces any value already there; null or
+            // empty keys are dropped as in Add.
+            set { if (!string.IsNullOrEmpty(key)) GetRoot(key)[key] = value; }
         }
 
         /// <summary>
