@@ -214,8 +214,13 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                     return outValue;
                 }
             }
-            // Setting goes through Add, so assigning to a key that exists throws.
-            set { Add(key, value); }
+            // Setting replaces the value of a key that exists; null or empty keys are dropped.
+            set {
+                if (string.IsNullOrEmpty(key))
+                    return;
+
+                GetRoot(key)[key] = value;
+            }
         }
 
         /// <summary>
