@@ -141,6 +141,10 @@ namespace Bralanor.Search.Core.Common.Dictionaries
             // Setting goes through Add, so null or empty keys are silently ignored.
             set
             {
+                if (!string.IsNullOrEmpty(key))
+                {
+                    GetRoot(key).Remove(key);
+                }
                 Add(key, value);
             }
         }
