@@ -43,7 +43,10 @@ namespace Bralanor.Search.Core.Common.Dictionaries
         public int Count => _count;
         public bool ContainsKey(TKey key)
         {
-            return FindEntry(key) != null;
+            lock (_sync)
+            {
+                return FindEntry(key) != null;
+            }
         }
         public TValue this[TKey key]
         {
