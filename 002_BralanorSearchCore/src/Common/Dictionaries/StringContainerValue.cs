@@ -117,7 +117,8 @@ namespace Bralanor.Search.Core.Common.Dictionaries
 
             // The check is repeated under the lock so that two threads cannot both split the same
             // node. The first word is kept here. A second distinct word splits the node: the old
-            // word moves to a child, Value is cleared and the table grows from 1 to 2 buckets.
+            // word moves to a child and Value is cleared, unless the old word ends on this node and
+            // keeps Value here, and the table grows from 1 to 2 buckets.
             if (_size == 1)
             {
                 lock (_sync)
@@ -133,13 +134,19 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                         oldKey = _key;
                         _key = null;
                         Resize();
-                        if (!string.IsNullOrEmpty(oldKey))
+                        if (!string.IsNullOrEmpty(oldKey) && oldKey.Length > depth)
                         {
                             LocalAdd(oldKey, depth, Value);
+                            Value = null;
                         }
-                        Value = null;
                     }
                 }
+            }
+            // A word that ends on this node keeps its value here; the first value stays.
+            if (key.Length == depth)
+            {
+                Value ??= val;
+                return;
             }
             LocalAdd(key, depth, val);
         }
@@ -324,10 +331,10 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                                     {
                                         var children = el.GetChildren();
                                         // When '?' is the last pattern character, a child with no
-                                        // children counts as a match. Each child is also searched
-                                        // with the same pattern, and the next level reads the next
-                                        // position.
-                                        if ((value.Length == (depth + 1)) && !children.Any())
+                                        // children whose word has the pattern's length counts as a
+                                        // match. Each child is also searched with the same pattern,
+                                        // and the next level reads the next position.
+                                        if ((value.Length == (depth + 1)) && !children.Any() && el.ToString().Length == value.Length)
                                         {
                                             list.Add(el);
                                         }
@@ -345,16 +352,15 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                         break;
                     default:
                         // A node in the single-word state has no children to follow, so its word
-                        // is compared directly. With wildcards, every '*' and '?' is removed and
-                        // the rest must be a prefix, so "CATS" matches "CA?". Without wildcards,
+                        // is compared directly. With wildcards, the word must match the pattern
+                        // position by position up to the first '*' or the pattern's end, with '?'
+                        // matching any character, so "CATS" matches "CA?". Without wildcards,
                         // the whole word must be equal.
                         if (_size == 1 && !string.IsNullOrEmpty(_key))
                         {
                             if (value.Contains("?") || value.Contains("*"))
                             {
-                                var w = value.Replace("*", "")
-                                           .Replace("?", "");
-                                if (_key.StartsWith(w))
+                                if (MatchesPattern(_key, value))
                                 {
                                     list.Add(this);
                                 }
@@ -382,6 +388,10 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                                 {
                                     list.AddRange(lst);
                                 }
+                            }
+                            else if (entry != null && entry.ToString().Length == value.Length)
+                            {
+                                list.Add(entry);
                             }
                         }
                         break;
@@ -412,6 +422,10 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                         return new List<StringContainerValue<TValue>>() { this };
                     }
                 }
+                if (!value.Contains("*") && _key.Length == value.Length && MatchesPattern(_key, value))
+                {
+                    return new List<StringContainerValue<TValue>>() { this };
+                }
             }
 
             // With no children and no shortcut match, there is nothing to search.
@@ -423,6 +437,22 @@ namespace Bralanor.Search.Core.Common.Dictionaries
             List<StringContainerValue<TValue>> stack = Gets(value);
             var o = stack.Count;
             return stack;
+        }
+
+        private static bool MatchesPattern(string word, string pattern)
+        {
+            for (int i = 0; i < pattern.Length; i++)
+            {
+                if (pattern[i] == '*')
+                {
+                    return true;
+                }
+                if (i >= word.Length || (pattern[i] != '?' && pattern[i] != word[i]))
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private void AddChildren(List<StringContainerValue<TValue>> found, List<StringContainerValue<TValue>> list)
