@@ -52,26 +52,22 @@ public sealed class WordDictionary : IWordDictionary
         // match regardless of case.
         var key = l?.Text?.ToUpperInvariant();
 
-        if (!_lexises.ContainsKey(key))
+        // The check runs under the lock, so no other thread adds the key between it and Add.
+        // Without it, Dictionary.Add would throw on the duplicate.
+        lock (_sync)
         {
-            // The second check under the lock catches a key that another thread added after the
-            // first check. Without it, Dictionary.Add would throw on the duplicate.
-            lock (_sync)
+            if (!_lexises.ContainsKey(key))
             {
-                if (!_lexises.ContainsKey(key))
-                {
-                    // A form is stored as its main entry, so its key resolves to the main entry.
-                    var lexis = l.Main ?? l;
+                // A form is stored as its main entry, so its key resolves to the main entry.
+                var lexis = l.Main ?? l;
 
-                    _lexises.Add(key, lexis);
+                _lexises.Add(key, lexis);
 
-                    // Only new entries are queued, to be written later by Save.
-                    if (isNew) _lexisesNew.Add(lexis);
-                }
-                else AddForms(key, l);
+                // Only new entries are queued, to be written later by Save.
+                if (isNew) _lexisesNew.Add(lexis);
             }
+            else AddForms(key, l);
         }
-        else AddForms(key, l);
     }
 
     /// <summary>Получить новые</summary>
