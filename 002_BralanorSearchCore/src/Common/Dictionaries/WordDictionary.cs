@@ -62,11 +62,11 @@ namespace Bralanor.Search.Core.Common.Dictionaries
             // Keys are stored in upper case, so texts that differ only by case go to the same
             // entry.
             var key = l.Text?.ToUpperInvariant();
-            if (key != null && !_lexises.ContainsKey(key))
+            if (key != null)
             {
                 lock (_sync)
                 {
-                    // The key is checked again under the lock, so a key added twice in parallel is
+                    // The key is checked under the lock, so a key added twice in parallel is
                     // stored once and the second call merges its forms instead.
                     if (!_lexises.ContainsKey(key))
                     {
@@ -193,7 +193,12 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                 {
                     if (!_isDictInit)
                     {
-                        foreach (string key in _lexises.Keys)
+                        List<string> keys;
+                        lock (_sync)
+                        {
+                            keys = _lexises.Keys.ToList();
+                        }
+                        foreach (string key in keys)
                         {
                             _stringDictionary.Add(key);
                         }
