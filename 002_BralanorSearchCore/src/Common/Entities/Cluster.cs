@@ -25,6 +25,8 @@ public class Cluster
     public Cluster(long id)
     {
         Id = id;
+        TfIdfsDict = new Dictionary<long, MessageTermFrequency>();
+        Posts = new Dictionary<long, MessageTerms>();
     }
 
     private Dictionary<long, MessageTerms> Posts { get; set; }
@@ -96,12 +98,12 @@ public class Cluster
     /// </summary>
     private void Add(MessageTerms post, bool init)
     {
-        if (!Posts.ContainsKey(post.Id))
+        lock (_sync)
         {
             lock (_sync)
             {
-                // Checked again under the lock because another thread may have added the same Id
-                // after the first check.
+                // Checked under the lock because another thread may add the same Id at the same
+                // time.
                 if (!Posts.ContainsKey(post.Id))
                 {
                     post.Cluster = this;
