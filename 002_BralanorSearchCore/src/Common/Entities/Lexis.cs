@@ -61,6 +61,9 @@ public sealed class Lexis
         // With toUpper false the caller must pass an upper-case form, or case duplicates are kept
         // apart.
         var key = toUpper ? form.ToUpperInvariant() : form;
-        _dictionary[key] = form;
+        lock (_lock)
+        {
+            _dictionary[key] = form;
+        }
     }
 }
