@@ -8,7 +8,14 @@ public static class TaskExtensions
     public static Tuple<bool, string> WaitAll(this Task[] tasks)
     {
         // Blocks the caller until every task has completed, whatever its outcome.
-        Task.WaitAll(tasks);
+        try
+        {
+            Task.WaitAll(tasks);
+        }
+        catch (AggregateException)
+        {
+            // Faulted tasks are reported through the loop below.
+        }
             
         var isError = false;
         var error = string.Empty;
