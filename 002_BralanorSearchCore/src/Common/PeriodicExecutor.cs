@@ -52,7 +52,7 @@ internal sealed class PeriodicExecutor : IDisposable
 
         // Start works only once; StopAsync clears the task but the token stays cancelled, so a
         // restart loop exits at once.
-        _executionTask = RunAsync(_cts.Token);
+        _executionTask = Task.Run(() => RunAsync(_cts.Token));
     }
 
     /// <summary>
