@@ -64,8 +64,14 @@ namespace Bralanor.Search.Core.Common.Readers
                             {
                                 // The same list is cleared right after the callback, so the action
                                 // must copy any rows it keeps.
-                                action.Invoke(buf);
-                                buf.Clear();
+                                try
+                                {
+                                    action.Invoke(buf);
+                                }
+                                finally
+                                {
+                                    buf.Clear();
+                                }
                             }
                         }
                         catch (Exception ex)
