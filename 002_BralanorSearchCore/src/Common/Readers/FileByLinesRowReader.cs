@@ -63,8 +63,14 @@ namespace Bralanor.Search.Core.Common.Readers
                             {
                                 // The buffer is cleared after the callback, so the action must
                                 // copy any rows it keeps.
-                                action.Invoke(buf);
-                                buf.Clear();
+                                try
+                                {
+                                    action.Invoke(buf);
+                                }
+                                finally
+                                {
+                                    buf.Clear();
+                                }
                             }
                         }
                         catch (Exception ex)
