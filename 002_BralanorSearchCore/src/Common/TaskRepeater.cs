@@ -41,7 +41,7 @@ namespace Bralanor.Search.Core.Common
 
         private void Process()
         {
-            while (_isRun)
+            while (_isRun && _thread == Thread.CurrentThread)
             {
                 try
                 {
