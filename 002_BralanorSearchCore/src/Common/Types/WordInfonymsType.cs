@@ -6,14 +6,14 @@ namespace Bralanor.Search.Core.Common.Types
     public enum WordInfonymsType
     {
         /// <summary>
-        /// Synonym is 1, and each later member takes the next integer.
+        /// Synonym is 1, and each later member takes the next power of two.
         /// </summary>
         Synonym = 1,
-        Antonym,
-        Hyperonym,
-        Hyponym,
-        Holonym,
-        Meronym,
+        Antonym = 2,
+        Hyperonym = 4,
+        Hyponym = 8,
+        Holonym = 16,
+        Meronym = 32,
         All = Hyperonym | Hyponym | Holonym | Meronym | Synonym
     }
 }
