@@ -15,11 +15,11 @@ internal sealed class IndexContainerBase<TKey, TValue> where TValue : IIndexCont
     public Dictionary<TKey, TValue> Items { get; }
 
     /// <summary>
-    /// Only inserting a new key runs under the lock, re-checked inside it. Appending to an existing
-    /// key's items runs outside the lock.
+    /// Inserting a new key and appending to an existing key's items both run under the lock.
     /// </summary>
     public void Add(TValue[] fields)
     {
+        lock (_lock)
         foreach (var keyValue in fields)
             if (!Items.ContainsKey(keyValue.Id))
                 lock (_lock)
@@ -42,6 +42,7 @@ internal sealed class IndexContainerBase<TKey, TValue> where TValue : IIndexCont
     public void Add(TKey id, IEnumerable<TValue> docIds)
     {
         TValue f;
+        lock (_lock)
         if (!Items.ContainsKey(id))
             lock (_lock)
             {
@@ -58,7 +59,8 @@ internal sealed class IndexContainerBase<TKey, TValue> where TValue : IIndexCont
         else
             f = Items[id];
 
-        f.Items.AddRange(docIds);
+        lock (_lock)
+            f.Items.AddRange(docIds);
     }
 
     /// <summary>
