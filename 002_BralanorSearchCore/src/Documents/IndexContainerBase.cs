@@ -23,28 +23,21 @@ internal sealed class IndexContainerBase<TKey, TValue>
     {
         foreach (var field in fields)
         {
-            // Existing keys are checked without the lock, and the check is repeated inside the
-            // lock before inserting. That way only adding a new key is serialised.
-            if (!Items.ContainsKey(field.Id))
+            // The check and the merge for each key run under the lock, because Items is shared
+            // between threads.
+            lock (_lock)
             {
-                lock (_lock)
+                if (!Items.ContainsKey(field.Id))
                 {
-                    if (!Items.ContainsKey(field.Id))
-                    {
-                        // The passed object itself is stored, so later merges for this key append
-                        // to its Items.
-                        Items.Add(field.Id, field);
-                    }
-                    else
-                    {
-                        var value = Items[field.Id];
-                        value.Items.AddRange(field.Items);
-                    }
+                    // The passed object itself is stored, so later merges for this key append
+                    // to its Items.
+                    Items.Add(field.Id, field);
                 }
-            }
-            else
-            {
-                Items[field.Id].Items.AddRange(field.Items);
+                else
+                {
+                    var value = Items[field.Id];
+                    value.Items.AddRange(field.Items);
+                }
             }
         }
     }
@@ -52,28 +45,21 @@ internal sealed class IndexContainerBase<TKey, TValue>
     public void Add(TKey id, IEnumerable<TValue> docIds)
     {
         TValue value;
-        if (!Items.ContainsKey(id))
+        lock (_lock)
         {
-            lock (_lock)
+            if (!Items.ContainsKey(id))
             {
-                if (!Items.ContainsKey(id))
-                {
-                    // A new key gets a fresh value whose Items then receive docIds.
-                    value = new TValue { Id = id };
-                    Items.Add(id, value);
-                }
-                else
-                {
-                    value = Items[id];
-                }
+                // A new key gets a fresh value whose Items then receive docIds.
+                value = new TValue { Id = id };
+                Items.Add(id, value);
             }
-        }
-        else
-        {
-            value = Items[id];
-        }
+            else
+            {
+                value = Items[id];
+            }
 
-        value.Items.AddRange(docIds);
+            value.Items.AddRange(docIds);
+        }
     }
 
     /// <summary>
