@@ -495,7 +495,7 @@ public sealed class IndexDocument
 
         // Matches the exact name, or the upper-cased invariant name against fName as given, so a
         // case-insensitive match needs an upper-case fName. "*" returns every field.
-        return _fields.Where(x => x._name == fName || x._name.ToUpperInvariant() == fName || fName == "*");
+        return (_fields ?? Enumerable.Empty<IndexField>()).Where(x => x._name == fName || x._name.ToUpperInvariant() == fName || fName == "*");
     }
 
     /// <summary>
@@ -504,6 +504,7 @@ public sealed class IndexDocument
     public IndexDocument Clone()
     {
         var doc = new IndexDocument(ExternalId, Id);
+        doc._fieldSerialized = _fieldSerialized?.ToList();
 
         if (_fields != null)
         {
