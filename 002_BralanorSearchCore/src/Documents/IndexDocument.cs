@@ -160,7 +160,7 @@ namespace Bralanor.Search.Core.Documents
             }
             // A field matches by exact name, or when its upper-invariant name equals fName. When
             // fName is "*", every field matches.
-            return _fields.Where(x => x._name == fName  || x._name.ToUpperInvariant() == fName || fName == "*");
+            return (_fields ?? Enumerable.Empty<IndexField>()).Where(x => x._name == fName  || x._name.ToUpperInvariant() == fName || fName == "*");
         }
 
         public IndexDocument Clone()
