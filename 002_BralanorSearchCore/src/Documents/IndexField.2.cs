@@ -107,7 +107,7 @@ public sealed class IndexField
     public List<IndexFieldTerm>? Find(List<long> termIds)
     {
         var dict = Items;
-        if (dict.Count == 0) return null;
+        if (dict == null || dict.Count == 0) return null;
 
         var items = new List<IndexFieldTerm>(termIds.Count);
         foreach (var termId in termIds)
@@ -122,7 +122,7 @@ public sealed class IndexField
 
     public bool Any(List<long> termIds)
     {
-        if (!Items.Any()) return false;
+        if (Items == null || !Items.Any()) return false;
 
         foreach (var termId in termIds)
             if (_minTermId <= termId && _maxTermId >= termId && Items.ContainsKey(termId))
@@ -138,7 +138,7 @@ public sealed class IndexField
     public List<IndexFieldTerm>? Find(List<long> termIds, List<long> rtermIds)
     {
         var dict = Items;
-        if (!dict.Any()) return null;
+        if (dict == null || !dict.Any()) return null;
 
         var items = new List<IndexFieldTerm>(30);
         foreach (var termId in termIds)
