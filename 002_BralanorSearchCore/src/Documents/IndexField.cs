@@ -465,6 +465,10 @@ namespace Bralanor.Search.Core.Documents
             var result = new Dictionary<long, List<IndexFieldTerm>>(Math.Min(terms.Length, 1024) + 3);
             foreach (var term in terms)
             {
+                if (term == null)
+                {
+                    continue;
+                }
                 var termId = term.TermId;
                 if (!result.TryGetValue(termId, out var list))
                 {
@@ -529,7 +533,7 @@ namespace Bralanor.Search.Core.Documents
             }
 
             var items = Items;
-            if (items.Count == 0)
+            if (items == null || items.Count == 0)
             {
                 return null;
             }
@@ -633,7 +637,7 @@ namespace Bralanor.Search.Core.Documents
             }
 
             var items = Items;
-            if (!items.Any())
+            if (items == null || !items.Any())
             {
                 return null;
             }
