@@ -26,7 +26,13 @@ internal sealed class HeaderFileDataBase : IDisposable
         _fileNameRowInfo = Path.Combine(folderName, name + ".brow");
     }
 
-    public bool ContainsKey(long id) => _rowInfos.ContainsKey(id);
+    public bool ContainsKey(long id)
+    {
+        lock (_sync)
+        {
+            return _rowInfos.ContainsKey(id);
+        }
+    }
     /// <summary>
     /// Only drops the in-memory map. Both files stay on disk, and ReadHeaders can load the map
     /// again.
@@ -37,9 +43,12 @@ internal sealed class HeaderFileDataBase : IDisposable
     {
         get
         {
-            if (_rowInfos.ContainsKey(id))
+            lock (_sync)
             {
-                return _rowInfos[id];
+                if (_rowInfos.ContainsKey(id))
+                {
+                    return _rowInfos[id];
+                }
             }
             // Unknown ids give null instead of throwing.
             return null;
@@ -102,7 +111,20 @@ internal sealed class HeaderFileDataBase : IDisposable
             {
                 var fileRowBytes = new byte[info.size];
                 stream.Position = info.start;
-                stream.Read(fileRowBytes, 0, info.size);
+                var read = 0;
+                while (read < info.size)
+                {
+                    var n = stream.Read(fileRowBytes, read, info.size - read);
+                    if (n == 0)
+                    {
+                        break;
+                    }
+                    read += n;
+                }
+                if (read < info.size)
+                {
+                    continue;
+                }
                 rows.Add(new FileRow
                 {
                     id = info.id,
