@@ -37,7 +37,10 @@ namespace Bralanor.Search.Core.FileDataBases
 
         public bool ContainsKey(long id)
         {
-            return _rowTermInfo.ContainsKey(id);
+            lock (_sync)
+            {
+                return _rowTermInfo.ContainsKey(id);
+            }
         }
 
         public long Count => _rowTermInfo.Count;
