@@ -116,14 +116,17 @@ namespace Bralanor.Search.Core.FileDataBases
                 return;
             }
 
+            bool wasLoad;
             lock (_syncWrite)
             {
                 FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamInfo, values);
+                wasLoad = _wasLoad;
             }
 
             // Before the side file has been loaded, only the files are written. ReadHeaders later
-            // picks these rows up from the side file.
-            if (_wasLoad)
+            // picks these rows up from the side file. The flag is read under the write lock, which
+            // ReadHeaders also takes, so each row is added once.
+            if (wasLoad)
             {
                 FillTermInfo(values);
             }
@@ -136,8 +139,10 @@ namespace Bralanor.Search.Core.FileDataBases
                 return;
             }
 
+            bool wasLoad;
             lock (_syncWrite)
             {
+                wasLoad = _wasLoad;
                 var dbStream = this.FileStreamDb;
                 var infoStream = this.FileStreamInfo;
                     
@@ -149,7 +154,7 @@ namespace Bralanor.Search.Core.FileDataBases
                 infoStream.Flush(false);
             }
 
-            if (_wasLoad)
+            if (wasLoad)
             {
                 FillTermInfo(values);
             }
@@ -182,12 +187,14 @@ namespace Bralanor.Search.Core.FileDataBases
                 return;
             }
 
+            bool wasLoad;
             lock (_syncWrite)
             {
                 FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamInfo, values);
+                wasLoad = _wasLoad;
             }
 
-            if (_wasLoad)
+            if (wasLoad)
             {
                 FillTermInfo(values);
             }
@@ -375,6 +382,7 @@ namespace Bralanor.Search.Core.FileDataBases
                 return;
             }
 
+            lock (_syncWrite)
             lock (_syncLoad)
             {
                 if (_wasLoad)
@@ -435,12 +443,14 @@ namespace Bralanor.Search.Core.FileDataBases
         public void Write(IList<FileRow> values)
         {
             List<FileRowInfo> rowInfo = null;
+            bool wasLoad;
             lock (_syncWrite)
             {
                 rowInfo = FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamInfo, values);
+                wasLoad = _wasLoad;
             }
 
-            if (_wasLoad && rowInfo.FastAny())
+            if (wasLoad && rowInfo.FastAny())
             {
                 FillTermInfo(rowInfo);
             }
@@ -459,9 +469,12 @@ namespace Bralanor.Search.Core.FileDataBases
                 try
                 {
                     var id = rowInfo.id;
-                    if (_maxId < id)
+                    lock (_sync)
                     {
-                        _maxId = id;
+                        if (_maxId < id)
+                        {
+                            _maxId = id;
+                        }
                     }
 
                     var data = new RowInfoData()
@@ -496,6 +509,14 @@ namespace Bralanor.Search.Core.FileDataBases
                     }
 
                     SetValue(row.Key, data);
+
+                    lock (_sync)
+                    {
+                        if (_maxId < row.Key)
+                        {
+                            _maxId = row.Key;
+                        }
+                    }
                 }
                 catch (Exception exc)
                 {
