@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Bralanor.Search.Core.Common.Entities;
 using Bralanor.Search.Core.Common.Extensions;
@@ -346,7 +347,7 @@ internal sealed class FileDataBaseIncrementalOld : IFileDataBaseV2
                 {
                     var id = rowInfo.id;
 
-                    if (_maxId < id) _maxId = id;
+                    UpdateMaxId(id);
 
                     var items = new List<long>(2);
                     items.Add(rowInfo.start);
@@ -381,6 +382,7 @@ internal sealed class FileDataBaseIncrementalOld : IFileDataBaseV2
                     }
 
                     SetValue(row.Key, items);
+                    UpdateMaxId(row.Key);
                 }
                 catch (Exception e)
                 {
@@ -388,6 +390,14 @@ internal sealed class FileDataBaseIncrementalOld : IFileDataBaseV2
                     throw;
                 }
             });
+    }
+
+    private void UpdateMaxId(long id)
+    {
+        long current;
+        while ((current = Interlocked.Read(ref _maxId)) < id)
+            if (Interlocked.CompareExchange(ref _maxId, id, current) == current)
+                return;
     }
 
     public void Dispose()
@@ -431,8 +441,8 @@ internal sealed class FileDataBaseIncrementalOld : IFileDataBaseV2
         lock (_syncLoad)
         {
             Close();
-            if (File.Exists(_fileName))
-                File.Delete(_fileName);
+            if (File.Exists(_fileNameRowInfo))
+                File.Delete(_fileNameRowInfo);
             stream.CopyTo(FileStreamInfo);
         }
     }
