@@ -452,9 +452,9 @@ internal sealed class FileDataBaseIncrementalPrev : IFileDataBaseV2
 			// Close empties the table and clears the loaded flag, so ReadHeaders must run again
 			// afterwards.
 			Close();
-			if (File.Exists(_fileName))
+			if (File.Exists(_fileNameRowInfo))
 			{
-				File.Delete(_fileName);
+				File.Delete(_fileNameRowInfo);
 			}
 
 			stream.CopyTo(FileStreamInfo);
