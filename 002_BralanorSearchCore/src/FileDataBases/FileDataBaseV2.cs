@@ -40,9 +40,13 @@ namespace Bralanor.Search.Core.FileDataBases
 
         public void Close()
         {
-            // Only clears the in-memory headers; _wasLoad stays set, so ReadHeaders will not
-            // reload them afterwards.
-            _rowInfos = new Dictionary<long, FileRowInfo>();
+            // Clears the in-memory headers and the loaded flag, so ReadHeaders will reload them
+            // afterwards.
+            lock (_syncLoad)
+            {
+                _rowInfos = new Dictionary<long, FileRowInfo>();
+                _wasLoad = false;
+            }
         }
 
         public bool WasLoad()
@@ -111,7 +115,7 @@ namespace Bralanor.Search.Core.FileDataBases
 
         public void Write(List<FileRow> values)
         {
-            lock (_sync)
+            lock (_syncLoad)
             {
                 // Appends rows to both files and returns their headers, which are then merged into
                 // the in-memory table under the same lock.
