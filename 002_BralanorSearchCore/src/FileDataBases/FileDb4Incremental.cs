@@ -170,8 +170,8 @@ namespace Bralanor.Search.Core.FileDataBases
                     return;
                 }
                 _state = FileDataBaseState.Reindex;
-                ReindexLocal();
                 _needReindex = false;
+                ReindexLocal();
                 _state = FileDataBaseState.Ready;
             }
         }
@@ -232,21 +232,34 @@ namespace Bralanor.Search.Core.FileDataBases
 
             var backupRows = _fileNameDbRows + ".back";
             var backupDb = _fileNameDb + ".back";
+            var backedUp = false;
+            var failed = false;
+            // The append streams are closed so the next write reopens them at the new end.
+            _fileStreamDb?.Close();
+            _fileStreamDbRows?.Close();
+            _fileStreamDb = null;
+            _fileStreamDbRows = null;
             // The read handle is closed first so the live files can be overwritten.
             _readHandle.Close();
             try
             {
                 File.Copy(_fileNameDbRows, backupRows, true);
                 File.Copy(_fileNameDb, backupDb, true);
+                backedUp = true;
                 File.Copy(tempRows, _fileNameDbRows, true);
                 File.Copy(tempFileDb, _fileNameDb, true);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // If any copy fails, both live files are restored from the backups taken just
-                // before.
-                File.Copy(backupRows, _fileNameDbRows, true);
-                File.Copy(backupDb, _fileNameDb, true);
+                failed = true;
+                _localLogger?.Warn(_fileNameDb + ": reindex copy failed: " + e.Message);
+                // If a copy fails after the backups were taken, both live files are restored
+                // from them.
+                if (backedUp)
+                {
+                    File.Copy(backupRows, _fileNameDbRows, true);
+                    File.Copy(backupDb, _fileNameDb, true);
+                }
             }
             finally
             {
@@ -254,6 +267,12 @@ namespace Bralanor.Search.Core.FileDataBases
                     File.Delete(tempRows);
                 if (File.Exists(tempFileDb))
                     File.Delete(tempFileDb);
+            }
+
+            if (failed)
+            {
+                _needReindex = true;
+                return;
             }
 
             _rowTermInfo = LoadRowInfos(_fileNameDbRows, out var ascending);
@@ -718,8 +737,11 @@ namespace Bralanor.Search.Core.FileDataBases
                     values = values.OrderBy(x => x.id).ToList();
                 }
 
+                // After sorting, only equal neighbouring ids can fail the ascending check.
+                var hasDuplicate = !IsAscending(values);
+
                 // duplicate => reindex on next Reindex
-                if (values.Count > 0 && (_lazy || _rowTermInfo.Count > 0) && values[0].id <= Interlocked.Read(ref _maxId))
+                if (values.Count > 0 && (hasDuplicate || ((_lazy || _rowTermInfo.Count > 0) && values[0].id <= Interlocked.Read(ref _maxId))))
                 {
                     _needReindex = true;
                     _sortedValid = false;
@@ -727,12 +749,12 @@ namespace Bralanor.Search.Core.FileDataBases
                 }
 
                 positionInfo = FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamDbRows, values);
-            }
 
-            if (positionInfo.FastAny())
-            {
-                // Positions go into the store only after the write, outside the lock.
-                FillTermInfo(positionInfo);
+                if (positionInfo.FastAny())
+                {
+                    // Positions go into the store only after the write, inside the lock.
+                    FillTermInfo(positionInfo);
+                }
             }
 
             return positionInfo;
