@@ -24,6 +24,7 @@ namespace Bralanor.Search.Core.FileDataBases
     private readonly string _fileNameDbRows;
     private readonly object _syncLoad = new object();
     private readonly object _sync = new object();
+    private readonly object _syncWrite = new object();
     private FileStream _fileStreamDb;
 
     private FileStream FileStreamDb
@@ -270,6 +271,7 @@ namespace Bralanor.Search.Core.FileDataBases
       if (!_needReindex)
         return;
 
+      lock (_syncWrite)
       lock (_sync)
       {
         // The flag is checked again under the lock, and the Reindex state stops a second run while
@@ -277,9 +279,15 @@ namespace Bralanor.Search.Core.FileDataBases
         if (!_needReindex || _state == FileDataBaseState.Reindex)
           return;
         _state = FileDataBaseState.Reindex;
-        ReindexLocal();
-        _needReindex = false;
-        _state = FileDataBaseState.Ready;
+        try
+        {
+          ReindexLocal();
+          _needReindex = false;
+        }
+        finally
+        {
+          _state = FileDataBaseState.Ready;
+        }
       }
     }
 
@@ -314,6 +322,7 @@ namespace Bralanor.Search.Core.FileDataBases
 
         var backFileRows = _fileNameDbRows + ".back";
         var backFileDb = fileName + ".back";
+        var restore = false;
         try
         {
           var infoSource = new FileInfo(fileName);
@@ -328,6 +337,7 @@ namespace Bralanor.Search.Core.FileDataBases
             File.Copy(_fileNameDbRows, backFileRows, true);
             _localLogger?.Info("Start copy " + fileName + " to " + backFileDb);
             File.Copy(fileName, backFileDb, true);
+            restore = true;
 
             _localLogger?.Info("Start copy " + tempRowsFile + " to " + _fileNameDbRows);
             File.Copy(tempRowsFile, _fileNameDbRows, true);
@@ -342,11 +352,14 @@ namespace Bralanor.Search.Core.FileDataBases
         }
         catch (Exception)
         {
-          // This restores the header file from its backup, and the data file only if its backup
-          // was made before the failure.
-          File.Copy(backFileRows, _fileNameDbRows, true);
-          if (File.Exists(backFileDb))
-            File.Copy(backFileDb, fileName, true);
+          // This restores both files from their backups only when both backups were completed
+          // before the failure.
+          if (restore)
+          {
+            File.Copy(backFileRows, _fileNameDbRows, true);
+            if (File.Exists(backFileDb))
+              File.Copy(backFileDb, fileName, true);
+          }
         }
         finally
         {
@@ -660,6 +673,7 @@ namespace Bralanor.Search.Core.FileDataBases
       var batchLength = 24 * size;
       long limit = 0;
       var count = data.Length;
+      var tasks = new List<Task>();
       while (count > limit)
       {
         if (count <= batchLength + limit)
@@ -667,12 +681,13 @@ namespace Bralanor.Search.Core.FileDataBases
           batchLength = (int)(count - limit);
           size = batchLength / 24;
           func.Invoke(data, size, (int)limit, null);
+          Task.WaitAll(tasks.ToArray());
           return;
         }
 
         var batchSize = size;
         var offset = (int)limit;
-        Task.Run(() => func(data, batchSize, offset, null));
+        tasks.Add(Task.Run(() => func(data, batchSize, offset, null)));
         limit = limit + batchLength;
       }
     }
@@ -682,16 +697,19 @@ namespace Bralanor.Search.Core.FileDataBases
       if (!values.FastAny())
         return new List<FileRowInfo>(0);
       List<FileRowInfo> data;
-      lock (_sync)
+      lock (_syncWrite)
       {
-        // Any append can add a second fragment for an existing id, so compaction is requested.
-        _needReindex = true;
-        data = FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamDbRows, values);
-      }
+        lock (_sync)
+        {
+          // Any append can add a second fragment for an existing id, so compaction is requested.
+          _needReindex = true;
+          data = FileBaseHelper.WriteFileRows(FileStreamDb, FileStreamDbRows, values);
+        }
 
-      // The index is updated outside _sync. SetValue takes the lock itself where it needs it.
-      if (data.FastAny())
-        FillTermInfo(data);
+        // The index is updated outside _sync. SetValue takes the lock itself where it needs it.
+        if (data.FastAny())
+          FillTermInfo(data);
+      }
       return data;
     }
 
