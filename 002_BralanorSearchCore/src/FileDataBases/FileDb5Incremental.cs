@@ -124,7 +124,7 @@ internal sealed class FileDb5Incremental : IFileDataBaseV41, IDisposable
             return false;
         }
 
-        return _rowTermInfo[id] != null;
+        return _rowTermInfo[id]?.Count > 0;
     }
 
     public FileRowPositionInfo this[long id]
@@ -374,6 +374,12 @@ internal sealed class FileDb5Incremental : IFileDataBaseV41, IDisposable
 
             var fileDbBack = _fileNameDbRows + ".back";
             var fileDbBackIndex = _fileNameDb + ".back";
+
+            // The append streams are reopened on the next write so their offsets match the new files.
+            _fileStreamDb?.Close();
+            _fileStreamDbRows?.Close();
+            _fileStreamDb = null;
+            _fileStreamDbRows = null;
 
             try
             {
