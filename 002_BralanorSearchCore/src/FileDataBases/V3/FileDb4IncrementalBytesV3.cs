@@ -140,7 +140,7 @@ internal sealed class FileDb4IncrementalBytesV3 : IFileDataBaseV4
     /// <returns></returns>
     private static string GetFileNameDbNew(string directory, string name) => Path.Combine(directory, name + ".nbidb");
 
-    public static bool IsExists(string directory, string name) => File.Exists(GetFileNameDb(directory, name));
+    public static bool IsExists(string directory, string name) => File.Exists(GetFileNameDbNew(directory, name));
 
     #endregion
 
