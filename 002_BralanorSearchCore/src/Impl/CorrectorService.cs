@@ -40,12 +40,15 @@ internal sealed class CorrectorService
     {
         get
         {
-            if (!_dictionary.ContainsKey(word))
+            lock (_sync)
             {
-                return null;
-            }
+                if (!_dictionary.ContainsKey(word))
+                {
+                    return null;
+                }
 
-            return _dictionary[word];
+                return _dictionary[word];
+            }
         }
     }
 
@@ -141,7 +144,7 @@ internal sealed class CorrectorService
         }
 
         TryCorrectNegWords(lexis, found);
-        string to = corrector.To;
+        string to = corrector?.To;
         if (!string.IsNullOrEmpty(to) && _wordDictionary.ContainsKey(to))
         {
             found.Add(new CorrentorResult { Distance = corrector.Distance, Words = new() { to } });
@@ -245,6 +248,10 @@ internal sealed class CorrectorService
                 }
 
                 CorrectorWordDistance dResult = Get(subStr);
+                if (dResult == null)
+                {
+                    break;
+                }
                 subStr = dResult.To;
                 if (!_wordDictionary.ContainsKey(subStr))
                 {
@@ -252,7 +259,6 @@ internal sealed class CorrectorService
                 }
                 CorrentorResult corrResult1 = new() { Distance = dResult.Distance, Words = new() { negWord, subStr } };
                 result.Add(corrResult1);
-                dResult.To = negWord + " " + subStr;
                 return true;
             }
         }
@@ -265,9 +271,12 @@ internal sealed class CorrectorService
     /// </summary>
     public CorrectorWordDistance Get(string word)
     {
-        if (_dictionary.ContainsKey(word))
+        lock (_sync)
         {
-            return _dictionary[word];
+            if (_dictionary.ContainsKey(word))
+            {
+                return _dictionary[word];
+            }
         }
         double wordLength = word.Length;
         double interval = wordLength * 0.3;
@@ -329,9 +338,9 @@ internal sealed class CorrectorService
         {
             return;
         }
-        // The unlocked check skips the lock for keys already present; the second check inside the
+        // The first check holds the lock only for the read; the second check inside the
         // lock stops two callers from adding the same key.
-        if (!_dictionary.ContainsKey(from))
+        if (!ContainsKeyLocked(from))
         {
             lock (_sync)
             {
@@ -341,6 +350,14 @@ internal sealed class CorrectorService
                     Save(new List<CorrectorWordDistance> { correctorWordDistance });
                 }
             }
+        }
+    }
+
+    private bool ContainsKeyLocked(string key)
+    {
+        lock (_sync)
+        {
+            return _dictionary.ContainsKey(key);
         }
     }
 
