@@ -122,11 +122,18 @@ internal sealed class WordInfoService : IWordInfoService
                 // batch while the list is reused.
                 var items = list.ToArray();
                 list.Clear();
-                taskLoadInfoFromDictionary = Task.Factory.StartNew(() => { Fill(dict, items); });
+                var previous = taskLoadInfoFromDictionary;
+                taskLoadInfoFromDictionary = previous == null
+                    ? Task.Factory.StartNew(() => { Fill(dict, items); })
+                    : previous.ContinueWith(_ => { Fill(dict, items); });
             }
         }
 
         taskLoadInfoFromDictionary?.Wait();
+        if (list.Count > 0)
+        {
+            Fill(dict, list.ToArray());
+        }
     }
 
     private void SaveEndToFile(Dictionary<string, WordInfo> dict)
@@ -362,8 +369,8 @@ internal sealed class WordInfoService : IWordInfoService
     }
 
     /// <summary>
-    /// Info is parsed in parallel outside the lock. Several batches can fill the same Dictionary at
-    /// once, so adding happens under _syncLoad. The first entry for a word wins, and later
+    /// Info is parsed in parallel outside the lock. Batches fill the same Dictionary one after
+    /// another, and adding happens under _syncLoad. The first entry for a word wins, and later
     /// duplicates are dropped.
     /// </summary>
     private void Fill(Dictionary<string, WordInfo> dict, WordInfo[] array)
@@ -394,10 +401,10 @@ internal sealed class WordInfoService : IWordInfoService
     {
         lock (_sync)
         {
-            if (!_dict.ContainsKey(wi.Word))
+            if (!Dict.ContainsKey(wi.Word))
             {
                 wi.Load(wi.Info);
-                _dict.Add(wi.Word, wi);
+                Dict.Add(wi.Word, wi);
             }
         }
     }
@@ -420,9 +427,13 @@ internal sealed class WordInfoService : IWordInfoService
         }
 
         var upper = word.ToUpperInvariant();
-        if (Dict.ContainsKey(upper))
+        var dict = Dict;
+        lock (_sync)
         {
-            return Dict[upper];
+            if (dict.TryGetValue(upper, out var found))
+            {
+                return found;
+            }
         }
 
         if (char.IsDigit(upper[0]))
@@ -470,6 +481,7 @@ internal sealed class WordInfoService : IWordInfoService
 
         lock (_syncSave)
         {
+            _ = Dict;
             Save(_fileName, items);
         }
     }
