@@ -275,6 +275,7 @@ namespace Bralanor.Search.Core.Indexes
                         _newDocuments.Clear();
                     }
 
+                    var saved = false;
                     try
                     {
                         // While the state is Sync, CheckIndex blocks every writer, so no save can
@@ -284,6 +285,7 @@ namespace Bralanor.Search.Core.Indexes
                         _memoryDocumentIndex.Clear();
                         IndexState = IndexState.Sync;
                         SaveLocal(localNewDocuments, null);
+                        saved = true;
                         // Temp files are dropped only after SaveLocal returns. If it throws, they
                         // stay on disk and LoadIndexMetaInfo replays them on the next load.
                         foreach (var dataBase in localTemp)
@@ -294,6 +296,17 @@ namespace Bralanor.Search.Core.Indexes
                     catch (Exception e)
                     {
                         _localLogger?.Error(e.Message, e);
+                        if (!saved)
+                        {
+                            _newDocuments.InsertRange(0, localNewDocuments);
+                            _memoryDocumentIndex.Save(localNewDocuments.ToArray());
+                            lock (_syncTemp)
+                            {
+                                _tempDocuments.InsertRange(0, localTemp);
+                            }
+
+                            localNewDocuments = null;
+                        }
                     }
                     finally
                     {
@@ -308,7 +321,15 @@ namespace Bralanor.Search.Core.Indexes
             {
                 AddToIndex(localNewDocuments);
                 _documentExternalIds.Save();
-                _memoryDocumentIndex.Clear();
+                lock (_lockIndex)
+                {
+                    _memoryDocumentIndex.Clear();
+                    if (_newDocuments.FastAny())
+                    {
+                        _memoryDocumentIndex.Save(_newDocuments.ToArray());
+                    }
+                }
+
                 IndexState = IndexState.Ready;
             }
         }
@@ -740,6 +761,11 @@ namespace Bralanor.Search.Core.Indexes
                 }
             }
 
+            if (IndexState == IndexState.Error)
+            {
+                return;
+            }
+
             IndexState = IndexState.MapFromDisk;
             IndexState = IndexState.Ready;
             _isReady = true;
@@ -888,6 +914,8 @@ namespace Bralanor.Search.Core.Indexes
                             } 
                         });
 
+                        maxId = SaveFromTemp(documents, maxId);
+                        documents.Clear();
                         lock (_syncTemp)
                         {
                             db.Drop();
@@ -951,7 +979,15 @@ namespace Bralanor.Search.Core.Indexes
 
                 if (documents.FastAny())
                 {
+                    var lastId = documents.Max(x => x.Id);
+                    if (lastId > _sequence.Count)
+                    {
+                        _sequence.SetCount(lastId);
+                    }
+
                     SaveLocal(documents, null);
+                    AddToIndex(documents);
+                    _documentExternalIds.Save();
                 }
             }
 
@@ -1309,23 +1345,29 @@ namespace Bralanor.Search.Core.Indexes
             var idsList = new List<IndexDocument>(capacityArray);
 
             var infos = new List<FileRowPositionInfo>(capacityArray);
-            foreach (long id in ids)
+            lock (_lockDict)
             {
-                if (!_fileDataBaseDeleted.ContainsKey(id) && !_documents.ContainsKey(id))
+                foreach (long id in ids)
                 {
-                    if (_fileDataBaseShort.ContainsKey(id))
+                    if (!_fileDataBaseDeleted.ContainsKey(id) && !_documents.ContainsKey(id))
                     {
-                        infos.Add(_fileDataBaseShort[id]);
+                        if (_fileDataBaseShort.ContainsKey(id))
+                        {
+                            infos.Add(_fileDataBaseShort[id]);
+                        }
                     }
                 }
             }
 
             LoadShortDocuments(infos, false, true);
-            foreach (long id in ids)
+            lock (_lockDict)
             {
-                if (!_fileDataBaseDeleted.ContainsKey(id) && _documents.ContainsKey(id))
+                foreach (long id in ids)
                 {
-                    idsList.Add(_documents[id]);
+                    if (!_fileDataBaseDeleted.ContainsKey(id) && _documents.ContainsKey(id))
+                    {
+                        idsList.Add(_documents[id]);
+                    }
                 }
             }
 
@@ -1522,9 +1564,13 @@ namespace Bralanor.Search.Core.Indexes
                 }
 
             }, 500);
-            // The sequence jumps to the highest imported id, so later saves continue after it. For
-            // example, importing ids 1 to 750 makes the next new document follow 750.
-            _sequence.SetCount(maxId);
+            // The sequence moves up to the highest imported id when that is higher, so later saves
+            // continue after it. For example, importing ids 1 to 750 makes the next new document
+            // follow 750.
+            if (maxId > _sequence.Count)
+            {
+                _sequence.SetCount(maxId);
+            }
             SyncIndex(force:true);
             _count = maxId;
         }
