@@ -323,7 +323,7 @@ namespace Bralanor.Search.Core.Indexes
                         if (string.IsNullOrEmpty(document.ExternalId) || document._fields == null || document._fields.Count == 0)
                             continue;
 
-                        // A document that keeps no remapped term in any field is dropped.
+                        // A document that had terms but keeps no remapped term in any field is dropped.
                         if (termMap != null && !RemapTerms(document, oldTerms, newTerms, termMap))
                             continue;
 
@@ -345,13 +345,12 @@ namespace Bralanor.Search.Core.Indexes
         }
 
         /// <summary>
-        /// Swaps old term ids for new ones by matching word values. Returns true only if at least
-        /// one field ends up with terms. A document whose fields all have no terms therefore
-        /// returns false, even though without remapping it would be kept.
+        /// Swaps old term ids for new ones by matching word values. Returns true if at least
+        /// one field ends up with terms, or if no field had terms to begin with.
         /// </summary>
         private static bool RemapTerms(IndexDocument document, ITermRepository oldTerms, ITermRepository newTerms, ConcurrentDictionary<long, Term> termMap)
         {
-            var changed = false;
+            var changed = document._fields.All(f => f.Terms == null || f.Terms.Length == 0);
             foreach (var field in document._fields)
             {
                 var terms = field.Terms;
