@@ -188,6 +188,8 @@ namespace Bralanor.Search.Core.Indexes
                 }
             }
 
+            if (IndexState == IndexState.Error) return;
+
             // Waits, polling once a second, until every shard reports IsReady. If any shard
             // reports an error, it returns in the Error state. Then _isReady stays false and the
             // repeater is never started.
@@ -904,7 +906,13 @@ namespace Bralanor.Search.Core.Indexes
             // Every batch, including those with nothing pending, gets its shard, which is created
             // when new and waited on until ready. The batches are saved in parallel. Batches that
             // return null or an empty list are skipped.
-            Parallel.ForEach(_groups, group =>
+            KeyValuePair<string, ShardDocumentBatch>[] groups;
+            lock (_syncGroup)
+            {
+                groups = _groups.ToArray();
+            }
+
+            Parallel.ForEach(groups, group =>
                                       {
                                           var obj = TryGet(_folderName, group.Key, true);
                                           var value = group.Value.Get(1);
