@@ -392,7 +392,7 @@ namespace Bralanor.Search.Core.Indexes
         public IndexRepositoryInfo GetIndexInfo()
         {
             var isReady = IndexState == IndexState.Ready;
-            var termRepositoryInfo = new TermRepositoryInfo(){IsReady = _termRepository.IsReady()};
+            var termRepositoryInfo = new TermRepositoryInfo(){IsReady = TermRepository.IsReady()};
             return new IndexRepositoryInfo
             {
                 Name = _name,
@@ -558,6 +558,10 @@ namespace Bralanor.Search.Core.Indexes
                 IndexState = IndexState.StartMapFromDisk;
                 var sw = Stopwatch.StartNew();
                 LoadTmp3();
+                if (IndexState == IndexState.Error)
+                {
+                    return;
+                }
 
                 sw.Stop();
                 _localLogger?.Info($"{_name}.Elaspsed:{sw.Elapsed};Size:{_sequence.Count}");
@@ -625,7 +629,10 @@ namespace Bralanor.Search.Core.Indexes
                     catch (Exception ex)
                     {
                         Log($"Cannot load short row:{row.id}, {_name}", ex);
-                        temp.Add(new IndexDocument(string.Empty, row.id));
+                        lock (temp)
+                        {
+                            temp.Add(new IndexDocument(string.Empty, row.id));
+                        }
                     }
                 }
             });
@@ -658,7 +665,10 @@ namespace Bralanor.Search.Core.Indexes
                     catch (Exception ex)
                     {
                         Log($"Cannot load row:{row.id}, {_name}", ex);
-                        temp.Add(new IndexDocument(string.Empty, row.id));
+                        lock (temp)
+                        {
+                            temp.Add(new IndexDocument(string.Empty, row.id));
+                        }
                     }
                 }
             });
@@ -740,7 +750,7 @@ namespace Bralanor.Search.Core.Indexes
             // New ids continue after the stored count, and Meta.info is rewritten with it.
             _sequence.SetCount(maxId);
             SaveIndexInfo();
-            var tasks = new Task[] {taskShort, tDictExternalId, taskIndex, tDeleted};
+            var tasks = new Task[] {taskHeader2, taskShort, tDictExternalId, taskIndex, tDeleted};
             Task.WaitAll(tasks);
             var havError = false;
             // Any faulted task puts the index in the Error state, and its exception text is
@@ -1312,6 +1322,9 @@ namespace Bralanor.Search.Core.Indexes
         public void Dispose()
         {
             SyncToDiskIndex();
+            Close(true);
+            _repeater.Dispose();
+            _repeaterHalf.Dispose();
         }
 
         /// <summary>
