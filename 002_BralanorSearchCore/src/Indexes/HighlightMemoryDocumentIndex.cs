@@ -100,11 +100,14 @@ namespace Bralanor.Search.Core.Indexes
             var documents = new List<IndexDocument>(total);
 
 
-            foreach (var id in ids)
+            lock(_lockDict)
             {
-                if (_documents.ContainsKey(id))
+                foreach (var id in ids)
                 {
-                    documents.Add(_documents[id]);
+                    if (_documents.ContainsKey(id))
+                    {
+                        documents.Add(_documents[id]);
+                    }
                 }
             }
 
