@@ -66,6 +66,7 @@ namespace Bralanor.Search.Core.Indexes {
             }
 
             if (_isInit) {
+                lock (_initLock) {
                 List<HighlightObjectChanges> list = _dictionaryRepository?.GetChanges();
                 if (list != null && list.FastAny()) {
                     List<HighlightObjectInfo> bulkListAdd = new();
@@ -97,6 +98,7 @@ namespace Bralanor.Search.Core.Indexes {
                         AddRange(bulkListAdd);
                     }
                 }
+                }
                 return;
             }
 
@@ -126,8 +128,8 @@ namespace Bralanor.Search.Core.Indexes {
             }
 
             if (obj.Weak.WeakSearchContextTerms == null) {
-                Dictionary<string, List<long>> weakSearchContextTerms = new(obj.Weak.WeakSearchContext.Count);
-                foreach (string text in obj.Weak.WeakSearchContext) {
+                Dictionary<string, List<long>> weakSearchContextTerms = new(obj.Weak.WeakSearchContext?.Count ?? 0);
+                foreach (string text in obj.Weak.WeakSearchContext ?? Enumerable.Empty<string>()) {
                     if (string.IsNullOrEmpty(text)) {
                         continue;
                     }
@@ -140,8 +142,8 @@ namespace Bralanor.Search.Core.Indexes {
             }
 
             if (obj.Weak.WeakSynonymTerms == null) {
-                Dictionary<string, List<long>> weakSynonymTerms = new Dictionary<string, List<long>>(obj.Weak.WeakSynonyms.Count);
-                foreach (string text in obj.Weak.WeakSynonyms) {
+                Dictionary<string, List<long>> weakSynonymTerms = new Dictionary<string, List<long>>(obj.Weak.WeakSynonyms?.Count ?? 0);
+                foreach (string text in obj.Weak.WeakSynonyms ?? Enumerable.Empty<string>()) {
                     if (string.IsNullOrEmpty(text)) {
                         continue;
                     }
@@ -516,7 +518,12 @@ namespace Bralanor.Search.Core.Indexes {
                 long term = terms[i];
                 if (term != token.Term.Id) {
                     i = 0;
-                    continue;
+                    found = 0;
+                    prev = -1;
+                    intersects.Clear();
+                    if (terms[0] != token.Term.Id) {
+                        continue;
+                    }
                 }
                 MatchWordToken curTok = token.Token;
                 i++;
