@@ -238,6 +238,12 @@ namespace Bralanor.Search.Core.Indexes
                     catch (Exception exception)
                     {
                         _localLogger?.Error(exception.Message, exception);
+                        if (IndexState == IndexState.Sync)
+                        {
+                            _memoryDocumentIndex.Save(indexDocuments);
+                        }
+                        _newDocuments.InsertRange(0, indexDocuments);
+                        indexDocuments = null;
                     }
                     finally
                     {
@@ -382,7 +388,7 @@ namespace Bralanor.Search.Core.Indexes
             if (IndexState < IndexState.ReadyForWrite || !IsReady)
             {
                 Thread.Sleep(4000);
-                if (IndexState < IndexState.ReadyForWrite || TermRepository.IsReady())
+                if (IndexState < IndexState.ReadyForWrite || !TermRepository.IsReady())
                 {
                     throw new InvalidOperationException($"{_name} Index is not ready for save. State:{State()}");
                 }
@@ -664,6 +670,10 @@ namespace Bralanor.Search.Core.Indexes
                     LoadIndexMetaInfo();
                     _localLogger?.Info($"End {_name};Size:{_sequence.Count}");
                 }
+            }
+            if (IndexState == IndexState.Error)
+            {
+                return;
             }
             IndexState = IndexState.MapFromDisk;
 
@@ -1199,7 +1209,12 @@ namespace Bralanor.Search.Core.Indexes
                 // The first pass loads into the cache only ids that are neither deleted nor
                 // cached. The second pass answers from the cache in request order, so ids missing
                 // from the short store yield nothing.
-                if (_fileDataBaseDeleted.ContainsKey(index) || _documents.ContainsKey(index))
+                bool cached;
+                lock (_lockDict)
+                {
+                    cached = _documents.ContainsKey(index);
+                }
+                if (_fileDataBaseDeleted.ContainsKey(index) || cached)
                 {
                     continue;
                 }
@@ -1219,9 +1234,15 @@ namespace Bralanor.Search.Core.Indexes
                     continue;
                 }
 
-                if (_documents.ContainsKey(index))
+                bool found;
+                CacheContainer<IndexDocument> container;
+                lock (_lockDict)
                 {
-                    var document = _documents[index].Value;
+                    found = _documents.TryGetValue(index, out container);
+                }
+                if (found)
+                {
+                    var document = container.Value;
                     // Full documents have each field's text rebuilt from its term values, joined
                     // with single spaces.
                     if (request.IsShort == false)
