@@ -1350,10 +1350,13 @@ namespace Bralanor.Search.Core.Indexes
 						var onDisk = _fileDataBaseShort.MaxId;
 						// Raised, never lowered, so the sequence stays above every stored id and
 						// new documents do not get an id already on disk.
-						if (onDisk > metaMaxId && onDisk > _sequence.Count)
+						lock (_sequence)
 						{
-							_sequence.SetCount(onDisk);
-							SaveIndexInfo();
+							if (onDisk > metaMaxId && onDisk > _sequence.Count)
+							{
+								_sequence.SetCount(onDisk);
+								SaveIndexInfo();
+							}
 						}
 					}
 					catch (Exception ex)
@@ -1427,10 +1430,17 @@ namespace Bralanor.Search.Core.Indexes
 				return false;
 
 			_indexContainer.Set(_documentExternalIds.Count);
-			// The sequence starts at the meta value; the background header task may raise it
-			// later.
-			_sequence.SetCount(maxId);
-			SaveIndexInfo();
+			// The sequence is raised to at least the meta value; the background header task may
+			// raise it further, and a value it already set is kept.
+			lock (_sequence)
+			{
+				if (_sequence.Count < maxId)
+				{
+					_sequence.SetCount(maxId);
+				}
+
+				SaveIndexInfo();
+			}
 			// Blocks until the term repository reports ready, with no timeout.
 			SpinWait.SpinUntil(() => TermRepository.IsReady());
 			_documents = new Dictionary<long, CacheContainer<IndexDocument>>(2000);
