@@ -103,11 +103,14 @@ internal sealed class InternalMemoryDocumentIndex : DocumentIndexBase, IDocument
         }
 
         var list = new List<IndexDocument>(count);
-        foreach (var id in ids)
+        lock (_lockDict)
         {
-            if (_documents.ContainsKey(id))
+            foreach (var id in ids)
             {
-                list.Add(_documents[id]);
+                if (_documents.ContainsKey(id))
+                {
+                    list.Add(_documents[id]);
+                }
             }
         }
 
@@ -329,7 +332,10 @@ internal sealed class InternalMemoryDocumentIndex : DocumentIndexBase, IDocument
                 {
                     _documents.Remove(doc.Id);
                 }
+                _documentsExtIds.Remove(doc._externalId);
             }
+
+            _count = _documents.Count;
         }
     }
 
@@ -339,6 +345,8 @@ internal sealed class InternalMemoryDocumentIndex : DocumentIndexBase, IDocument
         lock (_lockDict)
         {
             _documents.Clear();
+            _documentsExtIds.Clear();
+            _count = 0;
             InitNew();
         }
     }
