@@ -32,7 +32,7 @@ namespace Bralanor.Search.Core.Indexes
         private string _name;
         /// <summary>
         /// The sequence starts at -1 and is reset to -1 by InitNew and Clear. Save assigns ids from
-        /// it, and Import moves it to the largest imported id.
+        /// it, and Import raises it to the largest imported id when that is higher.
         /// </summary>
         private readonly Sequence _sequence = new(-1);
         private readonly object _lock = new();
@@ -529,8 +529,8 @@ namespace Bralanor.Search.Core.Indexes
             AddExternalIds(documents);
             _indexContainer.AddTerms(termDocContainer);
 
-            // With no imported documents max stays 0, so the sequence is set to 0.
-            long max = 0;
+            // max starts at the current sequence, so the sequence never moves back.
+            long max = _sequence.Count;
             foreach (var indexDocument in documents)
             {
                 var id = indexDocument._id;
