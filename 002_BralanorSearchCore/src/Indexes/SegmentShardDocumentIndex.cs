@@ -379,6 +379,7 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
 
             // _shards is cleared first so readers stop using the shards before they are closed.
             _shards = null;
+            _openTask = null;
 
             //the shards first, then the shared term repository
             Parallel.ForEach(shards, x => x.Close());
@@ -580,7 +581,9 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
                 }
                 catch
                 {
-                    // the status was already saved (Error) and is read from IndexState
+                    // the status was already saved (Error) and is read from IndexState;
+                    // the next readiness poll may start the loading again
+                    _openTask = null;
                 }
             });
         }
