@@ -137,7 +137,7 @@ internal sealed class LegacyIndexConverter
 						// callbacks; reporting errors are swallowed.
 						progressThread = new Thread(() =>
 						{
-							while (!progressStop.Wait(500))
+							while (!WaitStopped(progressStop))
 							{
 								try
 								{
@@ -202,6 +202,19 @@ internal sealed class LegacyIndexConverter
 			if (index.IndexState == IndexState.Error)
 				throw new InvalidOperationException($"Index {name} is not loaded: {index.ErrorMessage}");
 			Thread.Sleep(100);
+		}
+	}
+
+	// Waits up to 500 ms for the stop signal; an event already disposed counts as stopped
+	private static bool WaitStopped(ManualResetEventSlim stop)
+	{
+		try
+		{
+			return stop.Wait(500);
+		}
+		catch (ObjectDisposedException)
+		{
+			return true;
 		}
 	}
 
