@@ -27,6 +27,8 @@ namespace Bralanor.Search.Core.Indexes
                 items = _items;
                 if (_items.Count > 0)
                     _items = new List<IndexDocument>(_size);
+                else
+                    items = new List<IndexDocument>(0);
             }
             return items;
         }
