@@ -333,22 +333,17 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
     /// </summary>
     internal ShardDocumentBatch GetGroup(string key)
     {
-        if (!_groups.ContainsKey(key))
+        lock (_syncGroup)
         {
-            lock (_syncGroup)
+            if (!_groups.ContainsKey(key))
             {
-                if (!_groups.ContainsKey(key))
-                {
-                    var group = new ShardDocumentBatch(key, 100);
-                    _groups[key] = group;
-                    return group;
-                }
-
-                return _groups[key];
+                var group = new ShardDocumentBatch(key, 100);
+                _groups[key] = group;
+                return group;
             }
-        }
 
-        return _groups[key];
+            return _groups[key];
+        }
     }
     
     private InternalDiskDocumentIndex TryGet(string name)
@@ -430,9 +425,9 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
                 if (IndexState is IndexState.Close or IndexState.Delete or IndexState.StartDrop or IndexState.Error)
                     return false;
 
-                IndexState = IndexState.LoadIndex;
                 if (!_isReady)
                 {
+                    IndexState = IndexState.LoadIndex;
                     if (_initShard == null)
                     {
                         var task = ShardIndexLoadQueue.Instance.Add(() =>
@@ -462,7 +457,7 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
 
     public void Clear()
     {
-        SyncIndexLocal();
+        SyncIndexLocal(true);
         foreach (var documentIndex in _indexes)
         {
             documentIndex.Value.Clear();
@@ -516,8 +511,11 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
         // The temp file is written before the shards, so a document is on disk before it reaches a
         // shard. If the shards are not flushed before shutdown, it is replayed from the temp
         // folder at the next start.
-        SaveTemp(items, null);
-        SaveLocal(items, null);
+        lock (_lockIndex)
+        {
+            SaveTemp(items, null);
+            SaveLocal(items, null);
+        }
     }
 
     public void Delete(IEnumerable<string> externalIds)
@@ -881,8 +879,11 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
             Thread.Sleep(100);//wait init flush
         }
 
-        SaveTemp(null, items);
-        SaveLocal(null, items);
+        lock (_lockIndex)
+        {
+            SaveTemp(null, items);
+            SaveLocal(null, items);
+        }
     }
 
     /// <summary>
@@ -945,7 +946,11 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
 
             // Drains every shard batch, including documents that other concurrent callers added to
             // the shared batches. A caller may therefore write another caller's documents.
-            Parallel.ForEach(_groups, group =>
+            KeyValuePair<string, ShardDocumentBatch>[] groups;
+            lock (_syncGroup)
+                groups = _groups.ToArray();
+
+            Parallel.ForEach(groups, group =>
             {
                 var index = TryGet(_folderName, group.Key);
                 var values = group.Value.Get();
