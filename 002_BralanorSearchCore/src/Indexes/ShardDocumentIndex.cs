@@ -472,21 +472,15 @@ namespace Bralanor.Search.Core.Indexes
 
         internal ShardDocumentBatch GetGroup(string key)
         {
-            if (!_groups.ContainsKey(key))
+            lock (_syncGroup)
             {
-                lock (_syncGroup)
+                if (!_groups.TryGetValue(key, out var group))
                 {
-                    if (!_groups.ContainsKey(key))
-                    {
-                        var group = new ShardDocumentBatch(key, 100);
-                        _groups[key] = group;
-                        return group;
-                    }
-
-                    return _groups[key];
+                    group = new ShardDocumentBatch(key, 100);
+                    _groups[key] = group;
                 }
+                return group;
             }
-            return _groups[key];
         }
 
         /// <param name="isReady">False during init: postpone reads until the parallel wait in InitShard.
@@ -495,23 +489,13 @@ namespace Bralanor.Search.Core.Indexes
         {
             // Shard keys are stored upper-cased, so "a" and "A" address the same shard.
             var key = name.ToUpperInvariant();
-            InternalDiskDocumentIndex index = null;
-            if (!_indexes.ContainsKey(key))
+            InternalDiskDocumentIndex index;
+            lock (_sync)
             {
-                lock (_sync)
+                if (!_indexes.TryGetValue(key, out index))
                 {
-                    if (!_indexes.ContainsKey(key))
-                    {
-                        index = GetDiskDocumentIndex(folder, key);
-                        _indexes[key] = index;
-                    }
-                }
-            }
-            if (index == null && _indexes.ContainsKey(key))
-            {
-                lock (_sync)
-                {
-                    index = _indexes[key];
+                    index = GetDiskDocumentIndex(folder, key);
+                    _indexes[key] = index;
                 }
             }
 
@@ -1094,7 +1078,12 @@ namespace Bralanor.Search.Core.Indexes
                 }
                 // Each batch goes to the shard with the same key. TryGet creates that shard on
                 // first use and blocks until it is loaded.
-                Parallel.ForEach(_groups, group =>
+                List<KeyValuePair<string, ShardDocumentBatch>> groups;
+                lock (_syncGroup)
+                {
+                    groups = _groups.ToList();
+                }
+                Parallel.ForEach(groups, group =>
                 {
                     var info = TryGet(_folderName, group.Key);
                     var array1 = group.Value.Get();
