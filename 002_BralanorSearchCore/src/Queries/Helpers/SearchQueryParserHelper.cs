@@ -184,7 +184,7 @@ namespace Bralanor.Search.Core.Queries.Helpers
                     {
                         current.Condition = next?.Condition;
                         current.LinkNext = SpanQueryLink(field, current);
-                        return current.LinkNext?.LinkNext;
+                        return current.LinkNext;
                     }
                     else
                     {
@@ -254,8 +254,9 @@ namespace Bralanor.Search.Core.Queries.Helpers
         }
 
         /// <summary>
-        /// Only acts when two or more nodes were collected. It replaces the first node's query with
-        /// an all-MUST BooleanQuery of the group, links past the last node, and clears the list.
+        /// Only merges when two or more nodes were collected. It replaces the first node's query with
+        /// an all-MUST BooleanQuery of the group, gives it the last node's operator and links past
+        /// the last node. The list is always cleared.
         /// </summary>
         private static void ChainBreak(List<LinkQuery> groupList, LinkQuery prev)
         {
@@ -275,6 +276,7 @@ namespace Bralanor.Search.Core.Queries.Helpers
 
                 first.LinkNext = last.LinkNext;
                 first.Query = blq;
+                first.Condition = last.Condition;
                 // When the group starts at prev itself, the result is written into prev instead of
                 // linking prev to it.
                 if (first != prev)
@@ -286,9 +288,9 @@ namespace Bralanor.Search.Core.Queries.Helpers
                     prev.Query = first.Query;
                     prev.LinkNext = last.LinkNext;
                 }
-
-                groupList.Clear();
             }
+
+            groupList.Clear();
         }
         
         /// <summary>
