@@ -57,7 +57,8 @@ namespace Bralanor.Search.Core.Queries
                         i = Parse(query, field, i + 1, mathes, item);
                         break;
                     case ")":
-                        _ = AddNew<CharContainer>(query, context, math, field);
+                        if (AddNew<CharContainer>(query, context, math, field) == null)
+                            return i - 1;
                         return i;
                     case "AND":
                     case "&":
@@ -152,7 +153,7 @@ namespace Bralanor.Search.Core.Queries
                 }
 
                 if (item == null)
-                    return i;
+                    return i - 1;
             }
 
             return i;
