@@ -140,6 +140,7 @@ namespace Bralanor.Search.Core.Queries
                             return i;
                         }
                         item = AddNew<GroupContainer>(query, context, math);
+                        if (item == null) return i - 1;
                         AddNew<CharContainer>(query, item, math);
                         i = Parse(query, i + 1, mathes, item);
                         break;
@@ -173,7 +174,10 @@ namespace Bralanor.Search.Core.Queries
                         else if (math.Groups["bothway"].Success)
                             item = AddNew(query, context, math, ConditionType.WordDistanceBothWay);
                         else
+                        {
                             item = AddNew<WordContainer>(query, context, math);
+                            if (item == null) return i - 1;
+                        }
                         break;
                 }
 
