@@ -80,6 +80,7 @@ namespace Bralanor.Search.Core.Repositories
         {
             _fileDataBaseExternalIds?.Close(false);
             _fileDataBaseExternalIds = null;
+            _isLoadAll = false;
 
             _indexContainerExternalId = new IndexContainerExternalId(100);
             _count = 0;
@@ -267,7 +268,7 @@ namespace Bralanor.Search.Core.Repositories
 
             int pos = 0;
             int num = 0;
-            while (bytesLength > num)
+            while (count > num)
             {
                 var item = strings[num];
 
@@ -282,8 +283,7 @@ namespace Bralanor.Search.Core.Repositories
                 }
 
                 Interlocked.Increment(ref num);
-                num += 1;
-                pos += 24;
+                pos += oneRowLength;
             }
             return strings;
         }
@@ -294,13 +294,13 @@ namespace Bralanor.Search.Core.Repositories
         }
 
         /// <summary>
-        /// The in-memory index is updated only when it already knows the id. Every pair is queued
+        /// The in-memory index is updated when it already knows the id or holds the whole table. Every pair is queued
         /// for the next Save, and Count grows by one per call however many docIds are passed.
         /// </summary>
         public void Add(string id, IEnumerable<long> docIds)
         {
             _wasChanged = true;
-            if (_indexContainerExternalId.Contains(id))
+            if (_isLoadAll || _indexContainerExternalId.Contains(id))
                 _indexContainerExternalId.Add(id, docIds);
             lock (_lockNew)
             {
@@ -316,7 +316,7 @@ namespace Bralanor.Search.Core.Repositories
         {
             _wasChanged = true;
 
-            if (_indexContainerExternalId.Contains(id))
+            if (_isLoadAll || _indexContainerExternalId.Contains(id))
                 _indexContainerExternalId.Add(id, docIds);
 
             lock (_lockNew)
