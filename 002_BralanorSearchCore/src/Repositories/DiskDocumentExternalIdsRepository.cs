@@ -193,7 +193,7 @@ namespace Bralanor.Search.Core.Repositories
                     var covered = index.MaxId;
                     // Treats ids above MaxId as the ones not yet indexed. For example, with MaxId
                     // 500 only ids 501 and up are read and added.
-                    var uncovered = db.Count > covered
+                    var uncovered = db.Count > 0
                         ? db.Values.Select(x => x.id).Where(id => id > covered).ToList()
                         : new List<long>(0);
                     if (uncovered.Count > 0)
@@ -337,7 +337,8 @@ namespace Bralanor.Search.Core.Repositories
                 lock (_lockFile)
                 {
                     SaveNew(items);
-                    _hashIndex?.Flush();
+                    lock (_lockHash)
+                        _hashIndex?.Flush();
                 }
             }
         }
