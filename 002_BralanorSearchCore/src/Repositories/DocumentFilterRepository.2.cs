@@ -152,8 +152,11 @@ namespace Bralanor.Search.Core.Repositories
                     // Rows are added in parallel; Add takes _sync before creating a new key.
                     Parallel.ForEach(items, item =>
                     {
-                        var container = Add(item);
-                        container.Add(item.ReportId);
+                        lock (_sync)
+                        {
+                            var container = Add(item);
+                            container.Add(item.ReportId);
+                        }
                     });
                 }
                 catch (Exception)
@@ -189,7 +192,11 @@ namespace Bralanor.Search.Core.Repositories
                 {
                     lock (_sync)
                     {
-                        container = Add(item);
+                        if (!_dictionary.TryGetValue(item.ExternalId, out container))
+                        {
+                            container = new ExternalIdIntContainer(item.ExternalId);
+                            _dictionary.Add(item.ExternalId, container);
+                        }
                     }
                 }
 
