@@ -96,7 +96,7 @@ namespace Bralanor.Search.Core.Repositories.Entities
         }
         tmp.Add("}");
       }
-      foreach (var item in F)
+      foreach (var item in F ?? Enumerable.Empty<IndexFieldData>())
       {
         var bytes = Encoding.UTF8.GetBytes(item.Serialize());
         var str = Convert.ToBase64String(bytes);
@@ -123,7 +123,7 @@ namespace Bralanor.Search.Core.Repositories.Entities
         }
         result.Append("}");
       }
-      foreach (var item in F)
+      foreach (var item in F ?? Enumerable.Empty<IndexFieldData>())
       {
         var bytes = Encoding.UTF8.GetBytes(item.Serialize());
         var str = Convert.ToBase64String(bytes);
