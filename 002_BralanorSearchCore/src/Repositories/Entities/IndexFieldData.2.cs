@@ -34,11 +34,10 @@ namespace Bralanor.Search.Core.Repositories.Entities
             Published = documentData.Published;
             Type = documentData.DocumentType;
 
-            // With no fields, F stays null and filter fields are skipped too, because the method
-            // returns early.
+            // With no fields, F is an empty list and filter fields are still copied.
             var fields = documentData._fields;
-            if (fields == null) return;
-            F = new List<IndexFieldData>(fields.Count);
+            F = new List<IndexFieldData>(fields?.Count ?? 0);
+            if (fields != null)
             foreach (var indexField in fields)
             {
                 // The array has length zero when the source field has no terms.
@@ -259,6 +258,7 @@ namespace Bralanor.Search.Core.Repositories.Entities
             
             // Terms built by the IndexDocumentData constructor are never null, only an empty array
             // when the field had none.
+            if (Terms != null)
             foreach (var data in Terms)
             {
                 stringBuilder.Append(data.Serialize() + ";");
