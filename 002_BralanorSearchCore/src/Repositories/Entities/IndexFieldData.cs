@@ -36,7 +36,7 @@ namespace Bralanor.Search.Core.Repositories.Entities
       }
 
 
-      foreach (var d in this.Terms)
+      foreach (var d in this.Terms ?? new IndexFieldTermData[0])
       {
         result.Append($"{d.Serialize()};");
       }
