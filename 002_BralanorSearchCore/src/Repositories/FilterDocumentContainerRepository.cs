@@ -54,7 +54,10 @@ namespace Bralanor.Search.Core.Repositories
                     this._dictionary = new Dictionary<string, ExternalIdIntContainer>(files.Count);
                     Parallel.ForEach(files, item =>
                     {
-                        this.Add(item).Add(item.ReportId);
+                        lock (this._sync)
+                        {
+                            this.Add(item).Add(item.ReportId);
+                        }
                     });
                 }
                 catch
