@@ -235,13 +235,10 @@ public class SearchServiceEngine: ISearchServiceEngine
         // The page size defaults to 100. With offset 20 and size 10, documents 21 to 30 are
         // returned.
         var temp = GetPage(result.Documents, request.Offset, request.Size ?? 100).ToList();
-        // Only a non-empty page sets TotalHits and ScoreDocs and replaces Documents.
-        if (temp.FastAny())
-        {
-            result.TotalHits = total;
-            result.Documents = temp;
-            result.ScoreDocs = temp.Count;
-        }
+        // The page sets TotalHits and ScoreDocs and replaces Documents, even when it is empty.
+        result.TotalHits = total;
+        result.Documents = temp;
+        result.ScoreDocs = temp.Count;
 
         return result;
     }
@@ -268,7 +265,7 @@ public class SearchServiceEngine: ISearchServiceEngine
             Ids = item.FoundDocs.Select(x => x.Key).ToList(),
             Shard = item.Shard,
             TimeStampFrom = request.StartTimestamp,
-            TimeStampTo = request.StartTimestamp
+            TimeStampTo = request.EndTimestamp
         };
 
         return result;
