@@ -212,6 +212,8 @@ namespace Bralanor.Search.Core
             var upperCaseQuery = query.ToUpperInvariant();
             var key = upperCaseQuery + field;
             GroupContainer parseResult = null;
+            lock(_cache)
+            {
             if(!_cache.ContainsKey(key))
             {
                 var report = new QueryParser();
@@ -227,6 +229,7 @@ namespace Bralanor.Search.Core
             // it back after a clear.
             if(_cache.Count > 10000) _cache.Clear();
             _cache[key] = parseResult;
+            }
 
             var groups = SearchQueryParserHelper.GetQuery(parseResult, field) as BooleanQuery;
 			SetLastUsage();
@@ -344,14 +347,10 @@ namespace Bralanor.Search.Core
 
             // Global skip/take over the ordered merged list
             var page = GetPage(result.Documents, request.Offset, request.Size ?? 100);
-            // On an empty page, TotalHits and ScoreDocs keep their defaults and Documents keeps
-            // the ordered list.
-            if(page.Count > 0)
-            {
-                result.TotalHits = total;
-                result.Documents = page;
-                result.ScoreDocs = page.Count;
-            }
+            // An empty page yields no documents while TotalHits still reports the total.
+            result.TotalHits = total;
+            result.Documents = page;
+            result.ScoreDocs = page.Count;
             return result;
         }
 
@@ -363,7 +362,7 @@ namespace Bralanor.Search.Core
         /// <returns></returns>
         private DocumentRequest GetRequest(SearchQueryRequest request, TopFieldDocs item)
         {
-            var isShort = request.Fields.FastAny();
+            var isShort = false;
             if(request.Fields != null && request.Fields.All(IsCommonField)) isShort = true;
             if(request.IsShort.HasValue) isShort = request.IsShort.Value;
             var docsRequest = new DocumentRequest
