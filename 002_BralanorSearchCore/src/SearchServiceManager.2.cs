@@ -134,8 +134,8 @@ namespace Bralanor.Search.Core
                     {
                         lock (_sync)
                         {
-                            var nameToUpper = index.ToUpperInvariant();
-                            if (_dictionaryName.ContainsKey(nameToUpper))
+                            var nameToUpper = _dictionaryName.FirstOrDefault(x => x.Value == service).Key;
+                            if (nameToUpper != null && _dictionaryName.ContainsKey(nameToUpper))
                             {
                                 _dictionaryName.Remove(nameToUpper);
                             }
@@ -245,19 +245,22 @@ namespace Bralanor.Search.Core
                 return null;
             }
             var nameToUpper = name.ToUpperInvariant();
-            if (name.EndsWith("*"))
+            lock (_sync)
             {
-                var wildcard = nameToUpper.Replace("*", "");
-                return _dictionaryName.Where(x => x.Key.StartsWith(wildcard)).Select(x => x.Value).ToList();
-            }
-            if (_dictionaryName.ContainsKey(nameToUpper))
-            {
-                var searcher = _dictionaryName[nameToUpper];
-                if (init)
+                if (name.EndsWith("*"))
                 {
-                    var _ = searcher.IsReady;
+                    var wildcard = nameToUpper.Replace("*", "");
+                    return _dictionaryName.Where(x => x.Key.StartsWith(wildcard)).Select(x => x.Value).ToList();
                 }
-                return new List<ISearchServiceEngine>(1) { searcher };
+                if (_dictionaryName.ContainsKey(nameToUpper))
+                {
+                    var searcher = _dictionaryName[nameToUpper];
+                    if (init)
+                    {
+                        var _ = searcher.IsReady;
+                    }
+                    return new List<ISearchServiceEngine>(1) { searcher };
+                }
             }
             return new List<ISearchServiceEngine>(0);
         }
@@ -329,7 +332,7 @@ namespace Bralanor.Search.Core
                 _localLogger.Info($"Close Percent of usage:{percent}");
                 // Orders by last use, newest first, so Skip(10) leaves the ten most recently used
                 // engines open.
-                foreach (var service in _dictionaryName.Values.OrderByDescending(x => x.GetLastUsage()).Skip(10))
+                foreach (var service in SnapshotEngines().Select(x => x.Value).OrderByDescending(x => x.GetLastUsage()).Skip(10))
                 {
                     if (service.State == IndexState.Ready)
                     {
@@ -341,7 +344,7 @@ namespace Bralanor.Search.Core
             }
             if (percent >= 99)
             {
-                foreach (var service in _dictionaryName.Values.OrderByDescending(x => x.GetLastUsage()).Skip(10))
+                foreach (var service in SnapshotEngines().Select(x => x.Value).OrderByDescending(x => x.GetLastUsage()).Skip(10))
                 {
                     if (service.State == IndexState.Ready)
                     {
@@ -413,11 +416,19 @@ namespace Bralanor.Search.Core
         }
 
 
+        private KeyValuePair<string, ISearchServiceEngine>[] SnapshotEngines()
+        {
+            lock (_sync)
+            {
+                return _dictionaryName.ToArray();
+            }
+        }
+
         public void Clear()
         {
             // The in-memory engine is not in the dictionary, so it is never cleared here. Each
             // ready index is flushed before it is cleared.
-            Parallel.ForEach(_dictionaryName, d =>
+            Parallel.ForEach(SnapshotEngines(), d =>
             {
                 var value = d.Value;
                 if (value.DocumentIndex.IndexState == IndexState.Ready)
@@ -487,12 +498,12 @@ namespace Bralanor.Search.Core
                 if (itemResponse != null && itemResponse.Documents.FastAny())
                 {
                     totalHits += itemResponse.Documents.Count;
-                    var size = scoreDocs.Count;
+                    var size = result.Documents.Count;
                     foreach (var t in itemResponse.Documents.Skip(offset).Take(count))
                     {
                         result.Documents.Add(t);
                     }
-                    count = count - scoreDocs.Count + size;
+                    count = count - result.Documents.Count + size;
                     // The offset carries over between engines, reduced by each engine's hit count
                     // and floored at 0. With offset 15 and an engine returning 10 documents, that
                     // engine adds nothing and the next one skips 5.
@@ -504,7 +515,7 @@ namespace Bralanor.Search.Core
                     }
                 }
                 result.TotalHits = totalHits;
-                result.ScoreDocs = scoreDocs.Count;
+                result.ScoreDocs = result.Documents.Count;
                 result.IsReady = allIsReady;
             }
             return result;
