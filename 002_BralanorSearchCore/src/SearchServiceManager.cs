@@ -186,8 +186,8 @@ namespace Bralanor.Search.Core
                     {
                         lock (_sync)
                         {
-                            var nameUpper = index.ToUpperInvariant();
-                            if (_dictionaryName.ContainsKey(nameUpper))
+                            var nameUpper = _dictionaryName.FirstOrDefault(x => ReferenceEquals(x.Value, indexService)).Key;
+                            if (nameUpper != null)
                             {
                                 _dictionaryName.Remove(nameUpper);
                             }
@@ -471,11 +471,19 @@ namespace Bralanor.Search.Core
             if (name.EndsWith("*"))
             {
                 var forSearch = nameUpper.Replace("*", "");
-                return _dictionaryName.Where(x => x.Key.StartsWith(forSearch)).Select(x => x.Value).ToList();
+                lock (_sync)
+                {
+                    return _dictionaryName.Where(x => x.Key.StartsWith(forSearch)).Select(x => x.Value).ToList();
+                }
             }
-            if (_dictionaryName.ContainsKey(nameUpper))
+            ISearchServiceEngine service;
+            bool found;
+            lock (_sync)
             {
-                var service = _dictionaryName[nameUpper];
+                found = _dictionaryName.TryGetValue(nameUpper, out service);
+            }
+            if (found)
+            {
                 if (init)
                 {
                     _ = service.IsReady;
@@ -740,12 +748,12 @@ namespace Bralanor.Search.Core
                     if (searchResultPage != null && searchResultPage.Documents.FastAny())
                     {
                         totalScoreCount += searchResultPage.Documents.Count;
-                        var tempCount = scoreCount.Count;
+                        var tempCount = response.Documents.Count;
                         foreach (var document in searchResultPage.Documents.Skip(offset).Take(count))
                         {
                             response.Documents.Add(document);
                         }
-                        count = count - scoreCount.Count + tempCount;
+                        count = count - response.Documents.Count + tempCount;
                         // The offset is shared across indexes: with Offset 30 and 20 hits in the
                         // first index, none are taken there and the next index skips 10.
                         offset -= searchResultPage.Documents.Count;
@@ -757,7 +765,7 @@ namespace Bralanor.Search.Core
                     }
 
                     response.TotalHits = totalScoreCount;
-                    response.ScoreDocs = scoreCount.Count;
+                    response.ScoreDocs = response.Documents.Count;
                     response.IsReady = ready;
             }
             return response;
