@@ -215,7 +215,19 @@ namespace Bralanor.Search.Core.Searcher.Entities
                             if (addTerm)
                             {
                                 newFr.FieldTerms = result.FieldTerms;
-                                newFr.TermIds.AddRange(inDocs[doc].TermIds);
+                                var fr = inDocs[doc];
+                                newFr.TermIds.AddRange(fr.TermIds);
+                                if (fr.FieldTerms != null)
+                                {
+                                    if (newFr.FieldTerms != null)
+                                    {
+                                        newFr.FieldTerms.AddRange(fr.FieldTerms);
+                                    }
+                                    else
+                                    {
+                                        newFr.FieldTerms = fr.FieldTerms;
+                                    }
+                                }
                             }
                             newDocs.Add(doc, newFr);
                         }
