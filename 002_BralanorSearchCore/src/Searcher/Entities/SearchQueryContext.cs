@@ -136,12 +136,8 @@ namespace Bralanor.Search.Core.Searcher.Entities
                                     }
                                 }
 
-                                // If the intersection is empty, FoundDocuments keeps its previous
-                                // value.
-                                if (dict.FastAny())
-                                {
-                                    FoundDocuments = dict;
-                                }
+                                // An empty intersection is stored as an empty set.
+                                FoundDocuments = dict;
 
                                 return;
                             }
@@ -250,12 +246,19 @@ namespace Bralanor.Search.Core.Searcher.Entities
                             {
                                 TermIds = prevTerm.TermIds,
                                 DocumentId = key,
+                                FieldTerms = prevTerm.FieldTerms
                             };
 
                             if (addTerm)
                             {
-                                currentTerm.FieldTerms = prevTerm.FieldTerms;
-                                currentTerm.TermIds.AddRange(inDocs[key].TermIds);
+                                currentTerm.TermIds.AddRange(value.TermIds);
+                                if (value.FieldTerms != null)
+                                {
+                                    if (currentTerm.FieldTerms != null)
+                                        currentTerm.FieldTerms.AddRange(value.FieldTerms);
+                                    else
+                                        currentTerm.FieldTerms = value.FieldTerms;
+                                }
                             }
 
                             dict.Add(key, currentTerm);
