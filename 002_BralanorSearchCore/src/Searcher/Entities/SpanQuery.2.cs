@@ -84,7 +84,7 @@ namespace Bralanor.Search.Core.Searcher.Entities
 
         public override Query Clone()
         {
-            return new SpanQuery(Field, Left.Clone(), Right.Clone(), Distance);
+            return new SpanQuery(Field, Left.Clone(), Right.Clone(), Distance) { InOrder = InOrder };
         }
     }
 }
