@@ -92,7 +92,12 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
             {
 
                 var termId = f.TermId;
-                if (!TermDocIds.ContainsKey(termId))
+                bool known;
+                lock (_lock)
+                {
+                    known = TermDocIds.ContainsKey(termId);
+                }
+                if (!known)
                 {
                     lock (_lock)
                     {
