@@ -257,15 +257,24 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
             for (int i2 = 0; i2 < ids.Count; i2++)
             {
                 var id = ids[i2];
-                if (TermDocIds.TryGetValue(id, out var document))
+                TermDocumentContainer document;
+                bool found;
+                lock (_lock)
+                {
+                    found = TermDocIds.TryGetValue(id, out document);
+                }
+                if (found)
                 {
                     // The capacity scan runs only once, on the first indexed id.
                     if (result == null)
                     {
                         // Capacity hint = max per-term docCount.
                         long maxCount = 0;
-                        foreach (var tid in ids)
-                            if (TermDocIds.TryGetValue(tid, out var td) && td.Count > maxCount) maxCount = td.Count;
+                        lock (_lock)
+                        {
+                            foreach (var tid in ids)
+                                if (TermDocIds.TryGetValue(tid, out var td) && td.Count > maxCount) maxCount = td.Count;
+                        }
                         // The clamp to 16..4,194,304 keeps the cast to int in range.
                         result = new Dictionary<long, FindTermResult>((int)Math.Min(Math.Max(maxCount, 16), 4_194_304));
                     }
