@@ -73,7 +73,12 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
         public void Add(string id, IEnumerable<long> docIds)
         {
             ExternalIdDocumentContainer container;
-            if (!_externalDocIds.ContainsKey(id))
+            bool known;
+            lock (_lock)
+            {
+                known = _externalDocIds.ContainsKey(id);
+            }
+            if (!known)
             {
                 lock (_lock)
                 {
@@ -90,11 +95,14 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
             }
             else
             {
-                // If the unlocked read throws, the lookup is repeated under _lock and creates the
+                // If the read throws, the lookup is repeated under _lock and creates the
                 // container if it is still missing.
                 try
                 {
-                    container = _externalDocIds[id];
+                    lock (_lock)
+                    {
+                        container = _externalDocIds[id];
+                    }
                 }
                 catch
                 {
@@ -161,9 +169,14 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
             List<long> tmp = new List<long>(ids.Count * 2);
             foreach (var id in ids)
             {
-                if (_externalDocIds.ContainsKey(id))
+                ExternalIdDocumentContainer value;
+                bool found;
+                lock (_lock)
                 {
-                    var value = _externalDocIds[id];
+                    found = _externalDocIds.TryGetValue(id, out value);
+                }
+                if (found)
+                {
                     tmp.AddRange(value.Documents);
                 }
             }
@@ -191,7 +204,10 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
 
         public bool Contains(string id)
         {
-            return _externalDocIds.ContainsKey(id);
+            lock (_lock)
+            {
+                return _externalDocIds.ContainsKey(id);
+            }
         }
         public bool Contains(long id)
         {
