@@ -181,6 +181,7 @@ internal sealed class IndexSearcher
         }
 
         var containFilter = request.Filter != null;
+        var matched = 0;
         for (int i = 0; i < count; i++)
         {
             var indexDocument = indexDocuments[i];
@@ -253,9 +254,10 @@ internal sealed class IndexSearcher
                     continue;
             }
 
-            // i counts every index document, including ones skipped above, so the page window
-            // applies to list positions.
-            if (!resultAllDocs && (offset > i || i >= max))
+            // matched counts only documents that passed the filters above, so the page window
+            // applies to filtered positions.
+            var position = matched++;
+            if (!resultAllDocs && (offset > position || position >= max))
                 continue;
 
 
