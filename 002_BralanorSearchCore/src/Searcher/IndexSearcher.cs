@@ -107,7 +107,7 @@ internal sealed class IndexSearcher
                 IsShort = true,
                 ArrayIds = findedDocuments.Keys.ToArray(),
                 TimeStampFrom = request.StartTimestamp,
-                TimeStampTo = request.StartTimestamp
+                TimeStampTo = request.EndTimestamp
             };
             var isHighlight = request.ShowHighlight;
             // Ordering, date filtering and field filtering all need full document data.
@@ -168,7 +168,7 @@ internal sealed class IndexSearcher
                         IsShort = true,
                         ArrayIds = sliceIds.ToArray(),
                         TimeStampFrom = request.StartTimestamp,
-                        TimeStampTo = request.StartTimestamp
+                        TimeStampTo = request.EndTimestamp
                     });
                 }
 
