@@ -530,7 +530,7 @@ namespace Bralanor.Search.Core.Searcher
 
         public IDictionary<long, FindTermResult> Find(string field, List<long> termids)
         {
-            var indexIds = new List<long>();
+            var indexIds = termids;
 
             DocumentIndex.LoadTerms(indexIds);
 
@@ -696,7 +696,7 @@ namespace Bralanor.Search.Core.Searcher
                         var prevQueryContext = clause.Query.SearchQueryContext;
                         if (!prevQueryContext.FoundDocuments.FastAny())
                         {
-                            return;
+                            continue;
                         }
 
                         searchQueryContext.Add(prevQueryContext.FoundDocuments,
@@ -1093,9 +1093,9 @@ namespace Bralanor.Search.Core.Searcher
 
                     foreach (var nowTerm in foundTerms2)
                     {
-                        // prevTerm is passed as end, so with InDirection it must have the higher
+                        // nowTerm is passed as end, so with InDirection it must have the higher
                         // position, by 1 up to Slop.
-                        var onDistance = IsOnDistance(prevTerm._position, nowTerm._position, context.Slop, context.InDirection);
+                        var onDistance = IsOnDistance(nowTerm._position, prevTerm._position, context.Slop, context.InDirection);
                         if (!onDistance)
                         {
                             continue;
