@@ -139,7 +139,7 @@ namespace Bralanor.Search.Core.Searcher
 		public SearchQueryContext Search(string query, SearchQueryContext context = null)
 		{
 			var q = SearchQueryParserHelper.Parse(query);
-			return Search(q);
+			return Search(q, context);
 		}
 
 		public SearchScoreDictionary FindNew(string field, List<string> words, SearchScoreDictionary docIds = null, int take = 200)
@@ -519,7 +519,7 @@ namespace Bralanor.Search.Core.Searcher
 					}
 					context.MustDocuments = context.FoundDocuments;
 				}
-				if (should.Count > 0)
+				if (should.Count > 0 && (must.Count == 0 || context.FoundDocuments.FastAny()))
 				{
 					// When MUST clauses already found documents, the OR of SHOULD clauses is added
 					// as MUST and narrows them. Otherwise the SHOULD results themselves form the
