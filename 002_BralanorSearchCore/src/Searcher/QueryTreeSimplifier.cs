@@ -141,6 +141,12 @@ internal static class QueryTreeSimplifier
 					// MUST(MUST(MUST(x))) ends as MUST(x).
 					clause.Query = unwrapped.Query;
 				}
+
+				if (clause.Query is TermQuery longTerm && IsLongWord(longTerm))
+				{
+					clause.Query = CreateLongWordQuery(longTerm);
+					continue;
+				}
 			}
 
 			// Обработка вложенного BooleanQuery (рекурсивно снижаем глубину).
