@@ -38,6 +38,7 @@ namespace Bralanor.Search.Core.Terms
 
         private readonly object _sync = new();
         private readonly object _syncLoad = new();
+        private readonly object _syncSave = new();
         private readonly object _lockStream = new();
 
         private readonly ILocalLogger? _localLogger;
@@ -236,7 +237,7 @@ namespace Bralanor.Search.Core.Terms
 
                             if (buf.Any())
                             {
-                                var concatenated = string.Join(Environment.NewLine, buf);
+                                var concatenated = string.Join(Environment.NewLine, buf) + Environment.NewLine;
                                 // The legacy text is empty, so SaveLocal writes only the ninfo
                                 // file and the old file is not appended to again.
                                 SaveLocal(concatenated, string.Empty);
@@ -1019,11 +1020,13 @@ namespace Bralanor.Search.Core.Terms
 
         private void LoadWildcard(string word, string upperWord)
         {
+            lock (_syncDictWildCard)
+            {
             if (!_termWildcards.ContainsKey(upperWord))
             {
                 var fullKey = upperWord;
-                // The container is fetched before the lock and filled after it. The lock only
-                // guards registering the wildcard in _wildcards and _termWildcards.
+                // The container is fetched and filled while the outer lock is held, so a
+                // concurrent caller for the same pattern waits until it is filled.
                 WildcardContainerItem container = _wildcardDictionary.GetOrAdd(fullKey);
                 lock (_syncDictWildCard)
                 {
@@ -1040,6 +1043,7 @@ namespace Bralanor.Search.Core.Terms
 
                 var dict = GetTermsLike(fullKey);
                 container.Add(dict);
+            }
             }
         }
 
@@ -1096,6 +1100,8 @@ namespace Bralanor.Search.Core.Terms
             }
 
             Check();
+            lock (_syncSave)
+            {
             List<long> ids;
             lock (_sync)
             {
@@ -1133,6 +1139,7 @@ namespace Bralanor.Search.Core.Terms
                 // New terms are matched against every wildcard already queried, so cached Find
                 // results include words added after the wildcard was first loaded.
                 Parallel.For(0, buf.Count, i => { AddDict(buf[i], wildcards); });
+            }
             }
         }
 
