@@ -298,7 +298,7 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
                         // nothing is written back to the old file.
                         if (toSave.Any())
                         {
-                            string src = string.Join(Environment.NewLine, toSave);
+                            string src = string.Join(Environment.NewLine, toSave) + Environment.NewLine;
                             // For example, terms with ids 0, 1, 2 become three lines, and reading
                             // them back gives the same ids 0, 1, 2.
                             SaveLocal(src, String.Empty);
@@ -367,9 +367,9 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
         }
 
         _localLogger?.Info($"End load file {_fileName}; {id}");
-        // The sequence is only moved when the highest id is above 0, so new words get ids after
+        // The sequence is moved whenever any term was loaded, so new words get ids after
         // the loaded ones.
-        if (id > 0)
+        if (id > 0 || termsIds.Any())
         {
             _sequence.SetCount(id);
         }
@@ -582,7 +582,7 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
             return;
         }
 
-        // A term is placed under the first cached pattern it matches, and only that one.
+        // A term is placed under every cached pattern it matches.
         for (int index = 0; index < wildcards.Length; index++)
         {
             if (index >= wildcards.Length)
@@ -599,7 +599,6 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
             if (key.CompareStr(length, term.Value!))
             {
                 _wildcardDictionary.Add(key, term);
-                break;
             }
         }
     }
@@ -888,7 +887,13 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
     {
         // The cache key is the upper-cased pattern. The stars are removed to get the text that is
         // looked up and matched.
-        if (!_termWildcards.ContainsKey(upperWord))
+        bool loaded;
+        lock (_syncDictWildCard)
+        {
+            loaded = _termWildcards.ContainsKey(upperWord);
+        }
+
+        if (!loaded)
         {
             string queryText = upperWord.Replace("*", "");
             WildcardContainerItem item = _wildcardDictionary.GetOrAdd(queryText);
