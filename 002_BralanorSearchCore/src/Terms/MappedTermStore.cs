@@ -371,6 +371,10 @@ internal sealed class MappedTermStore : IDisposable
         long sourceLength = 0,
         CancellationToken cancellationToken = default)
     {
+        var sortedPath = Path.Combine(folder, SortedFile);
+        if (File.Exists(sortedPath))
+            File.Delete(sortedPath);
+
         Build(folder, Enumerate(table), table.WordCount, table.MaxId, sourceLength, cancellationToken);
         if (cancellationToken.IsCancellationRequested)
             return;
