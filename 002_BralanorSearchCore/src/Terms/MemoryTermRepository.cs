@@ -43,7 +43,7 @@ namespace Bralanor.Search.Core.Terms
         private volatile ConcurrentQueue<Term> _newList = new ConcurrentQueue<Term>();
         private readonly object _syncDictWildCard = new object();
 
-        private readonly WildcardDictionary _wildcardDictionary = new WildcardDictionary();
+        private WildcardDictionary _wildcardDictionary = new WildcardDictionary();
 
         /// <summary>
         /// Keyed by the upper-cased pattern, with the pattern as first asked as the value. A key
@@ -254,24 +254,23 @@ namespace Bralanor.Search.Core.Terms
 
         private void LoadWildcard(string word, string upperWord)
         {
-            // Quick check without the lock; it is repeated under the lock so only one thread
-            // registers and scans a pattern.
-            if (_termWildcards.ContainsKey(upperWord)) return;
-
-            var fullKey = upperWord;
-            var item = _wildcardDictionary.GetOrAdd(fullKey);
-
+            // The check, registration and scan run under the lock so only one thread registers and
+            // scans a pattern, and later callers see its filled results.
             lock (_syncDictWildCard)
             {
                 if (_termWildcards.ContainsKey(upperWord)) return;
+
+                var fullKey = upperWord;
+                var item = _wildcardDictionary.GetOrAdd(fullKey);
+
                 // The pattern is registered before the scan so later Save calls include it in
                 // their snapshot.
                 _wildcards.Add(fullKey);
                 _termWildcards[upperWord] = word;
-            }
 
-            var texts = GetTermsLike(fullKey);
-            item.Add(texts);
+                var texts = GetTermsLike(fullKey);
+                item.Add(texts);
+            }
         }
 
         private List<Term> GetTermsLike(string fullKey)
@@ -330,6 +329,13 @@ namespace Bralanor.Search.Core.Terms
                 _terms = new ConcurrentDictionary<string, Term>(StringComparer.Ordinal);
                 _termsByIds = new ChunkedArray<Term>();
                 _sequence.SetCount(0);
+                lock (_syncDictWildCard)
+                {
+                    _newList = new ConcurrentQueue<Term>();
+                    _wildcardDictionary = new WildcardDictionary();
+                    _termWildcards.Clear();
+                    _wildcards.Clear();
+                }
                 IncrementTermVersion();
                 _stringDictionary.Clear();
             }
