@@ -13,7 +13,7 @@ namespace Bralanor.Search.Core.Terms.Selectors
     public sealed class IndexWordSelectorOld : IWordSelector
     {
         /// <summary>
-        /// Replaces a leading or trailing '-' or '/' and any run of '_' or '-' with a space, so
+        /// Replaces a leading or trailing '-' or '/' and any run of '_' or '-' with as many spaces, so
         /// "A-B_C" yields three words.
         /// </summary>
         private static readonly Regex RegexReplace = new(@"(^[-/])|([-/]\z)|([_-]+)", RegexOptions.Compiled);
@@ -27,7 +27,7 @@ namespace Bralanor.Search.Core.Terms.Selectors
         public List<MatchWordToken> GetMatch(string text)
         {
             var textToUp = text.ToUpperInvariant();
-            textToUp = RegexReplace.Replace(textToUp, " ");
+            textToUp = RegexReplace.Replace(textToUp, r => new string(' ', r.Length));
 
             var matches = _regexWord.Matches(textToUp);
 
