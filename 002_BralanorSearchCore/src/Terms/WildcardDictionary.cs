@@ -18,14 +18,17 @@ internal sealed class WildcardDictionary
     {
         WildcardContainerItem item;
 
-        if (_dictionary.ContainsKey(wildCard))
+        lock (_sync)
         {
-            item = _dictionary[wildCard];
-        }
-        else
-        {
-            item = new WildcardContainerItem();
-            _dictionary[wildCard] = item;
+            if (_dictionary.ContainsKey(wildCard))
+            {
+                item = _dictionary[wildCard];
+            }
+            else
+            {
+                item = new WildcardContainerItem();
+                _dictionary[wildCard] = item;
+            }
         }
 
         item.Add(term);
