@@ -24,13 +24,14 @@ namespace TORTELIO.Storage.Server.Api.Host
         public OpenApiDocument GetSwagger (string documentName, string host = null, string basePath = null)
         {
             // On a miss, document stays null and the call falls through to a fresh build.
-            if (_cache.TryGetValue (_cacheKey, out OpenApiDocument document))
+            var key = (_cacheKey, documentName, host, basePath);
+            if (_cache.TryGetValue (key, out OpenApiDocument document))
                 return document;
 
             var providedDocument = _innerProvider.GetSwagger (documentName, host, basePath);
             // Expiry is absolute, ten minutes after the build, so the next call after that
             // rebuilds from the inner provider.
-            _cache.Set (_cacheKey, providedDocument, TimeSpan.FromMinutes (10));
+            _cache.Set (key, providedDocument, TimeSpan.FromMinutes (10));
             return providedDocument;
         }
     }
