@@ -46,7 +46,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         }
         /// <summary>
         /// Catch-all path with HEAD: any path answers with only the result of GetActionResult. When
-        /// that is null, the action returns null.
+        /// that is null, the action answers 200 OK with no body.
         /// </summary>
         [ApiExplorerSettings(IgnoreApi = true)]
         [Route("{*path}"), Route("")]
@@ -54,7 +54,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public ActionResult Head()
         {
             var result = _calDavLocalService.GetActionResult(CurrentUser);
-            return result;
+            return result ?? new CalDavResult { Status = HttpStatusCode.OK };
         }
 
 
