@@ -153,7 +153,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 
             _chatMemberManager.Invite(new Server.Services.Chats.Entities.ChatMemberInvite {
                 UserId = roomData.OwnerId,
-                MemberUsers = _chatMemberManager.GetUsersWithCheck(request.Members),
+                MemberUsers = _chatMemberManager.GetUsersWithCheck(members),
                 GroupUid = request.GroupUid,
                 IsCheckSettings = false,
                 State = ChatMemberStates.Invited,
@@ -324,6 +324,10 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             var roomData = _chatRoomRepository.Get(room);
             if (roomData == null) {
                 throw new InvalidOperationException("room not found");
+            }
+
+            if (roomData.OwnerId != CurrentUser.Id && !_chatMemberRepository.IsAdmin(room, CurrentUser.Id)) {
+                throw new AccessDeniedException("Forbidden");
             }
 
             foreach (var file in files) {
