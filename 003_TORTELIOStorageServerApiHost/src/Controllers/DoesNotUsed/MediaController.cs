@@ -64,6 +64,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 		}
 
 		[HttpGet]
+		[Route ("Search")]
 		public IEnumerable<DocumentDataModel> Search (string text, long? directoryId = null, SearchField field = SearchField.All)
 		{
 			return _localDocumentService.Search (text, CurrentIdentity.User, directoryId, field);
