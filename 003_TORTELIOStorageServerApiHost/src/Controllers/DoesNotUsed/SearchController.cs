@@ -29,7 +29,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 			_queryStatisticRepository = queryStatisticRepository;
 		}
 
-		[HttpPost]
+		[HttpPost("[action]")]
 		public SearchResponse Result([FromBody]SearchRequest request)
 		{
 			// Validate must run first: it rejects a null body or empty query with 400 and stamps
@@ -49,14 +49,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 			request.User = CurrentIdentity.User;
 		}
 
-		[HttpPost]
+		[HttpPost("[action]")]
 		public SearchCountResponse[] Count([FromBody]SearchRequest request)
 		{
 			Validate(request);
 			return _entitySearchService.GetCounters(request);
 		}
 
-		[HttpGet]
+		[HttpGet("[action]")]
 		public SearchQueryStatisticModelData[] Like(string query)
 		{
 			// Suggestions are scoped to the current user; the query string is passed through as
@@ -64,13 +64,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 			return _queryStatisticRepository.Like(query, CurrentIdentity.User).Select(Map).ToArray();
 		}
 
-		[HttpGet]
+		[HttpGet("[action]")]
 		public SearchQueryStatisticModelData[] GetLastForUser()
 		{
 			return _queryStatisticRepository.GetLastUser(CurrentIdentity.User).Select(Map).ToArray();
 		}
 
-		[HttpGet]
+		[HttpGet("[action]")]
 		public SearchQueryStatisticModelData[] GetPopular()
 		{
 			return _queryStatisticRepository.GetMostPopular(CurrentIdentity.User).Select(Map).ToArray();
