@@ -37,6 +37,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 			var user = _userRepository.Get(userId);
 			if (user == null)
 				return BadRequest();
+			if (userId != CurrentUser.Id && !CurrentUser.IsAdmin(user.CustomerId))
+				throw new AccessDeniedException("Forbidden");
 			var item = _userNotesRepository.Get(userId);
 			return Ok(item?.Note ?? string.Empty);
 		}
