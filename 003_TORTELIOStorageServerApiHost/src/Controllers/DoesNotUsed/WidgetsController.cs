@@ -43,7 +43,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             .ToArray();
         }
 
-		[HttpGet]
+		[HttpGet("[action]")]
 		public bool Add(int id)
         {
 			// The action is logged before the change, so the log can show an add that then failed.
@@ -54,7 +54,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             return true;
         }
 
-		[HttpGet]
+		[HttpGet("[action]")]
 		public bool Remove(int id)
         {
 			_actionService.LogUserActions(CurrentIdentity.UserId, UserActionType.RemoveWidget,
