@@ -147,12 +147,18 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
 
                 if (item.Integration is not null)
                 {
-                    // if client is not change private key for ssh integration, restore private key from previous changes
-                    if (item.Id > 0 && string.IsNullOrWhiteSpace(item.Integration.Ssh.PrivateKeyBase64))
+                    // if client is not change private key or password for ssh integration, restore them from previous changes
+                    if (item.Id > 0)
                     {
                         var fromDatabase = _emailServerRepository.Get(item.Id);
-                        var updated = JsonConvert.DeserializeObject<EmailServerIntegrationSettings>(fromDatabase.Json);
-                        item.Integration.Ssh.PrivateKeyBase64 = updated.Ssh.PrivateKeyBase64;
+                        var updated = string.IsNullOrEmpty(fromDatabase?.Json) ? null : JsonConvert.DeserializeObject<EmailServerIntegrationSettings>(fromDatabase.Json);
+                        if (updated?.Ssh is not null)
+                        {
+                            if (string.IsNullOrWhiteSpace(item.Integration.Ssh.PrivateKeyBase64))
+                                item.Integration.Ssh.PrivateKeyBase64 = updated.Ssh.PrivateKeyBase64;
+                            if (string.IsNullOrWhiteSpace(item.Integration.Ssh.Password))
+                                item.Integration.Ssh.Password = updated.Ssh.Password;
+                        }
                     }
 
                     // Json is rebuilt only when Integration is sent; otherwise the item is saved
@@ -169,6 +175,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
                     // this change only for client view
                     newItem.Integration.Ssh.HasKey = item.Integration.Ssh.HasKey;
                     newItem.Integration.Ssh.PrivateKeyBase64 = string.Empty;
+                    newItem.Integration.Ssh.Password = string.Empty;
                 }
                 
                 return Ok(newItem);
