@@ -14,6 +14,7 @@ using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.Impl.Auth;
 using System;
 using System.Net;
+using System.Text.Encodings.Web;
 using Newtonsoft.Json;
 using TORTELIO.Storage.Server.Api.Host.Controllers.V2;
 using Exception = System.Exception;
@@ -209,7 +210,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
             var contentResult = new ContentResult
             {
-                Content = string.Format(_html, redirect_uri + "?code=" + code + "&state=" + state),
+                Content = string.Format(_html, JavaScriptEncoder.Default.Encode(redirect_uri) + "?code=" + code + "&state=" + JavaScriptEncoder.Default.Encode(state ?? "")),
                 ContentType = "text/html",
                 StatusCode = (int)HttpStatusCode.OK
             };
