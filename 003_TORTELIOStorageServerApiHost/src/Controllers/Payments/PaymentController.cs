@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Payments.Contracts;
 using TORTELIO.Payments.Contracts.Messages;
 using TORTELIO.Storage.Server.Api.Host.Common;
+using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Payments.Entities;
 using TORTELIO.Storage.Server.Services.Customers;
@@ -111,6 +112,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         [HttpGet ("History")]
         public IActionResult GetHistory(int userId, PaymentStatus? status = null)
         {
+            if (CurrentUser != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(userId))
+                throw new ApiException(ApiStatusCode.Unauthorized);
             var result = _paymentService.GetPaymentHistory(userId, status);
             return Ok(result);
         }
