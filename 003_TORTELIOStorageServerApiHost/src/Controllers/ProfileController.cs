@@ -157,8 +157,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("GetSome")]
         public IActionResult GetSome()
         {
-            // Contact is read without a null check, so a caller without a contact fails here.
+            // A caller without a contact is rejected before the contact fields are read.
             var contact = CurrentUser.Contact;
+            if (contact == null)
+            {
+                return BadRequest("User did not have contact information");
+            }
             var result = new UpdateProfileRequest
             {
                 CustomerId = CurrentUser.CustomerId,
@@ -173,6 +177,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         }
         
         [HttpGet]
+        [HttpPost]
         [Authorize]
         [Route("Add")]
         public IActionResult AddProfile([FromBody] AddProfileRequest request)
@@ -310,6 +315,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         /// the code alone identifies the account.
         /// </summary>
         [HttpGet]
+        [AllowAnonymous]
         [Route("ConfirmEmail")]
         public IActionResult ConfirmEmail(string code)
         {
@@ -346,9 +352,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 conditions.Statuses = filters.Active?.Select(x => (UserStatus) x).ToList();
                 conditions.Roles = filters?.Roles;
                 conditions.Departments = filters?.Department;
-                // The e-mail filter is applied only when exactly two values are sent, and then the
-                // first one is used; any other count leaves it unset.
-                conditions.EmailActivated = filters?.Email?.Any() == true && filters.Email.Count == 2 ? (int?)filters.Email.First() : null;
+                // The e-mail filter is applied only when exactly one value is sent; any other count
+                // leaves it unset.
+                conditions.EmailActivated = filters?.Email?.Any() == true && filters.Email.Count == 1 ? (int?)filters.Email.First() : null;
             }
             var users =  _profileUsersRepository.GetList(conditions);
             ProfileUsersResponse response = new ProfileUsersResponse()
