@@ -162,6 +162,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult Delete([FromBody]long[] roleIds)
         {
             if (!CurrentUser.IsAdmin()) return StatusCode(406);
+            if (!CurrentUser.IsSuperAdmin())
+            {
+                var existing = _roleRepository.Get(roleIds.ToList());
+                if (existing.Any(x => x.CustomerId != CurrentUser.CustomerId || x.Type == RoleType.SuperAdmin))
+                    return StatusCode(406);
+            }
             _roleRepository.Delete(roleIds);
             
             return Ok();
