@@ -174,7 +174,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("setssl")]
         public IActionResult SaveCommonSettings([FromQuery] bool value)
         {
-            if (!CurrentUser.IsAdmin())
+            if (!CurrentUser.IsSuperAdmin())
                 throw new ApiException(ApiStatusCode.AccessDenied, ApiExceptionCode.NotAccessException, "NoRights");
 
             ReplaceSslUrl(MessageKeys.DrawUrl, value);
