@@ -38,6 +38,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             return Ok(response);
         }
         
+        [AllowAnonymous]
         [HttpGet]
         [Route("")]
         public IActionResult Get(string uid)
