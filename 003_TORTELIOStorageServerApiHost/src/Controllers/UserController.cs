@@ -261,6 +261,18 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 return BadRequest($"Can not add super user role {roleId}");
             }
 
+            var user = _userService.GetByIds(new List<long> { userId }, false).FirstOrDefault();
+            if (user == null)
+            {
+                return BadRequest($"User not found {userId}");
+            }
+
+            if (!CurrentUser.IsSuperAdmin() && user.CustomerId != CurrentUser.CustomerId &&
+                !_customersService.IsAdmin(CurrentUser.Roles, user.CustomerId))
+            {
+                throw new ApiException(ApiStatusCode.AccessDenied, $"User {CurrentUser.Id} does not have rights to userId: {userId}");
+            }
+
             if (_customersService.IsAdmin(CurrentUser.Roles, role.CustomerId) || CurrentUser.IsSuperAdmin() ||
                 (CurrentUser.Roles.FastAny() && CurrentUser.Roles.Any(x => x.Id == roleId)))
             {
