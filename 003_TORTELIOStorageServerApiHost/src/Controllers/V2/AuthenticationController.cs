@@ -101,6 +101,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             return Ok(howMany);
         }
 
+        [NonAction]
         [HttpGet]
         [Route("LoginTest")]
         public IActionResult LoginTest([FromQuery] string login, [FromQuery] string loginLdap, string password)
