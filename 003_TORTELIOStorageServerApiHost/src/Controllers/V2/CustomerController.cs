@@ -428,6 +428,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
             if (string.IsNullOrEmpty(customer.Title)) throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.CustomerErrors.EmptyCustomerName, "EmptyCustomerName");
 
+            // A new parent requires admin rights to that parent, as in Add.
+            if (customer.Parent != null && customer.Parent.Id != customer.Id)
+            {
+                var currentParentId = _customerService.Get(customer.Id)?.MapCustomerInfoModel(0).Parent?.Id;
+                if (customer.Parent.Id != currentParentId && !_customerService.IsAdmin(CurrentUser.Roles, (int)customer.Parent.Id)) throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.CommonErrors.NoRights, "Don't have rights to parent customer");
+            }
+
             var c = customer.MapCustomer();
             _customerService.Update(c);
             return Ok();
