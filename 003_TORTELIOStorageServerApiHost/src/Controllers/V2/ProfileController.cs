@@ -326,7 +326,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             addAdminUserRequest.Login = request.GeneralInformation.Login;
             addAdminUserRequest.UserType = request.GeneralInformation.UserType;
             addAdminUserRequest.UserStatus = request.GeneralInformation.Status;
-            addAdminUserRequest.AdditionalPhoneNumber = request.AdditionalInformation.PhoneNumber;
+            addAdminUserRequest.AdditionalPhoneNumber = request.AdditionalInformation?.PhoneNumber;
             addAdminUserRequest.ExternalId = request.GeneralInformation.Login;
 
             User checkUser = null;
@@ -454,12 +454,15 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             if(!_userManager.UpdateProfile(profileData))
                 return BadRequest();
 
-            var roles = _roleService.UpdateRoles(request.Roles.Select(x => x.Id).ToList(), currentUser, CurrentUser);
-            request.Roles = roles.Select(x => new CatalogValue()
+            if (request.Roles != null)
             {
-                Id = x.Id,
-                Name = x.Name
-            }).ToList();
+                var roles = _roleService.UpdateRoles(request.Roles.Select(x => x.Id).ToList(), currentUser, CurrentUser);
+                request.Roles = roles.Select(x => new CatalogValue()
+                {
+                    Id = x.Id,
+                    Name = x.Name
+                }).ToList();
+            }
 
             _rabbitMqService.Publish (new UpdateProfileMessage () {
                 NewProfile = newProfile,
