@@ -225,6 +225,10 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             {
                 updateData.NewProfile.Status = request.GeneralInformation.Status;
             }
+            else
+            {
+                updateData.NewProfile.Status = u.Status;
+            }
 
             var result = _userManager.UpdateProfile(updateData);
 
