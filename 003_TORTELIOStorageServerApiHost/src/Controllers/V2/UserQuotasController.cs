@@ -85,7 +85,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             var q = _userQuotaService.Get(quota.Id);
             if (q == null) return BadRequest("Quota not found");
 
-            if (!_customersService.IsAdmin(CurrentUser.Roles, q.CustomerId))
+            if (!_customersService.IsAdmin(CurrentUser.Roles, q.CustomerId) || !_customersService.IsAdmin(CurrentUser.Roles, quota.CustomerId))
                 throw new ApiException(ApiStatusCode.NotAcceptable, (int) AppApiCode.Error_NoRights, "NoRights");
 
             if (string.IsNullOrEmpty(quota?.Name))
