@@ -241,7 +241,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Filters
                 var encodedUsernamePassword = token.Replace("Basic ", "");
                 var decodedBytes = Convert.FromBase64String(encodedUsernamePassword);
                 var decodedCombo = Encoding.UTF8.GetString(decodedBytes);
-                var usernamePassword = decodedCombo.Split(":");
+                var usernamePassword = decodedCombo.Split(':', 2);
 
                 if (usernamePassword.Length == 2)
                 {
@@ -349,9 +349,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Filters
             if (string.IsNullOrWhiteSpace(value)) return false;
             var hashToken = value.GetSha1Hash();
             var cachedTicket = _cache[hashToken];
-            if (cachedTicket != null)
+            var cachedValue = _tokenUserCache[hashToken];
+            if (cachedTicket != null && cachedValue != null)
             {
-                var cachedValue = _tokenUserCache[hashToken];
                 if (cachedValue != null && !CanAccessByModule(cachedValue.Id, httpRequest))
                 {
                     _logger.LogError($"User has not access to module {cachedValue.Id}");
