@@ -90,6 +90,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Models
             } else if (Content is Action<ActionContext>)
             {
                 (Content as Action<ActionContext>)(context);
+            } else if (Content is Action<ControllerContext> controllerCallback)
+            {
+                controllerCallback(context as ControllerContext ?? new ControllerContext(context));
             }
 
             if (result.Length > 0)
