@@ -180,9 +180,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             }
             if (user != null)
             {
-                // Devices are looked up by UID alone. An existing device is reused even when it
-                // was saved with a different UserId.
-                var device = _deviceRepository.Get(deviceUid);
+                // Devices are looked up by UID and UserId. An existing device is reused only when it
+                // was saved with the same UserId.
+                var device = _deviceRepository.Get(deviceUid, user.Id);
                 if (device == null)
                 {
                     // New devices start in status New with a random GUID as password hash and
