@@ -480,7 +480,12 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
             if (link.LifeTime == LinkLifeTimeType.OnlyForMe)
             {
-                _documentService.HasRightsToDocuments(user, AccessType.None, new List<long> { link.EntityId });
+                if (user == null ||
+                    (item.OwnerId != user.Id &&
+                     !_documentService.HasRightsToDocuments(user, AccessType.None, new List<long> { link.EntityId }).FastAny()))
+                {
+                    throw new ApiException(ApiStatusCode.NotAllow, $"You do not have access to file");
+                }
             }
 
             var fileId = item.FileId;
@@ -699,6 +704,10 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
                 using (var client = new System.Net.Http.HttpClient(customCertHandler))
                 {
                     var responseLink = client.GetAsync(url).Result;
+                    if (!responseLink.IsSuccessStatusCode)
+                    {
+                        throw new ApiException(ApiStatusCode.NotFound, $"Not found: {url}");
+                    }
                     bytes = responseLink.Content.ReadAsByteArrayAsync().Result;
                 }
 
