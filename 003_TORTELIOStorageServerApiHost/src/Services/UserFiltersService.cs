@@ -131,11 +131,11 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
             var value = new List<Chat.V2.Contacts.Gender>{gender};
 
-            // Only active and blocked users are counted. Unlike the cache key, this line calls
-            // ToList on the ids without a null check.
+            // Only active and blocked users are counted. As with the cache key, null ids are
+            // accepted and passed on as null.
             var count = _userRepository.Count(new UserListConditions
             {
-                CustomerIds = customerIds.ToList(),
+                CustomerIds = customerIds?.ToList(),
                 Genders = value,
                 Statuses = new List<UserStatus> {UserStatus.Active, UserStatus.Blocked}
             });
