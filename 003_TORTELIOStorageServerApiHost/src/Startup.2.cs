@@ -144,7 +144,7 @@ namespace TORTELIO.Storage.Server.Api.Host
             {
                 options.ValueLengthLimit = int.MaxValue;
                 options.MultipartBodyLengthLimit = int.MaxValue;
-                options.MemoryBufferThreshold = int.MaxValue;
+                options.MemoryBufferThreshold = FormOptions.DefaultMemoryBufferThreshold;
             });
             
             var myAssembly = Assembly.Load("Storage.Server.Controllers");
@@ -304,6 +304,7 @@ namespace TORTELIO.Storage.Server.Api.Host
                     using var webSocket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
 
                     var taskCompletionSource = new TaskCompletionSource<object>();
+                    using var abortRegistration = context.RequestAborted.Register(() => taskCompletionSource.TrySetResult(null));
 
                     _logger?.LogInformation("Socket connection");
 
