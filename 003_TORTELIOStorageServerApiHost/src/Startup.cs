@@ -285,6 +285,7 @@ namespace TORTELIO.Storage.Server.Api.Host
 				{
 					var webSocket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
 					var completionSource = new TaskCompletionSource<object>();
+					using var abortRegistration = context.RequestAborted.Register(() => completionSource.TrySetResult(null));
 					_logger?.LogInformation("Socket connection");
 					try
 					{
