@@ -48,9 +48,12 @@ namespace TORTELIO.Storage.Server.Common.Balancers
                 return m;
             }
 
-            if (_settings.TryGetValue(name, out var balancerConfiguration))
+            lock (_settings)
             {
-                m = balancerConfiguration;
+                if (_settings.TryGetValue(name, out var balancerConfiguration))
+                {
+                    m = balancerConfiguration;
+                }
             }
 
             return m;
@@ -62,13 +65,16 @@ namespace TORTELIO.Storage.Server.Common.Balancers
         public int GetLiveInterval() => 720000;
 
         /// <summary>
-        /// The dictionary is cleared before it is read again. Callers racing with this can briefly
-        /// see default limits.
+        /// The dictionary is cleared before it is read again. Callers racing with this wait until
+        /// the read finishes.
         /// </summary>
         public void Refresh()
         {
-            _settings.Clear();
-            ReadSettings();
+            lock (_settings)
+            {
+                _settings.Clear();
+                ReadSettings();
+            }
         }
 
         /// <summary>
