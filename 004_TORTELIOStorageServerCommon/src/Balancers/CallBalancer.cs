@@ -21,25 +21,14 @@ namespace TORTELIO.Storage.Server.Common.Balancers
         {
             BalancerMethod balancerMethod;
 
-            // Double-checked creation, so concurrent first calls share one BalancerMethod.
-            if (!_dictionary.ContainsKey(method))
+            // Lookup and creation under one lock, so concurrent first calls share one BalancerMethod.
+            lock (_sync)
             {
-                lock (_sync)
+                if (!_dictionary.TryGetValue(method, out balancerMethod))
                 {
-                    if (!_dictionary.ContainsKey(method))
-                    {
-                        balancerMethod = new BalancerMethod(method);
-                        _dictionary[method] = balancerMethod;
-                    }
-                    else
-                    {
-                        balancerMethod = _dictionary[method];
-                    }
+                    balancerMethod = new BalancerMethod(method);
+                    _dictionary[method] = balancerMethod;
                 }
-            }
-            else
-            {
-                balancerMethod = _dictionary[method];
             }
 
             balancerMethod.Add(DateTime.UtcNow, value);
@@ -48,24 +37,33 @@ namespace TORTELIO.Storage.Server.Common.Balancers
 
         public bool Any(string method)
         {
-            if (!_dictionary.ContainsKey(method))
+            lock (_sync)
             {
-                return false;
-            }
+                if (!_dictionary.ContainsKey(method))
+                {
+                    return false;
+                }
 
-            return _dictionary[method].Calls.Any();
+                return _dictionary[method].Calls.Any();
+            }
         }
 
         public DateTime? Last(string method)
         {
             // Last on an empty Calls list would throw. An entry exists only after Add, so in
             // practice the list is not empty.
-            return !_dictionary.ContainsKey(method) ? null : new DateTime?(_dictionary[method].Calls.Last());
+            lock (_sync)
+            {
+                return !_dictionary.ContainsKey(method) ? null : new DateTime?(_dictionary[method].Calls.Last());
+            }
         }
 
         public object GetValue(string method)
         {
-            return !_dictionary.ContainsKey(method) ? null : _dictionary[method].Value;
+            lock (_sync)
+            {
+                return !_dictionary.ContainsKey(method) ? null : _dictionary[method].Value;
+            }
         }
     }
 }
