@@ -142,7 +142,14 @@ namespace TORTELIO.Storage.Server.Common.Utilities
         {
             // Reads the current culture's calendar on each call, unlike AddWeeks, which uses the
             // one captured at load.
-            return CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dt, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            var calendar = CultureInfo.CurrentCulture.Calendar;
+            var day = calendar.GetDayOfWeek(dt);
+            // The Thursday of the week decides its ISO week number.
+            if (day >= DayOfWeek.Monday && day <= DayOfWeek.Wednesday && dt < DateTime.MaxValue.AddDays(-3))
+            {
+                dt = dt.AddDays(3);
+            }
+            return calendar.GetWeekOfYear(dt, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
         }
 
         public static int GetWeekOfMonth(DateTime dt)
@@ -154,9 +161,18 @@ namespace TORTELIO.Storage.Server.Common.Utilities
             {
                 return 0;
             }
+            // Late December dates in the next year's week 1 stay in December's last week.
+            if (dt.Month == 12 && currWeekOfYear < 5)
+            {
+                currWeekOfYear = Iso8601WeekNumber(dt.AddDays(-7)) + 1;
+            }
             // Week of the 1st of the month. If the 1st is in week 9 and dt in week 11, the result
             // is 3.
             int aWeekOfYearStartMonth = Iso8601WeekNumber(dt.AddDays(1 - dt.Day));
+            if (dt.Month == 1 && aWeekOfYearStartMonth > 5)
+            {
+                aWeekOfYearStartMonth = 1;
+            }
             return currWeekOfYear - aWeekOfYearStartMonth + 1;
         }
         /// <summary>
@@ -262,9 +278,10 @@ namespace TORTELIO.Storage.Server.Common.Utilities
 
             if (clientTimeZone.Id != TimeZoneInfo.Local.Id)
             {
+                var sourceTimeZone = serverDateTime.Kind == DateTimeKind.Utc ? TimeZoneInfo.Utc : TimeZoneInfo.Local;
                 serverDateTime = DateTime.SpecifyKind(serverDateTime, DateTimeKind.Unspecified);
                 // 12:00 on a UTC+3 server becomes 14:00 for a UTC+5 client.
-                return TimeZoneInfo.ConvertTime(serverDateTime, TimeZoneInfo.Local, clientTimeZone);
+                return TimeZoneInfo.ConvertTime(serverDateTime, sourceTimeZone, clientTimeZone);
             }
 
             // With matching zones a Utc value is still moved to local time. The client-to-server
@@ -419,8 +436,11 @@ namespace TORTELIO.Storage.Server.Common.Utilities
 
             TimeZoneInfo timezone = null;
             // A cache hit skips both the map and the system lookup. Keys ignore case.
-            if (_timeZones.ContainsKey(olsonTimeZoneId))
-                timezone = _timeZones[olsonTimeZoneId];
+            lock (_locker)
+            {
+                if (_timeZones.ContainsKey(olsonTimeZoneId))
+                    timezone = _timeZones[olsonTimeZoneId];
+            }
 
             if (timezone == null)
             {
@@ -452,7 +472,7 @@ namespace TORTELIO.Storage.Server.Common.Utilities
                 }
                 // Only successful lookups are cached, so a failing id is looked up again on every
                 // call.
-                if (timezone != null && !_timeZones.ContainsKey(olsonTimeZoneId))
+                if (timezone != null)
                 {
                     lock (_locker)
                     {
