@@ -87,8 +87,13 @@ namespace Bralanor.Search.Core.Rest
         /// <param name="name">Index unique name</param>
         public void CreateIndex(string name)
         {
-            // Uses the DropAndCreate endpoint, so calling it on an existing index goes to that
-            // endpoint rather than a create-only one.
+            // Uses the DropAndCreate endpoint, so an existing index is left untouched to keep its
+            // documents.
+            if (IsExists(name))
+            {
+                return;
+            }
+
             _callWebApiService.GetData<object>(_api, string.Format(DropAndCreatePath, name), string.Empty);
         }
         
