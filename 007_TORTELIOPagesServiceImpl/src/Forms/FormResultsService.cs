@@ -441,7 +441,7 @@ public sealed class FormResultsService : IFormResultsService
                     SubmittedAt = row.SubmittedAt,
                     User = new SubmissionUserDto
                     {
-                        DisplayName = "Не авторизован"
+                        DisplayName = row.SubmittedBy is null ? "Не авторизован" : row.SubmittedBy.Name
                     }
                 }
             });
