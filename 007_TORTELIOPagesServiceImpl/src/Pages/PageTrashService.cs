@@ -42,10 +42,10 @@ public sealed class PageTrashService : IPageTrashService
         // The page size is held to 1..1000. A zero or negative limit becomes 1, and anything above
         // 1000 becomes 1000.
         var size = Math.Clamp(limit, 1, MaxPageSize);
-        var page = Math.Max(0, offset);
+        var page = Math.Max(0, offset) / size;
         var (items, total) = await _pages.GetTrashPageAsync(workspaceId, query ?? string.Empty,
             page, size, cancellationToken).ConfigureAwait(false);
-        return Slice(items, total, page, page, size);
+        return Slice(items, total, page, offset, size);
     }
 
     public async Task<PageTrashDto> ListWorkspaceTrashAsync(Guid workspaceId, long userId,
