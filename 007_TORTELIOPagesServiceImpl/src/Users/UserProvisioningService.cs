@@ -297,7 +297,7 @@ public sealed class UserProvisioningService : IUserProvisioningService
         var path = SecureParameter.Replace(avatarPath.Trim(), "$1").TrimEnd('?', '&');
 
         // Absolute URLs are kept as they are; only relative paths get a base.
-        if (Uri.TryCreate(path, UriKind.Absolute, out _))
+        if (!path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out _))
             return path;
 
         // Ks24PublicUrl takes priority over ExternalUserInfoUrl; if neither parses as absolute,
