@@ -260,7 +260,7 @@ public sealed class PlannerService : IPlannerService
                 // is gone; only the log below keeps a trace of the failure.
                 await DeliverAsync (row, cancellationToken).ConfigureAwait (false);
                 await PublishScheduledAsync (row.AuthorId, row.ChatId, cancellationToken).ConfigureAwait (false);
-            } catch (Exception ex) when (ex is DialogsException or Npgsql.NpgsqlException or JsonException) {
+            } catch (Exception ex) {
                 // Одно битое сообщение не должно останавливать остальных — и молча пропадать тоже:
                 // оно уже изъято из таблицы, восстановить его можно только из лога.
                 _logger.LogError (ex, "Диалоги: запланированное сообщение {Id} в чате {ChatId} не отправлено", row.Id, row.ChatId);
