@@ -43,6 +43,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
     public class AuthController : Controller
     {
         private const int NewEntityId = 0;
+        private const int MaxDecompressedLength = 1024 * 1024;
         private const string TitleClaimType = "title";
         private static readonly string[] MailClaimTypes =
         {
@@ -102,7 +103,14 @@ namespace TORTELIO.Sso.Api.Host.Controllers
         [Route ("Decode")]
         public IActionResult Decode(string SAMLRequest = null)
         {
-            var decompressResponse = DecompressResponse(SAMLRequest);
+            if (string.IsNullOrEmpty(SAMLRequest)) return BadRequest();
+            string decompressResponse;
+            try {
+                decompressResponse = DecompressResponse(SAMLRequest);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidDataException) {
+                return BadRequest();
+            }
             return Ok(decompressResponse);
         }
 
@@ -112,7 +120,13 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             using (var stream = new MemoryStream(Convert.FromBase64String(value))) {
                 using (var output = new MemoryStream()) {
                     using (var ds = new DeflateStream(stream, CompressionMode.Decompress)) {
-                        ds.CopyTo(output);
+                        var buffer = new byte[81920];
+                        int read;
+                        while ((read = ds.Read(buffer, 0, buffer.Length)) > 0) {
+                            if (output.Length + read > MaxDecompressedLength)
+                                throw new InvalidDataException("Decompressed data is too large.");
+                            output.Write(buffer, 0, read);
+                        }
                         return Encoding.UTF8.GetString(output.ToArray());
                     }
                 }
@@ -653,6 +667,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
                     item.Key != TokenResponseExtension.MySession) continue;
                 var options = new CookieOptions {
                     Expires = new DateTimeOffset(DateTime.UtcNow.AddDays(-1), new TimeSpan(0L)),
+                    Domain = _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain, TokenResponseExtension.DefaultDomain),
                     SameSite = SameSiteMode.None
                 };
                 Response.Cookies.Delete(item.Key);
