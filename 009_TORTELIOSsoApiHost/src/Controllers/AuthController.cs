@@ -247,8 +247,8 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             }
             else
             {
-                // Already authenticated: use the current user
-                user = HttpContext.User;
+                // Already authenticated: replace the session with the validated SAML identity
+                user = saml2AuthnResponse.CreateSession(HttpContext, claimsTransform: (claimsPrincipal) => ClaimsTransform.Transform(claimsPrincipal)).Result;
             }
 
 
@@ -396,7 +396,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             var user = (User)null;
             if (!string.IsNullOrWhiteSpace(userFromClaims.Contact.ExternalId))
             {
-                user = _userRepository.GetByEmail(userFromClaims.Contact.ExternalId);
+                user = _userRepository.GetExternalId(userFromClaims.Contact.ExternalId);
             }
             else
             {
