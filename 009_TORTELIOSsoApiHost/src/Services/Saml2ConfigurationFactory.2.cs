@@ -285,7 +285,7 @@ namespace TORTELIO.Sso.Api.Host.Services
             var singleLogoutServicesList = singleLogoutServices as SingleLogoutService[]
                                            ?? singleLogoutServices.ToArray();
 
-            saml2Configuration.SingleLogoutDestination = singleLogoutServicesList.First().Location;
+            saml2Configuration.SingleLogoutDestination = singleLogoutServicesList.FirstOrDefault()?.Location;
 
             if (!string.IsNullOrWhiteSpace(singleLogoutServiceBinding))
             {
