@@ -123,7 +123,7 @@ public sealed class Saml2ConfigurationFactory : ISaml2ConfigurationFactory
         var (settings, pfxBytes, pfxPassword) = LoadSourceSettings();
 
         configuration.Issuer = GetSetting(settings, "Issuer") ?? string.Empty;
-        configuration.SignatureAlgorithm = GetSetting(settings, "SignatureAlgorithm");
+        configuration.SignatureAlgorithm = GetSetting(settings, "SignatureAlgorithm") ?? configuration.SignatureAlgorithm;
         configuration.RevocationMode = ParseEnum(settings, "RevocationMode", X509RevocationMode.NoCheck);
         configuration.CertificateValidationMode = ParseEnum(settings, "CertificateValidationMode", X509CertificateValidationMode.None);
 
