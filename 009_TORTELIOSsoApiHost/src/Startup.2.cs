@@ -166,6 +166,7 @@ public class Startup
                 var webSocket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);               
 
                 var task = new TaskCompletionSource<object>();
+                context.RequestAborted.Register(() => task.TrySetResult(null));
 
                 Echo(context, webSocket);
 
@@ -209,6 +210,7 @@ public class Startup
                 webSocket.SendAsync(new ArraySegment<byte>(result.Bytes, 0, result.Bytes.Length),
                     receiveResult.MessageType, receiveResult.EndOfMessage, CancellationToken.None);
                 webSocket.CloseAsync(WebSocketCloseStatus.Empty, string.Empty, CancellationToken.None);
+                return;
             }
             var registered = clientRegistry.Register(webSocket, result.Token, processService);
             if (registered == null)
