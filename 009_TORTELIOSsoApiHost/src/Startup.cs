@@ -164,6 +164,7 @@ public class Startup
             {
                 WebSocket webSocket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
                 var taskCompletionSource = new TaskCompletionSource<object>();
+                using var abortRegistration = context.RequestAborted.Register(() => taskCompletionSource.TrySetResult(null));
 
                 Echo(context, webSocket);
                 await taskCompletionSource.Task.ConfigureAwait(false);
