@@ -91,7 +91,7 @@ namespace Bralanor.Search.Api.Host.Cluster
             while (!stoppingToken.IsCancellationRequested)
             {
                 var now = DateTime.UtcNow;
-                var scanRanges = _settings.DiscoveryRanges.Count > 0 && now >= nextRangeScan;
+                var scanRanges = now >= nextRangeScan;
                 if (scanRanges)
                     nextRangeScan = now + _settings.RangeScanInterval;
 
