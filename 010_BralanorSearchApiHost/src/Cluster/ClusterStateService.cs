@@ -549,6 +549,11 @@ public sealed class ClusterStateService : IClusterStateService
             return $"Index name '{name}' contains characters not allowed in a folder name";
         }
 
+        if(name.Trim('.').Length == 0)
+        {
+            return $"Index name '{name}' is not allowed as a folder name";
+        }
+
         return null;
     }
 }
