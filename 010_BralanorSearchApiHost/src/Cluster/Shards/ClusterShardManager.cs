@@ -166,7 +166,15 @@ public sealed class ClusterShardManager : IClusterShardManager
         _searchManager.Create(local.EngineName);
 
         // Операции, которых нет в локальном индексе, догоняются сразу.
-        ReplayUnapplied(local);
+        try
+        {
+            ReplayUnapplied(local);
+        }
+        catch (Exception ex)
+        {
+            local.IsFailed = true;
+            _logger.Error($"Cluster shard {indexName}/{shard} replay failed on open", ex);
+        }
 
         _shards[key] = local;
         _logger.Info($"Cluster shard {indexName}/{shard} opened, operations 1..{log.MaxSeqNo}");
