@@ -176,6 +176,13 @@ public sealed class ShardReplicationService : IShardReplicationService
 		await local.Lock.WaitAsync(cancellationToken).ConfigureAwait(false);
 		try
 		{
+			// Routing is read again under the lock, since the primary may have moved while waiting.
+			routing = ClusterRouting.FindShard(_stateService.State, request.IndexName, request.Shard);
+			if (!ClusterRouting.IsSameNode(ClusterRouting.FindPrimary(routing)?.NodeName, _settings.NodeName))
+			{
+				return new RecoveryResponse { Error = $"This node is not the primary of {request.IndexName}/{request.Shard}" };
+			}
+
 			ShardOpLog log = local.OpLog;
 			RecoveryResponse response = new()
 			{
