@@ -227,6 +227,10 @@ namespace Bralanor.Search.Api.Host.Controllers
         public IActionResult ShortSearch(string text, string fields = null, string index = null, string field = null, int? count = null, int? offset = null)
         {
             var service = GetService(index);
+            if (service == null)
+            {
+                return BadRequest();
+            }
             var request = PrepareRequest(service, text, fields, field, count, offset);
             var result = service.Search(request);
             var res = MapDocumentService.MapSearch(result);
