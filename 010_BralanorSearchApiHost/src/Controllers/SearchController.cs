@@ -179,8 +179,11 @@ public class SearchController : ControllerBase
     [Route("short")]
     public IActionResult ShortSearch(string text, string fields = null, string index = null, string field = null, int? count = null, int? offset = null)
     {
+        if (string.IsNullOrEmpty(index))
+            return BadRequest("Is empty 'index' name");
+
         var service = GetService(index);
-        var request = PrepareRequest(service, text, fields, field, count);
+        var request = PrepareRequest(service, text, fields, field, count, offset);
         var result = service.Search(request);
         var response = MapDocumentService.MapSearch(result);
         return Ok(response);
