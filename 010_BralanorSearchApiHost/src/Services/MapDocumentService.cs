@@ -137,7 +137,7 @@ namespace Bralanor.Search.Api.Host.Services
                         {
                             foreach (IndexField field in fields)
                             {
-                                if (request?.Fields is null || !request.Fields.Any(x => x == field.Name))
+                                if (request?.Fields is null || !request.Fields.FastAny() || request.Fields.Any(x => x == field.Name))
                                 {
                                     writer.WritePropertyName(field.Name);
                                     // Every stored field value is written as a JSON string,
@@ -227,7 +227,7 @@ namespace Bralanor.Search.Api.Host.Services
         /// </summary>
         private static void AddCommon(JsonTextWriter writer, IndexDocument doc, SearchQueryRequest request, SearchResult searchResult)
         {
-            bool hasFields = request.Fields.FastAny();
+            bool hasFields = request?.Fields.FastAny() ?? false;
 
             string fieldName = "ID";
             string value = doc.ExternalId;
