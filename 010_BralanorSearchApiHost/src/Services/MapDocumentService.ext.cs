@@ -124,7 +124,7 @@ public static class MapDocumentService
                         {
                             if (request?.Fields != null)
                             {
-                                if (request.Fields.Any(x => x == f.Name))
+                                if (request.Fields.FastAny() && !request.Fields.Any(x => x == f.Name))
                                 {
                                     continue;
                                 }
@@ -216,7 +216,7 @@ public static class MapDocumentService
     private static void AddCommon(JsonTextWriter writer, IndexDocument doc, SearchQueryRequest request, SearchResult searchResult)
     {
         {
-            bool isFields = request.Fields.FastAny();
+            bool isFields = request != null && request.Fields.FastAny();
 
             var field = "ID";
 
@@ -231,7 +231,7 @@ public static class MapDocumentService
         }
 
         {
-            bool isFields = request.Fields.FastAny();
+            bool isFields = request != null && request.Fields.FastAny();
 
             var field = "TIMESTAMP";
 
@@ -244,7 +244,7 @@ public static class MapDocumentService
         }
 
         {
-            bool isFields = request.Fields.FastAny();
+            bool isFields = request != null && request.Fields.FastAny();
 
             var field = "PUBLISHED";
 
