@@ -99,7 +99,7 @@ namespace Payments.Services
                 {
                     email = user.Email,
                     firstName = contact.FirstName,
-                    lastName = contact.MiddleName,
+                    lastName = contact.Surname,
                     middleName = contact.MiddleName,
                     phone = contact.PhoneNumber,
                     userType = EShopUserType.Juridical
@@ -141,8 +141,12 @@ namespace Payments.Services
                 var responceBody = await responce.Content.ReadAsStringAsync();
                 var jsonResponce = JsonConvert.DeserializeObject<CreateEShopResponse>(responceBody);
 
-                // isSuccess and errors are not read; a failed create leaves these fields null
-                // while Status becomes Pending.
+                // An unsuccessful create throws instead of filling the payment fields.
+                if (!responce.IsSuccessStatusCode || jsonResponce == null || jsonResponce.isSuccess != true)
+                {
+                    throw new HttpRequestException("The shop service did not create the order.");
+                }
+
                 payment.ExternalId = jsonResponce.orderNumber;
                 payment.ConfirmationToken = jsonResponce.widgetToken;
                 payment.Status = PaymentStatus.Pending;
