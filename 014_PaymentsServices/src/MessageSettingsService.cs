@@ -40,8 +40,11 @@ namespace Payments.Services
             _isInitStart = false;
             _isInit = false;
             _default.Clear();
-            foreach (var dictLangSetting in _dictLangSettings) dictLangSetting.Value.Clear();
-            _dictLangSettings.Clear();
+            lock (_sync)
+            {
+                foreach (var dictLangSetting in _dictLangSettings) dictLangSetting.Value.Clear();
+                _dictLangSettings.Clear();
+            }
             Init();
         }
 
@@ -57,27 +60,36 @@ namespace Payments.Services
                     return;
                 _isInitStart = true;
             }
-            // Rows with a null or empty Lang go into the default container.
-            var allData = _messageSettingsRepository.GetAll().GroupBy(x => x.Lang);
-            foreach (var group in allData)
+            try
             {
-                var container = GetContainerInit(group.Key);
-                foreach (var settingsData in group)
-                    container[settingsData.Key] = settingsData;
+                // Rows with a null or empty Lang go into the default container.
+                var allData = _messageSettingsRepository.GetAll().GroupBy(x => x.Lang);
+                foreach (var group in allData)
+                {
+                    var container = GetContainerInit(group.Key);
+                    foreach (var settingsData in group)
+                        container[settingsData.Key] = settingsData;
+                }
+                _isInit = true;
             }
-            _isInit = true;
-            // Resetting the start flag lets a later Refresh load again.
-            _isInitStart = false;
+            finally
+            {
+                // Resetting the start flag lets a later Refresh load again.
+                _isInitStart = false;
+            }
         }
 
         private Entities.MessageSettingsContainer GetContainerInit(string lang)
         {
             if (string.IsNullOrEmpty(lang))
                 return _default;
-            if (_dictLangSettings.TryGetValue(lang, out var messageSettingsContainer)) return messageSettingsContainer;
-            var settingsContainer = new Entities.MessageSettingsContainer(30);
-            _dictLangSettings.Add(lang, settingsContainer);
-            return settingsContainer;
+            lock (_sync)
+            {
+                if (_dictLangSettings.TryGetValue(lang, out var messageSettingsContainer)) return messageSettingsContainer;
+                var settingsContainer = new Entities.MessageSettingsContainer(30);
+                _dictLangSettings.Add(lang, settingsContainer);
+                return settingsContainer;
+            }
         }
 
         private Entities.MessageSettingsContainer GetContainer(string lang)
