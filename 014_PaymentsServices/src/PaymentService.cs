@@ -160,7 +160,7 @@ namespace Payments.Services
             var history = new TariffHistory
             {
                 Amount = calcPayment.Amount,
-                StartDate = quota.Stamp,
+                StartDate = quota.CreateOn,
                 FinishDate = quota.Stamp,
                 IsActive = TariffHistoryState.Activated,
                 TenantId = quota.TenantId,
@@ -353,7 +353,7 @@ namespace Payments.Services
 
                     // Converts the credit into extra days of the new plan. With a credit of 500, a
                     // new price of 1000 and a 30-day plan, this gives 15 additional days.
-                    var multi = result.Remaining / totalPrice;
+                    var multi = totalPrice > 0 ? result.Remaining / totalPrice : 0;
                     result.AdditionalDays = result.Days * multi;
                 }
             }
