@@ -172,7 +172,7 @@ namespace Payments.Services
             _paymentTariffRepository.SaveHistory(new TariffHistory()
             {
                 Amount = payment.Amount,
-                StartDate = newQuota.Stamp,
+                StartDate = newQuota.CreateOn,
                 FinishDate = newQuota.Stamp,
                 IsActive = TariffHistoryState.Active,
                 TenantId = newQuota.TenantId,
@@ -381,8 +381,11 @@ namespace Payments.Services
                 if (paymentOrder.Remaining > 0)
                 {
                     paymentOrder.Description = $"{paymentOrder.Description}. Остаток {paymentOrder.Remaining}";
-                    var percentTariff = paymentOrder.Remaining / totalPrice;
-                    paymentOrder.AdditionalDays = paymentOrder.Days * percentTariff;
+                    if (totalPrice > 0)
+                    {
+                        var percentTariff = paymentOrder.Remaining / totalPrice;
+                        paymentOrder.AdditionalDays = paymentOrder.Days * percentTariff;
+                    }
                 }
 
             }
