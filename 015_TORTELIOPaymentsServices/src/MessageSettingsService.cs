@@ -64,24 +64,30 @@ namespace TORTELIO.Payments.Services
 				_isInitStart = true;
 			}
 
-			var settings = _messageSettingsRepository.GetAll();
-			// Rows with a null or empty Lang go to the shared default container; each other
-			// language gets its own container.
-			var groupLang = settings.GroupBy(x => x.Lang);
-
-			foreach (var group in groupLang)
+			try
 			{
-				var container = GetContainerInit(group.Key);
+				var settings = _messageSettingsRepository.GetAll();
+				// Rows with a null or empty Lang go to the shared default container; each other
+				// language gets its own container.
+				var groupLang = settings.GroupBy(x => x.Lang);
 
-				foreach (var messageSettingsData in group)
+				foreach (var group in groupLang)
 				{
-					container[messageSettingsData.Key] = messageSettingsData;
-				}
-			}
+					var container = GetContainerInit(group.Key);
 
-			// _isInitStart is cleared only after loading, so a later Refresh can start a new load.
-			_isInit = true;
-			_isInitStart = false;
+					foreach (var messageSettingsData in group)
+					{
+						container[messageSettingsData.Key] = messageSettingsData;
+					}
+				}
+
+				_isInit = true;
+			}
+			finally
+			{
+				// _isInitStart is cleared only after loading, so a later Refresh can start a new load.
+				_isInitStart = false;
+			}
 		}
 
 		private MessageSettingsContainer GetContainerInit(string lang)
@@ -91,15 +97,18 @@ namespace TORTELIO.Payments.Services
 				return _default;
 			}
 
-			if (_dictLangSettings.ContainsKey(lang))
+			lock (_sync)
 			{
-				return _dictLangSettings[lang];
+				if (_dictLangSettings.ContainsKey(lang))
+				{
+					return _dictLangSettings[lang];
+				}
+
+				var container = new MessageSettingsContainer(30);
+				_dictLangSettings.Add(lang, container);
+
+				return container;
 			}
-
-			var container = new MessageSettingsContainer(30);
-			_dictLangSettings.Add(lang, container);
-
-			return container;
 		}
 
 		private MessageSettingsContainer GetContainer(string lang)
