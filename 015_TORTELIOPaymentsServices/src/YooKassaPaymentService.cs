@@ -191,8 +191,8 @@ namespace TORTELIO.Payments.Services
 			_paymentTariffRepository.SaveHistory(new TariffHistory
 			{
 				Amount = payment.Amount,
-				StartDate = historyQuota.Stamp,
-				FinishDate = historyQuota.CreateOn,
+				StartDate = historyQuota.CreateOn,
+				FinishDate = historyQuota.Stamp,
 				IsActive = TariffHistoryState.Active,
 				TenantId = newQuota.TenantId,
 				TariffId = historyQuota.TariffId,
