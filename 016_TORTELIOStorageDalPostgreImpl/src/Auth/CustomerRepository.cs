@@ -106,20 +106,19 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
                 customer.RealmId = System.Guid.NewGuid();
                 // Both statements go in one command, so the realm row is inserted before the
                 // customer; the new realm takes the customer's title as its name. RealmId is bound
-                // but not in the customer column list, so the realm link is returned on the object
-                // only.
+                // and stored in the customer row, so the realm link is kept.
                 sqlQuery =
                 @$"INSERT INTO public.""Realms"" (""Id"", ""Name"") VALUES (:RealmId, :Title);" +
                 $"INSERT INTO public.\"Customers\"" +
-                $@"(""Title"", ""Company"",""ParentId"", ""Status"",""IsParentSettings"",""Alias"",""OwnerId"",""Domain"") " +
-                $"VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain) RETURNING \"Id\"";
+                $@"(""Title"", ""Company"",""ParentId"", ""Status"",""IsParentSettings"",""Alias"",""OwnerId"",""Domain"",""RealmId"") " +
+                $"VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain,:RealmId) RETURNING \"Id\"";
             }
             else
             {
                 sqlQuery =
                 $"INSERT INTO public.\"Customers\"" +
-                $@"(""Title"", ""Company"",""ParentId"", ""Status"",""IsParentSettings"",""Alias"",""OwnerId"",""Domain"") " +
-                $"VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain) RETURNING \"Id\"";
+                $@"(""Title"", ""Company"",""ParentId"", ""Status"",""IsParentSettings"",""Alias"",""OwnerId"",""Domain"",""RealmId"") " +
+                $"VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain,:RealmId) RETURNING \"Id\"";
             }
             
             using IDbConnection db = GetConnection();
