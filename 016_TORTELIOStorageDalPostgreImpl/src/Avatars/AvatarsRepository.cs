@@ -196,14 +196,14 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Avatars
         {
             using (var connection = GetConnection())
             {
-                var sql = @"SELECT ca.""Id"", ca.""MimeType"", ca.""FileName"", ca.""Json"",car.""EntityId"" as ""ContactId"", ca.""FileSize"" " +
+                var sql = @"SELECT DISTINCT ON (car.""EntityId"") ca.""Id"", ca.""MimeType"", ca.""FileName"", ca.""Json"",car.""EntityId"" as ""ContactId"", ca.""FileSize"" " +
                      @"  FROM public.""ChatAvatars"" " +
                      @" ca " +
                      @"  INNER JOIN public.""ChatAvatarRelations"" " +
                      @" car " +
                      @"   ON car.""AvatarId""=ca.""Id""" +
                      @" WHERE car.""EntityId"" " + @" IN (" + string.Join(",", ids) + @")" +
-                     @"  and car.""Type""= :Type ORDER BY ca.""Id"" DESC LIMIT(1)";
+                     @"  and car.""Type""= :Type ORDER BY car.""EntityId"", ca.""Id"" DESC";
                 return connection.Query<AvatarEntity>(sql, new { Type = (int)avatarType });
             }
         }
