@@ -49,9 +49,9 @@ public sealed class SplitList<TValue> : IList<TValue>
 
     public void Add(TValue item)
     {
-        // Once this part is full, items go to the newest part in _last. A new part is chained only
-        // when that one fills, so adding always touches the tail.
-        if (_list.Count >= _size)
+        // Once this part has filled, items go to the newest part in _last, even after removals
+        // here. A new part is chained only when that one fills, so adding always touches the tail.
+        if (_list.Count >= _size || _last != null)
         {
             if (_last == null)
             {
