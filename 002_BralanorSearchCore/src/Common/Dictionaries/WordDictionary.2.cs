@@ -155,7 +155,11 @@ public sealed class WordDictionary : IWordDictionary
             {
                 if (!_isDictInit)
                 {
-                    foreach (var item in _lexises.Keys) _stringDictionary.Add(item);
+                    List<string> keys;
+
+                    lock (_sync) keys = _lexises.Keys.ToList();
+
+                    foreach (var item in keys) _stringDictionary.Add(item);
 
                     _isDictInit = true;
                 }
