@@ -24,7 +24,7 @@ internal sealed class HeaderFileDataBase : IDisposable
 
     public bool ContainsKey(long id)
     {
-        return _rowInfos.ContainsKey(id);
+        lock (_sync) return _rowInfos.ContainsKey(id);
     }
 
     /// <summary>
@@ -38,7 +38,10 @@ internal sealed class HeaderFileDataBase : IDisposable
     /// <summary>
     /// Returns null for an id with no header.
     /// </summary>
-    public FileRowInfo? this[long id] => _rowInfos.ContainsKey(id) ? _rowInfos[id] : null;
+    public FileRowInfo? this[long id]
+    {
+        get { lock (_sync) return _rowInfos.ContainsKey(id) ? _rowInfos[id] : null; }
+    }
 
     public List<FileRow> Read(List<FileRowInfo> rowInfos)
     {
@@ -92,7 +95,8 @@ internal sealed class HeaderFileDataBase : IDisposable
             {
                 var buffer = new byte[info.size];
                 stream.Position = info.start;
-                stream.Read(buffer, 0, info.size);
+                // A row cut short by the end of the file is skipped.
+                if (stream.ReadAtLeast(buffer, info.size, false) < info.size) continue;
                 rows.Add(new FileRow { id = info.id, bytes = buffer });
             }
         }
