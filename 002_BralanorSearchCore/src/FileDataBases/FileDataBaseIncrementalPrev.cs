@@ -369,10 +369,7 @@ internal sealed class FileDataBaseIncrementalPrev : IFileDataBaseV2
 			try
 			{
 				var id = rowPosition.id;
-				if (_maxId < id)
-				{
-					_maxId = id;
-				}
+				UpdateMaxId(id);
 
 				var values = new[] { rowPosition.start, rowPosition.size };
 
@@ -402,6 +399,7 @@ internal sealed class FileDataBaseIncrementalPrev : IFileDataBaseV2
 					list.Add(item.size);
 				}
 				SetValue(row.Key, list.ToArray());
+				UpdateMaxId(row.Key);
 			}
 			catch (Exception e)
 			{
@@ -409,6 +407,14 @@ internal sealed class FileDataBaseIncrementalPrev : IFileDataBaseV2
 				throw;
 			}
 		});
+	}
+
+	private void UpdateMaxId(long id)
+	{
+		long current;
+		while ((current = Interlocked.Read(ref _maxId)) < id)
+			if (Interlocked.CompareExchange(ref _maxId, id, current) == current)
+				return;
 	}
 
 	public void Dispose()
