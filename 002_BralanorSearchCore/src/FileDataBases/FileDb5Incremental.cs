@@ -302,10 +302,16 @@ internal sealed class FileDb5Incremental : IFileDataBaseV41, IDisposable
                 }
 
                 _state = FileDataBaseState.Reindex;
-                await ReindexLocalAsync();
+                try
+                {
+                    await ReindexLocalAsync();
 
-                _needReindex = false;
-                _state = FileDataBaseState.Ready;
+                    _needReindex = false;
+                }
+                finally
+                {
+                    _state = FileDataBaseState.Ready;
+                }
             }
             finally
             {
@@ -381,20 +387,26 @@ internal sealed class FileDb5Incremental : IFileDataBaseV41, IDisposable
             _fileStreamDb = null;
             _fileStreamDbRows = null;
 
+            var backedUp = false;
             try
             {
                 // The current files are backed up first, so a failed copy of the new files can be
                 // rolled back from the backups.
                 File.Copy(_fileNameDbRows, fileDbBack, true);
                 File.Copy(_fileNameDb, fileDbBackIndex, true);
+                backedUp = true;
 
                 File.Copy(tempRows, _fileNameDbRows, true);
                 File.Copy(tempFileDb, _fileNameDb, true);
             }
             catch (Exception)
             {
-                File.Copy(fileDbBack, _fileNameDbRows, true);
-                File.Copy(fileDbBackIndex, _fileNameDb, true);
+                // Backups left from an earlier run must not replace the current files.
+                if (backedUp)
+                {
+                    File.Copy(fileDbBack, _fileNameDbRows, true);
+                    File.Copy(fileDbBackIndex, _fileNameDb, true);
+                }
             }
             finally
             {
