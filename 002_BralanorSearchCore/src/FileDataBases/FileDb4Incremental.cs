@@ -171,8 +171,14 @@ namespace Bralanor.Search.Core.FileDataBases
                 }
                 _state = FileDataBaseState.Reindex;
                 _needReindex = false;
-                ReindexLocal();
-                _state = FileDataBaseState.Ready;
+                try
+                {
+                    ReindexLocal();
+                }
+                finally
+                {
+                    _state = FileDataBaseState.Ready;
+                }
             }
         }
         private void ReindexLocal()
