@@ -569,7 +569,12 @@ namespace Bralanor.Search.Core.Indexes {
                 IndexFieldTerm term = terms[i];
                 if (term._termId != item.Term.Id) {
                     i = 0;
-                    continue;
+                    found = 0;
+                    prev = -1;
+                    intersects.Clear();
+                    if (terms[0]._termId != item.Term.Id) {
+                        continue;
+                    }
                 }
                 MatchWordToken curTok = item.Token;
                 i++;
