@@ -25,6 +25,7 @@ namespace Bralanor.Search.Core.Indexes.Queues
 		{
 			_isRun = true;
 			_thread = new Thread(Run);
+			_thread.IsBackground = true;
 			_thread.Start();
 		}
 
