@@ -43,6 +43,7 @@ namespace Bralanor.Search.Core.Indexes.Queues
 			_isRun = true;
 			// The worker thread is not kept. Dispose can only clear the flag.
 			var thread = new Thread(Run);
+			thread.IsBackground = true;
 			thread.Start();
 		}
 
