@@ -274,21 +274,18 @@ namespace Bralanor.Search.Core.Indexes
 
         internal ShardDocumentBatch GetGroup(string key)
         {
-            // Checked again under _syncGroup so that each shard key gets exactly one batch.
-            if (!_groups.ContainsKey(key))
-                lock (_syncGroup)
+            // Looked up under _syncGroup so that each shard key gets exactly one batch.
+            lock (_syncGroup)
+            {
+                if (!_groups.ContainsKey(key))
                 {
-                    if (!_groups.ContainsKey(key))
-                    {
-                        var result = new ShardDocumentBatch(key, 100);
-                        _groups[key] = result;
-                        return result;
-                    }
-
-                    return _groups[key];
+                    var result = new ShardDocumentBatch(key, 100);
+                    _groups[key] = result;
+                    return result;
                 }
 
-            return _groups[key];
+                return _groups[key];
+            }
         }
 
         private InternalDiskDocumentIndex TryGet(string folder, string name, bool isReady = false)
