@@ -1,0 +1,47 @@
+using Bralanor.Search.Core.Common.Repositories;
+using Bralanor.Search.Core.Documents;
+using Bralanor.Search.Core.Indexes;
+using Bralanor.Search.Core.Terms;
+using Bralanor.Search.Core.Terms.Selectors;
+
+namespace Bralanor.Search.Tests;
+
+/// <summary>
+/// The in-memory indexes: ids kept across an import, and entity names found in text.
+/// </summary>
+public sealed class MemoryIndexTests
+{
+    [Fact]
+    public void Importing_an_empty_index_keeps_the_ids_already_given_out()
+    {
+        var index = new MemoryDocumentIndex();
+        index.Save(new[] { Document("m1", "first"), Document("m2", "second"), Document("m3", "third") });
+        using var empty = new MemoryStream();
+        new MemoryDocumentIndex().Export(empty);
+
+        index.Import(empty);
+        index.Save(new[] { Document("m4", "fourth") });
+
+        Assert.Equal(4, index.GetCount());
+        Assert.Equal("m2", index.Get(1L).ExternalId);
+    }
+
+    [Fact]
+    public void A_name_is_found_right_after_a_repeat_of_its_first_word()
+    {
+        var morphology = new DefaultMorphology(new IndexWordSelector());
+        var service = new HighlightObjectService(morphology);
+        service.AddRange([new HighlightObjectInfo { Id = "ny", Name = "New York", StrongSynonyms = ["new york"] }]);
+
+        var result = service.Search("new new york");
+
+        Assert.Contains("ny", result.FoundObjects.Keys);
+    }
+
+    private static IndexDocument Document(string id, string text)
+    {
+        var document = new IndexDocument(id);
+        document.Add(new IndexField("Text", text));
+        return document;
+    }
+}
