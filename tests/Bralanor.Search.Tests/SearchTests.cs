@@ -45,6 +45,9 @@ public sealed class SearchTests(SearchHostFixture host)
     [InlineData("dog -fox", "pet")]
     [InlineData("fox OR sleeps", "en,pet")]
     [InlineData("(fox | sleeps) & dog", "en,pet")]
+    [InlineData("quick AND fox OR sleeps", "en,pet")]
+    [InlineData("dog sleeps OR fox", "en,pet")]
+    [InlineData("quick ~2 brown ~2 fox ~2 jumps OR sleeps", "en,pet")]
     [InlineData("ленив*", "pet,ru")]
     [InlineData("кор?чневая", "ru")]
     public async Task Query_syntax_selects_the_documents(string query, string expected)
