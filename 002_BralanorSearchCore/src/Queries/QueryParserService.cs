@@ -116,7 +116,7 @@ namespace Bralanor.Search.Core.Queries
                         i = Parse(query, i + 1, mathes, item);
                         break;
                     case ")":
-                        AddNew<CharContainer>(query, context, math);
+                        if (AddNew<CharContainer>(query, context, math) == null) return i - 1;
                         return i;
                     case "AND":
                     case "&":
