@@ -85,7 +85,8 @@ namespace Bralanor.Search.Core.Repositories
                 {
                     lock (this._sync)
                     {
-                        container = this.Add(item);
+                        if (!this._dictionary.TryGetValue(item.ExternalId, out container))
+                            container = this.Add(item);
                     }
                 }
                 else
