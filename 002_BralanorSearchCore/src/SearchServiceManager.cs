@@ -557,7 +557,7 @@ namespace Bralanor.Search.Core
             if (percentMemoryUsage > 75 && !_settings.NeverCloseIndex)
             {
                 _localLogger.Info($"Close Percent of usage:{percentMemoryUsage}");
-                foreach (var service in _dictionaryName.Values.OrderByDescending(x => x.GetLastUsage()).Skip(10))
+                foreach (var service in SnapshotEngines().Select(x => x.Value).OrderByDescending(x => x.GetLastUsage()).Skip(10))
                 {
                     if (service.State == IndexState.Ready)
                     {
@@ -571,7 +571,7 @@ namespace Bralanor.Search.Core
             // Unlike the step above, this closes indexes even when NeverCloseIndex is set.
             if (percentMemoryUsage >= 99)
             {
-                foreach (var service in _dictionaryName.Values.OrderByDescending(x => x.GetLastUsage()).Skip(10))
+                foreach (var service in SnapshotEngines().Select(x => x.Value).OrderByDescending(x => x.GetLastUsage()).Skip(10))
                 {
                     if (service.State == IndexState.Ready)
                     {
@@ -623,7 +623,7 @@ namespace Bralanor.Search.Core
         {
             var clear = false;
             // A snapshot is taken so the map can change while indexes are closed.
-            foreach (var service in _dictionaryName.Values.ToArray())
+            foreach (var service in SnapshotEngines().Select(x => x.Value))
             {
                 // Busy indexes and those whose State is Opening or earlier in the enum are never
                 // closed here.
@@ -646,11 +646,19 @@ namespace Bralanor.Search.Core
                 GC.Collect(2, GCCollectionMode.Forced);
             }
         }
+        private KeyValuePair<string, ISearchServiceEngine>[] SnapshotEngines()
+        {
+            lock (_sync)
+            {
+                return _dictionaryName.ToArray();
+            }
+        }
+
         /// <inheritdoc />
         public void Clear()
         {
             // Only Ready indexes are touched, and each is flushed before it is cleared.
-            Parallel.ForEach(_dictionaryName, d =>
+            Parallel.ForEach(SnapshotEngines(), d =>
             {
                 var value = d.Value;
                 if (value.DocumentIndex.IndexState == IndexState.Ready)
