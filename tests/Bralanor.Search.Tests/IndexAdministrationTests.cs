@@ -37,6 +37,19 @@ public sealed class IndexAdministrationTests(SearchHostFixture host)
     }
 
     [Fact]
+    public async Task A_name_with_a_trailing_star_drops_every_index_it_matches()
+    {
+        var prefix = SearchHostFixture.NewName("star");
+        await host.CreateReadyIndex(prefix + "a");
+        await host.CreateReadyIndex(prefix + "b");
+        await host.Index(prefix + "a", ("s1", "Text", "starred letter"));
+
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.DeleteAsync($"api/v1/search/drop?name={prefix}*")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"api/v1/search/state?index={prefix}a")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"api/v1/search/state?index={prefix}b")).StatusCode);
+    }
+
+    [Fact]
     public async Task Administration_needs_an_index_name_and_an_index_that_exists()
     {
         var missing = SearchHostFixture.NewName("missing");
