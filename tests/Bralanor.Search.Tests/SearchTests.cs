@@ -101,6 +101,20 @@ public sealed class SearchTests(SearchHostFixture host)
     }
 
     [Fact]
+    public async Task A_short_search_over_several_indexes_returns_at_most_count_hits()
+    {
+        var prefix = SearchHostFixture.NewName("multi");
+        await host.CreateReadyIndex(prefix + "a");
+        await host.CreateReadyIndex(prefix + "b");
+        await host.Index(prefix + "a", ("a1", "Text", "shared word"), ("a2", "Text", "shared word"));
+        await host.Index(prefix + "b", ("b1", "Text", "shared word"), ("b2", "Text", "shared word"));
+
+        var post = await host.Client.PostAsJsonAsync("api/v1/search", new { IndexName = prefix + "*", Query = "shared", Field = "*", IsShort = true, Count = 3 });
+        post.EnsureSuccessStatusCode();
+        Assert.Equal(3, JsonDocument.Parse(await post.Content.ReadAsStringAsync()).RootElement.GetProperty("hits").GetArrayLength());
+    }
+
+    [Fact]
     public async Task Searching_an_index_that_does_not_exist()
     {
         var missing = SearchHostFixture.NewName("nosuch");
