@@ -129,24 +129,27 @@ public class SearchServiceEngine: ISearchServiceEngine
 
         GroupContainer items = null;
 
-        if (!_cache.ContainsKey(key))
+        lock (_cache)
         {
-            var parser = new QueryParser();
-            items = parser.Parse(q, field);
-        }
-        else
-        {
-            items = _cache[key];
-        }
+            if (!_cache.ContainsKey(key))
+            {
+                var parser = new QueryParser();
+                items = parser.Parse(q, field);
+            }
+            else
+            {
+                items = _cache[key];
+            }
 
-        // The cache is emptied in one go rather than trimmed, so it holds at most 10,001 entries.
-        if (_cache.Count > 10_000)
-        {
-            _cache.Clear();
-        }
+            // The cache is emptied in one go rather than trimmed, so it holds at most 10,001 entries.
+            if (_cache.Count > 10_000)
+            {
+                _cache.Clear();
+            }
 
-        // Stored even on a cache hit, so the current entry survives a clear made just above.
-        _cache[key] = items;
+            // Stored even on a cache hit, so the current entry survives a clear made just above.
+            _cache[key] = items;
+        }
 
         var result = SearchQueryParserHelper.GetQuery(items, field) as BooleanQuery;
 
