@@ -121,6 +121,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         [HttpPost("setPaymentDetails")]
         public IActionResult SetPaymentDetails(TORTELIO.Payments.Contracts.Entities.PaymentDetails payment)
         {
+            if (CurrentUser != null && payment != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(payment.UserId))
+                throw new ApiException(ApiStatusCode.Unauthorized);
             var status = _paymentService.SetPaymentDetails(payment);
             return Ok(status);
         }
@@ -128,6 +130,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         [HttpGet("getPaymentDetails")]
         public IActionResult GetPaymentDetails(int userId)
         {
+            if (CurrentUser != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(userId))
+                throw new ApiException(ApiStatusCode.Unauthorized);
             var status = _paymentService.GetPaymentDetails(userId);
             return Ok(status);
         }
