@@ -197,4 +197,12 @@ public sealed class CalendarJobsTests
         Assert.Equal(180, (int)zones.First(x => (string)x["Name"] == "Europe/Moscow")["UtcOffsetMinutes"]);
         Assert.Equal(-210, (int)zones.First(x => (string)x["Name"] == "America/St_Johns")["UtcOffsetMinutes"]);
     }
+
+    [Fact]
+    public async Task CalDav_client_checks_its_calendar_with_HEAD()
+    {
+        var user = _host.NewUser();
+        var uid = (string)((JArray)await Ok(user, "GET", "/api/v1/Calendars")).First()["Uid"];
+        Assert.Equal(HttpStatusCode.OK, (await Send(user, "HEAD", $"/api/v1/caldav/{uid}/")).Status);
+    }
 }
