@@ -259,4 +259,14 @@ public sealed class DocumentJobsTests
         Assert.Equal(new[] { folder }, Ids(found["Directories"]["Data"]));
         Assert.Empty(Ids((await NewCaller().Json(HttpMethod.Get, $"/api/v1/DocumentDirectory/Search?text={word}"))["Documents"]["Data"]));
     }
+
+    [Fact]
+    public async Task Short_link_opens_for_a_recipient_who_is_not_signed_in()
+    {
+        var anna = NewCaller();
+        var document = await anna.Document(await anna.Folder(await anna.MyDocuments(), "Short"), "short.txt", "short");
+        var uid = (string)(await anna.Json(HttpMethod.Get, $"/api/v1/Link/Generate?id={document}&lifeTime=Day"))["Uid"];
+        var shortLink = await anna.Json(HttpMethod.Post, "/api/v1/ShortLink", new { EntityId = document, EntityType = 2, Url = "http://127.0.0.1/api/v1/Link?uid=" + uid });
+        Assert.Contains(uid, await _host.Client().GetStringAsync("/api/v1/ShortLink?uid=" + (string)shortLink["Uid"]));
+    }
 }
