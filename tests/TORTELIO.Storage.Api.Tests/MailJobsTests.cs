@@ -12,6 +12,7 @@ using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Entities.Email;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Dal.Emails;
 using TORTELIO.Storage.Server.Services.Emails;
 
 namespace TORTELIO.Storage.Api.Tests;
@@ -290,5 +291,20 @@ public sealed class MailJobsTests
         }
 
         return find();
+    }
+
+    [Fact]
+    public async Task Mail_server_saved_back_as_listed_keeps_its_ssh_password()
+    {
+        var (client, user) = Admin();
+        var saved = await Json(await Post(client, "/api/v1/EmailServer/Save", new
+        {
+            name = "ssh", customerId = user.CustomerId, domains = "mail.test",
+            integration = new { ssh = new { server = "127.0.0.1", user = "mail", password = "Ssh#pass1", port = 22 } }
+        }));
+        var listed = (await Json(await client.GetAsync("/api/v1/EmailServer"))).Single(x => (long)x["Id"] == (long)saved["Id"]);
+        Assert.Equal("", (string)(await Json(await Post(client, "/api/v1/EmailServer/Save", listed)))["Integration"]["Ssh"]["Password"]);
+        var stored = _host.Get<IEmailServerRepository>().Get((long)saved["Id"]);
+        Assert.Equal("Ssh#pass1", (string)JObject.Parse(stored.Json)["Ssh"]["Password"]);
     }
 }
