@@ -261,4 +261,16 @@ public sealed class PaymentJobsTests
             await server.StopAsync();
         }
     }
+
+    [Fact]
+    public async Task Payment_history_and_details_of_another_customer_are_refused()
+    {
+        var (user, password, tenant) = NewTenant();
+        var me = (user, password);
+        var other = NewTenant();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Get, "/api/Payment/History?userId=" + other.Tenant.Id, me)).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Get, "/api/Payment/getPaymentDetails?userId=" + other.Tenant.Id, me)).Status);
+        var values = new[] { new { Key = "INN", Value = "7701234567" } };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "/api/Payment/setPaymentDetails", me, new { UserId = other.Tenant.Id, Values = values })).Status);
+    }
 }
