@@ -291,4 +291,14 @@ public sealed class UsersJobsTests
         Assert.True((long)statistics["TodayUsersCount"] >= (long)statistics["UniqueUsersCount"]);
         Assert.Equal(HttpStatusCode.Unauthorized, Send(null, HttpMethod.Get, "/api/v1/Statistics").StatusCode);
     }
+
+    [Fact]
+    public void Role_of_another_customer_is_not_deleted()
+    {
+        var (admin, _) = People();
+        var (other, _) = People();
+        var roleId = (long)Json(Send(admin, HttpMethod.Post, "/api/v1/Role", new { Name = "Kept", Type = RoleType.User }))["Id"];
+        Assert.Equal(406, Code(Send(other, HttpMethod.Post, "/api/v1/Role/Delete", new[] { roleId })));
+        Assert.Contains(Json(Send(admin, HttpMethod.Get, "/api/v1/Role/ListWithCounter")), x => (long)x["Id"] == roleId);
+    }
 }
