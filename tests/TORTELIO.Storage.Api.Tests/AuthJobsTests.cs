@@ -247,4 +247,18 @@ public sealed class AuthJobsTests
         Assert.Equal(HttpStatusCode.OK, await Probe(ApiHost.Basic(login, "Worker#1").ToString(), "10.1.2.7"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Post, "/api/v2/auth/Login", new { Login = login, Password = "Worker#1" }, ip: "192.0.2.5")).Status);
     }
+
+    [Fact]
+    public async Task Mailed_profile_link_confirms_the_address_without_signing_in()
+    {
+        var email = ApiHost.Unique("conf") + "@example.com";
+        var device = Guid.NewGuid().ToString();
+        await Post("/api/v2/auth/SendCode", new { Email = email, DeviceId = device });
+        var code = _host.Get<ICodesRepository>().Get(device, email);
+        var userId = (long)(await Post("/api/v2/auth/CheckCode", new { Email = email, DeviceId = device, Code = code, UserPassword = "Secret#1", FirstName = "Olga", Surname = "Petrova" })).Body["Response"]["Result"]["User"]["Id"];
+        var link = _host.Get<IConfirmRequestsRepository>().Get("Email", userId).Value;
+        var answer = await _client.GetAsync("/api/v1/Profile/ConfirmEmail?code=" + link);
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        Assert.True(_host.Get<IUserRepository>().Get(userId).Contact.IsConfirmed);
+    }
 }
