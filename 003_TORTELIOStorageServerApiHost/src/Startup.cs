@@ -139,7 +139,7 @@ namespace TORTELIO.Storage.Server.Api.Host
 			{
 				options.ValueLengthLimit = int.MaxValue;
 				options.MultipartBodyLengthLimit = int.MaxValue; // In case of multipart
-				options.MemoryBufferThreshold = int.MaxValue;
+				options.MemoryBufferThreshold = FormOptions.DefaultMemoryBufferThreshold;
 			});
 
 			var controllersAssembly = Assembly.Load("Storage.Server.Controllers");
