@@ -231,6 +231,16 @@ public sealed class AuthJobsTests
     }
 
     [Fact]
+    public async Task Basic_credentials_sign_in_with_a_colon_in_the_password()
+    {
+        var (admin, adminPassword) = NewAdmin();
+        var adminToken = (string)(await SignIn(admin.Login, adminPassword))["Tokens"]["AuthToken"];
+        var login = (string)(await Post("/api/v2/auth/AddUser", new { Email = ApiHost.Unique("emp") + "@example.com", UserPassword = "Wor:ker#1" }, adminToken)).Body["Response"]["Result"]["Login"];
+
+        Assert.Equal(HttpStatusCode.OK, await Probe(ApiHost.Basic(login, "Wor:ker#1").ToString()));
+    }
+
+    [Fact]
     public async Task Handler_refuses_a_kerberos_ticket_and_a_user_from_outside_the_customer_address_list()
     {
         var (admin, adminPassword) = NewAdmin();
