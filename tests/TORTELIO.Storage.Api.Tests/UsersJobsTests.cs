@@ -149,6 +149,22 @@ public sealed class UsersJobsTests
     }
 
     [Fact]
+    public void Profile_is_added_without_additional_information_and_updated_without_roles()
+    {
+        var (admin, plain) = People();
+        var login = ApiHost.Unique("olga");
+        var added = Result(Send(admin, HttpMethod.Post, "/api/v2/Profile/Add", new
+        {
+            DataStorageQuota = new { Id = 0 },
+            GeneralInformation = new { Customer = new { Id = admin.CustomerId }, FirstName = "Olga", Surname = "Orlova", Email = login + "@example.com", Login = login }
+        }));
+        Assert.True((long)added["UserId"] > 0);
+
+        Assert.Equal(HttpStatusCode.OK, Send(plain, HttpMethod.Post, "/api/v2/Profile/Update", new { FirstName = "Vera", Surname = "Rolless" }).StatusCode);
+        Assert.Equal("Rolless", (string)Result(Send(plain, HttpMethod.Get, "/api/v1/Profile/GetSome"))["Surname"]);
+    }
+
+    [Fact]
     public void Roles_are_made_given_and_deleted_and_a_module_turned_off_is_refused()
     {
         var (admin, plain) = People();
