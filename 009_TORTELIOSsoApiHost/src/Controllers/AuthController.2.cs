@@ -236,7 +236,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
                 }
             }
             else {
-                principal = HttpContext.User;
+                principal = saml2AuthnResponse.CreateSession(HttpContext, claimsPrincipal => claimsPrincipal.Transform()).Result;
             }
 
             var ip = HttpContext.GetIp();
@@ -294,7 +294,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             var user = enumerable.GetUserInfo();
             User findUser = default;
             if (!string.IsNullOrWhiteSpace(user.Contact.ExternalId))
-                findUser = _userRepository.GetByEmail(user.Contact.ExternalId);
+                findUser = _userRepository.GetExternalId(user.Contact.ExternalId);
             else user.Contact.ExternalId = user.Email;
 
             if (findUser == default && !string.IsNullOrWhiteSpace(user.Email))
