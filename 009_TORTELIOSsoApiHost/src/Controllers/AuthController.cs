@@ -776,6 +776,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
                         var option = new Microsoft.AspNetCore.Http.CookieOptions
                         {
                             Expires = new DateTimeOffset(DateTime.UtcNow.AddDays(-1), new TimeSpan(0)),
+                            Domain = _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain, TokenResponseExtension.DefaultDomain),
                             SameSite = Microsoft.AspNetCore.Http.SameSiteMode.None
                         };
                         Response.Cookies.Delete(item.Key);
