@@ -41,7 +41,7 @@ namespace TORTELIO.Sso.Api.Host.Services
             var (saml2Settings, certificatePfx, certificatePassword) = LoadSourceSettings();
 
             config.Issuer = GetSetting(saml2Settings, "Issuer") ?? string.Empty;
-            config.SignatureAlgorithm = GetSetting(saml2Settings, "SignatureAlgorithm");
+            config.SignatureAlgorithm = GetSetting(saml2Settings, "SignatureAlgorithm") ?? config.SignatureAlgorithm;
             config.RevocationMode = ParseEnum(saml2Settings, "RevocationMode", X509RevocationMode.NoCheck);
             config.CertificateValidationMode =
                 ParseEnum(saml2Settings, "CertificateValidationMode", X509CertificateValidationMode.None);
