@@ -115,6 +115,19 @@ public sealed class SearchTests(SearchHostFixture host)
     }
 
     [Fact]
+    public async Task Short_search_pages_by_offset_and_refuses_a_call_without_an_index()
+    {
+        var index = SearchHostFixture.NewName("short");
+        await host.CreateReadyIndex(index);
+        await host.Index(index, ("s1", "Text", "shared word one"), ("s2", "Text", "shared word two"), ("s3", "Text", "shared word three"));
+
+        var page = await host.Json($"api/v1/search/short?index={index}&text=shared&count=10&offset=2");
+        Assert.Equal(1, page.GetProperty("hits").GetArrayLength());
+        Assert.Equal(HttpStatusCode.BadRequest, (await host.Client.GetAsync("api/v1/search/short?text=shared")).StatusCode);
+        await host.Client.DeleteAsync($"api/v1/search/drop?name={index}");
+    }
+
+    [Fact]
     public async Task Searching_an_index_that_does_not_exist()
     {
         var missing = SearchHostFixture.NewName("nosuch");
