@@ -80,6 +80,18 @@ public sealed class SsoTests : IClassFixture<SsoHost>
     }
 
     [Fact]
+    public async Task A_second_sign_in_in_the_same_browser_is_signed_in_as_the_second_user()
+    {
+        var browser = _host.NewBrowser();
+        await browser.SignInAsync(NewEmail());
+        var email = NewEmail();
+
+        var token = Token(await browser.SignInAsync(email));
+
+        Assert.Equal(Service<IUserRepository>().GetByEmail(email).Id, Service<IAccessTokenRepository>().Get(token).UserId);
+    }
+
+    [Fact]
     public async Task A_response_with_a_bad_signature_or_a_replayed_id_is_refused()
     {
         var email = NewEmail();
