@@ -389,9 +389,9 @@ namespace TORTELIO.Payments.Services
 				{
 					payment.Description = $"{payment.Description}. Остаток {payment.Remaining}";
 					// Credit turned into a fraction of the new order's price, e.g. 300 / 600 =
-					// 0.5, then scaled by the tariff's days into extra days. A zero totalSum here
-					// gives an infinite or undefined result.
-					double days = (payment.Remaining / totalSum);
+					// 0.5, then scaled by the tariff's days into extra days. A zero totalSum gives
+					// no extra days.
+					double days = totalSum > 0 ? (payment.Remaining / totalSum) : 0;
 					payment.AdditionalDays = payment.Days * days;
 				}
 			}
