@@ -1,4 +1,6 @@
 using TORTELIO.Storage.Dal.Postgre.Impl.Auth;
+using TORTELIO.Storage.Dal.Postgre.Impl.Avatars;
+using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
 
@@ -84,5 +86,33 @@ public class UsersTests
         users.Delete(user.Id);
         Assert.Null(users.Get(login));
         Assert.Equal(UserStatus.Deleted, users.Get(user.Id).Status);
+    }
+
+    [Fact]
+    public void TopLevelCustomerKeepsItsNewRealm()
+    {
+        var customers = new CustomerRepository(Storage.Connections);
+        var customer = customers.Add(new Customer { Title = Storage.Unique("realm") });
+        Assert.NotNull(customer.RealmId);
+        Assert.Equal(customer.RealmId, customers.Get(customer.Id).RealmId);
+    }
+
+    [Fact]
+    public void AvatarsOfSeveralEntitiesAreFoundNewestEach()
+    {
+        var avatars = new AvatarsRepository(Storage.Connections);
+        var (first, second) = (Storage.NewId(), Storage.NewId());
+        long Avatar(long entityId)
+        {
+            var id = avatars.Add(new AvatarsData { FileName = "a.png", MimeType = "image/png", Type = AvatarType.User });
+            avatars.AddRelation(new AvatarsDataRelation { AvatarId = id, EntityId = entityId, Type = AvatarType.User });
+            return id;
+        }
+        Avatar(first);
+        var newest = Avatar(first);
+        var other = Avatar(second);
+
+        var found = avatars.GetEntities(new[] { first, second }, AvatarType.User).OrderBy(x => x.ContactId).ToList();
+        Assert.Equal(new[] { (first, newest), (second, other) }.OrderBy(x => x.Item1), found.Select(x => (x.ContactId, x.Id)));
     }
 }
