@@ -157,6 +157,35 @@ public sealed class PaymentTests
     }
 
     [Fact]
+    public async Task Paid_order_history_runs_from_the_quota_start_to_its_end()
+    {
+        var (order, tenant, _) = await NewOrder();
+
+        InProcessPayments.SetSucceeded(order.ExternalId);
+        _payments.GetPaymentByOrderId(order.OrderId);
+
+        await PaymentsHost.WaitFor(() => _orders.GetId(order.Id).Status == PaymentStatus.Succeeded);
+        var quota = _quotas.GetByTenantId(tenant);
+        using var db = _host.Db();
+        var history = db.QuerySingle<(DateTime StartDate, DateTime FinishDate)>(@"SELECT ""StartDate"",""FinishDate"" FROM public.""PaymentsHistory"" WHERE ""TenantId""=:tenant", new { tenant });
+        Assert.True(history.StartDate < history.FinishDate);
+        Assert.InRange(history.FinishDate, quota.Stamp.AddSeconds(-1), quota.Stamp.AddSeconds(1));
+    }
+
+    [Fact]
+    public void Credit_on_a_free_tariff_gives_no_extra_days()
+    {
+        var (tenant, _, _) = _host.NewTenant();
+        var paid = _host.NewTariff(PaymentTariffType.CloudOffice);
+        _quotas.Save(new TenantQuota { TenantId = tenant, TariffId = paid, ActiveUsers = 5, MaxTotalSize = 5 * 10 * 1024, Price = 100, Stamp = DateTime.UtcNow.AddDays(45), CreateOn = DateTime.UtcNow.AddDays(-15) });
+
+        var order = _payments.CalcPayment(new PaymentRequest { TariffId = _host.NewTariff(PaymentTariffType.Free3000Files), UserId = tenant, Quantity = 5 });
+
+        Assert.True(order.Remaining > 0);
+        Assert.Equal(0, order.AdditionalDays);
+    }
+
+    [Fact]
     public void Unknown_tariff_tenant_or_order_and_manual_payment_without_the_token_are_refused()
     {
         var (tenant, _, _) = _host.NewTenant();
