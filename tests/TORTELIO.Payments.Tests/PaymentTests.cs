@@ -5,6 +5,7 @@ using TORTELIO.Payments.Contracts;
 using TORTELIO.Payments.Contracts.Entities;
 using TORTELIO.Payments.Contracts.Messages;
 using TORTELIO.Payments.Contracts.Repositories;
+using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Common.Consts;
 using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Payments.Entities;
@@ -209,5 +210,28 @@ public sealed class PaymentTests
         _payments.SetPaymentDetails(new PaymentDetails { UserId = tenant, Values = values });
 
         Assert.Equal("7711111111", Assert.Single(_payments.GetPaymentDetails(tenant).Values).Value);
+    }
+
+    [Fact]
+    public void Message_settings_load_again_after_a_failed_first_load()
+    {
+        var repository = new FailingOnceSettings();
+        var settings = new TORTELIO.Payments.Services.MessageSettingsService(repository);
+
+        Assert.Throws<TimeoutException>(() => settings.Get("Greeting"));
+        var second = Task.Run(() => settings.Get("Greeting"));
+        Assert.True(second.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal("Hello", second.Result);
+    }
+
+    sealed class FailingOnceSettings : TORTELIO.Storage.Server.Dal.Messages.IMessageSettingsRepository
+    {
+        int _loads;
+        public IEnumerable<MessageSettingsData> GetAll() => _loads++ == 0 ? throw new TimeoutException() : [new MessageSettingsData { Key = "Greeting", Value = "Hello" }];
+        public IEnumerable<MessageSettingsData> Get(string key) => [];
+        public string GetDefault(string key, string def) => def;
+        public List<MessageSettingsData> Get(IEnumerable<string> keys) => [];
+        public void Save(MessageSettingsData data) { }
+        public void Delete(string key, string lang) { }
     }
 }
