@@ -91,6 +91,19 @@ public sealed class PagesTests(PagesHost host)
     }
 
     [Fact]
+    public async Task Trash_pages_by_item_offset()
+    {
+        var user = await host.SignInAsync("trashpager");
+        var workspace = await user.WorkspaceAsync();
+        foreach (var title in new[] { "One", "Two", "Three" })
+            Assert.True((await user.DeleteAsync($"v1/pages/{await user.CreatePageAsync(new { title, workspaceId = workspace })}/soft")).IsSuccessStatusCode);
+
+        var rest = await user.GetJsonAsync($"v1/pages/trash?workspaceId={workspace}&offset=2&limit=2");
+        Assert.Single(rest["pages"]!);
+        Assert.Equal((2, 1), ((int)rest["pagination"]!["offset"], (int)rest["pagination"]!["page"]));
+    }
+
+    [Fact]
     public async Task Page_sharing_roles_and_publishing()
     {
         var owner = await host.SignInAsync("sharer");
