@@ -48,6 +48,19 @@ public sealed class FormsTests(PagesHost host)
     }
 
     [Fact]
+    public async Task Answer_cards_name_the_signed_in_submitter()
+    {
+        var user = await host.SignInAsync("cardauthor");
+        var formId = await CreateFormAsync(user);
+        var token = await PublishAsync(user, formId);
+        Assert.True((await user.PostAsJsonAsync($"v1/public/form/{token}/submit", new { data = new { q1 = "Bob" } })).IsSuccessStatusCode);
+
+        var name = (await user.GetJsonAsync($"v1/forms/{formId}/results"))["rows"]![0]!["submittedBy"]!["name"]!.ToString();
+        var card = (await user.GetJsonAsync($"v1/forms/{formId}/answers/steps/q1"))["cards"]![0]!;
+        Assert.Equal(name, card["meta"]!["user"]!["displayName"]!.ToString());
+    }
+
+    [Fact]
     public async Task Form_sharing()
     {
         var owner = await host.SignInAsync("formowner");
