@@ -278,6 +278,10 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult GetSome()
         {
             var contact = CurrentUser.Contact;
+            if (contact == null)
+            {
+                return BadRequest("User did not have contact information");
+            }
             UpdateProfileRequest request = new UpdateProfileRequest()
             {
                 CustomerId = (int) CurrentUser.CustomerId,
