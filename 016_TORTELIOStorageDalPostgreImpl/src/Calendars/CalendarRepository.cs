@@ -81,11 +81,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Calendars
         {
             using (var db = GetConnection())
             {
-                // Rows with Type 0 are never deleted from Calendars, but the EventDetails rows for
-                // that id are deleted whatever the type, so a Type 0 calendar keeps its row and
-                // loses its event details.
+                // Rows with Type 0 are never deleted from Calendars, and the EventDetails rows for
+                // that id are deleted only when no calendar row with that id remains, so a Type 0
+                // calendar keeps its row and its event details.
                 const string sql = @"DELETE FROM public.""Calendars"" WHERE ""Id"" = :id AND ""Type"" <> 0;" +
-                                   @"DELETE FROM public.""EventDetails"" WHERE ""CalendarId"" = :id";
+                                   @"DELETE FROM public.""EventDetails"" WHERE ""CalendarId"" = :id AND NOT EXISTS(SELECT 1 FROM public.""Calendars"" as c WHERE c.""Id"" = :id)";
                 db.Execute(sql, new
                 {
                     id
