@@ -127,6 +127,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Core
                 var query =
                     $@"SELECT SUM(""Size"")/1024 as ""Size"",Count(""Id"") as ""Count"", ""OwnerId"", ""MimeType"" 
                 FROM public.""Files"" 
+                {SqlHelper.GetWhere ( where )}
                 GROUP BY ""OwnerId"",""MimeType""
                 order by SUM(""Size"") desc";
                 return c.Query<UserStatistics> ( query, parameters ).ToList ();
