@@ -40,10 +40,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Departments
 		public string GetMainUserName(long id)
 		{
 			using var db = GetConnection();
-			// The parameter is compared to the user's Id, not the department's, so this returns
-			// the name of user id only if that user is the main user of some department; otherwise
+			// The parameter is compared to the department's Id, so this returns the name of that
+			// department's main user; otherwise
 			// null.
-			return db.QueryFirstOrDefault<string>(@"SELECT u.""Name"" FROM public.""Departments"" d LEFT JOIN public.""Users"" u ON u.""Id"" = d.""MainUserId"" WHERE u.""Id"" = @userId LIMIT 1",
+			return db.QueryFirstOrDefault<string>(@"SELECT u.""Name"" FROM public.""Departments"" d LEFT JOIN public.""Users"" u ON u.""Id"" = d.""MainUserId"" WHERE d.""Id"" = @userId LIMIT 1",
 					new { userId = id }, commandType: CommandType.Text);
 		}
 
