@@ -30,9 +30,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
                     var hash=$@"{item.OwnerId}_{item.Name}".ComputeMd5String();
                     // The hash is recomputed from owner and name on every save, so renaming a
                     // label changes its hash; the insert is skipped when a row with this hash
-                    // already exists, and then no Id is returned, so ExecuteScalar yields 0 and
-                    // the item's Id is set to 0.
-                    var insertSql=@" INSERT INTO public.""EmailLabels""  (""Name"" ,""Hash"",""OwnerId"",""Color"") SELECT :Name,:hash,:OwnerId,:Color WHERE NOT EXISTS(SELECT ""Id"" FROM public.""EmailLabels"" AS c  WHERE c.""Hash""=:hash) RETURNING ""Id"";";
+                    // already exists, and then the existing row's Id is returned instead.
+                    var insertSql=@"WITH ins AS (INSERT INTO public.""EmailLabels""  (""Name"" ,""Hash"",""OwnerId"",""Color"") SELECT :Name,:hash,:OwnerId,:Color WHERE NOT EXISTS(SELECT ""Id"" FROM public.""EmailLabels"" AS c  WHERE c.""Hash""=:hash) RETURNING ""Id"") SELECT ""Id"" FROM ins UNION ALL SELECT ""Id"" FROM public.""EmailLabels"" WHERE ""Hash""=:hash LIMIT 1;";
                     if (item.Id>0)
                     {
                         // Only rows owned by the given OwnerId are updated; the trailing SELECT
