@@ -223,7 +223,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
 						// method.
 						if (attachments.Count > 0)
 						{
-							SaveAttachments(attachments, GetUnderlyingPgConnection(conn));
+							SaveAttachments(attachments, GetUnderlyingPgConnection(conn), true);
 						}
 						tr.Commit();
 					}
@@ -704,7 +704,7 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 		{
 			// Keyset paging by Id. Pass the last Id of the previous page as startId. size is put
 			// directly into the SQL.
-			var sql = $"{Select} WHERE em.\"Id\" >:startId ORDER BY em.\"Id\" ASC LIMIT {size}";
+			var sql = $"{Select} WHERE (:startId IS NULL OR em.\"Id\" >:startId) ORDER BY em.\"Id\" ASC LIMIT {size}";
 			using (var c = GetConnection())
 			{
 				return
@@ -1088,9 +1088,9 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 			{
 				if (sc.Labels.FastAny())
 				{
-					// Only the first label is matched, as a substring of the joined label text.
-					p.Add(":likeLabel", $"%{sc.Labels.FirstOrDefault()}%");
-					conditions.Add("(em.\"Labels\" ILIKE :likeLabel)");
+					// Only the first label is matched, against each entry of the separated label text.
+					p.Add(":label", $"{sc.Labels.FirstOrDefault()}");
+					conditions.Add("(:label = ANY(regexp_split_to_array(em.\"Labels\", '[;,]')))");
 				}
 				if (!string.IsNullOrEmpty(sc.To))
 				{
@@ -1227,7 +1227,7 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 		/// Moves new attachments (Id == 0) in bulk through a temp table, and updates the existing
 		/// ones row by row. The same column-order rule between the COPY and the table applies here.
 		/// </summary>
-		private void SaveAttachments(List<Server.Contracts.Entities.Email.EmailMessageAttachment> items, NpgsqlConnection conn)
+		private void SaveAttachments(List<Server.Contracts.Entities.Email.EmailMessageAttachment> items, NpgsqlConnection conn, bool skipStored = false)
 		{
 			// Like the message temp table, this one stays for the rest of the session.
 			conn.Execute(@"
@@ -1290,8 +1290,8 @@ CREATE TEMPORARY TABLE tmp_insert_attachments
 					throw;
 				}
 
-				// Plain insert with no conflict handling. A hash that is already stored goes in
-				// again, unless a constraint rejects it.
+				// With skipStored, rows whose hash is already stored are skipped, so the attachments
+				// of a message stored again under its folder and uid are not inserted again.
 				conn.Execute(@"
 insert into public.""EmailAttachments""(
 	""Hash"",
@@ -1312,7 +1312,8 @@ select
 	a.""MimeType"",
 	a.""Size"",
 	a.""Cid""
-from tmp_insert_attachments a;");
+from tmp_insert_attachments a
+where not :skipStored or not exists (select 1 from public.""EmailAttachments"" e where e.""Hash"" = a.""Hash"");", new { skipStored });
 				if (update.Count > 0)
 				{
 					conn.Execute(@"
