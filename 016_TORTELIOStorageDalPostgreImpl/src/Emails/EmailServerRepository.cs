@@ -70,7 +70,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
         {
             using (var cnn = GetConnection())
             {
-                var sql = @" INSERT INTO public.""EmailServers""  (""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort""   ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"") SELECT :ImapServer ,:ImapPort  ,:SmtpServer ,:SmtpPort ,:PopServer ,:PopPort  ,:CustomerId,:SmtpConnectionType,:PopConnectionType,:ImapConnectionType,:Json,:Name,:Domains RETURNING ""Id""";
+                var sql = @" INSERT INTO public.""EmailServers""  (""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort""   ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"",""ImapLoginType"",""SmtpLoginType"") SELECT :ImapServer ,:ImapPort  ,:SmtpServer ,:SmtpPort ,:PopServer ,:PopPort  ,:CustomerId,:SmtpConnectionType,:PopConnectionType,:ImapConnectionType,:Json,:Name,:Domains,:ImapLoginType,:SmtpLoginType RETURNING ""Id""";
 
                 // Any positive Id is treated as an existing row and updated; zero or a negative Id
                 // inserts a new row and lets the database assign the key.
@@ -78,7 +78,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
                 {
                     // The trailing SELECT returns the customer id, not the row id, so the scalar
                     // read below is not the server's Id on this path.
-                    sql = @"UPDATE public.""EmailServers""  SET ""Json""=:Json,""ImapServer""=:ImapServer,""ImapConnectionType""=:ImapConnectionType, ""ImapPort""=:ImapPort,""SmtpServer""=:SmtpServer,""SmtpPort""=:SmtpPort,""SmtpConnectionType""=:SmtpConnectionType,""PopServer""=:PopServer,""PopPort""=:PopPort,""PopConnectionType""=:PopConnectionType,""Name""=:Name,""Domains""=:Domains  WHERE ""Id""=:Id; SELECT :CustomerId ";
+                    sql = @"UPDATE public.""EmailServers""  SET ""Json""=:Json,""ImapServer""=:ImapServer,""ImapConnectionType""=:ImapConnectionType, ""ImapPort""=:ImapPort,""SmtpServer""=:SmtpServer,""SmtpPort""=:SmtpPort,""SmtpConnectionType""=:SmtpConnectionType,""PopServer""=:PopServer,""PopPort""=:PopPort,""PopConnectionType""=:PopConnectionType,""Name""=:Name,""Domains""=:Domains,""ImapLoginType""=:ImapLoginType,""SmtpLoginType""=:SmtpLoginType  WHERE ""Id""=:Id; SELECT :CustomerId ";
                 }
 
                 // ServerId is sent but referenced by neither statement; only the properties named
@@ -99,7 +99,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
                     CustomerId = server.CustomerId,
                     ServerId = server.Id,
                     Name=server.Name,
-                    Domains=server.Domains
+                    Domains=server.Domains,
+                    ImapLoginType=server.ImapLoginType,
+                    SmtpLoginType=server.SmtpLoginType
                 });
 
                 // Only a zero Id takes the generated key; a negative Id went through the insert
@@ -144,9 +146,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
             using (var cnn = GetConnection())
             {
                 // Matches the whole "Domains" column against one domain, so a row listing several
-                // domains is not found by any single one of them. This query also leaves out the
-                // login type columns, which stay at their defaults on the result.
-                return cnn.QueryFirstOrDefault<EmailServer>(@"SELECT  ""Id"" ,""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort"" ,""Timestamp""  ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"" FROM public.""EmailServers"" WHERE ""Domains""=:domain AND ""CustomerId"" = :customerId LIMIT 1",
+                // domains is not found by any single one of them.
+                return cnn.QueryFirstOrDefault<EmailServer>(@"SELECT  ""Id"" ,""ImapLoginType"",""SmtpLoginType"",""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort"" ,""Timestamp""  ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"" FROM public.""EmailServers"" WHERE ""Domains""=:domain AND ""CustomerId"" = :customerId LIMIT 1",
                     new { domain = domain, customerId = customerId }, commandType: CommandType.Text);
             }
         }
