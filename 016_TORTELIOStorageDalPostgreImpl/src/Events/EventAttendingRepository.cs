@@ -35,7 +35,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 			using (var cnn = GetConnection(sessionContext)) {
 				// A zero Id means the row is new. The insert is skipped when a row with the same
 				// event, contact, start and end already exists. In that case ExecuteScalar returns
-				// no row, so Id becomes 0.
+				// no row, so Id stays 0 until the existing row's key is read back below.
 				if (data.Id == 0) {
 					data.Id = cnn.ExecuteScalar<long> (
 						@"INSERT INTO public.""EventAttending"" 
@@ -59,7 +59,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 
 					// This runs even after a fresh insert. It catches the skipped-insert case by
 					// matching on event, contact and dates, so the existing row still gets the new
-					// Type and Description. The returned Id may then be 0.
+					// Type and Description. The existing row's Id is then read back.
 					cnn.Execute (
 						@"UPDATE public.""EventAttending"" 
 				 SET ""ContactId"" = :ContactId 
@@ -73,6 +73,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 				 AND ""EndDate""=:EndDate) OR ""Id""=:Id ",
 						param,
 						commandType : CommandType.Text);
+					if (data.Id == 0)
+						data.Id = cnn.ExecuteScalar<long> (
+							@"SELECT ""Id"" FROM public.""EventAttending"" WHERE ""EventId""=:EventId AND ""ContactId""=:ContactId AND ""StartDate""=:StartDate AND ""EndDate""=:EndDate ORDER BY ""Id"" LIMIT 1",
+							param,
+							commandType : CommandType.Text);
 					return data;
 				}
 				// For an existing Id, rows matching by Id or by the same event, contact and dates
