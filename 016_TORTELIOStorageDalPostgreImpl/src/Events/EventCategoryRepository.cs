@@ -98,10 +98,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 		public void Delete (long categoryId, long userId)
 		{
 			// Events and customizations that used the category are reset to CategoryId 0. This
-			// happens even if the DELETE removed nothing because the user did not own it.
-			const string query = @"DELETE FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId;
-UPDATE public.""EventDetails"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id;
-UPDATE public.""EventCustomization"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id;
+			// happens only when the user owns the category.
+			const string query = @"UPDATE public.""EventDetails"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id AND EXISTS(SELECT 1 FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId);
+UPDATE public.""EventCustomization"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id AND EXISTS(SELECT 1 FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId);
+DELETE FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId;
 ";
 			var param = new {id = categoryId, userId = userId};
 
