@@ -130,9 +130,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Events
 				else
 				{
 					p.Add(":StartDate", request.StartDate);
-					// Only a start was given: rules that began on or before it, or that have no
-					// start, match.
-					condition.Add("(er.\"StartDate\" is null OR :StartDate>=er.\"StartDate\")");
+					// Only a start was given: rules that end on or after it, or that have no
+					// end, match.
+					condition.Add("(er.\"EndDate\" is null OR er.\"EndDate\">=:StartDate)");
 				}
 			}
 			else if (request.EndDate != null)
@@ -305,6 +305,8 @@ WHERE ""Id""=:Id;";
 			if (data.Recurring != null)
 			{
 				data.Recurring = _eventRecurringRepository.Save(data.Recurring);
+				query += @"UPDATE public.""EventDetails"" SET ""RecurringId""=:recurringId
+					   WHERE ""Id""=:Id;";
 			}
 
 			// Every detail row gets a Uid. GetDeletedEvents and the sync tombstones written by
