@@ -98,9 +98,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Messages
         {
             using var dbConnection = GetConnection();
             var param = new DynamicParameters();
-            // The id is narrowed to int, so ids above int.MaxValue wrap and would target a
-            // different row.
-            param.Add(":id", (int)id);
+            // The id is passed as long, matching the Id returned by Save.
+            param.Add(":id", id);
             dbConnection.Execute("DELETE FROM public.\"ShortLinks\" WHERE \"Id\"=:id", param, null, null,
                 CommandType.Text);
         }
