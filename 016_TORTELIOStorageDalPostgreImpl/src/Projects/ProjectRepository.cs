@@ -71,7 +71,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
             using (var connection = GetConnection())
             {
                 var query = string.Format(@"UPDATE public.""Projects"" SET ""Order""=""Order""+1 WHERE " +
-                                          " \"Id\"={0} AND \"Order\">={1};", id, newOrder)
+                                          " \"Id\"<>{0} AND \"Order\">={1};", id, newOrder)
                             +
                             string.Format(@"UPDATE public.""Projects"" SET ""Order""={0} WHERE " +
                                           " \"Id\"={1}; ", newOrder, id);
