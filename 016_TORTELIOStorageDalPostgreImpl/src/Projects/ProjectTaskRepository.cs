@@ -392,10 +392,14 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
         }
 
         /// <summary>
-        /// Unlike the other list methods, this one has no empty-list guard.
+        /// Returns an empty list without querying when no ids are given.
         /// </summary>
         public List<ProjectTaskType> GetTypesByIds(List<long> ids)
         {
+            if (!ids.Any())
+            {
+                return new List<ProjectTaskType>();
+            }
             string idsReq = string.Join(",", ids);
             var sql = $@"SELECT ""Id"",""Name"", ""Color"", ""ImageId"",""IconId"",""Icon"", ""ProjectId"",""Type"" FROM public.""ProjectTaskTypes""  WHERE ""Id"" IN({idsReq})" ?? "";
 
@@ -454,6 +458,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
         /// </summary>
         public List<ProjectTaskLink> GetLinks(List<long> taskIds)
         {
+            if (!taskIds.Any())
+            {
+                return new List<ProjectTaskLink>();
+            }
             var ids = string.Join(",", taskIds);
             var sql = $@"SELECT ""Id"",""ToId"",""FromId"",""ProjectId"",""Type"" FROM public.""ProjectTaskLinks""  WHERE ""FromId"" IN({ids}) OR ""ToId"" IN({ids})";
 
