@@ -68,31 +68,31 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Reactions
         {
             foreach (var entityId in ids)
             {
-                // Stays 1 unless this counter's type matches the requested type.
+                // Set from each counter in turn.
                 var count = 1;
                 var counters = CalcMetrics(new List<long> {entityId}, entityType);
 
+                // Types that no reaction holds any more, such as the one a user changed from, are
+                // set to 0.
+                using (var db = GetConnection()) {
+                    db.Execute("UPDATE public.\"UserReactionMetrics\" SET \"Count\"=0 WHERE \"EntityId\"=:entityId AND \"EntityType\"=:entityType AND NOT (\"Type\" = ANY (:types))",
+                        new {entityId, entityType, types = counters.Select(x => x.Type).ToArray()}, commandType: CommandType.Text);
+                }
 
                 foreach (var counter in counters)
                 {
-                    if (counter.Type == type)
-                    {
-                        count = counter.Count;
-                    }
+                    count = counter.Count;
                     var s = "INSERT INTO public.\"UserReactionMetrics\"(\"EntityId\",\"EntityType\",\"Type\",\"Count\")"
-                            + " SELECT :EntityId, :EntityType,:Type,1  "
+                            + " SELECT :EntityId, :EntityType,:Type,:count  "
                             + " WHERE not Exists(SELECT uf.\"EntityId\" FROM public.\"UserReactionMetrics\" uf " +
                             " WHERE uf.\"EntityId\"=:EntityId AND uf.\"EntityType\"=:EntityType AND uf.\"Type\"=:Type);";
 
-                    // A count of 1 only inserts a row when none exists. Above 1, the existing row
-                    // is overwritten. For example, a third "type 2" reaction sets Count to 3.
-                    if (count > 1)
-                    {
-                        s = "UPDATE public.\"UserReactionMetrics\" SET \"Count\"=:count WHERE \"EntityId\"=:EntityId AND "
-                            + " \"EntityType\"=:EntityType AND \"Type\"=:Type";
-                    }
+                    // A row is inserted when none exists, and the existing row is then overwritten.
+                    // For example, a third "type 2" reaction sets Count to 3.
+                    s += "UPDATE public.\"UserReactionMetrics\" SET \"Count\"=:count WHERE \"EntityId\"=:EntityId AND "
+                        + " \"EntityType\"=:EntityType AND \"Type\"=:Type";
                     using (var db = GetConnection()) {
-                        db.Execute(s, new {entityId, entityType, type, count}, commandType: CommandType.Text);
+                        db.Execute(s, new {entityId, entityType, type = counter.Type, count}, commandType: CommandType.Text);
                     }
                 }
             }
