@@ -268,7 +268,15 @@ namespace TORTELIO.Storage.Server.CalDav
 
                 //Name not set, so we always get name first
                 if (name == null)
+                {
                     name = data;
+
+                    if (remainder == ':')
+                    {
+                        value = ln;
+                        return true;
+                    }
+                }
                 else
                 {
 
@@ -307,7 +315,7 @@ namespace TORTELIO.Storage.Server.CalDav
                             if (idx == -1)
                                 idx = ln.Length;
                             paramValue = ln.Substring(0, idx);
-                            ln = ln.Substring(Math.Min(ln.Length, paramValue.Length + 1));
+                            ln = ln.Substring(idx < ln.Length && ln[idx] == ':' ? idx : Math.Min(ln.Length, paramValue.Length + 1));
                         }
 
                         // Undoes ParamEncode's =3D escape and an escaped semicolon, so "\"a=3Db\""
@@ -365,7 +373,7 @@ namespace TORTELIO.Storage.Server.CalDav
         {
             var neg = offset < TimeSpan.Zero;
 
-            var hm = (int)offset.TotalMinutes;
+            var hm = (int)Math.Abs(offset.TotalMinutes);
 
             var hrs = (int)Math.Floor(hm / 60.0);
 
@@ -444,7 +452,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                 var tmOffset = ConvertToTimeZone(timeZoneID);
 
-                if (tmOffset > 0)
+                if (tmOffset != 0)
                     kind = DateTimeKind.Utc;
 
                 // Digits that form no valid date, such as month 13, make the DateTime constructor
@@ -480,25 +488,33 @@ namespace TORTELIO.Storage.Server.CalDav
 
             if (parameters["VALUE"] == "DATE")
             {
-                var matchDate = _regexDate.Match(value);
+                var dates = new List<DateTime>();
 
-                if (matchDate.Success)
+                foreach (var d in value.Split(','))
                 {
-                    var grps = matchDate.Groups;
+                    var matchDate = _regexDate.Match(d);
 
-                    var kind = grps[grps.Count - 1].Value.Is("Z") ? DateTimeKind.Utc : DateTimeKind.Unspecified;
+                    if (matchDate.Success)
+                    {
+                        var grps = matchDate.Groups;
 
-                    var tmOffset = ConvertToTimeZone(timeZoneID);
+                        var kind = grps[grps.Count - 1].Value.Is("Z") ? DateTimeKind.Utc : DateTimeKind.Unspecified;
 
-                    if (tmOffset > 0)
-                        kind = DateTimeKind.Utc;
+                        var tmOffset = ConvertToTimeZone(timeZoneID);
 
-                    var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, 0, 0, 0, kind);
+                        if (tmOffset > 0)
+                            kind = DateTimeKind.Utc;
 
-                    dtResult = dtResult.AddMinutes(-tmOffset);
+                        var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, 0, 0, 0, kind);
 
-                    return new DateTime[] { dtResult };
+                        dtResult = dtResult.AddMinutes(-tmOffset);
+
+                        dates.Add(dtResult);
+                    }
                 }
+
+                if (dates.Count > 0)
+                    return dates.ToArray();
             }
 
             // The array is sized to the number of entries, so neither pass below can write past
@@ -521,7 +537,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                     var tmOffset = ConvertToTimeZone(timeZoneID);
 
-                    if (tmOffset > 0)
+                    if (tmOffset != 0)
                         kind = DateTimeKind.Utc;
 
                     var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, grps[4].Value.ToInt() ?? 0, grps[5].Value.ToInt() ?? 0, grps[6].Value.ToInt() ?? 0, kind);
