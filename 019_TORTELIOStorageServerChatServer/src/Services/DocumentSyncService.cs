@@ -43,8 +43,8 @@ namespace TORTELIO.Storage.Server.ChatServer.Services
 
             var sessionOpenedList = new List<WebSocketContainer>(0);
 
-            // The list is taken under the lock but read and sent to outside it, so it may change
-            // while messages are sent.
+            // The list is taken under the lock and may change while messages are sent, so it is
+            // read only under the lock or as a copy taken under it.
             lock (_sync)
             {
                 if (_openDocuments.ContainsKey(documentId))
@@ -138,15 +138,20 @@ namespace TORTELIO.Storage.Server.ChatServer.Services
 
         /// <summary>
         /// Broadcasts to every connected entry except the sender. Entries that are disconnected,
-        /// have no connections, or throw are left out of the rebuilt list, which replaces the
+        /// have no connections, or throw are left out of the rebuilt list and removed from the
         /// stored one when its size differs; the sender itself is always kept.
         /// </summary>
         private void Send(WebSocketContainer container, List<WebSocketContainer> list, byte[] bytes,
             long documentId)
         {
             var list2 = new List<WebSocketContainer>();
+            List<WebSocketContainer> snapshot;
+            lock (_sync)
+            {
+                snapshot = list.ToList();
+            }
 
-            foreach (var s in list)
+            foreach (var s in snapshot)
             {
                 // Disconnected entries are skipped and so are dropped from the stored list.
                 if (!s.IsConnected)
@@ -178,19 +183,30 @@ namespace TORTELIO.Storage.Server.ChatServer.Services
                 }
             }
 
-            if (list2.Count != list.Count)
+            if (list2.Count != snapshot.Count)
             {
-                _logger.LogWarning($"Connection changed from:{list.Count}; to:{list2.Count}");
+                _logger.LogWarning($"Connection changed from:{snapshot.Count}; to:{list2.Count}");
+                var dropped = snapshot.Except(list2).ToList();
                 lock (_sync)
                 {
-                    _openDocuments[documentId] = list2;
+                    if (_openDocuments.TryGetValue(documentId, out var current))
+                    {
+                        current.RemoveAll(x => dropped.Contains(x));
+                        if (!current.Any())
+                        {
+                            _openDocuments.Remove(documentId);
+                        }
+                    }
                 }
             }
         }
 
-        private static List<UserShortDocumentNotification> MapToList(List<WebSocketContainer> list)
+        private List<UserShortDocumentNotification> MapToList(List<WebSocketContainer> list)
         {
-            return list.Select(MapUserShortDocumentNotification).ToList();
+            lock (_sync)
+            {
+                return list.Select(MapUserShortDocumentNotification).ToList();
+            }
         }
 
         private static UserShortDocumentNotification MapUserShortDocumentNotification(WebSocketContainer x)
