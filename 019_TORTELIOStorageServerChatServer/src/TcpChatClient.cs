@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -41,6 +42,7 @@ namespace TORTELIO.Storage.Server.ChatServer
 
         private void GetMessage()
         {
+            JsonTextReader? reader = null;
             while (_isRun)
             {
                 if (_clientSocket != null && _clientSocket.Connected)
@@ -48,15 +50,14 @@ namespace TORTELIO.Storage.Server.ChatServer
                     try
                     {
                         var s = _clientSocket.GetStream();
-                        var inBytes = new byte[_clientSocket.ReceiveBufferSize];
-                        s.Read(inBytes, 0, _clientSocket.ReceiveBufferSize);
-                        if (inBytes[0] == 0)
+                        reader ??= new JsonTextReader(new StreamReader(s, Encoding.UTF8)) { SupportMultipleContent = true };
+                        if (!reader.Read())
                         {
                             Thread.Sleep(500);
                             continue;
                         }
 
-                        var message = JsonConvert.DeserializeObject<CommonChatMessage>(Encoding.UTF8.GetString(inBytes));
+                        var message = JsonSerializer.CreateDefault().Deserialize<CommonChatMessage>(reader);
                         if (message != null)
                         {
                             switch (message.Type)
@@ -78,6 +79,7 @@ namespace TORTELIO.Storage.Server.ChatServer
                     }
                     catch (Exception exception)
                     {
+                        reader = null;
                         Console.WriteLine(exception);
                     }
                 }
