@@ -43,7 +43,14 @@ namespace TORTELIO.Storage.Server.ChatServer
 
                     var ns = clientClient.GetStream();
                     var inBytes = new byte[clientClient.ReceiveBufferSize];
-                    ns.Read(inBytes, 0, clientClient.ReceiveBufferSize);
+                    var read = ns.Read(inBytes, 0, clientClient.ReceiveBufferSize);
+                    if (read == 0)
+                    {
+                        _isRun = false;
+                        break;
+                    }
+
+                    Array.Resize(ref inBytes, read);
                     if (inBytes.Length == 0 || inBytes[0] == 0)
                         continue;
 
