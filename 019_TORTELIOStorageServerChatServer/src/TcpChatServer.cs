@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using TORTELIO.Storage.Server.ChatServer.Services;
 using TORTELIO.Storage.Server.ChatServer.Services.Entities;
@@ -17,6 +18,7 @@ namespace TORTELIO.Storage.Server.ChatServer
         private readonly IMessageProcessingService _messageProcessingService;
         private readonly ILocalLogger _localLogger;
         private readonly TcpListener _serverSocket;
+        private readonly object _sync = new object();
         private bool _isRun;
 
         public TcpChatServer(IChatServerSettings chatServerSettings, ITcpClientRegistry clientRegistry, IMessageProcessingService messageProcessingService, 
@@ -55,6 +57,10 @@ namespace TORTELIO.Storage.Server.ChatServer
                 try
                 {
                     var clientSocket = _serverSocket.AcceptTcpClient();
+                    Task.Run(() =>
+                    {
+                    try
+                    {
                     var s = clientSocket.GetStream();
                     do { } while (!s.DataAvailable);
                     do { } while (clientSocket.Available < 3);
@@ -75,7 +81,10 @@ namespace TORTELIO.Storage.Server.ChatServer
                             }
 
                             //user was identified
-                            var container = _clientRegistry.Add(clientSocket, messageProcessingResponse.Token, _messageProcessingService);
+                            TcpChatClientContainer container;
+                            // Clients are served in parallel; the registry takes one add at a time.
+                            lock (_sync)
+                                container = _clientRegistry.Add(clientSocket, messageProcessingResponse.Token, _messageProcessingService);
                             if (container != null)
                             {
                                 var commonChatMessage = new CommonChatMessage { RequestId = messageProcessingResponse.Id, Type = ChatMessageType.Ok };
@@ -91,6 +100,12 @@ namespace TORTELIO.Storage.Server.ChatServer
 
                             break;
                     }
+                    }
+                    catch (Exception exception)
+                    {
+                        Console.WriteLine(exception);
+                    }
+                    });
                 }
                 catch (Exception exception)
                 {
