@@ -28,8 +28,8 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         private Task _sendTask;
         private byte[] _lastMessage;
         /// <summary>
-        /// Maps each connection to the task running its receive loop; guarded by _sync only in
-        /// Start, Stop, StartClient and RemoveClient.
+        /// Maps each connection to the task running its receive loop; guarded by _sync in
+        /// Start, Stop, StartClient, RemoveClient and wherever the senders read or remove entries.
         /// </summary>
         public Dictionary<WebSocketContainer, Task> Clients { get; }
         /// <summary>
@@ -85,14 +85,17 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                 var task = new Task(() => { Process(client); });
                 Clients[client] = task;
 
-                // A new sender task is created for every added connection, so several SendSyncLast
-                // loops can run at once and compete for _lastMessage.
-                _sendTask = new Task(SendSyncLast);
+                // A sender task is created only when none is running, so one SendSyncLast loop
+                // serves all connections.
+                var startSender = _sendTask == null || _sendTask.IsCompleted;
+                if (startSender)
+                    _sendTask = new Task(SendSyncLast);
                 // Set before the tasks start so the loops in Process and SendSyncLast do not see
                 // false and exit at once.
                 _isRun = true;
                 task.Start();
-                _sendTask.Start();
+                if (startSender)
+                    _sendTask.Start();
             }
         }
 
@@ -268,7 +271,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                 {
                     // Connections are sent to in parallel, but each one gets every message in
                     // queue order.
-                    Parallel.ForEach(Clients, webSocket =>
+                    Parallel.ForEach(SnapshotClients(), webSocket =>
                     {
                         foreach (var msg in messages)
                         {
@@ -313,7 +316,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 
                     var remove = new ConcurrentBag<WebSocketContainer>();
 
-                    Parallel.ForEach(Clients, webSocket =>
+                    Parallel.ForEach(SnapshotClients(), webSocket =>
                     {
                         var client = webSocket.Key;
                         try
@@ -334,7 +337,10 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                     {
                         if (webSocketContainer.WebSocket.State != WebSocketState.Open)
                         {
-                            Clients.Remove(webSocketContainer);
+                            lock (_sync)
+                            {
+                                Clients.Remove(webSocketContainer);
+                            }
                         }
                     }
                 }
@@ -346,6 +352,14 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         }
 
         private readonly object _syncLast = new object();
+
+        private List<KeyValuePair<WebSocketContainer, Task>> SnapshotClients()
+        {
+            lock (_sync)
+            {
+                return Clients.ToList();
+            }
+        }
 
         /// <summary>
         /// Only stores the payload for SendSyncLast, replacing any one not yet sent; checkBusy has
@@ -379,7 +393,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
             {
                 if (message != null)
                 {
-                    Parallel.ForEach(Clients, webSocket =>
+                    Parallel.ForEach(SnapshotClients(), webSocket =>
                     {
                         var client = webSocket.Key;
                         try
@@ -403,7 +417,10 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
             {
                 if (webSocketContainer.WebSocket.State != WebSocketState.Open)
                 {
-                    Clients.Remove(webSocketContainer);
+                    lock (_sync)
+                    {
+                        Clients.Remove(webSocketContainer);
+                    }
                 }
             }
 
@@ -411,8 +428,8 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
         }
 
         /// <summary>
-        /// Starts the send without waiting; the lock on the socket only orders the start of sends,
-        /// not their completion.
+        /// Sends and waits, at most 1000 ms as SendSync does, while holding the lock on the socket,
+        /// so a send on one socket starts only once the one before it has ended or timed out.
         /// </summary>
         private void Send(WebSocket clientClient, WebSocketMessageType messageType, byte[] message)
         {
@@ -421,7 +438,8 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
             lock (clientClient)
             {
                 clientClient
-                    .SendAsync(new ArraySegment<byte>(message, 0, message.Length), messageType, endOfMessage: true, CancellationToken.None);
+                    .SendAsync(new ArraySegment<byte>(message, 0, message.Length), messageType, endOfMessage: true, CancellationToken.None)
+                    .Wait(1000);
             }
         }
 
@@ -448,12 +466,12 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 
         public void Dispose()
         {
-            _sendTask?.Dispose();
+            SaveDispose(_sendTask);
             foreach (var client in Clients)
             {
                 try
                 {
-                    client.Value?.Dispose();
+                    SaveDispose(client.Value);
                     client.Key.Dispose();
                 }
                 catch (Exception e)
