@@ -294,6 +294,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
                     chatMessage = _chatMessageRepository.Save(chatMessage);
             		contentChatMessage.Id = chatMessage.Id;
                     contentChatMessage.Date = chatMessage.Date;
+                    message.Auth = null;
                     result.Bytes = _encoding.GetBytes(JsonConvert.SerializeObject(message));
 
                     if (chatRoomMembers.MembersJid != null)
