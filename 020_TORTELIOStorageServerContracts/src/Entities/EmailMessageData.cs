@@ -183,13 +183,13 @@ namespace TORTELIO.Storage.Server.Contracts.Entities
         /// </summary>
         public EmailMessage MapTo()
         {
-            // Bcc, Cc and To are split without a null check, so a null in any of them throws;
+            // Bcc, Cc and To map a null to an empty list;
             // Labels alone may be null and then maps to null.
             return new EmailMessage
             {
-                Bcc = Bcc.Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
-                Cc = Cc.Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
-                To = To.Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
+                Bcc = (Bcc ?? string.Empty).Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
+                Cc = (Cc ?? string.Empty).Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
+                To = (To ?? string.Empty).Split(";", StringSplitOptions.RemoveEmptyEntries).ToList(),
                 Labels = Labels?.Split(";", StringSplitOptions.RemoveEmptyEntries)
                     .Select(long.Parse)
                     .ToList(),
