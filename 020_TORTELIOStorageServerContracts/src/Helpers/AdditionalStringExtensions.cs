@@ -63,7 +63,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
             }
 
             // The non-breaking space is trimmed as well, since it is common in pasted text.
-            phone = phone.Trim(' ', '\t', '\u00A0');
+            phone = (phone ?? string.Empty).Trim(' ', '\t', '\u00A0');
             var regex = PhoneRegex;
             var match = regex.Match(phone);
 
