@@ -63,7 +63,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                     case 'Ь':
                         continue;
                     case 'А':
-                        sb.Append("А");
+                        sb.Append("A");
                         break;
                     case 'Б':
                         sb.Append("B");
