@@ -27,19 +27,18 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Addresses
 			switch (type)
 			{
 				case AddressObjType.Address:
-					// The name column is left unaliased, so it maps to no AddressElement property
-					// by name; Name stays unset.
-					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName,a.TypeId,a.Level,a.IsActual,a.IsActive 
+					// The name column is aliased so it maps to the AddressElement Name property.
+					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName as Name,a.TypeId,a.Level,a.IsActual,a.IsActive 
 								FROM [dbo].[Address] a
 								JOIN [dbo].[AddressTypes] at ON at.Id = a.TypeId";
 					break;
 				case AddressObjType.House:
-					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName,a.TypeId, a.PostIndex,a.IsActual,a.IsActive 
+					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName as Name,a.TypeId, a.PostIndex,a.IsActual,a.IsActive 
 								FROM [dbo].[Houses] a
 								JOIN [dbo].[HouseTypes] at ON at.Id = a.TypeId";
 					break;
 				case AddressObjType.Room:
-					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName,a.TypeId,a.Level,a.IsActual,a.IsActive 
+					sql = @"	SELECT a.ObjectId, a.ObjectGuid, a.Name + at.ShortName as Name,a.TypeId,a.Level,a.IsActual,a.IsActive 
 								FROM [dbo].[Apartments] a
 								JOIN [dbo].[ApartmentTypes] at ON at.Id = a.TypeId";
 					break;
