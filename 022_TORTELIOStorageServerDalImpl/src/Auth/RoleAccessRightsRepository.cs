@@ -20,20 +20,20 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
         public RoleAccessRightsRepository() : base(ConstsRepositories.R7StorageServerConnection) { }
 
         /// <summary>
-        /// Every item is checked for OwnerId inside the loop, so a missing owner aborts with
-        /// BadRequest after earlier items were already written; nothing is wrapped in a
+        /// Every item is checked for OwnerId before any is written, so a missing owner aborts with
+        /// BadRequest and nothing is saved; nothing is wrapped in a
         /// transaction.
         /// </summary>
         public List<RoleAccessRight> Save(List<RoleAccessRight> items)
         {
+            if (items.Any(m => !m.OwnerId.HasValue))
+            {
+                throw new ApiException(Common.Consts.ApiStatusCode.BadRequest, "Owner id can not be null");
+            }
             using (IDbConnection conn = GetConnection())
             {
                 foreach (RoleAccessRight model in items)
                 {
-                    if (!model.OwnerId.HasValue)
-                    {
-                        throw new ApiException(Common.Consts.ApiStatusCode.BadRequest, "Owner id can not be null");
-                    }
                     // Upsert: the update changes only Type (the other SET columns equal the WHERE
                     // keys) and leaves OwnerId untouched; only when no row matched is a new row
                     // inserted with the owner.
