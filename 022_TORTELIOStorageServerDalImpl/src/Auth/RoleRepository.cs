@@ -107,7 +107,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			// An Id above zero selects the UPDATE; otherwise the role is inserted and gets the new
 			// identity.
 			if (role.Id > 0) {
-				sql = @"UPDATE [dbo].[Roles] SET [Name]=@Name,[Type]=@Type,[CustomerId]=CustomerId,[ParentId]=@ParentId,[ExternalId]=@ExternalId, [OwnerId]=@OwnerId  WHERE [Id]=@id"; // no need to update Id
+				sql = @"UPDATE [dbo].[Roles] SET [Name]=@Name,[Type]=@Type,[CustomerId]=@CustomerId,[ParentId]=@ParentId,[ExternalId]=@ExternalId, [OwnerId]=@OwnerId  WHERE [Id]=@id"; // no need to update Id
 			}
 			using (var c = GetConnection()) {
 				// On insert, SELECT @@identity returns the last identity value made in this
