@@ -93,10 +93,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 
 		public void Delete(long id)
 		{
-			// Rows with Type 0 are kept by the first statement, yet their event details are still
-			// removed by the second one.
+			// Rows with Type 0 are kept by the first statement, and the second one removes event
+			// details only when the calendar row is gone.
 			string sql = @"DELETE FROM [dbo].[Calendars] WHERE [Id]=@id AND [Type]<>0;
-							DELETE FROM [dbo].[EventDetails] WHERE [CalendarId]=@id;";
+							DELETE FROM [dbo].[EventDetails] WHERE [CalendarId]=@id AND NOT EXISTS(SELECT top 1 1 FROM [dbo].[Calendars] as c WHERE c.[Id]=@id);";
 
 			using (IDbConnection cn = GetConnection())
 			{
