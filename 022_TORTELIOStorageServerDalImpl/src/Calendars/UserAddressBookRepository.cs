@@ -196,7 +196,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 
 
             // FullName is the sort column when SortOrderField is set but not one of the listed
-            // values. No ORDER BY is added when SortOrderField is null.
+            // values. Entries are ordered by their Id when SortOrderField is null.
             var sortField = "c.[FullName]";
             var order = string.Empty;
             if (request.SortOrderField != null)
@@ -226,6 +226,9 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Calendars
 
                 order = string.Format("ORDER BY {0} {1}", sortField, request.SortOrder);
             }
+
+            if (string.IsNullOrEmpty(order))
+                order = "ORDER BY ua.[Id]";
 
             var offset = request.Offset;
 
