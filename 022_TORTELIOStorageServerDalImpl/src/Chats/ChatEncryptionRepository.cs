@@ -188,7 +188,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 
 			using (var db = GetConnection())
 			{
-				var pk = db.Query<string>(query, item).SingleOrDefault();
+				var pk = db.Query<string>(query, new { Jid = item.Jid.NormalizeJid(), item.PublicKey }).SingleOrDefault();
 				// An empty UUID is reported as null, the same as no match.
 				return String.IsNullOrEmpty(pk) ? null : pk;
 			}
@@ -201,7 +201,14 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 
 			using (var db = GetConnection())
 			{
-				db.Query(sql, item);
+				db.Query(sql, new
+				{
+					Jid = item.Jid.NormalizeJid(),
+					item.DeviceId,
+					item.PublicKey,
+					item.PublicKeyUuid,
+					item.DateTime
+				});
 			}
 		}
 
