@@ -105,15 +105,15 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 			{
 				if (request.Offset.Value > 0)
 				{
-					// The offset is appended directly after ORDER BY cm.Id DESC; zero or negative
-					// offsets are ignored.
-					order = string.Format("{0} {1}", order, request.Offset.Value);
+					// The offset is appended after ORDER BY cm.Id DESC as OFFSET/FETCH in place of TOP;
+					// zero or negative offsets are ignored.
+					top = string.Empty;
+					order = string.Format("{0} OFFSET {1} ROWS FETCH NEXT {2} ROWS ONLY", order, request.Offset.Value, request.Count ?? 20);
 				}
 			}
 
-			// The selected columns do not include cm.Id, so returned messages keep Id at its
-			// default value.
-			var query = $@"SELECT {top} cm.[FromId], 
+			// The selected columns include cm.Id, so returned messages carry their stored Id.
+			var query = $@"SELECT {top} cm.[Id], cm.[FromId], 
             cm.[RoomId], 
             cm.[Status], 
             cm.[Date], 
