@@ -181,9 +181,12 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
             var actual = GetRoomMembers(roomMember.RoomName, userId);
             // Only jids not already in the room are added, compared by exact string. Each new
             // member is saved on its own. The owner's jid is marked as admin.
+            var models = new List<ChatMember>();
             foreach (var jid in roomMember.MembersJid.Where(j=> !actual.MembersJid.Contains(j)))
             {
                 var user = _userRepository.GetByJids(new List<string> { jid.NormalizeJid() }).FirstOrDefault();
+                if (user == null)
+                    throw new InvalidOperationException("user not found");
                 var model = new ChatMember
                 {
                     GroupUid = roomMember.RoomName,
@@ -192,8 +195,12 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
                     Login = user.Login,
                     Name = user.Name,
                     IsEnabled = true,
-                    IsAdmin = user.Jid == roomMember.OwnerJid.NormalizeJid()
+                    IsAdmin = user.Jid == actual.OwnerJid.NormalizeJid()
                 };
+                models.Add(model);
+            }
+            foreach (var model in models)
+            {
                 _chatMemberRepository.Save(new List<ChatMember>() { model });
             } 
         }
@@ -235,9 +242,9 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 
             CheckRoomAccess(roomMember.RoomName, userid);
 
-            // This passes the room and the acting user to the room repository. The jids in
-            // roomMember are not read.
-            _chatRoomRepository.Delete(roomMember.RoomName, userid);
+            // Each listed jid is removed from the room. The room itself is kept.
+            foreach (var jid in roomMember.MembersJid)
+                _chatMemberRepository.DeleteMember(roomMember.RoomName, jid);
         }
 
         public void DeleteEoChatGroupMember(ChatRoomMember roomMember, long userId)
