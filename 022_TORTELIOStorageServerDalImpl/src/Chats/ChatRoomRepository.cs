@@ -345,17 +345,19 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 		{
 			// The owner check means a non-owner's delete removes no room row.
 			const string query = @"DELETE  FROM [dbo].[Chats] WHERE [OwnerId]=@ownerId AND [GroupUid]=@groupUid";
+			int deleted;
 			using (var connection = GetConnection())
 			{
-				connection.Execute(query, new
+				deleted = connection.Execute(query, new
 				{
 					ownerId,
 					groupUid
 				},
 				commandTimeout: 300);
 			}
-			// Members are deleted by GroupUid even when the room delete matched no row.
-			_chatMemberRepository.Delete(groupUid);
+			// Members are deleted by GroupUid only when the room delete matched a row.
+			if (deleted > 0)
+				_chatMemberRepository.Delete(groupUid);
 		}
 
 		public bool IsMember(string groupUid, long userId)
