@@ -136,7 +136,8 @@ const string InsertQuery =
 						   ,[ExternalId]
 						   ,[PhoneNumber]
                            ,[AddressId]
-						   ,[Address])
+						   ,[Address]
+						   ,[Company],[City],[Department])
 					 SELECT
 						   @Type
 						   ,@FullName,@FirstName,@Surname,@middleName,@Json
@@ -150,7 +151,8 @@ const string InsertQuery =
 						   ,@ExternalId
 						   ,@PhoneNumber
                            ,@AddressId
-						   ,@Address WHERE NOT EXISTS(SELECT TOP 1 1 FROM [dbo].[Contacts] c WITH(NOLOCK) WHERE c.[ExternalId]=@ExternalId)
+						   ,@Address
+						   ,@Company,@City,@Department WHERE NOT EXISTS(SELECT TOP 1 1 FROM [dbo].[Contacts] c WITH(NOLOCK) WHERE c.[ExternalId]=@ExternalId)
 								
 						SELECT @@IDENTITY; END 
 				ELSE 
@@ -171,6 +173,7 @@ const string UpdateQuery =
 						   ,[PhoneNumber]= @PhoneNumber
                            ,[AddressId] = @AddressId
 						   ,[Address] = @Address
+						   ,[Company]=@Company,[City]=@City,[Department]=@Department
 						WHERE [Id]=@Id; SELECT @Id ";
 			using (var connection = GetConnection())
 			{
@@ -265,8 +268,7 @@ const string UpdateQuery =
 			query.Add("c.[State] <> @deleted");
 			parameters.Add("@deleted", DeletedState);
 
-			// Used when SortOrderField holds a value not listed below. No ORDER BY is added at all
-			// when SortOrderField is null.
+			// Used when SortOrderField is null or holds a value not listed below.
 			string sortColumn = "c.[FullName]";
 			var sort = string.Empty;
 			if (request.SortOrderField != null)
@@ -287,8 +289,9 @@ const string UpdateQuery =
 						break;
 				}
 
-				sort = $"ORDER BY {sortColumn} {request.SortOrder.GetValueOrDefault()}";
 			}
+
+			sort = $"ORDER BY {sortColumn} {request.SortOrder.GetValueOrDefault()}";
 
 			// Paging always applies: Offset rows are skipped and at most Size rows are returned.
 			var offset = request.Offset;
@@ -384,8 +387,8 @@ const string UpdateQuery =
 						                         OUTPUT  deleted.[PhoneNumber], deleted.[Jid] INTO @phone
 						                         WHERE [Id] = @from 
 
-						                         UPDATE [dbo].[Contacts] SET [PhoneNumber] = (SELECT TOP 1 [Phone] FROM @phone), 
-															 [Jid] = (SELECT TOP 1 [Jid] FROM @phone)
+						                         UPDATE [dbo].[Contacts] SET [PhoneNumber] = ISNULL((SELECT TOP 1 [Phone] FROM @phone), [PhoneNumber]), 
+															 [Jid] = ISNULL((SELECT TOP 1 [Jid] FROM @phone), [Jid])
 						                         WHERE [Id] = @id
 						                         ";
 			using (var connection = GetConnection())
