@@ -63,14 +63,14 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Departments
 		}
 
 		/// <summary>
-		/// The filter is on the user's Id, not the department's, so the parameter is matched
-		/// against u.Id. Because the WHERE is on u, the LEFT JOIN behaves as an inner join.
+		/// The filter is on the department's Id, so the parameter is matched
+		/// against d.Id. A department without a main user yields a null name.
 		/// </summary>
 		public string GetMainUserName(long id)
 		{
 			const string script = @"	SELECT u.Name FROM [dbo].[Departments] d with(nolock)
 							LEFT JOIN [dbo].[Users] u with(nolock) ON u.Id = d.MainUserId
-							WHERE u.Id = @userId";
+							WHERE d.Id = @userId";
 			using (var db = GetConnection())
 			{
 				return db.Query<string>(script, new { userId = id }).FirstOrDefault();
