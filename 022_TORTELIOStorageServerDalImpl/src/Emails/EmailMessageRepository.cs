@@ -56,7 +56,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
             // The same condition builder also drives Get, GetCount, GetUnreadCount and
             // GetsCounters. So this id list matches the rows those methods page through and count.
             var lConditions = GetCondition(request, out p);
-            var sql = $"SELECT em.[Id]   FROM public.[EmailMessages]  em WITH(nolock) " + SqlHelper.GetWhere(lConditions, " AND ");
+            var sql = $"SELECT em.[Id]   FROM [dbo].[EmailMessages]  em WITH(nolock) " + SqlHelper.GetWhere(lConditions, " AND ");
             using (var db = GetConnection())
             {
                 return db.Query<long>(sql,p).ToList();
@@ -284,7 +284,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
         /// </summary>
         public void UpdateFull(EmailMessage item)
         {
-            var labels= item.Labels!=null? string.Join(',', item.Labels):string.Empty;
+            var labels= item.Labels!=null? string.Join(';', item.Labels):string.Empty;
             
             var sql = "UPDATE [dbo].[EmailMessages]  " +
                                    "SET [Subject]=@Subject,[From]=@From,[To]=@To, [Cc]=@Cc, [Bcc]=@Bcc, [Body]=@Body,[HtmlBody]=@HtmlBody,"+
@@ -350,7 +350,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
         /// </summary>
         public List<string> IsRevoked(List<string> messageIds)
         {
-            var sql = "SELECT [MessageId] FROM [dbo].[RevokeEmailMessages] WHERE [MessageId] IN (@messageId)";
+            var sql = "SELECT [MessageId] FROM [dbo].[RevokeEmailMessages] WHERE [MessageId] IN @messageId";
             using (var db = GetConnection())
             {
                 return db.Query<string>(sql,new{messageId=messageIds}).ToList();
@@ -377,7 +377,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
             // Paging is keyed on Id: callers pass the last Id they received as startId. The offset
             // stays 0 and Size caps the page, so with startId 100 and size 50 the result is rows
             // with Id above 100, up to 50 of them.
-            var sql = string.Format("{0} WHERE em.[Id] >@startId ORDER BY em.[Id] ASC OFFSET {1} ROWS FETCH NEXT {2} ROWS ONLY",string.Format(_select, ""),0,size);
+            var sql = string.Format("{0} WHERE (@startId IS NULL OR em.[Id] >@startId) ORDER BY em.[Id] ASC OFFSET {1} ROWS FETCH NEXT {2} ROWS ONLY",string.Format(_select, ""),0,size);
             using (var db = GetConnection())
             {
                 return db.Query<EmailMessageData>(sql, new{startId}).ToList().Select(x=>x.MapTo()).ToList();
@@ -602,6 +602,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
         /// </summary>
         public List<string> GetExists(long folderId, List<long> ids)
         {
+            if (!ids.FastAny())
+            {
+                return new List<string>(0);
+            }
             var idsString = string.Join(",",ids.Select(x=>string.Format("'{0}'",x)));
             var sqlSelect = $"SELECT [Uid] FROM [dbo].[EmailMessages] em WITH(nolock) WHERE [FolderId]={folderId} AND [Uid] IN ({idsString}) ";
             
