@@ -60,17 +60,15 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
         /// </summary>
         public EmailServer Save(EmailServer server)
         {
-            // After the insert, the trailing SELECT returns the Ids of all of the customer's
-            // servers. ExecuteScalar takes the first value of that result, which need not be the
-            // new row's Id when the customer already has servers.
+            // After the insert, the trailing SELECT returns the identity value of the new row,
+            // which ExecuteScalar reads back as the new server's Id.
             var insertScript = " INSERT INTO [dbo].[EmailServers] " +
                                "([ImapServer],[ImapPort] ,[SmtpServer],[SmtpPort],[PopServer],[PopPort],[CustomerId],[SmtpConnectionType]," +
                                "[PopConnectionType],[ImapConnectionType],[Json],[Name],[Domains]) " +
                                " SELECT @ImapServer ,@ImapPort  ,@SmtpServer ,@SmtpPort ,@PopServer ,@PopPort ,@CustomerId,@SmtpConnectionType," +
                                "@PopConnectionType,@ImapConnectionType,@Json,@Name,@Domains" +
                                " " +
-                               " SELECT [Id] FROM [dbo].[EmailServers] AS c  " +
-                               " WHERE c.[CustomerId]=@CustomerId";
+                               " SELECT CAST(SCOPE_IDENTITY() AS BIGINT)";
 
             // Returns the caller's own Id, even when no row matched it.
             var updateScript = "UPDATE [dbo].[EmailServers]  SET [Json]=@Json," +
