@@ -340,6 +340,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 			// detail row is inserted.
 			if (data.Recurring != null) {
 				data.Recurring = _eventRecurringRepository.Save (data.Recurring);
+				fsql += @"UPDATE [dbo].[EventDetails] SET [RecurringId]=@RecurringId
+					   WHERE [Id]=@Id;";
 			}
 
 			if (string.IsNullOrEmpty (data.Uid)) {
@@ -878,7 +880,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 		}
 
 		public void ChangeCalendar(long calendarId,long eventId) {
-			const string update = @"UPDATE [dbo].[EventDetails]  SET [CalendarId] = @calendarId WHERE [Id]=@Id";
+			const string update = @"UPDATE [dbo].[EventDetails]  SET [CalendarId] = @calendarId WHERE [Id]=@Id;
+						UPDATE [dbo].[Events]  SET [CalendarId] = @calendarId WHERE [DetailId]=@Id";
 			using (var connection = GetConnection()) {
 				connection.Execute(update, new { Id = eventId, calendarId }, commandType: CommandType.Text);
 			}
