@@ -93,8 +93,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
         public List<DocumentDirectory> Save(List<DocumentDirectory> items)
         {
             // The insert runs only when this owner has no directory with the same hash yet, so one
-            // owner cannot get two same-named directories under one parent. SELECT @@identity then
-            // returns the new id to the caller.
+            // owner cannot get two same-named directories under one parent. SELECT SCOPE_IDENTITY()
+            // then returns the new id to the caller, or nothing when the insert was skipped.
             var sql = @"INSERT INTO [dbo].[DocumentDirectories]
 						   ([AuthorId],[Color],[Name],[Hash],[Size],[SourceParentId]
 						   ,[Description]
@@ -115,7 +115,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 						   ,@Type,@PatternId,@OwnerId,@HasRights
                         WHERE (NOT EXISTS(SELECT TOP 1 1 FROM [dbo].[DocumentDirectories] dd with(nolock) 
                                                 where dd.OwnerId=@OwnerId AND dd.[Hash]=@Hash)); 
-                        SELECT @@identity;";
+                        SELECT SCOPE_IDENTITY();";
             // Unlike Update, this statement also rewrites ParentId, OwnerId, Type, SourceParentId
             // and HasRights.
             var sqlUpdate = @"UPDATE [dbo].[DocumentDirectories] SET [AuthorId]=@AuthorId,[Color]=@Color,[Size]=@Size,[SourceParentId]=@SourceParentId,
@@ -478,7 +478,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                 parms.Add("@customerId", customerId);
 
                 where.Add("entity.[customerId]=@customerId");
-                where.Add("entity.[OwnerId]=-1");
+                where.Add("entity.[OwnerId]=-@customerId");
 
                 var whereString = SqlHelper.GetWhere(where, " AND ");
 
