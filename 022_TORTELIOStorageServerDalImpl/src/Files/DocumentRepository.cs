@@ -476,12 +476,12 @@ WITH UserRoleIds([RoleId])
     AS (
         SELECT [D].[Id], [D].[DirectoryId], [D].[Date], [F].[AccessModifier] FROM [dbo].[Documents] AS [D]
             LEFT JOIN [dbo].[Files] AS [F] ON [F].[Id] = [D].[FileId]
-            LEFT JOIN [dbo].[RoleAccessRights] AS [RAR] ON [RAR].[RoleId] IN (SELECT [RoleId] FROM [UserRoleIds]) AND [D].[Id] = [RAR].[EntityId] AND [RAR].[EntityType] = @entityType
+            INNER JOIN [dbo].[RoleAccessRights] AS [RAR] ON [RAR].[RoleId] IN (SELECT [RoleId] FROM [UserRoleIds]) AND [D].[Id] = [RAR].[EntityId] AND [RAR].[EntityType] = @entityType
             WHERE [F].[AccessModifier] <> 0 {0}
         UNION
         SELECT [D].[Id], [D].[DirectoryId], [D].[Date], [F].[AccessModifier] FROM [dbo].[Documents] AS [D]
             LEFT JOIN [dbo].[Files] AS [F] ON [F].[Id] = [D].[FileId]
-            LEFT JOIN [dbo].[UserAccessRights] AS [UAR] ON [UAR].[UserId] = @userId AND [UAR].[EntityId] = [D].[Id] AND [EntityType] = @entityType
+            INNER JOIN [dbo].[UserAccessRights] AS [UAR] ON [UAR].[UserId] = @userId AND [UAR].[EntityId] = [D].[Id] AND [UAR].[EntityType] = @entityType
             WHERE [F].[AccessModifier] <> 0 {0}
         UNION
         SELECT [D].[Id], [D].[DirectoryId], [D].[Date], [F].[AccessModifier] FROM [dbo].[Documents] AS [D]
