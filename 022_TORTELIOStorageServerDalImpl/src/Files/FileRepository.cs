@@ -98,8 +98,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                 }
 			}
 
-			// The conditions refer to Files columns without an alias, which stays unambiguous only
-			// while joined tables have no columns of the same name.
+			// The conditions refer to Files columns through the f alias or without one; unaliased
+			// ones stay unambiguous only while joined tables have no columns of the same name.
 			var where = SqlHelper.GetWhere (condtions, " AND ");
 
 			var query = @"SELECT" + top + @"  f.[Id]
@@ -141,7 +141,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 			// A null or empty Ids list adds no filter rather than matching nothing.
 			if (options.Ids != null && options.Ids.Count > 0) {
 				var ids = string.Join (",", options.Ids);
-				conditions.Add ("[Id] IN (" + ids + ")");
+				conditions.Add ("f.[Id] IN (" + ids + ")");
 			}
 
 			if (!string.IsNullOrWhiteSpace (options.Query)) {
@@ -156,7 +156,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 		public long Count (ListOptions options)
 		{
 			var condtions = GetConditions (options, out var param);
-			var query = "SELECT COUNT([F].[Id]) FROM [dbo].[Files] AS [F] WITH(nolock) " +
+			var query = "SELECT COUNT([f].[Id]) FROM [dbo].[Files] AS [f] WITH(nolock) " +
 						SqlHelper.GetWhere (condtions, " AND ");
 
 			using (var connection = GetConnection ()) {
