@@ -341,9 +341,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 			if (item == null)
 				return null;
 
-			// Unlike GetLinkByHash, an expired link is deleted here but still returned to the
-			// caller.
-			CheckLink (item);
+			// An expired link is deleted here and not returned. A SingleCall link is deleted on this
+			// lookup but still returned to the caller once.
+			if (CheckLink (item) && (item.LifeTime != LinkLifeTimeType.SingleCall || item.ExpirationDate < DateTime.UtcNow))
+				return null;
 
 			return item;
 		}
