@@ -102,7 +102,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Geo
 ,c.[LocalName] CityLocalName,c.[Name] CityName,c.[Json] CityJson,c.[Hash] CityHash
   FROM [dbo].[GeoNames] g with(nolock)
   JOIN [dbo].[Countries] co (nolock) ON co.[Id]=g.[CountryId]
-  JOIN [dbo].[Cities] c (nolock) ON c.[Id]=g.[CityId]
+  LEFT JOIN [dbo].[Cities] c (nolock) ON c.[Id]=g.[CityId]
 where g.Hash=@Hash";
 
             var lst = new List<GeoName>();
@@ -138,7 +138,7 @@ where g.Hash=@Hash";
 ,c.[LocalName] CityLocalName,c.[Name] CityName,c.[Json] CityJson,c.[Hash] CityHash
   FROM [dbo].[GeoNames] g with(nolock)
   JOIN [dbo].[Countries] co (nolock) ON co.[Id]=g.[CountryId]
-  JOIN [dbo].[Cities] c (nolock) ON c.[Id]=g.[CityId]";
+  LEFT JOIN [dbo].[Cities] c (nolock) ON c.[Id]=g.[CityId]";
             var lst = new List<GeoName>();
             using (var c = GetConnection())
             {
