@@ -23,12 +23,12 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Groups
            (@Name
            ,@TypeId
            ,@CustomerId
-           ,@ParentId)";
+           ,@ParentId);
+     SELECT CAST(SCOPE_IDENTITY() AS BIGINT);";
             using (var c = GetConnection())
             {
-                // ExecuteScalar returns the first column of the first row, so Id is only set if
-                // the insert statement itself yields a value; Dapper binds only the parameters
-                // named in the SQL, so the extra Id field is not sent.
+                // ExecuteScalar returns the new identity from the trailing SELECT; Dapper binds
+                // only the parameters named in the SQL, so the extra Id field is not sent.
                 item.Id = c.ExecuteScalar<long>(sql1, new { item.Name, item.Id, item.CustomerId, item.ParentId, item.TypeId });
             }
             return item;
