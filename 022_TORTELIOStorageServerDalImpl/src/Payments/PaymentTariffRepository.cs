@@ -13,7 +13,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Payments
 	/// </summary>
 	public sealed class PaymentTariffRepository : RepositoryBase, IPaymentTariffRepository
 	{
-		private static readonly string _select = "SELECT * FROM [dbo].[Tariff]";
+		private static readonly string _select = "SELECT * FROM [dbo].[Tariffs]";
 		public PaymentTariffRepository() : base(ConstsRepositories.R7StorageServerConnection)
 		{
 
@@ -104,7 +104,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Payments
 
 			if (item.Id > 0)
 			{
-				commandText = "UPDATE [dbo].[Tariffs] SET [Discount]=@Discount,[Json]=@Json,[Type]=@Type,[Period]=@Period,[Type]=@Type,[PeriodType]=@PeriodType WHERE [Id]= @id";
+				commandText = "UPDATE [dbo].[Tariffs] SET [Discount]=@Discount,[Json]=@Json,[Type]=@Type,[Period]=@Period,[PeriodType]=@PeriodType WHERE [Id]= @id";
 			}
 
 			using (var connection = GetConnection())
