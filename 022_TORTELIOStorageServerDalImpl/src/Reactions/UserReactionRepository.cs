@@ -29,6 +29,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Reactions
         /// update then overwrites the type, so a changed reaction replaces the old one.
         /// </summary>
         public void Add(long[] ids, long userId, EntityTypes entityType, int type){
+			var oldTypes=new List<int>();
 			var sql=@"INSERT INTO [dbo].[UserReactions]
 						   ([EntityId],[EntityType],[Hash]
 						   ,[Type]
@@ -46,12 +47,18 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
 				foreach(var id in ids){
 				    // Hash is MD5 of "id_entityType_userId"; entityType formats by its enum name.
 				    var hash=StringHelper.GetMd5(String.Format("{0}_{1}_{2}", id, entityType, userId));
+					oldTypes.AddRange(db.Query<int>("SELECT [Type] FROM [dbo].[UserReactions] WHERE [EntityId]=@EntityId AND [EntityType]=@EntityType AND [UserId]=@UserId", new { EntityId = id, EntityType = entityType, UserId = userId }, commandType: CommandType.Text));
 					db.Execute(sql, new { EntityId = id, EntityType = entityType, Hash=hash, UserId = userId, Type= type }, commandType: CommandType.Text);
 				}
                
 			}
 			// Metrics are recomputed after the connection is closed, one query per id.
 			UpdateMetrics(ids, entityType, type);
+			foreach(var oldType in oldTypes.Distinct()){
+				if(oldType!=type){
+					UpdateMetrics(ids, entityType, oldType);
+				}
+			}
         }
 
 		/// <summary>
@@ -64,11 +71,18 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
 				var items=new List<long>();
 				items.Add(id);
 				var  reactions=CalcMetrics(items, entityType);
+				if(!reactions.Any(r=>r.Type==type)){
+					using (var db = GetConnection()){
+						db.Execute("UPDATE [dbo].[UserReactionMetrics] SET [Count]=0 WHERE [EntityId]=@EntityId AND [EntityType]=@EntityType AND [Type]=@Type", new { EntityId = id, EntityType = entityType, Type= type }, commandType: CommandType.Text);
+					}
+				}
 				foreach(var reaction in reactions)
 				{
-					// Groups of other types fall back to 1, so for them only the insert-if-missing
-					// runs and the parameters still carry the given type; only the matching
-					// group's real count is written.
+					// Groups of other types are skipped; only the matching group's real count
+					// is written.
+					if(reaction.Type!=type){
+						continue;
+					}
 					var count=1;
 					if(reaction.Type==type){
 						count=reaction.Count;
@@ -83,9 +97,10 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
 						   @Type,
 						   1 
 						   WHERE not Exists(SELECT TOP 1 1 FROM [dbo].[UserReactionMetrics] uf with(nolock) WHERE uf.[EntityId]=@EntityId AND uf.[EntityType]=@EntityType AND uf.[Type]=@Type);
+UPDATE [dbo].[UserReactionMetrics] SET [Count]=@count WHERE [EntityId]=@EntityId AND [EntityType]=@EntityType AND [Type]=@Type;
 			";
-				// Counts of 1 take the insert path, which never lowers an existing row; a drop
-				// from 2 to 1 therefore leaves 2 stored.
+				// Counts of 1 take the insert path, which then also sets an existing row's count;
+				// larger counts update the existing row.
 				if(count>1){
 					sql="UPDATE [dbo].[UserReactionMetrics] SET [Count]=@count WHERE [EntityId]=@EntityId AND  [EntityType]=@EntityType AND [Type]=@Type";
 				}
@@ -105,12 +120,17 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
             if (!ids.FastAny())
                 return;
 
-			// Metrics are not recalculated here, so counts keep the removed reactions.
+			// Metrics of the removed reaction types are recalculated after the delete.
 			var sql="DELETE FROM  [dbo].[UserReactions] WHERE [EntityId] IN @ids AND [EntityType]=@EntityType AND [UserId]=@UserId;";
+			List<int> types;
               using (var db = GetConnection())
             {
                 				
+                types=db.Query<int>("SELECT DISTINCT [Type] FROM [dbo].[UserReactions] WHERE [EntityId] IN @ids AND [EntityType]=@EntityType AND [UserId]=@UserId", new { ids = ids, EntityType = entityType, UserId = userId}, commandType: CommandType.Text).ToList();
                 db.Execute(sql, new { ids = ids, EntityType = entityType, UserId = userId}, commandType: CommandType.Text);
+			}
+			foreach(var removedType in types){
+				UpdateMetrics(ids, entityType, removedType);
 			}
 			
         }
