@@ -73,7 +73,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.UserQuotas
             using (var connection = GetConnection ()) {
                 // FilesCount counts file rows over all document versions, so a document with three
                 // versions adds three files and the Size of all three to UsedMemory.
-                var cmd = "SELECT  count([Id]) as FilesCount, " +
+                var cmd = "SELECT  count(f.[Id]) as FilesCount, " +
                           "SUM(Size) as UsedMemory " +
                           "FROM [dbo].[Files] f with(nolock)" +
                           " JOIN [dbo].[DocumentVersions] dv with(nolock) ON dv.FileId =  f.Id " +
