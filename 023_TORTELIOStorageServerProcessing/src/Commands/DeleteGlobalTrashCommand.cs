@@ -90,8 +90,8 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                         }).ToList();
 
                     // Documents are grouped by owner so that each delete call runs as that owner.
-                    // A document with a null OwnerId throws here and ends the work for this root.
-                    foreach (var gr in docs.GroupBy(x=>x.OwnerId.Value))
+                    // Documents with no owner are kept.
+                    foreach (var gr in docs.Where(x => x.OwnerId.HasValue).GroupBy(x=>x.OwnerId.Value))
                     {
                         var ids = gr.Select(x => x.Id).ToArray();
                         _logger.LogInformation("Delete from global trash docs " + string.Join(",", ids));
