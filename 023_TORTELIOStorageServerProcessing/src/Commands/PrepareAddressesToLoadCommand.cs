@@ -93,7 +93,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                             x => $"{x?.Level};{x?.TypeId};{x.IsActual};{x.IsActive};{x.ParentId};{x.ObjectId};{x.Name};{x.PostIndex};");
 
 
-                        entry = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_HOUSES"));
+                        entry = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_HOUSES") && !x.FullName.Contains($"{region}/AS_HOUSES_PARAMS"));
                         // Postal codes must be loaded before houses, since ParseHouse attaches
                         // them by house object id.
                         var postIndexes = ParsePostIndexes(zip, region);
