@@ -13,8 +13,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.AddressesLoad
         }
 
         /// <summary>
-        /// Any exception from the repository is swallowed here, so the message counts as handled
-        /// even when nothing was stored.
+        /// Any exception from the repository is passed on to the caller, so the message does not
+        /// count as handled when nothing was stored.
         /// </summary>
         public void Handle(PersistHouseMessage message)
         {
@@ -24,6 +24,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.AddressesLoad
             }
             catch (Exception e)
             {
+                throw;
             }
         }
     }
