@@ -35,6 +35,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
         private readonly IDocumentDirectoryRepository _documentDirectoryRepository;
         private readonly ILocalLogger _logger;
         private readonly string _folder;
+        private readonly object _copyNameLock = new object();
 
         public ArchiveDirectoryMessageHandler(ISettings settings,IFileService fileService, IDocumentRepository documentRepository
             , IDirectoryService directoryService, IDocumentService documentService, ITaskRepository taskRepository, IDocumentDirectoryRepository documentDirectoryRepository, ILocalLogger logger)
@@ -102,11 +103,14 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             }
             finally
             {
-                // Only the working folder is removed here; the "<uid>.zip" file next to it is
-                // kept.
+                // The working folder and the "<uid>.zip" file next to it are removed here.
                 if (Directory.Exists(zipDirPath))
                 {
                     Directory.Delete(zipDirPath, true);
+                }
+                if (File.Exists(zipDirPath + ".zip"))
+                {
+                    File.Delete(zipDirPath + ".zip");
                 }
             }
            
@@ -222,15 +226,20 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                                 var fileResultName = Path.Combine(current, fileName);
                                 var counter = 0;
                                 // Name clashes get a "Copy-N-" prefix that counts from 0. The
-                                // check and the CreateNew are not atomic across parallel copies,
-                                // so a race still throws IOException.
-                                while (File.Exists(fileResultName))
+                                // check and the CreateNew run under one lock across parallel copies.
+                                FileStream fileStream;
+                                lock (_copyNameLock)
                                 {
-                                    fileResultName = Path.Combine(current, $"Copy-{counter}-{fileName}");
-                                    counter++;
+                                    while (File.Exists(fileResultName))
+                                    {
+                                        fileResultName = Path.Combine(current, $"Copy-{counter}-{fileName}");
+                                        counter++;
+                                    }
+
+                                    fileStream = new FileStream(fileResultName, FileMode.CreateNew);
                                 }
 
-                                using (FileStream fileStream = new FileStream(fileResultName, FileMode.CreateNew))
+                                using (fileStream)
                                 {
                                     if (fileInfo.Stream != null)
                                     {
