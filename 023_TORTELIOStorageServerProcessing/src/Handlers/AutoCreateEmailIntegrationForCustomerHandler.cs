@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using Bralanor.Msa.Common.Services.MessageHandling;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Common.Extensions;
@@ -48,11 +49,15 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             _logger.LogInformation (string.Format ("Start link emails for customer {0}", message.CustomerId));
             var users = _userRepository.GetUsersByCustomers (new System.Collections.Generic.List<int> { message.CustomerId });
             foreach (var item in users) {
-                // A fresh random password per user: the first 7 characters of the MD5 hex of a new
-                // GUID, plus a fixed suffix that adds an upper-case letter, a digit and a symbol.
-                // That gives 11 characters in all.
-                var str = Guid.NewGuid ().ToString ().ComputeMd5String ();
-                var password = str.Substring (0, 7) + "Fa1@";
+                // A fresh random password per user: the hex of 16 cryptographically random bytes,
+                // plus a fixed suffix that adds an upper-case letter, a digit and a symbol.
+                // That gives 36 characters in all.
+                var bytes = new byte[16];
+                using (var rng = RandomNumberGenerator.Create ()) {
+                    rng.GetBytes (bytes);
+                }
+                var str = BitConverter.ToString (bytes).Replace ("-", "").ToLowerInvariant ();
+                var password = str + "Fa1@";
                 try {
                     var user = _userRepository.Get (item.Id);
                     // The user is reloaded by id. Users that cannot be found or have no email
