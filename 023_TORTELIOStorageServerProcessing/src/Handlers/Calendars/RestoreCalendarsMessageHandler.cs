@@ -61,6 +61,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Calendars
                     item.Id = 0;
                     item.SingleId = 0;
                     details.CalendarId = message.ToCalendarId;
+                    details.ExternalId = exIndex;
                     details.Participants = participants;
                     
                     _simpleBus.Publish(new SaveRestoreCalendarsMessage
@@ -87,6 +88,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Calendars
                     item.Id = 0;
                     item.Recurring.Id = 0;
                     item.CalendarId = message.ToCalendarId;
+                    item.ExternalId = exIndex;
                     item.Participants = participants2;
 
                     _simpleBus.Publish(new SaveRestoreCalendarsMessage
