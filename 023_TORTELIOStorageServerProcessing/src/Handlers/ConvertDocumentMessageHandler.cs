@@ -150,9 +150,10 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             };
 
             using (var client = new System.Net.Http.HttpClient(handler)) {
-                // The call blocks synchronously on the conversion service. Its result, including
-                // an error body, becomes the bytes of the stored file.
-                response = client.GetAsync(convertUri).Result.Content.ReadAsByteArrayAsync().Result;
+                // The call blocks synchronously on the conversion service. Only a successful
+                // result becomes the bytes of the stored file.
+                var httpResponse = client.GetAsync(convertUri).Result;
+                response = httpResponse.IsSuccessStatusCode ? httpResponse.Content.ReadAsByteArrayAsync().Result : null;
             }
             try {
                 // The link is removed before the result is checked, so it is deleted whether or
