@@ -59,9 +59,16 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Emails
                     task.Status = UserTaskStatus.Completed;
                     _taskRepository.Save(task);
                 }
-                // If saving links fails, this wait throws after the task was already saved as
-                // completed, and the catch then sets it to Error and saves the message as a draft.
-                allWaitHandle.Wait();
+                // If saving links fails, the error is logged and the sent message and completed
+                // task are left as they are.
+                try
+                {
+                    allWaitHandle.Wait();
+                }
+                catch (Exception linkEx)
+                {
+                    _localLogger.Error(linkEx.Message, linkEx);
+                }
             }
             catch (Exception ex)
             {
