@@ -98,8 +98,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
 
             var relations = new List<ChatUserRelation>();
             var userRelations = _relationsRepository.Get(ownerUser.Id);
-            // Every relation state is listed, so any existing relation of another user to the
-            // owner's contact counts towards mutuality, including Blocked or Deleted ones.
+            // Every relation state is listed, so every existing relation of another user to the
+            // owner's contact is loaded; Blocked or Deleted ones do not count towards mutuality.
             var states = new List<ChatUserRelationState>
             {
                 ChatUserRelationState.New,
@@ -126,7 +126,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             {
                 var contactData = item.Contact;
                 //Ищем и добавляем связи, строим график дружбы.
-                if (userRelations.FastAny(x => x.ContactId == contactData.Id))
+                if (userRelations.FastAny(x => x.ContactId == contactData.Id) ||
+                    relations.Any(x => x.ContactId == contactData.Id))
                 {
                     continue;
                 }
@@ -179,13 +180,14 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
 
         /// <summary>
         /// True only when a user id exists and that user owns a relation pointing at the owner's
-        /// contact.
+        /// contact that is neither Blocked nor Deleted.
         /// </summary>
         private static bool IsUserInRelations(long? userId, List<ChatUserRelation> userRelations,
             User ownerUser)
         {
             return userId.HasValue && userRelations.FastAny(x =>
-                    x.ContactId == ownerUser.ContactId && x.OwnerId == userId)
+                    x.ContactId == ownerUser.ContactId && x.OwnerId == userId &&
+                    x.State != ChatUserRelationState.Blocked && x.State != ChatUserRelationState.Deleted)
                 ;
         }
 
@@ -424,7 +426,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                     year = 1901;
                 }
 
-                contactData.BirthDate = new DateTime(year, mounth, day);
+                contactData.BirthDate = new DateTime(year, mounth, Math.Min(day, DateTime.DaysInMonth(year, mounth)));
             }
 
             if (contactData.BirthDate.HasValue)
