@@ -162,9 +162,9 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 				return;
 			}
 
-			// Sharing is applied only when a single user was requested. calendars holds only
+			// Sharing is applied only when all users were requested. calendars holds only
 			// calendars exported in this run, so shares of other calendars are skipped.
-			if (!message.OnlyFiles && !string.IsNullOrEmpty(message.CsUserId))
+			if (!message.OnlyFiles && string.IsNullOrEmpty(message.CsUserId))
 			{
 				CalendarRigths(users, userDict, calendars);
 			}
