@@ -68,9 +68,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
                         return;
                     }
 
-                    // Added before the import runs, so a failed import still blocks a retry of
-                    // that uid until the entry expires.
-                    _cache[uid] = message.userInfo;
+                    // The uid is cached only after the import succeeds, so a failed import can be
+                    // retried.
                 }
 
                 var user = UserExportData.MapUser(message.userInfo);
@@ -85,6 +84,11 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
                 if (!message.OnlyFiles)
                 {
                     _exportUsersService.ExportFavorites(user);
+                }
+
+                lock (_locker)
+                {
+                    _cache[uid] = message.userInfo;
                 }
             }
             catch (Exception ex)
