@@ -183,10 +183,10 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 
             var emailModel = new UserEmail ();
 
-            // The password is the first 7 characters of an MD5 string of a new guid plus a fixed
-            // 4-character suffix, 11 characters in all.
+            // The password is the whole MD5 string of a new guid plus a fixed
+            // 4-character suffix.
             var password = CommonStringExtensions.ComputeMd5String
-                              (Guid.NewGuid ().ToString ()).Substring (0, 7) + "Fa1@";
+                              (Guid.NewGuid ().ToString ()) + "Fa1@";
 
             emailModel.Password = password;
 
