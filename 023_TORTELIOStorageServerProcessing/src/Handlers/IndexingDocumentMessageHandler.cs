@@ -68,8 +68,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             _localLogger = localLogger;
             _documentSearchService = documentSearchService;
             _logger = logger;
-            // Cache lifetime is 60 * 60 = 3600, keyed by file id, so a repeat request for the same
-            // file version within that window is skipped.
+            // Cache lifetime is 60 * 60 = 3600, keyed by document and file id, so a repeat request for
+            // the same document file version within that window is skipped.
             _cache = new Cache<string, string>(60 * 60);
         }
 
@@ -108,9 +108,9 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                     return;
                 }
 
-                // The key is the file id rather than the document id, so two documents sharing one
-                // stored file are indexed only once within the cache window.
-                var cacheKey = document.FileId.ToString();
+                // The key combines the document id and the file id, so each document sharing one
+                // stored file is indexed on its own within the cache window.
+                var cacheKey = $"{document.Id};{document.FileId}";
                 if (_cache.IsExists(cacheKey))
                 {
                     _localLogger.Info($"File already indexed {document.FileId};{document.Name}");
