@@ -106,6 +106,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                 var file = _fileService.GetByDocumentId(message.DocumentId);
                
                 
+                using (file?.Stream)
                 if (file?.Stream != null)
                 {
                     var extension = file.File.MimeType.GetExtension();
