@@ -90,11 +90,11 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
             for (var index = 0; index < dirs.Count; index++)
             {
                 var directory = dirs[index];
-                // Reaching the target directory itself ends the whole run, so directories after it
-                // in the list are not moved either.
+                // The target directory itself is skipped; directories after it in the list are
+                // still moved.
                 if (directory.Id == message.ToDirectoryId)
                 {
-                    return;
+                    continue;
                 }
 
                 // Ownership passes to the requesting user before any branch runs, including the
