@@ -52,7 +52,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Old
 
             // Keyed by contact id, so the same id repeated in the setting yields only one
             // relation.
-            _defaultContactIds = contactManager.GetContactIdsFromSettings("DefaultContactIds").ToDictionary(x => x, x => x);
+            _defaultContactIds = contactManager.GetContactIdsFromSettings("DefaultContactIds").Distinct().ToDictionary(x => x, x => x);
         }
 
         public void Handle(NewUserRegistrationMessage message)
