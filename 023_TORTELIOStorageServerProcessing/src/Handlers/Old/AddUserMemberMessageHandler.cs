@@ -36,7 +36,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Old
             // Only links already in Pos state stop a new pair; existing pending links do not.
             var currentContactIds = _chatUserRelationsRepository.GetPosState(message.OwnerId).Select(x => x.ContactId).ToList();
             var user = _userRepository.Get(message.OwnerId);
-            if (user == null)
+            // An owner without a contact id cannot hold the other side of a pair.
+            if (user == null || !user.ContactId.HasValue)
             {
                 return;
             }
