@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Microsoft.Extensions.Configuration;
 using TORTELIO.Storage.Server.Services.Impl.Managers;
 
@@ -16,9 +17,9 @@ namespace TORTELIO.Storage.Server.Processing.Services.PushServices
             
             var configuration = builder.Build();
             
-            // The IsOnlyProduction section is fetched but never assigned, so the property always
-            // stays false.
-            configuration.GetSection(nameof(IsOnlyProduction));
+            // IsOnlyProduction stays false when the value is missing or not a valid boolean.
+            IsOnlyProduction = bool.TryParse(configuration.GetSection(nameof(IsOnlyProduction)).Value, out var isOnlyProduction) && isOnlyProduction;
+            PushAndroidApplicationTypes = configuration.GetSection(nameof(PushAndroidApplicationTypes)).GetChildren().Select(c => c.Value).ToArray();
             // Each key matches its property name via nameof, so renaming a property also changes
             // the JSON key it reads.
             PushCertsDirectoryPath = configuration.GetSection(nameof(PushCertsDirectoryPath)).Value;
@@ -33,7 +34,7 @@ namespace TORTELIO.Storage.Server.Processing.Services.PushServices
         public bool IsOnlyProduction { get; }
         public string PushCertsDirectoryPath { get; }
         /// <summary>
-        /// Never set in the constructor, so it is always null.
+        /// Read from the configured array; empty when none is configured.
         /// </summary>
         public string[] PushAndroidApplicationTypes { get; }
         public string GcmAuthorizationKey { get; }
