@@ -215,7 +215,7 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 
 			return new EnumerablePaging<CallInfo>
 			       {
-				       TotalCount = roomsStatistics.Count,
+				       TotalCount = result.TotalCount,
 				       Data = roomsStatistics
 			       };
 		}
@@ -319,6 +319,8 @@ namespace TORTELIO.Storage.Server.Services.Chats.Impl
 			}
 				
 			_callsRepository.EndCall (GetCallRoomKey (groupUid, callUid));
+			CallRoom removedRoom;
+			_callRooms.TryRemove (GetCallRoomKey (groupUid, callUid), out removedRoom);
 		}
 
 		public void Join (CallRoom room, User user)
