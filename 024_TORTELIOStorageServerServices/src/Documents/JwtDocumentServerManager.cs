@@ -431,9 +431,9 @@ namespace TORTELIO.Storage.Server.Services.Documents
             var edited = EditedExts.Contains(fileExt);
 
             var toolbar = "desktop";
-            // Any extension not in ConvertExts becomes ".docx", e.g. ".xlsx" is not listed, so
-            // fileType ends up "docx".
-            if (!ConvertExts.Contains (fileExt)) {
+            // Any extension in neither ConvertExts nor EditedExts becomes ".docx", e.g. ".xlsx"
+            // keeps its own fileType.
+            if (!ConvertExts.Contains (fileExt) && !EditedExts.Contains (fileExt)) {
                 fileExt = ".docx";
             }
 
