@@ -47,16 +47,18 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
             var rights = new AccessRightResponse();
             // Users are grouped by customer because roles are resolved per customer.
             var customerGroup = users.GroupBy(x => x.CustomerId).ToList();
+            var roleIds = new List<long>();
             foreach (var group in customerGroup)
             {
                 var roles = _roleRepository.GetByUserIds(group.Select(x => x.Id).ToList(), group.Key);
                 if (roles?.Count > 0)
                 {
-                    // Each customer group assigns this property again, so with several groups only
-                    // the last group's role rights remain in the response.
-                    rights.RoleAccessRights = _roleAccessRightsRepository.GetByRole(roles.Select(x => x.Id).ToList(), types);
+                    // Role ids of every customer group are collected and queried together.
+                    roleIds.AddRange(roles.Select(x => x.Id));
                 }
             }
+            if (roleIds.Count > 0)
+                rights.RoleAccessRights = _roleAccessRightsRepository.GetByRole(roleIds.Distinct().ToList(), types);
             rights.UserAccessRights = _userAccessRightsRepository.GetByUser(users.Select(x => x.Id).ToList(), types);
             return rights;
         }
@@ -88,13 +90,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
         public AccessRightResponse GetShared(User user, EntityTypes types)
         {
             var response = new AccessRightResponse();
-            // The role lookup is keyed on the owner id, not the roles, but it only runs when the
-            // user has at least one role.
-            if (user.Roles?.Count > 0)
-            {
-                response.RoleAccessRights =
-                    _roleAccessRightsRepository.GetByOwner(user.Id, types);
-            }
+            // The role lookup is keyed on the owner id, not the roles, so it runs for every user.
+            response.RoleAccessRights =
+                _roleAccessRightsRepository.GetByOwner(user.Id, types);
             response.UserAccessRights =
                 _userAccessRightsRepository.GetByOwner(user.Id, types);
             return response;
@@ -362,8 +360,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
             foreach (var right in changed)
                 right.Type = accessType;
             removed.AddRange(changed);
-            // The same list is saved again after the cleanup, so Save is called twice on the same
-            // objects.
+            // New and changed rows are saved once, before the cleanup.
             if (removed.FastAny())
                 _roleAccessRightsRepository.Save(removed);
             // Every existing principal missing from roleIds is deleted, so an empty roleIds
@@ -374,8 +371,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
                 _roleAccessRightsRepository
                     .Delete(entityType, entityId, toCleanup);
             }
-
-            _roleAccessRightsRepository.Save(removed);
         }
 
         public void RevokeRoleAccessToEntity(IEnumerable<long> roleIds, EntityTypes entityType, long entityId)
@@ -418,7 +413,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
             var toCleanup = drop.Where(right => !ids.Contains(right.PrincipalId)).Select(right => right.PrincipalId).ToList();
             if (toCleanup.FastAny())
                 _userAccessRightsRepository.Delete(entityType, entityId, toCleanup);
-            _userAccessRightsRepository.Save(removed);
         }
 
         public void RevokeUserAccessToEntity(IEnumerable<long> userIds, EntityTypes entityType, long entityId)
