@@ -87,7 +87,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.AccessRights
 
 		public IEnumerable<Role> Get (int customerId, RoleType type)
 		{
-			return All.Values.ToList ().Where (x => x.CustomerId==customerId && x.Type == RoleType.IntraNetUsers).ToList ();
+			return All.Values.ToList ().Where (x => x.CustomerId==customerId && x.Type == type).ToList ();
 		}
 
 		public Role GetRole (long roleId)
