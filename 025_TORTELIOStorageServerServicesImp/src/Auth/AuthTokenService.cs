@@ -475,7 +475,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 			if (user != null)
 			{
 				var customerSetting = _customerSettingsService.Get(user.CustomerId);
-				if (customerSetting.PassEnterCount?.Enabled == true &&
+				if (customerSetting?.PassEnterCount?.Enabled == true &&
 				    customerSetting.PassEnterCount.Count - 1 < lastAttempts.Count)
 				{
 					_userService.ChangeStatus(user.Id, UserStatus.BLOCKED_TOO_MANY_PASS_ATTEMPTS);
@@ -540,7 +540,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 
 			var device = _deviceRepository.Get (credentials.DeviceId, user.Id);
 
-			if (!string.Equals (user.PasswordHash, passwordHash) && !string.Equals(user.PasswordHash, clientHash) && !string.Equals(user.PasswordHash, passwordHashNew))
+			if (!string.Equals (user.PasswordHash, passwordHash) && !(string.IsNullOrEmpty(credentials.PasswordHash) && string.Equals(user.PasswordHash, clientHash)) && !string.Equals(user.PasswordHash, passwordHashNew))
 			{
 				var passwordHash31 = credentials.Password.GetPasswordHash();
 				var passwordHashDef = _passwordService.GetHashDefault(credentials.Password, user.Contact.ExternalId);
