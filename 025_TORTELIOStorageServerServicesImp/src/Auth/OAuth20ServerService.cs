@@ -468,12 +468,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
         }
 
         /// <summary>
-        /// Takes the string's UTF-8 bytes as the ciphertext, so the text has to carry the raw
-        /// encrypted bytes.
+        /// Takes the string as the base64 form of the ciphertext, so the text has to carry the
+        /// encrypted bytes base64-encoded.
         /// </summary>
         public string DeCrypt(string value)
         {
-            var bytes = System.Text.Encoding.UTF8.GetBytes(value);
+            var bytes = Convert.FromBase64String(value);
             byte[] decrypted = DeCrypter.Decrypt(bytes, RSAEncryptionPadding.OaepSHA256);
             return System.Text.Encoding.UTF8.GetString(decrypted);
         }
