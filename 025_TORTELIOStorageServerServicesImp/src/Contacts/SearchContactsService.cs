@@ -40,7 +40,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Contacts
         #region Fields
 
         private readonly Regex _regex = new Regex(@"\s+");
-        private readonly Regex _regexTypeDetection = new Regex("('email'\b[\\w\\d@\\.]+\b)|('phone'\b[\\+\\d-\\s]+\b)");
+        private readonly Regex _regexTypeDetection = new Regex(@"^\s*(?:(?<email>[\w\d\.\-+]+@[\w\d\.\-]+)|(?<phone>\+?\d[\d\s-]*))\s*$");
         private List<ISearchService> _searchServices;
 
         private bool _isReadyCall;
