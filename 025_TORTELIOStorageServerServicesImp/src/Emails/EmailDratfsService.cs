@@ -73,6 +73,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             // mid-edit. The cache is keyed by message Id.
             if (message.Id == 0 || attachments.Count > 0)
             {
+                if (endEdit)
+                    RemoveDraftFromCache(message.Id);
                 using (var context = _sessionProvider.Get())
                 {
                     _emailService.Save(message, user, EmailFolderType.Drafts, context);
@@ -172,11 +174,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 var now = _clock.UtcNow.UtcDateTime.AddSeconds(-_draftsCacheTimeout);
                 foreach (var item in _draftsCache)
                 {
-                    // Only entries updated at least once after being added are flushed, since the
-                    // first store leaves AddingTime equal to ModifyingTime. An entry last changed
+                    // Entries are flushed once their last change is older than the timeout. An
+                    // entry last changed
                     // at 12:00:00 is flushed on the first tick after 12:02:00, which is at most
                     // about ten seconds later.
-                    if (item.Value.AddingTime < item.Value.ModifyingTime && item.Value.ModifyingTime < now)
+                    if (item.Value.ModifyingTime < now)
                     {
                         _localLogger.Debug("remove draft from cache");
                         _draftsCache.Remove(item.Key);
