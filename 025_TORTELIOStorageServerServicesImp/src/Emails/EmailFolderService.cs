@@ -232,12 +232,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
         private void RefreshMailBoxInternal(User user, UserEmail email, ImapClient imapClient)
         {
+            ImapClient ownClient = null;
             try 
             {
 
 
                 if (imapClient == null)
-                    imapClient = GetClient(email);
+                    imapClient = ownClient = GetClient(email);
 
                 if (imapClient == null)
                 {
@@ -285,6 +286,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             }
             finally
             {
+                ownClient?.Dispose();
                 lock (_mailBoxesLocks)
                 {
                     _mailBoxesLocks.Set(email.Id, email.Email, TimeSpan.FromSeconds(30));
@@ -409,21 +411,21 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
                     if (folder.ParentFolder.Attributes.HasFlag(FolderAttributes.NonExistent))
                     {
-                        folder.Delete();
-
-                        _localLogger.Info($"Parent folder has been deleted child:{folder.FullName};Parent:{folder.ParentFolder}");
-                        return null;
+                        _localLogger.Info($"Parent folder does not exist child:{folder.FullName};Parent:{folder.ParentFolder}");
                     }
-
-                    var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFolders);
-                    result.ParentId = parentFolder?.Id;
+                    else
+                    {
+                        var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFolders);
+                        result.ParentId = parentFolder?.Id;
+                    }
                 }
                 _emailFolderRepository.Save(result);
+                dbFolders[externalId] = result;
                 return result;
             }
             
             var dbFolder = dbFolders[externalId];
-            if ( folder.ParentFolder != null && (dbFolder.ParentId == null) )
+            if ( folder.ParentFolder != null && (dbFolder.ParentId == null) && !folder.ParentFolder.Attributes.HasFlag(FolderAttributes.NonExistent) )
             {
                 var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFolders);
                 dbFolder.ParentId = parentFolder?.Id;
@@ -661,6 +663,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                     
                     
                     _emailFolderRepository.Save(result);
+                    folders.Add(result);
                 }
                 return result;
             }
@@ -886,7 +889,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 }
                 var security = (SecureSocketOptions)server.ImapConnectionType;
 
-                GetEmailLogin(server.ImapLoginType, email.Email);
+                var login = GetEmailLogin(server.ImapLoginType, email.Email);
                 
                 client.Connect(server.ImapServer, server.ImapPort, security);
 
@@ -894,7 +897,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 if (server.ImapLoginType != EmailLoginType.Anonymous)
                     client.Authenticate(SaslMechanism.Create(loginPlain, new NetworkCredential
                     {
-                        Password = password, UserName =  mail
+                        Password = password, UserName =  login
 
 
                     }));
