@@ -49,7 +49,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
         public static string FormatDateTime(this DateTime date, long timeZoneOffset, bool isAllDay)
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CreateSpecificCulture("ru-RU");
+            var culture = CultureInfo.CreateSpecificCulture("ru-RU");
             // Shifts UTC time by the offset in minutes; 180 turns 09:00 into 12:00.
             var emailDateTime = date.AddMinutes(timeZoneOffset);
             if (isAllDay)
@@ -57,7 +57,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 // All-day events keep only the shifted date, so they print 00:00.
                 emailDateTime = emailDateTime.Date;
             }
-            return emailDateTime.ToString("dd MMM yyyy, HH:mm");
+            return emailDateTime.ToString("dd MMM yyyy, HH:mm", culture);
         }
 
         public static StringBuilder Hide(this StringBuilder htmlBuilder, string displayName, Func<bool> conditions)
