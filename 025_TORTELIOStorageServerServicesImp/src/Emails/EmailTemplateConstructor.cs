@@ -278,9 +278,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             else
             {
                 content.AppendLine(eventOldDescriptionTemplate).AppendLine(eventBreakTemplate).
-                    Replace("{{olddescription}}", Encode(oldDescription.Value));
-                content.AppendLine(eventOldDescriptionTemplate).AppendLine(eventBreakTemplate).
-                    Replace("{{description}}", string.Empty);
+                    Replace("{{description}}", Encode(oldDescription.Value));
             }
 
             // The logo is substituted before the content is inserted, for the same reason as in
