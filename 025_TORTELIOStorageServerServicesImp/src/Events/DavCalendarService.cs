@@ -144,7 +144,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             var foundCalendar = GetCalendar(calendarId, user);
             if (foundCalendar == null)
                 return new List<ICalendarObject>();
-            return GetObject(uid, user.Id);
+            return GetObject(uid, user != null ? user.Id : foundCalendar.OwnerId);
         }
 
         public SaveEventRequest GetRequestFromIcs(Stream ics, User user)
@@ -376,7 +376,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                             if (startZone != null)
                                 if (startZone.OffsetTo != null)
                                     eventDav.Start = eventDav.Start.Value.AddMinutes(
-                                        -startZone.OffsetFrom.Value.TotalMinutes);
+                                        -startZone.OffsetTo.Value.TotalMinutes);
                         }
 
                         if (eventDav.End != null && eventDav.End.Value.Kind != DateTimeKind.Utc)
@@ -454,7 +454,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
                 if (!isException)
                 {
-                    if (eventDav.ExDate?.Count > 0)
+                    if (eventDav.ExDate?.Count > 0 && firstCreated?.Recurring != null)
                     {
                         foreach (var exception in eventDav.ExDate)
                         {
@@ -642,7 +642,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             {
                 var eventException = foundExceptions[i];
                 if (eventException.DetailId == null)
+                {
+                    if (eventException.StartDate != null)
+                        (calendarObject.ExDate ??= new List<DateTime>()).Add(eventException.StartDate.Value);
                     continue;
+                }
 
                 DateTime? start = eventException.StartDate;
 
