@@ -18,7 +18,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
         public static bool IsSameInterval(this EventExceptionModel data, EventRecurring recurring)
         {
             if (recurring.EndDate.HasValue &&
-                recurring.EndDate.Value.Date <= data.EndDate.Value.Date &&
+                (!data.EndDate.HasValue || recurring.EndDate.Value.Date <= data.EndDate.Value.Date) &&
                 recurring.StartDate.HasValue &&
                 recurring.StartDate.Value.Date == data.StartDate.Value.Date)
             {
@@ -342,16 +342,20 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
             //событие работает в период от t1 и до t2 
             if (rec.StartDate != null && rec.EndDate != null &&
-                (rec.StartDate >= startDate && rec.StartDate < endDate) ||
-                (rec.StartDate >= startDate && rec.StartDate < endDate))
+                ((rec.StartDate >= startDate && rec.StartDate < endDate) ||
+                 (rec.EndDate >= startDate && rec.EndDate < endDate)))
             {
                 return true;
             }
 
             //event ends before the startDate
-            if ((rec.StartDate == null && rec.EndDate == null) ||
-                (rec.StartDate != null && rec.StartDate <= startDate.Value &&
-                 rec.EndDate != null && rec.EndDate < startDate.Value))
+            if (rec.StartDate != null && rec.StartDate <= startDate.Value &&
+                rec.EndDate != null && rec.EndDate < startDate.Value)
+            {
+                return false;
+            }
+
+            if (rec.StartDate == null && rec.EndDate == null)
             {
                 return true;
             }
@@ -612,6 +616,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 if (currentDate < startDate)
                 {
                     currentDate = currentDate.AddMonths(interval);
+                    if (dayNumber != null && dayNumber > 0 && currentDate.Day != dayNumber)
+                    {
+                        var maxDay = DateTime.DaysInMonth(currentDate.Year, currentDate.Month);
+                        currentDate = new DateTime(currentDate.Year, currentDate.Month, Math.Min(dayNumber.Value, maxDay), currentDate.Hour, currentDate.Minute, currentDate.Second, DateTimeKind.Utc);
+                    }
                 }
                 else
                 {
@@ -668,6 +677,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
             {
                 currentDate = currentDate.AddDays(maxDate - 1);
             }
+            dayNumber = 0;
             for (int i = 0; i < maxDate; i++)
             {
                 if (currentDate >= endDate && startDate < currentDate)
@@ -677,8 +687,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
                 if (currentDate.DayOfWeek.Is(daysOfWeek))
                 {
-                    // The running count of matching weekdays is reset only when a match is
-                    // recorded, so it is shared across calls through the ref parameter.
+                    // The running count of matching weekdays starts at zero for each month
+                    // and is returned through the ref parameter.
                     dayNumber = dayNumber + 1;
                     if (day == dayNumber)
                     {
