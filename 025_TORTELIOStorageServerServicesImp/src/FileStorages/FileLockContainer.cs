@@ -77,15 +77,19 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         }
 
         /// <summary>
-        /// Double-checked lookup: the first read is outside _lock, the insert happens only under
-        /// _lock, so two callers racing on a new key get the same entry.
+        /// Double-checked lookup: both reads and the insert happen under _lock, so two callers
+        /// racing on a new key get the same entry.
         /// </summary>
         private FileLockTask GetOrAdd(string key)
         {
             FileLockTask? info = null;
-            if (_collections.TryGetValue(key, out var fileListItem))
+            FileLockTask? fileListItem;
+            lock (_lock)
             {
-                info = fileListItem;
+                if (_collections.TryGetValue(key, out fileListItem))
+                {
+                    info = fileListItem;
+                }
             }
 
             if (info == null)
