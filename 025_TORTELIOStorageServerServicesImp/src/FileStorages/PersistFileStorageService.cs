@@ -200,12 +200,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                     }
 
                     // Downloads in about ten chunks: a size of 1000 gives 100-byte requests, and
-                    // sizes under 10 use 1-byte requests. A null chunk stops the loop early.
+                    // sizes under 10 use 1-byte requests. A null chunk ends the load with a null result.
                     var buffer = new byte[Math.Max(size / 10, 1)];
                     for (var offset = 0; offset < size;)
                     {
                         buffer = proxy.GetBytes(externalId, offset, buffer.Length, storageName);
-                        if (buffer == null) break;
+                        if (buffer == null) return null;
                         offset += buffer.Length;
                         memoryStream.Write(buffer, 0, buffer.Length);
                     }
