@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -37,6 +38,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         private readonly Thread _thread;
         private readonly string _tempFolder;
         private readonly FileLockContainer _lockContainer;
+        private readonly ConcurrentDictionary<string, byte> _uploading = new ConcurrentDictionary<string, byte>();
         private DateTime _lastRefresh;
         private IFoldeobleTorRestService _storageRestService;
 
@@ -313,12 +315,33 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// </summary>
         private void SaveFile(FolderOriginalData folderOriginalData, UserTask userTask, Stream fileStream)
         {
+            var key = $"{folderOriginalData.FolderId}_{folderOriginalData.FileId}_{folderOriginalData.StorageName}";
+            if (!_uploading.TryAdd(key, 0))
+            {
+                // An upload of this file is already running; the task stays in progress.
+                if (folderOriginalData.Dispose)
+                {
+                    fileStream.Dispose();
+                }
+
+                return;
+            }
+
             RunAsync(c =>
             {
                 c.Write(folderOriginalData.FolderId.ToString(), folderOriginalData.FileId.ToString(), folderOriginalData.StorageName, fileStream, Guid.NewGuid().ToString());
                 userTask.Status = UserTaskStatus.Complete;
                 userTask.Percent = 100;
                 _taskRepository.Save(userTask);
+            }).ContinueWith(t =>
+            {
+                if (t.Exception != null)
+                {
+                    _localLogger.Error(t.Exception.GetBaseException().Message, t.Exception);
+                }
+
+                byte removed;
+                _uploading.TryRemove(key, out removed);
 
                 if (!folderOriginalData.Dispose)
                 {
@@ -333,8 +356,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         }
 
         /// <summary>
-        /// Copies into the same stream when GetStream returns a MemoryStream. The stream is rewound
-        /// after the copy so the caller can reuse it.
+        /// Reads a MemoryStream from GetStream directly; other streams are copied into a new
+        /// MemoryStream and disposed.
         /// </summary>
         public byte[] Get(long directoryId, long fileId, string storageName = null)
         {
@@ -344,12 +367,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             if (result == null)
             {
                 result = new MemoryStream();
+                using (stream)
+                {
+                    stream.CopyTo(result);
+                }
             }
 
-            stream.CopyTo(result);
-
             result.Position = 0;
-            stream.Seek(0, SeekOrigin.Begin);
 
             return result.ToArray();
         }
@@ -390,14 +414,14 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                 {
                     try
                     {
-                        stream = Execute(c => c.GetStream(directoryId.ToString(), fileId.ToString(), storageName));
-                        if (stream != null)
+                        var remote = Execute(c => c.GetStream(directoryId.ToString(), fileId.ToString(), storageName));
+                        if (remote != null)
                         {
                             var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
-                            SetLocalStream(storageName, stream, foldeobleTorInfo);
+                            SetLocalStream(storageName, remote, foldeobleTorInfo);
                             // The fetched stream is disposed once cached, so the caller gets a new
                             // stream through GetLocalStream.
-                            using (stream)
+                            using (remote)
                             {
                             }
                         }
