@@ -52,25 +52,26 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         }
 
         /// <summary>
-        /// Same as in the HTTP service: a MemoryStream result is copied into itself, and both
-        /// streams are rewound after the copy.
+        /// Same as in the HTTP service: a MemoryStream result is used as is, other streams are
+        /// copied into a new one, and both streams are rewound after the copy.
         /// </summary>
         public byte[] Get(long directoryId, long fileId, string storageName = null)
         {
-            var stream = GetStream(directoryId, fileId, storageName);
-            var result = stream as MemoryStream;
-
-            if (result == null)
+            using (var stream = GetStream(directoryId, fileId, storageName))
             {
-                result = new MemoryStream();
+                var result = stream as MemoryStream;
+
+                if (result == null)
+                {
+                    result = new MemoryStream();
+                    stream.CopyTo(result);
+                }
+
+                result.Position = 0;
+                stream.Seek(0, SeekOrigin.Begin);
+
+                return result.ToArray();
             }
-
-            stream.CopyTo(result);
-
-            result.Position = 0;
-            stream.Seek(0, SeekOrigin.Begin);
-
-            return result.ToArray();
         }
 
         public string GetId(long internalId)
