@@ -61,7 +61,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                     // does not cap the number of results returned.
                     searcher1.PageSize = 2;
                     searcher1.FindOne();
-                    var results = searcher1.FindAll();
+                    using (var results = searcher1.FindAll())
                     if (results.Count > 0)
                     {
                         foreach (SearchResult srResults in results)
