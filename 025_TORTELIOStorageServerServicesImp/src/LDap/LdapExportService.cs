@@ -83,13 +83,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
 
             // Marks the manager login as already loaded for 7200 seconds when that manager exists
             // locally. LoadSubordinates then skips this login in later imports.
-            if (!string.IsNullOrWhiteSpace(data.User.ManagerLdapLogin) && _userRepository.GetByContactLogin(data.User.ManagerLdapLogin) != null)
+            if (!string.IsNullOrWhiteSpace(data?.User?.ManagerLdapLogin) && _userRepository.GetByContactLogin(data.User.ManagerLdapLogin) != null)
             {
                 _managerLoadedCache.SetValue(data.User.ManagerLdapLogin, new UserManagerContainer { Dn = data.User.ManagerLdapLogin }, 7200);
             }
 
-            // The null-conditional checks on data come after data.User was already dereferenced
-            // above.
+            // Returns null when the lookup gave no data, no user record or no ExternalId.
             if (string.IsNullOrWhiteSpace(data?.User?.ExternalId))
                 return null;
 
