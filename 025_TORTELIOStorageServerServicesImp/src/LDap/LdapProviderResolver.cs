@@ -18,7 +18,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
         {
             // Picks the first configured connection whose LoginPostfix occurs anywhere in the
             // login, so list order decides between overlapping postfixes.
-            var set = _settings.List.FirstOrDefault(x => login.Contains(x.LoginPostfix));
+            var set = _settings.List.FirstOrDefault(x => x.LoginPostfix != null && login.Contains(x.LoginPostfix));
 
             // When no postfix matches, the lookup fails with an exception instead of returning
             // null.
