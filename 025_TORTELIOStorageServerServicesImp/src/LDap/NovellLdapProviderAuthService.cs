@@ -206,7 +206,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
             {
                 // This writes back into settings, so a later call sees the filled-in
                 // AccountFilter.
-                settings.AccountFilter = settings.Login ?? "uid";
+                settings.AccountFilter = string.IsNullOrWhiteSpace(settings.Mapping?.Login) ? "uid" : settings.Mapping.Login;
             }
 
             var filter = $"({settings.AccountFilter}={EscapeFilterValue(login)})";
@@ -261,7 +261,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
 
                 _logger.LogInformation($"Start: Try found ldap user:" + accountDn);
 
-                var searchResults = ldapConnection.Search(settings.DN, LdapConnection.ScopeSub, filter, ADFields(settings.Mapping).ToArray(), false, (LdapSearchConstraints)null);
+                var searchResults = ldapConnection.Search(settings.DN, LdapConnection.ScopeSub, filter, ADFields(settings.Mapping).Concat(settings.Mapping != null ? GetUIdsFields(settings) : new List<string>()).ToArray(), false, (LdapSearchConstraints)null);
 
                 _logger.LogInformation($"End: Try found ldap user:" + accountDn);
                 // If several entries match, each one replaces request, and the last entry wins.
@@ -334,9 +334,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 var cntTotal = 0;
                 var curPage = 0;
                 var pageSize = 1;
+                var userChecked = false;
                 _logger.LogInformation($"Try get count {pageSize} by {curPage}");
                 SearchLdapSearchResults(settings, list =>
                 {
+                    userChecked = true;
                     var item = list.FirstOrDefault();
                     if (item == null)
                     {
@@ -359,6 +361,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                     }
                 },
                 pageSize, curPage, pageSize, ldapConnection, cntTotal: null, allQueryLimit: 1, cntRead: ref cntTotal, requests: ref requests, @add: true);
+                if (!userChecked)
+                {
+                    throw new ApiException(ApiStatusCode.UsersNotFoundForThisLdapConfiguration, "Users not found for this ldap configuration " + settings.Server);
+                }
             }
 
             return false;
@@ -1432,16 +1438,15 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
             else if (fromName.Contains("=="))
             {
                 // Example: "useraccountcontrol==514" sets Value "1" only when the attribute equals
-                // "514". The comparison is against the whole FromName, so a match needs m.FromName
-                // to equal the part before "==".
+                // "514". The attribute name is compared with the part before "==".
                 var vals = fromName.Split("==", StringSplitOptions.RemoveEmptyEntries);
                 if (vals.Length > 1)
                 {
                     var field = vals[0];
                     var value = vals[1];
-                    // Name and value are split from the rule text but compared against m.FromName,
-                    // which still holds the full rule.
-                    if (m.FromName == field)
+                    // Name and value are split from the rule text, and the name is compared with
+                    // the attribute's name.
+                    if (name == field)
                     {
                         if (attribute.StringValue != null && attribute.StringValue == value)
                         {
@@ -1465,7 +1470,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 {
                     var field = vals[0];
                     var value = vals[1];
-                    if (m.FromName == field)
+                    if (name == field)
                     {
                         if (attribute.StringValue != null && attribute.StringValue == value)
                         {
@@ -1630,9 +1635,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 }
 
                 if (FieldBlocked == m.Name && !string.IsNullOrEmpty(m.Value) &&
-                    bool.TryParse(m.Value.ToLowerInvariant(), out var boolVal))
+                    (bool.TryParse(m.Value.ToLowerInvariant(), out var boolVal) || m.Value == "1" || m.Value == "0"))
                 {
-                    request.IsBlocked = boolVal;
+                    request.IsBlocked = boolVal || m.Value == "1";
                 }
 
                 if (FieldUId == m.Name && !string.IsNullOrWhiteSpace(m.Value))
@@ -1803,9 +1808,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 throw new InvalidOperationException("DN can not be empty " + settings.Server);
             }
 
-            // Only the first matching subordinate is read. dn is escaped, but UserFilter is
-            // inserted as it stands and gets wrapped in an extra pair of parentheses.
-            var filter = $"(&({settings.UserFilter})(manager={EscapeFilterValue(dn)}))";
+            // Every matching subordinate is read. dn is escaped, and UserFilter is inserted as it
+            // stands.
+            var filter = $"(&{settings.UserFilter}(manager={EscapeFilterValue(dn)}))";
             var attrs = string.IsNullOrWhiteSpace(settings.Mapping.UId) ? SidFields.ToList() : new List<string> { settings.Mapping.UId.ToLowerInvariant() };
             var manager = new AddUserManager { Uids = new List<string>() };
             using (var ldapConnection = GetLdapConnection(settings))
@@ -1819,7 +1824,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                         false,
                         searchOptions);
 
-                if (loginResults.HasMore())
+                while (loginResults.HasMore())
                 {
                     var entry = loginResults.Next();
 
