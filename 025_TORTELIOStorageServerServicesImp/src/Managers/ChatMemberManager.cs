@@ -362,7 +362,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             }
 
             // при удалении пользователя из группы в ней может не остаться участников
-            if (!Enum.TryParse(info.Type.ToString(), true, out CallChatTypes x) || members?.TotalCount == 1)
+            if (Enum.TryParse(info.Type.ToString(), true, out CallChatTypes x) && members?.TotalCount == 1)
             {
                 var member = members.Data?.FirstOrDefault();
                 if (member != null)
