@@ -108,9 +108,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
  
 
             User user = null;
+            string phone = null;
             if (string.IsNullOrEmpty(contact.Email))
             {
-                var phone = contact.PhoneNumber.Trim(_trimChars).ParsePhone();
+                phone = contact.PhoneNumber.Trim(_trimChars).ParsePhone();
                 if (string.IsNullOrEmpty(phone))
                 {
                     throw new Exception("SendCode_InvalidPhoneNumber");
@@ -128,6 +129,18 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
                 user = GetNewChatUserData(contact.Login, Guid.NewGuid().ToString());
                 user.Name = contact.FullName ?? contact.Login;
                 user.Email = contact.Email;
+                if (phone != null)
+                {
+                    user.Contact = new Contact()
+                    {
+                        Type = UserType.AuthorizedUser,
+                        FullName = user.Name,
+                        PhoneNumber = phone,
+                        Login = user.Login,
+                        Email = contact.Email,
+                        ExternalId = contact.Email ?? user.Login
+                    };
+                }
 
                 _userService.SaveUsers(user);
                 var device = new Device()
@@ -413,7 +426,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             if (user == null)
             {
                 user = _userRepository.Get(request.Login);
-                request.Login = email;
+                if (user != null)
+                {
+                    request.Login = email;
+                }
             }
             if (user == null)
             {
@@ -685,7 +701,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
         private void CreateNewUser(AddUserRequest request, AuthResponse result, string login)
         {
             result.State = "NewUser";
-            var  ob = CreateUser(request, login);
+            var  ob = CreateUser(request, request.Phone?.Trim(_trimChars).ParsePhone()?.NormalizePhone());
 
             var user = ob.Item1;
             var customer = _customerRepository.Get(user.CustomerId);
