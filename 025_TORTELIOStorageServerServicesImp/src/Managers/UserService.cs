@@ -405,6 +405,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
                 contacts.Add(contact);
 
                 Save(contacts);
+
+                chatUserData.Contact = contact;
             }
 
             // The user must point at the contact before Save so the contact link and Jid are
@@ -417,8 +419,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             {
                 user = chatUserData;
             }
+            else
+            {
+                return Tuple.Create(contact, user);
+            }
 
-            // If Save returned false, user is null here and this call and the next line will fail.
+            // Save succeeded here, so user is set.
             SetApprovedByContactList(user);
 
             var userId = user.Id;
@@ -652,6 +658,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
                 if (contact.UserId != null)
                 {
                     _userRepository.ChangeStatus(contact.UserId.Value, UserStatus.Activated);
+
+                    chatUserData.Id = contact.UserId.Value;
+                    chatUserData.ContactId = contact.Id;
                 }
                 else
                 {
