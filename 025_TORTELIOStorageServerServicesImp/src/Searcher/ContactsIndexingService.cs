@@ -79,11 +79,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 		}
 
 		/// <summary>
-		/// Unlike Index, this does not call IsReady first, so _searchServices may still be null if
-		/// warm-up has not finished.
+		/// Like Index, this calls IsReady first, so _searchServices is built even if warm-up has
+		/// not finished.
 		/// </summary>
 		public void Deleting(string indexName, List<string> contacts)
 		{
+			IsReady();
 			var exceptions = new ConcurrentQueue<Exception>();
 
 			Parallel.ForEach(_searchServices, (service) =>
