@@ -166,8 +166,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 		}
 		public static IndexDocumentData MapAddDynamicDocumentData(this ContactData item)
 		{
-			// Used only for the ExternalId field. If Id is 0 or less, it falls back to Email, then
-			// Login, then FullName.
+			// Used for the ExternalId field and the document id. If Id is 0 or less, it falls back
+			// to Email, then Login, then FullName.
 			var id = item.Email ?? item.Login ?? item.FullName;
 			if (item.Id > 0)
 			{
@@ -192,11 +192,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 				new IndexFieldData { Name = "BirthDate", Value = item.BirthDate?.ToString() ?? string.Empty}
 			};
 
-			// The document id is always item.Id, even when it is 0 or less, so those contacts all
-			// share one id.
+			// The document id is item.Id when it is positive, otherwise the fallback above.
 			var data = new IndexDocumentData
 			{
-				Id = item.Id.ToString(),
+				Id = id ?? item.Id.ToString(),
 				Overwrite = true,
 				Fields = fields
 			};
