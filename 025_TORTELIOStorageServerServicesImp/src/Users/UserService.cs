@@ -250,9 +250,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
             if (!_cacheUser.TryGetValue(id, out user))
             {
                 var item = _userRepository.Get(id);
-                // Only activated users are cached. For any other status, or when the user is not
-                // found, this returns null even though the repository returned a row, so callers
-                // cannot tell an inactive user from a missing one.
+                user = item;
+                // Only activated users are cached. Users of any other status are returned as the
+                // repository gave them, without being cached.
                 if (item != null && item.Status == UserStatus.Activated)
                 {
                     _cacheUser.SetValue(id, user = item, _userCacheLifetime);
@@ -617,8 +617,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
                 user = chatUserData;
             }
 
-            // If Save returned false, user is still null here, and SetApprovedByContactList and
-            // user.Id would then fail on it.
+            // If Save returned false, user is still null here, and the contact is returned with
+            // no user.
+            if (user == null)
+            {
+                return Tuple.Create(contact, user);
+            }
+
             SetApprovedByContactList(user);
 
             var id = user.Id;
