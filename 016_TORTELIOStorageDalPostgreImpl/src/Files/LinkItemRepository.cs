@@ -207,8 +207,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             LinkItem item;
             using (var connection = GetConnection())
                 item = connection.QueryFirstOrDefault<LinkItem>(Select + SqlHelper.GetWhere(where), new { uid });
-            if (item != null)
-                CheckLink(item);
+            // An expired link is deleted and not returned; a SingleCall link is deleted on this
+            // lookup but still returned once.
+            if (item != null && CheckLink(item) && (item.LifeTime != LinkLifeTimeType.SingleCall || item.ExpirationDate < DateTime.UtcNow))
+                return null;
             return item;
         }
 
