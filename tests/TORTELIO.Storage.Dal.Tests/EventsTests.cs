@@ -39,4 +39,19 @@ public class EventsTests
         Assert.Empty(events.Get(new EventDataRequest { CalendarIds = new List<long> { main.Id }, User = owner }));
         Assert.Contains(events.GetDeletedEvents(main.Id), x => x.Uid == detail.Uid);
     }
+
+    [Fact]
+    public void RecurrenceAddedToAStoredEventIsLinkedToIt()
+    {
+        var owner = new User { Id = Storage.NewId(), CustomerId = 1 };
+        var calendar = new CalendarRepository(Storage.Connections).Save(new Calendar { Name = "Work", OwnerId = owner.Id, CustomerId = 1, Type = CalendarType.User, Status = CalendarStatus.Active });
+        var events = new EventRepository(Storage.Connections, new EventRecurringRepository(Storage.Connections));
+        var detail = events.Save(new EventDetail { Name = "Stand-up", OwnerId = owner.Id, CalendarId = calendar.Id, DurationInSeconds = 900, CurrentUserId = owner.Id });
+
+        detail.Recurring = new EventRecurring { StartDate = new DateTime(2030, 1, 14, 9, 0, 0), Interval = 1 };
+        events.Save(detail);
+
+        var recurring = events.GetRecurring(new EventDataRequest { CalendarIds = new List<long> { calendar.Id }, User = owner });
+        Assert.Equal(new[] { detail.Id }, recurring.Select(x => x.Id));
+    }
 }
