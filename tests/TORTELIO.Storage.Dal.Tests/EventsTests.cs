@@ -54,4 +54,19 @@ public class EventsTests
         var recurring = events.GetRecurring(new EventDataRequest { CalendarIds = new List<long> { calendar.Id }, User = owner });
         Assert.Equal(new[] { detail.Id }, recurring.Select(x => x.Id));
     }
+
+    [Fact]
+    public void DeletingACategoryOfAnotherUserLeavesItsEventsAlone()
+    {
+        var owner = new User { Id = Storage.NewId(), CustomerId = 1 };
+        var calendar = new CalendarRepository(Storage.Connections).Save(new Calendar { Name = "Home", OwnerId = owner.Id, CustomerId = 1, Type = CalendarType.User, Status = CalendarStatus.Active });
+        var categories = new EventCategoryRepository(Storage.Connections);
+        var category = categories.Save(new EventCategory { Name = "Sport", UserId = owner.Id, CustomerId = 1 });
+        var events = new EventRepository(Storage.Connections, new EventRecurringRepository(Storage.Connections));
+        var detail = events.Save(new EventDetail { Name = "Run", OwnerId = owner.Id, CalendarId = calendar.Id, Category = category, CurrentUserId = owner.Id });
+
+        categories.Delete(category.Id, Storage.NewId());
+
+        Assert.Equal(category.Id, events.Get(detail.Id).Details.Category?.Id);
+    }
 }
