@@ -1,8 +1,11 @@
+using Dapper;
 using TORTELIO.Storage.Dal.Postgre.Impl.Auth;
 using TORTELIO.Storage.Dal.Postgre.Impl.Files;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Entities;
+using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 
 namespace TORTELIO.Storage.Dal.Tests;
@@ -46,5 +49,18 @@ public class DocumentsTests
 
         // A sort field that is not a DocumentSortField name fails the request.
         Assert.Throws<ArgumentException>(() => documents.Get(new GetDocument { DirectoryId = child.Id, User = owner, SortField = "Colour" }));
+    }
+
+    [Fact]
+    public void AnExpiredLinkIsNotFoundByItsUid()
+    {
+        var links = new LinkItemRepository(Storage.Connections);
+        var link = links.Save(new LinkItem { EntityId = Storage.NewId(), EntityType = EntityTypes.Document, UserId = Storage.NewId(), LifeTime = LinkLifeTimeType.TimeLimit, AccessType = AccessType.Editor, ExpirationDate = DateTime.UtcNow.AddHours(1) });
+        Assert.Equal(link.Id, links.GetLink(link.Uid).Id);
+
+        // The link's time runs out.
+        using (var connection = Storage.Connections.GetConnection(ConstsRepositories.R7StorageServerConnection))
+            connection.Execute(@"UPDATE public.""SharedLinks"" SET ""ExpirationDate"" = :past WHERE ""Id"" = :id", new { past = DateTime.UtcNow.AddMinutes(-1), id = link.Id });
+        Assert.Null(links.GetLink(link.Uid, AccessType.Editor));
     }
 }
