@@ -55,4 +55,21 @@ public class EmailsTests
         messages.Delete(new List<long> { first.Id, second.Id });
         Assert.Empty(messages.GetIds(inInbox));
     }
+
+    [Fact]
+    public void AMessageStoredAgainKeepsOneRowPerAttachment()
+    {
+        var owner = Storage.NewId();
+        var messages = new EmailMessageRepository(Storage.Connections, new EmailAddressBookRepository(Storage.Connections));
+        var first = Message(owner, owner, 1);
+        var again = Message(owner, owner, 1);
+        foreach (var message in new[] { first, again })
+            message.Attachments = new List<EmailMessageAttachment> { new EmailMessageAttachment { FileName = "plan.pdf", MimeType = "application/pdf", Size = 10 } };
+
+        messages.Save(new List<EmailMessage> { first });
+        messages.Save(new List<EmailMessage> { again });
+        Assert.Equal(first.Id, again.Id);
+        Assert.Single(messages.GetEmailMessageAttachments(new List<long> { first.Id }));
+        messages.Delete(new List<long> { first.Id });
+    }
 }
