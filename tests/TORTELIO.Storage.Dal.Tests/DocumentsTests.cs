@@ -1,6 +1,7 @@
 using Dapper;
 using TORTELIO.Storage.Dal.Postgre.Impl.Auth;
 using TORTELIO.Storage.Dal.Postgre.Impl.Files;
+using TORTELIO.Storage.Dal.Postgre.Impl.Reactions;
 using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal;
@@ -63,4 +64,23 @@ public class DocumentsTests
             connection.Execute(@"UPDATE public.""SharedLinks"" SET ""ExpirationDate"" = :past WHERE ""Id"" = :id", new { past = DateTime.UtcNow.AddMinutes(-1), id = link.Id });
         Assert.Null(links.GetLink(link.Uid, AccessType.Editor));
     }
+
+    [Fact]
+    public void AChangedReactionIsCountedUnderItsNewTypeOnly()
+    {
+        var reactions = new UserReactionRepository(Storage.Connections);
+        var document = Storage.NewId();
+        var anna = Storage.NewId();
+        var boris = Storage.NewId();
+        reactions.Add(new[] { document }, anna, EntityTypes.Document, 1);
+        reactions.Add(new[] { document }, boris, EntityTypes.Document, 1);
+
+        reactions.Add(new[] { document }, boris, EntityTypes.Document, 2);
+        Assert.Equal(new[] { (1, 1), (2, 1) }, Counts(reactions, document));
+        reactions.Add(new[] { document }, anna, EntityTypes.Document, 2);
+        Assert.Equal(new[] { (2, 2) }, Counts(reactions, document));
+    }
+
+    private static (int, int)[] Counts(UserReactionRepository reactions, long document) =>
+        reactions.GetMetrics(new List<long> { document }, EntityTypes.Document).Where(x => x.Count > 0).Select(x => (x.Type, x.Count)).OrderBy(x => x).ToArray();
 }
