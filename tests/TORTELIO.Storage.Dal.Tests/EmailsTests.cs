@@ -72,4 +72,17 @@ public class EmailsTests
         Assert.Single(messages.GetEmailMessageAttachments(new List<long> { first.Id }));
         messages.Delete(new List<long> { first.Id });
     }
+
+    [Fact]
+    public void ServerLoginTypesAreStoredAndChanged()
+    {
+        var servers = new EmailServerRepository(Storage.Connections);
+        var server = servers.Save(new EmailServer { Name = Storage.Unique("mail"), ImapServer = "imap.example.org", SmtpServer = "smtp.example.org", CustomerId = 1, ImapLoginType = EmailLoginType.XOAUTH2, SmtpLoginType = EmailLoginType.NTLM });
+        Assert.Equal((EmailLoginType.XOAUTH2, EmailLoginType.NTLM), (servers.Get(server.Id).ImapLoginType, servers.Get(server.Id).SmtpLoginType));
+
+        server.SmtpLoginType = EmailLoginType.Login;
+        servers.Save(server);
+        Assert.Equal(EmailLoginType.Login, servers.Get(server.Id).SmtpLoginType);
+        servers.Delete(server.Id);
+    }
 }
