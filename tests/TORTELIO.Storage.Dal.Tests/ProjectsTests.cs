@@ -34,4 +34,19 @@ public class ProjectsTests
         Assert.Empty(tasks.Get(new GetProjectTaskRequest { ProjectIds = new List<long> { project.Id } }));
         Assert.Null(projects.Get(key));
     }
+
+    [Fact]
+    public void AProjectMovedToTheOrderOfAnotherGoesBeforeIt()
+    {
+        var owner = Storage.NewId();
+        var projects = new ProjectRepository(Storage.Connections);
+        var order = Storage.NewId();
+        var first = projects.Save(new Project { Name = "First", Key = Storage.Unique("P"), OwnerId = owner, CustomerId = 1, Order = order });
+        var second = projects.Save(new Project { Name = "Second", Key = Storage.Unique("P"), OwnerId = owner, CustomerId = 1, Order = order + 1 });
+
+        projects.UpdateOrder(second.Id, order);
+        Assert.True(projects.Get(second.Key).Order < projects.Get(first.Key).Order);
+        projects.Delete(first.Id);
+        projects.Delete(second.Id);
+    }
 }
