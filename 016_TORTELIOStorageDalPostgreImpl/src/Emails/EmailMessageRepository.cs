@@ -911,6 +911,10 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 
 		public List<string> GetExists(long folderId, List<long> ids)
 		{
+			if (!ids.FastAny())
+			{
+				return new List<string>(0);
+			}
 			var sql = $"SELECT \"Uid\" FROM public.\"EmailMessages\" AS em WHERE \"FolderId\"={folderId} AND \"Uid\" IN ({string.Join(",", ids.Select(x => $"{x}"))}) ";
 			using (var c = GetConnection())
 			{
