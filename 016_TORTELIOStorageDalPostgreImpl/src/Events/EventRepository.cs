@@ -838,19 +838,21 @@ WHERE ""Id""=:Id;";
 			var parameters = new { Id = eventId, CalendarId = calendarId };
 			using (var connection = GetConnection())
 			{
-				connection.Execute(@"UPDATE public.""EventDetails""  SET ""CalendarId"" = :calendarId WHERE ""Id""=:Id", parameters, commandType: CommandType.Text);
+				connection.Execute(@"UPDATE public.""EventDetails""  SET ""CalendarId"" = :calendarId WHERE ""Id""=:Id;
+					UPDATE public.""Events""  SET ""CalendarId"" = :calendarId WHERE ""DetailId""=:Id", parameters, commandType: CommandType.Text);
 			}
 		}
 
 		/// <summary>
-		/// Moves the event to another calendar and owner in one statement.
+		/// Moves the event to another calendar and owner; its Events rows move to that calendar too.
 		/// </summary>
 		public void ChangeOwner(long calendarId, long eventId, long ownerId)
 		{
 			var parameters = new { Id = eventId, CalendarId = calendarId, OwnerId = ownerId };
 			using (var connection = GetConnection())
 			{
-				connection.Execute(@"UPDATE public.""EventDetails""  SET ""CalendarId"" = :calendarId,""OwnerId"" = :ownerId WHERE ""Id""=:Id", parameters, commandType: CommandType.Text);
+				connection.Execute(@"UPDATE public.""EventDetails""  SET ""CalendarId"" = :calendarId,""OwnerId"" = :ownerId WHERE ""Id""=:Id;
+					UPDATE public.""Events""  SET ""CalendarId"" = :calendarId WHERE ""DetailId""=:Id", parameters, commandType: CommandType.Text);
 			}
 		}
 
