@@ -111,6 +111,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Reactions
             using (var db = GetConnection()) {
                 db.Execute(s, new { EntityType=entityType, UserId=userId }, commandType: CommandType.Text);
             }
+            // Every type of these entities is recounted, so the removed reactions leave the counts.
+            UpdateMetrics(ids, entityType, 0);
         }
 			
         public void Remove(List<long> ids, EntityTypes entityType)
