@@ -69,4 +69,22 @@ public class EventsTests
 
         Assert.Equal(category.Id, events.Get(detail.Id).Details.Category?.Id);
     }
+
+    [Fact]
+    public void AnEventMovedToAnotherCalendarOutlivesClearingTheOldOne()
+    {
+        var owner = new User { Id = Storage.NewId(), CustomerId = 1 };
+        var calendars = new CalendarRepository(Storage.Connections);
+        var home = calendars.Save(new Calendar { Name = "Home", OwnerId = owner.Id, CustomerId = 1, Type = CalendarType.User, Status = CalendarStatus.Active });
+        var work = calendars.Save(new Calendar { Name = "Work", OwnerId = owner.Id, CustomerId = 1, Type = CalendarType.User, Status = CalendarStatus.Active });
+        var events = new EventRepository(Storage.Connections, new EventRecurringRepository(Storage.Connections));
+        var detail = events.Save(new EventDetail { Name = "Review", OwnerId = owner.Id, CalendarId = home.Id, DurationInSeconds = 3600, CurrentUserId = owner.Id });
+        events.Save(new Event { Date = new DateTime(2030, 1, 15, 10, 0, 0), Status = EventStatus.None, Details = detail });
+
+        events.ChangeCalendar(work.Id, detail.Id);
+        events.ClearCalendar(home.Id);
+
+        var found = events.Get(new EventDataRequest { CalendarIds = new List<long> { work.Id }, User = owner });
+        Assert.Equal(new[] { "Review" }, found.Select(x => x.Details.Name));
+    }
 }
