@@ -26,13 +26,13 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Addresses
             switch (type)
             {
                 case AddressObjType.Address:
-                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"", a.""TypeId"", a.""Level"", a.""IsActual"", a.""IsActive"" FROM public.""Address"" a JOIN public.""AddressTypes"" at ON at.""Id"" = a.""TypeId""";
+                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"" as ""Name"", a.""TypeId"", a.""Level"", a.""IsActual"", a.""IsActive"" FROM public.""Address"" a JOIN public.""AddressTypes"" at ON at.""Id"" = a.""TypeId""";
                     break;
                 case AddressObjType.House:
-                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"", a.""TypeId"", a.""PostIndex"", a.""IsActual"", a.""IsActive"" FROM public.""Houses"" a JOIN public.""HouseTypes"" at ON at.""Id"" = a.""TypeId""";
+                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"" as ""Name"", a.""TypeId"", a.""PostIndex"", a.""IsActual"", a.""IsActive"" FROM public.""Houses"" a JOIN public.""HouseTypes"" at ON at.""Id"" = a.""TypeId""";
                     break;
                 case AddressObjType.Room:
-                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"", a.""TypeId"", a.""Level"", a.""IsActual"", a.""IsActive"" FROM public.""Apartments"" a JOIN public.""ApartmentTypes"" at ON at.""Id"" = a.""TypeId""";
+                    sql = @"SELECT a.""ObjectId"", a.""ObjectGuid"", a.""Name"" || at.""ShortName"" as ""Name"", a.""TypeId"", a.""Level"", a.""IsActual"", a.""IsActive"" FROM public.""Apartments"" a JOIN public.""ApartmentTypes"" at ON at.""Id"" = a.""TypeId""";
                     break;
                 default:
                     throw new Exception();
