@@ -67,7 +67,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
         }
 
         /// <summary>
-        /// An Id above zero updates the role (its customer stays), otherwise it is inserted and
+        /// An Id above zero updates the role and its customer, otherwise it is inserted and
         /// gets the new id.
         /// </summary>
         public Role Save(Role role)
@@ -75,7 +75,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
             var sql = @"INSERT INTO public.""Roles""(""Name"",""Type"",""CustomerId"",""ParentId"",""ExternalId"",""OwnerId"") VALUES(:Name,:Type,:CustomerId,:ParentId,:ExternalId,:OwnerId) RETURNING ""Id""";
             if (role.Id > 0)
             {
-                sql = @"UPDATE public.""Roles"" SET ""Name""=:Name,""Type""=:Type,""CustomerId""=""CustomerId"",""ParentId""=:ParentId,""ExternalId""=:ExternalId,""OwnerId""=:OwnerId WHERE ""Id""=:Id";
+                sql = @"UPDATE public.""Roles"" SET ""Name""=:Name,""Type""=:Type,""CustomerId""=:CustomerId,""ParentId""=:ParentId,""ExternalId""=:ExternalId,""OwnerId""=:OwnerId WHERE ""Id""=:Id";
             }
             using var c = GetConnection();
             var id = c.ExecuteScalar<long>(sql, new { role.Name, Type = (int)role.Type, role.CustomerId, role.Id, role.ExternalId, role.ParentId, role.OwnerId });
