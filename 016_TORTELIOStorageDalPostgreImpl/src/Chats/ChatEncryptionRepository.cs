@@ -206,7 +206,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     @"SELECT "
                     + @"  ""PublicKeyUuid"" FROM public.""PublicKeyStorage"" "
                     + @" WHERE ""Jid"" = :jid "
-                    + @" AND ""PublicKey"" LIKE :PublicKey ORDER BY ""DateTime"" DESC LIMIT(1)", item).SingleOrDefault();
+                    + @" AND ""PublicKey"" LIKE :PublicKey ORDER BY ""DateTime"" DESC LIMIT(1)", new { jid = item.Jid.NormalizeJid(), item.PublicKey }).SingleOrDefault();
 
                 return string.IsNullOrEmpty(result) ? null : result;
             }
@@ -217,7 +217,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             using (var con = GetConnection())
             {
                 con.Execute(@"INSERT INTO public.""PublicKeyStorage"" (""Jid"", ""DeviceId"", ""PublicKey"", ""PublicKeyUuid"", ""DateTime"")"
-                    + @"VALUES (:Jid, :DeviceId, :PublicKey, :PublicKeyUuid, :DateTime)", item);
+                    + @"VALUES (:Jid, :DeviceId, :PublicKey, :PublicKeyUuid, :DateTime)", new { Jid = item.Jid.NormalizeJid(), item.DeviceId, item.PublicKey, item.PublicKeyUuid, item.DateTime });
 
             }
         }
