@@ -150,9 +150,14 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             ArgumentValidation.ThrowIfNullOrWhiteSpace(roomMember.RoomName, nameof(roomMember.RoomName));
             CheckRoomAccess(roomMember.RoomName, userId);
             var chatMembers = GetRoomMembers(roomMember.RoomName, userId);
+            var added = new List<ChatMember>();
             foreach (var item in roomMember.MembersJid.Where(j => !chatMembers.MembersJid.Contains(j)))
             {
                 var user = _userRepository.GetByJids(new List<string>() { item.NormalizeJid() }).FirstOrDefault();
+                if (user == null)
+                {
+                    throw new InvalidOperationException("user not found");
+                }
                 var chatMember = new ChatMember()
                 {
                     GroupUid = roomMember.RoomName,
@@ -161,10 +166,11 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                     Login = user.Login,
                     Name = user.Name,
                     IsEnabled = true,
-                    IsAdmin = (user.Jid == roomMember.OwnerJid.NormalizeJid())
+                    IsAdmin = (user.Jid == chatMembers.OwnerJid.NormalizeJid())
                 };
-                _chatMemberRepository.Save(new List<ChatMember>() { chatMember });
+                added.Add(chatMember);
             }
+            _chatMemberRepository.Save(added);
         }
 
         public void AddEoChatGroupMember(ChatRoomMember roomMember, long userId)
@@ -204,7 +210,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             ArgumentValidation.ThrowIfNullOrWhiteSpace(roomMember.RoomName, nameof(roomMember.RoomName));
             CheckRoomAccess(roomMember.RoomName, userid);
 
-            _chatRoomRepository.Delete(roomMember.RoomName, userid);
+            foreach (var jid in roomMember.MembersJid)
+                _chatMemberRepository.DeleteMember(roomMember.RoomName, jid);
         }
 
         public void DeleteEoChatGroupMember(ChatRoomMember roomMember, long userId)
