@@ -393,9 +393,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                 "DELETE " +
                 " FROM public.\"Chats\" " +
                 "WHERE \"OwnerId\"=:ownerId AND \"GroupUid\"=:groupUid";
+            int deleted;
             using (var con = GetConnection())
             {
-                con.Execute(sql,
+                deleted = con.Execute(sql,
                         new
                         {
                             ownerId = ownerId,
@@ -404,9 +405,10 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
                         commandTimeout: 300,
                         commandType: CommandType.Text);
             }
-            // Members are deleted even when the room row was not deleted because the owner did not
-            // match, and this runs outside any transaction with the room delete.
-            _chatMemberRepository.Delete(groupUid);
+            // Members are deleted only when the room row was deleted, outside any transaction with
+            // the room delete.
+            if (deleted > 0)
+                _chatMemberRepository.Delete(groupUid);
         }
 
         public bool IsMember(string groupUid, long userId)
