@@ -430,8 +430,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
                     @" UPDATE public.""ChatContactLocations"" SET ""ContactId"" = @id WHERE ""ContactId"" = @from; " +
                     @" WITH phone AS (DELETE FROM public.""Contacts"" " +
                     @" WHERE ""Id"" = @from RETURNING ""PhoneNumber"", ""Jid"") " +
-                    @" UPDATE public.""Contacts"" SET ""PhoneNumber"" = (SELECT ""PhoneNumber"" FROM phone LIMIT 1), " +
-                    @"""Jid"" = (SELECT ""Jid"" FROM phone LIMIT 1) " +
+                    @" UPDATE public.""Contacts"" SET ""PhoneNumber"" = COALESCE((SELECT ""PhoneNumber"" FROM phone LIMIT 1), ""PhoneNumber""), " +
+                    @"""Jid"" = COALESCE((SELECT ""Jid"" FROM phone LIMIT 1), ""Jid"") " +
                     @" WHERE ""Id"" = @id ",
                     new {id, from = deleteId});
             }
