@@ -437,7 +437,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
         }
 
         /// <summary>
-        /// Customer folders stored with the fixed owner -1, sorted by Order.
+        /// Customer folders, owned by the negated customer id, sorted by Order.
         /// </summary>
         public List<DocumentDirectory> GetByCustomerId(int customerId)
         {
@@ -448,7 +448,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                 var param = new DynamicParameters();
                 param.Add(":customerId", customerId);
                 wheres.Add("entity.\"CustomerId\"=@customerId");
-                wheres.Add("entity.\"OwnerId\"=-1");
+                wheres.Add("entity.\"OwnerId\"=-@customerId");
 
                 string where = SqlHelper.GetWhere(wheres, " AND ");
 
