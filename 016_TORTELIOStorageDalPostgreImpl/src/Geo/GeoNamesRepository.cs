@@ -107,9 +107,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
 
             using (var connection = GetConnection())
             {
-                // Inner joins to both Countries and Cities mean a place saved without a city is
-                // not found here.
-                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c ON c.""Id""=g.""CityId"" where g.""Hash""=:hash",
+                // The left join on Cities keeps a place saved without a city; its City carries
+                // Id 0.
+                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" LEFT JOIN public.""Cities"" c ON c.""Id""=g.""CityId"" where g.""Hash""=:hash",
                     new { hash = name.ToLowerInvariant().ComputeMd5String() }, commandTimeout: 300, commandType: CommandType.Text).ToList();
                 foreach (var d in data)
                     geo.Add(new GeoName
@@ -151,8 +151,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
 
             using (var connection = GetConnection())
             {
-                // Inner joins leave out places whose city or country row is missing.
-                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" JOIN public.""Cities"" c ON c.""Id""=g.""CityId""",
+                // The inner join leaves out places whose country row is missing; places without a
+                // city are kept.
+                var data = connection.Query<GeoNameData>(@"SELECT g.""Id"",g.""Name"",g.""Hash"",g.""CountryId"",g.""CityId"",g.""Latitude"",g.""Longitude"",g.""Json"" ,co.""LocalName"" CountryLocalName,co.""Name"" CountryName,co.""Json"" CountryJson,co.""Hash"" CountryHash ,c.""LocalName"" CityLocalName,c.""Name"" CityName,c.""Json"" CityJson,c.""Hash"" CityHash FROM public.""GeoNames"" g  JOIN public.""Countries"" co ON co.""Id""=g.""CountryId"" LEFT JOIN public.""Cities"" c ON c.""Id""=g.""CityId""",
                     commandTimeout: 300, commandType: CommandType.Text).ToList();
                 foreach (var d in data)
                     geo.Add(new GeoName
@@ -198,7 +199,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Geo
         public string Hash { get; set; }
         public long CountryId { get; set; }
         /// <summary>
-        /// Not nullable, so a null CityId column cannot be mapped into this field.
+        /// Not nullable, so a null CityId column is read as 0.
         /// </summary>
         public long CityId { get; set; }
         public decimal Latitude { get; set; }
