@@ -39,4 +39,12 @@ public class ChatsTests
         chats.DeleteEoChatGroupMemberBulk(new ChatRoomMembers { RoomName = room, MembersJid = new List<string> { users[1].Login } }, users[0].Id);
         Assert.Equal(new[] { users[0].Id, users[2].Id }.OrderBy(x => x), MemberIds(room));
     }
+
+    [Fact]
+    public void DeletingARoomOneDoesNotOwnKeepsItsMembers()
+    {
+        var (room, users) = Room("anna", "boris");
+        new ChatRoomRepository(Storage.Connections, _members).Delete(room, users[1].Id);
+        Assert.Equal(users.Select(x => x.Id).OrderBy(x => x), MemberIds(room));
+    }
 }
