@@ -1,6 +1,8 @@
 using TORTELIO.Storage.Dal.Postgre.Impl.Auth;
 using TORTELIO.Storage.Dal.Postgre.Impl.Avatars;
+using TORTELIO.Storage.Dal.Postgre.Impl.Contacts;
 using TORTELIO.Storage.Server.Contracts.Chat.V2.Users;
+using TORTELIO.Storage.Server.Contracts.Entities;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
 
@@ -114,5 +116,20 @@ public class UsersTests
 
         var found = avatars.GetEntities(new[] { first, second }, AvatarType.User).OrderBy(x => x.ContactId).ToList();
         Assert.Equal(new[] { (first, newest), (second, other) }.OrderBy(x => x.Item1), found.Select(x => (x.ContactId, x.Id)));
+    }
+
+    [Fact]
+    public void MergingAContactWithoutPhoneKeepsThePhoneOfTheKeptOne()
+    {
+        var contacts = new ContactRepository(Storage.Connections);
+        var kept = new Contact { FirstName = "Ann", PhoneNumber = "+79001234567" };
+        var merged = new Contact { FirstName = "Ann" };
+        contacts.Save(new List<Contact> { kept, merged });
+        var phone = contacts.Get(kept.Id).PhoneNumber;
+        Assert.NotNull(phone);
+
+        contacts.Union(kept.Id, merged.Id);
+        Assert.Equal(phone, contacts.Get(kept.Id).PhoneNumber);
+        Assert.Null(contacts.Get(merged.Id));
     }
 }
