@@ -889,9 +889,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 
 		public void ChangeOwner(long calendarId, long eventId, long ownerId)
 		{
-			// Moves the event and reassigns its owner in one statement. Only the detail row
-			// changes.
-			const string update = @"UPDATE [dbo].[EventDetails]  SET [CalendarId] = @calendarId,[OwnerId] = @ownerId WHERE [Id]=@Id";
+			// Moves the event and reassigns its owner on the detail row; its Events rows move to
+			// the new calendar too.
+			const string update = @"UPDATE [dbo].[EventDetails]  SET [CalendarId] = @calendarId,[OwnerId] = @ownerId WHERE [Id]=@Id;
+						UPDATE [dbo].[Events]  SET [CalendarId] = @calendarId WHERE [DetailId]=@Id";
 			using (var connection = GetConnection()) {
 				connection.Execute(update, new { Id = eventId, calendarId, ownerId }, commandType: CommandType.Text);
 			}
