@@ -148,7 +148,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 				// The search text is wrapped in % for a contains match; any % or _ it holds also
 				// act as wildcards.
 				param.Add ("@query", $"%{options.Query}%");
-				conditions.Add ("([Name] LIKE @query OR [Description] LIKE @query)");
+				conditions.Add ("(f.[Name] LIKE @query OR f.[Description] LIKE @query)");
 			}
 
 			return conditions;
