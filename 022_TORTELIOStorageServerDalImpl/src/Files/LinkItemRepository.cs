@@ -425,7 +425,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 				where.Add ("[UserId]=@UserId");
 			}
 			where.Add ("[EntityType]=@entityType");
-			where.Add ("[EntityId] IN (@ids)");
+			where.Add ("[EntityId] IN @ids");
 			// An empty or null lifeTimes list means links of any lifetime are returned.
 			if (lifeTimes.FastAny ())
 				where.Add ("[LifeTime] IN (" + string.Join (",", lifeTimes.Select (x => (int)x)) + ")");
