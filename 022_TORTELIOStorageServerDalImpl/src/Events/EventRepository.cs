@@ -139,9 +139,9 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 					OR  ((er.StartDate is null OR er.StartDate > @StartDate) AND (er.EndDate is null OR @EndDate>=er.EndDate)))");
 			} else if (request.StartDate.HasValue) {
 				p.Add ("@StartDate", request.StartDate);
-				// With only a start date, the series must have begun on or before it. Series
-				// without a StartDate always pass.
-				condition.Add ("(er.StartDate is null OR @StartDate>=er.StartDate)");
+				// With only a start date, the series must end on or after it. Series without an
+				// EndDate always pass.
+				condition.Add ("(er.EndDate is null OR er.EndDate>=@StartDate)");
 			} else if (request.EndDate.HasValue) {
 				p.Add ("@EndDate", request.EndDate);
 				// With only an end date, the series must end on or after it. Series without an
