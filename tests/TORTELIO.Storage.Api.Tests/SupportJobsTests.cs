@@ -314,4 +314,31 @@ public sealed class SupportJobsTests
         Assert.Equal("Wrong format Auth field can not be null", (string)(await stranger.Next(1))["Error"]["Error"]);
         Assert.Null(await stranger.Next(0));
     }
+
+    [Fact]
+    public async Task A_chat_message_reaches_the_room_without_the_token_its_sender_sent_with_it()
+    {
+        var anna = _host.NewUser();
+        var boris = _host.NewUser();
+        var room = ApiHost.Unique("room");
+        _host.Get<IChatRoomRepository>().Save(new ChatRoomInfo { GroupUid = room, Title = "Pair", Description = "Pair", OwnerId = anna.User.Id, LastActivityDate = DateTime.UtcNow });
+        _host.Get<IChatMemberRepository>().Save(new[] { anna.User, boris.User }
+            .Select(x => new ChatMember { GroupUid = room, Jid = x.Jid, UserId = x.Id, IsEnabled = true, CanSendMessages = true }).ToList());
+
+        var tokens = _host.Get<IAuthTokenService>();
+        string Token((User User, string Password) who) => tokens.MultiLogin(new LoginRequest
+        {
+            Login = who.User.Login, Password = who.Password, DeviceId = Guid.NewGuid().ToString(), Ip = "127.0.0.1"
+        }).AuthToken;
+        var annaToken = Token(anna);
+        await using var a = await Socket.Open(_host, annaToken);
+        await using var b = await Socket.Open(_host, Token(boris));
+        await a.Next(1);
+        await b.Next(1);
+
+        await a.Send(new { RequestId = "m1", Type = 4, Auth = new { ClientToken = annaToken }, Message = new { ChatId = room, Text = "Hello" } });
+        var received = await b.Next(7);
+        Assert.Equal("Hello", (string)received["Message"]["Text"]);
+        Assert.Equal(JTokenType.Null, received["Auth"].Type);
+    }
 }
