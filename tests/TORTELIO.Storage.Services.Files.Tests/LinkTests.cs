@@ -71,4 +71,12 @@ public class LinkTests(FilesHost host)
         Assert.Equal(ApiStatusCode.NotAllow, Refused(() => shortLinks.GetBy(doc.Id, EntityTypes.Document, stranger)));
         Assert.Equal(ApiStatusCode.BadRequest, Refused(() => shortLinks.Save(new ShortLink { Url = " " }, owner)));
     }
+
+    [Fact]
+    public void TheEditorOfAFileOpensASpreadsheetAsOne()
+    {
+        var link = Link(EntityTypes.File, 1, LinkLifeTimeType.Day);
+        var payload = (Dictionary<string, object>)host.Get<IJwtManager>().GetPayload("plan.xlsx", null, link, null, new LinkDataModel()).Item2;
+        Assert.Equal(("cell", "xlsx"), ((string)payload["documentType"], (string)((Dictionary<string, object>)payload["document"])["fileType"]));
+    }
 }
