@@ -184,9 +184,10 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                                         using (var client = new HttpClient(clientHandler){})
                                         {
                                             // Blocks on the async calls because Handle is
-                                            // synchronous; a non-success response body is still
-                                            // read and indexed as text.
-                                            txtFile = client.GetAsync(uri).Result.Content.ReadAsByteArrayAsync().Result;
+                                            // synchronous; only a successful response body is
+                                            // indexed as text.
+                                            var response = client.GetAsync(uri).Result;
+                                            txtFile = response.IsSuccessStatusCode ? response.Content.ReadAsByteArrayAsync().Result : null;
                                         }
 
                                         _logger.Info($"Try indexing file {document.Name};{document.Id};Length:{txtFile?.Length}");
