@@ -118,6 +118,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                 }
 
                 var file = _fileService.GetByDocumentId(message.DocumentId);
+                using (file?.Stream)
                 if (file?.Stream != null)
                 {
                     var extension = file.File.MimeType.GetExtension();
@@ -168,8 +169,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                                         Url = doc
                                     };
 
-                                    // The stream is only disposed here; the converter reads the
-                                    // file through the link, not from this stream.
+                                    // The converter reads the file through the link, not from
+                                    // this stream.
                                     using (file?.Stream)
                                     {
                                         var uri = _documentService.GetConvertedUri(convertFile);
