@@ -96,7 +96,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                     return;
                 }
                 
-                var cacheKey = document.FileId.ToString();
+                var cacheKey = $"{document.Id};{document.FileId}";
                 if (_cache.IsExists(cacheKey))
                 {
                     _localLogger.Info($"File already indexed {document.FileId};{document.Name}");
