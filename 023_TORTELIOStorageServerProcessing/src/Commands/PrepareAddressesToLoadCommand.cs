@@ -81,9 +81,9 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                         // exported first. This is why hierarchy is parsed last.
                         var elementsDic = new Dictionary<long, AddressObjType>();
 
-                        // Matching uses Contains, so this also matches entries that extend the
-                        // name. First throws if the region has no such entry.
-                        var entry = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_ADDR_OBJ"));
+                        // Matching uses Contains, so entries that extend the name (the params and
+                        // division files) are left out. First throws if the region has no such entry.
+                        var entry = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_ADDR_OBJ") && !x.FullName.Contains($"{region}/AS_ADDR_OBJ_PARAMS") && !x.FullName.Contains($"{region}/AS_ADDR_OBJ_DIVISION"));
 
                         List<AddressElement> addressElements;
                         using (var file = entry.Open())
