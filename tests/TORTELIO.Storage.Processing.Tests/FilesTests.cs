@@ -45,6 +45,18 @@ public sealed class FilesTests(ProcessingHost host)
         Assert.Empty(host.Get<ITaskRepository>().GetLinks(taskId, user.Id));
     }
 
+    [Fact]
+    public void ArchiveLeavesNoZipInTheWorkFolder()
+    {
+        var user = host.NewDocumentUser();
+        var my = host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments);
+        host.Upload(user, my.Id, "notes.txt", "text/plain", Encoding.UTF8.GetBytes("Meeting at nine"));
+
+        Assert.Equal(UserTaskStatus.Success, Status(host.Get<IDirectoryService>().ArchiveDirectory(my.Id, user, null)));
+        var folder = Path.Combine(AppContext.BaseDirectory, "temp", "archive");
+        Assert.Empty(ProcessingHost.Wait(() => Directory.GetFiles(folder, "*.zip"), x => x.Length == 0));
+    }
+
     UserTaskStatus Status(long taskId) => ProcessingHost.Wait(() => host.Get<ITaskRepository>().Get(taskId).Status,
         x => x is UserTaskStatus.Success or UserTaskStatus.Failed or UserTaskStatus.Error);
 }
