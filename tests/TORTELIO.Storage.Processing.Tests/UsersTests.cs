@@ -5,6 +5,7 @@ using TORTELIO.Storage.Server.Contracts.UserTasks;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Services.Entities;
 using TORTELIO.Storage.Server.Services.Messages;
 
 namespace TORTELIO.Storage.Processing.Tests;
@@ -73,6 +74,20 @@ public sealed class UsersTests(ProcessingHost host)
         Assert.Equal(UserTaskStatus.Error, Done(task.Id));
         using var db = ProcessingHost.Open();
         Assert.Equal((int)UserStatus.Active, db.ExecuteScalar<int>(@"SELECT ""Status"" FROM public.""Users"" WHERE ""Id""=:id", new { id = leaving.Id }));
+    }
+
+    [Fact]
+    public void ImportedContactBornOnTheTwentyNinthOfFebruaryWithoutAYearIsSaved()
+    {
+        var (_, ownerId, _) = ProcessingHost.NewUser();
+        var email = ProcessingHost.Unique("leap") + "@example.com";
+
+        host.Publish(new ImportContactMessage { UserId = ownerId, Contacts = new List<ImportContact> { new() { Name = "Vera", Email = email, BirthDay = 29, BirthMounth = 2,
+            Contacts = new List<ContactMetaInfo> { new() { Type = ContactTypeConsts.Email, Value = email } } } } });
+
+        using var db = ProcessingHost.Open();
+        Assert.Equal(new DateTime(1901, 2, 28), ProcessingHost.Wait(() => db.QueryFirstOrDefault<DateTime?>(
+            @"SELECT ""BirthDate"" FROM public.""Contacts"" WHERE ""Email""=:email", new { email }), x => x != null));
     }
 
     DocumentDirectory Root(User user) => host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments);
