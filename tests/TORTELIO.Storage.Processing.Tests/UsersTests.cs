@@ -1,5 +1,6 @@
 using System.Text;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts.Chat.V2.Contacts;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
@@ -88,6 +89,22 @@ public sealed class UsersTests(ProcessingHost host)
         using var db = ProcessingHost.Open();
         Assert.Equal(new DateTime(1901, 2, 28), ProcessingHost.Wait(() => db.QueryFirstOrDefault<DateTime?>(
             @"SELECT ""BirthDate"" FROM public.""Contacts"" WHERE ""Email""=:email", new { email }), x => x != null));
+    }
+
+    [Fact]
+    public void ImportingTheContactOfAUserWhoBlockedTheOwnerKeepsTheBlock()
+    {
+        var (_, ownerId, _) = ProcessingHost.NewUser();
+        var (_, targetId, targetLogin) = ProcessingHost.NewUser();
+        using var db = ProcessingHost.Open();
+        db.Execute(@"INSERT INTO public.""ChatUserRelations"" (""OwnerId"",""ContactId"",""UserId"",""State"",""Enable"")
+            SELECT :targetId,""ContactId"",""Id"",:blocked,true FROM public.""Users"" WHERE ""Id""=:ownerId", new { targetId, ownerId, blocked = (int)ChatUserRelationState.Blocked });
+
+        host.Publish(new ImportContactMessage { UserId = ownerId, Contacts = new List<ImportContact> { new() { Name = "Boris", Email = targetLogin + "@example.com" } } });
+
+        ProcessingHost.Wait(() => db.ExecuteScalar<int>(@"SELECT count(*) FROM public.""ChatUserRelations"" WHERE ""OwnerId""=:ownerId", new { ownerId }), x => x > 0);
+        Thread.Sleep(1000);
+        Assert.Equal((int)ChatUserRelationState.Blocked, db.ExecuteScalar<int>(@"SELECT ""State"" FROM public.""ChatUserRelations"" WHERE ""OwnerId""=:targetId", new { targetId }));
     }
 
     DocumentDirectory Root(User user) => host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments);
