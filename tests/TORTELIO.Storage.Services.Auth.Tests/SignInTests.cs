@@ -70,6 +70,15 @@ public sealed class SignInTests
     }
 
     [Fact]
+    public void Stored_hash_sent_as_the_client_hash_is_refused()
+    {
+        var customer = _host.NewCustomer();
+        var (user, _) = _host.NewUser(customer.Id);
+
+        Assert.Throws<AuthenticationException>(() => _tokens.MultiLogin(new LoginRequest { Login = user.Login, PasswordHash = user.PasswordHash, DeviceId = Guid.NewGuid().ToString(), Ip = "127.0.0.1" }));
+    }
+
+    [Fact]
     public void Wrong_password_and_blocked_user_are_refused_and_the_failure_is_journaled()
     {
         var customer = _host.NewCustomer();
