@@ -127,6 +127,20 @@ public sealed class CalendarTests
     }
 
     [Fact]
+    public void Monthly_fifth_weekday_skips_the_months_that_have_only_four()
+    {
+        var user = _host.NewUser();
+        var calendar = Main(user);
+        var fifthMonday = new DateTime(2031, 3, 31, 9, 0, 0, DateTimeKind.Utc);
+        var monthly = Event(calendar.Id, "Fifth", fifthMonday, fifthMonday.AddHours(1), EventRecurringType.Monthly);
+        monthly.Recurring = new EventRecurringDataModel { DayOfWeek = DaysOfWeek.Monday, DayNumber = 5 };
+        Save(user, monthly);
+
+        var events = _events.Get(new GetEventRequest { User = user, CalendarIds = new List<long> { calendar.Id }, StartDate = new DateTime(2031, 3, 1), EndDate = new DateTime(2031, 7, 1) });
+        Assert.Equal(new[] { fifthMonday, new DateTime(2031, 6, 30, 9, 0, 0, DateTimeKind.Utc) }, events.Where(x => x.Name == "Fifth").Select(x => x.StartDate.Value));
+    }
+
+    [Fact]
     public void CalDav_client_puts_an_event_finds_it_by_time_range_and_deletes_it()
     {
         var user = _host.NewUser();
