@@ -141,6 +141,20 @@ public sealed class CalendarTests
     }
 
     [Fact]
+    public void Monthly_day_31_asked_from_a_later_month_keeps_its_day()
+    {
+        var user = _host.NewUser();
+        var calendar = Main(user);
+        var start = new DateTime(2031, 1, 31, 9, 0, 0, DateTimeKind.Utc);
+        var monthly = Event(calendar.Id, "Month end", start, start.AddHours(1), EventRecurringType.Monthly);
+        monthly.Recurring = new EventRecurringDataModel { DayNumber = 31 };
+        Save(user, monthly);
+
+        var events = _events.Get(new GetEventRequest { User = user, CalendarIds = new List<long> { calendar.Id }, StartDate = new DateTime(2031, 5, 1), EndDate = new DateTime(2031, 8, 1) });
+        Assert.Equal(new[] { 31, 30, 31 }, events.Where(x => x.Name == "Month end").Select(x => x.StartDate.Value.Day));
+    }
+
+    [Fact]
     public void CalDav_client_puts_an_event_finds_it_by_time_range_and_deletes_it()
     {
         var user = _host.NewUser();
