@@ -96,6 +96,17 @@ public sealed class AuthJobsTests
     }
 
     [Fact]
+    public async Task Qr_code_for_a_phone_only_keeps_the_phone_so_the_user_is_found_by_it()
+    {
+        var (user, password) = _host.NewUser();
+        var token = (string)(await SignIn(user.Login, password))["Tokens"]["AuthToken"];
+        var phone = "79" + Random.Shared.Next(100000000, 999999999);
+        var (status, _) = await Post("/api/v2/auth/GenerateQr", new { Login = ApiHost.Unique("qr"), FullName = "Petr Qr", PhoneNumber = "+" + phone, DeviceId = Guid.NewGuid().ToString() }, token);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.NotNull(_host.Get<IUserRepository>().GetByPhone(phone));
+    }
+
+    [Fact]
     public async Task Sign_in_records_the_device_refresh_replaces_the_token_and_sign_out_ends_it()
     {
         var (user, password) = _host.NewUser();
