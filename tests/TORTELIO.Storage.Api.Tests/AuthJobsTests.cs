@@ -107,6 +107,18 @@ public sealed class AuthJobsTests
     }
 
     [Fact]
+    public async Task Code_checked_with_an_email_and_a_phone_keeps_the_phone_of_the_new_user()
+    {
+        var email = ApiHost.Unique("ph") + "@example.com";
+        var device = Guid.NewGuid().ToString();
+        var phone = "79" + Random.Shared.Next(100000000, 999999999);
+        await Post("/api/v2/auth/SendCode", new { Email = email, DeviceId = device });
+        var (status, body) = await Post("/api/v2/auth/CheckCode", new { Email = email, Phone = "+" + phone, DeviceId = device, Code = _host.Get<ICodesRepository>().Get(device, email), UserPassword = "Secret#1" });
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(phone, _host.Get<IUserRepository>().Get((long)body["Response"]["Result"]["User"]["Id"]).Contact.PhoneNumber);
+    }
+
+    [Fact]
     public async Task Sign_in_records_the_device_refresh_replaces_the_token_and_sign_out_ends_it()
     {
         var (user, password) = _host.NewUser();
