@@ -254,6 +254,16 @@ public sealed class AuthJobsTests
     }
 
     [Fact]
+    public async Task Self_registration_keeps_the_login_the_user_chose()
+    {
+        _host.Get<IMessageSettingsService>().Add("Can.Register", "true", null);
+        var login = ApiHost.Unique("free");
+        var (status, _) = await Post("/api/v2/auth/Register", new { CustomerId = _host.NewUser().User.CustomerId, Login = login, Email = login + "@example.com", UserPassword = "Free#1234", FirstName = "Lev", Surname = "Orlov" });
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(login + "@example.com", _host.Get<IUserRepository>().Get(login)?.Contact.Email);
+    }
+
+    [Fact]
     public async Task Basic_credentials_sign_in_with_a_colon_in_the_password()
     {
         var (admin, adminPassword) = NewAdmin();
