@@ -20,6 +20,8 @@ using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Notifications;
 using TORTELIO.Storage.Server.Dal.Notifications.Entities;
 using TORTELIO.Storage.Server.Services.Auth;
+using TORTELIO.Storage.Server.Services.Chats;
+using TORTELIO.Storage.Server.Services.Chats.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Dal.Postgre.Impl;
 using Dapper;
@@ -248,6 +250,20 @@ public sealed class SupportJobsTests
             _socket.Dispose();
             await Task.CompletedTask;
         }
+    }
+
+    [Fact]
+    public void Removing_one_member_of_a_group_keeps_the_group_with_the_others()
+    {
+        var users = new[] { _host.NewUser().User, _host.NewUser().User, _host.NewUser().User };
+        var room = ApiHost.Unique("room");
+        _host.Get<IChatRoomRepository>().Save(new ChatRoomInfo { GroupUid = room, Type = ChatRoomInfoTypesEnum.Group, Title = "Team", Description = "Team", OwnerId = users[0].Id, LastActivityDate = DateTime.UtcNow });
+        _host.Get<IChatMemberRepository>().Save(users.Select(x => new ChatMember { GroupUid = room, Jid = x.Jid, UserId = x.Id, IsEnabled = true, CanSendMessages = true }).ToList());
+
+        _host.Get<IChatMemberManager>().Delete(new DeleteChatMembers { CurrentUser = users[0], GroupUid = room, MembersJid = new List<string> { users[2].Jid } });
+
+        Assert.NotNull(_host.Get<IChatRoomRepository>().Get(room));
+        Assert.Equal(new[] { users[0].Id, users[1].Id }.OrderBy(x => x), _host.Get<IChatMemberRepository>().Get(room).Data.Select(x => x.UserId).OrderBy(x => x));
     }
 
     [Fact]
