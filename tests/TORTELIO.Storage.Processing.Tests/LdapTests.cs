@@ -1,6 +1,7 @@
 using System.DirectoryServices.Protocols;
 using System.Net;
 using Dapper;
+using TORTELIO.Storage.Server.Common.Exceptions;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Services.LDap;
 using TORTELIO.Storage.Server.Services.Settings.Entities;
@@ -65,6 +66,14 @@ public sealed class LdapTests(ProcessingHost host)
         var ids = ProcessingHost.Wait(() => db.Query<string>(@"SELECT c.""ExternalId"" FROM public.""Users"" u JOIN public.""Contacts"" c ON c.""Id""=u.""ContactId""
             WHERE c.""Email"" IN ('anna@backend.local','boris@backend.local','vera@backend.local') ORDER BY 1").ToList(), x => x.Count == 3);
         Assert.Equal(new[] { "10001", "10002", "10003" }, ids);
+    }
+
+    [Fact]
+    public void MappingCheckRefusesADirectoryWithoutUsers()
+    {
+        var (unit, _) = People();
+
+        Assert.Throws<ApiException>(() => host.Get<ILdapProviderAuthService>().CheckMapping(Settings(unit, "backend")));
     }
 
     static LdapSettingsModel Settings(string dn, string password) => new()
