@@ -76,6 +76,22 @@ public sealed class LdapTests(ProcessingHost host)
         Assert.Throws<ApiException>(() => host.Get<ILdapProviderAuthService>().CheckMapping(Settings(unit, "backend")));
     }
 
+    [Fact]
+    public void EqualityRuleOfTheMappingBlocksTheMatchingUser()
+    {
+        var (unit, uids) = People("Gleb");
+        using (var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", 3389)) { AuthType = AuthType.Basic })
+        {
+            ldap.SessionOptions.ProtocolVersion = 3;
+            ldap.Bind(new NetworkCredential(Admin, "backend"));
+            ldap.SendRequest(new ModifyRequest($"uid={uids[0]},{unit}", DirectoryAttributeOperation.Add, "employeeType", "disabled"));
+        }
+        var settings = Settings(unit, "backend");
+        settings.Mapping.IsDeleted = "employeeType==disabled";
+
+        Assert.True(host.Get<ILdapProviderAuthService>().GetUser(settings, 1, uids[0]).User.IsBlocked);
+    }
+
     static LdapSettingsModel Settings(string dn, string password) => new()
     {
         Enabled = true,
