@@ -304,7 +304,7 @@ internal sealed class FileDataBaseIncrementalPrev : IFileDataBaseV2
 			}
 
 			// Sized past maxId so loading rarely has to resize.
-			_rowInfos = new ArrayList<long>[(int)maxId + 100];
+			_rowInfos = new ArrayList<long>[maxId + 100];
 			FileBaseHelper.ReadHeaderBytes(_fileNameRowInfo, Map, null, 500);
 
 			_wasLoad = true;

@@ -2215,7 +2215,7 @@ namespace Bralanor.Search.Core.Indexes
 				long to = 0;
 
 				result.AddRange(BitConverter.GetBytes(to));
-				result.AddRange(BitConverter.GetBytes((long)answer.Length));
+				result.AddRange(BitConverter.GetBytes(answer.Length));
 				to += answer.Length;
 				answer.Position = 0;
 
@@ -2239,12 +2239,12 @@ namespace Bralanor.Search.Core.Indexes
 				}
 
 				result.AddRange(BitConverter.GetBytes(to));
-				result.AddRange(BitConverter.GetBytes((long)streamTerm.Length));
+				result.AddRange(BitConverter.GetBytes(streamTerm.Length));
 				to += streamTerm.Length;
 				streamTerm.Position = 0;
 
 				result.AddRange(BitConverter.GetBytes(to));
-				result.AddRange(BitConverter.GetBytes((long)streamData.Length));
+				result.AddRange(BitConverter.GetBytes(streamData.Length));
 				to += streamData.Length;
 				streamData.Position = 0;
 

@@ -459,7 +459,7 @@ internal sealed class MappedTermStore : IDisposable
     {
         var setStart = (long)Math.BigMul(hash, (ulong)capacity, out _);
         var setTag = ((long)hash & 0xFF_FFFFL) << IdBits;
-        var setSlot = (long)setStart;
+        var setSlot = setStart;
         // id + 1 keeps the value nonzero even for id 0 with tag 0, since 0 marks an empty slot.
         var setValue = setTag | (id + 1);
 
@@ -510,13 +510,13 @@ internal sealed class MappedTermStore : IDisposable
     }
 
     private static unsafe long ReadLong(byte* at, long index)
-        => BinaryPrimitives.ReadInt64LittleEndian(new ReadOnlySpan<byte>((byte*)at + index * 8, 8));
+        => BinaryPrimitives.ReadInt64LittleEndian(new ReadOnlySpan<byte>(at + index * 8, 8));
 
     private static unsafe void WriteLong(byte* at, long index, long value)
-        => BinaryPrimitives.WriteInt64LittleEndian(new Span<byte>((byte*)at + index * 8, 8), value);
+        => BinaryPrimitives.WriteInt64LittleEndian(new Span<byte>(at + index * 8, 8), value);
 
     private static unsafe void WriteInt(byte* at, long index, int value)
-        => BinaryPrimitives.WriteInt32LittleEndian(new Span<byte>((byte*)at + index * 4, 4), value);
+        => BinaryPrimitives.WriteInt32LittleEndian(new Span<byte>(at + index * 4, 4), value);
 
     private static void WriteMeta(string path, long count, long maxId, long capacity, long sourceLength)
     {

@@ -234,7 +234,7 @@ namespace Bralanor.Search.Core.Indexes.Segments.Querying
                 var source = sources[hit.Source];
                 // The segment id goes in bits 32 and up, the local id in the low 32 bits, and the
                 // prefix is OR-ed over them.
-                var id = idPrefix | ((long)source.SegmentId << 32) | (uint)hit.LocalId;
+                var id = idPrefix | (source.SegmentId << 32) | (uint)hit.LocalId;
                 found[id] = new ShortDocs
                 {
                     Id = id,
