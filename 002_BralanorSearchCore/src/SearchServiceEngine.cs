@@ -170,8 +170,7 @@ namespace Bralanor.Search.Core
 			var top = _repository.Search(request);
             // An index that is not ready yields a result holding only the request.
             if(!top.IsReady) return new SearchResult { Request = request };
-            var result = MapSearchFull(request, top);
-            return result;
+            return MapSearchFull(request, top);
         }
 
         /// <summary>

@@ -78,7 +78,6 @@ internal sealed class IndexContainerBase<TKey, TValue>
             }
         }
 
-        var res = list.Distinct().ToList();
-        return res;
+        return list.Distinct().ToList();
     }
 }

@@ -333,8 +333,7 @@ namespace Bralanor.Search.Core.FileDataBases
         {
             CheckIsReady();
 
-            var rows = FileBaseHelper.Read(_fileNameDb, rowInfos);
-            return rows;
+            return FileBaseHelper.Read(_fileNameDb, rowInfos);
         }
 
         private void CheckIsReady()
@@ -388,8 +387,7 @@ namespace Bralanor.Search.Core.FileDataBases
 
         public byte[] ReadBytesAll()
         {
-            var bytes = FileBaseHelper.ReadBytes(_fileNameDb);
-            return bytes;
+            return FileBaseHelper.ReadBytes(_fileNameDb);
         }
 
         public void LoadHeaders(int size)

@@ -1326,8 +1326,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            var result = System.Runtime.InteropServices.Marshal.SizeOf(this);
-            return result;
+            return System.Runtime.InteropServices.Marshal.SizeOf(this);
         }
 
         public override IndexDocument Get(long id)

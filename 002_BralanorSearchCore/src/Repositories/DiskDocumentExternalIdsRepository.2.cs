@@ -95,8 +95,7 @@ namespace Bralanor.Search.Core.Repositories
             var fileDataBase = FileDataBaseExternalIds;
             ReadAllData(fileDataBase);
             var count = FileDataBaseExternalIds.Count;
-            var termsList = _indexContainerExternalId.Find(ids);
-            return termsList;
+            return _indexContainerExternalId.Find(ids);
         }
 
         public IDictionary<long, string> Find(IEnumerable<long> ids)

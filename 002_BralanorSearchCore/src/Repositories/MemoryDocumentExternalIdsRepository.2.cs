@@ -31,8 +31,7 @@ namespace Bralanor.Search.Core.Repositories
         }
         public List<long> Find(IList<string> ids)
         {
-            var termsList = _indexContainerExternalId.Find(ids);
-            return termsList;
+            return _indexContainerExternalId.Find(ids);
         }
 
         public IDictionary<long, string> Find(IEnumerable<long> ids)

@@ -388,8 +388,7 @@ namespace Bralanor.Search.Core.Searcher
 
 		private double CalcTfidf(List<long> termids, IndexField indexField)
 		{
-			var all	= _documentIndex.GetIdf(termids);
-			return all;
+			return _documentIndex.GetIdf(termids);
 		}
 
 		private double CalcTfidf(List<long> termids, int count)

@@ -171,8 +171,7 @@ namespace Bralanor.Search.Core.Terms
                 return string.Empty;
             }
             var matches = GetMatch(text);
-            var correctorForms = GetCorrFormText(text, matches);
-            return correctorForms;
+            return GetCorrFormText(text, matches);
         }
 
         public List<MatchWordToken> GetCorrMatches(string text)

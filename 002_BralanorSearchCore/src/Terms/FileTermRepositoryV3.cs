@@ -697,8 +697,7 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
 
     public HashSet<string> GetStopWords()
     {
-        HashSet<string> hashSet = new ();
-        return hashSet;
+        return new HashSet<string>();
     }
 
     /// <summary>

@@ -424,8 +424,7 @@ public class SearchController : ControllerBase
         if (services.FastAny() == false)
             throw new InvalidOperationException("Index not found " + name);
 
-        var service = services.FirstOrDefault();
-        return service;
+        return services.FirstOrDefault();
     }
 
     private ISearchServiceEngine CreateService(string name)

@@ -62,8 +62,7 @@ namespace Bralanor.Search.Api.Host.Services
                 writer.WriteEndObject();
             }
 
-            string content = sb.ToString();
-            return content;
+            return sb.ToString();
         }
 
 
@@ -154,8 +153,7 @@ namespace Bralanor.Search.Api.Host.Services
                     writer.WriteEndObject();
                 }
 
-                string content = sb.ToString();
-                return content;
+                return sb.ToString();
             }
 
             // The empty reply keeps the same property names with zero counts and an empty hits

@@ -88,8 +88,7 @@ internal sealed class FileDataBaseIncrementalV3 : IFileDataBaseV2, IEnumerable<F
     public bool ContainsKey(long id)
     {
         var infos = _rowInfos;
-        var value = infos.Contains(id);
-        return value;
+        return infos.Contains(id);
     }
 
     public void Write(IList<IndexDocument> values)

@@ -31,8 +31,7 @@ namespace Bralanor.Search.Core.Queries.Helpers
 
             // The cast cannot produce null here, because GetQuery over a list always returns a
             // BooleanQuery.
-            var result = queryContainer.GetQuery(field) as BooleanQuery;
-            return result;
+            return queryContainer.GetQuery(field) as BooleanQuery;
         }
 
         private static void Validate(string query)

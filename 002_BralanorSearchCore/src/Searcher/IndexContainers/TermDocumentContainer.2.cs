@@ -276,8 +276,7 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
         /// </summary>
         public static string Serialize(IGrouping<long, Common.Entities.FileRow> g)
         {
-            var serStr = g.Key.ToString() + ";" + String.Join(",", g.Select(x => DeserializeStr2(Encoding.UTF8.GetString(x.bytes))));
-            return serStr;
+            return g.Key.ToString() + ";" + String.Join(",", g.Select(x => DeserializeStr2(Encoding.UTF8.GetString(x.bytes))));
         }
         /// <summary>
         /// Splits on both separators and drops empty parts, so "7;" yields term 7 with no

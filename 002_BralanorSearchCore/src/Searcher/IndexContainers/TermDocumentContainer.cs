@@ -343,8 +343,7 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
 
 		public static string[] DeserializeStr(string value)
 		{
-			var splitted = value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-			return splitted;
+			return value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		public static string DeserializeStr2(string value)
