@@ -42,7 +42,7 @@ namespace Bralanor.Search.Core
         private ISearchServiceEngine _inMemoryService;
         private MemoryDocumentIndex _memoryDocumentIndex;
         private readonly object _lockGC = new object();
-        private bool isGcloca = false;
+        private bool isGcLocked = false;
 
         public SearchServiceManager(IMorphology morphology, ITermRepository termRepository, ISearchServiceManagerSettings settings, IWordSelector wordSelector, ILocalLogger localLogger)
         {
@@ -367,18 +367,18 @@ namespace Bralanor.Search.Core
             int memoryUsage = _settings.PercentMemoryUsage;
             if (percent > memoryUsage)
             {
-                if (isGcloca == false)
+                if (isGcLocked == false)
                 {
                     lock (_lockGC)
                     {
-                        isGcloca = true;
+                        isGcLocked = true;
                         GC.Collect(2, percent > 50 ? GCCollectionMode.Forced : GCCollectionMode.Optimized);
                         percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
                         if (percent > 75)
                         {
                             Clear();
                         }
-                        isGcloca = false;
+                        isGcLocked = false;
                     }
                 }
                 percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);

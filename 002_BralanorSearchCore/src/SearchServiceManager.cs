@@ -584,7 +584,7 @@ namespace Bralanor.Search.Core
             }
         }
         private readonly object _lockGC=new object();
-        private bool isGcloca = false;
+        private bool isGcLocked = false;
 
         private void CheckCanSearch()
         {
@@ -594,18 +594,18 @@ namespace Bralanor.Search.Core
             {
                 // The flag lets one caller do the collection while others skip straight to
                 // measuring again.
-                if (!isGcloca)
+                if (!isGcLocked)
                 {
                     lock (_lockGC)
                     {
-                        isGcloca = true;
+                        isGcLocked = true;
                         GC.Collect(2, memoryAvailable > 50 ? GCCollectionMode.Forced : GCCollectionMode.Optimized);
                         memoryAvailable = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
                         if (memoryAvailable > 75)
                         {
                             Clear();
                         }
-                        isGcloca = false;
+                        isGcLocked = false;
                     }
                 }
                 // Measured again after any collection; the search is refused only if the reading
