@@ -198,7 +198,7 @@ namespace Bralanor.Search.Core
                     {
                         // This uses the same comparison as CheckMemory: true while the reported
                         // percent is above PercentMemoryUsage.
-                        return MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory) > _settings.PercentMemoryUsage;
+                        return MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory) > _settings.PercentMemoryUsage;
                     });
             }
             else
@@ -312,7 +312,7 @@ namespace Bralanor.Search.Core
         /// </summary>
         private void CheckMemory()
         {
-            int percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+            int percent = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
             if (percent > _settings.PercentMemoryUsage)
             {
                 if (percent > 60)
@@ -363,7 +363,7 @@ namespace Bralanor.Search.Core
         /// </summary>
         private void CheckCanSearch()
         {
-            int percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+            int percent = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
             int memoryUsage = _settings.PercentMemoryUsage;
             if (percent > memoryUsage)
             {
@@ -373,7 +373,7 @@ namespace Bralanor.Search.Core
                     {
                         isGcLocked = true;
                         GC.Collect(2, percent > 50 ? GCCollectionMode.Forced : GCCollectionMode.Optimized);
-                        percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+                        percent = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
                         if (percent > 75)
                         {
                             Clear();
@@ -381,7 +381,7 @@ namespace Bralanor.Search.Core
                         isGcLocked = false;
                     }
                 }
-                percent = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+                percent = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
                 if (percent > memoryUsage)
                 {
                     throw new InvalidOperationException($"Can not search, not enough memory, totalMemory {percent} Mb");

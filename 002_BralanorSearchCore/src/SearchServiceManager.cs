@@ -272,7 +272,7 @@ namespace Bralanor.Search.Core
                     shardSize = ShardSize.Sixteen;
                 }
                 return new ShardDocumentIndex(new ShardSettings(folder, name, shardSize), _morphology, _wordSelector,
-                    _localLogger, () => MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory) > _settings.PercentMemoryUsage);
+                    _localLogger, () => MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory) > _settings.PercentMemoryUsage);
             }
             return new DiskDocumentIndex(folder, name, _morphology, _wordSelector, _localLogger);
         }
@@ -536,7 +536,7 @@ namespace Bralanor.Search.Core
             // Worked thresholds: with PercentMemoryUsage 70 and a reading of 80, all ready indexes
             // are cleared with a forced collection, then every ready index but the ten most
             // recently used is closed.
-            var percentMemoryUsage = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+            var percentMemoryUsage = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
             if (percentMemoryUsage > _settings.PercentMemoryUsage)
             {
                 if (percentMemoryUsage > 60)
@@ -588,9 +588,9 @@ namespace Bralanor.Search.Core
 
         private void CheckCanSearch()
         {
-            var memoryAvailable = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
+            var percentUsed = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
             var percentMemoryUsage = _settings.PercentMemoryUsage;
-            if (memoryAvailable > percentMemoryUsage)
+            if (percentUsed > percentMemoryUsage)
             {
                 // The flag lets one caller do the collection while others skip straight to
                 // measuring again.
@@ -599,9 +599,9 @@ namespace Bralanor.Search.Core
                     lock (_lockGC)
                     {
                         isGcLocked = true;
-                        GC.Collect(2, memoryAvailable > 50 ? GCCollectionMode.Forced : GCCollectionMode.Optimized);
-                        memoryAvailable = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
-                        if (memoryAvailable > 75)
+                        GC.Collect(2, percentUsed > 50 ? GCCollectionMode.Forced : GCCollectionMode.Optimized);
+                        percentUsed = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
+                        if (percentUsed > 75)
                         {
                             Clear();
                         }
@@ -610,10 +610,10 @@ namespace Bralanor.Search.Core
                 }
                 // Measured again after any collection; the search is refused only if the reading
                 // is still above the limit.
-                memoryAvailable = MemoryController.GetPercentAvaible(_settings.AvailablePhysicalMemory);
-                if (memoryAvailable > percentMemoryUsage)
+                percentUsed = MemoryController.GetPercentUsed(_settings.AvailablePhysicalMemory);
+                if (percentUsed > percentMemoryUsage)
                 {
-                    throw new InvalidOperationException($"Can not search, not enough memory, totalMemory {memoryAvailable} Mb" );
+                    throw new InvalidOperationException($"Can not search, not enough memory, totalMemory {percentUsed} Mb" );
                 }
 
             }

@@ -9,7 +9,7 @@ namespace Bralanor.Search.Core.MemoryControllers
         /// The argument is taken in megabytes, like the heap size. The result is the heap's share
         /// of it as a percent: 200 MB of heap against 1000 gives 20.
         /// </summary>
-        public static int GetPercentAvaible(this long availablePhysicalMemory)
+        public static int GetPercentUsed(this long availablePhysicalMemory)
         {
             const int mbyte = 1024 * 1024; //1048576=1024*1024
 
