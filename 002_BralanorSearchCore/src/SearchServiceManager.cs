@@ -113,8 +113,7 @@ namespace Bralanor.Search.Core
                 }
                 try
                 {
-                    var indexPath = info.Path;
-                    GetOrAddEngine(indexPath, info.Name);
+                    GetOrAddEngine(info.Path, info.Name);
                 }
                 catch (Exception exception)
                 {
@@ -684,8 +683,7 @@ namespace Bralanor.Search.Core
             {
                 foreach (var names in _dictionaryName)
                 {
-                    var service = names.Value;
-                    list.Add(service.GetInfo());
+                    list.Add(names.Value.GetInfo());
                 }
             }
 

@@ -77,8 +77,7 @@ internal sealed class WordRootsService : IWordRootsService, IEnumerable<WordRoot
         });
         foreach (var item in items)
         {
-            var key = item.Word;
-            _dictionary[key] = item;
+            _dictionary[item.Word] = item;
         }
     }
 

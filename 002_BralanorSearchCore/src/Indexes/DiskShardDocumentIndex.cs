@@ -158,8 +158,7 @@ namespace Bralanor.Search.Core.Indexes
             // one from the settings. When it is absent, the file is created from the current name.
             if (File.Exists(_fileNameInfo))
             {
-                var indexName = File.ReadAllText(_fileNameInfo, Encoding.UTF8);
-                _name = indexName;
+                _name = File.ReadAllText(_fileNameInfo, Encoding.UTF8);
             }
             else
             {
@@ -177,8 +176,7 @@ namespace Bralanor.Search.Core.Indexes
             {
                 try
                 {
-                    var folderName = folder.Path;
-                    TryGet(folderName, folder.Name, false);
+                    TryGet(folder.Path, folder.Name, false);
                 }
                 catch (Exception ex)
                 {

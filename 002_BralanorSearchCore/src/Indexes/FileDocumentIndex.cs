@@ -795,8 +795,7 @@ namespace Bralanor.Search.Core.Indexes
             {
                 Parallel.ForEach(_fileDataBaseShort.Values, row =>
                 {
-                    var id = row.id;
-                    if (!_documentExternalIds.ContainsId(id))
+                    if (!_documentExternalIds.ContainsId(row.id))
                     {
                         lock (locker)
                         {

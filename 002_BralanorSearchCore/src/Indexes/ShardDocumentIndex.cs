@@ -184,8 +184,7 @@ namespace Bralanor.Search.Core.Indexes
             if (File.Exists(_fileNameInfo))
             {
                 // The name stored in Meta.sinfo replaces the name passed in the settings.
-                var read = File.ReadAllText(_fileNameInfo, Encoding.UTF8);
-                _name = read;
+                _name = File.ReadAllText(_fileNameInfo, Encoding.UTF8);
             }
             else
             {

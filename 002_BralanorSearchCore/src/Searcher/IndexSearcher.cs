@@ -380,8 +380,7 @@ internal sealed class IndexSearcher
                     if (start <= offset && offset < stop)
                     {
                         var shortDoc = foundTermResult.ShortDoc!;
-                        var id = shortDoc.Id;
-                        foundedShortDocuments[id] = shortDoc;
+                        foundedShortDocuments[shortDoc.Id] = shortDoc;
                     }
                     offset++;
                 }

@@ -346,8 +346,7 @@ namespace Bralanor.Search.Core.Searcher
 
 				var ct = indexField.Terms.Select(x => x._termId).ToList();
 				var docw	= CalcTfidf(ct, indexField);
-				var resultw	= CalcTfidf(fr.TermIds, indexField);
-				fr.Tfidf	= resultw;
+				fr.Tfidf	= CalcTfidf(fr.TermIds, indexField);
 				retVal[sc.Key] = sc.Value;
 
 				// Считаем общую меру - word-distance

@@ -564,8 +564,7 @@ namespace Bralanor.Search.Core.Terms
             var sb = new System.Text.StringBuilder(maxBufLen);
             foreach (var item in terms)
             {
-                var value = item.Value;
-                sb.AppendLine(item.Id + $"{_separator}" + value);
+                sb.AppendLine(item.Id + $"{_separator}" + item.Value);
 
                 if (sb.Length > maxBufLen)
                 {

@@ -136,8 +136,7 @@ namespace Bralanor.Search.Core.Common.Dictionaries
                     for (int j = 0; j < olds.Count; j++)
                     {
                         var item = olds[j];
-                        var key = item.Key;
-                        int newIndex = (int)((key.GetHashCode() & 0x7FFFFFFFFFFFFFFF) % newSize);
+                        int newIndex = (int)((item.Key.GetHashCode() & 0x7FFFFFFFFFFFFFFF) % newSize);
                         if (newBuckets[newIndex] == null)
                         {
                             newBuckets[newIndex] = new List<CustomKeyValue<TKey, TValue>>(2);

@@ -125,8 +125,7 @@ namespace Bralanor.Search.Core.Common.Readers
                 return new List<TValue>(0);
             }
 
-            var itemsCount = items.Count;
-            var result = new List<TValue>(itemsCount);
+            var result = new List<TValue>(items.Count);
             foreach (var item in items)
             {
                 // Each string goes through Convert.ChangeType, so a value that cannot convert

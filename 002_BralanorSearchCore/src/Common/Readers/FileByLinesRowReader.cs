@@ -124,8 +124,7 @@ namespace Bralanor.Search.Core.Common.Readers
                 return new List<TValue>(0);
             }
 
-            var itemsCount = items.Count;
-            var result = new List<TValue>(itemsCount);
+            var result = new List<TValue>(items.Count);
             foreach (var item in items)
             {
                 // A plain cast through object, so only a string-compatible TValue works. Other

@@ -59,8 +59,7 @@ namespace Bralanor.Search.Core.Repositories.Entities
           case 1:
             // An empty token decodes to an empty string, so a null value returns as empty.
             var bytes = Convert.FromBase64String(property);
-            var decoded = Encoding.UTF8.GetString(bytes);
-            item.Value = decoded;
+            item.Value = Encoding.UTF8.GetString(bytes);
             break;
           default:
             if (!string.IsNullOrEmpty(property))
