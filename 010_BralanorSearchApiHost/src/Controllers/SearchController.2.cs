@@ -22,7 +22,7 @@ namespace Bralanor.Search.Api.Host.Controllers
     [Route("api/v1/search")]
     public class SearchController : ControllerBase
     {
-        private readonly ISearchServiceManager _serviceFactoryFactory;
+        private readonly ISearchServiceManager _searchManager;
 
         private readonly ILocalLogger _localLogger;
         private readonly ICache<string> _cache;
@@ -31,12 +31,12 @@ namespace Bralanor.Search.Api.Host.Controllers
         /// <summary>
         /// SearchController
         /// </summary>
-        /// <param name="serviceFactory"></param>
+        /// <param name="searchManager"></param>
         /// <param name="localLogger"></param>
         /// <param name="cache"></param>
-        public SearchController(ISearchServiceManager serviceFactory, ILocalLogger localLogger, ICache<string> cache)
+        public SearchController(ISearchServiceManager searchManager, ILocalLogger localLogger, ICache<string> cache)
         {
-            _serviceFactoryFactory = serviceFactory;
+            _searchManager = searchManager;
             _localLogger = localLogger;
             _cache = cache;
         }
@@ -62,7 +62,7 @@ namespace Bralanor.Search.Api.Host.Controllers
                 return BadRequest("Is empty 'index' name");
             }
 
-            var searchers = _serviceFactoryFactory.Get(index);
+            var searchers = _searchManager.Get(index);
             if (!searchers.FastAny())
             {
                 return NotFound();
@@ -103,7 +103,7 @@ namespace Bralanor.Search.Api.Host.Controllers
                 return BadRequest("Is empty 'index' name");
             }
 
-            var searchers = _serviceFactoryFactory.Get(index, false);
+            var searchers = _searchManager.Get(index, false);
             var value = new { isExists = searchers.FastAny() };
             return Ok(value);
         }
@@ -122,7 +122,7 @@ namespace Bralanor.Search.Api.Host.Controllers
                 return BadRequest("Is empty 'index' name");
             }
 
-            var searcher = _serviceFactoryFactory.Get(index);
+            var searcher = _searchManager.Get(index);
             if (!searcher.FastAny())
             {
                 return NotFound();
@@ -179,7 +179,7 @@ namespace Bralanor.Search.Api.Host.Controllers
                 return BadRequest("Is empty 'index' name");
             }
 
-            _serviceFactoryFactory.Drop(index);
+            _searchManager.Drop(index);
             CreateService(index);
             return Ok();
         }
@@ -206,7 +206,7 @@ namespace Bralanor.Search.Api.Host.Controllers
 
             using (new TimingLog(_localLogger, nameof(Search), 10000))
             {
-                var result = _serviceFactoryFactory.Search(data);
+                var result = _searchManager.Search(data);
                 var res = MapDocumentService.MapSearch(result);
                 return Ok(res);
             }
@@ -271,7 +271,7 @@ namespace Bralanor.Search.Api.Host.Controllers
         [HttpGet]
         public IActionResult info()
         {
-            var result = JsonConvert.SerializeObject(_serviceFactoryFactory.GetInfo(), Formatting.Indented);
+            var result = JsonConvert.SerializeObject(_searchManager.GetInfo(), Formatting.Indented);
             return Ok(result);
         }
 
@@ -302,7 +302,7 @@ namespace Bralanor.Search.Api.Host.Controllers
 
             using (new TimingLog(_localLogger, requestString, 10000))
             {
-                var result = _serviceFactoryFactory.Get(data);
+                var result = _searchManager.Get(data);
                 return Ok(MapDocumentService.MapIds(result));
             }
         }
@@ -318,7 +318,7 @@ namespace Bralanor.Search.Api.Host.Controllers
         {
             using (new TimingLog(_localLogger, "Drop doc", 10000))
             {
-                _serviceFactoryFactory.Delete(data);
+                _searchManager.Delete(data);
                 return Ok();
             }
         }
@@ -356,7 +356,7 @@ namespace Bralanor.Search.Api.Host.Controllers
         [HttpGet]
         public IActionResult clear()
         {
-            _serviceFactoryFactory.Clear();
+            _searchManager.Clear();
             GC.Collect(2, GCCollectionMode.Forced);
             return Ok();
         }
@@ -389,7 +389,7 @@ namespace Bralanor.Search.Api.Host.Controllers
         [HttpGet]
         public IActionResult Close(string index)
         {
-            var indexer = _serviceFactoryFactory.Get(index);
+            var indexer = _searchManager.Get(index);
             if (!indexer.FastAny())
             {
                 return NotFound();
@@ -481,7 +481,7 @@ namespace Bralanor.Search.Api.Host.Controllers
         [HttpDelete]
         public IActionResult Drop(string name)
         {
-            _serviceFactoryFactory.Drop(name);
+            _searchManager.Drop(name);
             return Ok();
         }
 
@@ -536,7 +536,7 @@ namespace Bralanor.Search.Api.Host.Controllers
                 return null;
             }
 
-            var searchers = _serviceFactoryFactory.Get(name);
+            var searchers = _searchManager.Get(name);
             if (!searchers.FastAny())
             {
                 throw new InvalidOperationException("Index not found " + name);
@@ -547,7 +547,7 @@ namespace Bralanor.Search.Api.Host.Controllers
 
         private ISearchServiceEngine CreateService(string name)
         {
-            return _serviceFactoryFactory.Create(name);
+            return _searchManager.Create(name);
         }
 
     }

@@ -26,13 +26,13 @@ namespace Bralanor.Search.Api.Host.Controllers;
 [Route("api/v1/search")]
 public class SearchController : ControllerBase
 {
-    private readonly ISearchServiceManager _serviceFactoryFactory;
+    private readonly ISearchServiceManager _searchManager;
     private readonly ILocalLogger _localLogger;
     private readonly ICache<string> _cache;
 
-    public SearchController(ISearchServiceManager serviceFactory, ILocalLogger localLogger, ICache<string> cache)
+    public SearchController(ISearchServiceManager searchManager, ILocalLogger localLogger, ICache<string> cache)
     {
-        _serviceFactoryFactory = serviceFactory;
+        _searchManager = searchManager;
         _localLogger = localLogger;
         _cache = cache;
     }
@@ -56,13 +56,13 @@ public class SearchController : ControllerBase
         if (string.IsNullOrEmpty(index))
             return BadRequest("Is empty 'index' name");
 
-        if (_serviceFactoryFactory.IsConverting(index))
+        if (_searchManager.IsConverting(index))
         {
             var converting = new { IsReady = false };
             return Ok(converting);
         }
 
-        var services = _serviceFactoryFactory.Get(index);
+        var services = _searchManager.Get(index);
         if (services.FastAny() == false)
             return NotFound();
 
@@ -86,13 +86,13 @@ public class SearchController : ControllerBase
         if (string.IsNullOrEmpty(index))
             return BadRequest("Is empty 'index' name");
 
-        if (_serviceFactoryFactory.IsConverting(index))
+        if (_searchManager.IsConverting(index))
         {
             var converting = new { IsExists = true };
             return Ok(converting);
         }
 
-        var engines = _serviceFactoryFactory.Get(index, false);
+        var engines = _searchManager.Get(index, false);
         var data = new { IsExists = engines.FastAny() };
         return Ok(data);
     }
@@ -104,13 +104,13 @@ public class SearchController : ControllerBase
         if (string.IsNullOrEmpty(index))
             return BadRequest("Is empty 'index' name");
 
-        if (_serviceFactoryFactory.IsConverting(index))
+        if (_searchManager.IsConverting(index))
         {
             var converting = new { Name = index, IsReady = false, Status = "Converting" };
             return Ok(converting);
         }
 
-        var engines = _serviceFactoryFactory.Get(index);
+        var engines = _searchManager.Get(index);
         if (engines.FastAny() == false)
             return NotFound();
 
@@ -148,7 +148,7 @@ public class SearchController : ControllerBase
         if (string.IsNullOrEmpty(index))
             return BadRequest("Is empty 'index' name");
 
-        _serviceFactoryFactory.Drop(index);
+        _searchManager.Drop(index);
         CreateService(index);
         return Ok();
     }
@@ -168,7 +168,7 @@ public class SearchController : ControllerBase
 
         using (new TimingLog(_localLogger, "Search"))
         {
-            var searchResult = _serviceFactoryFactory.Search(data);
+            var searchResult = _searchManager.Search(data);
             var result = MapDocumentService.MapSearch(searchResult);
 
             return Ok(result);
@@ -208,7 +208,7 @@ public class SearchController : ControllerBase
     [HttpGet]
     public IActionResult info()
     {
-        var data = _serviceFactoryFactory.GetInfo();
+        var data = _searchManager.GetInfo();
         var result = JsonConvert.SerializeObject(data, Formatting.Indented);
         return Ok(result);
     }
@@ -231,7 +231,7 @@ public class SearchController : ControllerBase
 
         using (new TimingLog(_localLogger, request))
         {
-            var result = _serviceFactoryFactory.Get(data);
+            var result = _searchManager.Get(data);
             var response = MapDocumentService.MapIds(result);
 
             return Ok(response);
@@ -244,7 +244,7 @@ public class SearchController : ControllerBase
     {
         using (new TimingLog(_localLogger, "Drop doc"))
         {
-            _serviceFactoryFactory.Delete(data);
+            _searchManager.Delete(data);
             return Ok();
         }
     }
@@ -280,7 +280,7 @@ public class SearchController : ControllerBase
     [HttpGet]
     public IActionResult clear()
     {
-        _serviceFactoryFactory.Clear();
+        _searchManager.Clear();
 
         // ReSharper disable once RedundantArgumentDefaultValue
         GC.Collect(2, GCCollectionMode.Forced);
@@ -303,7 +303,7 @@ public class SearchController : ControllerBase
     [HttpGet]
     public IActionResult Close(string index)
     {
-        var services = _serviceFactoryFactory.Get(index);
+        var services = _searchManager.Get(index);
         if (services.FastAny() == false)
             return NotFound();
 
@@ -372,7 +372,7 @@ public class SearchController : ControllerBase
     [HttpDelete]
     public IActionResult Drop(string name)
     {
-        _serviceFactoryFactory.Drop(name);
+        _searchManager.Drop(name);
         return Ok();
     }
     #endregion
@@ -420,7 +420,7 @@ public class SearchController : ControllerBase
         if (string.IsNullOrEmpty(name))
             return null;
 
-        var services = _serviceFactoryFactory.Get(name);
+        var services = _searchManager.Get(name);
         if (services.FastAny() == false)
             throw new InvalidOperationException("Index not found " + name);
 
@@ -429,6 +429,6 @@ public class SearchController : ControllerBase
 
     private ISearchServiceEngine CreateService(string name)
     {
-        return _serviceFactoryFactory.Create(name);
+        return _searchManager.Create(name);
     }
 }
