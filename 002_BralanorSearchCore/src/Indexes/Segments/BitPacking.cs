@@ -18,7 +18,7 @@ internal static class BitPacking
 	/// <summary>
 	/// Blocks always hold 128 values, so 5 bits per value packs into (128*5+7)/8 = 80 bytes.
 	/// </summary>
-	public static int PackedLength(int bits) => (128 * bits + 7) / 8;
+	public static int PackedLength(int bits) => (SegmentFormat.BlockSize * bits + 7) / 8;
 
 	/// <summary>
 	/// Writes the 128 values with bits bits each, low bits first, in the layout Unpack reads.
@@ -27,7 +27,7 @@ internal static class BitPacking
 	{
 		ulong buffer = 0;
 		var buffered = 0;
-		for (var i = 0; i < 128; i++)
+		for (var i = 0; i < SegmentFormat.BlockSize; i++)
 		{
 			buffer |= (ulong)(uint)values[i] << buffered;
 			buffered += bits;
@@ -49,7 +49,7 @@ internal static class BitPacking
 		var mask = bits == 32 ? uint.MaxValue : (1u << bits) - 1;
 		ulong buffer = 0;
 		var buffered = 0;
-		for (var i = 0; i < 128; i++)
+		for (var i = 0; i < SegmentFormat.BlockSize; i++)
 		{
 			// Bytes are pulled low-bit first until one whole value is buffered; at most 7 spare
 			// bits remain, so 32+7 fits in the ulong.

@@ -17,7 +17,7 @@ internal sealed class ColumnsWriter : IDisposable
 	private readonly FileStream _columns;
 	private readonly FileStream _externalIds;
 	private long _externalOffset;
-	private readonly ByteWriter _record = new ByteWriter(32);
+	private readonly ByteWriter _record = new ByteWriter(SegmentFormat.ColumnRecordSize);
 	private readonly List<(ulong Hash, int LocalId)> _hashes = new List<(ulong Hash, int LocalId)>();
 
 	public ColumnsWriter(string folder, long segmentId)
@@ -61,7 +61,7 @@ internal sealed class ColumnsWriter : IDisposable
 		_hashes.Sort();
 		using (var exh = Create(".exh"))
 		{
-			var row = new ByteWriter(16);
+			var row = new ByteWriter(SegmentFormat.ExternalHashRecordSize);
 			foreach (var (hash, localId) in _hashes)
 			{
 				row.Clear();

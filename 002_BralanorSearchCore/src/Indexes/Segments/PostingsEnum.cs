@@ -18,10 +18,10 @@ internal sealed class PostingsEnum : IPostings
     /// field with a stored frequency, 2 is a stored mask and frequency); for forms 0 and 1 the rest
     /// holds the field id.
     /// </summary>
-    private readonly int[] _shapeBuffer = new int[128];
-    private readonly int[] _docBuffer = new int[128];
-    private readonly ulong[] _maskBuffer = new ulong[128];
-    private readonly int[] _frequencyBuffer = new int[128];
+    private readonly int[] _shapeBuffer = new int[SegmentFormat.BlockSize];
+    private readonly int[] _docBuffer = new int[SegmentFormat.BlockSize];
+    private readonly ulong[] _maskBuffer = new ulong[SegmentFormat.BlockSize];
+    private readonly int[] _frequencyBuffer = new int[SegmentFormat.BlockSize];
 
     private int _block = -1;
     private int _index = -1;
@@ -187,7 +187,7 @@ internal sealed class PostingsEnum : IPostings
     {
         // Only full blocks are bit-packed; a shorter last block uses varints, the same rule as
         // WriteInts.
-        if (count == 128)
+        if (count == SegmentFormat.BlockSize)
         {
             int bits = bytes[position++];
             BitPacking.Unpack(bytes, ref position, bits, values);

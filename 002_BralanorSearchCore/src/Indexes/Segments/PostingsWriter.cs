@@ -15,10 +15,10 @@ internal sealed class PostingsWriter : IDisposable
     private readonly ulong _positionFields;
 
     // Block state: deltas, field masks and the varint tail, written out when the block fills
-    private readonly int[] _deltas = new int[128];
-    private readonly int[] _shapes = new int[128];
-    private readonly ulong[] _masks = new ulong[128];
-    private readonly int[] _frequencies = new int[128];
+    private readonly int[] _deltas = new int[SegmentFormat.BlockSize];
+    private readonly int[] _shapes = new int[SegmentFormat.BlockSize];
+    private readonly ulong[] _masks = new ulong[SegmentFormat.BlockSize];
+    private readonly int[] _frequencies = new int[SegmentFormat.BlockSize];
     private readonly ByteWriter _blockDocs = new(1024);
     private readonly ByteWriter _blockPositions = new(1024);
     private readonly List<(int LastDoc, int DocLength, int PositionLength)> _blocks = new();
@@ -83,7 +83,7 @@ internal sealed class PostingsWriter : IDisposable
         _shapes[i] = WritePositions(fieldMask, frequency, positions);
         _lastDoc = docId;
         _documentFrequency++;
-        if (++_docsInBlock == 128) CloseBlock();
+        if (++_docsInBlock == SegmentFormat.BlockSize) CloseBlock();
     }
 
     /// <summary>Ends the open term and appends its dictionary entry.</summary>
@@ -226,7 +226,7 @@ internal sealed class PostingsWriter : IDisposable
 
     private void WriteInts(ReadOnlySpan<int> values)
     {
-        if (values.Length == 128)
+        if (values.Length == SegmentFormat.BlockSize)
         {
             int bits = BitPacking.BitsRequired(values);
             _blockDocs.WriteByte((byte)bits);
@@ -277,7 +277,7 @@ internal sealed class PostingsWriter : IDisposable
         _previousDocStart = docStart;
         _previousPositionStart = positionStart;
         TermCount++;
-        _entriesInDictionaryBlock = (_entriesInDictionaryBlock + 1) % 16;
+        _entriesInDictionaryBlock = (_entriesInDictionaryBlock + 1) % SegmentFormat.DictionaryBlockSize;
     }
 
     private static FileStream Create(string folder, long segmentId, string extension)

@@ -75,14 +75,14 @@ namespace Bralanor.Search.Core.Indexes.Segments
 			var termIndex = File.ReadAllBytes(Path.Combine(folder, SegmentFormat.FileName(id, ".tix")));
 			// Each term index record is 32 bytes: block term id, dictionary offset, doc start and
 			// position start.
-			var blocks = termIndex.Length / 32;
+			var blocks = termIndex.Length / SegmentFormat.DictionaryIndexRecordSize;
 			_blockTermIds = new long[blocks];
 			_blockOffsets = new long[blocks];
 			_blockDocStarts = new long[blocks];
 			_blockPositionStarts = new long[blocks];
 			for (var i = 0; i < blocks; i++)
 			{
-				var entry = termIndex.AsSpan(i * 32);
+				var entry = termIndex.AsSpan(i * SegmentFormat.DictionaryIndexRecordSize);
 				_blockTermIds[i] = BitConverter.ToInt64(entry);
 				_blockOffsets[i] = BitConverter.ToInt64(entry.Slice(8));
 				_blockDocStarts[i] = BitConverter.ToInt64(entry.Slice(16));
