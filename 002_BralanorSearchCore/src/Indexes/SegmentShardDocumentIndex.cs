@@ -665,7 +665,7 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
             var info = JsonSerializer.Deserialize<SegmentShardInfo>(File.ReadAllBytes(path), _infoOptions);
             // Only version 1 with the same routing name is accepted; a layout written with another
             // hash or version is refused instead of being read with mismatched routing.
-            if (info == null || info.Version != 1 || info.Routing != RoutingName || info.ShardCount < 1)
+            if (info == null || info.Version != SegmentShardInfo.CurrentVersion || info.Routing != RoutingName || info.ShardCount < 1)
                 throw new InvalidOperationException(path + ": unsupported segment shard index layout");
 
             return info.ShardCount;
@@ -673,7 +673,7 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
 
         var value = new SegmentShardInfo
         {
-            Version = 1,
+            Version = SegmentShardInfo.CurrentVersion,
             ShardCount = shardCount,
             Routing = RoutingName
         };

@@ -37,7 +37,7 @@ namespace Bralanor.Search.Api.Host.Cluster
                     ClusterId = _clusterId,
                     Address = _settings.PublishAddress,
                     Roles = _settings.Roles,
-                    ProtocolVersion = 4,
+                    ProtocolVersion = ClusterProtocol.Version,
                     Version = _version
                 };
             }
@@ -119,8 +119,8 @@ namespace Bralanor.Search.Api.Host.Cluster
             if (string.IsNullOrEmpty(node?.NodeName) || string.IsNullOrEmpty(node.Address))
                 return "Node name or address is empty";
 
-            if (node.ProtocolVersion != 4)
-                return $"Protocol version {node.ProtocolVersion} is not supported, expected {4}";
+            if (node.ProtocolVersion != ClusterProtocol.Version)
+                return $"Protocol version {node.ProtocolVersion} is not supported, expected {ClusterProtocol.Version}";
 
             if (!string.Equals(node.ClusterName, _settings.ClusterName, StringComparison.Ordinal))
                 return $"Cluster name '{node.ClusterName}' differs from '{_settings.ClusterName}'";
