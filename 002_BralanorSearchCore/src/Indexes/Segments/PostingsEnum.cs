@@ -109,7 +109,7 @@ internal sealed class PostingsEnum : IPostings
         int shape = _shapeBuffer[index];
         // Single-field shapes store positions without a count, since the count equals the
         // frequency.
-        if ((shape & 3) != 2)
+        if ((shape & 3) != SegmentFormat.ShapeFieldMask)
         {
             ReadFieldPositions(bytes, ref position, shape >> 2,
                 _frequencyBuffer[index], output);
@@ -161,11 +161,11 @@ internal sealed class PostingsEnum : IPostings
             int shape = _shapeBuffer[i];
             switch (shape & 3)
             {
-                case 0:
+                case SegmentFormat.ShapeSingleFieldOnce:
                     _maskBuffer[i] = 1UL << (shape >> 2);
                     _frequencyBuffer[i] = 1;
                     break;
-                case 1:
+                case SegmentFormat.ShapeSingleField:
                     _maskBuffer[i] = 1UL << (shape >> 2);
                     _frequencyBuffer[i] = VarInt.ReadInt(bytes, ref position);
                     break;

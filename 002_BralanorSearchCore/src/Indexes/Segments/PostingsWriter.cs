@@ -157,7 +157,7 @@ internal sealed class PostingsWriter : IDisposable
         if (singleField)
         {
             int field = BitOperations.TrailingZeroCount(fieldMask);
-            int shape = frequency == 1 ? 0 : 1;
+            int shape = frequency == 1 ? SegmentFormat.ShapeSingleFieldOnce : SegmentFormat.ShapeSingleField;
             if (metadataFields == 0)
                 return (field << 2) | shape;
             // The compact single-field form leaves out the count, so it is only used when the
@@ -178,7 +178,7 @@ internal sealed class PostingsWriter : IDisposable
             WriteFieldPositions(positions, field);
         }
         // Shape 2 carries no field id, because the mask is stored separately in the doc tail.
-        return 2;
+        return SegmentFormat.ShapeFieldMask;
     }
 
     private static int CountPositions(ReadOnlySpan<int> positions, int field)
@@ -214,8 +214,8 @@ internal sealed class PostingsWriter : IDisposable
         for (int i = 0; i < _docsInBlock; i++)
         {
             int shape = _shapes[i] & 3;
-            if (shape == 0) continue;
-            if (shape == 1) _blockDocs.WriteVarInt((ulong)_frequencies[i]);
+            if (shape == SegmentFormat.ShapeSingleFieldOnce) continue;
+            if (shape == SegmentFormat.ShapeSingleField) _blockDocs.WriteVarInt((ulong)_frequencies[i]);
             else
             {
                 _blockDocs.WriteVarInt(_masks[i]);
