@@ -629,7 +629,7 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
                         _segmentSettings)
                     {
                         //the shard number in the top bits
-                        IdPrefix = (long)i << 56
+                        IdPrefix = (long)i << SegmentDocumentIndex.IdPrefixShift
                     };
 
                     opened[i] = shard;
@@ -710,7 +710,7 @@ public sealed class SegmentShardDocumentIndex : IDocumentIndex, IDocumentIndexTe
             // Internal ids carry the shard number in the top 8 bits (see IdPrefix in EnsureOpen),
             // so the unsigned shift recovers it directly; ids whose prefix is not below the shard
             // count belong to no shard and are silently dropped.
-            var shard = (int)(id >>> 56);
+            var shard = (int)(id >>> SegmentDocumentIndex.IdPrefixShift);
             if (shard < shardCount)
                 (groups[shard] ??= new List<long>()).Add(id);
         }
