@@ -197,8 +197,7 @@ internal sealed class WordInfoService : IWordInfoService
                         continue;
                     }
 
-                    var contains = lexisFormForSearch.Contains(suffix);
-                    if (contains)
+                    if (lexisFormForSearch.Contains(suffix))
                     {
                         var newLexisForm = lexisFormForSearch.Replace(suffix, "");
                         if (!string.IsNullOrEmpty(newLexisForm))

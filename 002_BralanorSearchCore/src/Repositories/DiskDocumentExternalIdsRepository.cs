@@ -472,8 +472,7 @@ namespace Bralanor.Search.Core.Repositories
         {
             _wasChanged = true;
 
-            var indexContainerHas = _indexContainerExternalId.Contains(id);
-            if (indexContainerHas)
+            if (_indexContainerExternalId.Contains(id))
             {
                 _indexContainerExternalId.Add(id, docIds);
             }

@@ -86,8 +86,7 @@ namespace Bralanor.Search.Core.Common.Dictionaries
         {
             lock (_sync)
             {
-                var entry = FindEntry(key);
-                if (entry == null)
+                if (FindEntry(key) == null)
                 {
                     Insert(key, value);
                 }

@@ -161,8 +161,7 @@ namespace Bralanor.Search.Core.Searcher.Entities
                         {
                             var key = pair.Key;
                             var value = docs[key];
-                            var hasKey = foundDocuments.ContainsKey(key);
-                            if (hasKey)
+                            if (foundDocuments.ContainsKey(key))
                             {
                                 var foundDocument = foundDocuments[key];
                                 // The stored entry is changed in place, so a FindTermResult
