@@ -667,8 +667,7 @@ namespace Bralanor.Search.Core.Indexes
         /// <returns></returns>
         public List<IndexDocument> Get(DocumentRequest request)
         {
-            var shardId = request.Shard;
-            return GetIndex(shardId)?.Get(request);
+            return GetIndex(request.Shard)?.Get(request);
         }
 
         private InternalDiskDocumentIndex GetIndex(string shard)

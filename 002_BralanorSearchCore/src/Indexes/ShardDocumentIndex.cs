@@ -806,8 +806,7 @@ namespace Bralanor.Search.Core.Indexes
         }
         public List<IndexDocument> Get(DocumentRequest request)
         {
-            var key = request.Shard;
-            return ((DocumentIndexBase)GetIndex(key))?.Get(request);
+            return ((DocumentIndexBase)GetIndex(request.Shard))?.Get(request);
         }
 
         private InternalDiskDocumentIndex GetIndex(string shard)

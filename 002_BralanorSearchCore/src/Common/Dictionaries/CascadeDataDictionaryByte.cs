@@ -154,8 +154,7 @@ namespace Bralanor.Search.Core.Common.Dictionaries
             // Unlike Add, an empty key is stored in section 0, while TryAdd throws for null; a
             // duplicate returns false and keeps the old value.
             var c = GetRootKey(key);
-            var dic = _root[c];
-            return dic.TryAdd(key, value);
+            return _root[c].TryAdd(key, value);
         }
 
         /// <summary>

@@ -87,8 +87,7 @@ internal sealed class FileDataBaseIncrementalV3 : IFileDataBaseV2, IEnumerable<F
     
     public bool ContainsKey(long id)
     {
-        var infos = _rowInfos;
-        return infos.Contains(id);
+        return _rowInfos.Contains(id);
     }
 
     public void Write(IList<IndexDocument> values)
