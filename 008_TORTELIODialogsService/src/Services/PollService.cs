@@ -86,7 +86,7 @@ public sealed class PollService: IPollService
             new NewMessage {
                 ChatId = chatId,
                 AuthorId = user.Id,
-                Kind = (short) MessageKinds.Poll,
+                Kind = MessageKinds.Poll,
                 Text = question,
                 ThreadRootId = request.ThreadRootId,
             },

@@ -187,7 +187,7 @@ public sealed class RecordingImportService
                 new NewMessage {
                     ChatId = recording.ChatId,
                     AuthorId = recording.StartedBy,
-                    Kind = (short) MessageKinds.Message,
+                    Kind = MessageKinds.Message,
                     Text = "🎥 Запись звонка",
                     Attachments = new[] {
                         new AttachmentRow {
