@@ -90,7 +90,7 @@ namespace TORTELIO.Dialogs.Service.Services
             var chatId = await _repository.CreateChatAsync(new NewChat
             {
                 CustomerId = user.CustomerId,
-                Type = (short)(request.Type == ChatType.Channel ? 4 : 2),
+                Type = (short)(request.Type == ChatType.Channel ? ChatType.Channel : ChatType.Group),
                 Title = title,
                 Description = Normalize(request.Description, MaxDescriptionLength),
                 OwnerId = user.Id,
@@ -123,7 +123,7 @@ namespace TORTELIO.Dialogs.Service.Services
         public async Task DeleteChatAsync(DialogsUser user, long chatId, CancellationToken cancellationToken)
         {
             var (_, member) = await RequireGroupAdminAsync(user, chatId, cancellationToken).ConfigureAwait(false);
-            if (member.Role != 2) throw DialogsException.Forbidden("Удалить группу может только владелец");
+            if (member.Role != (short)MemberRole.Owner) throw DialogsException.Forbidden("Удалить группу может только владелец");
 
             // Members are read before the delete because the rows are gone afterwards, and the
             // removal event must still reach every former member.
@@ -157,10 +157,10 @@ namespace TORTELIO.Dialogs.Service.Services
             // The successor is taken from the highest remaining role, and among equal roles the
             // earliest joiner. The new owner is set before the leaver is removed, so the chat
             // never has members and no owner.
-            if (member.Role == 2)
+            if (member.Role == (short)MemberRole.Owner)
             {
                 var successor = others.OrderByDescending(m => m.Role).ThenBy(m => m.JoinedAt).First();
-                await _repository.SetMemberRoleAsync(chatId, successor.UserId, 2, cancellationToken).ConfigureAwait(false);
+                await _repository.SetMemberRoleAsync(chatId, successor.UserId, (short)MemberRole.Owner, cancellationToken).ConfigureAwait(false);
             }
 
             // Links are rotated after removal so that links the removed member already holds stop
@@ -225,7 +225,7 @@ namespace TORTELIO.Dialogs.Service.Services
             var member = await _repository.GetMemberAsync(chatId, userId, cancellationToken).ConfigureAwait(false);
             // Removing a non-member is a no-op, not an error.
             if (member is null) return;
-            if (member.Role == 2)
+            if (member.Role == (short)MemberRole.Owner)
                 throw DialogsException.Forbidden("Владельца группы удалить нельзя");
 
             await _repository.RemoveMemberAsync(chatId, userId, cancellationToken).ConfigureAwait(false);
@@ -297,7 +297,7 @@ namespace TORTELIO.Dialogs.Service.Services
         {
             ArgumentNullException.ThrowIfNull(request);
             var (_, member) = await RequireGroupAdminAsync(user, chatId, cancellationToken).ConfigureAwait(false);
-            if (member.Role != 2)
+            if (member.Role != (short)MemberRole.Owner)
                 throw DialogsException.Forbidden("Администраторов назначает владелец группы");
             // Ownership cannot be handed over here, and the owner cannot change their own role.
             // Ownership moves only when the owner leaves.
@@ -378,7 +378,7 @@ namespace TORTELIO.Dialogs.Service.Services
                     chatId = await _repository.CreateChatAsync(new NewChat
                     {
                         CustomerId = user.CustomerId,
-                        Type = 3,
+                        Type = (short)ChatType.Saved,
                         OwnerId = user.Id,
                         DirectKey = key
                     }, cancellationToken).ConfigureAwait(false);
@@ -498,7 +498,7 @@ namespace TORTELIO.Dialogs.Service.Services
                 chatId = await _repository.CreateChatAsync(new NewChat
                 {
                     CustomerId = user.CustomerId,
-                    Type = 1,
+                    Type = (short)ChatType.Direct,
                     OwnerId = user.Id,
                     DirectKey = key,
                     MemberIds = memberIds
@@ -623,7 +623,7 @@ namespace TORTELIO.Dialogs.Service.Services
             var member = await RequireMemberAsync(chatId, user.Id, cancellationToken).ConfigureAwait(false);
             if (!ChatTypes.IsShared(chat.Type))
                 throw DialogsException.BadRequest("Действие доступно только в группе");
-            if (member.Role < 1)
+            if (member.Role < (short)MemberRole.Admin)
                 throw DialogsException.Forbidden("Нужны права администратора группы");
             return (chat, member);
         }

@@ -77,12 +77,12 @@ public sealed class MessageAssembler: IMessageAssembler
         var mentions = (await _repository.GetMentionsAsync (ids, cancellationToken).ConfigureAwait (false)).ToLookup (m => m.MessageId, m => m.UserId);
 
         // polls (message kind 2)
-        var pollIds = rows.Where (r => r.Kind == 2).Select (r => r.Id).ToList ();
+        var pollIds = rows.Where (r => r.Kind == (short) MessageKind.Poll).Select (r => r.Id).ToList ();
         var polls = (await _polls.GetPollsAsync (pollIds, cancellationToken).ConfigureAwait (false)).ToDictionary (p => p.MessageId);
         var pollOptions = (await _polls.GetOptionsAsync (pollIds, cancellationToken).ConfigureAwait (false)).ToLookup (o => o.MessageId);
         var pollVotes = (await _polls.GetVotesAsync (pollIds, cancellationToken).ConfigureAwait (false)).ToLookup (v => v.MessageId);
 
-        var callIds = rows.Where (r => r.Kind == 1).Select (r => r.Id).ToList ();
+        var callIds = rows.Where (r => r.Kind == (short) MessageKind.Call).Select (r => r.Id).ToList ();
         var calls = (await _repository.GetCallsAsync (callIds, cancellationToken).ConfigureAwait (false)).ToDictionary (c => c.MessageId);
         // One timestamp for the whole batch so every call in a page is judged against the same
         // moment.

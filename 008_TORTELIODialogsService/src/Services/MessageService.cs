@@ -212,7 +212,7 @@ namespace TORTELIO.Dialogs.Service.Services
                 Files = summary.Files,
                 Links = summary.Links,
                 Voice = summary.Voice,
-                LinksLimited = summary.Links >= 1000,
+                LinksLimited = summary.Links >= DialogsRepository.LinksCountLimit,
             };
         }
 

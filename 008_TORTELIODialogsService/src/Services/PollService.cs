@@ -63,7 +63,7 @@ public sealed class PollService: IPollService
         var member = await _repository.GetMemberAsync (chatId, user.Id, cancellationToken).ConfigureAwait (false);
         // In a channel only members with role 1 or higher may post a top-level poll. A reply
         // inside a thread skips this check, and a missing member record counts as role 0.
-        if (chat?.Type == (short) ChatType.Channel && !request.ThreadRootId.HasValue && (member?.Role ?? 0) < 1)
+        if (chat?.Type == (short) ChatType.Channel && !request.ThreadRootId.HasValue && (member?.Role ?? 0) < (short) MemberRole.Admin)
             throw DialogsException.Forbidden ("В канале пишут только администраторы");
 
         var question = request.Question?.Trim ();
@@ -155,7 +155,7 @@ public sealed class PollService: IPollService
                 .ConfigureAwait (false);
             // Only an admin (role 1 or higher) of a shared chat may close another author's poll.
             // In other chat types only the author can close it.
-            if (chat is not { Type: var type } || !ChatTypes.IsShared (type) || member is null || member.Role < 1)
+            if (chat is not { Type: var type } || !ChatTypes.IsShared (type) || member is null || member.Role < (short) MemberRole.Admin)
                 throw DialogsException.Forbidden ("Завершить опрос может автор или администратор");
         }
 
