@@ -601,7 +601,7 @@ namespace TORTELIO.Dialogs.Service.Services
                 || (row.MimeType ?? string.Empty).StartsWith ("video/", StringComparison.OrdinalIgnoreCase);
 
             var kind = Enum.IsDefined (typeof (AttachmentKind), meta.Kind) && isMedia
-                ? (AttachmentKind)meta.Kind
+                ? meta.Kind
                 : AttachmentKind.File;
 
             row.Kind = (short)kind;
