@@ -16,9 +16,8 @@ namespace TORTELIO.Storage.Server.Common.Validation
 
     public static void ThrowIfNullOrEmpty(string toValidate, string argumentName)
     {
-      // The cast forces the object overload, so null throws ArgumentNullException before the empty
-      // check runs.
-      ThrowIfNull((object) toValidate, argumentName);
+      // Null throws ArgumentNullException before the empty check runs.
+      ThrowIfNull(toValidate, argumentName);
       if (toValidate == string.Empty)
         throw new ArgumentException("Значение " + argumentName + " не может NUll или быть пустым.", argumentName);
     }

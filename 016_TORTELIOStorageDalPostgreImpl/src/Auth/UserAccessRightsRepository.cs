@@ -33,7 +33,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
                 db.Execute(@"UPDATE public.""UserAccessRights"" SET ""Type"" = :accessType WHERE ""UserId"" = :userId AND ""EntityId"" = :entityId AND ""EntityType"" = :entityType;
                     INSERT INTO public.""UserAccessRights"" (""UserId"", ""EntityId"", ""EntityType"", ""Type"", ""OwnerId"") SELECT :userId, :entityId, :entityType, :accessType, :ownerId
                     WHERE NOT EXISTS (SELECT 1 FROM public.""UserAccessRights"" WHERE ""UserId"" = :userId AND ""EntityId"" = :entityId AND ""EntityType"" = :entityType);",
-                    new { userId = item.PrincipalId, entityId = item.EntityId, entityType = (int)item.EntityType, accessType = (int)item.Type, ownerId = item.OwnerId });
+                    new { userId = item.PrincipalId, entityId = item.EntityId, entityType = item.EntityType, accessType = (int)item.Type, ownerId = item.OwnerId });
             }
             return items;
         }

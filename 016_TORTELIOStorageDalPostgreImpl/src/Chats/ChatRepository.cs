@@ -356,7 +356,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
         protected static DateTime? SpecifyDateTime(DateTime? dateTime)
         {
-            return dateTime != null ? (DateTime?)SpecifyDateTime((DateTime)dateTime) : null;
+            return dateTime != null ? SpecifyDateTime((DateTime)dateTime) : null;
         }
         protected static DateTime ToUniversalTime(DateTime dateTime)
         {
@@ -366,7 +366,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
 
         protected static DateTime? ToUniversalTime(DateTime? dateTime)
         {
-            return dateTime != null ? (DateTime?)ToUniversalTime((DateTime)dateTime) : null;
+            return dateTime != null ? ToUniversalTime((DateTime)dateTime) : null;
         }
 
 

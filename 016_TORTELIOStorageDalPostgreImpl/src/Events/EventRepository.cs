@@ -377,7 +377,7 @@ WHERE ""Id""=:Id;";
 				lastModificationDate = data.LastModificationDate,
 				sequence = data.Sequence,
 				organizerId = data.OrganizerId,
-				sourceType = (short?)data.SourceType
+				sourceType = data.SourceType
 			};
 
 			using (var connection = GetConnection())

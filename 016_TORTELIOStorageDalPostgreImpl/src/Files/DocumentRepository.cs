@@ -54,7 +54,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                         FileId = item.FileId,
                         Date = item.Date.HasValue ? item.Date.GetValueOrDefault() : DateTime.UtcNow,
                         DirectoryId = directoryId,
-                        Status = (int)item.Status,
+                        Status = item.Status,
                         Type = (int)item.Type,
                         OriginalFileId = item.OriginalFileId ?? item.FileId,
                         item.PreviewFileId,
@@ -164,7 +164,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             using (var db = GetConnection())
             {
                 return db.Query<DocumentInfo>(sql,
-                    new { userId = (long)userId, type = (int)EntityTypes.File },
+                    new { userId = userId, type = (int)EntityTypes.File },
                     commandType: CommandType.Text).ToList();
             }
 

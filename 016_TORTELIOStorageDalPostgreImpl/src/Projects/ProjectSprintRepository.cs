@@ -36,9 +36,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
                 Description = item.Description,
                 Color = item.Color,
                 AuthorId = item.AuthorId,
-                Type = (int)item.Type,
-                Status = (int)item.Status,
-                Flags = (int)item.Flags,
+                Type = item.Type,
+                Status = item.Status,
+                Flags = item.Flags,
                 ProjectId = item.ProjectId
             };
             using (var connection = GetConnection())

@@ -47,7 +47,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                 nameItems.Add(item.MiddleName);
             }
 
-            return ((IList) nameItems).FastAny() ? string.Join(" ", nameItems) : item.Login;
+            return nameItems.FastAny() ? string.Join(" ", nameItems) : item.Login;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                 nameItems.Add(item.FirstName);
             }
 
-            return ((IList) nameItems).FastAny() ? string.Join(" ", nameItems) : item.Login;
+            return nameItems.FastAny() ? string.Join(" ", nameItems) : item.Login;
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                 nameItems.Add(item.MiddleName);
             }
 
-            return ((IList) nameItems).FastAny() ? string.Join(" ", nameItems) : string.Empty;
+            return nameItems.FastAny() ? string.Join(" ", nameItems) : string.Empty;
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                 nameItems.Add($"{item.MiddleName[0]}.");
             }
 
-            return ((IList) nameItems).FastAny() ? string.Join(" ", nameItems) : item.Login;
+            return nameItems.FastAny() ? string.Join(" ", nameItems) : item.Login;
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
                 nameItems.Add($"{item.MiddleName[0]}.");
             }
 
-            return ((IList) nameItems).FastAny() ? string.Join(" ", nameItems) : item.Email;
+            return nameItems.FastAny() ? string.Join(" ", nameItems) : item.Email;
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace TORTELIO.Storage.Server.Contracts.Helpers
 
             // An untitled room with members gets a title built from the first five member names
             // joined by commas.
-            if (string.IsNullOrEmpty(room.Title) && ((IList) room.Members).FastAny())
+            if (string.IsNullOrEmpty(room.Title) && room.Members.FastAny())
             {
                 var names = room.Members.Take(5).Select(x => x.Name);
                 room.Title = string.Join(", ", names);

@@ -89,7 +89,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Avatars
 
                 connection.Query(sql, new
                 {
-                    type = (AvatarType)data.Type,
+                    type = data.Type,
                     entityId = data.Id,
 
                 }, buffered: true, commandType: CommandType.Text);

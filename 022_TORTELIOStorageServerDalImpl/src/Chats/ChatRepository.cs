@@ -419,7 +419,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 
         protected static DateTime? SpecifyDateTime(DateTime? dateTime)
         {
-            return dateTime.HasValue ? SpecifyDateTime(dateTime.Value) : (DateTime?)null;
+            return dateTime.HasValue ? SpecifyDateTime(dateTime.Value) : null;
         }
 
         protected static DateTime ToUniversalTime(DateTime dateTime)
@@ -434,7 +434,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
 
         protected static DateTime? ToUniversalTime(DateTime? dateTime)
         {
-            return dateTime.HasValue ? ToUniversalTime(dateTime.Value) : (DateTime?)null;
+            return dateTime.HasValue ? ToUniversalTime(dateTime.Value) : null;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Payments
 			{
 				// The scalar is read as int and then widened to long, so an id above int.MaxValue
 				// does not fit this path.
-				item.Id = (long)connection.ExecuteScalar<int>(commandText, new { UserId = item.UserId, Amount = item.Amount, Url = item.Url, Description = item.Description, ExternalId = item.ExternalId, id = item.Id, OrderId = item.OrderId, Status = (int)item.Status, Type = item.Type, ConfirmationToken = item.ConfirmationToken, Json = item.Json });
+				item.Id = connection.ExecuteScalar<int>(commandText, new { UserId = item.UserId, Amount = item.Amount, Url = item.Url, Description = item.Description, ExternalId = item.ExternalId, id = item.Id, OrderId = item.OrderId, Status = (int)item.Status, Type = item.Type, ConfirmationToken = item.ConfirmationToken, Json = item.Json });
 			}
 			return item;
 		}
