@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal;
@@ -179,7 +180,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
         {
             if (request.Count == 0)
                 request.Count = 20;
-            var sortOrder = request.SortOrder == 1 ? "DESC" : "ASC";
+            var sortOrder = request.SortOrder == (int)SortMode.Desc ? "DESC" : "ASC";
             var sortColumn = @"r.""Id""";
             switch (request.SortField)
             {

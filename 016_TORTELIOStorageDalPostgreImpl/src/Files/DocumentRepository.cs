@@ -209,7 +209,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             // SortOrder 0 means ascending; null or any other value keeps descending.
             if (request.SortOrder != null)
             {
-                if (request.SortOrder.Value == 0)
+                if (request.SortOrder.Value == (int)SortMode.Asc)
                 {
                     orderDirection = "ASC";
                 }

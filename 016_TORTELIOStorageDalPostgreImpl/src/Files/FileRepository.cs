@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Dal;
 using TORTELIO.Storage.Server.Dal.Files;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
@@ -30,7 +31,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
         public List<FileEntity> Get(ListOptions options)
         {
             var conditions = GetConditions(options, out var param);
-            var order = options.SortOrder == 0 ? "ASC" : "DESC";
+            var order = options.SortOrder == (int)SortMode.Asc ? "ASC" : "DESC";
             var join = string.Empty;
             var sortField = @"f.""Id""";
             if (!string.IsNullOrEmpty(options.SortField))

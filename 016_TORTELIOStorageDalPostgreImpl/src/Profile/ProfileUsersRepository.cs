@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
@@ -147,7 +148,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Profile
             {
                 // Only a SortOrder of 1 gives descending order; null or any other value sorts
                 // ascending.
-                if (request.SortOrder == 1)
+                if (request.SortOrder == (int)SortMode.Desc)
                 {
                     orderValue = "DESC";
                 }

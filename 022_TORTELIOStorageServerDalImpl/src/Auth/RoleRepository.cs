@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using TORTELIO.Storage.Server.Common;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
@@ -233,7 +234,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 
 			// Only SortOrder 1 sorts descending; any other value sorts ascending. An unmatched
 			// SortField keeps r.Id.
-			if (request.SortOrder == 1) {
+			if (request.SortOrder == (int)SortMode.Desc) {
 				sortOrder = "DESC";
 			}
 

@@ -146,7 +146,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Avatars
 						INNER JOIN [dbo].[ChatAvatarRelations] car  with(nolock)  ON car.[AvatarId]=ca.[Id]
 					WHERE car.[EntityId] IN(SELECT TOP 1 cu.ContactId FROM [Users] cu with(nolock) where cu.Id=@Id) and car.[Type]=@type  
                     ORDER BY 1 DESC";
-                return connection.Query<AvatarEntity>(sql, new { Id = id, type = 0 }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
+                return connection.Query<AvatarEntity>(sql, new { Id = id, type = (int)AvatarType.Contact }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
 
             }
         }
@@ -165,7 +165,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Avatars
 						INNER JOIN [dbo].[ChatAvatarRelations] car  with(nolock)  ON car.[AvatarId]=ca.[Id]
 					WHERE car.[EntityId]  = @Id  and car.Type=@type
                       ORDER BY 1 DESC";
-                return connection.Query<AvatarEntity>(sql, new { Id = id, type = 0 }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
+                return connection.Query<AvatarEntity>(sql, new { Id = id, type = (int)AvatarType.Contact }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
             }
 
         }
@@ -219,7 +219,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Avatars
             // which has a single Id column.
             var setIds1 = ids.Distinct().Select(x => new { Id = x }).Distinct().ToDataTable().AsTableValuedParameter("[dbo].[BigintIdsTable]");
             parameters.Add("@ids", setIds1);
-            parameters.Add("@type", 0);
+            parameters.Add("@type", (int)AvatarType.Contact);
             using (var connection = GetConnection())
             {
                 var sql = @"SELECT ca.[Id], ca.[MimeType], ca.[FileName], ca.[Json],car.[EntityId] as [ContactId] 
@@ -244,7 +244,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Avatars
 						INNER JOIN [dbo].[ChatAvatarRelations] car  with(nolock)  ON car.[AvatarId]=ca.[Id]
                       WHERE [EntityId] = @ContactId  and car.Type=@type
                         ORDER BY  ca.Id desc";
-                return connection.Query<AvatarEntity>(sql, new { ContactId = contactId, type = 0 }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
+                return connection.Query<AvatarEntity>(sql, new { ContactId = contactId, type = (int)AvatarType.Contact }, buffered: true, commandType: CommandType.Text).FirstOrDefault();
 
             }
         }

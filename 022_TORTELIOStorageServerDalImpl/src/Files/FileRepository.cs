@@ -51,7 +51,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 			// Descending is the default and also applies to any SortOrder other than 0.
 			var order = "DESC";
 			if (options.SortOrder != null) {
-				if (options.SortOrder == 0) {
+				if (options.SortOrder == (int)SortMode.Asc) {
 					order = "ASC";
 				}
 			}

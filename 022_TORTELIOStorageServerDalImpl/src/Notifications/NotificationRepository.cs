@@ -203,7 +203,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Notifications
 					 WHERE [UserId] = @UserId AND [NotificationId]<=@maxid";
 			using (var connection = GetConnection())
 			{				
-				connection.Execute(query, new { State=2, userid=user.Id,maxid=id });
+				connection.Execute(query, new { State=(int)NotificationState.Archived, userid=user.Id,maxid=id });
 			}
 		}
 		/// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Helpers;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.Auth;
@@ -207,7 +208,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Profile
 			sortOrder = "ASC";
 			if (request.SortOrder.HasValue)
 			{
-				if (request.SortOrder.Value == 1)
+				if (request.SortOrder.Value == (int)SortMode.Desc)
 				{
 					sortOrder = "DESC";
 				}
