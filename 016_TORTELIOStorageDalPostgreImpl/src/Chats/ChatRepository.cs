@@ -309,8 +309,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             p += " and \"Id\" = (select max(c2.\"Id\") FROM public.\"ChatGeolocation\" c2 where c2.\"ContactId\" =c.\"ContactId\")";
             using IDbConnection connection = GetConnection();
             {
-                var result = connection.Query<ChatUserGeolocation>(p, new { }, commandType: CommandType.Text).ToList();
-                return result;
+                return connection.Query<ChatUserGeolocation>(p, new { }, commandType: CommandType.Text).ToList();
             }
 
         }

@@ -373,9 +373,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
                 lim = $" LIMIT({limit}) OFFSET {offset};";
             }
             using var dbConnection = GetConnection();
-            var       und          = SelectQuery;
 
-            return dbConnection.Query<Contact>($@"{und} {SqlHelper.GetWhere(wheres," AND ")} {sortQuery} {lim}",
+            return dbConnection.Query<Contact>($@"{SelectQuery} {SqlHelper.GetWhere(wheres," AND ")} {sortQuery} {lim}",
                 dyn, commandType: CommandType.Text).ToList();
         }
 

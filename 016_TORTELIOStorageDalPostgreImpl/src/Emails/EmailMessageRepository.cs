@@ -979,8 +979,7 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 					order = "em.\"WasRead\",em.\"Date\"";
 					break;
 			}
-			var selectSql = Select;
-			var sql = $"{selectSql}" +
+			var sql = $"{Select}" +
 					  $" {SqlHelper.GetWhere(conditions, " AND ")}" + $" ORDER BY {order} {orderSort} {limit}";
 
 			using (var c = GetConnection())
@@ -1219,8 +1218,7 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 			{
 				return new List<Server.Contracts.Entities.Email.EmailMessage>();
 			}
-			var selectSql = Select;
-			var sql = $"{selectSql} WHERE em.\"ParentId\" IN ({string.Join(",", ids)}) AND em.\"OwnerId\"={userId}";
+			var sql = $"{Select} WHERE em.\"ParentId\" IN ({string.Join(",", ids)}) AND em.\"OwnerId\"={userId}";
 			using (var c = GetConnection())
 			{
 				return c.Query<Server.Contracts.Entities.Email.EmailMessageData>(sql, commandType: CommandType.Text).Select(x => x.MapTo()).ToList();

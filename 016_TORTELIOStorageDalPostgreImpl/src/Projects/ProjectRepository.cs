@@ -224,8 +224,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Projects
             string query = @"UPDATE public.""Projects"" a SET ""MaxId"" = ""MaxId""+1 WHERE ""Id""=:Id RETURNING a.""MaxId"";";
             using (var connection = GetConnection())
             {
-                var res = connection.ExecuteScalar<long>(query, config);
-                return res;
+                return connection.ExecuteScalar<long>(query, config);
             }
         }
 

@@ -133,8 +133,7 @@ FROM[dbo].[ChatUserRelations]
             var obj = new DynamicParameters();
             obj.Add("@ownerId", ownerId);
 
-            var results = conn.Query<ChatUserRelation>(sQuery, obj, commandType: CommandType.Text).ToList();
-            return results;
+            return conn.Query<ChatUserRelation>(sQuery, obj, commandType: CommandType.Text).ToList();
         }
 
 

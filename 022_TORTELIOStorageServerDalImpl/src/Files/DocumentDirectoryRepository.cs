@@ -178,9 +178,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 
                 sql = string.Format(sql, whereString);
 
-                var documentDirectories = conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
-
-                return documentDirectories;
+                return conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
             }
         }
 
@@ -461,8 +459,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
                 // decides the sort.
                 sql = string.Format(sql, order, whereString);
 
-                var documentDirectories = conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
-                return documentDirectories;
+                return conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
             }
         }
 
@@ -720,8 +717,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 
                 sql = string.Format(sql, order, whereString);
 
-                var documentDirectories = conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
-                return documentDirectories;
+                return conn.Query<DocumentDirectory>(sql, parms, commandType: CommandType.Text).ToList();
             }
         }
 

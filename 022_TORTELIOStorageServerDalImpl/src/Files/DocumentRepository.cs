@@ -741,8 +741,7 @@ GROUP BY [D].[DirectoryId]
 						{0}", SqlHelper.GetWhere(where, " AND "));
 
 				// COUNT always yields exactly one row, so First does not throw here.
-				var id = db.Query<long>(commandPart, dp, commandType: CommandType.Text).First();
-				return id;
+				return db.Query<long>(commandPart, dp, commandType: CommandType.Text).First();
 			}
 		}
 
