@@ -776,15 +776,15 @@ WHERE ""Id""=:Id;";
 		}
 
 		/// <summary>
-		/// Does nothing for a null or empty id list. Despite its name, entityId is the event id.
+		/// Does nothing for a null or empty id list.
 		/// </summary>
-		public void RemoveParticipants(long entityId, List<long> ids, EntityTypes entityTypes)
+		public void RemoveParticipants(long eventId, List<long> ids, EntityTypes entityTypes)
 		{
 			if (!ids.FastAny())
 				return;
 			var sids = string.Join(",", ids);
 			var query = "DELETE FROM public.\"EventParticipants\" ep  " +
-					string.Format("WHERE ep.\"EventId\"={0} AND  ( (ep.\"EntityId\" IN ({1}) AND ep.\"EntityType\"={2})  )", entityId, sids, (int)entityTypes);
+					string.Format("WHERE ep.\"EventId\"={0} AND  ( (ep.\"EntityId\" IN ({1}) AND ep.\"EntityType\"={2})  )", eventId, sids, (int)entityTypes);
 			using (var connection = GetConnection())
 			{
 				connection.Execute(query, commandType: CommandType.Text);

@@ -49,7 +49,7 @@ namespace TORTELIO.Storage.Server.Dal.Events
 
         List<long> GetMaterials(long eventId);
 
-        void RemoveParticipants(long entityId, List<long> ids, EntityTypes entityTypes);
+        void RemoveParticipants(long eventId, List<long> ids, EntityTypes entityTypes);
 
         List<EventParticipant> GetParticipants(long eventId);
 

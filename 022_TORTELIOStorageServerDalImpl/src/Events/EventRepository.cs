@@ -842,7 +842,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Events
 
 
 
-		public void RemoveParticipants(long entityId, List<long> ids, EntityTypes entityTypes)
+		public void RemoveParticipants(long eventId, List<long> ids, EntityTypes entityTypes)
 		{
 		}
 
