@@ -26,14 +26,14 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             // the check.
             const string sql = @"INSERT INTO public.""ExportedDirectories"" (""FromId"" ,""ToId"")  SELECT  :FromId ,:ToId WHERE Not exists(SELECT ""FromId"" FROM public.""ExportedDirectories"" d  WHERE d.""FromId""=:FromId);";
 
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
                 // Each item is its own statement on one connection with no transaction, so a
                 // failure midway leaves earlier items saved.
                 foreach (var item in items)
                 {
                     var parameters = new {FromId = item.FromId, ToId = item.ToId};
-                    cmd.Execute(sql, parameters, commandType: CommandType.Text);
+                    connection.Execute(sql, parameters, commandType: CommandType.Text);
 
                 }
             }
@@ -43,22 +43,22 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
         {
             const string sql = @"SELECT ""ToId"",""FromId"" FROM public.""ExportedDirectories"" d " +
                                @" WHERE d.""FromId""=:FromId;";
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
                 var parameters = new DynamicParameters();
                 parameters.Add(":FromId", id);
                 // Only the first row is returned and null when nothing matches; no ORDER BY, so
                 // with duplicates the row returned is unspecified.
-                return cmd.Query<ExportedDocument>(sql, parameters, commandType: CommandType.Text).FirstOrDefault();
+                return connection.Query<ExportedDocument>(sql, parameters, commandType: CommandType.Text).FirstOrDefault();
             }
         }
 
         public void DeleteByFrom(long id)
         {
             const string sql = @"DELETE FROM public.""ExportedDirectories""  WHERE  ""FromId""=:FromId;";
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
-               cmd.Execute(sql, new { FromId = id }, commandType: CommandType.Text);
+               connection.Execute(sql, new { FromId = id }, commandType: CommandType.Text);
             }
         }
     }

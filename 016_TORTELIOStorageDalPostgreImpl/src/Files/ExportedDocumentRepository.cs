@@ -18,14 +18,14 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
         public void Save(string fromUserId,long toId,int tenant)
         {
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
                 var parameters = new {FromId = fromUserId, ToId = toId, Tenant = tenant};
                 // Only the FromId is checked, so an existing user mapping is never updated, even
                 // for a different tenant.
                 const string sql = @"INSERT INTO public.""ExportedUsers"" (""FromId"" ,""ToId"",""TenantId"")  SELECT  :FromId ,:ToId,:Tenant WHERE Not exists(SELECT ""FromId"" FROM public.""ExportedUsers"" d " +
                                    @" WHERE d.""FromId""=:FromId);";
-                cmd.Execute(sql, parameters, commandType: CommandType.Text);
+                connection.Execute(sql, parameters, commandType: CommandType.Text);
             }
 
         }
@@ -37,12 +37,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             const string sql = @"INSERT INTO public.""ExportedDocuments"" (""FromId"" ,""ToId"")  SELECT  :FromId ,:ToId WHERE Not exists(SELECT ""FromId"" FROM public.""ExportedDocuments"" d " +
                                @" WHERE d.""FromId""=:FromId);";
 
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
                 foreach (var item in items)
                 {
                     var parameters = new {FromId = item.FromId, ToId = item.ToId};
-                    cmd.Execute(sql, parameters, commandType: CommandType.Text);
+                    connection.Execute(sql, parameters, commandType: CommandType.Text);
 
                 }
             }
@@ -50,12 +50,12 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
 
         public ExportedDocument GetByFromId(long id)
         {
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
                 var parameters = new { FromId = id };
                 const string sql = "SELECT \"ToId\",\"FromId\" FROM public.\"ExportedDocuments\" " +
                                    "d  WHERE d.\"FromId\"=:FromId LIMIT 1;";
-                return cmd.QueryFirstOrDefault< ExportedDocument>(sql, parameters);
+                return connection.QueryFirstOrDefault< ExportedDocument>(sql, parameters);
             }
         }
 
@@ -76,9 +76,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
             var query = "SELECT \"FromId\" ,\"ToId\",\"TenantId\""+
                         " FROM public.\"ExportedUsers\" d "+
                         $" WHERE d.\"ToId\" IN ({strIds})";
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
-                return cmd.Query<ExportedUser>(query).ToList();
+                return connection.Query<ExportedUser>(query).ToList();
             }
 
         }
@@ -93,9 +93,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                                " FROM public.\"ExportedUsers\" d  "+
                                " WHERE d.\"ToId\" IN "+
                                "     (SELECT \"Id\" FROM public.\"Users\" u WHERE u.\"CustomerId\"=:CustomerId)";
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
-                return cmd.Query<ExportedUser>(sql, new { CustomerId = customerId }).FirstOrDefault();
+                return connection.Query<ExportedUser>(sql, new { CustomerId = customerId }).FirstOrDefault();
             }
         }
 
@@ -105,9 +105,9 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
         public void DeleteByFromId(long id)
         {
             const string sql = @"DELETE FROM public.""ExportedDocuments""  WHERE  ""FromId""=:FromId;";
-            using (var cmd = GetConnection())
+            using (var connection = GetConnection())
             {
-                cmd.Execute(sql, new { FromId = id }, commandType: CommandType.Text);
+                connection.Execute(sql, new { FromId = id }, commandType: CommandType.Text);
             }
 
         }
