@@ -238,8 +238,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Contacts
             if (request.CustomerIds.FastAny())
             {
                 var customerParam = string.Join(",", request.CustomerIds);
-                var  ass                 = $"(SELECT DISTINCT uar.\"UserId\" FROM public.\"UserAccessRights\" AS  uar  WHERE uar.\"EntityId\" IN ({customerParam}) AND uar.\"EntityType\"={(int)EntityTypes.Customer} AND  uar.\"Type\">{(int)AccessType.Read})";
-                var cusRule              = $"{us}.\"Id\" IN {ass}";
+                var customerRightUserIds = $"(SELECT DISTINCT uar.\"UserId\" FROM public.\"UserAccessRights\" AS  uar  WHERE uar.\"EntityId\" IN ({customerParam}) AND uar.\"EntityType\"={(int)EntityTypes.Customer} AND  uar.\"Type\">{(int)AccessType.Read})";
+                var cusRule              = $"{us}.\"Id\" IN {customerRightUserIds}";
                 var ownerCustomersJoines = $@"(u.""CustomerId"" IN ({customerParam}) OR {cusRule})";
                 // Ids are ORed with the customer rule only when IsConcut is set and Query is
                 // non-blank, so the listed ids widen the text search. Otherwise they are ANDed and
