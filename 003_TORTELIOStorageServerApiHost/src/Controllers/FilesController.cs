@@ -80,8 +80,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             };
             var linkDataModel = _linkService.CreateLink (linkItem, user);
 
-            var mapped = MapEdit (fileEntity, linkItem, user, linkDataModel);
-            return mapped;
+            return MapEdit (fileEntity, linkItem, user, linkDataModel);
         }
 
         [HttpGet, Route ("Items")]

@@ -214,8 +214,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 
         private string GetDomain()
         {
-            var domain = _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain, TokenResponseExtension.DefaultDomain);
-            return domain;
+            return _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain, TokenResponseExtension.DefaultDomain);
         }
 
         [AllowAnonymous]
@@ -299,8 +298,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                         break;
                     case EntityTypes.Document:
                     case EntityTypes.DocumentVersion:
-                        var localResult = _localDocumentService.DownloadByLink(link, user, download);
-                        return localResult;
+                        return _localDocumentService.DownloadByLink(link, user, download);
                     case EntityTypes.FolderTree_Document:
                         var documents = _directoryService.GetDirectoryTree(new DocumentDirectoryRequest()
                         {

@@ -277,8 +277,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         private string GetServerUrl()
         {
             // The configured API URL is used when set; otherwise the host of the current request.
-            var serverUrl = _messageSettingsService.GetDefault(MessageKeys.ApiUrl, Request.Host.ToUriComponent());
-            return serverUrl;
+            return _messageSettingsService.GetDefault(MessageKeys.ApiUrl, Request.Host.ToUriComponent());
         }
 
         /// <summary>

@@ -75,9 +75,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Models
                 {
                     // Headers already set on the response are left unchanged rather than
                     // overwritten.
-                    if (!response.Headers.ContainsKey((string)header.Key))
+                    if (!response.Headers.ContainsKey(header.Key))
                     {
-                        response.Headers.Add((string)header.Key, (string)header.Value);
+                        response.Headers.Add(header.Key, header.Value);
                     }
                 }
             }

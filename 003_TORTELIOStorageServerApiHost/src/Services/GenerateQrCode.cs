@@ -15,8 +15,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             // Each module is drawn 20 pixels wide; the returned stream starts at position zero and
             // the caller disposes it.
             byte[] arrayByte = qrCodeImage.GetGraphic(20);
-            var memoryStream = new MemoryStream(arrayByte);
-            return memoryStream;
+            return new MemoryStream(arrayByte);
         }
     }
 }

@@ -381,7 +381,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
                 }
 
                 var dir = _directoryService.GetDirectory(documentInfo.DirectoryId);
-                if ((DirectoryType)dir.Type == DirectoryType.Trash)
+                if (dir.Type == DirectoryType.Trash)
                 {
                     throw new ApiException(ApiStatusCode.NotAllow, $"Can not copy to directory {dir.Id} with type {dir.Type}");
                 }
@@ -421,7 +421,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         private static void CheckDirectory(DocumentDirectoryDataModel directory)
         {
-            switch ((DirectoryType)directory.Type)
+            switch (directory.Type)
             {
                 case DirectoryType.Corporate:
                 case DirectoryType.Library:
@@ -792,7 +792,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             var directory = _directoryService.GetDirectory(directoryId);
             if (directory != null)
             {
-                switch ((DirectoryType) directory.Type)
+                switch (directory.Type)
                 {
                     case DirectoryType.Corporate:
                     case DirectoryType.Library:
@@ -875,8 +875,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
 
         private MemoryStream GetEmptyDocs(string name)
         {
-            var result = new MemoryStream(new byte[0]);
-            return result;
+            return new MemoryStream(new byte[0]);
         }
 
         private MemoryStream GetTemplateStream(string mimetype)
@@ -922,8 +921,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             {
                 _cache.SetValue(ext, bytes, 600000);
             }
-            var res = new MemoryStream(bytes);
-            return res;
+            return new MemoryStream(bytes);
         }
 
         private static string GetMimeByExtension(string name)

@@ -158,8 +158,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             dirRequest.Like = dirRequest.RequestedPath.LastOrDefault();
             var directoryInfo = _directoryService.GetDirectoryTreeByName(dirRequest);
             // Only the first match is used when several folders share the name.
-            var folder = directoryInfo.FirstOrDefault();
-            return folder;
+            return directoryInfo.FirstOrDefault();
         }
 
         /// <summary>

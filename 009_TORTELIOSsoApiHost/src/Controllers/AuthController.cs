@@ -286,8 +286,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
             if (_logger.IsEnabled(LogLevel.Information))
                 _logger.LogInformation("Redirect to SSO target. HasRedirectUrl={HasRedirectUrl}", !string.IsNullOrWhiteSpace(result.RedirectUrl));
 
-            var redirectResult = new ContentResult { Content = BuildRedirectHtml(result.RedirectUrl), ContentType = "text/html", StatusCode = 200 };
-            return redirectResult;
+            return new ContentResult { Content = BuildRedirectHtml(result.RedirectUrl), ContentType = "text/html", StatusCode = 200 };
         }
         void ValidateInResponseToAndReplay(Saml2AuthnResponse saml2Response)
         {

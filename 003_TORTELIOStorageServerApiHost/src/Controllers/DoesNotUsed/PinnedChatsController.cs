@@ -43,8 +43,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
 		{
 			var contactId = CurrentUser.Id;
 
-			var list = _pinnedChatsService.GetPinnedChats (contactId);
-			return list;
+			return _pinnedChatsService.GetPinnedChats (contactId);
 		}
 
 		[Route ("UnpinChat")]

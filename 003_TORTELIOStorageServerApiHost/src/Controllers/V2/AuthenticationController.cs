@@ -351,8 +351,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
         private string GetServerUrl()
         {
-            var serverName = _messageSettingsService.GetDefault(MessageKeys.ApiUrl, Request.Host.ToUriComponent());
-            return serverName;
+            return _messageSettingsService.GetDefault(MessageKeys.ApiUrl, Request.Host.ToUriComponent());
         }
 
         /// <summary>

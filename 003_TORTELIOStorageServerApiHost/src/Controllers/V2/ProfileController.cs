@@ -284,7 +284,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             }
             UpdateProfileRequest request = new UpdateProfileRequest()
             {
-                CustomerId = (int) CurrentUser.CustomerId,
+                CustomerId = CurrentUser.CustomerId,
                 BirthDate = contact.BirthDate,
                 FirstName = contact.FirstName,
                 MiddleName = contact.MiddleName,
