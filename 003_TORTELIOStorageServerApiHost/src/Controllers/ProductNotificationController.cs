@@ -33,7 +33,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         {
             if (!SaasHelper.IsSaas(_messageSettingsService))
             {
-                throw new ApiException(ApiStatusCode.Error, 51006, "");
+                throw new ApiException(ApiStatusCode.Error, ErrorCodes.GeneralErrors.NoRights, "");
             }
 
             ProductNotificationContainer container = _productNotificationRepository.Get(NotifyKey);
@@ -46,17 +46,17 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         {
             if (request?.UpdateInfo == null)
             {
-                throw new ApiException(ApiStatusCode.Error, 51012, "");
+                throw new ApiException(ApiStatusCode.Error, ErrorCodes.GeneralErrors.EmptyParameter, "");
             }
 
             if (!SaasHelper.IsSaas(_messageSettingsService))
             {
-                throw new ApiException(ApiStatusCode.Error, 51006, "");
+                throw new ApiException(ApiStatusCode.Error, ErrorCodes.GeneralErrors.NoRights, "");
             }
 
             if (!CurrentUser.IsAdmin())
             {
-                throw new ApiException(ApiStatusCode.Error, 51006, "");
+                throw new ApiException(ApiStatusCode.Error, ErrorCodes.GeneralErrors.NoRights, "");
             }
 
             _productNotificationRepository.Save(new ProductNotificationContainer

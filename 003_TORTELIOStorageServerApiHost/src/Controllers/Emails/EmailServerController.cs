@@ -127,13 +127,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         {
             // A null body, from a missing or unparsable request, is rejected before any lookup.
             if (item == null)
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "Request can not be null");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "Request can not be null");
 
             if (_customersService.IsAdmin(CurrentUser.Roles, item.CustomerId))
             {
                 var customer = _customersService.Get(item.CustomerId);
                 if (customer == null)
-                    throw new ApiException(ApiStatusCode.BadRequest, 51015, "CustomerIsNotExists");
+                    throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.CustomerIsNotExists, "CustomerIsNotExists");
 
                 // For an existing server, moving it to another customer requires admin rights on
                 // the stored owner as well as the new one.
@@ -142,7 +142,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
                     var stored = _emailServerRepository.Get(item.Id);
                     if (stored != null && stored.CustomerId != item.CustomerId
                         && !_customersService.IsAdmin(CurrentUser.Roles, stored.CustomerId))
-                        throw new ApiException(ApiStatusCode.NotAcceptable, 51006, "Only admin can add or change emailserver");
+                        throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights, "Only admin can add or change emailserver");
                 }
 
                 if (item.Integration is not null)
@@ -182,7 +182,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             }
 
 
-            throw new ApiException(ApiStatusCode.NotAcceptable, 51006, "Only admin can add or change emailserver");
+            throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights, "Only admin can add or change emailserver");
 
         }
 
@@ -238,7 +238,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             // address rejects the whole request, so nothing is sent partially.
             if(message.UserIds.Count != emailUsers.Count)
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 54003, "DontHaveEmail");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.DontHaveEmail, "DontHaveEmail");
             }
             // Users are grouped by customer so each group is sent through that customer's own
             // outgoing account.
@@ -276,7 +276,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             // customer blocks the whole batch.
             if (notReadyForSendCustomers.FastAny())
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 54001, "NotConfiguredCustomersEmail");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.NotConfiguredCustomersEmail, "NotConfiguredCustomersEmail");
             }
 
             foreach (var item in groupetedUsers)
@@ -307,7 +307,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             // Any failure yields an error even though other groups may already have been sent.
             if (response.NotSendedFor.FastAny())
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 54002, "NotSendEmail");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.NotSendEmail, "NotSendEmail");
             }
             return Ok(response);
         }
@@ -321,7 +321,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             var isAdmin = _customersService.IsAdmin(CurrentUser.Roles, customerId);
             // Only admins of the given customer may list domains.
             if (!isAdmin)
-                throw new ApiException(ApiStatusCode.NotAcceptable, 51006);
+                throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights);
 
             var result = new DomainsResponse() { Domains = new List<DomainShortInfo>(0) };
             

@@ -126,7 +126,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult Login([FromBody] LoginRequest loginCredentials)
         {
             if (string.IsNullOrEmpty(loginCredentials?.Login))
-                throw new ApiException(ApiStatusCode.BadRequest, 51020, "EmptyOrWhiteSpaceLogin");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyOrWhiteSpaceLogin, "EmptyOrWhiteSpaceLogin");
             var login = loginCredentials?.Login?.ToLowerInvariant();
             try
             {
@@ -578,7 +578,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult UserDataExists([FromQuery] string field, ExistField existField, long? userId)
         {
             if (existField == ExistField.LoginAndEmail && userId == null)
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "Don't set userId");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "Don't set userId");
             var result = new ExistsUserResponce
             {
                 ExistsUser = existField switch
@@ -614,7 +614,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult ResetPassword([FromBody] ResetPasswordRequest request)
         {
             if (request.UserId.GetValueOrDefault() == 0 && string.IsNullOrEmpty(request.Email))
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "EmptyParameter");
 
             User user;
             if (request.UserId != null)
@@ -623,17 +623,17 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 user = _userRepository.GetByEmail(request.Email);
 
             if (user == null)
-                throw new ApiException(ApiStatusCode.BadRequest, 51017, "UserIsNotExists");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.UserIsNotExists, "UserIsNotExists");
 
             if (!_customersService.IsAdmin(CurrentUser.Roles, user.CustomerId) && CurrentUser.Id != user.Id)
             {
                 //Если ты не себя меняешь
-                throw new ApiException(ApiStatusCode.NotAcceptable, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights, "NoRights");
             }
 
             if (user.IsSuperAdmin() && user.Id != CurrentUser.Id)
             {
-                throw new ApiException(ApiStatusCode.NotAcceptable, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights, "NoRights");
             }
 
             var url = _emailNotifyService.ResetPasswordByUser(user, string.Empty);

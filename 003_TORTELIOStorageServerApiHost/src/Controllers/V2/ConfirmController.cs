@@ -145,13 +145,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 			// Every requested id must resolve to a user with an e-mail, otherwise the whole
 			// request fails with 54003 and nothing is sent.
 			if (userIds.Length != usersWithEmails.Count)
-				throw new ApiException(ApiStatusCode.BadRequest, 54003, "DontHaveEmail");
+				throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.DontHaveEmail, "DontHaveEmail");
 			
 			// All remaining users must still be unconfirmed; one already-confirmed user fails the
 			// batch with 54004.
 			usersWithEmails = usersWithEmails.Where(x => !x.Contact.IsConfirmed).ToList();
 			if (userIds.Length != usersWithEmails.Count)
-				throw new ApiException(ApiStatusCode.BadRequest, 54004, "EmailAlreadyActivated");
+				throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.EmailAlreadyActivated, "EmailAlreadyActivated");
 
 			// E-mail settings are checked for every customer before any sending, so one
 			// unconfigured customer stops all sends.
@@ -164,7 +164,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 				}
 			}
 			if (notConfiguredCustomers.FastAny())
-				throw new ApiException(ApiStatusCode.BadRequest, 54001, "NotConfiguredCustomersEmail");
+				throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.NotConfiguredCustomersEmail, "NotConfiguredCustomersEmail");
 
 			// Sends happen one at a time; a failure does not stop the loop, so other users may
 			// already have been e-mailed.
@@ -182,7 +182,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 			// Any failed send turns the result into error 54002, so the response object is only
 			// returned when NotSendedFor is empty.
 			if(response.NotSendedFor.FastAny())
-				throw new ApiException(ApiStatusCode.BadRequest, 54002, "NotSendEmail");
+				throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.EmailErrors.NotSendEmail, "NotSendEmail");
 
 			return Ok(response);
 		}

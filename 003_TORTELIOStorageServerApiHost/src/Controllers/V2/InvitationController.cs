@@ -27,7 +27,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult List([FromQuery] int? customerId)
         {
             if (!CurrentUser.IsAdmin())
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
 
             var result = _confirmService.GetInvitations(CurrentUser, customerId ?? CurrentUser.CustomerId);
 
@@ -46,7 +46,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         public IActionResult Link([FromQuery] string name, DateTime? date)
         {
             if (!CurrentUser.IsAdmin())
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
 
             var result = _confirmService.CreateInvitation(CurrentUser, name, date);
 

@@ -100,10 +100,10 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 customerId = CurrentUser.CustomerId;
 
             if (!_customersService.IsAdmin(CurrentUser.Roles, customerId))
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
 
             if (module == Modules.None)
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "EmptyParameter");
 
             return customerId;
         }
@@ -191,13 +191,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         private void Validate(AddRightsRequestModel request)
         {
             if (request == null)
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "EmptyParameter");
 
             if (request.Module == Modules.None)
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "EmptyParameter");
 
             if (!CurrentUser.IsAdmin())
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
         }
 
 
@@ -206,7 +206,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             var users = _userService.GetByIds(request.Ids, false).Select(x => x.CustomerId).ToList();
 
             if (users.Any(x => !_customersService.IsAdmin(CurrentUser.Roles, x)))
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
         }
 
         private void ValidateRoles(AddRightsRequestModel request)
@@ -214,7 +214,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             var roles = request.Ids.Select(x => _roleService.GetRole(x)).Select(x => x.CustomerId).ToList();
 
             if (roles.Any(x => !_customersService.IsAdmin(CurrentUser.Roles, x)))
-                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, 51006, "NoRights");
+                throw new ApiException(ApiStatusCode.CurrentUserNotAuthorized, ErrorCodes.GeneralErrors.NoRights, "NoRights");
         }
     }
 }

@@ -106,7 +106,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             // administration rights triggers no further lookups.
             if (!_userService.CanAccess(user, CurrentUser, AccessType.Administration))
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 51006);
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.NoRights);
             }
 
             var result = new FullUserInfoModel();
@@ -178,7 +178,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             
             if (!_userService.CanAccess(user, CurrentUser, AccessType.Administration))
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 51006);
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.NoRights);
             }
             
             if (!string.IsNullOrEmpty(request.GeneralInformation.Email))
