@@ -435,7 +435,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
         public bool Favorite(long id, int status, User user)
         {
             var doc = _documentRepository.GetUserReads(user.Id, id);
-            _actionService.LogUserActions(user.Id, UserActionType.FavedDocument, new q<long>(id), $"Документ добавили в избранное '{doc?.Name}'");
+            _actionService.LogUserActions(user.Id, UserActionType.FavedDocument, new ActionLogValue<long>(id), $"Документ добавили в избранное '{doc?.Name}'");
             var item = CheckAccessToFile(id, user, null, AccessType.None);
             if (status == 1)
             {

@@ -477,11 +477,11 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 switch (CurrentIdentity.AccessToken.Type)
                 {
                     case "saml2":
-                        return Ok(new ax<string>(_auth20Service.GetLogoutUrl()));
+                        return Ok(new LogoutUrlValue<string>(_auth20Service.GetLogoutUrl()));
                 }
             }
 
-            return Ok(new ax<string>(""));
+            return Ok(new LogoutUrlValue<string>(""));
         }
 
         private void DeleteAllCookie(string domain)
