@@ -95,7 +95,7 @@ namespace TORTELIO.Storage.HostBase
             RepositoryLoad.RegisterRepository(builder);
             RegisterService(builder);
             InstallHandlers(builder);
-            ImportUsersService(builder);
+            InstallExportUsers(builder);
             InstallAdmin(builder);
             LDapService(builder);
             InstallOAuth20(builder);
@@ -470,9 +470,9 @@ namespace TORTELIO.Storage.HostBase
 
 
         /// <summary>
-        /// Despite the method name, it registers the export service.
+        /// Registers the export service of the users.
         /// </summary>
-        private static void ImportUsersService(ContainerBuilder builder)
+        private static void InstallExportUsers(ContainerBuilder builder)
         {
             builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();
         }
