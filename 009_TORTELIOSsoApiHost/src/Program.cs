@@ -57,11 +57,11 @@ public class Program
             CommonStringExtensions.Phraze = CommonStringExtensions.Phraze;
         }
         
-        var value1 = jsonConfiguration.GetSection("DbType").Value != null
+        var dbType = jsonConfiguration.GetSection("DbType").Value != null
             ? jsonConfiguration.GetSection("DbType").Value.ToLowerInvariantLocal()
             : "postgre";
 
-        switch (value1)
+        switch (dbType)
         {
             case "mssql":
                 RepositoryLoad.IsMs = true;
@@ -71,16 +71,16 @@ public class Program
                 break;
         }
         
-        var value2 = jsonConfiguration.GetSection("storageType").Value != null
+        var storageType = jsonConfiguration.GetSection("storageType").Value != null
             ? jsonConfiguration.GetSection("storageType").Value.ToLowerInvariantLocal()
             : null;
-        var value3 = jsonConfiguration.GetSection("s3").GetSection("bucket")?.Value != null;
+        var hasS3Bucket = jsonConfiguration.GetSection("s3").GetSection("bucket")?.Value != null;
         
-        if (value3)
+        if (hasS3Bucket)
         {
             RepositoryLoad.IsS3 = true;
         }
-        else if (value2 == "local")
+        else if (storageType == "local")
         {
             RepositoryLoad.IsLocalFs = true;
         }
