@@ -321,8 +321,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("GetShares")]
         public IActionResult GetShares()
         {
-            var shareDirectories = _documentService.GetDirectoryShares(CurrentUser);
-            return Ok(shareDirectories);
+            return Ok(_documentService.GetDirectoryShares(CurrentUser));
         }
         
 

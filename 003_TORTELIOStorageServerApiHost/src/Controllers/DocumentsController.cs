@@ -89,8 +89,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("")]
 		public IActionResult Get(long id)
 		{
-			var document = _localDocumentService.Get(id, CurrentIdentity.User);
-			return Ok(document);
+			return Ok(_localDocumentService.Get(id, CurrentIdentity.User));
 		}
 
 		[HttpGet]
@@ -128,16 +127,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("Search")]
 		public IActionResult Search(string text, long? directoryId = null, SearchField field = SearchField.Name)
 		{
-			var result = _localDocumentService.Search(text, CurrentIdentity.User, directoryId, field);
-			return Ok(result);
+			return Ok(_localDocumentService.Search(text, CurrentIdentity.User, directoryId, field));
 		}
 
 		[HttpGet]
 		[Route("Read")]
 		public IActionResult Read(long id)
 		{
-			var result = _localDocumentService.Read(id, CurrentIdentity.User, false);
-			return Ok(result);
+			return Ok(_localDocumentService.Read(id, CurrentIdentity.User, false));
 		}
 
 		[HttpPost]
@@ -162,8 +159,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			if (request == null)
 				return BadRequest();
 			request.User = CurrentUser;
-			var result = _documentService.SaveAction(request);
-			return Ok(result);
+			return Ok(_documentService.SaveAction(request));
 		}
 
 		[HttpPost]
@@ -251,8 +247,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("GetShares")]
 		public IActionResult GetShares()
 		{
-			var result = _localDocumentService.GetShares(CurrentUser);
-			return Ok(result);
+			return Ok(_localDocumentService.GetShares(CurrentUser));
 		}
 
 		[HttpDelete]
@@ -292,8 +287,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("SharedUsers")]
 		public IActionResult GetShared(long id)
 		{
-			var result = _localDocumentService.GetSharedUsers(CurrentUser, id);
-			return Ok(result);
+			return Ok(_localDocumentService.GetSharedUsers(CurrentUser, id));
 		}
 
 		[HttpPost]
@@ -339,8 +333,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				return BadRequest("Ids is empty");
 			if (request?.ToDirectoryId == null)
 				return BadRequest("ToDirectoryId is null");
-			var result = _documentService.CheckConflictDocument(request.Ids, CurrentIdentity.User, request.ToDirectoryId);
-			return Ok(result);
+			return Ok(_documentService.CheckConflictDocument(request.Ids, CurrentIdentity.User, request.ToDirectoryId));
 		}
 
 		[HttpGet]
@@ -351,8 +344,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				return BadRequest("name is empty");
 			if (directoryId == 0)
 				return BadRequest("directoryId can not be zero");
-			var result = _documentService.IsExistsInDirectory(directoryId, name, CurrentIdentity.User);
-			return Ok(result);
+			return Ok(_documentService.IsExistsInDirectory(directoryId, name, CurrentIdentity.User));
 		}
 
 		[HttpGet]
@@ -375,8 +367,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				return BadRequest("Id can not be less than 0");
 			if (string.IsNullOrEmpty(name))
 				return BadRequest("Name can not be empty " + name);
-			var result = _documentService.RenameDocument(id, name, CurrentIdentity.User);
-			return Ok(result);
+			return Ok(_documentService.RenameDocument(id, name, CurrentIdentity.User));
 		}
 
 		[HttpGet]
@@ -411,8 +402,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				Ids = request.Ids,
 				Name = request.Name
 			};
-			var result = _localDocumentService.Copy(requestCopy);
-			return Ok(result);
+			return Ok(_localDocumentService.Copy(requestCopy));
 		}
 
 		[HttpGet]
@@ -450,16 +440,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("ChangeType")]
 		public IActionResult ChangeType(long id, DocumentType type)
 		{
-			var result = _documentService.ChangeType(id, type, CurrentUser);
-			return Ok(result);
+			return Ok(_documentService.ChangeType(id, type, CurrentUser));
 		}
 
 		[HttpGet]
 		[Route("ChangeVersion")]
 		public IActionResult ChangeVersion(long id, long fileId)
 		{
-			var result = _documentService.ChangeVersion(id, fileId, CurrentUser);
-			return Ok(result);
+			return Ok(_documentService.ChangeVersion(id, fileId, CurrentUser));
 		}
 
 		[AllowAnonymous]
@@ -508,8 +496,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				var fileResult = MultipartRequestHelper.Multipart(Request, ModelState);
 				try
 				{
-					var list = _localDocumentService.Upload(fileResult, user, documentInfo);
-					return Ok(list);
+					return Ok(_localDocumentService.Upload(fileResult, user, documentInfo));
 				}
 				finally
 				{
@@ -523,8 +510,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			{
 				if (request.DirectoryId != null)
 					documentInfo.Directories = new[] { request.DirectoryId.Value };
-				var items = _localDocumentService.Upload(request.File, user, documentInfo);
-				return Ok(items);
+				return Ok(_localDocumentService.Upload(request.File, user, documentInfo));
 			}
 		}
 
@@ -538,8 +524,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			var user = CurrentUser;
 			if (id.HasValue)
 			{
-				var items = _localDocumentService.Upload(url, id.Value, user, null, true, false);
-				return Ok(items);
+				return Ok(_localDocumentService.Upload(url, id.Value, user, null, true, false));
 			}
 
 			if (!string.IsNullOrEmpty(uid))
@@ -547,8 +532,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				var link = _linkItemRepository.GetLink(uid, AccessType.Editor);
 				if (link != null && link.AccessType == AccessType.Editor)
 				{
-					var items = _localDocumentService.Upload(url, link.EntityId, user, null, true, false);
-					return Ok(items);
+					return Ok(_localDocumentService.Upload(url, link.EntityId, user, null, true, false));
 				}
 			}
 

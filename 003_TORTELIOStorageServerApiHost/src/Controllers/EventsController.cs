@@ -155,8 +155,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 Order = request.Order,
             };
 
-            var list = _eventService.Get(req);
-            return Ok(list);
+            return Ok(_eventService.Get(req));
         }
         
         [HttpGet]

@@ -136,8 +136,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[HttpGet]
 		public IActionResult CheckCode(string code)
 		{
-			var license = CheckCodeLocal(code);
-			return Ok(license);
+			return Ok(CheckCodeLocal(code));
 		}
 
 		private LicenseCode CheckCodeLocal(string code)

@@ -514,8 +514,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult GetAll(EntityTypes? type = null, int? offset = 0, int? count = 30)
         {
             var links = _linkItemRepository.GetLinks(CurrentUser.Id, type);
-            var response = links.Skip(offset ?? 0).Take(count ?? 30);
-            return Ok(response);
+            return Ok(links.Skip(offset ?? 0).Take(count ?? 30));
         }
 
         [Authorize]

@@ -35,16 +35,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("Items")]
         public IActionResult Items()
         {
-            var model = _projectService.GetProjects(CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetProjects(CurrentUser));
         }
 
         [HttpGet]
         [Route("AvailableStatuses")]
         public IActionResult AvailableStatuses(long id, EntityTypes entityType = EntityTypes.Project)
         {
-            var model = _projectService.GetStatusTypes(new ProjectEntityStatusesRequest() { EntityIds = new List<long>() { id }, EntityType = entityType }, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetStatusTypes(new ProjectEntityStatusesRequest() { EntityIds = new List<long>() { id }, EntityType = entityType }, CurrentUser));
         }
 
         [HttpGet]
@@ -85,8 +83,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("AvailableStatuses")]
         public IActionResult AvailableStatuses([FromBody] ProjectEntityStatusesRequest request)
         {
-            var model = _projectService.GetStatusTypes(request, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetStatusTypes(request, CurrentUser));
         }
 
         [HttpPost]
@@ -97,16 +94,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 return BadRequest();
 
             request.EntityType = EntityTypes.Project;
-            var response = _projectService.Save(new List<ProjectStatusType>() { request }, CurrentUser);
-            return Ok(response);
+            return Ok(_projectService.Save(new List<ProjectStatusType>() { request }, CurrentUser));
         }
 
         [HttpPost]
         [Route("SaveStatus")]
         public IActionResult SaveStatus([FromBody] ProjectStatusType[] array)
         {
-            var response = _projectService.Save(array.ToList(), CurrentUser);
-            return Ok(response);
+            return Ok(_projectService.Save(array.ToList(), CurrentUser));
         }
 
         [HttpDelete]
@@ -144,8 +139,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             if (model == null)
                 return BadRequest();
 
-            var response = _projectService.Save(model, CurrentUser);
-            return Ok(response);
+            return Ok(_projectService.Save(model, CurrentUser));
         }
 
         [HttpPost]
@@ -155,8 +149,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             if (model == null)
                 return BadRequest();
 
-            var response = _projectService.Save(model, CurrentUser);
-            return Ok(response);
+            return Ok(_projectService.Save(model, CurrentUser));
         }
 
         [HttpDelete]

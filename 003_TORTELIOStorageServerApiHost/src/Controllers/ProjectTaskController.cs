@@ -25,8 +25,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult Items([FromBody] GetProjectTaskRequest request)
         {
             request.User = CurrentUser;
-            var model = _projectService.Get(request);
-            return Ok(model);
+            return Ok(_projectService.Get(request));
         }
 
         [HttpPost]
@@ -34,8 +33,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult Count([FromBody] GetProjectTaskRequest request)
         {
             request.User = CurrentUser;
-            var model = _projectService.GetCounters(request);
-            return Ok(model);
+            return Ok(_projectService.GetCounters(request));
         }
 
         [HttpPut]
@@ -58,8 +56,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("Types")]
         public IActionResult Types(long projectId)
         {
-            var model = _projectService.GetTypes(projectId, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetTypes(projectId, CurrentUser));
         }
 
         [HttpPost]
@@ -80,8 +77,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("Type")]
         public IActionResult SaveType([FromBody] TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskType request)
         {
-            var model = _projectService.Save(request, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.Save(request, CurrentUser));
         }
 
         [HttpPost]
@@ -127,8 +123,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 model.AuthorId = user.Id;
             }
 
-            var response = _projectService.Save(model, user);
-            return Ok(response);
+            return Ok(_projectService.Save(model, user));
         }
 
         [HttpPost]
@@ -137,8 +132,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         {
             var user = CurrentUser;
             model.AuthorId = user.Id;
-            var response = _projectService.Save(model, user);
-            return Ok(response);
+            return Ok(_projectService.Save(model, user));
         }
 
         [HttpDelete]
@@ -155,8 +149,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult Activities([FromBody] ProjectTaskActivityRequest request)
         {
             request.User = CurrentUser;
-            var model = _projectService.Get(request);
-            return Ok(model);
+            return Ok(_projectService.Get(request));
         }
 
         [HttpPost]
@@ -164,8 +157,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public IActionResult Save([FromBody] TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskAttributeValue model)
         {
             var user = CurrentUser;
-            var response = _projectService.SaveAttributeValue(model, user);
-            return Ok(response);
+            return Ok(_projectService.SaveAttributeValue(model, user));
         }
 
         [HttpDelete]

@@ -21,8 +21,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("")]
         public IActionResult SaveType([FromBody] TORTELIO.Storage.Server.Contracts.Projects.ProjectTaskLink request)
         {
-            var model = _projectService.SaveLink(request, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.SaveLink(request, CurrentUser));
         }
 
         [HttpPost]
@@ -41,16 +40,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("GetLinks")]
         public IActionResult Get([FromBody] ProjectMassRequest request)
         {
-            var model = _projectService.GetLinks(request.Ids, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetLinks(request.Ids, CurrentUser));
         }
 
         [HttpGet]
         [Route("GetLinks")]
         public IActionResult Get(long taskId)
         {
-            var model = _projectService.GetLinks(new List<long>() {taskId}, CurrentUser);
-            return Ok(model);
+            return Ok(_projectService.GetLinks(new List<long>() {taskId}, CurrentUser));
         }
 
         [HttpDelete]

@@ -27,8 +27,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("")]
         public IActionResult Get()
         {
-            var roles = _roleRepository.GetByUser(CurrentUser);
-            return Ok(roles);
+            return Ok(_roleRepository.GetByUser(CurrentUser));
         }
 
         [HttpGet]

@@ -27,8 +27,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             if (!rightsAccess)
                 return StatusCode(406);
 
-            var response = _sharedService.CheckAccessRightResponse(entityType, entityId, CurrentUser);
-            return Ok(response);
+            return Ok(_sharedService.CheckAccessRightResponse(entityType, entityId, CurrentUser));
         }
 	
         [HttpGet]

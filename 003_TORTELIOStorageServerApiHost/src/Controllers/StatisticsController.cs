@@ -20,8 +20,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [HttpGet]        
         public IActionResult Get(DateTime? startDate = null, DateTime? endDate = null)
         {
-            var response = _statisticRepository.Get(startDate, endDate);
-            return Ok(response);
+            return Ok(_statisticRepository.Get(startDate, endDate));
         }
     }
 }

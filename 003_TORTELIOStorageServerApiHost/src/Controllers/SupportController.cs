@@ -76,8 +76,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             }
 
 
-            var messages = _feedbackRepository.Get(new Dal.Settings.FeedbackRequest());
-            return Ok(messages);
+            return Ok(_feedbackRepository.Get(new Dal.Settings.FeedbackRequest()));
         }
 
         [AllowAnonymous]

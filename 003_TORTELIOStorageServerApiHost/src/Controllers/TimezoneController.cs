@@ -26,8 +26,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		[Route("")]
 		public IActionResult GetTimezones()
 		{
-			var timezones = _calendarService.GetTimeZones();
-			return Ok(timezones);
+			return Ok(_calendarService.GetTimeZones());
 		}
 	}
 }

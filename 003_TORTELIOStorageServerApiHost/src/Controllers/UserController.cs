@@ -128,8 +128,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 ? _customersService.GetAvailableCustomers(currentUser)
                 : null;
 
-            var items = MapUser(users, isAuthorized: true, availableCustomerIds);
-            return Ok(items);
+            return Ok(MapUser(users, isAuthorized: true, availableCustomerIds));
         }
 
         private List<object> MapUser(IEnumerable<User> users, bool isAuthorized, List<int> customerIds)

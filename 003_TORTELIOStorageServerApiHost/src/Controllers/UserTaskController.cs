@@ -81,8 +81,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 				return Ok(_taskRepository.Get(CurrentUser.Id, status.Value));
 			}
 
-			var tasks = _taskRepository.GetActive(CurrentUser.Id);
-			return Ok(tasks);
+			return Ok(_taskRepository.GetActive(CurrentUser.Id));
 		}
 
 		[HttpPost]
@@ -105,8 +104,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 						// rights check.
 						CheckRights(id, CurrentUser);
 
-						var result = _taskRepository.Save(task);
-						return Ok(result);
+						return Ok(_taskRepository.Save(task));
 					}
 				default:
 					throw new ApiException(ApiStatusCode.IncorrectComplexQuery, $"Unsupported task type {task.Type}");
@@ -146,16 +144,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			var task = CheckRights(taskId, CurrentUser);
 			task.Status = status;
 
-			var result = _taskRepository.Save(task);
-			return Ok(result);
+			return Ok(_taskRepository.Save(task));
 		}
 
 		[HttpGet]
 		[Route("All")]
 		public IActionResult All(UserTaskType? type = null, long? parentId = null)
 		{
-			var list = _taskRepository.GetAll(CurrentUser.Id);
-			return Ok(list);
+			return Ok(_taskRepository.GetAll(CurrentUser.Id));
 		}
 	}
 }

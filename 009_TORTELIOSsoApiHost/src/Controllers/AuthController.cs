@@ -195,8 +195,7 @@ namespace TORTELIO.Sso.Api.Host.Controllers
         {
             if (_logger.IsEnabled(LogLevel.Information))
                 _logger.LogInformation("Input AssertionConsumerService");
-            var httpRequest = Request.ToGenericHttpRequest();
-            return GetLoginResult(httpRequest);
+            return GetLoginResult(Request.ToGenericHttpRequest());
         }
 
         IActionResult GetLoginResult(ITfoxtec.Identity.Saml2.Http.HttpRequest request)

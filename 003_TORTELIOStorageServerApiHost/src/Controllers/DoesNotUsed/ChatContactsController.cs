@@ -86,8 +86,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             // Permission filtering runs before removing the caller's own contact, so the caller is
             // never in the result even if the permissions allow it.
             var hidden = _contactAccessService.CheckPermissions(result, CurrentUser).ToList();
-            var filtered = hidden.Where(x => x.Id != CurrentUser.ContactId).ToList();
-            return Ok(filtered);
+            return Ok(hidden.Where(x => x.Id != CurrentUser.ContactId).ToList());
         }
 
         [HttpPost]

@@ -290,8 +290,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
         {
             var users = _confirmRequestsRepository.Get(CurrentUser.Id);
             var customer = _customerRepository.Get(CurrentUser.CustomerId);
-            var user = CurrentUser.MapShort(users, customer);
-            return Ok(user);
+            return Ok(CurrentUser.MapShort(users, customer));
         }
 
         [HttpGet]

@@ -33,8 +33,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
         {
             // Every action keys on CurrentUser.Id; without a signed-in user this dereference
             // throws and the error middleware turns it into a 500 reply.
-            var response = _subscriptionManager.Feeds(CurrentUser.Id);
-            return Ok(response);
+            return Ok(_subscriptionManager.Feeds(CurrentUser.Id));
         }
 
 		[HttpGet]

@@ -71,8 +71,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
         [HttpGet]
         public IActionResult Search(string like)
         {
-            var interests = _userInterestsRepository.GetLike(like);
-            return Ok(interests);
+            return Ok(_userInterestsRepository.GetLike(like));
         }
     }
 

@@ -44,8 +44,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
             var res = _subscriptionFeedRepository.GetBySubscription(source, null);
             // The result is serialized to a string first, so the client gets a JSON string holding
             // indented JSON, not a nested object.
-            var response = JsonConvert.SerializeObject(res, Formatting.Indented);
-            return Ok(response);
+            return Ok(JsonConvert.SerializeObject(res, Formatting.Indented));
         }
 
         [HttpGet]
@@ -55,8 +54,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.DoesNotUsed
         {
             var userId = CurrentUser.Id;
 			var list = _userSubscriptionRepository.GetByUserId(userId);
-			var response = JsonConvert.SerializeObject(list, Formatting.Indented);
-			return Ok(response);
+			return Ok(JsonConvert.SerializeObject(list, Formatting.Indented));
         }
 
 		[HttpPost]

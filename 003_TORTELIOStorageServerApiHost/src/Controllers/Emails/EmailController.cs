@@ -47,8 +47,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         [HttpGet("Folders")]
         public ActionResult<System.Collections.Generic.List<EmailFolder>> Folders(long? id)
         {
-            var result = _emailFolderService.GetFoldersTree(CurrentUser);
-            return Ok(result);
+            return Ok(_emailFolderService.GetFoldersTree(CurrentUser));
         }
 
 
@@ -104,16 +103,14 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
                 };
             }
 
-            var result = _emailService.GetMessages(getEmailMessageRequest);
-            return Ok(result);
+            return Ok(_emailService.GetMessages(getEmailMessageRequest));
         }
 
 
         [HttpGet("GetChildrenMessages")]
         public IActionResult GetChildrenMessages(long id)
         {
-            var result = _emailService.GetMessage(id, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.GetMessage(id, CurrentUser));
         }
 
 
@@ -126,8 +123,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             }
 
             request.User = CurrentUser;
-            var result = _emailService.GetCounters(request);
-            return Ok(result);
+            return Ok(_emailService.GetCounters(request));
         }
 
 
@@ -146,32 +142,28 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
                 request.Size = 30;
 
             }
-            var result = _emailService.GetMessages(request);
-            return Ok(result);
+            return Ok(_emailService.GetMessages(request));
         }
 
 
         [HttpPost("Send")]
         public IActionResult Send([FromBody]EmailMessage message, [FromServices] IEmailDraftsService outbox)
         {
-            var sentMessage = outbox.Send(message, CurrentUser);
-            return Ok(sentMessage);
+            return Ok(outbox.Send(message, CurrentUser));
         }
 
 
         [HttpPost("SaveDraft")]
         public IActionResult SaveDraft([FromBody]EmailMessage message, [FromHeader(Name = "X-TORTELIO-IsCloseDraft")] bool isCloseDraft, [FromServices] IEmailDraftsService outbox)
         {
-            var draft = outbox.SaveDraft(message, CurrentUser, isCloseDraft);
-            return Ok(draft);
+            return Ok(outbox.SaveDraft(message, CurrentUser, isCloseDraft));
         }
 
 
         [HttpGet("SaveToDisk")]
         public IActionResult SaveToDisk(long folderId, long messageId, string fileName, long? directoryId = null)
         {
-            var result = _emailService.SaveToDisk(folderId, messageId, CurrentUser, fileName, directoryId);
-            return Ok(result);
+            return Ok(_emailService.SaveToDisk(folderId, messageId, CurrentUser, fileName, directoryId));
         }
 
 
@@ -179,63 +171,55 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         [HttpPost("Label")]
         public IActionResult Label([FromBody]MassEmailOperation request)
         {
-            var result = _emailService.UpdateLabels(request.LabelIds, request.Ids, request.FolderId, CurrentUser, request.Enabled);
-            return Ok(result);
+            return Ok(_emailService.UpdateLabels(request.LabelIds, request.Ids, request.FolderId, CurrentUser, request.Enabled));
         }
 
         [HttpGet("Label")]
         public IActionResult Label(long folderId, long messageId, long id, bool enable = true)
         {
-            var result = _emailService.UpdateLabels(new[] { id }, new[] { messageId }, folderId, CurrentUser, enable);
-            return Ok(result);
+            return Ok(_emailService.UpdateLabels(new[] { id }, new[] { messageId }, folderId, CurrentUser, enable));
         }
 
 
         [HttpGet("MarkAsRead")]
         public IActionResult MarkAsRead(long folderId, bool wasRead = true, long? id = null)
         {
-            var result = _emailService.MarkAsRead((id == null) ? null : new[] { id.Value }, folderId, CurrentUser, wasRead);
-            return Ok(result);
+            return Ok(_emailService.MarkAsRead((id == null) ? null : new[] { id.Value }, folderId, CurrentUser, wasRead));
         }
 
 
         [HttpPost("MarkAsRead")]
         public IActionResult MarkAsRead([FromBody]MassEmailOperation request)
         {
-            var result = _emailService.MarkAsRead(request.Ids, request.FolderId, CurrentUser, request.WasRead);
-            return Ok(result);
+            return Ok(_emailService.MarkAsRead(request.Ids, request.FolderId, CurrentUser, request.WasRead));
         }
 
 
         [HttpGet("MarkAsFavorite")]
         public IActionResult MarkAsFavorite(long folderId, long id, bool isFavorite = true)
         {
-            var result = _emailService.MarkAsFavorite(new[] { id }, folderId, CurrentUser, isFavorite);
-            return Ok(result);
+            return Ok(_emailService.MarkAsFavorite(new[] { id }, folderId, CurrentUser, isFavorite));
         }
 
 
         [HttpPost("MarkAsFavorite")]
         public IActionResult MarkAsFavorite([FromBody]MassEmailOperation request)
         {
-            var result = _emailService.MarkAsFavorite(request.Ids, request.FolderId, CurrentUser, request.IsFavorite);
-            return Ok(result);
+            return Ok(_emailService.MarkAsFavorite(request.Ids, request.FolderId, CurrentUser, request.IsFavorite));
         }
 
 
         [HttpPut("RenameFolder")]
         public IActionResult MoveMessage(long id, string name)
         {
-            var result = _emailFolderService.Rename(id, name, CurrentUser);
-            return Ok(result);
+            return Ok(_emailFolderService.Rename(id, name, CurrentUser));
         }
 
 
         [HttpGet("MoveMessage")]
         public IActionResult MoveMessage(long fromId, long toId, long externalId)
         {
-            var result = _emailService.MoveMessage(fromId, toId, new System.Collections.Generic.List<long> { externalId }, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.MoveMessage(fromId, toId, new System.Collections.Generic.List<long> { externalId }, CurrentUser));
         }
 
 
@@ -265,8 +249,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         [HttpGet("MoveFolder")]
         public IActionResult MoveFolder(long fromId, long toId)
         {
-            var result = _emailFolderService.MoveFolder(fromId, toId, CurrentUser);
-            return Ok(result);
+            return Ok(_emailFolderService.MoveFolder(fromId, toId, CurrentUser));
         }
 
         [HttpGet("Create")]
@@ -331,24 +314,21 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         [HttpGet("GetMessage")]
         public IActionResult GetMessage(long folderId = 0, long? externalId = null, long? id = null)
         {
-            var result = _emailService.GetMessage(id, externalId, folderId, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.GetMessage(id, externalId, folderId, CurrentUser));
         }
 
 
         [HttpDelete("Delete")]
         public IActionResult Delete(long folderId, long externalId)
         {
-            var result = _emailService.DeleteUids(new System.Collections.Generic.List<long> { externalId }, folderId, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.DeleteUids(new System.Collections.Generic.List<long> { externalId }, folderId, CurrentUser));
         }
 
 
         [HttpDelete("Clear")]
         public IActionResult Clear(long folderId)
         {
-            var result = _emailService.DeleteUids(new System.Collections.Generic.List<long>(), folderId, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.DeleteUids(new System.Collections.Generic.List<long>(), folderId, CurrentUser));
         }
 
 
@@ -357,20 +337,17 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         {
             if (request.ExternalIds.FastAny())
             {
-                var result = _emailService.DeleteUids(request.ExternalIds, request.FolderId, CurrentUser);
-                return Ok(result);
+                return Ok(_emailService.DeleteUids(request.ExternalIds, request.FolderId, CurrentUser));
             }
 
-            var infoDelete = _emailService.Delete(request.Ids, request.FolderId, CurrentUser);
-            return Ok(infoDelete);
+            return Ok(_emailService.Delete(request.Ids, request.FolderId, CurrentUser));
         }
 
 
         [HttpDelete("DeleteFolder")]
         public IActionResult DeleteFolder(long folderId)
         {
-            var result = _emailService.DeleteFolder(folderId, CurrentUser);
-            return Ok(result);
+            return Ok(_emailService.DeleteFolder(folderId, CurrentUser));
         }
 
 
@@ -534,15 +511,13 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             if(item == null)
                 return BadRequest("Value can not be null");
             
-            var result = _emailService.SaveSettings(CurrentUser, item);
-            return Ok(result);
+            return Ok(_emailService.SaveSettings(CurrentUser, item));
         }
 
         [HttpGet("Settings")]
         public IActionResult SaveSettings()
         {
-            var result = _emailFolderService.GetSettings(CurrentUser);
-            return Ok(result);
+            return Ok(_emailFolderService.GetSettings(CurrentUser));
         }
 
         [HttpPost("ChangePassword")]

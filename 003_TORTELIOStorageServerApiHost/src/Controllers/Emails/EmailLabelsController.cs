@@ -26,8 +26,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
         public IActionResult Get()
         {
             // Labels are always read for the current user; no owner can be given in the request.
-            var labels = _emailLabelRepository.Get(CurrentUser.Id);
-            return Ok(labels);
+            return Ok(_emailLabelRepository.Get(CurrentUser.Id));
         }
 
         [HttpDelete]

@@ -34,8 +34,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         public async Task<IActionResult> Create(PaymentRequest payment)
         {
             SetCustomerId(payment);
-            var result = await _paymentService.CreatePayment(payment);
-            return Ok(result);
+            return Ok(await _paymentService.CreatePayment(payment));
         }
 
         private void SetCustomerId(PaymentRequest payment)
@@ -48,24 +47,21 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         public IActionResult CreateCashless(CashlessPaymentRequest payment)
         {
             SetCustomerId(payment);
-            var result = _paymentService.CreatePayment(payment);
-            return Ok(result);
+            return Ok(_paymentService.CreatePayment(payment));
         }
 
         [HttpPost ("calc")]
         public IActionResult Calc(PaymentRequest payment)
         {
             SetCustomerId(payment);
-            var result = _paymentService.CalcPayment(payment);
-            return Ok(result);
+            return Ok(_paymentService.CalcPayment(payment));
         }
 
         [HttpPost ("hand")]
         public IActionResult Hand(PaymentRequest payment)
         {
             SetCustomerId(payment);
-            var result = _paymentService.HandPayment(payment);
-            return Ok(result);
+            return Ok(_paymentService.HandPayment(payment));
         }
 
         [HttpPost ("request")]
@@ -82,13 +78,11 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         {
             if (!string.IsNullOrEmpty(externalId))
             {
-                var result = _paymentService.GetPaymentById(externalId);
-                return Ok(result);
+                return Ok(_paymentService.GetPaymentById(externalId));
             }
             if (id.HasValue)
             {
-                var result = _paymentService.GetPaymentById(id.Value);
-                return Ok(result);
+                return Ok(_paymentService.GetPaymentById(id.Value));
             }
 
             return NotFound();
@@ -114,8 +108,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         {
             if (CurrentUser != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(userId))
                 throw new ApiException(ApiStatusCode.Unauthorized);
-            var result = _paymentService.GetPaymentHistory(userId, status);
-            return Ok(result);
+            return Ok(_paymentService.GetPaymentHistory(userId, status));
         }
 
         [HttpPost("setPaymentDetails")]
@@ -123,8 +116,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         {
             if (CurrentUser != null && payment != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(payment.UserId))
                 throw new ApiException(ApiStatusCode.Unauthorized);
-            var status = _paymentService.SetPaymentDetails(payment);
-            return Ok(status);
+            return Ok(_paymentService.SetPaymentDetails(payment));
         }
 
         [HttpGet("getPaymentDetails")]
@@ -132,8 +124,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
         {
             if (CurrentUser != null && !_customersService.GetAvailableCustomers(CurrentUser).Contains(userId))
                 throw new ApiException(ApiStatusCode.Unauthorized);
-            var status = _paymentService.GetPaymentDetails(userId);
-            return Ok(status);
+            return Ok(_paymentService.GetPaymentDetails(userId));
         }
     }
 }

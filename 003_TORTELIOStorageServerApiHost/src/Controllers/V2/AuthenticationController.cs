@@ -97,8 +97,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         [Authorize]
         public IActionResult HowMany()
         {
-            var howMany = _cacheAuthenticationTicket.Count();
-            return Ok(howMany);
+            return Ok(_cacheAuthenticationTicket.Count());
         }
 
         [NonAction]
@@ -117,8 +116,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 Response.Headers["WWW-Authenticate"] = "Negotiate";
                 return StatusCode((int)HttpStatusCode.Unauthorized, "Kerberos");
             }
-            var siteUrl = _messageSettingsService.GetDefault(MessageKeys.SiteUrl, Request.Host.ToUriComponent());
-            return RedirectHelper.GetRedirect(siteUrl);
+            return RedirectHelper.GetRedirect(_messageSettingsService.GetDefault(MessageKeys.SiteUrl, Request.Host.ToUriComponent()));
         }
 
         [HttpPost]
@@ -265,8 +263,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             if (request == null)
                 return BadRequest();
             request.UrlServerName = GetServerUrl();
-            var registrationResult = _registrationManager.CheckCode(request);
-            return Ok(registrationResult);
+            return Ok(_registrationManager.CheckCode(request));
         }
 
         [HttpPost, Route("AddUser")]
@@ -277,8 +274,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
                 return BadRequest();
             request.UrlServerName = GetServerUrl();
             request.CustomerId = CurrentUser.CustomerId;
-            var registrationResult = _registrationManager.AddUser(request, CurrentUser);
-            return Ok(registrationResult);
+            return Ok(_registrationManager.AddUser(request, CurrentUser));
         }
 
         /// <summary>
@@ -319,8 +315,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         [HttpPost, Route("CheckCodeWithSetUserPassword")]
         public IActionResult CheckCodeWithSetUserPassword([FromBody] CheckCodeWithSetUserPasswordRequest request)
         {
-            var chatUser = _registrationManager.CheckCodeWithSetUserPassword(request);
-            return Ok(chatUser);
+            return Ok(_registrationManager.CheckCodeWithSetUserPassword(request));
         }
 
         /// <summary>
@@ -435,8 +430,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         [HttpPost, Route("Refresh")]
         public IActionResult Refresh([FromBody] RefreshTokenData request)
         {
-            var response = _registrationManager.GetRefreshToken(request);
-            return Ok(response);
+            return Ok(_registrationManager.GetRefreshToken(request));
         }
 
         /// <summary>
@@ -709,8 +703,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         [HttpGet, Route("CheckSetPasswordCode")]
         public IActionResult CheckSetPasswordCode([FromQuery] string code)
         {
-            var result = _registrationManager.CheckCodeSetPassword(code);
-            return Ok(result);
+            return Ok(_registrationManager.CheckCodeSetPassword(code));
         }
     }
 }

@@ -462,8 +462,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
             if (String.IsNullOrWhiteSpace(customer.Title)) throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.CustomerErrors.EmptyCustomerName, "EmptyCustomerName");
 
-            var info = _customerService.AddNew(customer, user, true);
-            return Ok(info);
+            return Ok(_customerService.AddNew(customer, user, true));
         }
 
         [AllowAnonymous]
@@ -473,8 +472,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         {
             // This is anonymous, so CurrentUser may have no identity; the registration service
             // handles that.
-            var model = _registrationService.Register(customer, CurrentUser);
-            return Ok(model);
+            return Ok(_registrationService.Register(customer, CurrentUser));
         }
 
         [AllowAnonymous]
@@ -829,8 +827,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             if (!_customerService.IsAdmin(CurrentUser.Roles, id))
                 throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.CommonErrors.NoRights, "NoRights");
 
-            var info = _userQuotaService.GetCustomerQuota(customer);
-            return Ok(info);
+            return Ok(_userQuotaService.GetCustomerQuota(customer));
         }
 
         [HttpPost]
