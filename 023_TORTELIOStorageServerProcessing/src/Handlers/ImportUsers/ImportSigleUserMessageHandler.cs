@@ -237,12 +237,12 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
             {
                var loadCommonManager = _userRepository.GetByContactLogins (newSubordinates);
 
-               var falberIds = loadCommonManager.Select (x => x.Id).ToList ();
+               var subordinateIds = loadCommonManager.Select (x => x.Id).ToList ();
 
-               if (falberIds.FastAny ())
+               if (subordinateIds.FastAny ())
                {
                   _userPositionsRepository.UpdateManager (loadCommonManager.Select (x => x.Id), user.Id);
-                  _logger.LogInformation ($"Write manager {user.Id} for users: {string.Join (',', falberIds.Select (x => x.ToString ()))}");
+                  _logger.LogInformation ($"Write manager {user.Id} for users: {string.Join (',', subordinateIds.Select (x => x.ToString ()))}");
                }
             }
 
