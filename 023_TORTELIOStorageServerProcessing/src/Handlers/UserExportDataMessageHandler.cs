@@ -124,7 +124,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                 // The role is added on every import, also for users that already exist.
                 if (item.Role != null)
                 {
-                    _roleRepository.AddUserRole(dbUser.Id, (long)item.Role.Id);
+                    _roleRepository.AddUserRole(dbUser.Id, item.Role.Id);
                 }
 
 				// The items are changed in place, so the caller's list gets each user and root
