@@ -163,7 +163,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers
                     _logger.Info($"converted document:{message.DocumentId}");
                     using (var stream = new MemoryStream(response)) {
                         var fileEntity = new FileEntity {
-                            AccessModifier = 2,
+                            AccessModifier = (int)FileAccessModifier.OnlyForMe,
                             Name = doc.Name + "." + docExtension,
                             MimeType = docMimeType,
                             Description = $"Converted from {doc.Name}",
