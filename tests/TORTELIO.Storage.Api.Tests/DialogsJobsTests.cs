@@ -102,7 +102,7 @@ public sealed class DialogsApiCollection : ICollectionFixture<DialogsApiHost>
 }
 
 /// <summary>
-/// Issue 18: the dialogs jobs run from the services the started storage host resolves, with the
+/// The dialogs jobs run from the services the started storage host resolves, with the
 /// live events on its socket /api/v1/dialogs/ws.
 /// </summary>
 [Collection("dialogs-api")]

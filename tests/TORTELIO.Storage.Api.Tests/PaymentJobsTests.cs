@@ -19,7 +19,7 @@ using InProcessPayments = Yandex.Checkout.V3.InProcessPayments;
 namespace TORTELIO.Storage.Api.Tests;
 
 /// <summary>
-/// Issue 16 through the host's HTTP pipeline: tariffs and the trial, payment orders (the billing
+/// Payments through the host's HTTP pipeline: tariffs and the trial, payment orders (the billing
 /// stand-in keeps them unpaid; only these tests mark one paid), tenants and their quota, licences
 /// refused by the licence-server stand-in.
 /// </summary>

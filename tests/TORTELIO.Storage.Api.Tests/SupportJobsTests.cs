@@ -30,7 +30,7 @@ using AccessType = TORTELIO.Storage.Server.Contracts.AccessType;
 namespace TORTELIO.Storage.Api.Tests;
 
 /// <summary>
-/// Issue 17: notifications, support, health and version, reindex, address search and the socket of
+/// Notifications, support, health and version, reindex, address search and the socket of
 /// chat and document sync, through the host's HTTP pipeline.
 /// </summary>
 [Collection("api")]

@@ -11,7 +11,7 @@ using TORTELIO.Storage.Server.Services.FileStorages;
 namespace TORTELIO.Storage.Api.Tests;
 
 /// <summary>
-/// The jobs of issue 11 through HTTP: users, profiles, roles and module access, users history,
+/// The user jobs through HTTP: users, profiles, roles and module access, users history,
 /// quotas, customers, settings (LDAP against the slapd of setup.sh) and statistics, each as an
 /// administrator of a new customer and refused to a plain user of the same customer.
 /// </summary>

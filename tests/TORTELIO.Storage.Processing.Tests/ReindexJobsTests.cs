@@ -5,7 +5,7 @@ using TORTELIO.Storage.Server.Contracts.Contacts;
 namespace TORTELIO.Storage.Processing.Tests;
 
 /// <summary>
-/// Reindex (issue 17): the message the API host's Reindex/Email publishes makes the handler drop
+/// Reindex: the message the API host's Reindex/Email publishes makes the handler drop
 /// and create the e-mail index of the search host and index every stored message again.
 /// </summary>
 [Collection(nameof(ProcessingHost))]
