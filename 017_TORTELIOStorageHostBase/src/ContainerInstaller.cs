@@ -288,22 +288,22 @@ namespace TORTELIO.Storage.HostBase
             {
                 // Folder and file services are always switched together so both come from the same
                 // backend.
-                builder.RegisterType<S3PersistFoldeobleTorService>().As<IPersistFoldeobleTorService>().SingleInstance();
+                builder.RegisterType<S3PersistFolderStorageService>().As<IPersistFolderStorageService>().SingleInstance();
 
                 builder.RegisterType<S3PersistFileStorageService>().As<IPersistFileStorageService>().SingleInstance();
             }
             else if (RepositoryLoad.IsLocalFs)
             {
-                builder.RegisterType<PersistFoldeobleTorServiceLocal>().As<IPersistFoldeobleTorService>().SingleInstance();
+                builder.RegisterType<PersistFolderStorageServiceLocal>().As<IPersistFolderStorageService>().SingleInstance();
 
                 builder.RegisterType<PersistFileStorageServiceLocal>().As<IPersistFileStorageService>().SingleInstance();
             }
             else
             {
-                builder.RegisterType<PersistFoldeobleTorServiceHttp>().As<IPersistFoldeobleTorService>().SingleInstance();
+                builder.RegisterType<PersistFolderStorageServiceHttp>().As<IPersistFolderStorageService>().SingleInstance();
 
                 // This HTTP branch pairs a type named without a suffix with
-                // PersistFoldeobleTorServiceHttp.
+                // PersistFolderStorageServiceHttp.
                 builder.RegisterType<PersistFileStorageService>().As<IPersistFileStorageService>().SingleInstance();
             }
 

@@ -103,7 +103,7 @@ public sealed class MailHost : IDisposable
         builder.RegisterType<ServiceRegistryFactory>().As<IServiceRegistryFactory>().SingleInstance();
         builder.RegisterType<FolderLocalStorageFactory>().As<IFolderLocalStorageFactory>().SingleInstance();
         builder.RegisterType<FileLocalStorageFactory>().As<IFileLocalStorageFactory>().SingleInstance();
-        builder.RegisterType<PersistFoldeobleTorServiceLocal>().As<IPersistFoldeobleTorService>().SingleInstance();
+        builder.RegisterType<PersistFolderStorageServiceLocal>().As<IPersistFolderStorageService>().SingleInstance();
         builder.RegisterType<PersistFileStorageServiceLocal>().As<IPersistFileStorageService>().SingleInstance();
         builder.RegisterType<UserActionService>().As<IUserActionService>().SingleInstance();
         builder.RegisterType<AccessRightsService>().As<IAccessRightsService>().SingleInstance();

@@ -13,7 +13,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         New = None
     }
 
-    public interface IFolderLocalStorageFactory : IFoldeobleTorFactory
+    public interface IFolderLocalStorageFactory : IFolderStorageFactory
     {
         string GetTempDir();
     }

@@ -8,9 +8,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     /// Same construction as FileLocalStorageFactory but for folder storages; the temp directory
     /// comes from TempFileHelpers, not from the factory.
     /// </summary>
-    public sealed class FolderLocalStorageFactory : IFolderLocalStorageFactory, IFoldeobleTorFactory
+    public sealed class FolderLocalStorageFactory : IFolderLocalStorageFactory, IFolderStorageFactory
     {
-        private readonly IFoldeobleTorFactory _factory;
+        private readonly IFolderStorageFactory _factory;
 
         private readonly FileStorageSettings _fileStorageSettings;
 
@@ -18,10 +18,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         {
             _fileStorageSettings = new FileStorageSettings();
             var fileStorageVirtual = new FileStorageVirtual(2000);
-            _factory = new FoldeobleTorFactory(_fileStorageSettings, fileStorageVirtual, null);
+            _factory = new FolderStorageFactory(_fileStorageSettings, fileStorageVirtual, null);
         }
 
-        public IFoldeobleTor Create(string name)
+        public IFolderStorage Create(string name)
         {
             return _factory.Create(name);
         }
@@ -31,12 +31,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             return TempFileHelpers.GetTempDir();
         }
 
-        public IFoldeobleTor Get(string name)
+        public IFolderStorage Get(string name)
         {
             return _factory.Get(name);
         }
 
-        public System.Collections.Generic.List<IFoldeobleTor> GetAll()
+        public System.Collections.Generic.List<IFolderStorage> GetAll()
         {
             return _factory.GetAll();
         }

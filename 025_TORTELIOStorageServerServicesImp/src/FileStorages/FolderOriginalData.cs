@@ -13,7 +13,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public string StorageName { get; set; }
 
-        public FoldeobleTorInfo StorageInfo { get; set; }
+        public FolderStorageInfo StorageInfo { get; set; }
 
         public bool Dispose { get; set; }
     }

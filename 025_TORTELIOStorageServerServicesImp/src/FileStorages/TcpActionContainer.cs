@@ -4,7 +4,7 @@ using FileStorage.Contracts.Rest.Impl;
 namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 {
     /// <summary>
-    /// Wraps one ITcpFoldeobleTorService with usage data: a busy flag, a call count and the time
+    /// Wraps one ITcpFolderStorageService with usage data: a busy flag, a call count and the time
     /// it was last used.
     /// </summary>
     internal sealed class TcpActionContainer
@@ -15,9 +15,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public DateTime LastUse;
 
-        public ITcpFoldeobleTorService Service;
+        public ITcpFolderStorageService Service;
 
-        public TcpActionContainer(ITcpFoldeobleTorService service)
+        public TcpActionContainer(ITcpFolderStorageService service)
         {
             LastUse = DateTime.UtcNow;
             Service = service;

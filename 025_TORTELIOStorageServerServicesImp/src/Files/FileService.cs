@@ -19,9 +19,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Files
     {
         private readonly IFileRepository _fileRepository;
         private readonly IDocumentRepository _documentRepository;
-        private readonly IPersistFoldeobleTorService _storage;
+        private readonly IPersistFolderStorageService _storage;
 
-        public FileService(IFileRepository fileRepository, IDocumentRepository documentRepository, IPersistFoldeobleTorService storage)
+        public FileService(IFileRepository fileRepository, IDocumentRepository documentRepository, IPersistFolderStorageService storage)
         {
             _fileRepository = fileRepository;
             _documentRepository = documentRepository;

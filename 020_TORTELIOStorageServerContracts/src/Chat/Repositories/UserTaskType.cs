@@ -17,7 +17,7 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
 
         ArchiveDirectory = 5,
 
-        UploadFileToFoldeobleTor = 6,
+        UploadFileToFolderStorage = 6,
 
         UploadFileToStorage = 7,
 
@@ -29,6 +29,6 @@ namespace TORTELIO.Storage.Server.Contracts.Chat.Repositories
 
         DocumentServer = 11,
 
-        Copying = UploadFileToFoldeobleTor
+        Copying = UploadFileToFolderStorage
     }
 }

@@ -22,13 +22,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     /// hands work to the S3 service when one is given. Without S3 it runs its own background
     /// cleanup thread.
     /// </summary>
-    public sealed class PersistFoldeobleTorServiceHttp : IPersistFoldeobleTorService
+    public sealed class PersistFolderStorageServiceHttp : IPersistFolderStorageService
     {
         private readonly IServiceRegistryFactory _serviceRegistryFactory;
         private readonly ILocalLogger _localLogger;
         private readonly ITaskRepository _taskRepository;
         private readonly IFolderLocalStorageFactory _factory;
-        private readonly IPersistFoldeobleTorServiceS3 _persistFoldeobleTorServiceS3;
+        private readonly IPersistFolderStorageServiceS3 _persistFolderStorageServiceS3;
         /// <summary>
         /// Always true here, so the local cache branches in SaveLocal, DeleteLocal, GetLocalStream
         /// and SetLocalStream always run.
@@ -40,9 +40,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         private readonly FileLockContainer _lockContainer;
         private readonly ConcurrentDictionary<string, byte> _uploading = new ConcurrentDictionary<string, byte>();
         private DateTime _lastRefresh;
-        private IFoldeobleTorRestService _storageRestService;
+        private IFolderStorageRestService _storageRestService;
 
-        public PersistFoldeobleTorServiceHttp(IServiceRegistryFactory serviceRegistryFactory, ILocalLogger localLogger,
+        public PersistFolderStorageServiceHttp(IServiceRegistryFactory serviceRegistryFactory, ILocalLogger localLogger,
             ITaskRepository taskRepository, IFolderLocalStorageFactory folderLocalStorageFactory)
             : this(serviceRegistryFactory, localLogger, taskRepository, folderLocalStorageFactory, null)
         {
@@ -53,14 +53,14 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// </summary>
         private readonly Dictionary<string, DateTime> _ttlStorage = new Dictionary<string, DateTime>(10);
 
-        public PersistFoldeobleTorServiceHttp(IServiceRegistryFactory serviceRegistryFactory, ILocalLogger localLogger,
-            ITaskRepository taskRepository, IFolderLocalStorageFactory folderLocalStorageFactory, IPersistFoldeobleTorServiceS3 persistFoldeobleTorServiceS3)
+        public PersistFolderStorageServiceHttp(IServiceRegistryFactory serviceRegistryFactory, ILocalLogger localLogger,
+            ITaskRepository taskRepository, IFolderLocalStorageFactory folderLocalStorageFactory, IPersistFolderStorageServiceS3 persistFolderStorageServiceS3)
         {
             _serviceRegistryFactory = serviceRegistryFactory;
             _localLogger = localLogger;
             _taskRepository = taskRepository;
             _factory = folderLocalStorageFactory;
-            _persistFoldeobleTorServiceS3 = persistFoldeobleTorServiceS3;
+            _persistFolderStorageServiceS3 = persistFolderStorageServiceS3;
             _useLocal = true;
             _isRun = true;
             _lockContainer = new FileLockContainer();
@@ -73,7 +73,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             _tempFolder = _factory.GetTempDir();
 
             // The copy-retry and cleanup loop only starts when no S3 service is given.
-            if (_persistFoldeobleTorServiceS3 == null)
+            if (_persistFolderStorageServiceS3 == null)
             {
                 _thread = new Thread(ClearTtl);
                 _thread.Start();
@@ -181,18 +181,18 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// Caches the REST client and recreates it once it is more than 10 minutes old. For
         /// example, a client made at 12:00 is replaced on the first call after 12:10.
         /// </summary>
-        private IFoldeobleTorRestService GetConnection()
+        private IFolderStorageRestService GetConnection()
         {
             if (_storageRestService == null || _lastRefresh < DateTime.UtcNow.AddMinutes(-10))
             {
-                _storageRestService = _serviceRegistryFactory.CreateRest<IFoldeobleTorRestService, FileStorage.Contracts.Rest.Impl.FileStorage.FoldeobleTorRestService>(null);
+                _storageRestService = _serviceRegistryFactory.CreateRest<IFolderStorageRestService, FileStorage.Contracts.Rest.Impl.FileStorage.FolderStorageRestService>(null);
                 _lastRefresh = DateTime.UtcNow;
             }
 
             return _storageRestService;
         }
 
-        private void Run(Action<IFoldeobleTorRestService> action)
+        private void Run(Action<IFolderStorageRestService> action)
         {
             var connection = GetConnection();
             if (connection == null)
@@ -207,7 +207,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// Runs the action on a thread-pool task. Exceptions stay in the returned Task and are not
         /// thrown to the caller.
         /// </summary>
-        private Task RunAsync(Action<IFoldeobleTorRestService> action)
+        private Task RunAsync(Action<IFolderStorageRestService> action)
         {
             return Task.Factory.StartNew(() =>
             {
@@ -224,7 +224,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// <summary>
         /// Runs finallyAction whether func returns or throws.
         /// </summary>
-        private TValue Execute<TValue>(Func<IFoldeobleTorRestService, TValue> func, Action finallyAction = null)
+        private TValue Execute<TValue>(Func<IFolderStorageRestService, TValue> func, Action finallyAction = null)
         {
             var connection = GetConnection();
             if (connection == null)
@@ -251,10 +251,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
             // Moves through S3 only when the file exists there under the old layout but not the
             // current one. Otherwise the REST service moves it.
-            if (_persistFoldeobleTorServiceS3 != null && (!_persistFoldeobleTorServiceS3.IsExists(directoryId, fileId,
-                    storageName) && _persistFoldeobleTorServiceS3.IsExistsOld(directoryId, fileId, storageName)))
+            if (_persistFolderStorageServiceS3 != null && (!_persistFolderStorageServiceS3.IsExists(directoryId, fileId,
+                    storageName) && _persistFolderStorageServiceS3.IsExistsOld(directoryId, fileId, storageName)))
             {
-                return _persistFoldeobleTorServiceS3.Move(directoryId, toDirectoryId, fileId, storageName);
+                return _persistFolderStorageServiceS3.Move(directoryId, toDirectoryId, fileId, storageName);
             }
 
             Run(c => c.Move(directoryId.ToString(), toDirectoryId.ToString(), fileId.ToString(), storageName));
@@ -265,9 +265,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         public string Save(long directoryId, long fileId, Stream stream, string storageName = null)
         {
             _localLogger.Info($"Save file dir:{directoryId};fileId: {fileId}");
-            if (_persistFoldeobleTorServiceS3 != null)
+            if (_persistFolderStorageServiceS3 != null)
             {
-                return _persistFoldeobleTorServiceS3.Save(directoryId, fileId, stream, storageName);
+                return _persistFolderStorageServiceS3.Save(directoryId, fileId, stream, storageName);
             }
 
             return SaveInternal(directoryId, fileId, stream, storageName);
@@ -286,13 +286,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             // The local copy is a new stream that the upload must dispose. The caller's own stream
             // is left open.
             var dispose = streamNew != stream;
-            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
+            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
             var data = new FolderOriginalData
             {
                 FileId = fileId,
                 FolderId = directoryId,
                 StorageName = storageName,
-                StorageInfo = foldeobleTorInfo,
+                StorageInfo = folderStorageInfo,
                 Dispose = dispose
             };
             var task = new UserTask
@@ -380,9 +380,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public string GetId(long internalId)
         {
-            if (_persistFoldeobleTorServiceS3 != null)
+            if (_persistFolderStorageServiceS3 != null)
             {
-                return _persistFoldeobleTorServiceS3.GetId(internalId);
+                return _persistFolderStorageServiceS3.GetId(internalId);
             }
 
             return FileStorage.Contracts.Rest.Impl.FileStorage.StringHelper.GetSha1Hash(internalId.ToString());
@@ -395,11 +395,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         /// </summary>
         public Stream GetStream(long directoryId, long fileId, string storageName = null)
         {
-            if (_persistFoldeobleTorServiceS3 != null)
+            if (_persistFolderStorageServiceS3 != null)
             {
-                if (_persistFoldeobleTorServiceS3.IsExists(directoryId, fileId, storageName) || _persistFoldeobleTorServiceS3.IsExistsOld(directoryId, fileId, storageName))
+                if (_persistFolderStorageServiceS3.IsExists(directoryId, fileId, storageName) || _persistFolderStorageServiceS3.IsExistsOld(directoryId, fileId, storageName))
                 {
-                    return _persistFoldeobleTorServiceS3.GetStream(directoryId, fileId, storageName);
+                    return _persistFolderStorageServiceS3.GetStream(directoryId, fileId, storageName);
                 }
             }
             Stream stream = null;
@@ -417,8 +417,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                         var remote = Execute(c => c.GetStream(directoryId.ToString(), fileId.ToString(), storageName));
                         if (remote != null)
                         {
-                            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
-                            SetLocalStream(storageName, remote, foldeobleTorInfo);
+                            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
+                            SetLocalStream(storageName, remote, folderStorageInfo);
                             // The fetched stream is disposed once cached, so the caller gets a new
                             // stream through GetLocalStream.
                             using (remote)
@@ -443,9 +443,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
             // Files found outside S3 are also written to S3. The stream is then reopened from the
             // local cache, which is null if nothing is cached.
-            if ((_persistFoldeobleTorServiceS3 != null) && (stream != null))
+            if ((_persistFolderStorageServiceS3 != null) && (stream != null))
             {
-                _persistFoldeobleTorServiceS3.Save(directoryId, fileId, stream, storageName, true);
+                _persistFolderStorageServiceS3.Save(directoryId, fileId, stream, storageName, true);
                 stream = GetLocalStream(directoryId, fileId, storageName);
             }
             
@@ -455,9 +455,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public bool IsExists(long directoryId, long fileId, string storageName = null)
         {
-            if (_persistFoldeobleTorServiceS3 != null)
+            if (_persistFolderStorageServiceS3 != null)
             {
-                if (_persistFoldeobleTorServiceS3.IsExists(directoryId, fileId, storageName) || _persistFoldeobleTorServiceS3.IsExistsOld(directoryId, fileId, storageName))
+                if (_persistFolderStorageServiceS3.IsExists(directoryId, fileId, storageName) || _persistFolderStorageServiceS3.IsExistsOld(directoryId, fileId, storageName))
                 {
                     return true;
                 }
@@ -472,9 +472,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
             // Deletes from S3 or the local cache, then always deletes from the remote store as
             // well.
-            if (_persistFoldeobleTorServiceS3 != null && _persistFoldeobleTorServiceS3.IsExists(directoryId, fileId, storageName))
+            if (_persistFolderStorageServiceS3 != null && _persistFolderStorageServiceS3.IsExists(directoryId, fileId, storageName))
             {
-                _persistFoldeobleTorServiceS3.Delete(directoryId, fileId, storageName);
+                _persistFolderStorageServiceS3.Delete(directoryId, fileId, storageName);
             }
             else
             {
@@ -492,19 +492,19 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             }
 
             var service = _factory.Create(storageName);
-            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
-            if (service.Exists(foldeobleTorInfo))
+            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
+            if (service.Exists(folderStorageInfo))
             {
-                service.Delete(foldeobleTorInfo);
+                service.Delete(folderStorageInfo);
             }
 
             // Rewinds the input before saving, then again afterwards so the caller's stream stays
             // readable. The stream returned is the cached copy.
             file.Position = 0;
 
-            service.Save(file, foldeobleTorInfo);
+            service.Save(file, folderStorageInfo);
             file.Position = 0;
-            return service.GetStream(foldeobleTorInfo);
+            return service.GetStream(folderStorageInfo);
         }
 
         private void DeleteLocal(long directoryId, long fileId, string storageName)
@@ -514,17 +514,17 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                 return;
             }
 
-            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
+            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
             var service = _factory.Create(storageName);
-            if (service.Exists(foldeobleTorInfo))
+            if (service.Exists(folderStorageInfo))
             {
-                service.Delete(foldeobleTorInfo);
+                service.Delete(folderStorageInfo);
             }
         }
 
-        private FoldeobleTorInfo GetFoldeobleTorInfo(long directoryId, long fileId, string storageName)
+        private FolderStorageInfo GetFolderStorageInfo(long directoryId, long fileId, string storageName)
         {
-            return new FoldeobleTorInfo
+            return new FolderStorageInfo
             {
                 FileId = Execute(c => c.GetIdByExternal(fileId.ToString())),
                 FolderId = Execute(c => c.GetIdByExternal(directoryId.ToString())),
@@ -545,8 +545,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             }
 
             var service = _factory.Create(storageName);
-            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
-            if (service.Exists(foldeobleTorInfo))
+            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
+            if (service.Exists(folderStorageInfo))
             {
                 var size = Execute(c =>
                 {
@@ -561,13 +561,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
                     return 0L;
                 });
-                var localSize = service.GetSize(foldeobleTorInfo);
+                var localSize = service.GetSize(folderStorageInfo);
 
                 if (size > 0 && localSize != size)
                 {
                     try
                     {
-                        service.Delete(foldeobleTorInfo);
+                        service.Delete(folderStorageInfo);
                     }
                     catch (Exception e)
                     {
@@ -576,7 +576,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                 }
                 else
                 {
-                    var file = service.Get(foldeobleTorInfo);
+                    var file = service.Get(folderStorageInfo);
                     var getStream = file.Stream;
 
                     if (getStream != null)
@@ -589,7 +589,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             return null;
         }
 
-        private void SetLocalStream(string storageName, Stream stream, FoldeobleTorInfo foldeobleTorInfo)
+        private void SetLocalStream(string storageName, Stream stream, FolderStorageInfo folderStorageInfo)
         {
             if (!_useLocal)
             {
@@ -599,13 +599,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
             if (stream != null)
             {
                 var service = _factory.Create(storageName);
-                if (service.Exists(foldeobleTorInfo))
+                if (service.Exists(folderStorageInfo))
                 {
-                    service.Delete(foldeobleTorInfo);
+                    service.Delete(folderStorageInfo);
                 }
 
                 stream.Position = 0;
-                service.Save(stream, foldeobleTorInfo);
+                service.Save(stream, folderStorageInfo);
                 stream.Seek(0, SeekOrigin.Begin);
             }
         }

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace FileStorage.Core
 {
-    public class FoldeobleTorFile
+    public class FolderStorageFile
     {
         /// <summary>Null when there is no such file.</summary>
         public Stream Stream { get; set; }

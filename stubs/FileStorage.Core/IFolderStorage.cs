@@ -4,24 +4,24 @@ using System.IO;
 
 namespace FileStorage.Core
 {
-    public interface IFoldeobleTor
+    public interface IFolderStorage
     {
-        void Save(Stream stream, FoldeobleTorInfo info);
+        void Save(Stream stream, FolderStorageInfo info);
 
         /// <summary>Null when there is no such file.</summary>
-        Stream GetStream(FoldeobleTorInfo info);
+        Stream GetStream(FolderStorageInfo info);
 
-        FoldeobleTorFile Get(FoldeobleTorInfo info);
+        FolderStorageFile Get(FolderStorageInfo info);
 
-        bool Exists(FoldeobleTorInfo info);
+        bool Exists(FolderStorageInfo info);
 
         /// <summary>False when there was no such file.</summary>
-        bool Delete(FoldeobleTorInfo info);
+        bool Delete(FolderStorageInfo info);
 
-        long GetSize(FoldeobleTorInfo info);
+        long GetSize(FolderStorageInfo info);
 
         /// <summary>Puts the file of from at to, replacing a file there.</summary>
-        void Move(FoldeobleTorInfo from, FoldeobleTorInfo to);
+        void Move(FolderStorageInfo from, FolderStorageInfo to);
 
         /// <summary>Deletes the files last written before olderThan (UTC).</summary>
         void ClearTtl(DateTime olderThan);

@@ -2,7 +2,7 @@
 // store. Nothing calls a member of it; only the type is held.
 namespace FileStorage.Contracts.Rest.Impl
 {
-    public interface ITcpFoldeobleTorService
+    public interface ITcpFolderStorageService
     {
     }
 }

@@ -10,9 +10,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     /// id" as the local store keeps them; files stored before lie under "directory id/file id" and
     /// are still read, moved and deleted there.
     /// </summary>
-    public sealed class S3PersistFoldeobleTorService : S3PersistBase, IPersistFoldeobleTorServiceS3
+    public sealed class S3PersistFolderStorageService : S3PersistBase, IPersistFolderStorageServiceS3
     {
-        public S3PersistFoldeobleTorService(IS3Settings settings) : base(settings)
+        public S3PersistFolderStorageService(IS3Settings settings) : base(settings)
         {
         }
 

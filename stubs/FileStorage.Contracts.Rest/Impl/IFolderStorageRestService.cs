@@ -3,7 +3,7 @@ using System.IO;
 
 namespace FileStorage.Contracts.Rest.Impl
 {
-    public interface IFoldeobleTorRestService
+    public interface IFolderStorageRestService
     {
         void Move(string directoryId, string toDirectoryId, string fileId, string storageName);
 

@@ -11,12 +11,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
     /// Keeps files only in local storage. Ids are SHA-1 hashes of the decimal id text, so the same
     /// id always maps to the same key without any remote lookup.
     /// </summary>
-    public sealed class PersistFoldeobleTorServiceLocal : IPersistFoldeobleTorService
+    public sealed class PersistFolderStorageServiceLocal : IPersistFolderStorageService
     {
         private readonly ILocalLogger _localLogger;
         private readonly IFolderLocalStorageFactory _factory;
 
-        public PersistFoldeobleTorServiceLocal(ILocalLogger localLogger, IFolderLocalStorageFactory factory)
+        public PersistFolderStorageServiceLocal(ILocalLogger localLogger, IFolderLocalStorageFactory factory)
         {
             _localLogger = localLogger;
             _factory = factory;
@@ -35,8 +35,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         public string Move(long directoryId, long toDirectoryId, long fileId, string storageName = null)
         {
             var service = _factory.Get(storageName);
-            var o = GetFoldeobleTorInfo(directoryId, fileId, storageName);
-            var n = GetFoldeobleTorInfo(toDirectoryId, fileId, storageName);
+            var o = GetFolderStorageInfo(directoryId, fileId, storageName);
+            var n = GetFolderStorageInfo(toDirectoryId, fileId, storageName);
 
             service.Move(o, n);
             return String.Empty;
@@ -44,11 +44,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public string Save(long directoryId, long fileId, Stream stream, string storageName = null)
         {
-            var foldeobleTorInfo = GetFoldeobleTorInfo(directoryId, fileId, storageName);
+            var folderStorageInfo = GetFolderStorageInfo(directoryId, fileId, storageName);
             var service = _factory.Get(storageName);
-            service.Save(stream, foldeobleTorInfo);
+            service.Save(stream, folderStorageInfo);
             // Returns the hashed file id, not the numeric one.
-            return foldeobleTorInfo.FileId;
+            return folderStorageInfo.FileId;
         }
 
         /// <summary>
@@ -81,12 +81,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
         public Stream GetStream(long directoryId, long fileId, string storageName = null)
         {
-            return _factory.Get(storageName).GetStream(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+            return _factory.Get(storageName).GetStream(GetFolderStorageInfo(directoryId, fileId, storageName));
         }
 
         public bool IsExists(long directoryId, long fileId, string storageName = null)
         {
-            return _factory.Get(storageName).Exists(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+            return _factory.Get(storageName).Exists(GetFolderStorageInfo(directoryId, fileId, storageName));
         }
 
         /// <summary>
@@ -96,12 +96,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
         public bool Delete(long directoryId, long fileId, string storageName = null)
         {
 
-            return _factory.Get(storageName).Delete(GetFoldeobleTorInfo(directoryId, fileId, storageName));
+            return _factory.Get(storageName).Delete(GetFolderStorageInfo(directoryId, fileId, storageName));
         }
 
-        private FoldeobleTorInfo GetFoldeobleTorInfo(long directoryId, long fileId, string storageName)
+        private FolderStorageInfo GetFolderStorageInfo(long directoryId, long fileId, string storageName)
         {
-            return new FoldeobleTorInfo
+            return new FolderStorageInfo
             {
                 FileId = GetIdByExternal(fileId.ToString()),
                 FolderId = GetIdByExternal(directoryId.ToString()),

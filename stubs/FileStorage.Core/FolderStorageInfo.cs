@@ -1,7 +1,7 @@
 // Stand-in for FileStorage.Core: the place of a file in a folder-structured store.
 namespace FileStorage.Core
 {
-    public class FoldeobleTorInfo
+    public class FolderStorageInfo
     {
         public string FileId { get; set; }
 

@@ -8,13 +8,13 @@ using Microsoft.Extensions.Logging;
 
 namespace FileStorage.Core
 {
-    public class FoldeobleTorFactory : IFoldeobleTorFactory
+    public class FolderStorageFactory : IFolderStorageFactory
     {
         private readonly string _directory;
         private readonly FileStorageVirtual _virtual;
-        private readonly ConcurrentDictionary<string, LocalFoldeobleTor> _storages = new ConcurrentDictionary<string, LocalFoldeobleTor>();
+        private readonly ConcurrentDictionary<string, LocalFolderStorage> _storages = new ConcurrentDictionary<string, LocalFolderStorage>();
 
-        public FoldeobleTorFactory(FileStorageSettings settings, FileStorageVirtual fileStorageVirtual, ILogger logger)
+        public FolderStorageFactory(FileStorageSettings settings, FileStorageVirtual fileStorageVirtual, ILogger logger)
         {
             _directory = Path.Combine(settings.RootDirectory, "folders");
             _virtual = fileStorageVirtual;
@@ -22,18 +22,18 @@ namespace FileStorage.Core
         }
 
         /// <summary>Create and Get both open the store, making its folder when it is new; a null name is "Default".</summary>
-        public IFoldeobleTor Create(string name)
+        public IFolderStorage Create(string name)
         {
             var folder = StringHelper.ToFileName(name ?? LocalFiles.DefaultName);
-            return _storages.GetOrAdd(folder, x => new LocalFoldeobleTor(Path.Combine(_directory, x), _virtual));
+            return _storages.GetOrAdd(folder, x => new LocalFolderStorage(Path.Combine(_directory, x), _virtual));
         }
 
-        public IFoldeobleTor Get(string name)
+        public IFolderStorage Get(string name)
         {
             return Create(name);
         }
 
-        public List<IFoldeobleTor> GetAll()
+        public List<IFolderStorage> GetAll()
         {
             return GetNames().Select(Create).ToList();
         }

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace FileStorage.Core
 {
-    public interface IFoldeobleTorFactory
+    public interface IFolderStorageFactory
     {
-        IFoldeobleTor Create(string name);
+        IFolderStorage Create(string name);
 
-        IFoldeobleTor Get(string name);
+        IFolderStorage Get(string name);
 
-        List<IFoldeobleTor> GetAll();
+        List<IFolderStorage> GetAll();
 
         List<string> GetNames();
     }

@@ -2,7 +2,7 @@ using System.IO;
 
 namespace TORTELIO.Storage.Server.Services.FileStorages
 {
-    public interface IPersistFoldeobleTorService
+    public interface IPersistFolderStorageService
     {
         /// <summary>
         /// Перемещение файла в другой каталог
@@ -31,7 +31,7 @@ namespace TORTELIO.Storage.Server.Services.FileStorages
         bool Delete(long directoryId, long fileId, string storageName = null);
     }
 
-    public interface IPersistFoldeobleTorServiceS3 : IPersistFoldeobleTorService
+    public interface IPersistFolderStorageServiceS3 : IPersistFolderStorageService
     {
         /// <summary>
         /// dispose tells whether the stream is disposed after saving; the base Save has no such

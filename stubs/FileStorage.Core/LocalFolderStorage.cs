@@ -5,12 +5,12 @@ using FileStorage.Core.Helpers;
 
 namespace FileStorage.Core
 {
-    public class LocalFoldeobleTor : IFoldeobleTor
+    public class LocalFolderStorage : IFolderStorage
     {
         private readonly string _directory;
         private readonly FileStorageVirtual _virtual;
 
-        public LocalFoldeobleTor(string directory, FileStorageVirtual fileStorageVirtual)
+        public LocalFolderStorage(string directory, FileStorageVirtual fileStorageVirtual)
         {
             _directory = directory;
             _virtual = fileStorageVirtual;
@@ -19,37 +19,37 @@ namespace FileStorage.Core
 
         public string Name => Path.GetFileName(_directory);
 
-        public void Save(Stream stream, FoldeobleTorInfo info)
+        public void Save(Stream stream, FolderStorageInfo info)
         {
             LocalFiles.Save(GetPath(info), stream);
         }
 
-        public Stream GetStream(FoldeobleTorInfo info)
+        public Stream GetStream(FolderStorageInfo info)
         {
             return LocalFiles.Open(GetPath(info));
         }
 
-        public FoldeobleTorFile Get(FoldeobleTorInfo info)
+        public FolderStorageFile Get(FolderStorageInfo info)
         {
-            return new FoldeobleTorFile { Stream = GetStream(info) };
+            return new FolderStorageFile { Stream = GetStream(info) };
         }
 
-        public bool Exists(FoldeobleTorInfo info)
+        public bool Exists(FolderStorageInfo info)
         {
             return File.Exists(GetPath(info));
         }
 
-        public bool Delete(FoldeobleTorInfo info)
+        public bool Delete(FolderStorageInfo info)
         {
             return LocalFiles.Delete(GetPath(info));
         }
 
-        public long GetSize(FoldeobleTorInfo info)
+        public long GetSize(FolderStorageInfo info)
         {
             return new FileInfo(GetPath(info)).Length;
         }
 
-        public void Move(FoldeobleTorInfo from, FoldeobleTorInfo to)
+        public void Move(FolderStorageInfo from, FolderStorageInfo to)
         {
             var path = GetPath(to);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -67,7 +67,7 @@ namespace FileStorage.Core
             }
         }
 
-        private string GetPath(FoldeobleTorInfo info)
+        private string GetPath(FolderStorageInfo info)
         {
             var folder = info.FolderId ?? string.Empty;
             return Path.Combine(_directory, _virtual.GetFolder(folder), StringHelper.ToFileName(folder),

@@ -6,11 +6,11 @@ using Service.Registry.Common.Entities;
 
 namespace FileStorage.Contracts.Rest.Impl.FileStorage
 {
-    public class FoldeobleTorRestService : RestClientResponseBase, IFoldeobleTorRestService
+    public class FolderStorageRestService : RestClientResponseBase, IFolderStorageRestService
     {
         private readonly RestCaller _caller;
 
-        public FoldeobleTorRestService(RestClientResponseSettings settings)
+        public FolderStorageRestService(RestClientResponseSettings settings)
             : base(settings)
         {
             _caller = new RestCaller(settings.Host);
