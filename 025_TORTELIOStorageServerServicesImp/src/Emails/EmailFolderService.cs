@@ -550,13 +550,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
         static List<EmailFolder> FillChildren(long parentId, List<EmailFolder> folders)
         {
             var result = new List<EmailFolder>();
-            foreach (var user in folders)
+            foreach (var folder in folders)
             {
-                if (user.ParentId == parentId )
+                if (folder.ParentId == parentId )
                 {
-                    var localweds = FillChildren(user.Id, folders);
-                    result.AddRange(localweds);
-                    result.Add(user);
+                    result.AddRange(FillChildren(folder.Id, folders));
+                    result.Add(folder);
                 }
             }
 
