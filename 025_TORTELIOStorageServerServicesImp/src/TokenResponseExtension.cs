@@ -24,9 +24,9 @@ namespace TORTELIO.Storage.Server.Services.Impl
 
 		public static string Encrypt(this AuthTokenEntity result)
 		{
-			// Serializes a clone cast to the base type, so only the base type's shape is
+			// Serializes a clone of the base type, so only the base type's shape is
 			// encrypted.
-			return JsonConvert.SerializeObject(((AuthTokenEntityBase)result).Clone()).Encrypt();
+			return JsonConvert.SerializeObject(result.Clone()).Encrypt();
 		}
 
 		public static AuthTokenEntity GetAuthTokenEntity(this string str)

@@ -38,12 +38,12 @@ namespace TORTELIO.Storage.Server.Services.Address
                 return model;
 
             // ObjectId and PostIndex come from the last, deepest element, the one the id points
-            // to; the cast gives null if that element is not an AddressElementShort.
+            // to.
             model = new AddressElementShort
             {
                 Name = string.Join(" ", addresses.Select(x => x.Name)),
-                ObjectId = (addresses.Last() as AddressElementShort).ObjectId,
-                PostIndex = (addresses.Last() as AddressElementShort).PostIndex
+                ObjectId = addresses.Last().ObjectId,
+                PostIndex = addresses.Last().PostIndex
             };
             return model;
         }

@@ -524,7 +524,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Users
             // null result from the repository is treated as an empty list.
             var importedUserId = userRelations?.Where(x => x.State == ChatUserRelationState.Found && x.UserId != null).ToList() ?? new List<ChatUserRelation>();
 
-            var userIds = importedUserId.Select(x => (long?)x.UserId).ToList();
+            var userIds = importedUserId.Select(x => x.UserId).ToList();
 
             var approvedUserIds = _relationManager.GetUsersApprovedByContactList(new GetApprovedByContactListRequest { ImportedUserIds = userIds, OwnerUser = user });
 
