@@ -36,8 +36,7 @@ namespace TORTELIO.Storage.Server.Services.Impl
 			if (json == null)
 				return null;
 
-			var res = JsonConvert.DeserializeObject<AuthTokenEntity>(json);
-			return res;
+			return JsonConvert.DeserializeObject<AuthTokenEntity>(json);
 		}
 
 		/// <summary>

@@ -207,7 +207,7 @@ namespace TORTELIO.Storage.Server.Services.Impl
         public static ShortContactRecommended MapDalsaNiaUserRecommendation(this ChatUserRecommendation src)
         {
             if (src.RecommendationType == 5) {
-                var recommendContact = new ShortContactRecommended
+                return new ShortContactRecommended
                 {
                     Id = src.ContactId,
                     UserId = src.UserId,
@@ -224,7 +224,6 @@ namespace TORTELIO.Storage.Server.Services.Impl
                     BirthDate = src.BirthDate,
                     PhoneNumbers = src.PhoneNumbers
                 };
-                return recommendContact;
             }
 
             return new ShortContactRecommended

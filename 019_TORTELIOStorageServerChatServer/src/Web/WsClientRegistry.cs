@@ -70,8 +70,7 @@ namespace TORTELIO.Storage.Server.ChatServer.Web
 
             var userModel = _userRepository.Get(validToken.UserId);
             // The meaning of 24 is defined by WebSocketContainer.
-            var conn = new WebSocketContainer(client, userModel, 24);
-            return conn;
+            return new WebSocketContainer(client, userModel, 24);
         }
 
         public WebSocketContainer Get(string key)

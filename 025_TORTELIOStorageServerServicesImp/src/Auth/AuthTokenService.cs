@@ -240,7 +240,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 
 			var accessToken = _tokenGeneratorService.CreateToken (app, user, device, ip, systemName);
 
-			var response = new AuthTokenEntity {
+			return new AuthTokenEntity {
 				Id = accessToken.Id,
 				AuthToken = accessToken.Token,
 				RefreshToken = accessToken.RefreshToken,
@@ -248,7 +248,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 				User = user,
 				ExpiredAt = accessToken.ExpiredAt
 			};
-			return response;
 		}
 
 		public AuthTokenEntity GetAuthTokenRefresh (GetAuthTokenRefreshData req)
@@ -263,8 +262,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 			_tokenRepository.Delete (req.AuthToken);
 			var user = _userRepository.Get (accessToken.UserId);
 			var device = _deviceRepository.Get (accessToken.DeviceId ?? -1);
-			var tokenInfo = LoginSms (user, device);
-			return tokenInfo;
+			return LoginSms (user, device);
 		}
 
 		public AuthTokenEntity MultiLogin (ILoginCredentials credentials)

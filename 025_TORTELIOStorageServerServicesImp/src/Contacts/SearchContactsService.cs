@@ -132,7 +132,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Contacts
         /// </summary>
         private static SearchDocumentRequest GetDocumentRequest(string query, string field, string indexName)
         {
-            var documentRequest = new SearchDocumentRequest
+            return new SearchDocumentRequest
             {
                 Query = query,
                 IndexName = indexName,
@@ -144,7 +144,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Contacts
                 },
                 Count = 100
             };
-            return documentRequest;
         }
 
         public List<Contact> SearchContactData(SearchContactsServiceRequest request)

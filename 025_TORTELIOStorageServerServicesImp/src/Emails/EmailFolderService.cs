@@ -493,8 +493,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             var folders = GetEmailFolders(user);
             if(folders.ContainsKey(id))
             {
-                var result = folders[id];
-                return result;
+                return folders[id];
             }
 
             return null;
@@ -536,8 +535,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
         public List<EmailFolder> GetEmailFolders(EmailFolderType type, User user)
         {
             var folders = GetEmailFolders(user);
-            var result = folders.Values.Where(x => x.Type == type).ToList();
-            return result;
+            return folders.Values.Where(x => x.Type == type).ToList();
         }
 
         public List<EmailFolder> GetChildrenFolders(long parentId, User user)
@@ -608,14 +606,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
                 throw new InvalidOperationException($"Email Folder can not be null {user.Id}");
 
             var userEmailId = folder.UserEmailId;
-            var userEmail = GetUserEmail(user, userEmailId);
-            return userEmail;
+            return GetUserEmail(user, userEmailId);
         }
 
         UserEmail GetUserEmail(User user, long userEmailId)
         {
-            var userEmail = _userEmailRepository.GetByUserId(user.Id).FirstOrDefault(x => x.Id == userEmailId);
-            return userEmail;
+            return _userEmailRepository.GetByUserId(user.Id).FirstOrDefault(x => x.Id == userEmailId);
         }
 
 
@@ -1040,13 +1036,11 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
         {
             if (callObject == null)
             {
-                var noLockResult = func.Invoke();
-                return noLockResult;
+                return func.Invoke();
             }
             lock (callObject)
             {
-                var result = func.Invoke();
-                return result;
+                return func.Invoke();
             }
         }
         

@@ -278,8 +278,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
 
         public List<Contracts.Entities.Calendar.Calendar> GetByType(User user, CalendarType type)
         {
-            var calendars = GetAvailableCalendars(user).Values.Where(x => x.Type == type).ToList();
-            return calendars;
+            return GetAvailableCalendars(user).Values.Where(x => x.Type == type).ToList();
         }
 
         public Contracts.Entities.Calendar.Calendar Save(Contracts.Entities.Calendar.Calendar calendar, User user)

@@ -728,13 +728,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Events
                 date = date.AddMinutes(60);
             }
             
-            var ev = new Event
+            return new Event
             {
                 Details = item,
                 Id = item.Id,
                 Date = date
             };
-            return ev;
         }
 
         public static List<Event> GetEachWeek(this DateIntervalBase request, EventDetail item)

@@ -146,7 +146,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 
 		private static SearchDocumentRequest GetDocumentRequest(string query, string field, string indexName)
 		{
-			var docR = new SearchDocumentRequest
+			return new SearchDocumentRequest
 			{
 				Query = SearchHelper.GetQuery(query),
 				IndexName = indexName,
@@ -158,7 +158,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 					},
 				Count = 1000000
 			};
-			return docR;
 		}
 
 		public List<long> Search(string query)

@@ -156,13 +156,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 				}
 			}
 
-			var data = new IndexDocumentData
+			return new IndexDocumentData
 			{
 				Id = item.Id.ToString(),
 				Overwrite = true,
 				Fields = fields
 			};
-			return data;
 		}
 		public static IndexDocumentData MapAddDynamicDocumentData(this ContactData item)
 		{
@@ -193,13 +192,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Searcher
 			};
 
 			// The document id is item.Id when it is positive, otherwise the fallback above.
-			var data = new IndexDocumentData
+			return new IndexDocumentData
 			{
 				Id = id ?? item.Id.ToString(),
 				Overwrite = true,
 				Fields = fields
 			};
-			return data;
 		}
 	}
 }

@@ -21,8 +21,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Sync
 			};
 			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-			return responseInfo;
+			return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
 		}
 		public string GetDirectoryTree(long? id, string token, string apiUrl)
 		{
@@ -37,8 +36,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Sync
 			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			request.Headers.Add("Authorization", token);
 
-			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-			return responseInfo;
+			return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
 		}
 		public Stream GetFileStream(long? id, string token, string apiUrl)
 		{
@@ -53,8 +51,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Sync
 			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			request.Headers.Add("Authorization", token);
 
-			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStreamAsync().Result;
-			return responseInfo;
+			return client.SendAsync(request).Result.Content.ReadAsStreamAsync().Result;
 		}
 
 		private static HttpClientHandler GetHttpClientHandler()
@@ -79,8 +76,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Sync
 			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			request.Headers.Add("Authorization", token);
 
-			var responseInfo = client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-			return responseInfo;
+			return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
 		}
 	}
 }

@@ -434,7 +434,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
             }
     
             var preferredUsername = email ?? obj.inn ?? obj.snils;
-            var userInfo = new OAuthUserInfo()
+            return new OAuthUserInfo()
             {
                 FirstName = obj.firstName,
                 Email = email,
@@ -445,7 +445,6 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
                 Surname = obj.lastName,
                 PreferredUsername = preferredUsername,
             };
-            return userInfo;
         }
     
         public OAuthAuthResponse Auth(string deviceUid, string accessToken, string ip)
