@@ -59,7 +59,7 @@ namespace TORTELIO.Storage.Server.ChatServer
                 }
                 catch (SocketException exception)
                 {
-                    if (exception.ErrorCode == 10054)
+                    if (exception.ErrorCode == (int)SocketError.ConnectionReset)
                     {
                         _isRun = false;
                     }

@@ -206,7 +206,7 @@ namespace TORTELIO.Storage.Server.Services.Impl
         /// </summary>
         public static ShortContactRecommended MapDalsaNiaUserRecommendation(this ChatUserRecommendation src)
         {
-            if (src.RecommendationType == 5) {
+            if (src.RecommendationType == (int)ChatUserRecommendationType.Company) {
                 return new ShortContactRecommended
                 {
                     Id = src.ContactId,
@@ -243,7 +243,7 @@ namespace TORTELIO.Storage.Server.Services.Impl
 
         public static ShortContactRecommended MapDefaultUserRecommendation(this ChatUserRecommendation src)
         {
-            if (src.RecommendationType == 5) {
+            if (src.RecommendationType == (int)ChatUserRecommendationType.Company) {
                 return new ShortContactRecommended
                        {
                            UserId = src.UserId,

@@ -232,7 +232,7 @@ namespace DevGroup.CardDav
                 new XAttribute(XNamespace.Xmlns + "card", Card),
                 new XAttribute(XNamespace.Xmlns + "cs", Cs),
                 responses);
-            return new ContentResult { Content = root.ToString(), ContentType = "application/xml; charset=utf-8", StatusCode = 207 };
+            return new ContentResult { Content = root.ToString(), ContentType = "application/xml; charset=utf-8", StatusCode = (int)HttpStatusCode.MultiStatus };
         }
     }
 }

@@ -221,7 +221,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 {
                     ldapConnection.Bind(accountDn, password);
                 }
-                catch (LdapException ex) when (ex.ResultCode == 49)
+                catch (LdapException ex) when (ex.ResultCode == LdapException.InvalidCredentials)
                 {
                     if (user != null)
                     {
