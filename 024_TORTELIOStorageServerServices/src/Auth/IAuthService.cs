@@ -23,7 +23,7 @@ namespace TORTELIO.Storage.Server.Services.Auth
         /// <summary>
         /// ip and serviceName default to empty strings when the caller has none.
         /// </summary>
-        AccessToken CreateToken(Application application, User user, Device devicestring, string ip = "",
+        AccessToken CreateToken(Application application, User user, Device device, string ip = "",
             string serviceName = "");
         void DisableToken(long tokenId, User user);
         IEnumerable<AccessToken> GetActiveTokens(long userId);

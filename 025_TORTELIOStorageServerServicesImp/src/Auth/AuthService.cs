@@ -85,9 +85,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
             _tokenRepository.MarkActiveTokensAsExpired(userId);
         }
 
-        public AccessToken CreateToken(Application application, User user, Device devicestring, string ip = "", string serviceName = "")
+        public AccessToken CreateToken(Application application, User user, Device device, string ip = "", string serviceName = "")
         {
-            return AddToken(user.Id, application?.Id ?? 0, devicestring?.Id, ip, serviceName);
+            return AddToken(user.Id, application?.Id ?? 0, device?.Id, ip, serviceName);
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace TORTELIO.Storage.Server.Processing.Services
 				Pic96 = pic96
 			});
 
-			var avatarDential = _avatarsRepository.Add(new AvatarsData()
+			var avatarId = _avatarsRepository.Add(new AvatarsData()
 			{
 				EntityId = avatarEntity.Id,
 				Type = avatarEntity.Type,
@@ -130,24 +130,24 @@ namespace TORTELIO.Storage.Server.Processing.Services
 			{
 				if (entity.Type == AvatarType.User)
 				{
-					_userService.UpdateAvatar(entity.Id, avatarDential);
+					_userService.UpdateAvatar(entity.Id, avatarId);
 				}else
 				if (entity.Type == AvatarType.Contacts)
 				{
-					_contactRepository.UpdateAvatar(entity.Id, avatarDential);
+					_contactRepository.UpdateAvatar(entity.Id, avatarId);
 				}
 
 				_avatarsRepository.AddRelation(new AvatarsDataRelation()
 				{
 					Type = entity.Type,
 					EntityId = entity.Id,
-					AvatarId = avatarDential
+					AvatarId = avatarId
 				});
 			}
 
 			_logger.LogInformation("End avatar processing ExtId:" + avatarEntity.ExtId + ";OriginalFileStorageId:" +
 			                        file.OriginalFileStorageId);
-			return avatarDential;
+			return avatarId;
 		}
 
 		public void DeleteAvatar(IEnumerable<PersistAvatarEntity> entities)
