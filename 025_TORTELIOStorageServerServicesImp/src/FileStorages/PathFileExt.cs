@@ -18,7 +18,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
             var elementsCountF = elementsCount > id.Length ? id.Length : elementsCount;
 
-            var androidStringBuilder = new StringBuilder(id.Length * 2 + fileId.Length);
+            var pathBuilder = new StringBuilder(id.Length * 2 + fileId.Length);
             if (depth > 1)
             {
                 var flag = false;
@@ -41,21 +41,21 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                     var count = id.Length - depth;
                     if (count > 0)
                     {
-                        androidStringBuilder.Append(string.Join(separator, ids));
-                        androidStringBuilder.Append(separator);
-                        androidStringBuilder.Append(id.Substring(depth, count));
+                        pathBuilder.Append(string.Join(separator, ids));
+                        pathBuilder.Append(separator);
+                        pathBuilder.Append(id.Substring(depth, count));
                     }
                 }
             }
             else
             {
-                androidStringBuilder.Append(id.Substring(depth, elementsCountF));
+                pathBuilder.Append(id.Substring(depth, elementsCountF));
             }
 
-            androidStringBuilder.Append(separator);
-            androidStringBuilder.Append(fileId);
+            pathBuilder.Append(separator);
+            pathBuilder.Append(fileId);
 
-            return androidStringBuilder.ToString();
+            return pathBuilder.ToString();
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
 
             var elementsCountF = elementsCount > id.Length ? id.Length : elementsCount;
 
-            var androidStringBuilder = new StringBuilder(id.Length * 2);
+            var pathBuilder = new StringBuilder(id.Length * 2);
             if (depth > 1)
             {
                 var flag = false;
@@ -90,18 +90,18 @@ namespace TORTELIO.Storage.Server.Services.Impl.FileStorages
                     var count = elementsCountF - depth;
                     if (count > 0)
                     {
-                        androidStringBuilder.Append(string.Join(separator, ids));
-                        androidStringBuilder.Append(separator);
-                        androidStringBuilder.Append(id.Substring(depth, count));
+                        pathBuilder.Append(string.Join(separator, ids));
+                        pathBuilder.Append(separator);
+                        pathBuilder.Append(id.Substring(depth, count));
                     }
                 }
             }
             else
             {
-                androidStringBuilder.Append(id.Substring(depth, elementsCountF));
+                pathBuilder.Append(id.Substring(depth, elementsCountF));
             }
 
-            return androidStringBuilder.ToString();
+            return pathBuilder.ToString();
         }
     }
 }
