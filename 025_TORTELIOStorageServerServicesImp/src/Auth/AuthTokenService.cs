@@ -467,7 +467,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 				return;
 
 			if (user == null && lastAttempts.Count > 5)
-				throw new ApiException(ApiStatusCode.TooManyRequests, 52008,
+				throw new ApiException(ApiStatusCode.TooManyRequests, ErrorCodes.AuthenticationErrors.ToManyRequests,
 					"User try auth to many times: " + login);
 
 			if (user != null)
@@ -477,7 +477,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 				    customerSetting.PassEnterCount.Count - 1 < lastAttempts.Count)
 				{
 					_userService.ChangeStatus(user.Id, UserStatus.BLOCKED_TOO_MANY_PASS_ATTEMPTS);
-					throw new ApiException(ApiStatusCode.TooManyRequests, 52008,
+					throw new ApiException(ApiStatusCode.TooManyRequests, ErrorCodes.AuthenticationErrors.ToManyRequests,
 						"User try auth to many times: " + login);
 				}
 			}

@@ -108,7 +108,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Confirms
 
         private static ApiException NoRights()
         {
-            return new ApiException(ApiStatusCode.NotAcceptable, 51006, "NoRights");
+            return new ApiException(ApiStatusCode.NotAcceptable, ErrorCodes.GeneralErrors.NoRights, "NoRights");
         }
     }
 }

@@ -485,7 +485,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             if (folder != null)  return folder;
 
 
-            throw new ApiException(ApiStatusCode.NotFound, 54012, $"Folder not found {id}; userId:{user.Id}");
+            throw new ApiException(ApiStatusCode.NotFound, ErrorCodes.EmailErrors.NotFoundImapFolder, $"Folder not found {id}; userId:{user.Id}");
         }
         
         EmailFolder GetEmailFolderTry(long id, User user )
@@ -566,7 +566,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
             var userEmails = _userEmailRepository.GetByUserId(user.Id);
             if (!userEmails.Any())
             {
-                throw new ApiException(ApiStatusCode.Unacceptable, 55004,$"Please setup integration with email server {user.Id};{user.Email}");
+                throw new ApiException(ApiStatusCode.Unacceptable, ErrorCodes.SettingsErrors.SetupEmailSshIntegration,$"Please setup integration with email server {user.Id};{user.Email}");
             }
 
 
@@ -954,7 +954,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Emails
 
                 if (imapFolder == null)
                 {
-                    throw new ApiException(ApiStatusCode.NotFound, 54012, $"Not found imap folder {userEmail?.Id}, {userEmail?.Email}");
+                    throw new ApiException(ApiStatusCode.NotFound, ErrorCodes.EmailErrors.NotFoundImapFolder, $"Not found imap folder {userEmail?.Id}, {userEmail?.Email}");
                 }
                 
                 var result = action.Invoke(imapFolder);

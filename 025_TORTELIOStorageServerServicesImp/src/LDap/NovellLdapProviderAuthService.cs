@@ -357,7 +357,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
 
                     if (sb.FastAny())
                     {
-                        throw new ApiException(ApiStatusCode.BadRequest, 55009, "Ldap fields not found for this ldap configuration " + settings.Server + "; " + string.Join(";", sb));
+                        throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.SettingsErrors.NotFoundLdapField, "Ldap fields not found for this ldap configuration " + settings.Server + "; " + string.Join(";", sb));
                     }
                 },
                 pageSize, curPage, pageSize, ldapConnection, cntTotal: null, allQueryLimit: 1, cntRead: ref cntTotal, requests: ref requests, @add: true);
@@ -1114,7 +1114,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.LDap
                 searchOptions.SetControls(new LdapSortControl(new LdapSortKey("sn"), true), GetListControl(0, 10));
                 if (!ldapConnection.Bound)
                 {
-                    throw new ApiException(ApiStatusCode.BadRequest, 55010, "LDAP " + settings.Login + " has not been Authenthicated");
+                    throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.SettingsErrors.FailLdapAuth, "LDAP " + settings.Login + " has not been Authenthicated");
                 }
             }
         }

@@ -934,7 +934,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
         public ResetPasswordData CheckCodeSetPassword(string code) {
             if (string.IsNullOrWhiteSpace(code))
             {
-                throw new ApiException(ApiStatusCode.BadRequest, 51012, "Empty Code");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.EmptyParameter, "Empty Code");
             }
 
             var request = _confirmRequestsRepository.Get(ConfirmRequestKeyEnum.ResetPasswordCode.ToString(), code, false);
@@ -951,7 +951,7 @@ namespace TORTELIO.Storage.Server.Services.Impl.Managers
             
             var user = _userService.GetByIds(new List<long> { request.UserId }, false).FirstOrDefault();
             if (user is null) {
-                throw new ApiException(ApiStatusCode.BadRequest, 51001, "User not found");
+                throw new ApiException(ApiStatusCode.BadRequest, ErrorCodes.GeneralErrors.ObjectNotFound, "User not found");
             }
 
             model.MinLength = 8;
