@@ -28,8 +28,8 @@ done
 
 # Schemas shipped with the main code (each file creates only what is missing)
 schema() { PGOPTIONS=--client-min-messages=warning PGPASSWORD=backend psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U backend -d "$1" -f "$2" >/dev/null; }
-schema storage 016_TORTELIOStorageDalPostgreImpl/Schema/storage.sql   # first: the other files fill its tables
-for f in $(ls 016_TORTELIOStorageDalPostgreImpl/Schema/*.sql 008_TORTELIODialogsService/Schema/*.sql 2>/dev/null | grep -v /storage.sql); do
+schema storage TORTELIO.Storage.Dal.Postgre.Impl/Schema/storage.sql   # first: the other files fill its tables
+for f in $(ls TORTELIO.Storage.Dal.Postgre.Impl/Schema/*.sql TORTELIO.Dialogs.Service/Schema/*.sql 2>/dev/null | grep -v /storage.sql); do
   schema storage "$f"
 done
 
