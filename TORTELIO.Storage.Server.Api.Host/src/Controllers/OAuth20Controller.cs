@@ -199,6 +199,11 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
                 return BadRequest("Not found application by client_id");
             }
 
+            if (application.RedirectUrl != redirect_uri)
+            {
+                return BadRequest("redirect_uri doesn't match the application");
+            }
+
             var code = _oAuth20ServerService.GetAuthorizationCode(client_id);
 
             _clientsRepository.SaveCode(new AuthorizationCode()
