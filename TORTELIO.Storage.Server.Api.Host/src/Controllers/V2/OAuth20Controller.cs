@@ -62,7 +62,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
                 AuthorizationCode entity = _clientsRepository.GetCode(code);
 
-                if (entity == null)
+                if (entity == null || entity.ClientId != client.ClientId)
                     return BadRequest(new { error = "invalid_grant" });
 
                 if (entity.Timestamp.AddMinutes(5) < DateTime.UtcNow)
