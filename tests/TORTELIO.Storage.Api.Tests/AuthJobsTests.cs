@@ -213,14 +213,44 @@ public sealed class AuthJobsTests
         var info = await Send(HttpMethod.Get, "/api/v2/UserInfo/Common?userId=" + user.Id, token: "Bearer " + tokens["access_token"]);
         Assert.Equal(user.Login, (string)info.Body["Response"]["Result"]["GeneralInformation"]["Login"]);
 
-        var accessAsRefresh = await Token(("grant_type", "refresh_token"), ("refresh_token", (string)tokens["access_token"]));
+        var accessAsRefresh = await Token(("grant_type", "refresh_token"), ("client_id", client.ClientId), ("client_secret", "secret"), ("refresh_token", (string)tokens["access_token"]));
         Assert.Equal(HttpStatusCode.BadRequest, accessAsRefresh.Status);
-        var refreshed = await Token(("grant_type", "refresh_token"), ("refresh_token", (string)tokens["refresh_token"]));
+        var refreshed = await Token(("grant_type", "refresh_token"), ("client_id", client.ClientId), ("client_secret", "secret"), ("refresh_token", (string)tokens["refresh_token"]));
         Assert.Equal(HttpStatusCode.OK, await Probe("Bearer " + refreshed.Body["access_token"]));
 
         var byPassword = await Token(("grant_type", "password"), ("client_id", client.ClientId), ("client_secret", "secret"), ("user_name", user.Login), ("password", password));
         Assert.Equal(HttpStatusCode.OK, await Probe("Bearer " + byPassword.Body["access_token"]));
         Assert.Equal(HttpStatusCode.Unauthorized, (await Token(("grant_type", "password"), ("client_id", client.ClientId), ("client_secret", "secret"), ("user_name", user.Login), ("password", "wrong"))).Status);
+    }
+
+    [Fact]
+    public async Task OAuth_code_goes_only_to_the_registered_address_of_its_own_client_and_refresh_needs_the_client()
+    {
+        var (user, password) = _host.NewUser(customerSettings: false);
+        var clients = _host.Get<IClientsRepository>();
+        var client = clients.AddClient(new AuthClient { Name = "Mail client", ClientId = ApiHost.Unique("client"), ClientSecret = "secret", RedirectUrl = "http://127.0.0.1:9/cb", ApplicationKey = "mail" });
+        var other = clients.AddClient(new AuthClient { Name = "Other client", ClientId = ApiHost.Unique("client"), ClientSecret = "other", RedirectUrl = "http://127.0.0.1:9/other", ApplicationKey = "mail" });
+        var token = (string)(await SignIn(user.Login, password))["Tokens"]["AuthToken"];
+
+        async Task<(HttpStatusCode Status, JObject Body)> Token(params (string, string)[] form)
+        {
+            var answer = await _client.PostAsync("/api/v2/OAuth20/token", new FormUrlEncodedContent(form.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2))));
+            return (answer.StatusCode, JObject.Parse(await answer.Content.ReadAsStringAsync()));
+        }
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Get, $"/api/v1/OAuth20/authorize?client_id={client.ClientId}&redirect_uri=http://127.0.0.1:9/elsewhere&state=s1", token: token)).Status);
+        var page = (string)(await Send(HttpMethod.Get, $"/api/v1/OAuth20/authorize?client_id={client.ClientId}&redirect_uri=http://127.0.0.1:9/cb&state=s1", token: token)).Body;
+        var code = page.Split("?code=")[1].Split("&state=s1")[0];
+
+        var byOther = await Token(("grant_type", "authorization_code"), ("client_id", other.ClientId), ("client_secret", "other"), ("code", code));
+        Assert.Equal((HttpStatusCode.BadRequest, "invalid_grant"), (byOther.Status, (string)byOther.Body["error"]));
+        var tokens = (await Token(("grant_type", "authorization_code"), ("client_id", client.ClientId), ("client_secret", "secret"), ("code", code))).Body;
+        Assert.Equal("bearer", (string)tokens["token_type"]);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await Token(("grant_type", "refresh_token"), ("refresh_token", (string)tokens["refresh_token"]))).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Token(("grant_type", "refresh_token"), ("client_id", client.ClientId), ("client_secret", "bad"), ("refresh_token", (string)tokens["refresh_token"]))).Status);
+        var refreshed = await Token(("grant_type", "refresh_token"), ("client_id", client.ClientId), ("client_secret", "secret"), ("refresh_token", (string)tokens["refresh_token"]));
+        Assert.Equal(HttpStatusCode.OK, await Probe("Bearer " + refreshed.Body["access_token"]));
     }
 
     [Fact]

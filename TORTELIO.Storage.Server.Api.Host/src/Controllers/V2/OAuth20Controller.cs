@@ -36,9 +36,6 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
             if (!collection.TryGetValue("grant_type", out var grant) || string.IsNullOrEmpty(grant))
                 return BadRequest(new { error = "invalid_request" });
 
-            if (grant == "refresh_token")
-                return RefreshToken(collection);
-
             if (!collection.TryGetValue("client_id", out var clientId) || string.IsNullOrEmpty(clientId))
                 return BadRequest(new { error = "invalid_request" });
 
@@ -52,6 +49,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
             if (client.ClientSecret != clientSecret)
                 return BadRequest(new { error = "invalid_grant" });
+
+            if (grant == "refresh_token")
+                return RefreshToken(collection);
 
             Application application = _applicationRepository.Find(client.ApplicationKey);
 
