@@ -115,4 +115,25 @@ public sealed class SignInTests
         Assert.Throws<TokenNotFoundException>(() => _auth.Login(renewed.Token));
         Assert.Throws<TokenNotFoundException>(() => _auth.RefreshToken(second.AuthToken, "not-the-refresh-token"));
     }
+
+    [Fact]
+    public void Token_past_its_expiry_or_refreshed_is_no_longer_valid_and_can_still_be_refreshed()
+    {
+        var customer = _host.NewCustomer();
+        var (user, password) = _host.NewUser(customer.Id);
+        var signedIn = _tokens.MultiLogin(Credentials(user, password, Guid.NewGuid().ToString()));
+        Assert.Equal(user.Id, _tokens.GetValidToken(signedIn.AuthToken).UserId);
+
+        var tokens = _host.Get<IAccessTokenRepository>();
+        var stored = tokens.Get(signedIn.AuthToken);
+        stored.ExpiredAt = DateTime.UtcNow.AddHours(-3);
+        tokens.Update(stored);
+        Assert.Null(_tokens.GetValidToken(signedIn.AuthToken));
+
+        var renewed = _auth.RefreshToken(signedIn.AuthToken, signedIn.RefreshToken);
+        Assert.Equal(user.Id, _tokens.GetValidToken(renewed.Token).UserId);
+        var again = _auth.RefreshToken(renewed.Token, renewed.RefreshToken);
+        Assert.Null(_tokens.GetValidToken(renewed.Token));
+        Assert.Equal(user.Id, _tokens.GetValidToken(again.Token).UserId);
+    }
 }

@@ -115,9 +115,9 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth
 		public AccessToken GetValidToken (string token, TimeSpan expirationInterval)
 		{
 			var existing = _tokenRepository.Get (token);
-			if (existing == null || existing.ExpiredAt < DateTime.UtcNow.Subtract (expirationInterval))
+			if (existing == null || existing.Status != AccessTokenStatus.Active || existing.ExpiredAt < DateTime.UtcNow)
 			{
-				if (existing != null) {
+				if (existing != null && existing.ExpiredAt < DateTime.UtcNow.Subtract (expirationInterval)) {
 					_tokenRepository.Delete (token);
 					_logger.LogInformation ("Delete token by GetValidToken");
 				}
