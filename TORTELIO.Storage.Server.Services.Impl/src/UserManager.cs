@@ -13,6 +13,7 @@ using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Settings;
 using TORTELIO.Storage.Server.Dal.Settings.Entities;
 using TORTELIO.Storage.Server.Dal.Users;
+using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Auth.Exceptions;
 using TORTELIO.Storage.Server.Services.Users;
 using ChangeType = TORTELIO.Storage.Server.Dal.Settings.Entities.ChangeType;
@@ -28,8 +29,9 @@ namespace TORTELIO.Storage.Server.Services.Impl
         private readonly IUserSettingsRepository _userSettingsRepository;
         private readonly INewsFeedRepository _newsFeedRepository;
         private readonly IAccessTokenRepository _accessTokenRepository;
+        private readonly IPasswordService _passwordService;
 
-        public UserManager(IUserRepository userRepository, IRoleRepository roleRepository, IUserService userService, IUserSettingsRepository userSettingsRepository, INewsFeedRepository newsFeedRepository, IAccessTokenRepository accessTokenRepository)
+        public UserManager(IUserRepository userRepository, IRoleRepository roleRepository, IUserService userService, IUserSettingsRepository userSettingsRepository, INewsFeedRepository newsFeedRepository, IAccessTokenRepository accessTokenRepository, IPasswordService passwordService)
         {
             _userRepository = userRepository;
             _roleRepository = roleRepository;
@@ -37,16 +39,18 @@ namespace TORTELIO.Storage.Server.Services.Impl
             _userSettingsRepository = userSettingsRepository;
             _newsFeedRepository = newsFeedRepository;
             _accessTokenRepository = accessTokenRepository;
+            _passwordService = passwordService;
         }
 
         public bool Create(UserCreateOptions options)
         {
+            // A new user has no contact yet, so its password hash is made without an external id.
             var user = new User
                        {
                            CustomerId = options.CustomerId,
                            Login = options.Login,
                            Name = options.Name,
-                           PasswordHash = GetPasswordHash(options.Password),
+                           PasswordHash = GetPasswordHash(options.Password, null),
                            Status = UserStatus.Active
                        };
 
@@ -73,7 +77,7 @@ namespace TORTELIO.Storage.Server.Services.Impl
             user.Name = options.Name;
             user.Status = options.Status;
             if (!string.IsNullOrWhiteSpace(options.Password))
-                user.PasswordHash = GetPasswordHash(options.Password);
+                user.PasswordHash = GetPasswordHash(options.Password, user.Contact?.ExternalId);
             _userService.Update(user);
 
             UpdateUserTabs(user, options.Tabs);
@@ -135,13 +139,9 @@ namespace TORTELIO.Storage.Server.Services.Impl
             _newsFeedRepository.Link(user.Id, defaultChanges);
         }
 
-        private static string GetPasswordHash(string password)
+        private string GetPasswordHash(string password, string externalId)
         {
-            password = password ?? string.Empty;
-
-            var hash = new ASCIIEncoding().GetBytes(password);
-            using (var md5 = SHA512.Create())
-                return Convert.ToBase64String(md5.ComputeHash(hash));
+            return _passwordService.GetHash(password ?? string.Empty, externalId);
         }
     }
 

@@ -91,6 +91,7 @@ public sealed class AuthHost : IDisposable
         builder.RegisterType<ContactManager>().As<IContactManager>().SingleInstance();
         builder.RegisterType<UserRelationManager>().As<IUserRelationManager>().SingleInstance();
         builder.RegisterType<ChatUserManager>().As<IChatUserManager>().SingleInstance();
+        builder.RegisterType<UserManager>().As<IUserManager>().SingleInstance();
         builder.RegisterType<DeviceManager>().As<IDeviceManager>().SingleInstance();
         builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
         builder.RegisterType<AuthTokenService>().As<IAuthTokenService>().SingleInstance();

@@ -6,7 +6,9 @@ using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Services;
 using TORTELIO.Storage.Server.Contracts.V2.Auth;
 using TORTELIO.Storage.Server.Dal.Auth;
+using TORTELIO.Storage.Server.Dal.Users;
 using TORTELIO.Storage.Server.Dal.UserActions.Entities;
+using TORTELIO.Storage.Server.Services;
 using TORTELIO.Storage.Server.Services.Auth;
 using TORTELIO.Storage.Server.Services.Auth.Exceptions;
 using TORTELIO.Storage.Server.Services.Users;
@@ -135,5 +137,17 @@ public sealed class SignInTests
         var again = _auth.RefreshToken(renewed.Token, renewed.RefreshToken);
         Assert.Null(_tokens.GetValidToken(renewed.Token));
         Assert.Equal(user.Id, _tokens.GetValidToken(again.Token).UserId);
+    }
+
+    [Fact]
+    public void Password_changed_by_the_user_manager_is_kept_as_the_account_hash_and_signs_in()
+    {
+        var customer = _host.NewCustomer();
+        var (user, _) = _host.NewUser(customer.Id);
+
+        Assert.True(_host.Get<IUserManager>().Update(new UserUpdateOptions { Id = user.Id, Login = user.Login, Name = user.Name, Status = user.Status, Password = "Changed#1", Tabs = new List<UserTab>() }));
+
+        Assert.Equal(_host.Get<IPasswordService>().GetHash("Changed#1", user.Contact.ExternalId), _host.Get<IUserRepository>().Get(user.Id).PasswordHash);
+        Assert.Equal(user.Id, _auth.Login(null, user.Login, "Changed#1").UserId);
     }
 }
