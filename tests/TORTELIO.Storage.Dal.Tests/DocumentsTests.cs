@@ -53,6 +53,21 @@ public class DocumentsTests
     }
 
     [Fact]
+    public void ADirectoryIsDeletedOnlyForItsOwner()
+    {
+        var owner = Storage.NewId();
+        var directories = new DocumentDirectoryRepository(Storage.Connections);
+        var directory = new DocumentDirectory { Name = Storage.Unique("drafts"), OwnerId = owner, CustomerId = 1, Type = DirectoryType.Common };
+        directories.Save(new List<DocumentDirectory> { directory });
+
+        directories.Delete(directory.Id, Storage.NewId());
+        Assert.Single(directories.Get(new List<long> { directory.Id }));
+
+        directories.Delete(directory.Id, owner);
+        Assert.Empty(directories.Get(new List<long> { directory.Id }));
+    }
+
+    [Fact]
     public void AnExpiredLinkIsNotFoundByItsUid()
     {
         var links = new LinkItemRepository(Storage.Connections);

@@ -590,8 +590,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Files
                     ownerId
                 };
                 // Rows made from a template (PatternId set) never match, so template copies cannot
-                // be removed through this method.
-                const string query = "DELETE FROM public.\"DocumentDirectories\" where \"Id\"=:id and \"PatternId\" IS NULL";
+                // be removed through this method; nor can directories of another owner.
+                const string query = "DELETE FROM public.\"DocumentDirectories\" where \"Id\"=:id and \"OwnerId\"=:ownerId and \"PatternId\" IS NULL";
                 db.Execute(query, param);
             }
         }

@@ -632,8 +632,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
         public void Delete(long id, long ownerId)
         {
             // Rows created from a pattern have a PatternId and are never removed by this
-            // statement.
-            var sql = @"DELETE FROM [dbo].[DocumentDirectories] where [Id]=@id and [PatternId] is null";
+            // statement, nor are directories of another owner.
+            var sql = @"DELETE FROM [dbo].[DocumentDirectories] where [Id]=@id and [OwnerId]=@ownerId and [PatternId] is null";
 
             using (var conn = GetConnection())
             {
