@@ -13,6 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Novell.Directory.Ldap;
 using TORTELIO.Storage.Server.Common;
@@ -469,7 +470,14 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
         
         public OAuthUserInfo GetUserInfoFromToken(string token)
         {
-            if (!VerifyToken(token))
+            var publicKey = GetPublicKey();
+            var validation = new JsonWebTokenHandler().ValidateTokenAsync(token, new TokenValidationParameters
+            {
+                IssuerSigningKey = new RsaSecurityKey(new RSAParameters { Modulus = FromBase64Url(publicKey), Exponent = FromBase64Url("AQAB") }),
+                ValidIssuer = _messageSettingsService.GetDefault(MessageKeys.MySchoolBaseUrl, MessageKeys.MySchoolBaseDefault) + "/auth/realms/etd-realm",
+                ValidAudience = _clientId
+            }).Result;
+            if (!validation.IsValid)
             {
                 throw new ApiException(ApiStatusCode.Unauthorized, "Invalid token");
             }
