@@ -36,6 +36,20 @@ public sealed class GasuSignInTests
     }
 
     [Fact]
+    public void Code_is_taken_only_with_the_state_sent_to_the_same_device()
+    {
+        var gasu = Service();
+        var device = Guid.NewGuid().ToString();
+        var state = HttpUtility.ParseQueryString(new Uri(gasu.GetRequestUrl(null, device)).Query)["state"];
+
+        Assert.Equal("Invalid state", gasu.GetAuthResult("code", device, null, Guid.NewGuid().ToString(), "127.0.0.1").Error);
+        Assert.Equal("Invalid state", gasu.GetAuthResult("code", Guid.NewGuid().ToString(), null, state, "127.0.0.1").Error);
+
+        // The state passes; the code then goes to the portal, which is not here.
+        Assert.NotEqual("Invalid state", gasu.GetAuthResult("code", device, null, state, "127.0.0.1").Error);
+    }
+
+    [Fact]
     public async Task Realm_token_is_read_only_while_valid_and_for_this_client()
     {
         using var rsa = RSA.Create(2048);

@@ -57,7 +57,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             var deviceUid = AddDeviceUid(domain);
 
 
-            var authorizeUri = _service.GetRequestUrl(Request.Headers["Referer"]);
+            var authorizeUri = _service.GetRequestUrl(Request.Headers["Referer"], deviceUid);
 
             if (!string.IsNullOrEmpty(type))
             {

@@ -80,11 +80,12 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
             _messageSettingsService = messageSettingsService;
         }
     
-        public string GetRequestUrl(string referer = null)
+        public string GetRequestUrl(string referer = null, string deviceUid = null)
         {
             var redirectUrl = _messageSettingsService.GetDefault(MessageKeys.OAuthRedirectUrl, MessageKeys.OAuthRedirectUrlDefault);
             var ts = DateTime.UtcNow.ToString("yyyy.MM.dd HH:mm:ss +0000");
             var state = Guid.NewGuid().ToString();
+            _cache.SetValue("state_" + state, deviceUid);
             var redirect = GetRedirectUrl(redirectUrl);
     
             var queryParams = new Dictionary<string, string>
@@ -116,6 +117,13 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
             _localLogger.Info("GetAuthResult etd auth " + deviceUid);
             try
             {
+                // The state must be one sent in a request URL for this device; it is taken once.
+                if (string.IsNullOrEmpty(state) || string.IsNullOrEmpty(deviceUid) || _cache["state_" + state] != deviceUid)
+                {
+                    throw new ApiException(ApiStatusCode.Unauthorized, "Invalid state");
+                }
+                _cache.Delete("state_" + state);
+
                 OAuthAccessToken etdAccessToken = null;
                 if (string.IsNullOrEmpty(accessToken))
                 {

@@ -41,9 +41,10 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
             => throw new NotImplementedException();
 
         /// <summary>
-        /// Always returns the same relative login path. The referer argument is ignored.
+        /// Always returns the same relative login path. The referer and deviceUid arguments are
+        /// ignored.
         /// </summary>
-        public string GetRequestUrl(string referer = null)
+        public string GetRequestUrl(string referer = null, string deviceUid = null)
             => "/saml2/Auth/login";
 
         public string GetLogoutUrl()

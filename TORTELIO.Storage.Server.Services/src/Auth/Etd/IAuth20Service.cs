@@ -15,12 +15,14 @@ namespace TORTELIO.Storage.Server.Services.Auth.Etd
         OAuthUserInfo GetUserInfo(string oauthToken);
 
         /// <summary>
-        /// referer is optional and may be carried through to the redirect.
+        /// referer is optional and may be carried through to the redirect; the state sent in the
+        /// request URL is kept for deviceUid, the device the sign-in is started on.
         /// </summary>
-        string GetRequestUrl(string referer = null);
+        string GetRequestUrl(string referer = null, string deviceUid = null);
 
         /// <summary>
-        /// state must match the value sent in the request URL for the code exchange to be accepted.
+        /// state must match the value sent in the request URL for the same deviceUid for the code
+        /// exchange to be accepted.
         /// </summary>
         OAuthAuthResponse GetAuthResult(string code, string deviceUid, string accessToken, string state, string ip);
 
