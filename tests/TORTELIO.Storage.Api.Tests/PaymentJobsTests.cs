@@ -273,4 +273,18 @@ public sealed class PaymentJobsTests
         var values = new[] { new { Key = "INN", Value = "7701234567" } };
         Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "/api/Payment/setPaymentDetails", me, new { UserId = other.Tenant.Id, Values = values })).Status);
     }
+
+    [Fact]
+    public async Task Payment_history_and_details_are_refused_to_a_caller_not_signed_in()
+    {
+        var (user, password, tenant) = NewTenant();
+        var values = new[] { new { Key = "INN", Value = "7701234567" } };
+        Assert.Equal("true", (string)(await Call(HttpMethod.Post, "/api/Payment/setPaymentDetails", (user, password), new { UserId = tenant.Id, Values = values })).Body);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Get, "/api/Payment/getPaymentDetails?userId=" + tenant.Id)).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Get, "/api/Payment/History?userId=" + tenant.Id)).Status);
+        var changed = new[] { new { Key = "INN", Value = "0000000000" } };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "/api/Payment/setPaymentDetails", null, new { UserId = tenant.Id, Values = changed })).Status);
+        Assert.Equal("7701234567", _host.Get<IPaymentService>().GetPaymentDetails(tenant.Id).Values.Single().Value);
+    }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using TORTELIO.Payments.Contracts;
 using TORTELIO.Payments.Contracts.Messages;
@@ -103,6 +104,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
             return Ok();
         }
 
+        [Authorize]
         [HttpGet ("History")]
         public IActionResult GetHistory(int userId, PaymentStatus? status = null)
         {
@@ -111,6 +113,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
             return Ok(_paymentService.GetPaymentHistory(userId, status));
         }
 
+        [Authorize]
         [HttpPost("setPaymentDetails")]
         public IActionResult SetPaymentDetails(TORTELIO.Payments.Contracts.Entities.PaymentDetails payment)
         {
@@ -119,6 +122,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Payments
             return Ok(_paymentService.SetPaymentDetails(payment));
         }
 
+        [Authorize]
         [HttpGet("getPaymentDetails")]
         public IActionResult GetPaymentDetails(int userId)
         {
