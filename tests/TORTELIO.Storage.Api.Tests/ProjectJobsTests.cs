@@ -9,6 +9,7 @@ using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Contracts.Projects;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
+using TORTELIO.Storage.Server.Services.Impl.Documents;
 
 namespace TORTELIO.Storage.Api.Tests;
 
@@ -183,6 +184,27 @@ public sealed class ProjectJobsTests
         var change = messages.Single(x => x.ProjectTaskActivity.Type == ProjectTaskActivityType.ChangeTask);
         Assert.Equal(("Fuel check", "Fuel check twice", member.User.Id), (change.OldProjectTask.Title, change.ProjectTask.Title, change.User.Id));
         Assert.Equal("At 98 percent", messages.Single(x => x.ProjectTaskActivity.Type == ProjectTaskActivityType.Comment).ProjectTaskActivity.Description);
+    }
+
+    [Fact]
+    public async Task Invite_to_a_project_takes_the_link_password_in_the_body_of_a_post()
+    {
+        var owner = _host.NewUser();
+        var id = (long)(await Call(owner, HttpMethod.Post, "Project", new { name = "Gemini", key = ApiHost.Unique("I").ToUpperInvariant() }))["Id"];
+
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/Project/SendInvite")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = id.ToString(), ["email"] = "guest@example.com", ["password"] = "link-secret" })
+        };
+        request.Headers.Authorization = ApiHost.Basic(owner.User.Login, owner.Password);
+        var answer = await _client.SendAsync(request);
+        var text = await answer.Content.ReadAsStringAsync();
+        Assert.True(answer.IsSuccessStatusCode, $"{(int)answer.StatusCode} {text}");
+        var link = _host.Get<ILinkService>().GetLink(text.Split("uid=")[1]);
+        Assert.Equal((id, EntityTypes.Project), (link.EntityId, link.EntityType));
+        Assert.False(string.IsNullOrEmpty(link.Password));
+
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Status(owner, HttpMethod.Get, $"Project/SendInvite?id={id}&email=guest@example.com&password=link-secret"));
     }
 
     Task<HttpResponseMessage> Send((User User, string Password) user, HttpMethod method, string path, object body = null)

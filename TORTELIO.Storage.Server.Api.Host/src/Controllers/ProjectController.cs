@@ -45,7 +45,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             return Ok(_projectService.GetStatusTypes(new ProjectEntityStatusesRequest() { EntityIds = new List<long>() { id }, EntityType = entityType }, CurrentUser));
         }
 
-        [HttpGet]
+        [HttpPost]
         [Route("SendInvite")]
         public IActionResult SendInvite(long id, string email, AccessType accessType = AccessType.ReadOnly,
             string password = null, DateTime? expirationDate = null)
