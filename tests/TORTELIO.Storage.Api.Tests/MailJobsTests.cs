@@ -58,6 +58,22 @@ public sealed class MailJobsTests
     }
 
     [Fact]
+    public async Task New_mailbox_takes_its_password_in_the_body_of_a_post()
+    {
+        var (client, user) = Admin();
+        await NewServer(client, user.CustomerId, 2525);
+        var email = ApiHost.Unique("new") + "@mail.test";
+        HttpContent Form(string password) => new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["password"] = password });
+
+        var (shortOne, noIntegration) = (await client.PostAsync("/api/v1/Email/SaveUserEmail", Form("short")), await client.PostAsync("/api/v1/Email/SaveUserEmail", Form("mailbox-secret")));
+        Assert.Equal((HttpStatusCode.BadRequest, HttpStatusCode.NotAcceptable), (shortOne.StatusCode, noIntegration.StatusCode));
+        Assert.Contains("password less than 8 chars", await shortOne.Content.ReadAsStringAsync());
+        Assert.Contains("has no integration", await noIntegration.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await Post(client, "/api/v1/Email/SaveUserEmail", new { email, password = "mailbox-secret" })).StatusCode);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync($"/api/v1/Email/SaveUserEmail?email={email}&password=mailbox-secret")).StatusCode);
+    }
+
+    [Fact]
     public async Task Messages_come_by_pages_and_filters_and_their_attachment_downloads()
     {
         var name = NewImapFolder(NewMessage("Invoice 7", "invoice.txt"), NewMessage("Meeting"), NewMessage("Report"));

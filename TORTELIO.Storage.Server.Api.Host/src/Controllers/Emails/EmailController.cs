@@ -411,7 +411,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
             return Ok();
         }
 
-        [HttpGet("SaveUserEmail")]
+        [HttpPost("SaveUserEmail")]
+        [Consumes("application/x-www-form-urlencoded", "multipart/form-data")]
         public IActionResult SaveUserEmail(string email, string password, long? userId = null)
         {
             if (string.IsNullOrEmpty(email))
