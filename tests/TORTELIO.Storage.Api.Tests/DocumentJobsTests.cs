@@ -1,10 +1,18 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
+using Autofac;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using TORTELIO.Storage.Server.Api.Host;
+using TORTELIO.Storage.Server.Common;
 using TORTELIO.Storage.Server.Contracts.Models;
 using TORTELIO.Storage.Server.Dal.UserQuotas;
 using TORTELIO.Storage.Server.Dal.UserQuotas.Entities;
+using TORTELIO.Storage.Server.Services.Documents;
 
 namespace TORTELIO.Storage.Api.Tests;
 
@@ -268,5 +276,68 @@ public sealed class DocumentJobsTests
         var uid = (string)(await anna.Json(HttpMethod.Get, $"/api/v1/Link/Generate?id={document}&lifeTime=Day"))["Uid"];
         var shortLink = await anna.Json(HttpMethod.Post, "/api/v1/ShortLink", new { EntityId = document, EntityType = 2, Url = "http://127.0.0.1/api/v1/Link?uid=" + uid });
         Assert.Contains(uid, await _host.Client().GetStringAsync("/api/v1/ShortLink?uid=" + (string)shortLink["Uid"]));
+    }
+
+    /// <summary>The storage API host with the document server's secret among its message settings.</summary>
+    sealed class SignedApiHost : WebApplicationFactory<Program>
+    {
+        protected override IHost CreateHost(IHostBuilder builder)
+        {
+            builder.ConfigureContainer<ContainerBuilder>(container =>
+                container.RegisterDecorator<IMessageSettingsService>((_, _, inner) => new DocumentServerSecret(inner)));
+            return base.CreateHost(builder);
+        }
+    }
+
+    sealed class DocumentServerSecret(IMessageSettingsService inner) : IMessageSettingsService
+    {
+        public string GetDefault(string key, string def) => key == "files.docservice.secret" ? "docservice-test-secret" : inner.GetDefault(key, def);
+        public string Get(string key, string lang) => inner.Get(key, lang);
+        public string Get(string key) => inner.Get(key);
+        public void Add(string key, string value, string lang) => inner.Add(key, value, lang);
+        public List<MessageSettingsData> Get(IEnumerable<string> keys) => inner.Get(keys);
+        public void Refresh() => inner.Refresh();
+        public void Delete(string key, string lang) => inner.Delete(key, lang);
+    }
+
+    [Fact]
+    public async Task Editor_callback_saves_the_edited_document_only_when_the_document_server_signed_it()
+    {
+        var anna = NewCaller();
+        var document = await anna.Document(await anna.Folder(await anna.MyDocuments(), "Edited"), "note.txt", "as uploaded");
+        var uid = (string)(await anna.Json(HttpMethod.Get, $"/api/v1/Link/Generate?id={document}"))["Uid"];
+
+        // The document server keeps the edited file at an address of its own.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var files = new HttpListener();
+        files.Prefixes.Add($"http://127.0.0.1:{port}/");
+        files.Start();
+        _ = Task.Run(async () =>
+        {
+            while (files.IsListening)
+            {
+                var context = await files.GetContextAsync();
+                var edited = Encoding.UTF8.GetBytes("as edited");
+                await context.Response.OutputStream.WriteAsync(edited);
+                context.Response.Close();
+            }
+        });
+        var url = $"http://127.0.0.1:{port}/edited.txt";
+
+        await using var host = new SignedApiHost();
+        var client = host.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        client.DefaultRequestHeaders.Add("X-Real-IP", "127.0.0.1");
+        async Task<int> Callback(object body) =>
+            (int)JObject.Parse(await (await client.PostAsync("/api/v1/Documents/UploadCallback", new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())["error"];
+
+        Assert.Equal(1, await Callback(new { status = 2, key = uid, url }));
+        Assert.Equal("as uploaded", await (await anna.Send(HttpMethod.Get, $"/api/v1/Documents/Download?id={document}")).Content.ReadAsStringAsync());
+
+        var token = host.Services.GetRequiredService<IJwtManager>().Encode(new Dictionary<string, object> { ["status"] = 2, ["key"] = uid, ["url"] = url });
+        Assert.Equal(0, await Callback(new { token }));
+        Assert.Equal("as edited", await (await anna.Send(HttpMethod.Get, $"/api/v1/Documents/Download?id={document}")).Content.ReadAsStringAsync());
     }
 }

@@ -20,7 +20,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {
     /// <summary>
     /// Body of the callback posted for an upload; Status and Key are passed through as sent, and
-    /// History lists the changes with the user behind each.
+    /// History lists the changes with the user behind each. Token is the document server's
+    /// signature of these fields, when it signs them.
     /// </summary>
     public sealed class FileUploadCallbackRequest
     {
@@ -32,6 +33,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         public string Url { get; set; }
 
         public FileUploadCallbackHistory History { get; set; }
+
+        public string Token { get; set; }
     }
 
     public sealed class FileUploadCallbackHistory

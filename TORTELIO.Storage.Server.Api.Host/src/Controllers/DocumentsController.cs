@@ -35,6 +35,7 @@ using TORTELIO.Storage.Server.Services.Impl.UserActions;
 using TORTELIO.Storage.Server.Services.Impl;
 using TORTELIO.Storage.Server.Services.UserActions;
 using MessageKeys = TORTELIO.Storage.Server.Common.MessageKeys;
+using Newtonsoft.Json.Linq;
 
 namespace TORTELIO.Storage.Server.Api.Host.Controllers
 {
@@ -53,6 +54,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 		private readonly IUserActionService _actionService;
 		private readonly IDeviceManager _deviceManager;
 		private readonly ICache<string, List<DocumentDirectoryDataModel>> _cache;
+		private readonly IJwtManager _jwtManager;
 		private string _html = "<html><body><form><div></div></form><script>window.location.replace(\"{0}\"); </script></body></html>";
 
 		public DocumentsController(
@@ -63,7 +65,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			ILinkItemRepository linkItemRepository,
 			ILocalLogger localLogger,
 			ICache<string, string> cacheDelete, IUserActionService actionService,
-			IDeviceManager deviceManager, ICache<string, List<DocumentDirectoryDataModel>> cache
+			IDeviceManager deviceManager, ICache<string, List<DocumentDirectoryDataModel>> cache,
+			IJwtManager jwtManager
 			)
 		{
 			_localDocumentService = localDocumentService;
@@ -77,6 +80,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			_actionService = actionService;
 			_deviceManager = deviceManager;
 			_cache = cache;
+			_jwtManager = jwtManager;
 		}
 
 		[HttpPost]
@@ -724,6 +728,17 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			EncryptAccessInfo accessInfo = null;
 			try
 			{
+				// With files.docservice.secret set the document server signs its callbacks: only the
+				// fields of a token that verifies (in the body, else the Authorization header) are taken.
+				if (!string.IsNullOrEmpty(_messageSettingsService.GetDefault("files.docservice.secret", string.Empty)))
+				{
+					var json = _jwtManager.Decode(request.Token ?? Request.Headers["Authorization"].ToString().Replace("Bearer ", string.Empty));
+					if (string.IsNullOrEmpty(json))
+						throw new ApiException(ApiStatusCode.Unauthorized, "UploadCallback: the callback is not signed");
+					var signed = JObject.Parse(json);
+					request = (signed["payload"] ?? signed).ToObject<FileUploadCallbackRequest>();
+				}
+
 				switch (request.Status)
 				{
 					case 2:
