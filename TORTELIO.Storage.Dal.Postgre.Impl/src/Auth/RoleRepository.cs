@@ -208,7 +208,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
 
         private static object ConditionParameters(RoleListOptionsExtended request)
         {
-            return new { createfrom = request.CreateFrom, createto = request.CreateTo, changefrom = request.ChangeFrom, changeto = request.ChangeTo, like = $"%{request.Query}%" };
+            return new { createfrom = request.CreateFrom, createto = request.CreateTo, changefrom = request.ChangeFrom, changeto = request.ChangeTo, like = $"%{request.Query}%", customerIds = request.CustomerIds?.ToArray() };
         }
 
         /// <summary>
@@ -221,6 +221,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
             join = string.Empty;
             if (request.Types.FastAny())
                 where.Add(@"r.""Type"" IN (" + string.Join(",", request.Types.Select(x => (int)x)) + ")");
+            if (request.CustomerIds.FastAny())
+                where.Add(@"r.""CustomerId"" = ANY (:customerIds)");
             if (request.ParentIds.FastAny())
                 where.Add(@"r.""ParentId"" IN (" + string.Join(",", request.ParentIds) + ")");
             if (request.UserIds.FastAny())

@@ -95,6 +95,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
             var options = new RoleListOptionsExtended
             {
                 Query = request.Query,
+                CustomerIds = new List<int> { CurrentUser.CustomerId },
                 
                 UserIds = request.Filters?.UserIds,
                 

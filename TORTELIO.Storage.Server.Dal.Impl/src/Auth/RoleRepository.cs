@@ -278,7 +278,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 							OFFSET {request.Offset} ROWS FETCH NEXT {request.Count} ROWS ONLY";
 
 			using (var c = GetConnection()) {
-				return c.Query<RoleInfo> (sql, new { request.CreateFrom, request.CreateTo, request.ChangeFrom, request.ChangeTo, like= $"%{request.Query}%" }).ToList ();
+				return c.Query<RoleInfo> (sql, new { request.CreateFrom, request.CreateTo, request.ChangeFrom, request.ChangeTo, like= $"%{request.Query}%", customerIds = request.CustomerIds }).ToList ();
 			}
 		}
 
@@ -293,6 +293,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 
 			if (request.Types.FastAny ()) {
 				where.Add ("r.Type IN (" + string.Join (",", request.Types.Select (x => (int)x)) + ")");
+			}
+
+			if (request.CustomerIds.FastAny ()) {
+				where.Add ("r.CustomerId IN @customerIds");
 			}
 
 			if (request.ParentIds.FastAny ()) {
@@ -352,7 +356,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 							$"{(where.FastAny () ? "WHERE " + string.Join(" AND ", where) : string.Empty)}";
 
 			using (var c = GetConnection())
-				return c.Query<int>(sql, new { request.CreateFrom, request.CreateTo, request.ChangeFrom, request.ChangeTo, like = $"%{request.Query}%" }).First();
+				return c.Query<int>(sql, new { request.CreateFrom, request.CreateTo, request.ChangeFrom, request.ChangeTo, like = $"%{request.Query}%", customerIds = request.CustomerIds }).First();
 		}
 
 		public void Delete (IEnumerable<long> ids)
