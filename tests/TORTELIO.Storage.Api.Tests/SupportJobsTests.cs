@@ -144,12 +144,15 @@ public sealed class SupportJobsTests
     }
 
     [Fact]
-    public async Task Reindex_puts_the_reindex_message_on_the_bus()
+    public async Task Reindex_puts_the_reindex_message_on_the_bus_for_an_administrator_only()
     {
         var bus = _host.Get<ISingleRmqBus>();
         var before = bus.GetMessageExchange<ReindexContactMessage>(nameof(ReindexContactMessage)).Count;
 
-        var (status, body) = await Call(HttpMethod.Get, "/api/v1/Reindex/Contact", _host.NewUser());
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await Call(HttpMethod.Get, "/api/v1/Reindex/Contact", _host.NewUser())).Status);
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await Call(HttpMethod.Get, "/api/v1/Reindex/Email", _host.NewUser())).Status);
+
+        var (status, body) = await Call(HttpMethod.Get, "/api/v1/Reindex/Contact", await NewAdmin());
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.True(body.Value<bool>());
         var queued = bus.GetMessageExchange<ReindexContactMessage>(nameof(ReindexContactMessage));

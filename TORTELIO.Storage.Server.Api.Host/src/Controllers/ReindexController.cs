@@ -21,6 +21,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("Email")]
         public IActionResult ReindexEmail()
         {
+            if (!CurrentUser.IsAdmin()) return StatusCode(406);
             _singleRmqBus.Publish(new ReindexEmailMessage() {DropOld = true});
             return Ok(true);            
         }
@@ -29,6 +30,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
         [Route("Contact")]
         public IActionResult ReindexContact()
         {
+            if (!CurrentUser.IsAdmin()) return StatusCode(406);
             _singleRmqBus.Publish(new ReindexContactMessage() {DropOld = true});
             return Ok(true);
         }
