@@ -99,8 +99,8 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.Emails
                 {
                     id = currentUser?.Id,
                     firstname = login,
-                    lastname = currentUser?.Contact.MiddleName,
-                    email = currentUser?.Contact.Surname,
+                    lastname = currentUser?.Contact.Surname,
+                    email = currentUser?.Email,
                     description = currentUser?.Name,
                 },
                 document, mapped,
