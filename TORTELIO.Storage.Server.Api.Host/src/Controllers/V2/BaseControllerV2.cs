@@ -29,7 +29,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
 		public override BadRequestObjectResult BadRequest(object error)
 		{
-			return new BadRequestObjectResult(new ApiResponse(error, ApiStatusCode.Okay));
+			return new BadRequestObjectResult(new ApiResponse(error, ApiStatusCode.BadRequest));
 		}
 	}
 
@@ -45,7 +45,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
 
 		public override BadRequestObjectResult BadRequest(object error)
 		{
-			return new BadRequestObjectResult(new ApiResponse(string.Empty, ApiStatusCode.Okay));
+			return new BadRequestObjectResult(new ApiResponse(string.Empty, ApiStatusCode.BadRequest));
 		}
 	}
 }
