@@ -7,7 +7,7 @@ using Bralanor.Search.Core.Terms.Selectors;
 namespace Bralanor.Search.Tests;
 
 /// <summary>
-/// The in-memory indexes: ids kept across an import, and entity names found in text.
+/// The in-memory indexes: ids kept across an import, entity names found in text, and their size.
 /// </summary>
 public sealed class MemoryIndexTests
 {
@@ -36,6 +36,14 @@ public sealed class MemoryIndexTests
         var result = service.Search("new new york");
 
         Assert.Contains("ny", result.FoundObjects.Keys);
+    }
+
+    [Fact]
+    public void The_in_memory_indexes_tell_their_size()
+    {
+        // The highlight index is internal to the engine; its type is taken from the engine's assembly.
+        var highlight = (IDocumentIndex)Activator.CreateInstance(typeof(HighlightObjectService).Assembly.GetType("Bralanor.Search.Core.Indexes.HighlightMemoryDocumentIndex")!)!;
+        Assert.Null(Record.Exception(() => highlight.SizeOf()));
     }
 
     private static IndexDocument Document(string id, string text)

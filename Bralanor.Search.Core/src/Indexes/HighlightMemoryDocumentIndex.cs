@@ -172,7 +172,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return Marshal.SizeOf<HighlightMemoryDocumentIndex>(this);
+            return -1;
         }
 
         public void Save(IndexDocument[]? items)
