@@ -44,6 +44,7 @@ public sealed class MemoryIndexTests
         // The highlight index is internal to the engine; its type is taken from the engine's assembly.
         var highlight = (IDocumentIndex)Activator.CreateInstance(typeof(HighlightObjectService).Assembly.GetType("Bralanor.Search.Core.Indexes.HighlightMemoryDocumentIndex")!)!;
         Assert.Null(Record.Exception(() => highlight.SizeOf()));
+        Assert.Null(Record.Exception(() => new MemoryDocumentIndex().SizeOf()));
     }
 
     private static IndexDocument Document(string id, string text)

@@ -173,7 +173,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return Marshal.SizeOf(this);
+            return -1;
         }
 
         public void Save(IndexDocument[] items)
