@@ -1434,7 +1434,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return Marshal.SizeOf(this);
+            return -1;
         }
 
         public override IndexDocument Get(long id)

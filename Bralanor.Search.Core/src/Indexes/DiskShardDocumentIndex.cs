@@ -1017,7 +1017,7 @@ namespace Bralanor.Search.Core.Indexes
         /// <returns></returns>
         public long SizeOf()
         {
-            return Marshal.SizeOf(this);
+            return -1;
         }
 
         /// <summary>

@@ -1342,7 +1342,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return Marshal.SizeOf(this);
+            return -1;
         }
 
         /// <summary>

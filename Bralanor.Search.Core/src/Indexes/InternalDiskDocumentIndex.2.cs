@@ -1326,7 +1326,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return System.Runtime.InteropServices.Marshal.SizeOf(this);
+            return -1;
         }
 
         public override IndexDocument Get(long id)

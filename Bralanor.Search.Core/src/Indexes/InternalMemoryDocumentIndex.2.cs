@@ -189,7 +189,7 @@ internal sealed class InternalMemoryDocumentIndex : DocumentIndexBase, IDocument
 
     public long SizeOf()
     {
-        return Marshal.SizeOf(this);
+        return -1;
     }
 
     public void Save(IndexDocument[] items)

@@ -1135,7 +1135,7 @@ public sealed class ShardDocumentIndex : IDocumentIndex, IDocumentIndexTerm
 
     public long SizeOf()
     {
-        return Marshal.SizeOf(this);
+        return -1;
     }
 
     /// <summary>

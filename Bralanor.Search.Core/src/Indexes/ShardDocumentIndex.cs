@@ -1316,7 +1316,7 @@ namespace Bralanor.Search.Core.Indexes
 
         public long SizeOf()
         {
-            return Marshal.SizeOf(this);
+            return -1;
         }
 
         public TopFieldDocsShard Search(SearchQueryRequest request)
