@@ -1,13 +1,16 @@
+using Bralanor.Search.Core;
 using Bralanor.Search.Core.Common.Repositories;
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.Indexes;
+using Bralanor.Search.Core.Indexes.Requests;
 using Bralanor.Search.Core.Terms;
 using Bralanor.Search.Core.Terms.Selectors;
 
 namespace Bralanor.Search.Tests;
 
 /// <summary>
-/// The in-memory indexes: ids kept across an import, entity names found in text, and their size.
+/// The in-memory indexes: ids kept across an import, entity names found in text, their size and
+/// the query syntax over them.
 /// </summary>
 public sealed class MemoryIndexTests
 {
@@ -45,6 +48,26 @@ public sealed class MemoryIndexTests
         var highlight = (IDocumentIndex)Activator.CreateInstance(typeof(HighlightObjectService).Assembly.GetType("Bralanor.Search.Core.Indexes.HighlightMemoryDocumentIndex")!)!;
         Assert.Null(Record.Exception(() => highlight.SizeOf()));
         Assert.Null(Record.Exception(() => new MemoryDocumentIndex().SizeOf()));
+    }
+
+    [Theory]
+    [InlineData("cat AND dog", "")]
+    [InlineData("fox ~1 quick", "")]
+    [InlineData("quick ~2 fox OR sleeps", "cat,en,pet")]
+    public void Query_syntax_selects_the_documents_of_an_in_memory_index(string query, string expected)
+    {
+        var engine = new SearchServiceEngine(new MemoryDocumentIndex());
+        engine.Index(new[]
+        {
+            Document("en", "The quick brown fox jumps over the lazy dog"),
+            Document("far", "a quick dog ran one two three miles from the fox"),
+            Document("pet", "a dog sleeps"),
+            Document("cat", "a cat sleeps")
+        });
+
+        var result = engine.Search(new SearchQueryRequest { Query = engine.Parse(query, "*"), Field = "*" });
+
+        Assert.Equal(expected.Split(',', StringSplitOptions.RemoveEmptyEntries), result.Documents.Select(x => x.ExternalId).OrderBy(x => x));
     }
 
     private static IndexDocument Document(string id, string text)

@@ -903,7 +903,10 @@ namespace Bralanor.Search.Core.Searcher
 
             if (result.FastAny())
             {
-                searchQueryContext.Add(result, occur, false);
+                if (occur == Occur.MUST)
+                {
+                    searchQueryContext.Add(result, occur, false);
+                }
 
                 var foundDocs = documentIndex.Get(new DocumentRequest()
                 {

@@ -848,9 +848,10 @@ namespace Bralanor.Search.Core.Searcher
 			//	Теперь нужно определить надлежащие инпутинги
 			if (documents.FastAny())
 			{
-				// The smaller of the two side results is added without positions checked. The
-				// proximity pass below adds its own result after it.
-				context.Add(documents, occur, false);
+				// For MUST the smaller of the two side results is added first without positions
+				// checked. The proximity pass below adds its own result after it.
+				if (occur == Occur.MUST)
+					context.Add(documents, occur, false);
 				var docs = documentIndex.Get(
 								new DocumentRequest
 								{

@@ -77,13 +77,13 @@ namespace Bralanor.Search.Core.Searcher.Entities
 
         /// <summary>
         /// Merges one clause's matches into FoundDocuments according to occur. Empty input clears
-        /// the set for SHOULD and leaves it unchanged for MUST and MUST_NOT.
+        /// the set for MUST and leaves it unchanged for SHOULD and MUST_NOT.
         /// </summary>
         public void Add(IDictionary<long, FindTermResult> docs, Occur occur, bool addIntersectTerm = true)
         {
             if (!docs.FastAny())
             {
-                if (occur == Occur.SHOULD)
+                if (occur == Occur.MUST)
                 {
                     lock (Lock)
                     {
