@@ -1,6 +1,7 @@
 using Bralanor.Search.Core.Common.Dictionaries;
 using Bralanor.Search.Core.Common.Extensions;
 using Bralanor.Search.Core.Documents;
+using Bralanor.Search.Core.Searcher.Entities;
 
 namespace Bralanor.Search.Tests;
 
@@ -38,6 +39,17 @@ public sealed class CoreStructuresTests
 
         Assert.Equal("ca", longFirst["CA"]?.Value);
         Assert.Equal("ca", shortFirst["CA"]?.Value);
+    }
+
+    [Fact]
+    public void Excluding_documents_before_any_are_found_finds_none()
+    {
+        var context = SearchQueryContext.Create();
+        var excluded = new Dictionary<long, FindTermResult> { [1] = new FindTermResult { DocumentId = 1, TermIds = [] } };
+
+        context.Add(excluded, Occur.MUST_NOT);
+
+        Assert.False(context.FoundDocuments.FastAny());
     }
 
     [Fact]

@@ -686,12 +686,13 @@ namespace Bralanor.Search.Core.Searcher
                 {
 
                     // MUST_NOT clauses run only when there is something left to exclude, each in a
-                    // child of the current context.
+                    // child of the current context, where the clause's own matches are found before
+                    // they are excluded here.
                     foreach (var clause in booleanClausesMustAll)
                     {
                         clause.Query.SearchQueryContext =
                             SearchQueryContext.Create(searchQueryContext);
-                        Search(clause.Query, clause.Occur, documentIndex);
+                        Search(clause.Query, Occur.MUST, documentIndex);
 
                         var prevQueryContext = clause.Query.SearchQueryContext;
                         if (!prevQueryContext.FoundDocuments.FastAny())

@@ -539,7 +539,8 @@ namespace Bralanor.Search.Core.Searcher
 					{
 						var cls	= mustNot[i];
 						cls.Query.SearchQueryContext = SearchQueryContext.Create(context);
-						Search(cls.Query, cls.Occur, documentIndex);
+						// The clause's own matches are found in its child context, then excluded here.
+						Search(cls.Query, Occur.MUST, documentIndex);
 						var ctx	= cls.Query.SearchQueryContext;
 						if (ctx.FoundDocuments.FastAny())
 						{

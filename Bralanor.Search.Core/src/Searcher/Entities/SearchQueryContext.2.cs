@@ -162,7 +162,8 @@ namespace Bralanor.Search.Core.Searcher.Entities
                     case Occur.MUST_NOT:
                         if (foundDocuments == null)
                         {
-                            FoundDocuments = docs;
+                            // Nothing is found yet, so there is nothing to exclude from.
+                            return;
                         }
                         else
                         {

@@ -191,7 +191,8 @@ namespace Bralanor.Search.Core.Searcher.Entities
                     {
                         if (foundDocuments == null)
                         {
-                            FoundDocuments = docs;
+                            // Nothing is found yet, so there is nothing to exclude from.
+                            return;
                         }
                         else
                         {
