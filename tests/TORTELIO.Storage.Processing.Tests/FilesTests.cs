@@ -1,8 +1,11 @@
 using System.IO.Compression;
 using System.Text;
+using Bralanor.Msa.Common.Services.Commands;
+using Dapper;
 using TORTELIO.Storage.Server.Contracts.UserTasks;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Files;
+using TORTELIO.Storage.Server.Processing.Commands;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 
 namespace TORTELIO.Storage.Processing.Tests;
@@ -55,6 +58,23 @@ public sealed class FilesTests(ProcessingHost host)
         Assert.Equal(UserTaskStatus.Success, Status(host.Get<IDirectoryService>().ArchiveDirectory(my.Id, user, null)));
         var folder = Path.Combine(AppContext.BaseDirectory, "temp", "archive");
         Assert.Empty(ProcessingHost.Wait(() => Directory.GetFiles(folder, "*.zip"), x => x.Length == 0));
+    }
+
+    [Fact]
+    public void TrashPurgeRemovesOnlyDocumentsTrashedLongerThanTheRetentionDays()
+    {
+        var user = host.NewDocumentUser();
+        var my = host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments);
+        var fresh = host.Upload(user, my.Id, "fresh.txt", "text/plain", Encoding.UTF8.GetBytes("Trashed today"));
+        var old = host.Upload(user, my.Id, "old.txt", "text/plain", Encoding.UTF8.GetBytes("Trashed long ago"));
+        host.Get<IDocumentService>().DeleteDocument(new[] { fresh.Id, old.Id }, user);
+        using (var db = ProcessingHost.Open())
+            db.Execute(@"UPDATE public.""Documents"" SET ""Timestamp""=timezone('utc', now()) - interval '31 days' WHERE ""Id""=:Id", new { old.Id });
+
+        var command = host.Get<ICommandRegistry>().Commands.Single(x => x.CommandType == typeof(DeleteGlobalTrashCommand));
+        host.Get<ICommandFactory>().Execute(command);
+
+        Assert.Equal(new[] { fresh.Id }, host.Get<IDocumentService>().GetDocuments(new List<long> { fresh.Id, old.Id }).Select(x => x.Id));
     }
 
     UserTaskStatus Status(long taskId) => ProcessingHost.Wait(() => host.Get<ITaskRepository>().Get(taskId).Status,

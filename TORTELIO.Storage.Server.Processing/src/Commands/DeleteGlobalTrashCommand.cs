@@ -81,8 +81,9 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                         }
                     }
 
-                    // Documents are fetched with no age check, so every document directly in the
-                    // root is deleted. At most 100000 are taken per run.
+                    // Documents directly in the root are deleted once their Timestamp (refreshed
+                    // when they are moved into it) is older than the same age. At most 100000 are
+                    // taken per run.
                     var docs =
                         _documentService.GetDocuments(new DocumentRequest()
                         {
@@ -91,7 +92,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
 
                     // Documents are grouped by owner so that each delete call runs as that owner.
                     // Documents with no owner are kept.
-                    foreach (var gr in docs.Where(x => x.OwnerId.HasValue).GroupBy(x=>x.OwnerId.Value))
+                    foreach (var gr in docs.Where(x => x.OwnerId.HasValue && x.Timestamp < DateTime.UtcNow.AddDays(-_days)).GroupBy(x=>x.OwnerId.Value))
                     {
                         var ids = gr.Select(x => x.Id).ToArray();
                         _logger.LogInformation("Delete from global trash docs " + string.Join(",", ids));
