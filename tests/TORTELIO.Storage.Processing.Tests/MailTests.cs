@@ -1,5 +1,11 @@
+using System.Text;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
+using Dapper;
+using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Messages;
+using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Files.Entities;
+using TORTELIO.Storage.Server.Services.Files;
 using TORTELIO.Storage.Server.Processing.Handlers;
 
 namespace TORTELIO.Storage.Processing.Tests;
@@ -40,6 +46,33 @@ public sealed class MailTests(ProcessingHost host)
 
         var mails = ProcessingHost.Wait(host.Smtp.Messages, m => subjects.All(s => m.Any(x => x.Contains(s))));
         Assert.All(subjects, subject => Assert.Contains(mails, m => m.Contains(subject)));
+    }
+
+    [Fact]
+    public void DeletingOneMailboxKeepsTheAttachmentFilesOfTheUsersOtherMailbox()
+    {
+        var (_, userId, login) = ProcessingHost.NewUser();
+        var gone = Mailbox(userId, "work." + login + "@mail.test");
+        var kept = Mailbox(userId, "home." + login + "@mail.test");
+
+        host.Publish(new DeleteUserEmailMessage { Id = gone.Id, User = new User { Id = userId, Login = login } });
+
+        using var db = ProcessingHost.Open();
+        ProcessingHost.Wait(() => db.ExecuteScalar<int>(@"SELECT count(*) FROM public.""EmailFolders"" WHERE ""UserEmailId""=:Id", new { gone.Id }), x => x == 0);
+        Assert.Equal(new[] { kept.FileId }, db.Query<long>(@"SELECT ""Id"" FROM public.""Files"" WHERE ""Id"" IN (:a,:b)", new { a = gone.FileId, b = kept.FileId }));
+    }
+
+    /// <summary>A mailbox of the user with an Inbox holding one message with an attachment file.</summary>
+    (long Id, long FileId) Mailbox(long userId, string email)
+    {
+        var file = host.Get<IFileService>().Save(new FileEntity { Name = "report.txt", MimeType = "text/plain", OwnerId = userId }, new MemoryStream(Encoding.UTF8.GetBytes("Quarterly report")));
+        using var db = ProcessingHost.Open();
+        var id = db.ExecuteScalar<long>(@"INSERT INTO public.""UserEmails"" (""Email"",""UserId"") VALUES (:email,:userId) RETURNING ""Id""", new { email, userId });
+        var folderId = db.ExecuteScalar<long>(@"INSERT INTO public.""EmailFolders"" (""Name"",""OwnerId"",""Type"",""UserEmailId"") VALUES ('INBOX',:userId,1,:id) RETURNING ""Id""", new { userId, id });
+        var messageId = db.ExecuteScalar<long>(@"INSERT INTO public.""EmailMessages"" (""FolderId"",""OwnerId"",""Uid"",""Subject"",""From"",""HasAttachments"") VALUES (:folderId,:userId,1,'Report','anna@example.com',true) RETURNING ""Id""", new { folderId, userId });
+        db.Execute(@"INSERT INTO public.""EmailAttachments"" (""FileId"",""MessageId"",""OwnerId"",""FileName"",""MimeType"",""Hash"") VALUES (:fileId,:messageId,:userId,'report.txt','text/plain',:hash)",
+            new { fileId = file.Id, messageId, userId, hash = ProcessingHost.Unique("attachment") });
+        return (id, file.Id);
     }
 
     AuditSentEmail Audit(string subject) => ProcessingHost.Wait(

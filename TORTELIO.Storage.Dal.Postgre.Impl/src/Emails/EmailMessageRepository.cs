@@ -1016,12 +1016,12 @@ select ""Id"", ""FolderId"", ""Uid"" from ins;");
 			}
 		}
 
-		public List<Server.Contracts.Entities.Email.EmailMessageAttachment> GetAttachments(long userId)
+		public List<Server.Contracts.Entities.Email.EmailMessageAttachment> GetAttachments(long userId, long userEmailId)
 		{
-			var sql = $"{SelectAttachments} WHERE \"OwnerId\"={userId}";
+			var sql = $"{SelectAttachments} WHERE \"OwnerId\"={userId} AND \"MessageId\" IN (SELECT \"Id\" FROM public.\"EmailMessages\" WHERE \"FolderId\" IN (SELECT \"Id\" FROM public.\"EmailFolders\" WHERE \"UserEmailId\"=:userEmailId))";
 			using (var c = GetConnection())
 			{
-				return c.Query<Server.Contracts.Entities.Email.EmailMessageAttachment>(sql, commandType: CommandType.Text).ToList();
+				return c.Query<Server.Contracts.Entities.Email.EmailMessageAttachment>(sql, new { userEmailId }, commandType: CommandType.Text).ToList();
 			}
 		}
 

@@ -38,14 +38,14 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
             _addressBookRepository = addressBookRepository;
         }
 
-        public List<EmailMessageAttachment> GetAttachments(long userId)
+        public List<EmailMessageAttachment> GetAttachments(long userId, long userEmailId)
         {
             // The owner id is a long, so it can only put digits into the statement. This returns
-            // every attachment the user owns, across all messages.
-            var sql = string.Format($"{_selectAttachments} WHERE [OwnerId]={userId}");
+            // the attachments the user owns in the messages of the mail account's folders.
+            var sql = string.Format($"{_selectAttachments} WHERE [OwnerId]={userId} AND [MessageId] IN (SELECT [Id] FROM [dbo].[EmailMessages] WHERE [FolderId] IN (SELECT [Id] FROM [dbo].[EmailFolders] WHERE [UserEmailId]=@userEmailId))");
             using (var db = GetConnection())
             {
-                return db.Query<EmailMessageAttachment>(sql).ToList();
+                return db.Query<EmailMessageAttachment>(sql, new { userEmailId }).ToList();
 
             }
         }

@@ -60,7 +60,7 @@ namespace TORTELIO.Storage.Server.Dal.Emails
 
         EmailMessageAttachment GetEmailMessageAttachments(string hash);
 
-        List<EmailMessageAttachment> GetAttachments(long userId);
+        List<EmailMessageAttachment> GetAttachments(long userId, long userEmailId);
 
         long GetMaxUid(long folderId);
 

@@ -27,9 +27,9 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Emails
 
         public void Handle(DeleteUserEmailMessage message)
         {
-            // Attachments are looked up by user id, while the account and folders use the message
-            // id.
-            var fileIds = _emailMessageRepository.GetAttachments(message.User.Id).Where(attachment => attachment.FileId != null).Select(x => x.FileId.Value).ToList();
+            // Attachments are looked up by user id and the account (the message id), as the
+            // account and folders are.
+            var fileIds = _emailMessageRepository.GetAttachments(message.User.Id, message.Id).Where(attachment => attachment.FileId != null).Select(x => x.FileId.Value).ToList();
             _fileService.Delete(fileIds, true);
             // Folders are read before the account is deleted, then removed one by one afterwards.
             var folders= _emailFolderRepository.GetByEmailId(message.Id);
