@@ -98,8 +98,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
                 {
                     var externalId = long.Parse(uis[0]);
 
-                    // Removed messages are only added to the read list here; the remove list is
-                    // filled but never applied.
+                    // Removed messages are marked read and then deleted from the Inbox below.
                     if (messageInfo.IsRemoved == 1)
                     {
                         read.Add(externalId);
@@ -121,6 +120,11 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
             if (read.FastAny())
             {
                 _emailService.MarkAsRead(msgs.Select(x => x.Id).ToArray(), folder.Id, user, true);
+            }
+
+            if (remove.FastAny())
+            {
+                _emailService.DeleteUids(remove, folder.Id, user);
             }
         }
     }
