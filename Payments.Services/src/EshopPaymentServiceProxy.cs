@@ -25,6 +25,8 @@ namespace Payments.Services
             _messageSettingsService = messageSettingsService;
             // The token is sent as the raw Authorization header value on every request.
             _apiToken = _messageSettingsService.GetDefault("Eshop.Token", "SomeToken", null);
+            // The shop service's base address; request paths are appended to it.
+            _apiUrl = _messageSettingsService.GetDefault("Eshop.Url", "https://eshop.vendor.example", null);
             // bool.Parse throws on a stored value other than "true" or "false" in any case, so a
             // bad setting fails construction.
             _apiTestMode = bool.Parse(_messageSettingsService.GetDefault("Eshop.TestMode", "false", null));
