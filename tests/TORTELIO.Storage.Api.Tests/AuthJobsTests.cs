@@ -172,7 +172,10 @@ public sealed class AuthJobsTests
         var (other, _) = _host.NewUser();
         var token = (string)(await SignIn(user.Login, password))["Tokens"]["AuthToken"];
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await Post("/api/v2/auth/ChangePassword", new { UserId = user.Id, NewPassword = "Changed#1", ConfirmPassword = "Changed#2" }, token)).Status);
+        var refused = await Post("/api/v2/auth/ChangePassword", new { UserId = user.Id, NewPassword = "Changed#1", ConfirmPassword = "Changed#2" }, token);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Equal((400, 400), ((int)refused.Body["StatusCode"], (int)refused.Body["Status"]));
+        Assert.Equal("Password and ConfirmPassword is not equals", (string)refused.Body["Response"]["Result"]);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("/api/v2/auth/ChangePassword", new { UserId = other.Id, NewPassword = "Changed#1", ConfirmPassword = "Changed#1" }, token)).Status);
         Assert.Equal(HttpStatusCode.OK, (await Post("/api/v2/auth/ChangePassword", new { UserId = user.Id, NewPassword = "Changed#1", ConfirmPassword = "Changed#1" }, token)).Status);
         await SignIn(user.Login, "Changed#1");

@@ -133,6 +133,23 @@ public sealed class MailJobsTests
     }
 
     [Fact]
+    public async Task Attachment_rights_name_the_user_by_surname_and_address()
+    {
+        var (client, user) = await MailUser();
+        var attachment = new { fileName = "notes.txt", mimeType = "text/plain", base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("notes")) };
+        var draft = await Json(await Post(client, "/api/v1/Email/SaveDraft", new { to = new[] { "boris@mail.test" }, subject = ApiHost.Unique("Notes "), body = "See attached", attachments = new[] { attachment } }));
+        var opened = await Json(await client.GetAsync($"/api/v1/Email/GetMessage?id={draft["Id"]}"));
+        var id = (long)Assert.Single(opened["Attachments"])["Id"];
+
+        var rights = await Json(await client.GetAsync($"/api/v1/EmailAttachment/GetRights?id={id}"));
+        Assert.Equal(user.Id, (long)rights["user"]["id"]);
+        Assert.Equal(user.Login, (string)rights["user"]["firstname"]);
+        Assert.Equal("Ivanova", (string)rights["user"]["lastname"]);
+        Assert.Equal(user.Email, (string)rights["user"]["email"]);
+        Assert.Equal("notes.txt", (string)rights["documentView"]["fileName"]);
+    }
+
+    [Fact]
     public async Task Marks_labels_moves_and_deletions_reach_the_server_and_a_strangers_folder_is_refused()
     {
         var name = NewImapFolder(NewMessage("First"), NewMessage("Second"));

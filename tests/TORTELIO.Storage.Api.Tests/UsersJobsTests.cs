@@ -165,6 +165,24 @@ public sealed class UsersJobsTests
     }
 
     [Fact]
+    public void Filtered_role_list_gives_the_roles_of_the_callers_customer_only()
+    {
+        var (owner, ownerPassword) = _host.NewUser();
+        var (stranger, strangerPassword) = _host.NewUser();
+        var name = ApiHost.Unique("Team ");
+        var role = _host.Get<IRoleRepository>().Save(new Role { Name = name, CustomerId = owner.CustomerId, Type = RoleType.Simple });
+        _host.Get<IRoleRepository>().AddUserRole(owner.Id, role.Id);
+
+        var mine = Json(Send(new Caller(owner.Id, owner.CustomerId, owner.Login, ApiHost.Basic(owner.Login, ownerPassword)), HttpMethod.Post, "/api/v1/Role/FilteredList", new { Query = name }));
+        Assert.Equal(1, (int)mine["TotalCount"]);
+        Assert.Equal(role.Id, (long)Assert.Single(mine["Roles"])["Id"]);
+
+        var theirs = Json(Send(new Caller(stranger.Id, stranger.CustomerId, stranger.Login, ApiHost.Basic(stranger.Login, strangerPassword)), HttpMethod.Post, "/api/v1/Role/FilteredList", new { Query = name }));
+        Assert.Equal(0, (int)theirs["TotalCount"]);
+        Assert.Empty(theirs["Roles"]);
+    }
+
+    [Fact]
     public void Roles_are_made_given_and_deleted_and_a_module_turned_off_is_refused()
     {
         var (admin, plain) = People();
