@@ -730,7 +730,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers
 			{
 				// With files.docservice.secret set the document server signs its callbacks: only the
 				// fields of a token that verifies (in the body, else the Authorization header) are taken.
-				if (!string.IsNullOrEmpty(_messageSettingsService.GetDefault("files.docservice.secret", string.Empty)))
+				if (_jwtManager.Enabled)
 				{
 					var json = _jwtManager.Decode(request.Token ?? Request.Headers["Authorization"].ToString().Replace("Bearer ", string.Empty));
 					if (string.IsNullOrEmpty(json))

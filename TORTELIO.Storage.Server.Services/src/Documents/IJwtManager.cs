@@ -29,6 +29,11 @@ namespace TORTELIO.Storage.Server.Services.Documents
         string Decode(string token);
 
         /// <summary>
+        /// True while a document-server secret is set, so tokens are signed and checked.
+        /// </summary>
+        bool Enabled { get; }
+
+        /// <summary>
         /// Returns a pair of a string and the payload object.
         /// </summary>
         Tuple<string, object> GetPayload(GetPayloadRequest request);

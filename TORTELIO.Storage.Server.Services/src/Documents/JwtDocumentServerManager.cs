@@ -23,7 +23,7 @@ namespace TORTELIO.Storage.Server.Services.Documents
     {
         private readonly IMessageSettingsService _messageSettingsService;
 
-        public readonly bool Enabled;
+        public bool Enabled { get; }
         private readonly string _serverApi;
         private readonly string _siteUrl;
         private readonly string _secret;
