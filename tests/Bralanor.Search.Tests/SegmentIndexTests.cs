@@ -1,5 +1,6 @@
 using Bralanor.Search.Core.Documents;
 using Bralanor.Search.Core.Indexes.Segments;
+using Bralanor.Search.Core.Terms;
 
 namespace Bralanor.Search.Tests;
 
@@ -35,6 +36,26 @@ public sealed class SegmentIndexTests : IDisposable
         using var restarted = new SegmentDocumentIndex(crashed, null, null, null, _settings);
         Assert.Equal(["w2"], Ids(restarted));
         Assert.Equal(1, restarted.GetCount());
+    }
+
+    [Fact]
+    public void Imported_words_and_words_added_after_them_keep_their_ids_across_a_restart()
+    {
+        var folder = Path.Combine(_root, "terms");
+        Directory.CreateDirectory(folder);
+        using var exported = new MemoryStream();
+        using var source = new FileTermRepository(Path.Combine(_root, "source"));
+        source.Add(["alpha", "beta"]);
+        source.Export(exported);
+        using (var terms = new FileTermRepository(folder))
+        {
+            terms.Import(exported);
+            terms.Add(["gamma"]);
+            terms.Save();
+        }
+
+        using var restarted = new FileTermRepository(folder);
+        Assert.Equal([0L, 1L, 2L], new[] { "ALPHA", "BETA", "GAMMA" }.Select(x => restarted.Get(x)?.Id ?? -1));
     }
 
     public void Dispose()

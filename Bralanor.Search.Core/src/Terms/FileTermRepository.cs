@@ -676,7 +676,12 @@ namespace Bralanor.Search.Core.Terms
                         {
                             maxId = term.Id;
                         }
-                        if (!table.Add(term.Id, term.Value) && !string.IsNullOrEmpty(term.Value))
+                        if (table.Add(term.Id, term.Value))
+                        {
+                            // Imported words are written to the file by the next Save, like new ones.
+                            _newIds.Add(term.Id);
+                        }
+                        else if (!string.IsNullOrEmpty(term.Value))
                         {
                             LogDuplicate(ref duplicate, term.Id);
                         }

@@ -553,6 +553,8 @@ public sealed class FileTermRepositoryV3 : ITermRepository, IDisposable
             if (terms.AddIfNotExists(value, term))
             {
                 termsIds.Add(id, term);
+                // Imported words are written to the file by the next Save, like new ones.
+                _newList.Add(term);
             }
             else
             {
