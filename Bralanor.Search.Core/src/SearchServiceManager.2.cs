@@ -459,7 +459,7 @@ namespace Bralanor.Search.Core
         {
             var result = new SearchResult();
             int offset = data.Offset;
-            int count = data.Count;
+            int count = data.Count == 0 ? 100 : data.Count;
             int totalHits = 0;
             var scoreDocs = new List<string>();
             var allIsReady = true;
@@ -542,6 +542,7 @@ namespace Bralanor.Search.Core
             var result = new SearchResult { Documents = new List<IndexDocument>() };
             int totalHits = 0;
             int scoreDocs = 0;
+            int count = data.Count == 0 ? 100 : data.Count;
             var allIsReady = true;
             var engines = services as ISearchServiceEngine[] ?? services.ToArray();
             foreach (var service in engines)
@@ -578,7 +579,7 @@ namespace Bralanor.Search.Core
                     {
                         // Each engine applies the same Offset and Count. Highlights, Score and
                         // Terms come from the last engine that returned documents.
-                        foreach (var t in itemResponse.Documents.Skip(data.Offset).Take(data.Count))
+                        foreach (var t in itemResponse.Documents.Skip(data.Offset).Take(count))
                         {
                             result.Documents.Add(t);
                         }
@@ -596,7 +597,7 @@ namespace Bralanor.Search.Core
                 }
 
                 // Stops once the hits collected from all engines reach the requested Count.
-                if (data.Count <= scoreDocs)
+                if (count <= scoreDocs)
                 {
                     break;
                 }

@@ -716,7 +716,7 @@ namespace Bralanor.Search.Core
         {
             var response = new SearchResult();
             var offset = data.Offset;
-            var count = data.Count;
+            var count = data.Count == 0 ? 100 : data.Count;
             var totalScoreCount = 0;
             var scoreCount = new List<string>();
             var ready = true;
@@ -800,6 +800,7 @@ namespace Bralanor.Search.Core
             var response = new SearchResult {Documents = new List<IndexDocument>()};
             var totalScoreCount = 0;
             var scoreCount = 0;
+            var count = data.Count == 0 ? 100 : data.Count;
             var ready = true;
             var enumerable = services as ISearchServiceEngine[] ?? services.ToArray();
             foreach (var service in enumerable)
@@ -836,7 +837,7 @@ namespace Bralanor.Search.Core
                         {
                             // Offset and Count are applied to each index separately here, not
                             // across them.
-                            foreach (var document in search.Documents.Skip(data.Offset).Take(data.Count))
+                            foreach (var document in search.Documents.Skip(data.Offset).Take(count))
                             {
                                 response.Documents.Add(document);
                             }
@@ -857,7 +858,7 @@ namespace Bralanor.Search.Core
 
                     // Stops once the hits gathered so far reach the requested Count, for example
                     // after one index with 25 hits when Count is 10.
-                    if (data.Count <= scoreCount)
+                    if (count <= scoreCount)
                     {
                         break;
                     }

@@ -25,6 +25,8 @@ public sealed class SearchHostFixture : IDisposable
 
     public HttpClient Client { get; }
 
+    public IServiceProvider Services => _factory.Services;
+
     public string Address => Client.BaseAddress!.ToString();
 
     public static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];

@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Bralanor.Search.Core.Interfaces;
 using Bralanor.Search.Core.Rest;
 using Bralanor.Search.Core.Rest.Entities;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Bralanor.Search.Tests;
 
@@ -112,6 +114,18 @@ public sealed class SearchTests(SearchHostFixture host)
         var post = await host.Client.PostAsJsonAsync("api/v1/search", new { IndexName = prefix + "*", Query = "shared", Field = "*", IsShort = true, Count = 3 });
         post.EnsureSuccessStatusCode();
         Assert.Equal(3, JsonDocument.Parse(await post.Content.ReadAsStringAsync()).RootElement.GetProperty("hits").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task A_search_without_a_count_takes_the_hits_the_index_was_asked_for()
+    {
+        var index = SearchHostFixture.NewName("nocount");
+        await host.CreateReadyIndex(index);
+        await host.Index(index, ("n1", "Text", "plain word"), ("n2", "Text", "plain word"));
+        var manager = host.Services.GetRequiredService<ISearchServiceManager>();
+
+        foreach (var isShort in new[] { false, true })
+            Assert.Equal(2, manager.Search(new Core.Indexes.Requests.SearchDocumentRequest { IndexName = index, Query = "plain", Field = "*", IsShort = isShort }).Documents.Count);
     }
 
     [Fact]
