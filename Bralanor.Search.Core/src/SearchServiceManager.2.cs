@@ -655,7 +655,8 @@ namespace Bralanor.Search.Core
             var query = searchService.Parse(data.Query, data.Field);
             filter.Add(query, Occur.MUST);
             int size = data.Count;
-            // A Count of 0 means 100 results. Offset is passed through unchanged.
+            // A Count of 0 means 100 results. Each engine returns its hits from the first, up to
+            // Offset + Count; the callers skip the Offset.
             if (size == 0)
             {
                 size = 100;
@@ -666,8 +667,8 @@ namespace Bralanor.Search.Core
             {
                 Field = data.Field,
                 Query = filter,
-                Size = size,
-                Offset = data.Offset,
+                Size = data.Offset + size,
+                Offset = 0,
                 Fields = data.Fields,
                 Ids = data.Ids,
                 StartTimestamp = data.StartTimestamp,

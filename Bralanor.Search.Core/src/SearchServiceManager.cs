@@ -923,12 +923,14 @@ namespace Bralanor.Search.Core
                 // A Count of zero asks each index for 100 documents.
                 size = 100;
             }
+            // Each index returns its hits from the first, up to Offset + Count; the callers skip
+            // the Offset.
             var request = new SearchQueryRequest
             {
                 Field = data.Field,
                 Query = query,
-                Size = size,
-                Offset = data.Offset,
+                Size = data.Offset + size,
+                Offset = 0,
                 Fields = data.Fields,
                 Ids = data.Ids,
                 StartTimestamp = data.StartTimestamp,

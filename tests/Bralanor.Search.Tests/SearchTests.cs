@@ -142,6 +142,20 @@ public sealed class SearchTests(SearchHostFixture host)
     }
 
     [Fact]
+    public async Task A_posted_search_pages_by_offset()
+    {
+        var index = SearchHostFixture.NewName("paged");
+        await host.CreateReadyIndex(index);
+        await host.Index(index, ("p1", "Text", "shared word one"), ("p2", "Text", "shared word two"), ("p3", "Text", "shared word three"));
+
+        foreach (var isShort in new[] { false, true })
+        {
+            var post = await host.Client.PostAsJsonAsync("api/v1/search", new { IndexName = index, Query = "shared", Field = "*", IsShort = isShort, Count = 10, Offset = 2 });
+            Assert.Equal(1, JsonDocument.Parse(await post.Content.ReadAsStringAsync()).RootElement.GetProperty("hits").GetArrayLength());
+        }
+    }
+
+    [Fact]
     public async Task Searching_an_index_that_does_not_exist()
     {
         var missing = SearchHostFixture.NewName("nosuch");
