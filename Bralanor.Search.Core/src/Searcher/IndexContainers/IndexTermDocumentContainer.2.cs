@@ -123,8 +123,8 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
 
         /// <summary>
         /// Idf = ln(N / df), where N is Count (at least 1). For example, N=1000 and df=10 give
-        /// ln(100) ≈ 4.605. The value is cached on the term on first use and is not recomputed when
-        /// N or df change. If df exceeds N, the result is negative.
+        /// ln(100) ≈ 4.605. The value is computed on each call, so it follows changes of N and df,
+        /// and kept on the term. If df exceeds N, the result is negative.
         /// </summary>
         public double GetIdf(long termId)
         {
@@ -134,17 +134,14 @@ namespace Bralanor.Search.Core.Searcher.IndexContainers
             }
 
             var indexTerm = _indexContainer.TermDocIds[termId];
-            if (!indexTerm.Idf.HasValue)
+            var cnt = Count;//Not include current document
+            if (cnt == 0)
             {
-                var cnt = Count;//Not include current document
-                if (cnt == 0)
-                {
-                    cnt = 1;
-                }
-                var division = ((float)cnt) / indexTerm.Count;
-                // A term with no documents gets 0 instead of the log of infinity.
-                indexTerm.Idf = indexTerm.Count == 0 && division > 0 ? 0 : Math.Log(division);
+                cnt = 1;
             }
+            var division = ((float)cnt) / indexTerm.Count;
+            // A term with no documents gets 0 instead of the log of infinity.
+            indexTerm.Idf = indexTerm.Count == 0 && division > 0 ? 0 : Math.Log(division);
             return indexTerm.Idf.Value;
         }
 
