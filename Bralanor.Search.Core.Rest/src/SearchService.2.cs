@@ -199,7 +199,12 @@ namespace Bralanor.Search.Core.Rest
         {
             // Blocks until the index is ready or throws IndexIsNotReadyException.
             WaitWhileNotReady(request.IndexName);
-            return _callWebApiService.PostData<GetByIdResponse>(_api, GetByIdPath, JsonConvert.SerializeObject(request));
+            var response = _callWebApiService.PostData<GetByIdResponse>(_api, GetByIdPath, JsonConvert.SerializeObject(request));
+            if (response != null)
+            {
+                response.IndexName = request.IndexName;
+            }
+            return response;
         }
         
         private void WaitWhileNotReady(string name)
