@@ -1,6 +1,10 @@
 using System.Text;
 using Dapper;
+using TORTELIO.Storage.Server.Contracts;
 using TORTELIO.Storage.Server.Contracts.Chat.Repositories;
+using TORTELIO.Storage.Server.Contracts.Entities;
+using TORTELIO.Storage.Server.Contracts.Messages;
+using TORTELIO.Storage.Server.Dal.Auth;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Impl.Documents;
 using TORTELIO.Storage.Server.Services.Impl.Documents.Entities;
@@ -45,6 +49,20 @@ public sealed class NotificationsTests(ProcessingHost host)
         Thread.Sleep(1500);
         Assert.Null(Task(readerId));
         Assert.DoesNotContain(host.Smtp.Messages(), m => m.Contains(comment));
+    }
+
+    [Fact]
+    public void InviteLinkIsMailedToTheInvitedUser()
+    {
+        var author = host.NewDocumentUser();
+        host.LinkMailbox(author);
+        var document = host.Upload(author, Root(author), "plan.txt", "text/plain", Encoding.UTF8.GetBytes("plan"));
+        var (_, invitedId, login) = ProcessingHost.NewUser();
+        var users = host.Get<IUserRepository>();
+
+        host.Publish(new InviteLinkMessage { User = users.Get(author.Id), ToUser = users.Get(invitedId), LinkItem = new LinkItem { EntityType = EntityTypes.Document, EntityId = document.Id } });
+
+        Assert.NotNull(ProcessingHost.Wait(() => host.Smtp.Messages().FirstOrDefault(m => m.Contains($"To: {login}@example.com")), m => m != null));
     }
 
     long Root(Server.Contracts.Models.User user) => host.Get<IDirectoryService>().GetFolderByType(user, DirectoryType.MyDocuments).Id;

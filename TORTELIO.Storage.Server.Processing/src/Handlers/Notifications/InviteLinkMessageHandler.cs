@@ -132,7 +132,8 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Notifications
             {
                 Subject = subject,
                 HtmlBody = html,
-                From = from
+                From = from,
+                To = new List<string> { message.ToUser.Email }
             };
 
             emailMessageList.Add(emailMessage);
@@ -158,6 +159,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.Notifications
                 }
 
                 var emailMessages = GetSendEmailMessage(message, customerUser);
+                _emailService.SendSmtp(emailMessages, customerUser);
             }
             catch (Exception e)
             {
