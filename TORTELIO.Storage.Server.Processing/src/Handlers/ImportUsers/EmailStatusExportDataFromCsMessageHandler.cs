@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using Bralanor.Msa.Common.Services.MessageHandling;
+using Bralanor.Msa.Common.Services.MessageHandling.Entities.Ver001;
+using Bralanor.Msa.Common.Settings;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using TORTELIO.Storage.Server.Common;
@@ -29,11 +31,11 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
 
         private readonly ILogger _logger;
         /// <summary>
-        /// Never assigned in the constructor, so every user is exported with the default value 0.
+        /// The customer of the exported users: the handler's "customer" setting, 1 when absent.
         /// </summary>
         private readonly int _customerId;
 
-        public EmailStatusExportDataFromCsMessageHandler(ICommunityServerRepository communityServerRepository, IEmailService emailService, IExportUsersService exportUsersService, IEmailFolderService emailFolderService, IEmailMessageRepository emailMessageRepository, ILoggerFactory loggerFactory, ISingleRmqBus bus)
+        public EmailStatusExportDataFromCsMessageHandler(ICommunityServerRepository communityServerRepository, IEmailService emailService, IExportUsersService exportUsersService, IEmailFolderService emailFolderService, IEmailMessageRepository emailMessageRepository, ILoggerFactory loggerFactory, ISingleRmqBus bus, ISettings settings)
         {
             _communityServerRepository = communityServerRepository;
             _emailService = emailService;
@@ -41,7 +43,7 @@ namespace TORTELIO.Storage.Server.Processing.Handlers.ImportUsers
             _emailFolderService = emailFolderService;
             _emailMessageRepository = emailMessageRepository;
             _logger = loggerFactory.CreateLogger<EmailStatusExportDataFromCsMessageHandler>();
-          
+            _customerId = MessageHandlerSettingsHelper.GetAttIntValue(settings, "customer", 1);
         }
 
         public void Handle(EmailStatusExportDataFromCsMessage message)
