@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Security.Authentication;
 using TORTELIO.Storage.Server.Common;
 
@@ -17,7 +18,8 @@ namespace TORTELIO.Storage.Server.Services.Impl.Sync
 			var request = new HttpRequestMessage
 			{
 				RequestUri = new Uri(url),
-				Method = HttpMethod.Get,
+				Method = HttpMethod.Post,
+				Content = JsonContent.Create(new { Login = userName, Password = password }),
 			};
 			request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
