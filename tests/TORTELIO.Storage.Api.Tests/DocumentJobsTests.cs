@@ -247,6 +247,10 @@ public sealed class DocumentJobsTests
         Assert.Equal("from upload", await (await anna.Send(HttpMethod.Get, path + "read.txt")).Content.ReadAsStringAsync());
         var file = await (await anna.Send(new HttpMethod("PROPFIND"), path + "read.txt")).Content.ReadAsStringAsync();
         Assert.Contains("/" + name + "/read.txt</d:href>", file);
+        // a file named as a folder above it
+        await anna.Folder(folder, "inner");
+        Assert.Equal(HttpStatusCode.Created, (await anna.Send(HttpMethod.Put, path + "inner/" + name, content: new ByteArrayContent(Encoding.UTF8.GetBytes("same name")))).StatusCode);
+        Assert.Equal("same name", await (await anna.Send(HttpMethod.Get, path + "inner/" + name)).Content.ReadAsStringAsync());
 
         var missing = await anna.Send(HttpMethod.Get, path + "missing.txt");
         Assert.Equal(HttpStatusCode.MultiStatus, missing.StatusCode);

@@ -151,9 +151,9 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
         DocumentDirectoryDataModel GetFolderByName(DocumentDirectoryRequest dirRequest)
         {
             var directoryName = dirRequest.RequestedPath.LastOrDefault();
-            // Remove deletes the first equal segment, not necessarily the last one, when a name
-            // repeats in the path.
-            dirRequest.RequestedPath.Remove(directoryName);
+            // The last segment is removed by its position, so an equal name earlier in the path
+            // stays.
+            dirRequest.RequestedPath.RemoveAt(dirRequest.RequestedPath.LastIndexOf(directoryName));
 
             dirRequest.Like = dirRequest.RequestedPath.LastOrDefault();
             var directoryInfo = _directoryService.GetDirectoryTreeByName(dirRequest);
