@@ -197,9 +197,11 @@ public sealed class UsersJobsTests
 
         Result(Send(admin, HttpMethod.Post, "/api/v2/ModuleAccess/users", new { Module = "Mail", Ids = new[] { plain.Id } }));
         Assert.Equal(HttpStatusCode.OK, Send(plain, HttpMethod.Get, "/api/v1/User", with: x => x.Headers.Add("X-Module", "Mail")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, Send(plain, HttpMethod.Get, "/api/v2/ModuleAccess/user?module=Mail").StatusCode);
         Assert.Equal(401, Code(Send(plain, HttpMethod.Post, "/api/v2/ModuleAccess/users", new { Module = "Mail", Ids = new[] { plain.Id } })));
         Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Delete, "/api/v2/ModuleAccess/users", new { Module = "Mail", Ids = new[] { plain.Id } }).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, Send(plain, HttpMethod.Get, "/api/v1/User", with: x => x.Headers.Add("X-Module", "Mail")).StatusCode);
+        Assert.Equal(406, Code(Send(plain, HttpMethod.Get, "/api/v2/ModuleAccess/user?module=Mail")));
 
         Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "/api/v1/Role/Delete", new[] { roleId }).StatusCode);
         Assert.DoesNotContain(Json(Send(admin, HttpMethod.Get, "/api/v1/Role/ListWithCounter")), x => (long)x["Id"] == roleId);

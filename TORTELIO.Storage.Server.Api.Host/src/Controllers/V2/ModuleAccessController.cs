@@ -41,7 +41,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Controllers.V2
         [Route("user")]
         public IActionResult CheckRights([FromQuery] Modules module)
         {
-            if (!CurrentUser.IsAdmin())
+            if (!CurrentUser.IsAdmin() && !_moduleAccessService.GetUserAccess(CurrentUser.Id).Contains(module))
                 return StatusCode(StatusCodes.Status406NotAcceptable);
 
             return Ok();
