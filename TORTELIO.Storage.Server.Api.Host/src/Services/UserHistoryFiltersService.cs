@@ -36,7 +36,7 @@ namespace TORTELIO.Storage.Server.Api.Host.Services
             // The page and the count below search the query under the same like-search setting.
             var users = _usersRepository.Get(new UserListConditions
             {
-                CustomerIds = customerIds.ToList(),
+                CustomerIds = customerIds?.ToList(),
                 Offset = offset,
                 Count = count,
                 Query = query,
