@@ -85,4 +85,15 @@ public class EmailsTests
         Assert.Equal(EmailLoginType.Login, servers.Get(server.Id).SmtpLoginType);
         servers.Delete(server.Id);
     }
+
+    [Fact]
+    public void AServerIsFoundByEachOfItsDomains()
+    {
+        var servers = new EmailServerRepository(Storage.Connections);
+        var (first, second) = (Storage.Unique("a") + ".test", Storage.Unique("b") + ".test");
+        var server = servers.Save(new EmailServer { Name = Storage.Unique("mail"), ImapServer = "imap.example.org", SmtpServer = "smtp.example.org", CustomerId = 1, Domains = first + ", " + second });
+        Assert.Equal(server.Id, servers.GetByDomain(first, 1)?.Id);
+        Assert.Equal(server.Id, servers.GetByDomain(second, 1)?.Id);
+        servers.Delete(server.Id);
+    }
 }

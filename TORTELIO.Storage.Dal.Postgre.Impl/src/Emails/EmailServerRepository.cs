@@ -145,9 +145,8 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
 
             using (var cnn = GetConnection())
             {
-                // Matches the whole "Domains" column against one domain, so a row listing several
-                // domains is not found by any single one of them.
-                return cnn.QueryFirstOrDefault<EmailServer>(@"SELECT  ""Id"" ,""ImapLoginType"",""SmtpLoginType"",""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort"" ,""Timestamp""  ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"" FROM public.""EmailServers"" WHERE ""Domains""=:domain AND ""CustomerId"" = :customerId LIMIT 1",
+                // Matches the domain against each entry of the comma-separated "Domains" column.
+                return cnn.QueryFirstOrDefault<EmailServer>(@"SELECT  ""Id"" ,""ImapLoginType"",""SmtpLoginType"",""ImapServer"" ,""ImapPort""  ,""SmtpServer"" ,""SmtpPort"" ,""PopServer"" ,""PopPort"" ,""Timestamp""  ,""CustomerId"",""SmtpConnectionType"",""PopConnectionType"",""ImapConnectionType"",""Json"",""Name"",""Domains"" FROM public.""EmailServers"" WHERE :domain = ANY(string_to_array(replace(""Domains"", ' ', ''), ',')) AND ""CustomerId"" = :customerId LIMIT 1",
                     new { domain = domain, customerId = customerId }, commandType: CommandType.Text);
             }
         }

@@ -129,9 +129,8 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
                 return null;
             }
 
-            // Matches the whole [Domains] value exactly, so a row that lists several domains is
-            // found only by that full stored text.
-            var sql = _select + " WHERE [Domains]=@domain AND [CustomerId]=@customerId";
+            // Matches the domain against each entry of the comma-separated [Domains] value.
+            var sql = _select + " WHERE CHARINDEX(',' + @domain + ',', ',' + REPLACE([Domains], ' ', '') + ',') > 0 AND [CustomerId]=@customerId";
             using IDbConnection db = GetConnection();
             return db.Query<EmailServer>(sql, new { domain, customerId }).FirstOrDefault();
         }
