@@ -91,6 +91,27 @@ public class UsersTests
     }
 
     [Fact]
+    public void RolesAreFilteredByALowerUserCountAlone()
+    {
+        var customer = new CustomerRepository(Storage.Connections).Add(new Customer { Title = Storage.Unique("customer"), Company = Storage.Unique("company") });
+        var roles = new RoleRepository(Storage.Connections);
+        var team = roles.Save(new Role { Name = "team", Type = RoleType.User, CustomerId = customer.Id });
+        var single = roles.Save(new Role { Name = "single", Type = RoleType.User, CustomerId = customer.Id });
+        var users = new UserRepository(Storage.Connections, new StoredRoles(roles));
+        foreach (var name in new[] { "Ann", "Bob" })
+        {
+            var user = new User { Login = Storage.Unique("login"), Name = name, CustomerId = customer.Id, Status = UserStatus.Active };
+            users.Add(user);
+            roles.AddUserRole(user.Id, name == "Ann" ? new[] { team.Id, single.Id } : new[] { team.Id });
+        }
+
+        // Roles with more than one user, no upper bound given.
+        var options = new RoleListOptionsExtended { CustomerIds = new List<int> { customer.Id }, FromRange = 1 };
+        Assert.Equal(new[] { team.Id }, roles.GetRoleInfo(options).Select(x => x.Id));
+        Assert.Equal(1, roles.GetRoleInfoCount(options));
+    }
+
+    [Fact]
     public void TopLevelCustomerKeepsItsNewRealm()
     {
         var customers = new CustomerRepository(Storage.Connections);

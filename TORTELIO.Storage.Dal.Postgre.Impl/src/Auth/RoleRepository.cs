@@ -232,7 +232,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Auth
             }
             // Both bounds are exclusive.
             if (request.FromRange > 0)
-                where.Add($@"gr.""UserCount"" > {request.FromRange.Value} AND gr.""UserCount"" < {request.ToRange.Value}");
+                where.Add($@"gr.""UserCount"" > {request.FromRange.Value} AND gr.""UserCount"" < {request.ToRange ?? int.MaxValue}");
             if (request.CreateFrom.HasValue)
                 where.Add(@"r.""Timestamp"" > :createfrom");
             if (request.CreateTo.HasValue)

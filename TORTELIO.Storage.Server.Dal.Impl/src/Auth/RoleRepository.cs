@@ -311,10 +311,9 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Auth
 			}
 
 			// Both bounds are exclusive, for example FromRange 2 and ToRange 5 keep roles with 3
-			// or 4 users. When FromRange is above 0, ToRange must have a value, because .Value
-			// throws on null.
+			// or 4 users. Without ToRange, FromRange alone bounds the count.
 			if (request.FromRange > 0) {
-				where.Add (string.Format ("gr.UserCount > {0} AND gr.UserCount < {1}", request.FromRange.Value, request.ToRange.Value));
+				where.Add (string.Format ("gr.UserCount > {0} AND gr.UserCount < {1}", request.FromRange.Value, request.ToRange ?? int.MaxValue));
 			}
 
 			if (request.CreateFrom.HasValue) {
