@@ -465,7 +465,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Files
 				// are included for every user. Other documents come through the role-right and
 				// user-right branches. UNION removes duplicate rows across the branches. Count is
 				// the number of rows per directory, and ReadCount counts only rows whose document
-				// Date is earlier than a directory read date.
+				// Date is earlier than the user's read date of the directory.
 				return db.Query<DocumentDirectoryDetails>(
 					string.Format(@"
 WITH UserRoleIds([RoleId])
@@ -494,7 +494,7 @@ SELECT
     COUNT ( 1 ) AS [Count],
     COUNT ( [DR].DirectoryId ) AS [ReadCount]
 FROM [UserDocuments] AS [D] WITH ( nolock )
-    LEFT JOIN [dbo].[DirectoryReads] AS [DR] WITH ( nolock ) ON [DR].DirectoryId = [D].[DirectoryId] AND [D].[Date] < [DR].ReadDate
+    LEFT JOIN [dbo].[DirectoryReads] AS [DR] WITH ( nolock ) ON [DR].DirectoryId = [D].[DirectoryId] AND [DR].UserId = @userId AND [D].[Date] < [DR].ReadDate
 WHERE (1=1) {0}
 GROUP BY [D].[DirectoryId]
 			", whereString),
