@@ -91,19 +91,19 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Emails
             }
         }
         
-        public EmailFolder Get(long id,long userId)
+        public EmailLabel Get(long id,long userId)
         {
             using var connection = GetConnection();
             return connection
-                    .Query<EmailFolder>(Select+@" WHERE ""Id""=:id AND ""OwnerId""=:userId", new {id,userId}, commandType:CommandType.Text )
+                    .Query<EmailLabel>(Select+@" WHERE ""Id""=:id AND ""OwnerId""=:userId", new {id,userId}, commandType:CommandType.Text )
                     .FirstOrDefault();
         }
         
-        public List<EmailFolder> GetByUserId(long userId)
+        public List<EmailLabel> GetByUserId(long userId)
         {
             using var connection = GetConnection();
             return connection
-                    .Query<EmailFolder>(Select+@" WHERE ""OwnerId""=:userId ", new {userId}, commandType:CommandType.Text ).ToList();
+                    .Query<EmailLabel>(Select+@" WHERE ""OwnerId""=:userId ", new {userId}, commandType:CommandType.Text ).ToList();
         }
     }
 }

@@ -14,8 +14,8 @@ namespace TORTELIO.Storage.Server.Dal.Emails
 
         void Delete(long id, long userId);
 
-        EmailFolder Get(long id, long userId);
+        EmailLabel Get(long id, long userId);
 
-        List<EmailFolder> GetByUserId(long userId);
+        List<EmailLabel> GetByUserId(long userId);
     }
 }
