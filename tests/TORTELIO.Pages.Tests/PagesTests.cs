@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
+using TORTELIO.Pages.Dal;
+using TORTELIO.Pages.Dal.Pages;
 
 namespace TORTELIO.Pages.Tests;
 
@@ -173,6 +175,32 @@ public sealed class PagesTests(PagesHost host)
         Assert.Equal(new byte[] { 1, 2, 3 }, await host.Anonymous().GetByteArrayAsync($"v1/conversion/source/{token}"));
         store.Remove(token);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Anonymous().GetAsync($"v1/conversion/source/{token}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Work_after_an_inner_transaction_is_dropped_is_not_kept()
+    {
+        var user = await host.SignInAsync("unitofwork");
+        var pageId = await user.CreatePageAsync(new { title = "Kept", workspaceId = await user.WorkspaceAsync() });
+        var unitOfWork = (IPagesUnitOfWork)host.Factory.Services.GetService(typeof(IPagesUnitOfWork))!;
+        var pages = (IPageRepository)host.Factory.Services.GetService(typeof(IPageRepository))!;
+        var page = (await pages.GetByIdAsync(Guid.Parse(pageId)))!;
+        page.Title = "Lost";
+        async Task DropInnerThenAsync(Func<Task> work)
+        {
+            await using var outer = await unitOfWork.BeginAsync();
+            await (await unitOfWork.BeginAsync()).DisposeAsync();
+            await work();
+            await outer.CommitAsync();
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DropInnerThenAsync(() => pages.UpdateAsync(page)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DropInnerThenAsync(async () =>
+        {
+            await using var inner = await unitOfWork.BeginAsync();
+            await pages.UpdateAsync(page);
+            await inner.CommitAsync();
+        }));
+        Assert.Equal("Kept", (await user.GetJsonAsync($"v1/pages/{pageId}"))["title"]!.ToString());
     }
 
     [Fact]

@@ -37,9 +37,10 @@ public abstract class PagesRepositoryBase
 		ArgumentNullException.ThrowIfNull (action);
 		try {
 			// Inside an open unit of work, commands use its connection and transaction; once
-			// completed, each call falls back to its own connection.
+			// committed, each call falls back to its own connection. Once an inner scope has rolled
+			// it back, calls keep to the ended transaction and fail, so nothing is written outside it.
 			var session = PagesConnectionFactory.Session;
-			if (session is not null && !session.Completed) {
+			if (session is not null && (!session.Completed || session.RolledBack)) {
 				return await action (session.Connection, session.Transaction).ConfigureAwait (false);
 			}
 

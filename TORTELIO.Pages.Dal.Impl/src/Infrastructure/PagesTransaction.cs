@@ -88,8 +88,9 @@ public sealed class PagesUnitOfWork : IPagesUnitOfWork
 	async Task<IPagesTransaction> BeginCoreAsync (PagesSessionHolder holder, CancellationToken cancellationToken)
 	{
 		var existing = holder.Session;
-		// A live session is joined instead of starting a new one; a completed session is replaced.
-		if (existing is not null && !existing.Completed) {
+		// A live session, or one rolled back by an inner scope, is joined instead of starting a new
+		// one; a committed session is replaced.
+		if (existing is not null && (!existing.Completed || existing.RolledBack)) {
 			existing.Depth++;
 			return new PagesTransaction (holder, existing, false);
 		}
