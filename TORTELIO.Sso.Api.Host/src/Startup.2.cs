@@ -226,7 +226,7 @@ public class Startup
                     Newtonsoft.Json.JsonConvert.SerializeObject(new WsCommonMessage
                     {
                         RequestId = result.Id,
-                        Type = WsMessageType.ResponseInvalidCommandWithoutToken
+                        Type = WsMessageType.Success
                     });
                 result.Bytes = Encoding.UTF8.GetBytes(jsonRequest);
                 webSocket.SendAsync(new ArraySegment<byte>(result.Bytes, 0, result.Bytes.Length),
