@@ -69,15 +69,15 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.SearchQueryStatistics
         }
 
         /// <summary>
-        /// Hashes the query without lower-casing, while Save lower-cases first, so a query with
-        /// capitals does not find the row Save created for it.
+        /// Hashes the lower-cased query, as Save does, so a query with capitals finds the row Save
+        /// created for it.
         /// </summary>
         public SearchQueryStatistic Get (string query, User user)
         {
             using var connection = GetConnection ();
             var sql =
                 @"SELECT sq.""Id"" ,sq.""Query""  ,sq.""Hash""  ,sq.""CustomerId"" ,sq.""Count"" ,sq.""Timestamp""  FROM public.""SearchQueryStatisticUsers""  sqs   INNER JOIN public.""SearchQueryStatistics"" sq  ON sq.""Id""=sqs.""QueryId""  WHERE ""UserId""=:UserId AND sq.""Hash"" =:Hash ORDER BY ""Count"" Desc";
-            return connection.Query<SearchQueryStatistic> (sql, new {UserId = user.Id, Hash = query.ComputeMd5String()})
+            return connection.Query<SearchQueryStatistic> (sql, new {UserId = user.Id, Hash = query.ToLowerInvariant().ComputeMd5String()})
                 .FirstOrDefault ();
         }
 
