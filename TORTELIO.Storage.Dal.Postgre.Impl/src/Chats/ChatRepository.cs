@@ -321,7 +321,7 @@ namespace TORTELIO.Storage.Dal.Postgre.Impl.Chats
             {
                 return null;
             }
-            var allMembers = _chatMemberRepository.Get(groups.Select(x => x.GroupUid)).Data.Select(x => new ChatMemberInfo()
+            var allMembers = _chatMemberRepository.Get(groups.Select(x => x.GroupUid)).Data.Where(x => memberUserTypes.Contains((UserType)x.Type)).Select(x => new ChatMemberInfo()
             {
                 Member = x
             });

@@ -372,7 +372,7 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Chats
             if (actionMembers == null)
                 return null;
 
-            var members = _chatMemberRepository.Get(actionMembers.Select(x => x.GroupUid)).Data;
+            var members = _chatMemberRepository.Get(actionMembers.Select(x => x.GroupUid)).Data.Where(x => memberUserTypes.Contains((UserType)x.Type));
 
             return members.Select(x => new ChatMemberInfo
             {
