@@ -715,10 +715,10 @@ namespace TORTELIO.Storage.Server.Dal.Impl.Emails
             {
                 if (ctx.Labels.FastAny())
                 {
-                    // Only the first label is used, and it is given without wildcards. It matches
-                    // the Labels column only when the whole stored string is equal to it.
-                    p.Add("@likeLabel", $"{ctx.Labels.FirstOrDefault()}");
-                    conditions.Add($"(em.[Labels] LIKE @likeLabel)");
+                    // Only the first label is used. It is matched against each entry of the
+                    // semicolon-separated Labels column.
+                    p.Add("@likeLabel", $"%;{ctx.Labels.FirstOrDefault()};%");
+                    conditions.Add($"(';' + em.[Labels] + ';' LIKE @likeLabel)");
                 }
                 
                 if (!string.IsNullOrEmpty(ctx.To))
