@@ -70,13 +70,14 @@ public sealed class GasuSignInTests
                 IssuedAt = expires.AddHours(-1),
                 NotBefore = expires.AddHours(-1),
                 Expires = expires,
-                Subject = new ClaimsIdentity(new[] { new Claim("urn:esia:sbj_id", "1000234"), new Claim("email", "anna@example.com") }),
+                Subject = new ClaimsIdentity(new[] { new Claim("urn:esia:sbj_id", "1000234"), new Claim("email", "anna@example.com"),
+                    new Claim("name", "Anna Petrova"), new Claim("given_name", "Anna"), new Claim("family_name", "Petrova") }),
                 SigningCredentials = new SigningCredentials(new RsaSecurityKey(rsa), SecurityAlgorithms.RsaSha256)
             });
             var gasu = Service(baseUrl);
 
             var user = gasu.GetUserInfoFromToken(Token(ClientId, DateTime.UtcNow.AddHours(1)));
-            Assert.Equal(("1000234", "anna@example.com"), (user.EsiaIdentifier, user.Email));
+            Assert.Equal(("1000234", "anna@example.com", "Anna", "Petrova"), (user.EsiaIdentifier, user.Email, user.FirstName, user.Surname));
 
             Assert.Equal(ApiStatusCode.Unauthorized, Assert.Throws<ApiException>(() => gasu.GetUserInfoFromToken(Token(ClientId, DateTime.UtcNow.AddHours(-1)))).Code);
             Assert.Equal(ApiStatusCode.Unauthorized, Assert.Throws<ApiException>(() => gasu.GetUserInfoFromToken(Token("another-client", DateTime.UtcNow.AddHours(1)))).Code);

@@ -503,16 +503,16 @@ namespace TORTELIO.Storage.Server.Services.Impl.Auth.Etd
                         etdUserInfo.PreferredUsername = cl.Value;
                         break;
                     case "name":
-                        etdUserInfo.FirstName = cl.Value;
+                        etdUserInfo.FirstName ??= cl.Value;
                         break;
                     case "middle_name":
                         etdUserInfo.MiddleName = cl.Value;
                         break;
                     case "family_name":
-                        etdUserInfo.FamilyName = cl.Value;
+                        etdUserInfo.Surname = etdUserInfo.FamilyName = cl.Value;
                         break;
                     case "given_name":
-                        etdUserInfo.Surname = cl.Value;
+                        etdUserInfo.FirstName = cl.Value;
                         break;
                     case "etd_id":
                         etdUserInfo.EtdId = long.Parse(cl.Value);
