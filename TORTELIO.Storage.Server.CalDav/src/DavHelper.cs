@@ -432,7 +432,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                     var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, 0, 0, 0, kind);
 
-                    dtResult = dtResult.AddMinutes(-tmOffset);
+                    dtResult = dtResult.AddMinutes(-ConvertToTimeZone(timeZoneID, dtResult));
 
                     return dtResult;
                 }
@@ -461,7 +461,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                 // Example: 20240305T090000 with TZID=Asia/Tokyo (540) becomes 2024-03-05 00:00
                 // Utc.
-                dtResult = dtResult.AddMinutes(-tmOffset);
+                dtResult = dtResult.AddMinutes(-ConvertToTimeZone(timeZoneID, dtResult));
 
                 return dtResult;
             }
@@ -507,7 +507,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                         var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, 0, 0, 0, kind);
 
-                        dtResult = dtResult.AddMinutes(-tmOffset);
+                        dtResult = dtResult.AddMinutes(-ConvertToTimeZone(timeZoneID, dtResult));
 
                         dates.Add(dtResult);
                     }
@@ -542,7 +542,7 @@ namespace TORTELIO.Storage.Server.CalDav
 
                     var dtResult = new DateTime(grps[1].Value.ToInt() ?? 0, grps[2].Value.ToInt() ?? 0, grps[3].Value.ToInt() ?? 0, grps[4].Value.ToInt() ?? 0, grps[5].Value.ToInt() ?? 0, grps[6].Value.ToInt() ?? 0, kind);
 
-                    dtResult = dtResult.AddMinutes(-tmOffset);
+                    dtResult = dtResult.AddMinutes(-ConvertToTimeZone(timeZoneID, dtResult));
 
                     tempResult[z] = dtResult;
 
@@ -639,7 +639,8 @@ namespace TORTELIO.Storage.Server.CalDav
         }
 
         /// <summary>
-        /// Offsets are in minutes east of UTC, with one fixed number per zone whatever the date.
+        /// Offsets are in minutes east of UTC, one fixed number per zone, which mixes standard and
+        /// summer time; ConvertToTimeZone given a time uses the zone's offset on that date instead.
         /// Lookup is case-sensitive, so "europe/berlin" is not found. Example: Asia/Kolkata 330 is
         /// 5h30.
         /// </summary>
@@ -1068,15 +1069,15 @@ namespace TORTELIO.Storage.Server.CalDav
 
         /// <summary>
         /// Null, empty or unlisted IDs give 0, which means no shift. Example: "Europe/Berlin" gives
-        /// 60.
+        /// 60, and given the wall time 2024-07-15 09:00 gives 120, its summer offset.
         /// </summary>
-        public static long ConvertToTimeZone(this string tzid)
+        public static long ConvertToTimeZone(this string tzid, DateTime? local = null)
         {
             if (string.IsNullOrEmpty(tzid))
                 return 0;
 
             if (TimeZones.TryGetValue(tzid, out int tz))
-                return tz;
+                return local.HasValue && TimeZoneInfo.TryFindSystemTimeZoneById(tzid, out var zone) ? (long)zone.GetUtcOffset(DateTime.SpecifyKind(local.Value, DateTimeKind.Unspecified)).TotalMinutes : tz;
 
             return 0;
         }

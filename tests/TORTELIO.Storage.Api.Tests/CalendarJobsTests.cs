@@ -199,6 +199,14 @@ public sealed class CalendarJobsTests
     }
 
     [Fact]
+    public void A_time_with_a_zone_is_read_with_that_zone_s_offset_on_that_date()
+    {
+        DateTime? Read(string value, string tzid) => TORTELIO.Storage.Server.CalDav.DavHelper.ToDateTime(value, new System.Collections.Specialized.NameValueCollection { { "TZID", tzid } });
+        Assert.Equal(new DateTime(2024, 1, 15, 15, 0, 0), Read("20240115T090000", "America/Chicago"));
+        Assert.Equal(new DateTime(2024, 7, 15, 7, 0, 0), Read("20240715T090000", "Europe/Berlin"));
+    }
+
+    [Fact]
     public async Task CalDav_client_checks_its_calendar_with_HEAD()
     {
         var user = _host.NewUser();
