@@ -1,11 +1,14 @@
 using System.Text;
+using Bralanor.Msa.Common.Services.Commands;
 using Bralanor.Msa.RabbitMq.Core.Interfaces;
 using Dapper;
 using TORTELIO.Storage.Server.Contracts.Emails;
 using TORTELIO.Storage.Server.Contracts.Messages;
 using TORTELIO.Storage.Server.Contracts.Models;
+using TORTELIO.Storage.Server.Dal.Emails;
 using TORTELIO.Storage.Server.Dal.Files.Entities;
 using TORTELIO.Storage.Server.Services.Files;
+using TORTELIO.Storage.Server.Processing.Commands;
 using TORTELIO.Storage.Server.Processing.Handlers;
 
 namespace TORTELIO.Storage.Processing.Tests;
@@ -60,6 +63,21 @@ public sealed class MailTests(ProcessingHost host)
         using var db = ProcessingHost.Open();
         ProcessingHost.Wait(() => db.ExecuteScalar<int>(@"SELECT count(*) FROM public.""EmailFolders"" WHERE ""UserEmailId""=:Id", new { gone.Id }), x => x == 0);
         Assert.Equal(new[] { kept.FileId }, db.Query<long>(@"SELECT ""Id"" FROM public.""Files"" WHERE ""Id"" IN (:a,:b)", new { a = gone.FileId, b = kept.FileId }));
+    }
+
+    [Fact]
+    public void CsvExportLinksTheMailboxOfARowWhoseNameHoldsAComma()
+    {
+        var (customerId, userId, login) = ProcessingHost.NewUser();
+        var domain = login + ".test";
+        using var db = ProcessingHost.Open();
+        db.Execute(@"UPDATE public.""Contacts"" c SET ""Email""=:email FROM public.""Users"" u WHERE u.""Id""=:userId AND c.""Id""=u.""ContactId""", new { email = "mailtest@" + domain, userId });
+        host.Get<IEmailServerRepository>().Save(new EmailServer { Name = "dovecot", CustomerId = customerId, Domains = domain, ImapServer = "127.0.0.1", ImapPort = 143, ImapConnectionType = 0 });
+        File.WriteAllLines(Environment.GetEnvironmentVariable("commands__CsvExportEmailsCommand__csvFile")!, ["login;name;password", $"{login};Ivanova, Anna;{ProcessingHost.MailboxPassword}"]);
+
+        host.Get<ICommandFactory>().Execute(host.Get<ICommandRegistry>().Commands.Single(x => x.CommandType == typeof(CsvExportEmailsCommand)));
+
+        Assert.Equal(new[] { "mailtest@" + domain }, db.Query<string>(@"SELECT ""Email"" FROM public.""UserEmails"" WHERE ""UserId""=:userId", new { userId }));
     }
 
     /// <summary>A mailbox of the user with an Inbox holding one message with an attachment file.</summary>

@@ -49,6 +49,7 @@ public sealed class ProcessingHost : IDisposable
         Environment.SetEnvironmentVariable("serviceRegistry__SearchService", SearchAddress);
         Environment.SetEnvironmentVariable("documentSearchServiceSettings__host", SearchAddress);
         Environment.SetEnvironmentVariable("commands__LoadAddressesCommand__file", Path.Combine(AppContext.BaseDirectory, "addresses.zip"));
+        Environment.SetEnvironmentVariable("commands__CsvExportEmailsCommand__csvFile", Path.Combine(AppContext.BaseDirectory, "emails.csv"));
 
         _host = Server.Processing.Host.Program.CreateHostBuilder([]).Build();
         _host.Start();

@@ -91,9 +91,9 @@ namespace TORTELIO.Storage.Server.Processing.Commands
                 var dict = new Dictionary<int, string>();
                 for (var i = 0; i < fileLines.Length; i++)
                 {
-                    // Both ';' and ',' count as separators, so a password or other value
-                    // containing either character is split across columns.
-                    var rows = fileLines[i].Split(new[] {';', ','});
+                    // The header decides the separator: ';' when it holds one, else ','. A value
+                    // may hold the other character; one holding the file's own (unquoted) is split.
+                    var rows = fileLines[i].Split(fileLines[0].Contains(';') ? ';' : ',');
                     if (i == 0)
                     {
                         FillHeaders(rows, dict);

@@ -100,7 +100,8 @@ namespace TORTELIO.Storage.Server.Processing.Commands
 
         /// <summary>
         /// Reads a CSV file into new TValue objects, one per data line, and does nothing if the
-        /// file is missing. Both ';' and ',' separate fields here.
+        /// file is missing. The header decides the separator: ';' when it holds one, else ','.
+        /// A value may hold the other character; one holding the file's own (unquoted) is split.
         /// </summary>
         private void LoadData<TValue>(string fileName, List<TValue> users, Action<string, TValue, string> func) where TValue : class, new()
         {
@@ -125,7 +126,7 @@ namespace TORTELIO.Storage.Server.Processing.Commands
             {
                 var line = data[i];
 
-                var split = line.Split(new[] { ';', ',' });
+                var split = line.Split(data[0].Contains(';') ? ';' : ',');
                 // The first line is the header. It maps column index to lower-cased header name.
                 if (i == 0)
                 {
